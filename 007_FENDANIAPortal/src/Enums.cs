@@ -1,0 +1,90 @@
+namespace FENDANIA.Portal
+{
+	/// <summary>
+	///	Represents a numeric identification of the Function Module.
+	/// </summary>
+	public enum FunctionModule
+	{
+		/// <summary>
+		///	Unknown Function Module.
+		/// </summary>
+		Unknown = -2,
+
+		/// <summary>
+		///	QI.Portal Function Module (without specific Function Module).
+		/// </summary>
+		QIPortal = -1,
+
+		/// <summary>
+		///	QI.Shop Function Module.
+		/// </summary>
+		QIShop = 0,
+
+		/// <summary>
+		///	QI.HelpDesk Function Module.
+		/// </summary>
+		QIHelpDesk = 1,
+
+		/// <summary>
+		///	QI.Publish Function Module.
+		/// </summary>
+		QIPublish = 2,
+
+		/// <summary>
+		///	QI.WebForms Function Module.
+		/// </summary>
+		QIWebForms = 3,
+	}
+
+	/// <summary>
+	///	Represents the status of the portal.
+	/// </summary>
+	public enum PortalStatus
+	{
+		/// <summary>
+		///	Portal is starting.
+		/// </summary>
+		Starting = 0,
+
+		/// <summary>
+		///	Portal is running.
+		/// </summary>
+		Running = 1,
+
+		/// <summary>
+		///	Portal is stopping.
+		/// </summary>
+		Stopping = 2,
+
+		/// <summary>
+		///	Portal is proposed to be updated.
+		/// </summary>
+		ProposedToUpdate = 3,
+
+		/// <summary>
+		///	Portal is being updated.
+		/// </summary>
+		Updating = 4,
+	}
+
+	/// <summary>
+	///	Represents the access level of a user within an organization.
+	/// </summary>
+	public enum UserOrganizationAccess
+	{
+		/// <summary>
+		///	Ordinary user.
+		/// </summary>
+		User = 0,
+
+		/// <summary>
+		///	Advanced user.
+		/// </summary>
+		AdvancedUser = 1,
+
+		/// <summary>
+		///	Administrator.
+		/// </summary>
+		Admin = 2,
+	}
+}

@@ -1,0 +1,21 @@
+using TELVINIA.Utils.Data;
+using QI.Data;
+using FENDANIA.Portal;
+using FENDANIA.Shop;
+using FENDANIA.Shop.ReferencesController;
+
+
+namespace FENDANIA.Portal.Common.QI.Shop
+{
+    /// <summary>
+    /// Ordered order states; values count up from Registered = 0.
+    /// </summary>
+    public enum OrderStatus
+    {
+        Registered = 0,
+        Confirmed,
+        InWebProgress,
+        Closed,
+        InTechnologicalDevice,
+    }
+}

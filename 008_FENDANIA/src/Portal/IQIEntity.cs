@@ -1,0 +1,15 @@
+using System;
+using TELVINIA.Utils.Data;
+using QI.Data;
+
+
+namespace FENDANIA.Portal
+{	
+    /// <summary>
+    /// Entity with a last-update timestamp.
+    /// </summary>
+    public interface IQIEntity : IQIObjectBase
+    {
+        DateTime LastUpdate { get; set; }
+    }
+}

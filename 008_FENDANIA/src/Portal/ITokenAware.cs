@@ -1,0 +1,7 @@
+namespace FENDANIA.Portal
+{
+	public interface ITokenAware
+	{
+		void SetToken(TokenInfo tokenInfo);
+	}
+}

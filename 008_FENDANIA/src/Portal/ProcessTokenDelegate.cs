@@ -1,0 +1,6 @@
+using System.Web.UI;
+
+namespace FENDANIA.Portal
+{
+    public delegate Control ProcessTokenDelegate(TokenInfo tokenInfo);
+}

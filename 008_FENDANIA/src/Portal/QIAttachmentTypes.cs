@@ -1,0 +1,11 @@
+namespace FENDANIA.Portal
+{
+    public enum QIAttachmentTypes
+    {
+        Undefined = 0,
+        Image = 1,
+        LinkToFile = 2,
+        TextNote = 3,
+        WebLink = 4
+    }
+}

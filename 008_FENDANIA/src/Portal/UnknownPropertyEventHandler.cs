@@ -1,0 +1,4 @@
+namespace FENDANIA.Portal
+{
+    public delegate void UnknownPropertyEventHandler (UnknownPropertyEventArgs eventArgs);
+}

@@ -1,0 +1,27 @@
+namespace FENDANIA.Shop
+{
+    /// <summary>
+    /// Numeric values are stored as ints, so renumbering an existing member changes the meaning of
+    /// already stored goods. Service kinds sit in decade blocks: goods-level 100s, basket-level
+    /// 110s, order-level 120s.
+    /// </summary>
+    public enum GoodsType : int
+    {
+        Normal = 0,
+        Service = 1,
+        Representative = 2,
+        Set = 3,
+        GoodsServiceUserCount = 100,
+        GoodsServiceYesNo = 101,
+        GoodsServiceByItemsCount = 102,
+        GoodsServiceByItemsPrice = 103,
+        BasketServiceUserCount = 110,
+        BasketServiceYesNo = 111,
+        BasketServiceByItemsCount = 112,
+        BasketServiceByItemsPrice = 113,
+        OrderServiceUserCount = 120,
+        OrderServiceYesNo = 121,
+        OrderServiceByItemsCount = 122,
+        OrderServiceByItemsPrice = 123,
+    }
+}
