@@ -1,0 +1,10 @@
+using Xunit;
+
+namespace QIPortal.Tests.Utils
+{
+	public class PriceRoundingTests
+	{
+		[Fact]
+		public void Placeholder() { Assert.True(true); }
+	}
+}
