@@ -13,30 +13,7 @@ namespace FENDANIA.Shop.Import.QIConnection {
     using System.Linq;
     
     
-    /// <remarks/>
-    [System.CodeDom.Compiler.GeneratedCodeAttribute("System.Web.Services", "4.8.9037.0")]
-    [System.Diagnostics.DebuggerStepThroughAttribute()]
-    [System.ComponentModel.DesignerCategoryAttribute("code")]
-    [System.Web.Services.WebServiceBindingAttribute(Name="AppServer.Binding", Namespace="urn:TELVINIA.AppServer")]
     public partial class AppServerService : System.Web.Services.Protocols.SoapHttpClientProtocol {
-        
-        private System.Threading.SendOrPostCallback MCLGetConfiguration_exOperationCompleted;
-        
-        private System.Threading.SendOrPostCallback MCLExecuteFunctionOperationCompleted;
-        
-        private System.Threading.SendOrPostCallback MCLExecuteFunction_exOperationCompleted;
-        
-        private System.Threading.SendOrPostCallback MCLProcessDataOperationCompleted;
-        
-        private System.Threading.SendOrPostCallback MCLProcessData_exOperationCompleted;
-        
-        private System.Threading.SendOrPostCallback MCLLoginRegistrationRequestOperationCompleted;
-        
-        private System.Threading.SendOrPostCallback MCLLoginRegistrationRequest_exOperationCompleted;
-        
-        private System.Threading.SendOrPostCallback OptimSys_prichozi_hovorOperationCompleted;
-        
-        private System.Threading.SendOrPostCallback OptimSys_prichozi_hovor_exOperationCompleted;
         
         /// <remarks/>
         [System.Web.Services.Protocols.SoapRpcMethodAttribute("urn:TELVINIA.AppServer#MCLGetConfiguration_ex", RequestNamespace="urn:AppServer", ResponseNamespace="urn:AppServer")]

@@ -1,26 +1,18 @@
 namespace FENDANIA.Shop.Import.QIConnection {
-    [System.CodeDom.Compiler.GeneratedCodeAttribute("System.Web.Services", "4.8.9037.0")]
-    [System.Diagnostics.DebuggerStepThroughAttribute()]
-    [System.ComponentModel.DesignerCategoryAttribute("code")]
-    [System.Web.Services.WebServiceBindingAttribute(Name="AppServer.Binding", Namespace="urn:TELVINIA.AppServer")]
     public partial class AppServerService : System.Web.Services.Protocols.SoapHttpClientProtocol {
-        private System.Threading.SendOrPostCallback QIWSTest_exOperationCompleted;
-        private System.Threading.SendOrPostCallback GoodsSaleabilitiesOperationCompleted;
-        private System.Threading.SendOrPostCallback GoodsSaleabilities_exOperationCompleted;
-        private System.Threading.SendOrPostCallback GoodsAttachmentRelationsOperationCompleted;
-        private System.Threading.SendOrPostCallback GoodsAttachmentRelations_exOperationCompleted;
-        private System.Threading.SendOrPostCallback DistingAttrValuesOperationCompleted;
-        private System.Threading.SendOrPostCallback DistingAttrValues_exOperationCompleted;
-        private System.Threading.SendOrPostCallback DistingAttrValueRelationsOperationCompleted;
-        private System.Threading.SendOrPostCallback DistingAttrValueRelations_exOperationCompleted;
-        private System.Threading.SendOrPostCallback GoodsDistingAttrGroupsOperationCompleted;
-        private System.Threading.SendOrPostCallback GoodsDistingAttrGroups_exOperationCompleted;
-        private System.Threading.SendOrPostCallback GoodsDistingAttrValuesOperationCompleted;
-        private System.Threading.SendOrPostCallback GoodsDistingAttrValues_exOperationCompleted;
-        private System.Threading.SendOrPostCallback GoodsGroupRelationsOperationCompleted;
-        private System.Threading.SendOrPostCallback GoodsGroupRelations_exOperationCompleted;
-        private System.Threading.SendOrPostCallback KeywordsOperationCompleted;
-        private System.Threading.SendOrPostCallback Keywords_exOperationCompleted;
+        [System.Web.Services.Protocols.SoapRpcMethodAttribute("urn:TELVINIA.AppServer#QIWSTest_ex", RequestNamespace="urn:AppServer", ResponseNamespace="urn:AppServer")]
+        public void QIWSTest_ex(string User, string Password, string ExtAppID, string Count, string InternalID, ref string XmlOut, string QIWSTestParam) {
+            object[] results = this.Invoke("QIWSTest_ex", new object[] {
+                        User,
+                        Password,
+                        ExtAppID,
+                        Count,
+                        InternalID,
+                        XmlOut,
+                        QIWSTestParam});
+            XmlOut = ((string)(results[0]));
+        }
+        
         public void QIWSTest_exAsync(string User, string Password, string ExtAppID, string Count, string InternalID, string XmlOut, string QIWSTestParam) {
             this.QIWSTest_exAsync(User, Password, ExtAppID, Count, InternalID, XmlOut, QIWSTestParam, null);
         }
