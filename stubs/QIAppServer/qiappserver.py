@@ -51,13 +51,12 @@ def next_ic():
 	return str(state["IC"])
 
 
-def keep(op, text, ext="xml"):
+def keep(op, text):
 	folder = os.path.join(RECEIVED, op)
 	os.makedirs(folder, exist_ok=True)
-	name = os.path.join(folder, "%s_%s.%s" % (datetime.datetime.now().strftime("%Y%m%d%H%M%S%f"), uuid.uuid4().hex[:6], ext))
-	with open(name, "wb" if isinstance(text, bytes) else "w", **({} if isinstance(text, bytes) else {"encoding": "utf-8"})) as f:
+	name = "%s_%s.xml" % (datetime.datetime.now().strftime("%Y%m%d%H%M%S%f"), uuid.uuid4().hex[:6])
+	with open(os.path.join(folder, name), "w", encoding="utf-8") as f:
 		f.write(text)
-	return name
 
 
 def check_user(user, password):
@@ -134,7 +133,7 @@ def create_attachment(op, p):
 	folder = os.path.join(RECEIVED, "Attachments")
 	os.makedirs(folder, exist_ok=True)
 	part_file = os.path.join(folder, "part_%s" % re.sub(r"\W", "_", att.get("InternalID", "")))
-	data = base64.b64decode(p.get("Data") or "") if isinstance(p.get("Data"), str) else (p.get("Data") or b"")
+	data = base64.b64decode(p.get("Data") or "")
 
 	def fail(status, msg):
 		out.set("ResponseStatus", status)
