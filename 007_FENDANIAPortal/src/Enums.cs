@@ -11,6 +11,16 @@ namespace FENDANIA.Portal
 		Unknown = -2,
 
 		/// <summary>
+		///	No Function Module: files of the application root.
+		/// </summary>
+		None = -3,
+
+		/// <summary>
+		///	All Function Modules (e.g. searching in all of them).
+		/// </summary>
+		All = -4,
+
+		/// <summary>
 		///	QI.Portal Function Module (without specific Function Module).
 		/// </summary>
 		QIPortal = -1,
