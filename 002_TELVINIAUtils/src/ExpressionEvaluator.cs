@@ -436,12 +436,12 @@ namespace TELVINIA.Utils
                                         }
                                         else if (nameLower == "pi")
                                         {
-                                            workSym.Value = Math.PI;
+                                            workSym.Value = System.Math.PI;
                                             workSym.ValueType = SymbolValueTypes.Number;
                                         }
                                         else if (nameLower == "e")
                                         {
-                                            workSym.Value = Math.E;
+                                            workSym.Value = System.Math.E;
                                             workSym.ValueType = SymbolValueTypes.Number;
                                         }
                                         else if (attribute)
@@ -536,12 +536,12 @@ namespace TELVINIA.Utils
                             }
                             else if (nameLower == "pi")
                             {
-                                workSym.Value = Math.PI;
+                                workSym.Value = System.Math.PI;
                                 workSym.ValueType = SymbolValueTypes.Number;
                             }
                             else if (nameLower == "e")
                             {
-                                workSym.Value = Math.E;
+                                workSym.Value = System.Math.E;
                                 workSym.ValueType = SymbolValueTypes.Number;
                             }
                             else if (attribute)
@@ -905,7 +905,7 @@ namespace TELVINIA.Utils
                     // Powers are computed in double, so the result is a double even for decimal
                     // operands.
                     case "^":
-                        sym.Value = Math.Pow(toDouble(sym1), toDouble(sym2));
+                        sym.Value = System.Math.Pow(toDouble(sym1), toDouble(sym2));
                         break;
                     case "/":
                         // The divisor is checked before dividing, so division by zero gives the
@@ -1223,7 +1223,7 @@ namespace TELVINIA.Utils
                     {
                         res.Name = name + "(" + toStr(arg.Value, "null") + ")";
 
-                        res.Value = Math.Cos(toDouble(arg));
+                        res.Value = System.Math.Cos(toDouble(arg));
                     }
                     else
                     {
@@ -1236,7 +1236,7 @@ namespace TELVINIA.Utils
                     {
                         res.Name = name + "(" + toStr(arg.Value, "null") + ")";
 
-                        res.Value = Math.Sin(toDouble(arg));
+                        res.Value = System.Math.Sin(toDouble(arg));
                     }
                     else
                     {
@@ -1248,7 +1248,7 @@ namespace TELVINIA.Utils
                     if (args.Length == 1)
                     {
                         res.Name = name + "(" + toStr(arg.Value, "null") + ")";
-                        res.Value = Math.Tan(toDouble(arg));
+                        res.Value = System.Math.Tan(toDouble(arg));
                     }
                     else
                     {
@@ -1260,7 +1260,7 @@ namespace TELVINIA.Utils
                     if (args.Length == 1)
                     {
                         res.Name = name + "(" + toStr(arg.Value, "null") + ")";
-                        res.Value = Math.Cosh(toDouble(arg));
+                        res.Value = System.Math.Cosh(toDouble(arg));
                     }
                     else
                     {
@@ -1272,7 +1272,7 @@ namespace TELVINIA.Utils
                     if (args.Length == 1)
                     {
                         res.Name = name + "(" + toStr(arg.Value, "null") + ")";
-                        res.Value = Math.Sinh(toDouble(arg));
+                        res.Value = System.Math.Sinh(toDouble(arg));
                     }
                     else
                     {
@@ -1284,7 +1284,7 @@ namespace TELVINIA.Utils
                     if (args.Length == 1)
                     {
                         res.Name = name + "(" + toStr(arg.Value, "null") + ")";
-                        res.Value = Math.Tanh(toDouble(arg));
+                        res.Value = System.Math.Tanh(toDouble(arg));
                     }
                     else
                     {
@@ -1296,7 +1296,7 @@ namespace TELVINIA.Utils
                     if (args.Length == 1)
                     {
                         res.Name = name + "(" + toStr(arg.Value, "null") + ")";
-                        res.Value = Math.Log10(toDouble(arg));
+                        res.Value = System.Math.Log10(toDouble(arg));
                     }
                     else
                     {
@@ -1308,7 +1308,7 @@ namespace TELVINIA.Utils
                     if (args.Length == 1)
                     {
                         res.Name = name + "(" + toStr(arg.Value, "null") + ")";
-                        res.Value = Math.Log(toDouble(arg));
+                        res.Value = System.Math.Log(toDouble(arg));
                     }
                     else
                     {
@@ -1323,7 +1323,7 @@ namespace TELVINIA.Utils
                     {
                         res.Name = name + "(" + toStr(arg.Value, "null") + "'" + toStr(args[1].Value, null) + ")";
 
-                        res.Value = Math.Log(toDouble(arg), toDouble(args[1]));
+                        res.Value = System.Math.Log(toDouble(arg), toDouble(args[1]));
                     }
                     else
                     {
@@ -1335,7 +1335,7 @@ namespace TELVINIA.Utils
                     if (args.Length == 1)
                     {
                         res.Name = name + "(" + toStr(arg.Value, "null") + ")";
-                        res.Value = Math.Sqrt(toDouble(arg));
+                        res.Value = System.Math.Sqrt(toDouble(arg));
                     }
                     else
                     {
@@ -1349,7 +1349,7 @@ namespace TELVINIA.Utils
                         res.Name = name + "(" + toStr(arg.Value, "null") + ")";
                         // abs works in decimal, whereas the trigonometric and log functions work
                         // in double.
-                        res.Value = Math.Abs(toDecimal(arg));
+                        res.Value = System.Math.Abs(toDecimal(arg));
                     }
                     else
                     {
@@ -1361,7 +1361,7 @@ namespace TELVINIA.Utils
                     if (args.Length == 1)
                     {
                         res.Name = name + "(" + toStr(arg.Value, "null") + ")";
-                        res.Value = Math.Acos(toDouble(arg));
+                        res.Value = System.Math.Acos(toDouble(arg));
                     }
                     else
                     {
@@ -1373,7 +1373,7 @@ namespace TELVINIA.Utils
                     if (args.Length == 1)
                     {
                         res.Name = name + "(" + toStr(arg.Value, "null") + ")";
-                        res.Value = Math.Asin(toDouble(arg));
+                        res.Value = System.Math.Asin(toDouble(arg));
                     }
                     else
                     {
@@ -1385,7 +1385,7 @@ namespace TELVINIA.Utils
                     if (args.Length == 1)
                     {
                         res.Name = name + "(" + toStr(arg.Value, "null") + ")";
-                        res.Value = Math.Atan(toDouble(arg));
+                        res.Value = System.Math.Atan(toDouble(arg));
                     }
                     else
                     {
@@ -1397,7 +1397,7 @@ namespace TELVINIA.Utils
                     if (args.Length == 1)
                     {
                         res.Name = name + "(" + toStr(arg.Value, "null") + ")";
-                        res.Value = Math.Exp(toDouble(arg));
+                        res.Value = System.Math.Exp(toDouble(arg));
                     }
                     else
                     {

@@ -134,7 +134,13 @@ namespace TELVINIA.Utils {
 			Up,
 			Down,
 			HalfOrder,
-			Truncate
+			Truncate,
+			// Names the shop uses for the same kinds of rounding (QIRoundingMethods, prices, VAT).
+			Math = Mathematical,
+			Round = Mathematical,
+			Hi = Up,
+			Lo = Down,
+			MathQuarterly = HalfOrder
 		}
 
 		/// <summary>

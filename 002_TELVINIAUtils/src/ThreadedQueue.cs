@@ -539,7 +539,7 @@ namespace TELVINIA.Utils
         {
             // Whole 50 ms steps only. Example: 5000 ms gives 100 steps, and 120 ms gives 2 steps
             // (100 ms).
-            int cycles = (int) Math.Truncate((decimal) ms/50);
+            int cycles = (int) System.Math.Truncate((decimal) ms/50);
             sleepCycles(cycles);
         }
 

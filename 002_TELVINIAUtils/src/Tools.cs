@@ -19,7 +19,7 @@ namespace TELVINIA.Utils
     /// <summary>
     /// A class that provides a lot of useful functions.
     /// </summary>
-    public class Tools
+    public static class Tools
     {
         /// <summary>
         /// returns the current attribute value 'OriginDirectory' on in "System" namespace of the 
@@ -515,7 +515,7 @@ namespace TELVINIA.Utils
         /// converts any data object into a bool. false, 0, "", "no", NULL and DBNull are false,
         /// other objects are converted by their string value
         /// </summary>
-        public static bool ToBool(object value) {
+        public static bool ToBool(this object value) {
             if (value == null || value is DBNull) return false;
             if (value is bool) return (bool)value;
             if (value is int) return ToBool((int)value);
@@ -532,7 +532,7 @@ namespace TELVINIA.Utils
         /// converts a string to a bool value: ""; "0" and "no" are false, other numbers, "yes" and "true" are true,
         /// all others are false
         /// </summary>
-        public static bool StringToBool(string value) {
+        public static bool StringToBool(this string value) {
             bool isValidValue;
             return StringToBool(value,out isValidValue);
         }
@@ -610,7 +610,7 @@ namespace TELVINIA.Utils
 			}
 			
             int lenMin;
-            if(flags != null) lenMin = Math.Min(flagsBoolean.Length, flags.Length);
+            if(flags != null) lenMin = System.Math.Min(flagsBoolean.Length, flags.Length);
             else lenMin = flagsBoolean.Length;
 			
             // The init value is written only where some entries will not be overwritten by a
@@ -880,7 +880,7 @@ namespace TELVINIA.Utils
             // The remainder keeps the sign of newRand, and Math.Abs folds it into 0..maxValue-1.
             // maxValue must be positive; 0 throws DivideByZeroException. The remainder is never
             // int.MinValue, so Math.Abs cannot overflow here.
-            return Math.Abs(newRand % maxValue);
+            return System.Math.Abs(newRand % maxValue);
         }
 
         /// <summary>

@@ -61,5 +61,17 @@ namespace TELVINIA.Utils
 		Type ServiceType { get; }
 		object ServiceInstance { get; }
 	}
+	/// <summary>
+	/// Raised by a ServiceContainer after a service was added to it.
+	/// </summary>
+	public interface IServiceAddedEvent : IServiceContainerEvent
+	{
+	}
+	/// <summary>
+	/// Raised by a ServiceContainer after a service was removed from it.
+	/// </summary>
+	public interface IServiceRemovedEvent : IServiceContainerEvent
+	{
+	}
 	#endregion
 }

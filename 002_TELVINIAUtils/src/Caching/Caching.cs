@@ -906,6 +906,36 @@ namespace TELVINIA.Utils.Caching
 	}
 
 	/// <summary>
+	/// The item expires once the current time reaches the given point in time. Both times are
+	/// converted to UTC before comparing.
+	/// </summary>
+	public class AbsoluteTimeExpirationChecker : ICacheItemExpirationChecker
+	{
+		private DateTime _absoluteExpiration;
+
+		public AbsoluteTimeExpirationChecker(DateTime absoluteExpiration)
+		{
+			this._absoluteExpiration = absoluteExpiration;
+		}
+		#region ICacheItemExpirationChecker Members
+
+		public bool HasExpired()
+		{
+			return DateTime.Now.ToUniversalTime() >= this._absoluteExpiration.ToUniversalTime();
+		}
+		public void SetAccessed()
+		{
+			return;
+		}
+		public void Initialize(CacheItem cacheItem)
+		{
+			return;
+		}
+
+		#endregion
+	}
+
+	/// <summary>
 	/// The cached value must itself be a WeakReference, and the item expires once its target has
 	/// been collected. Initialize reads the value through getValue(false), which adds one to the
 	/// hit count.

@@ -12,7 +12,6 @@ using TELVINIA.Utils.Collections;
 using TELVINIA.Utils.Configuration;
 using TELVINIA.Utils.Xml;
 
-using TELVINIA.Utils.db;
 
 namespace TELVINIA.Utils.Data
 {

@@ -5,7 +5,6 @@ using System.Runtime.InteropServices;
 using System.Drawing.Imaging;
 using Microsoft.Win32;
 
-using TELVINIA.LibExtensions.System.Imaging;
 using TELVINIA.Utils.Web;
 
 namespace TELVINIA.Utils.Graphics
@@ -109,7 +108,7 @@ namespace TELVINIA.Utils.Graphics
             {
                 return this._value == Emf._value;
             }
-            else if (LibExtensions.System.Imaging.ImageHelper.WebPImageFormat.Equals(imgFormat))
+            else if (ImageHelper.WebPImageFormat.Equals(imgFormat))
             {
                 return this._value == Webp._value;
             }
@@ -151,7 +150,7 @@ namespace TELVINIA.Utils.Graphics
                     }
                 case 100:
                     {
-                        return LibExtensions.System.Imaging.ImageHelper.WebPImageFormat;
+                        return ImageHelper.WebPImageFormat;
                     }
                 // Unknown and Wmv have no drawing format and return null; callers must check for
                 // it.

@@ -206,7 +206,7 @@ namespace TELVINIA.Utils.Reflection
 
             // Without parameter types the key is just "GUID.name", the same key an indexer-less
             // lookup produces.
-            if (!Tools.IsNullOrEmpty((types)))
+            if (!Collections.Tools.IsNullOrEmpty((types)))
             {
                 int count = types.Length;
                 for (int i = 0; i < count; i++)

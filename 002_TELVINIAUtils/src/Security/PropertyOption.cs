@@ -2,7 +2,6 @@ using System.IO.Compression;
 using System.Security.Principal;
 using System.Windows;
 using System.Windows.Forms;
-using TELVINIA.Utils.IdentityModel;
 
 namespace TELVINIA.Utils.Security {
   /// <summary>

@@ -6,11 +6,6 @@ using TELVINIA.Utils.Collections;
 using TELVINIA.Utils.Diagnostics;
 using TELVINIA.Utils.Globalization;
 using TELVINIA.Utils.Logging;
-using TELVINIA.Utils.Win.Collections;
-using TELVINIA.Utils.Win.Forms;
-using TELVINIA.Utils.Win.Print;
-using TELVINIA.Utils.Win.Serialization;
-using MyPaper = TELVINIA.Utils.Win.Print.Paper;
 
 namespace TELVINIA.Utils.Serialization {
   /// <summary>

@@ -5,7 +5,6 @@ using System.Web;
 using TELVINIA.Utils.Collections;
 using TELVINIA.Utils.Data;
 using TELVINIA.Utils.Events;
-using TELVINIA.Utils.Sessions;
 
 namespace TELVINIA.Utils.Web {
   /// <summary>
