@@ -382,8 +382,8 @@ namespace TELVINIA.Utils.Graphics
         }
 
         /// <summary>
-        /// changed is false for null input or a matching format. It is also set to true when
-        /// conversion fails, and the original bytes are returned in that case.
+        /// changed is false for null input or a matching format, and when conversion fails, in
+        /// which case the original bytes are returned.
         /// </summary>
         public static byte[] ChangeImageFormat(byte[] imageData, ImageFormat format, out bool changed)
         {
@@ -412,6 +412,7 @@ namespace TELVINIA.Utils.Graphics
                             return imageData; //no changes needed
 
                         result = imageToByteArray(image, format);
+                        changed = true;
                     }
                     finally
                     {
@@ -424,7 +425,6 @@ namespace TELVINIA.Utils.Graphics
                 // no handling of format conversation result.
                 // at this point it should have been validated that the Image type is supported
             }
-            changed = true;
             return result;
         }
 

@@ -785,7 +785,7 @@ namespace TELVINIA.Utils.Security
         {
             if (!IsAuthenticated)
                 return false;
-            return false;
+            return authorizationProvider.CheckAccess(functionGuid, operation);
 
         }
 
@@ -827,7 +827,7 @@ namespace TELVINIA.Utils.Security
         public bool[] CheckAccess(Guid functionGuid, string[] operations)
         {
             if (!IsAuthenticated)
-                return new bool[1];
+                return new bool[operations.Length];
             return authorizationProvider.CheckAccess(functionGuid, operations);
 
         }
@@ -835,7 +835,7 @@ namespace TELVINIA.Utils.Security
         public bool[] CheckAccess(string function, string[] operations)
         {
             if (!IsAuthenticated)
-                return new bool[1];
+                return new bool[operations.Length];
             return authorizationProvider.CheckAccess(function, operations);
         }
 
@@ -885,14 +885,14 @@ namespace TELVINIA.Utils.Security
         public bool[] IsInRoles(Guid functionGuid, string[] roles)
         {
             if (!IsAuthenticated)
-                return new bool[1];
+                return new bool[roles.Length];
             return authorizationProvider.IsInRoles(functionGuid, roles);
         }
 
         public bool[] IsInRoles(string function, string[] roles)
         {
             if (!IsAuthenticated)
-                return new bool[1];
+                return new bool[roles.Length];
             return authorizationProvider.IsInRoles(function, roles);
         }
         #endregion
