@@ -226,7 +226,7 @@ namespace TELVINIA.XmlScriptEngine
             catch (Exception ex)
             {
                 TELVINIA.Utils.Configuration.IConfigManager configMgr = TELVINIA.Utils.ServiceContainer.ApplicationServiceContainer.GetService<TELVINIA.Utils.Configuration.IConfigManager>();
-                bool isDevMode = (configMgr != null && TELVINIA.Utils.Tools.StringToBool(configMgr.GetValue(null, "DevelopmentPortal")));
+                bool isDevMode = (configMgr != null && TELVINIA.Utils.Tools.StringToBool(configMgr.GetValue((string)null, "DevelopmentPortal")));
                  if (isDevMode) System.Diagnostics.Debugger.Launch();
 
                 // Unwraps reflection wrappers so the CommandException holds the exception the

@@ -60,20 +60,20 @@ namespace TELVINIA.XmlScriptEngine.Commands
     {
       string fileName = processPath(base.checkForVariable(FileName).ToString());
 
-      // ZipFileName is used as given, without checkForVariable or processPath.
-      FileInfo fileInfo = new FileInfo(ZipFileName);
+      string zipFileName = processPath(base.checkForVariable(ZipFileName).ToString());
+      FileInfo fileInfo = new FileInfo(zipFileName);
       // check if the zip archiv exists, if not create a new one
       ZipFile zip;
-      if (File.Exists( ZipFileName ))
+      if (File.Exists( zipFileName ))
       {
-        zip = new ZipFile( ZipFileName );
+        zip = new ZipFile( zipFileName );
       }
       else
       {
         // Creates the parent folder first so a new archive can be written there.
         if (!Directory.Exists(Path.GetDirectoryName(fileInfo.FullName)))
           Directory.CreateDirectory(Path.GetDirectoryName(fileInfo.FullName));
-        zip = ZipFile.Create(ZipFileName);
+        zip = ZipFile.Create(zipFileName);
       }
       using (zip)
       {

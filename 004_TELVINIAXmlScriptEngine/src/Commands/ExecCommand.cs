@@ -2,7 +2,7 @@ using System;
 using System.Reflection;
 using System.Globalization;
 using TELVINIA.Utils;
-using TELVINIA.Utils.TypeResolver;
+using static TELVINIA.Utils.TypeResolver;
 
 namespace TELVINIA.XmlScriptEngine.Commands
 {

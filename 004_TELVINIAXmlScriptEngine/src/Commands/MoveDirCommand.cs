@@ -79,9 +79,8 @@ namespace TELVINIA.XmlScriptEngine.Commands
                 try
                 {
                     string destDir = processPath(checkForVariable(Destination).ToString());
-                    // The existence test is File.Exists on the destination, so an existing
-                    // destination folder is not detected here.
-                    if (!IgnoreDestExists || !File.Exists(destDir))
+                    // With IgnoreDestExists an existing destination folder is left as it is.
+                    if (!IgnoreDestExists || !Directory.Exists(destDir))
                         Directory.Move(srcDir, destDir);
                 }
                 catch

@@ -149,9 +149,11 @@ namespace TELVINIA.XmlScriptEngine.Commands
 
         protected override object executeInternal()
         {
+            // An empty backup name (or a variable holding none) means no backup.
+            object backupFileName = string.IsNullOrEmpty(BackupFileName) ? null : checkForVariable(BackupFileName);
             unzipFile(processPath(checkForVariable(ZipFileName).ToString()), 
                 processPath(checkForVariable(TargetDir).ToString()), 
-                BackupFileName);
+                backupFileName == null || backupFileName.ToString() == "" ? null : processPath(backupFileName.ToString()));
             return null;
         }
     }
