@@ -202,16 +202,18 @@ namespace TELVINIA.Utils.Reflection
         /// </summary>
         private string makeCachePropertyName(Type type, string propertyName, Type[] types)
         {
-            string cacheName = type.GUID.ToString() + "." + propertyName;
+            // Keyed by the type's full name: Type.GUID is empty for most types on Mono, so it would
+            // make all types share one entry.
+            string cacheName = type.AssemblyQualifiedName + "." + propertyName;
 
-            // Without parameter types the key is just "GUID.name", the same key an indexer-less
+            // Without parameter types the key is just "type.name", the same key an indexer-less
             // lookup produces.
             if (!Collections.Tools.IsNullOrEmpty((types)))
             {
                 int count = types.Length;
                 for (int i = 0; i < count; i++)
                 {
-                    cacheName += "." + types[i].GUID.ToString();
+                    cacheName += "." + types[i].AssemblyQualifiedName;
                 }
             }
 

@@ -26,10 +26,14 @@ namespace TELVINIA.XmlScriptEngine.Commands
             }
         }
 
+        /// <summary>
+        /// True only when the whole value is one "${name}": "${a}/${b}" is text holding two
+        /// variables, since the brace closing "${a" is not the last character.
+        /// </summary>
         protected virtual bool isVariable(string value)
         {
 
-            return value.StartsWith("${") && value.EndsWith("}");
+            return value.StartsWith("${") && TELVINIA.Utils.Tools.FindMatchingBracket(value, 1) == value.Length - 1;
         }
 
         /// <summary>
