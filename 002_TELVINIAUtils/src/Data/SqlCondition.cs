@@ -16,6 +16,13 @@ namespace TELVINIA.Utils.Data
             : base(CreateExpression(attributeName, value, comparsionOperator))
         {
         }
+        /// <summary>
+        /// attributeName = value.
+        /// </summary>
+        public SqlCondition(string attributeName, object value)
+            : this(attributeName, value, ComparsionOperator.Equals)
+        {
+        }
         public SqlCondition(ConditionExpression leftSide)
             : base(leftSide)
         {
