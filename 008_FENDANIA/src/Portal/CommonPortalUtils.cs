@@ -1,6 +1,6 @@
 using System;
 using TELVINIA.Utils.Configuration;
-using TELVINIA.Utils.ServiceContainer;
+using static TELVINIA.Utils.ServiceContainer;
 
 namespace FENDANIA.Portal
 {

@@ -254,7 +254,7 @@ namespace FENDANIA.Portal
 				{
 					throw new Exception("Error getting value from config. ConfigType of ConfigurableObject does not match the configuration type.");
 				}
-				if (configurableObject.SupportedConfigType == ConfigTypes.Object && !(conf is string))
+				if (configurableObject.SupportedConfigType == ConfigTypes.String && !(conf is string))
 				{
 					throw new Exception("Error getting value from config. ConfigType of ConfigurableObject does not match the configuration type.");
 				}
@@ -309,7 +309,7 @@ namespace FENDANIA.Portal
 				{
 					throw new Exception("Error getting value from config. ConfigType of ConfigurableObject does not match the configuration type.");
 				}
-				if (configurableObject.SupportedConfigType == ConfigTypes.Object && !(conf is string))
+				if (configurableObject.SupportedConfigType == ConfigTypes.String && !(conf is string))
 				{
 					throw new Exception("Error getting value from config. ConfigType of ConfigurableObject does not match the configuration type.");
 				}

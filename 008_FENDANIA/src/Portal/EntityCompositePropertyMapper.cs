@@ -7,7 +7,6 @@ using TELVINIA.Utils;
 using TELVINIA.Utils.Collections;
 using TELVINIA.Utils.Configuration;
 using TELVINIA.Utils.Data;
-using TELVINIA.Utils.ComponentModel;
 
 namespace FENDANIA.Portal
 {
@@ -81,7 +80,7 @@ namespace FENDANIA.Portal
 					if (mapper.HasProperty(propertyName)) return mapper;
 				}
 			}
-			IEntityPropertyMapper epmb = mappedEntity as IEntityPropertyMapper;
+			IEntityPropertyMapper epmb = entityInstance as IEntityPropertyMapper;
 			if (epmb != null && epmb.HasProperty(propertyName))
 				return epmb;
 			return null;
@@ -98,7 +97,7 @@ namespace FENDANIA.Portal
 					if (mapper.HasProperty(propertyName)) mappers.Add(mapper);
 				}
 			}
-			IEntityPropertyMapper epmb = mappedEntity as IEntityPropertyMapper;
+			IEntityPropertyMapper epmb = entityInstance as IEntityPropertyMapper;
 			if (epmb != null && epmb.HasProperty(propertyName))
 				mappers.Add(epmb);
 			return mappers.ToArray();

@@ -22,7 +22,33 @@ namespace FENDANIA.Portal
         Loading = 16,
         Saving = 32,
         Importing = 64,
-        SaveError = 128
+        SaveError = 128,
+        Installed = 256,
+        FastCreation = 512,
+        LoginSynchronizing = 1024,
+        SafeInsert = 2048,
+        ForceUpdate = 4096,
+        DoNotProcessTriggers = 8192,
+        IgnoreSave = 16384,
+        SystemOperation = 32768,
+        SettingVirtualProps = 65536,
+        Initializing = 131072,
+        CommonValidation = 262144,
+        Manual = 524288,
+        NotReady = 1048576,
+        NotLoaded = 2097152,
+        DataConflict = 4194304,
+        SetAsUndefined = 8388608,
+        // Names the callers use for the states above.
+        Normal = Undefined,
+        Unchanged = Loaded,
+        DiscardChanges = Loaded,
+        IsNewEntity = New,
+        IsDeletedEntity = Deleted,
+        Query = Loading,
+        Import = Importing,
+        FromImport = Importing,
+        Imported = Importing
     }
 
     /// <summary>

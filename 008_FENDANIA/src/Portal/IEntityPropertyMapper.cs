@@ -44,6 +44,14 @@ namespace FENDANIA.Portal {
         Entity = 0,
         Mapper = 1,
         Other = 2,
-        EntityExtender = 3
+        EntityExtender = 3,
+        // Names the callers use for the origins above.
+        None = Other,
+        Dynamic = Other,
+        EntityProperty = Entity,
+        Custom = Mapper,
+        Calculated = Mapper,
+        Related = Mapper,
+        PersistentSource = EntityExtender
     }
 }

@@ -1,4 +1,3 @@
-using QI.Data;
 
 namespace FENDANIA.Portal
 {	

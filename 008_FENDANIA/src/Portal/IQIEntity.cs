@@ -1,6 +1,5 @@
 using System;
 using TELVINIA.Utils.Data;
-using QI.Data;
 
 
 namespace FENDANIA.Portal

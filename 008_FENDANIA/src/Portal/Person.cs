@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using TELVINIA.Utils;
 using TELVINIA.Utils.Data;
-using TELVINIA.Utils.ComponentModel;
 
 namespace FENDANIA.Portal
 {

@@ -64,8 +64,8 @@ namespace FENDANIA.Portal
 						IConfigManager configManager = ServiceContainer.ApplicationServiceContainer.GetService<IConfigManager>();
 						if(configManager != null)
 						{
-							string user = configManager.GetValue(null, "LoginIS");
-							string passwordEnc = configManager.GetValue(null, "PasswordIS");
+							string user = configManager.GetValue((string)null, "LoginIS");
+							string passwordEnc = configManager.GetValue((string)null, "PasswordIS");
 							string ticketIS;
 
 							using (AesQI aes = new AesQI())

@@ -1,7 +1,7 @@
 using System.Collections.Generic;
 using TELVINIA.Utils.Collections;
 using TELVINIA.Utils.Data;
-using TELVINIA.Utils.ServiceContainer;
+using static TELVINIA.Utils.ServiceContainer;
 using FENDANIA.Portal;
 using FENDANIA.Portal.Data;
 using System.Linq;
@@ -254,14 +254,14 @@ namespace FENDANIA.Shop
     /// </summary>
     protected virtual IGoodsOrganizationPrice[] findGoodsOrganizationPrices(IEntityFactory entityFactory, IList<IGoods> goodsList, IUser user, IOrganization organization)
     {
-      EntityConditionExpression expression = new EntityConditionExpression("GoodsID", goodsList[0].InternalID, ComparsionOperator.Equal);
+      EntityConditionExpression expression = new EntityConditionExpression("GoodsID", goodsList[0].InternalID, ComparsionOperator.Equals);
       EntityCondition condition = new EntityCondition(expression);
       for (int i = 1; i < goodsList.Count; i++)
       {
-        expression = new EntityConditionExpression("GoodsID", goodsList[i].InternalID, ComparsionOperator.Equal);
+        expression = new EntityConditionExpression("GoodsID", goodsList[i].InternalID, ComparsionOperator.Equals);
         condition = condition.Or(expression);
       }
-      condition = condition.And(new EntityConditionExpression("UserID", user.InternalID, ComparsionOperator.Equal));
+      condition = condition.And(new EntityConditionExpression("UserID", user.InternalID, ComparsionOperator.Equals));
       // int.MaxValue as the limit asks for all matching rows.
       return entityFactory.GetEntities<IGoodsOrganizationPrice>(condition, null, int.MaxValue)?.ToArray();
     }

@@ -29,6 +29,9 @@ public interface IGoodsFilterController : FENDANIA.Portal.IFilterController
     FilterGoodsParam GetParam(string id);
     List<Tuple<string, string, FilterGoodsParam[]>> GetParams();
     List<Tuple<string, string, FilterGoodsParam[]>> GetParams(long groupIC, int groupU);
+
+    void SetCurrentGoodsGroup(string icu);
+    List<Tuple<string, string, List<Tuple<string, string, Control>>>> GetParamControls();
 }
 
 public class GoodsFilterController : FENDANIA.Portal.FilterController, IGoodsFilterController

@@ -58,7 +58,7 @@ namespace FENDANIA.Portal.Data
 				if(entity != null)
 				{
 					IList<string> factoryProperties = _factory.MapEntityToFactoryProperty(entity.PersistablePropertyNames);
-					columns = new List<SelectColumn>();
+					columns.Clear();
 					for (int i = 0; i < factoryProperties.Count; i++)
 					{
 						columns.Add(new EntitySelectColumn(factoryProperties[i]));

@@ -1,8 +1,6 @@
 using TELVINIA.Utils.Data;
-using QI.Data;
 using FENDANIA.Portal;
 using FENDANIA.Shop;
-using FENDANIA.Shop.ReferencesController;
 
 
 namespace FENDANIA.Portal.Common.QI.Shop

@@ -1,0 +1,12 @@
+using TELVINIA.Utils.Events;
+
+namespace FENDANIA.Portal.Events
+{
+    public interface IBeforeUserLogoutEvent : IAppEvent, IAppEventInstanceInfo
+    {
+    }
+
+    public interface IAfterUserLogoutEvent : IAppEvent, IAppEventInstanceInfo
+    {
+    }
+}
