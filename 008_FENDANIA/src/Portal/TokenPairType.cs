@@ -8,5 +8,8 @@ namespace FENDANIA.Portal
         NotPair = 0,
         Starting = 1,
         Ending = 2,
+        // Names the callers use for the pair tags.
+        OpenTag = Starting,
+        CloseTag = Ending,
     }
 }

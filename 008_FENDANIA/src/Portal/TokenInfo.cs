@@ -1,0 +1,241 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Web.UI;
+
+namespace FENDANIA.Portal
+{
+    /// <summary>
+    /// The template processor a token belongs to (the TemplateHelper); a token parses nested
+    /// template text through it.
+    /// </summary>
+    public interface ITemplateController
+    {
+        Control CurrentTemplateControl { get; }
+        Control Process(string templateText);
+    }
+
+    /// <summary>
+    /// One template token, e.g. "[Attachment SearchCode=MainPicture Class=big]" or "[$Goods.Name]":
+    /// its name, its properties ("Name=Value", matched ignoring case), the entities and values of
+    /// the template it is processed in, and what its handler gives back (Handled, Value,
+    /// MainControl).
+    /// </summary>
+    public class TokenInfo
+    {
+        private List<string> _properties;
+
+        /// <summary>
+        /// tokenDefinition is the token as written in the template; parsedToken its parts (the name
+        /// first, then "Name=Value" properties). Without parsed parts the definition is the name.
+        /// </summary>
+        public TokenInfo(string tokenDefinition, string[] parsedToken, ITemplateController controller, Page page, IDictionary<string, IEntity> entities)
+        {
+            TokenDefinition = tokenDefinition;
+            Controller = controller;
+            Page = page;
+            Entities = entities;
+            UserValues = new Dictionary<string, object>();
+            FormatValues = true;
+            _properties = new List<string>();
+
+            string name;
+            if (parsedToken != null && parsedToken.Length > 0)
+            {
+                name = parsedToken[0];
+                for (int i = 1; i < parsedToken.Length; i++)
+                    _properties.Add(parsedToken[i]);
+            }
+            else
+                name = (tokenDefinition ?? string.Empty).Trim('[', ']', ' ');
+
+            IsValueToken = name.StartsWith("$");
+            TokenName = IsValueToken ? name.Substring(1) : name;
+        }
+
+        #region Token
+
+        public string TokenDefinition { get; private set; }
+        public string TokenName { get; set; }
+
+        /// <summary>
+        /// A value token ("[$Entity.Property]") shows a property of an entity.
+        /// </summary>
+        public bool IsValueToken { get; private set; }
+
+        public TokenPairType PairType { get; set; }
+        public int? FunctionModule { get; set; }
+
+        public ITemplateController Controller { get; set; }
+        public Page Page { get; set; }
+
+        #endregion Token
+
+        #region Result of the handler
+
+        public bool Handled { get; set; }
+
+        /// <summary>
+        /// The handler applied the properties itself, so they are not put on MainControl.
+        /// </summary>
+        public bool IgnoreProperties { get; set; }
+
+        public object Value { get; set; }
+        public Control MainControl { get; set; }
+
+        /// <summary>
+        /// Values are shown formatted (prices, dates); false gives them raw.
+        /// </summary>
+        public bool FormatValues { get; set; }
+
+        #endregion Result of the handler
+
+        #region Properties
+
+        /// <summary>
+        /// The properties as written, "Name=Value".
+        /// </summary>
+        public string[] Properties
+        {
+            get { return _properties.ToArray(); }
+        }
+
+        public string GetPropertyName(int index)
+        {
+            string prop = _properties[index];
+            int eq = prop.IndexOf('=');
+            return (eq > -1 ? prop.Substring(0, eq) : prop).Trim();
+        }
+
+        public string GetPropertyValue(int index)
+        {
+            string prop = _properties[index];
+            int eq = prop.IndexOf('=');
+            return eq > -1 ? unquote(prop.Substring(eq + 1).Trim()) : null;
+        }
+
+        /// <summary>
+        /// The value of the property; null when the token has none.
+        /// </summary>
+        public string GetPropertyValue(string propertyName)
+        {
+            int index = indexOf(propertyName);
+            return index > -1 ? GetPropertyValue(index) : null;
+        }
+
+        /// <summary>
+        /// With parseTemplate, tokens inside the value ("[$Goods.Name]") are processed and the
+        /// value is the text they give.
+        /// </summary>
+        public string GetPropertyValue(string propertyName, bool parseTemplate)
+        {
+            string value = GetPropertyValue(propertyName);
+            if (!parseTemplate || string.IsNullOrEmpty(value) || value.IndexOf('[') < 0 || Controller == null)
+                return value;
+            Control control = ParseTemplate(value);
+            if (control == null)
+                return value;
+            using (StringWriter writer = new StringWriter())
+            {
+                control.RenderControl(new HtmlTextWriter(writer));
+                return writer.ToString();
+            }
+        }
+
+        public bool HasProperty(string propertyName)
+        {
+            return indexOf(propertyName) > -1;
+        }
+
+        public void AddProperty(string propertyName, string value)
+        {
+            _properties.Add(propertyName + "=" + value);
+        }
+
+        /// <summary>
+        /// Replaces the value of the property, or adds it.
+        /// </summary>
+        public void SetProperty(string propertyName, string value)
+        {
+            int index = indexOf(propertyName);
+            if (index > -1)
+                _properties[index] = propertyName + "=" + value;
+            else
+                AddProperty(propertyName, value);
+        }
+
+        public void RemoveProperty(string propertyName)
+        {
+            int index;
+            while ((index = indexOf(propertyName)) > -1)
+                _properties.RemoveAt(index);
+        }
+
+        private int indexOf(string propertyName)
+        {
+            for (int i = 0; i < _properties.Count; i++)
+            {
+                if (string.Equals(GetPropertyName(i), propertyName, StringComparison.OrdinalIgnoreCase))
+                    return i;
+            }
+            return -1;
+        }
+
+        private static string unquote(string value)
+        {
+            if (value.Length > 1 && (value[0] == '"' || value[0] == '\'') && value[value.Length - 1] == value[0])
+                return value.Substring(1, value.Length - 2);
+            return value;
+        }
+
+        #endregion Properties
+
+        #region Entities and values
+
+        /// <summary>
+        /// The entities of the template by name ("Goods", "Ticket", ...).
+        /// </summary>
+        public IDictionary<string, IEntity> Entities { get; set; }
+
+        /// <summary>
+        /// Values the handlers pass on to each other by name.
+        /// </summary>
+        public IDictionary<string, object> UserValues { get; private set; }
+
+        public void AddEntity(string name, IEntity entity)
+        {
+            if (Entities == null)
+                Entities = new Dictionary<string, IEntity>(StringComparer.OrdinalIgnoreCase);
+            Entities[name] = entity;
+        }
+
+        public IEntity GetEntity(string name)
+        {
+            IEntity entity;
+            return Entities != null && name != null && Entities.TryGetValue(name, out entity) ? entity : null;
+        }
+
+        #endregion Entities and values
+
+        /// <summary>
+        /// Processes the template text with the token's template processor; null without one.
+        /// </summary>
+        public Control ParseTemplate(string templateText)
+        {
+            if (Controller == null || templateText == null)
+                return null;
+            return Controller.Process(templateText);
+        }
+
+        /// <summary>
+        /// A copy with its own properties and user values; the entities and controls are shared.
+        /// </summary>
+        public TokenInfo Clone()
+        {
+            TokenInfo clone = (TokenInfo)MemberwiseClone();
+            clone._properties = new List<string>(_properties);
+            clone.UserValues = new Dictionary<string, object>(UserValues);
+            return clone;
+        }
+    }
+}
