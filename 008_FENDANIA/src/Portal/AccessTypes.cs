@@ -15,6 +15,10 @@ namespace FENDANIA.Portal
         Modify = 2,
         Delete = 4,
         Read = 8,
-        Full = 15
+        Full = 15,
+        // Names the callers use: the right to use (show, run) a function is the read right.
+        FullAccess = Full,
+        Execute = Read,
+        show = Read
     }
 }

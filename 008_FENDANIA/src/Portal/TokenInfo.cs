@@ -111,7 +111,7 @@ namespace FENDANIA.Portal
         {
             string prop = _properties[index];
             int eq = prop.IndexOf('=');
-            return eq > -1 ? unquote(prop.Substring(eq + 1).Trim()) : null;
+            return eq > -1 ? prop.Substring(eq + 1).Trim() : null;
         }
 
         /// <summary>
@@ -179,13 +179,6 @@ namespace FENDANIA.Portal
                     return i;
             }
             return -1;
-        }
-
-        private static string unquote(string value)
-        {
-            if (value.Length > 1 && (value[0] == '"' || value[0] == '\'') && value[value.Length - 1] == value[0])
-                return value.Substring(1, value.Length - 2);
-            return value;
         }
 
         #endregion Properties

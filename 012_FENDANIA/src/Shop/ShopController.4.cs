@@ -622,12 +622,12 @@ namespace FENDANIA.Shop
 					IQIOrderItem qitm=itm as IQIOrderItem;
 					if (qitm!=null)
 					{
-						if (qitm.GoodsType==(int)OrderItemGoodsTypes.Transport)
+						if (qitm.GoodsType==(int)OrderItemGoodsType.Shipment)
 						{
 							shipmentSvcGoodsIC=qitm.GoodsIC;
 							shipmentSvcGoodsVersion=qitm.GoodsU;
 						}
-						else if (qitm.GoodsType==(int)OrderItemGoodsTypes.Payment)
+						else if (qitm.GoodsType==(int)OrderItemGoodsType.Payment)
 						{
 							paymSvcGoodsIC=qitm.GoodsIC;
 							paymSvcGoodsVersion=qitm.GoodsU;

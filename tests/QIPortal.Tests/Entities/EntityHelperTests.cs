@@ -1,6 +1,8 @@
 using System;
 using FENDANIA.Portal;
+using FENDANIA.Portal.Data;
 using Moq;
+using TELVINIA.Utils.Data;
 using Xunit;
 
 namespace QIPortal.Tests.Entities
@@ -92,6 +94,20 @@ namespace QIPortal.Tests.Entities
 			Assert.Equal(1, user["Active"]);
 			Assert.Equal(1, user.GetEntityProperty<int>("Active"));
 			Assert.True(user.IsPropertyModified("Active"));
+		}
+
+		[Fact]
+		public void FindGroupCondition_FindsAndTakesOutTheGroupPart()
+		{
+			var group = new QIGroupCondition("GoodsGroupIC", 5L, ComparsionOperator.Equals);
+			Condition condition = new SqlEntityCondition("Name", "x", ComparsionOperator.Equals).And(group);
+
+			Assert.Same(group, EntityHelper.FindGroupCondition(condition, false));
+			Assert.Contains("GoodsGroupIC", condition.GetAllColumns());
+
+			Assert.Same(group, EntityHelper.FindGroupCondition(condition, true));
+			Assert.Equal(new[] { "Name" }, condition.GetAllColumns());
+			Assert.Null(EntityHelper.FindGroupCondition(condition, false));
 		}
 	}
 }

@@ -15,5 +15,7 @@ namespace FENDANIA.Portal.Common.QI.Shop
         InWebProgress,
         Closed,
         InTechnologicalDevice,
+        // A registered order waits in the queue; on-hold orders are below it.
+        InQueue = Registered,
     }
 }
