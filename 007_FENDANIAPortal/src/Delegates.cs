@@ -6,11 +6,6 @@ namespace FENDANIA.Portal
 	#region "Delegates"
 
 	/// <summary>
-	///	Represents the method that makes the control of a template token (null when it does not handle it).
-	/// </summary>
-	public delegate System.Web.UI.Control ProcessTokenDelegate(TokenInfo tokenInfo);
-
-	/// <summary>
 	///	Represents the method that will handle the unknown template field value event.
 	/// </summary>
 	public delegate void UnknownTemplateFieldValueDelegate(UnknownPropertyEventArgs args);

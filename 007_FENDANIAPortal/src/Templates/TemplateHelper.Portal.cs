@@ -35,6 +35,12 @@ namespace FENDANIA.Portal
             if (functionModule == FunctionModule.None) CurrentTemplateFolder = null;
         }
 
+        partial void applyProperties(Control control, TokenInfo tokenInfo)
+        {
+            if (control is ITokenAware tokenAware) tokenAware.SetToken(tokenInfo);
+            else CommonTemplateTokenHandlers.SetControlAttributes(control, tokenInfo);
+        }
+
         static partial void resolveTemplateStyleDirectory(ref string directory)
         {
             directory = PortalController.Configuration.GetConfigurationValue("TemplatesDir");
@@ -81,7 +87,7 @@ namespace FENDANIA.Portal
             if (name[0] == '~' || name[0] == '/') return exists(name) || returnWhenMissing ? name : null;
 
             TemplateHelper helper = GetInstanceFromToken(tokenInfo);
-            FunctionModule module = tokenInfo?.FunctionModule ?? helper?.FunctionModule ?? PortalController.Functions.GetCurrentFunctionModule();
+            FunctionModule module = (FunctionModule?)tokenInfo?.FunctionModule ?? helper?.FunctionModule ?? PortalController.Functions.GetCurrentFunctionModule();
             string directory = helper != null && helper.TemplateDirectory != null && tokenInfo?.FunctionModule == null
                 ? helper.TemplateDirectory + (helper.CurrentTemplateFolder ?? "")
                 : PortalController.Settings.GetTemplatesDirectory(module);

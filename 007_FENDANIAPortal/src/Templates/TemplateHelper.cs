@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.ComponentModel;
 using System.Globalization;
 using System.IO;
 using System.Text;
@@ -114,7 +113,7 @@ namespace FENDANIA.Portal
             if (WebControl == null) WebControl = tokenInfo.Page;
             if (tokenInfo.Entities != null)
                 foreach (var pair in tokenInfo.Entities) _entities[pair.Key] = pair.Value;
-            if (FunctionModule == null) FunctionModule = tokenInfo.FunctionModule;
+            if (FunctionModule == null) FunctionModule = (FunctionModule?)tokenInfo.FunctionModule;
         }
 
         /// <summary>
@@ -283,6 +282,12 @@ namespace FENDANIA.Portal
 
         #region tokens
 
+        protected override void initToken(TokenInfo tokenInfo)
+        {
+            tokenInfo.FunctionModule = (int?)FunctionModule;
+            foreach (var pair in _userValues) tokenInfo.UserValues[pair.Key] = pair.Value;
+        }
+
         public static TemplateHelper GetInstanceFromToken(TokenInfo tokenInfo)
         {
             return tokenInfo?.Controller as TemplateHelper;
@@ -350,29 +355,9 @@ namespace FENDANIA.Portal
         }
 
         /// <summary>
-        /// Sets the token's properties on the public properties of the same name of the control.
+        /// Puts the token's properties on the control the handler made (when it did not apply them itself).
         /// </summary>
-        private static void applyProperties(Control control, TokenInfo tokenInfo)
-        {
-            PropertyDescriptorCollection descriptors = TypeDescriptor.GetProperties(control);
-            string[] properties = tokenInfo.Properties;
-            for (int i = 0; i < properties.Length; i++)
-            {
-                PropertyDescriptor descriptor = descriptors.Find(tokenInfo.GetPropertyName(i), true);
-                if (descriptor == null || descriptor.IsReadOnly) continue;
-                try
-                {
-                    string value = tokenInfo.GetPropertyValue(i, true);
-                    if (descriptor.PropertyType == typeof(string)) descriptor.SetValue(control, value);
-                    else if (descriptor.Converter != null && descriptor.Converter.CanConvertFrom(typeof(string)))
-                        descriptor.SetValue(control, descriptor.Converter.ConvertFromInvariantString(value));
-                }
-                catch (Exception)
-                {
-                    // a value the property does not take leaves it as it is
-                }
-            }
-        }
+        partial void applyProperties(Control control, TokenInfo tokenInfo);
 
         private Control createValueControl(TokenInfo tokenInfo)
         {
@@ -414,7 +399,7 @@ namespace FENDANIA.Portal
             {
                 if (UnknownTemplateFieldValue != null)
                 {
-                    UnknownPropertyEventArgs args = new UnknownPropertyEventArgs(prefix, property, tokenInfo, false);
+                    UnknownPropertyEventArgs args = new UnknownPropertyEventArgs(entity, prefix, property, false);
                     UnknownTemplateFieldValue(args);
                     if (args.Handled)
                     {

@@ -15,7 +15,7 @@ namespace FENDANIA.Portal
     /// is handed to the token handler. A token handled as <see cref="TokenPairType.Starting"/> holds what follows up to
     /// its <see cref="TokenPairType.Ending"/> token.
     /// </summary>
-    public class TextTemplateController
+    public class TextTemplateController : ITemplateController
     {
         private static readonly Dictionary<string, TemplateInfo> _templateCache = new Dictionary<string, TemplateInfo>(StringComparer.OrdinalIgnoreCase);
 
@@ -29,6 +29,16 @@ namespace FENDANIA.Portal
         public Control TopLevelTemplateControl { get; protected set; }
 
         public Page Page { get; set; }
+
+        Control ITemplateController.CurrentTemplateControl { get => TopLevelTemplateControl; }
+
+        /// <summary>
+        /// Text of a token (e.g. a property) is processed inside the template being processed.
+        /// </summary>
+        Control ITemplateController.Process(string templateText)
+        {
+            return ParseTemplate(templateText);
+        }
 
         #region parsing
 
@@ -222,12 +232,9 @@ namespace FENDANIA.Portal
             if (string.IsNullOrEmpty(fileName)) return null;
             string path = string.IsNullOrEmpty(directory) ? fileName
                 : (directory.EndsWith("/") || directory.EndsWith("\\") ? directory + fileName : directory + "/" + fileName);
-            if (path.StartsWith("~") || path.StartsWith("/"))
-            {
-                if (HostingEnvironment.IsHosted) return HostingEnvironment.MapPath(path);
-                if (path.StartsWith("~")) path = path.Substring(1);
-                return Path.Combine(AppDomain.CurrentDomain.BaseDirectory, path.TrimStart('/').Replace('/', Path.DirectorySeparatorChar));
-            }
+            if (HostingEnvironment.IsHosted && (path.StartsWith("~") || path.StartsWith("/"))) return HostingEnvironment.MapPath(path);
+            if (path.StartsWith("~"))
+                return Path.Combine(AppDomain.CurrentDomain.BaseDirectory, path.Substring(1).TrimStart('/').Replace('/', Path.DirectorySeparatorChar));
             return path;
         }
 
@@ -296,6 +303,7 @@ namespace FENDANIA.Portal
                 if (part.Length > 2 && part[0] == '[' && IsToken(part))
                 {
                     TokenInfo tokenInfo = new TokenInfo(part, ParseToken(part.Substring(1, part.Length - 2)), this, Page, _entities);
+                    initToken(tokenInfo);
                     Control result = ProcessToken(tokenInfo);
                     if (tokenInfo.PairType == TokenPairType.Ending)
                     {
@@ -317,6 +325,13 @@ namespace FENDANIA.Portal
             }
             // pair tokens left open by the template close with it
             while (_visibility.Count > visibilityDepth) _visibility.Pop();
+        }
+
+        /// <summary>
+        /// Gives a new token what the controller knows (values, module).
+        /// </summary>
+        protected virtual void initToken(TokenInfo tokenInfo)
+        {
         }
 
         /// <summary>
