@@ -35,7 +35,7 @@ namespace TELVINIA.Web.Controls
         }
 
         /// <summary>
-        /// Runs every validator in order. None is skipped after an invalid one.
+        /// Runs the validators in order; with BreakOnFirstInvalid it stops at the first invalid one.
         /// </summary>
         public void Validate()
         {
@@ -43,7 +43,8 @@ namespace TELVINIA.Web.Controls
             {
                 IValidator validator = _validators[i];
                 validator.Validate();
-
+                if (_breakOnFirstInvalid && !validator.IsValid)
+                    break;
             }
         }
 

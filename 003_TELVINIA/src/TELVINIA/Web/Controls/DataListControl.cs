@@ -2,23 +2,12 @@ using System;
 using System.Web.UI;
 using System.Web.UI.WebControls;
 using System.Web.Caching;
-using TELVINIA.Data;
-using TELVINIA.Data.Autonumbers;
-using TELVINIA.Data.ExceptionHandling;
-using TELVINIA.Data.Logging;
-using TELVINIA.Security;
 using TELVINIA.Utils.IO;
 using TELVINIA.Utils.Reflection;
 using System.Web.UI.WebControls.WebParts;
-using Language = TELVINIA.Data.Language;
-using TELVINIA.Culture;
 using TELVINIA.Utils;
-using TELVINIA.Web.Controls.Extenders;
-using TELVINIA.Web.Utils;
 using System.Data.SqlTypes;
-using TELVINIA.Xml;
 using System.Data.SqlClient;
-using TELVINIA.Bl;
 
 namespace TELVINIA.Web.Controls
 {

@@ -177,8 +177,8 @@ namespace TELVINIA.Web.Controls
                 _monthNames[0], _monthNames[1], _monthNames[2], _monthNames[3], _monthNames[4], _monthNames[5], _monthNames[6],
                 _monthNames[7], _monthNames[8], _monthNames[9], _monthNames[10], _monthNames[11]);
 
-            string paramList = string.Format("{{DayNames: {0}, MonthNames: {1}, Today: '{2}', Empty: '{3}'}}", shortDayNames, monthNames,
-                _todayMsg, _dateEmptyMsg);
+            string paramList = string.Format("{{DayNames: {0}, ShortDayNames: {4}, MonthNames: {1}, Today: '{2}', Empty: '{3}'}}", dayNames, monthNames,
+                _todayMsg, _dateEmptyMsg, shortDayNames);
 
             // '@' is replaced so the id can be part of the script variable name qiCal_<id>. The id
             // also goes into the startup-script key, so each control gets its own script.
@@ -199,7 +199,7 @@ namespace TELVINIA.Web.Controls
         {
             // The common.js include key marks the page as done, so the stylesheet link and the
             // includes are added at most once per page.
-            if (!page.ClientScript.IsClientScriptBlockRegistered("QIPortal_IC_Controls_common"))
+            if (!page.ClientScript.IsClientScriptIncludeRegistered("QIPortal_IC_Controls_common"))
             {
                 // If common.js is missing, nothing is added here, but the startup script is still
                 // emitted. page.Header must exist, which needs a server-side head element.

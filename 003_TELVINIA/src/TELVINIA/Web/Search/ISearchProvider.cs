@@ -2,8 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Web;
 using Lucene.Net.Analysis;
-using TELVINIA.Data.Metadata;
-using TELVINIA.Data.Search;
 
 
 namespace TELVINIA.Web.Search

@@ -17,6 +17,14 @@ namespace TELVINIA.Web.Search
         #endregion fields...
 
         #region Constructors...
+        /// <summary>
+        /// A hit found without the index (e.g. by SQL): no score and no stored values.
+        /// </summary>
+        public SearchItem(Type entityType, string keyValue)
+            : this(entityType, keyValue, 0f, null)
+        {
+        }
+
         public SearchItem(Type entityType, string keyValue, float scoring, IDictionary<string, string> values)
         {
             _entityType = entityType;
