@@ -2,6 +2,8 @@ using System;
 using System.Linq;
 using System.IO;
 using Lucene.Net.Analysis;
+using Lucene.Net.Analysis.Util;
+using Lucene.Net.Util;
 
 namespace Lucene.Net.Analysis
 {
@@ -9,7 +11,9 @@ namespace Lucene.Net.Analysis
 	/// CustomDelimitersTokenizer is a TokenStream that tokenize chars and symbols using the specified delimiters
 	/// It subclasses Lucene.Net's CharTokenizer which can only tokenize sequences of chars
 	/// </summary>
+#pragma warning disable Lucene1000 // IncrementToken is already sealed in CharTokenizer
 	public class CustomDelimitersTokenizer:CharTokenizer
+#pragma warning restore Lucene1000
 	{
 		/// <summary>
 		/// Default delimiter list when no delimiter specified
@@ -59,7 +63,7 @@ namespace Lucene.Net.Analysis
 		///     true: all the white spaces will be filtered out from tokenized results.
 		///     false: white spaces will be converted to tokens.
 		///     </param>
-		public CustomDelimitersTokenizer(TextReader input, char[] delimiters, bool filterAllWhitespaces):base(input)
+		public CustomDelimitersTokenizer(TextReader input, char[] delimiters, bool filterAllWhitespaces):base(LuceneVersion.LUCENE_48, input)
 		{
 			// Assigned through the property, so passing null here also selects the default list.
 			Delimiters = delimiters;
@@ -82,8 +86,12 @@ namespace Lucene.Net.Analysis
 		/// </summary>
 		public bool FilterAllWhitespaces { get; set; }
 
-		protected override bool IsTokenChar(char c)
+		protected override bool IsTokenChar(int codePoint)
 		{
+			// Characters beyond the BMP are neither delimiters nor whitespace.
+			if (codePoint > char.MaxValue)
+				return true;
+			char c = (char)codePoint;
 			var isWhiteSpace = FilterAllWhitespaces && char.IsWhiteSpace(c);
 			// A char belongs to a token only if it is not in Delimiters and, when
 			// FilterAllWhitespaces is set, is not whitespace. With the flag off, whitespace

@@ -1,12 +1,16 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
+using System.Linq;
 using Lucene.Net;
 using Lucene.Net.Analysis;
 using Lucene.Net.Index;
-using Lucene.Net.QueryParsers;
+using Lucene.Net.Analysis.TokenAttributes;
+using Lucene.Net.QueryParsers.Classic;
 using Lucene.Net.Search;
 using Lucene.Net.Search.Spans;
+using Lucene.Net.Util;
+using Token = Lucene.Net.Analysis.Token;
 
 namespace Lucene.Net.QueryParsers
 {
@@ -19,20 +23,20 @@ namespace Lucene.Net.QueryParsers
 		bool _useFullWildCards = false;
 
 		public WildcardMultiFieldQueryParser(string[] fields, Analyzer analyzer, IDictionary boosts)
-			: base(fields,analyzer, boosts)
+			: base(LuceneVersion.LUCENE_48, fields, analyzer, toBoosts(boosts))
 		{
 
 		}
 		
 		public WildcardMultiFieldQueryParser(string[] fields, Analyzer analyzer)
-			: base(fields,analyzer)
+			: base(LuceneVersion.LUCENE_48, fields, analyzer)
 		{
 
 		}
 		
 		public WildcardMultiFieldQueryParser(string[] fields, Analyzer mainAnalyzer, 
 			IDictionary<string, Analyzer> fieldAnalyzers, IDictionary boosts)
-			: base(fields,mainAnalyzer, boosts)
+			: base(LuceneVersion.LUCENE_48, fields, mainAnalyzer, toBoosts(boosts))
 		{
 
 			initialize(fieldAnalyzers);
@@ -40,7 +44,7 @@ namespace Lucene.Net.QueryParsers
 		
 		public WildcardMultiFieldQueryParser(string[] fields, Analyzer mainAnalyzer, 
 			IDictionary<string, Analyzer> fieldAnalyzers)
-			: base(fields,mainAnalyzer)
+			: base(LuceneVersion.LUCENE_48, fields, mainAnalyzer)
 		{
 			
 			initialize(fieldAnalyzers);
@@ -63,15 +67,32 @@ namespace Lucene.Net.QueryParsers
 		}
 
 		/// <summary>
+		/// Field boosts come as a map of field name to boxed float; the base parser takes them typed.
+		/// </summary>
+		static IDictionary<string, float> toBoosts(IDictionary boosts)
+		{
+			if (boosts == null)
+				return null;
+			Dictionary<string, float> result = new Dictionary<string, float>();
+			foreach (DictionaryEntry entry in boosts)
+				result[(string)entry.Key] = (float)entry.Value;
+			return result;
+		}
+
+		/// <summary>
 		/// Translate the queryText into a string array of tokens
 		/// </summary>
 		ArrayList getTokens(String field, String queryText, out int positionCount, out bool severalTokensAtSamePosition) 
 		{
 			// Translate the query into tokens
-			TokenStream source  = getFieldAnalyzer(field).TokenStream(field, new System.IO.StringReader(queryText));
+			TokenStream source  = getFieldAnalyzer(field).GetTokenStream(field, new System.IO.StringReader(queryText));
+			ICharTermAttribute termAtt = source.AddAttribute<ICharTermAttribute>();
+			IPositionIncrementAttribute posIncrAtt = source.AddAttribute<IPositionIncrementAttribute>();
+			IOffsetAttribute offsetAtt = source.AddAttribute<IOffsetAttribute>();
 			ArrayList list      = ArrayList.Synchronized(new ArrayList(10));
 			positionCount = 0;
 			severalTokensAtSamePosition = false;
+			source.Reset();
 			
 			while (true) 
 			{
@@ -80,7 +101,12 @@ namespace Lucene.Net.QueryParsers
 				{
 					// A read failure is treated as the end of the stream, and the tokens read so
 					// far are kept.
-					t = source.Next();
+					t = null;
+					if (source.IncrementToken())
+					{
+						t = new Token(termAtt.ToString(), offsetAtt.StartOffset, offsetAtt.EndOffset);
+						t.PositionIncrement = posIncrAtt.PositionIncrement;
+					}
 				}
 				catch (System.IO.IOException) 
 				{
@@ -93,14 +119,15 @@ namespace Lucene.Net.QueryParsers
 				list.Add(t);
 				// A zero increment marks a token stacked on the previous position, such as a
 				// synonym.
-				if (t.GetPositionIncrement() != 0)
-					positionCount += t.GetPositionIncrement();
+				if (t.PositionIncrement != 0)
+					positionCount += t.PositionIncrement;
 				else
 					severalTokensAtSamePosition = true;
 			}
 			try 
 			{
-				source.Close();
+				source.End();
+				source.Dispose();
 			}
 			catch (System.IO.IOException) 
 			{
@@ -112,11 +139,11 @@ namespace Lucene.Net.QueryParsers
 		/// <summary>
 		/// Overrides Lucene.Net.QueryParsers.GetFieldQuery so that single terms will be translated into prefix or wildcard queries.
 		/// </summary>
-		public override Query GetFieldQuery(string field, string queryText)
+		protected override Query GetFieldQuery(string field, string queryText, bool quoted)
 		{
 			// A null field is handed to the base parser.
 			if (field == null) {
-				return base.GetFieldQuery(field, queryText);
+				return base.GetFieldQuery(field, queryText, quoted);
 			}
 			
 			int positionCount = 0;
@@ -134,9 +161,9 @@ namespace Lucene.Net.QueryParsers
 				Token token = (Token)tokens[0];
 
 				if (UseFullWildCards)
-					return GetWildcardQuery(field, "*" + token.TermText() + "*");
+					return GetWildcardQuery(field, "*" + token.ToString() + "*");
 				else
-					return GetPrefixQuery(field, token.TermText());
+					return GetPrefixQuery(field, token.ToString());
 			}
 			else {
 				// Source tokens might contain synonyms and can contain
@@ -150,17 +177,17 @@ namespace Lucene.Net.QueryParsers
 							Token token = (Token)tokens[i];
 							Query currentQuery;
 							if (UseFullWildCards)
-								currentQuery = GetWildcardQuery(field, "*" + token.TermText() + "*");
+								currentQuery = GetWildcardQuery(field, "*" + token.ToString() + "*");
 							else
-								currentQuery = GetPrefixQuery(field, token.TermText());
+								currentQuery = GetPrefixQuery(field, token.ToString());
 
-							q.Add(currentQuery, BooleanClause.Occur.SHOULD);
+							q.Add(currentQuery, Occur.SHOULD);
 						}
 						return q;
 					}
 					else {
 						MultiPhraseQuery mpq = new MultiPhraseQuery();
-						mpq.SetSlop(GetPhraseSlop());
+						mpq.Slop = PhraseSlop;
 						ArrayList multiTerms = new ArrayList();
 						// Starting at -1 makes the first token's increment of 1 land on position
 						// 0.
@@ -170,8 +197,8 @@ namespace Lucene.Net.QueryParsers
 
 							// Terms collected for one position are flushed as a group when the
 							// next token moves forward.
-							if (token.GetPositionIncrement() > 0 && multiTerms.Count > 0) {
-								if (GetEnablePositionIncrements()) {
+							if (token.PositionIncrement > 0 && multiTerms.Count > 0) {
+								if (EnablePositionIncrements) {
 									mpq.Add((Term[])multiTerms.ToArray(typeof(Term)), position);
 								} else {
 									mpq.Add((Term[])multiTerms.ToArray(typeof(Term)));
@@ -180,10 +207,10 @@ namespace Lucene.Net.QueryParsers
 								multiTerms.Clear();
 							}
 
-							position += token.GetPositionIncrement();
-							multiTerms.Add(new Term(field, token.TermText()));
+							position += token.PositionIncrement;
+							multiTerms.Add(new Term(field, token.ToString()));
 						}
-						if (GetEnablePositionIncrements()) {
+						if (EnablePositionIncrements) {
 							mpq.Add((Term[])multiTerms.ToArray(typeof(Term)), position);
 						} else {
 							mpq.Add((Term[])multiTerms.ToArray(typeof(Term)));
@@ -198,25 +225,25 @@ namespace Lucene.Net.QueryParsers
 					if (field != null)
 						fieldNames = new string[] { field };
 					else
-						fieldNames = this.fields;
+						fieldNames = this.m_fields;
 
 					for (int j = 0; j < fieldNames.Length; j++) {
 						string _field = fieldNames[j];
 
 						// With the AND operator, or for an untokenized field, the tokens must
 						// appear together as a phrase within the parser's slop.
-						if (GetDefaultOperator() == AND_OPERATOR || _field.StartsWith("$untokenized$")) {
+						if (DefaultOperator == Operator.AND || _field.StartsWith("$untokenized$")) {
 							// When operator is AND, it means that all tokens must match.
 
 							PhraseQuery phraseQuery = new PhraseQuery();
-							phraseQuery.SetSlop(GetPhraseSlop());
+							phraseQuery.Slop = PhraseSlop;
 							int pos = -1;
 							for (int i = 0; i < tokens.Count; i++) {
 								Token t = (Token)tokens[i];
-								Term currentTerm = new Term(_field, t.TermText());
+								Term currentTerm = new Term(_field, t.ToString());
 
-								if (GetEnablePositionIncrements()) {
-									pos += t.GetPositionIncrement();
+								if (EnablePositionIncrements) {
+									pos += t.PositionIncrement;
 									phraseQuery.Add(currentTerm, pos);
 								} else {
 									phraseQuery.Add(currentTerm);
@@ -227,15 +254,15 @@ namespace Lucene.Net.QueryParsers
 								// looks up the boost for "title".
 								string realField = _field.Substring(13);
 								float boost = 1.0f;
-								if (boosts != null && boosts.Contains(realField))
-									boost *= (float)boosts[realField];
-								phraseQuery.SetBoost(boost);
+								if (m_boosts != null && m_boosts.ContainsKey(realField))
+									boost *= m_boosts[realField];
+								phraseQuery.Boost = boost;
 							}
 							// With a single configured field, the phrase is returned without a
 							// boolean wrapper.
-							if (fields.Length == 1)
+							if (m_fields.Length == 1)
 								return phraseQuery;
-							clauses.Add(new BooleanClause(phraseQuery, BooleanClause.Occur.SHOULD));
+							clauses.Add(new BooleanClause(phraseQuery, Occur.SHOULD));
 
 						} else {
 							// When operator is OR, then any of the tokens needs to be present
@@ -244,16 +271,16 @@ namespace Lucene.Net.QueryParsers
 								Token t = (Token)tokens[i];
 
 								if (UseFullWildCards)
-									clauses.Add(new BooleanClause(GetWildcardQuery(field, "*" + t.TermText() + "*"), BooleanClause.Occur.SHOULD));
+									clauses.Add(new BooleanClause(GetWildcardQuery(field, "*" + t.ToString() + "*"), Occur.SHOULD));
 								else {
-									Term currentTerm = new Term(_field, t.TermText());
+									Term currentTerm = new Term(_field, t.ToString());
 									TermQuery tq = new TermQuery(currentTerm);
-									clauses.Add(new BooleanClause(tq, BooleanClause.Occur.SHOULD));
+									clauses.Add(new BooleanClause(tq, Occur.SHOULD));
 								}
 							}
 						}
 					}
-					return GetBooleanQuery(clauses, true);
+					return GetBooleanQuery(clauses.Cast<BooleanClause>().ToList(), true);
 				}
 			}
 		}
@@ -261,13 +288,13 @@ namespace Lucene.Net.QueryParsers
 		Analyzer getFieldAnalyzer(string field) 
 		{
 			if (_analyzers == null)
-				return GetAnalyzer();
+				return Analyzer;
 			
 			Analyzer analyzer;
 			// Fields without their own analyzer fall back to the main analyzer.
 			if (!_analyzers.TryGetValue(field, out analyzer)) 
 			{
-				return GetAnalyzer();
+				return Analyzer;
 			}
 			return analyzer;
 		}
@@ -277,7 +304,7 @@ namespace Lucene.Net.QueryParsers
 		/// and matches at the first position of the field.
 		/// A field of * only matches all documents when the term is * as well.
 		/// </summary>
-		public override Query GetWildcardQuery(string field, string termStr)  
+		protected override Query GetWildcardQuery(string field, string termStr)  
 		{
 		    if (field == null)
 		        return base.GetWildcardQuery(field, termStr);
@@ -298,21 +325,20 @@ namespace Lucene.Net.QueryParsers
 		    var spanFirstQuery = new SpanFirstQuery(new SpanTermQuery(new Term(field, termStr.Replace("*", ""))), 1);
 
 		    var fullQuery = new BooleanQuery();
-		    fullQuery.Add(new BooleanClause(termQuery, BooleanClause.Occur.SHOULD));
+		    fullQuery.Add(new BooleanClause(termQuery, Occur.SHOULD));
 		    // Only the wildcard clause is required; the exact and first-position clauses add score
 		    // to documents that already match it.
-		    fullQuery.Add(new BooleanClause(wildcardQuery, BooleanClause.Occur.MUST));
-		    fullQuery.Add(new BooleanClause(spanFirstQuery, BooleanClause.Occur.SHOULD));
+		    fullQuery.Add(new BooleanClause(wildcardQuery, Occur.MUST));
+		    fullQuery.Add(new BooleanClause(spanFirstQuery, Occur.SHOULD));
 		    
-		    // The boost is set on each inner clause and on the combined query. Boost values must
-		    // be boxed floats, or the unboxing cast throws.
-		    if (boosts != null && boosts.Contains(field))
+		    // The boost is set on each inner clause and on the combined query.
+		    if (m_boosts != null && m_boosts.ContainsKey(field))
 		    {
-		        var boost = (float) boosts[field];
-		        termQuery.SetBoost(boost);
-		        wildcardQuery.SetBoost(boost);
-		        spanFirstQuery.SetBoost(boost);
-		        fullQuery.SetBoost(boost);
+		        var boost = m_boosts[field];
+		        termQuery.Boost = boost;
+		        wildcardQuery.Boost = boost;
+		        spanFirstQuery.Boost = boost;
+		        fullQuery.Boost = boost;
 		    }
 
 		    return fullQuery;

@@ -31,6 +31,8 @@ namespace TELVINIA.Web.Search
         public override Query Rewrite(IndexReader reader)
         {
             WildcardQuery wildcardQuery = new WildcardQuery(term);
+            // Expanded into a BooleanQuery of TermQuery clauses, one per matching term.
+            wildcardQuery.MultiTermRewriteMethod = MultiTermQuery.SCORING_BOOLEAN_QUERY_REWRITE;
             Query expandedQuery = wildcardQuery.Rewrite(reader);
             SpanQuery[] spanQueries = null;
 
@@ -44,38 +46,38 @@ namespace TELVINIA.Web.Search
                     BooleanClause clause = clauses[i];
                     // Assumes every clause of the expanded boolean query is a TermQuery. Each term
                     // keeps its own boost.
-                    TermQuery tq = (TermQuery)clause.GetQuery();
-                    spanQueries[i] = new SpanFirstQuery(new SpanTermQuery(tq.GetTerm()), 1);
-                    spanQueries[i].SetBoost(tq.GetBoost());
+                    TermQuery tq = (TermQuery)clause.Query;
+                    spanQueries[i] = new SpanFirstQuery(new SpanTermQuery(tq.Term), 1);
+                    spanQueries[i].Boost = tq.Boost;
                 }
             }
             else
             {
                 // A non-boolean expansion is assumed to be a single TermQuery.
                 TermQuery tq = (TermQuery)expandedQuery;
-                SpanQuery sq = new SpanFirstQuery(new SpanTermQuery(tq.GetTerm()), 1);
-                sq.SetBoost(tq.GetBoost());
+                SpanQuery sq = new SpanFirstQuery(new SpanTermQuery(tq.Term), 1);
+                sq.Boost = tq.Boost;
                 spanQueries = new SpanQuery[] { sq };
             }
 
-            float boost = wildcardQuery.GetBoost();
+            float boost = wildcardQuery.Boost;
             SpanOrQuery spanOrQuery = new SpanOrQuery(spanQueries);
-            spanOrQuery.SetBoost(boost);
+            spanOrQuery.Boost = boost;
             return spanOrQuery;
         }
 
-        public override Spans GetSpans(IndexReader reader)
+        public override Spans GetSpans(AtomicReaderContext context, IBits acceptDocs, IDictionary<Term, TermContext> termContexts)
         {
             // This never gets called since we override rewrite
             throw new NotSupportedException();
         }
 
-        public override String GetField()
+        public override String Field
         {
-            return term.Field();
+            get { return term.Field; }
         }
 
-        public override ICollection GetTerms()
+        public ICollection GetTerms()
         {
             ArrayList terms = new ArrayList();
             terms.Add(term);
@@ -83,12 +85,11 @@ namespace TELVINIA.Web.Search
         }
 
         /// <summary>
-        /// Adds the term only when it is absent, since Hashtable.Add throws on a duplicate key.
+        /// Adds the term to the set; a term already there stays once.
         /// </summary>
-        public override void ExtractTerms(Hashtable terms)
+        public override void ExtractTerms(ISet<Term> terms)
         {
-            if (!terms.Contains(term))
-                terms.Add(term, term);
+            terms.Add(term);
         }
 
         public override string ToString(string field)
@@ -97,7 +98,7 @@ namespace TELVINIA.Web.Search
             buffer.Append("spanWildcardQuery(");
             buffer.Append(term);
             buffer.Append(")");
-            buffer.Append(ToStringUtils.Boost(GetBoost()));
+            buffer.Append(ToStringUtils.Boost(Boost));
             return buffer.ToString();
         }
     }

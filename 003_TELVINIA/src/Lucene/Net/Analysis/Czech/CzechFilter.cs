@@ -2,6 +2,7 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
+using Lucene.Net.Analysis.TokenAttributes;
 
 namespace Lucene.Net.Analysis.Czech
 {
@@ -9,6 +10,7 @@ namespace Lucene.Net.Analysis.Czech
 	{
 
         private IStemmer _stemmer = null;
+		private readonly ICharTermAttribute _termAtt;
 
 		public CzechFilter(TokenStream tokenStream, bool agressive, bool accentSensitive)
 			: this(tokenStream, agressive, accentSensitive, null)
@@ -21,6 +23,7 @@ namespace Lucene.Net.Analysis.Czech
 			: base(tokenStream)
 		{
 			_cache = cache;
+			_termAtt = AddAttribute<ICharTermAttribute>();
 
 			try
 			{
@@ -39,6 +42,7 @@ namespace Lucene.Net.Analysis.Czech
 			: base(tokenStream)
 		{
 			_cache = cache;
+			_termAtt = AddAttribute<ICharTermAttribute>();
 			_stemmer = stemmer;			
 		}
 
@@ -47,13 +51,12 @@ namespace Lucene.Net.Analysis.Czech
 			get { return _cache; }
 		}
 
-		public override Token Next()
+		public override sealed bool IncrementToken()
 		{
-            Token token = input.Next();
-            if (token == null)
-                return null;
+			if (!m_input.IncrementToken())
+				return false;
 
-			string term = token.TermText();
+			string term = _termAtt.ToString();
 			string stem = term;
 			// Terms containing any digit pass through unstemmed and uncached. On a cache miss
 			// TryGetValue sets stem to null, so the stemmer call below must overwrite it.
@@ -67,12 +70,11 @@ namespace Lucene.Net.Analysis.Czech
 				}
 			}
 
-			// Offsets, type and position increment are copied so positions still match the source
-			// text.
-			var resultToken = new Token(stem , token.StartOffset(), token.EndOffset(), token.Type());
-			resultToken.SetPositionIncrement(token.GetPositionIncrement());
+			// Only the term text changes; offsets, type and position increment stay as they came, so
+			// positions still match the source text.
+			_termAtt.SetEmpty().Append(stem);
 
-			return resultToken;
+			return true;
 		}
 
 		private string removeEndingNumbers(string result) {
