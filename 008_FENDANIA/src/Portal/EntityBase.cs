@@ -320,6 +320,14 @@ namespace FENDANIA.Portal
             return _modifiedProperties.Contains(propertyName);
         }
 
+        /// <summary>
+        /// True for a property the entity declares (in propertiesList).
+        /// </summary>
+        protected bool HasOwnProperty(string propertyName)
+        {
+            return indexOfProperty(propertyName) > -1;
+        }
+
         #endregion Property access for subclasses
 
         #region Helpers

@@ -245,18 +245,18 @@ namespace FENDANIA.Portal
         /// <summary>
         /// Saves the entity as a new one.
         /// </summary>
-        public static void InsertEntity(IEntity entity)
+        public static void InsertEntity(object entity)
         {
-            entity.State |= EntityState.New;
+            asEntity(entity).State |= EntityState.New;
             SaveEntity(entity);
         }
 
         /// <summary>
         /// Saves the entity as an existing one.
         /// </summary>
-        public static void UpdateEntity(IEntity entity, params string[] updateTestColumns)
+        public static void UpdateEntity(object entity, params string[] updateTestColumns)
         {
-            entity.State &= ~EntityState.New;
+            asEntity(entity).State &= ~EntityState.New;
             SaveEntity(entity, updateTestColumns);
         }
 
@@ -275,12 +275,12 @@ namespace FENDANIA.Portal
             finally { DisposeEntityFactory(factory); }
         }
 
-        public static void UpdateEntities<T>(IEnumerable<T> entities, params string[] updateTestColumns) where T : IEntity
+        public static void UpdateEntities<T>(IEnumerable<T> entities, params string[] updateTestColumns)
         {
             if (entities == null)
                 return;
             foreach (T entity in entities)
-                entity.State &= ~EntityState.New;
+                asEntity(entity).State &= ~EntityState.New;
             SaveEntities(entities, updateTestColumns);
         }
 
@@ -327,9 +327,9 @@ namespace FENDANIA.Portal
             return manager == null ? null : manager.GetMapper(entityType, true);
         }
 
-        public static IEntityPropertyMapper GetEntityPropertyMapper(IEntity entity)
+        public static IEntityPropertyMapper GetEntityPropertyMapper(object entity)
         {
-            return getMapper(services, entity);
+            return getMapper(services, asEntity(entity));
         }
 
         private static IEntityPropertyMapper getMapper(IServiceProvider serviceProvider, IEntity entity)
@@ -362,7 +362,22 @@ namespace FENDANIA.Portal
 
         #region Entity properties
 
+        // The QI entity interfaces (IQIHelpDeskTicket, IQICountry, ...) do not derive from IEntity,
+        // so the entity is taken as object; it must be an IEntity.
+        private static IEntity asEntity(object entity)
+        {
+            IEntity result = entity as IEntity;
+            if (result == null)
+                throw new ArgumentException(string.Format("{0} is not an entity.", entity == null ? "null" : entity.GetType().FullName), "entity");
+            return result;
+        }
+
         public static object GetEntityProperty(this IEntity entity, string propertyName)
+        {
+            return GetEntityProperty(services, entity, propertyName, false);
+        }
+
+        public static object GetEntityProperty(object entity, string propertyName)
         {
             return GetEntityProperty(services, entity, propertyName, false);
         }
@@ -371,17 +386,23 @@ namespace FENDANIA.Portal
         /// A property of the entity through its mapper (which may compute it), else as the entity
         /// holds it. With throwIfUnknown a name neither knows throws ArgumentException.
         /// </summary>
-        public static object GetEntityProperty(IServiceProvider serviceProvider, IEntity entity, string propertyName, bool throwIfUnknown)
+        public static object GetEntityProperty(IServiceProvider serviceProvider, object entity, string propertyName, bool throwIfUnknown)
         {
-            IEntityPropertyMapper mapper = getMapper(serviceProvider, entity);
+            IEntity e = asEntity(entity);
+            IEntityPropertyMapper mapper = getMapper(serviceProvider, e);
             if (mapper != null && mapper.HasProperty(propertyName))
-                return mapper.GetProperty(entity, propertyName);
-            if (throwIfUnknown && !entity.HasProperty(propertyName))
-                throw new ArgumentException(string.Format("Entity {0} has no property {1}.", entity.GetType().Name, propertyName), "propertyName");
-            return entity[propertyName];
+                return mapper.GetProperty(e, propertyName);
+            if (throwIfUnknown && !e.HasProperty(propertyName))
+                throw new ArgumentException(string.Format("Entity {0} has no property {1}.", e.GetType().Name, propertyName), "propertyName");
+            return e[propertyName];
         }
 
         public static T GetEntityProperty<T>(this IEntity entity, string propertyName)
+        {
+            return GetEntityProperty<T>((object)entity, propertyName);
+        }
+
+        public static T GetEntityProperty<T>(object entity, string propertyName)
         {
             object value = ConvertValue(GetEntityProperty(entity, propertyName), typeof(T));
             return value == null ? default(T) : (T)value;
@@ -390,7 +411,7 @@ namespace FENDANIA.Portal
         /// <summary>
         /// False when neither the mapper nor the entity knows the property.
         /// </summary>
-        public static bool TryGetEntityProperty(this IEntity entity, string propertyName, out object value)
+        public static bool TryGetEntityProperty(object entity, string propertyName, out object value)
         {
             if (!HasProperty(entity, propertyName))
             {
@@ -403,32 +424,40 @@ namespace FENDANIA.Portal
 
         public static void SetEntityProperty(this IEntity entity, string propertyName, object value)
         {
-            IEntityPropertyMapper mapper = GetEntityPropertyMapper(entity);
-            if (mapper != null && mapper.HasProperty(propertyName))
-                mapper.SetProperty(entity, propertyName, value);
-            else
-                entity[propertyName] = value;
+            SetEntityProperty((object)entity, propertyName, value);
         }
 
-        public static bool HasProperty(this IEntity entity, string propertyName)
+        public static void SetEntityProperty(object entity, string propertyName, object value)
         {
-            IEntityPropertyMapper mapper = GetEntityPropertyMapper(entity);
-            return (mapper != null && mapper.HasProperty(propertyName)) || entity.HasProperty(propertyName);
+            IEntity e = asEntity(entity);
+            IEntityPropertyMapper mapper = GetEntityPropertyMapper(e);
+            if (mapper != null && mapper.HasProperty(propertyName))
+                mapper.SetProperty(e, propertyName, value);
+            else
+                e[propertyName] = value;
         }
 
-        public static bool IsPropertyEmpty(this IEntity entity, string propertyName)
+        public static bool HasProperty(object entity, string propertyName)
+        {
+            IEntity e = asEntity(entity);
+            IEntityPropertyMapper mapper = GetEntityPropertyMapper(e);
+            return (mapper != null && mapper.HasProperty(propertyName)) || e.HasProperty(propertyName);
+        }
+
+        public static bool IsPropertyEmpty(object entity, string propertyName)
         {
             object value = GetEntityProperty(entity, propertyName);
             return value == null || value is DBNull;
         }
 
-        public static Type GetEntityPropertyType(this IEntity entity, string propertyName)
+        public static Type GetEntityPropertyType(object entity, string propertyName)
         {
-            IEntityPropertyMapper mapper = GetEntityPropertyMapper(entity);
+            IEntity e = asEntity(entity);
+            IEntityPropertyMapper mapper = GetEntityPropertyMapper(e);
             Type type = mapper != null ? mapper.GetPropertyType(propertyName) : null;
             if (type == null)
             {
-                object value = entity[propertyName];
+                object value = e[propertyName];
                 if (value != null && !(value is DBNull))
                     type = value.GetType();
             }
