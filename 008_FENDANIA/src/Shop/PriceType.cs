@@ -15,6 +15,18 @@ namespace FENDANIA.Shop
         CalculatedSetPrice = 95,
         Percentage = 98,
         External = -1,
-        Recommended = -2
+        Recommended = -2,
+        // Names the shop uses: the goods' own basic and promotion price, the organization's fixed
+        // and promotion price, and any (best) price.
+        Basic = Goods,
+        Standard = Goods,
+        BasicPriceIncludingOrganizationPrice = Goods,
+        Promotion = GoodsPromotion,
+        PromotionPrice = GoodsPromotion,
+        PromotionPriceIncludingOrganizationPrice = GoodsPromotion,
+        RelatedOrganization = Partner,
+        NotRelatedOrganization = PartnerPromotion,
+        Any = Undefined,
+        Sell = Undefined
     }
 }
