@@ -83,5 +83,24 @@ namespace QIPortal.Tests.Entities
 
 			Assert.Null(provider.GetPrice(PriceType.Dealer, _goods, 12m, _user));
 		}
+		[Fact]
+		public void GetPriceOfList_MatchesContractPricesToTheirGoods()
+		{
+			var other = new TestGoods();
+			other["InternalID"] = Guid.NewGuid();
+			other.BasicPriceExclVAT = 50m;
+			other.BasicPriceInclVAT = 60.5m;
+			var factory = new Mock<IEntityFactory>();
+			factory.Setup(f => f.GetEntities<IGoodsOrganizationPrice>(It.IsAny<TELVINIA.Utils.Data.Condition>(), null, int.MaxValue))
+				.Returns(new[] { price(1m, null, 80m) });
+			Factories.AddFactory(typeof(IGoodsOrganizationPrice), factory.Object);
+
+			GoodsPriceInfo[] infos = new GoodsPriceProvider().GetPrice(new IGoods[] { other, _goods }, new[] { 3m, 3m }, _user);
+
+			Assert.Equal(50m, infos[0].PriceExclVAT);
+			Assert.Equal(PriceType.Goods, infos[0].PriceType);
+			Assert.Equal(80m, infos[1].PriceExclVAT);
+			Assert.Equal(PriceType.Partner, infos[1].PriceType);
+		}
 	}
 }

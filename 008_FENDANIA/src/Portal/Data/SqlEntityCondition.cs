@@ -15,6 +15,14 @@ namespace FENDANIA.Portal.Data
 		{
 		}
 
+		/// <summary>
+		/// The attribute equals the value (IS NULL for null).
+		/// </summary>
+		public SqlEntityCondition(string attributeName, object value)
+			: this(attributeName, value, ComparsionOperator.Equals)
+		{
+		}
+
 		public SqlEntityCondition(SelectColumn column, object value, ComparsionOperator comparsionOperator)
 			: base(CreateExpression(column, value, comparsionOperator))
 		{
