@@ -83,6 +83,7 @@ namespace QIPortal.Tests.Entities
 
 			Assert.Null(provider.GetPrice(PriceType.Dealer, _goods, 12m, _user));
 		}
+
 		[Fact]
 		public void GetPriceOfList_MatchesContractPricesToTheirGoods()
 		{
