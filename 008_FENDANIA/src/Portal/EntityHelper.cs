@@ -43,9 +43,59 @@ namespace FENDANIA.Portal
         public static IEntityFactory GetEntityFactory(IServiceProvider serviceProvider, Type entityType)
         {
             IEntityFactoriesManager manager = serviceProvider.GetService(typeof(IEntityFactoriesManager)) as IEntityFactoriesManager;
+            object factory = findRegistration(manager, entityType);
+            if (factory is Type)
+                factory = createFactory((Type)factory);
+            return factory as IEntityFactory;
+        }
+
+        /// <summary>
+        /// The factory of an entity definition: a new instance of its factory type, else the one
+        /// registered for its entity type.
+        /// </summary>
+        public static IEntityFactory GetEntityFactory(IEntityDefinition entityDefinition)
+        {
+            if (entityDefinition.FactoryType != null)
+                return createFactory(entityDefinition.FactoryType) as IEntityFactory;
+            return GetEntityFactory(entityDefinition.EntityType);
+        }
+
+        /// <summary>
+        /// Disposes a factory made for one call (created here, or by the caller); the shared
+        /// registered instances stay.
+        /// </summary>
+        public static void DisposeEntityFactory(IEntityFactory entityFactory)
+        {
+            IDisposable disposable = entityFactory as IDisposable;
+            if (disposable == null)
+                return;
+            Type factoryType;
+            if (!_createdFactories.TryGetValue(entityFactory, out factoryType))
+            {
+                IEntityFactoriesManager manager = services.GetService(typeof(IEntityFactoriesManager)) as IEntityFactoriesManager;
+                if (ReferenceEquals(findRegistration(manager, entityFactory.EntityType), entityFactory))
+                    return;
+            }
+            disposable.Dispose();
+        }
+
+        /// <summary>
+        /// Factories created here for one call.
+        /// </summary>
+        private static readonly System.Runtime.CompilerServices.ConditionalWeakTable<object, Type> _createdFactories =
+            new System.Runtime.CompilerServices.ConditionalWeakTable<object, Type>();
+
+        private static object createFactory(Type factoryType)
+        {
+            object factory = Activator.CreateInstance(factoryType);
+            _createdFactories.Add(factory, factoryType);
+            return factory;
+        }
+
+        private static object findRegistration(IEntityFactoriesManager manager, Type entityType)
+        {
             if (manager == null || entityType == null)
                 return null;
-
             object factory = null;
             for (Type t = entityType; factory == null && t != null; t = t.BaseType)
                 factory = manager.GetFactory(t);
@@ -57,34 +107,7 @@ namespace FENDANIA.Portal
                     if (factory != null) break;
                 }
             }
-            if (factory is Type)
-                factory = Activator.CreateInstance((Type)factory);
-            return factory as IEntityFactory;
-        }
-
-        /// <summary>
-        /// The factory of an entity definition: a new instance of its factory type, else the one
-        /// registered for its entity type.
-        /// </summary>
-        public static IEntityFactory GetEntityFactory(IEntityDefinition entityDefinition)
-        {
-            if (entityDefinition.FactoryType != null)
-                return Activator.CreateInstance(entityDefinition.FactoryType) as IEntityFactory;
-            return GetEntityFactory(entityDefinition.EntityType);
-        }
-
-        /// <summary>
-        /// Disposes a factory created for one call; the shared registered instances stay.
-        /// </summary>
-        public static void DisposeEntityFactory(IEntityFactory entityFactory)
-        {
-            IDisposable disposable = entityFactory as IDisposable;
-            if (disposable == null)
-                return;
-            IEntityFactoriesManager manager = services.GetService(typeof(IEntityFactoriesManager)) as IEntityFactoriesManager;
-            if (manager != null && entityFactory.EntityType != null && ReferenceEquals(manager.GetFactory(entityFactory.EntityType), entityFactory))
-                return;
-            disposable.Dispose();
+            return factory;
         }
 
         private static IEntityFactory requireFactory(Type entityType)

@@ -62,7 +62,7 @@ namespace QIPortal.Tests.Entities
 		{
 			User user = newUser("jan");
 			var factory = new Mock<IEntityFactory>();
-			factory.SetupGet(f => f.EntityType).Returns(typeof(IUser));
+			factory.SetupGet(f => f.EntityType).Returns(typeof(User));
 			var disposable = factory.As<IDisposable>();
 			Factories.AddFactory(typeof(IUser), factory.Object);
 
