@@ -40,7 +40,8 @@ namespace FENDANIA.Portal
 				UnknownPropertyEventHandler handler = UnknownProperty;
 				if (handler != null)
 				{
-					UnknownPropertyEventArgs args = new UnknownPropertyEventArgs(entity, null, propertyName, false);
+					UnknownPropertyEventArgs args = new UnknownPropertyEventArgs(null, propertyName, null, false);
+					args.Entity = entity;
 					handler(args);
 					if (args.Handled)
 						return args.Result;

@@ -6,13 +6,14 @@ using System.Web.UI;
 namespace FENDANIA.Portal
 {
     /// <summary>
-    /// The template processor a token belongs to (the TemplateHelper); a token parses nested
-    /// template text through it.
+    /// The template processor a token belongs to (the TextTemplateController / TemplateHelper); a
+    /// token parses nested template text through it.
     /// </summary>
     public interface ITemplateController
     {
+        Page Page { get; }
         Control CurrentTemplateControl { get; }
-        Control Process(string templateText);
+        Control ParseTemplate(string content);
     }
 
     /// <summary>
@@ -33,9 +34,9 @@ namespace FENDANIA.Portal
         {
             TokenDefinition = tokenDefinition;
             Controller = controller;
-            Page = page;
+            Page = page ?? (controller != null ? controller.Page : null);
             Entities = entities;
-            UserValues = new Dictionary<string, object>();
+            UserValues = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase);
             FormatValues = true;
             _properties = new List<string>();
 
@@ -109,9 +110,25 @@ namespace FENDANIA.Portal
 
         public string GetPropertyValue(int index)
         {
+            return GetPropertyValue(index, false);
+        }
+
+        /// <summary>
+        /// With evaluate, tokens inside the value ("[$Goods.Name]") are processed and the value is
+        /// the text they give.
+        /// </summary>
+        public string GetPropertyValue(int index, bool evaluate)
+        {
             string prop = _properties[index];
             int eq = prop.IndexOf('=');
-            return eq > -1 ? prop.Substring(eq + 1).Trim() : null;
+            string value = eq > -1 ? prop.Substring(eq + 1).Trim() : null;
+            if (!evaluate || string.IsNullOrEmpty(value) || value.IndexOf('[') < 0 || Controller == null)
+                return value;
+            using (StringWriter writer = new StringWriter())
+            {
+                ParseTemplate(value).RenderControl(new HtmlTextWriter(writer));
+                return writer.ToString();
+            }
         }
 
         /// <summary>
@@ -119,37 +136,18 @@ namespace FENDANIA.Portal
         /// </summary>
         public string GetPropertyValue(string propertyName)
         {
-            int index = indexOf(propertyName);
-            return index > -1 ? GetPropertyValue(index) : null;
+            return GetPropertyValue(propertyName, false);
         }
 
-        /// <summary>
-        /// With parseTemplate, tokens inside the value ("[$Goods.Name]") are processed and the
-        /// value is the text they give.
-        /// </summary>
-        public string GetPropertyValue(string propertyName, bool parseTemplate)
+        public string GetPropertyValue(string propertyName, bool evaluate)
         {
-            string value = GetPropertyValue(propertyName);
-            if (!parseTemplate || string.IsNullOrEmpty(value) || value.IndexOf('[') < 0 || Controller == null)
-                return value;
-            Control control = ParseTemplate(value);
-            if (control == null)
-                return value;
-            using (StringWriter writer = new StringWriter())
-            {
-                control.RenderControl(new HtmlTextWriter(writer));
-                return writer.ToString();
-            }
+            int index = indexOf(propertyName);
+            return index > -1 ? GetPropertyValue(index, evaluate) : null;
         }
 
         public bool HasProperty(string propertyName)
         {
             return indexOf(propertyName) > -1;
-        }
-
-        public void AddProperty(string propertyName, string value)
-        {
-            _properties.Add(propertyName + "=" + value);
         }
 
         /// <summary>
@@ -161,7 +159,12 @@ namespace FENDANIA.Portal
             if (index > -1)
                 _properties[index] = propertyName + "=" + value;
             else
-                AddProperty(propertyName, value);
+                _properties.Add(propertyName + "=" + value);
+        }
+
+        public void AddProperty(string propertyName, string value)
+        {
+            SetProperty(propertyName, value);
         }
 
         public void RemoveProperty(string propertyName)
@@ -211,24 +214,33 @@ namespace FENDANIA.Portal
         #endregion Entities and values
 
         /// <summary>
-        /// Processes the template text with the token's template processor; null without one.
+        /// Processes the template text with the token's template processor (its entities and
+        /// handlers); without one the text stays as it is.
         /// </summary>
-        public Control ParseTemplate(string templateText)
+        public Control ParseTemplate(string content)
         {
-            if (Controller == null || templateText == null)
-                return null;
-            return Controller.Process(templateText);
+            if (string.IsNullOrEmpty(content) || Controller == null)
+                return new LiteralControl(content ?? string.Empty);
+            return Controller.ParseTemplate(content);
         }
 
         /// <summary>
-        /// A copy with its own properties and user values; the entities and controls are shared.
+        /// A copy with its own properties, user values and entity list; the entities and controls
+        /// themselves are shared.
         /// </summary>
         public TokenInfo Clone()
         {
             TokenInfo clone = (TokenInfo)MemberwiseClone();
             clone._properties = new List<string>(_properties);
-            clone.UserValues = new Dictionary<string, object>(UserValues);
+            clone.UserValues = new Dictionary<string, object>(UserValues, StringComparer.OrdinalIgnoreCase);
+            if (Entities != null)
+                clone.Entities = new Dictionary<string, IEntity>(Entities, StringComparer.OrdinalIgnoreCase);
             return clone;
+        }
+
+        public override string ToString()
+        {
+            return TokenDefinition;
         }
     }
 }
