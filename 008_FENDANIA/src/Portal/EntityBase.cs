@@ -36,9 +36,17 @@ namespace FENDANIA.Portal
 
         #region Object identification
 
+        /// <summary>
+        /// Identifies the entity class; by default derived from its full name (Type.GUID is empty
+        /// on Mono).
+        /// </summary>
         public virtual Guid ObjectUID
         {
-            get { return GetType().GUID; }
+            get
+            {
+                using (System.Security.Cryptography.MD5 md5 = System.Security.Cryptography.MD5.Create())
+                    return new Guid(md5.ComputeHash(System.Text.Encoding.UTF8.GetBytes(GetType().FullName)));
+            }
         }
 
         public virtual string ObjectUniqueName
