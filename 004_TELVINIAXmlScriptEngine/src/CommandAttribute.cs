@@ -33,7 +33,8 @@ namespace TELVINIA.XmlScriptEngine
         }
 
         /// <summary>
-        /// Stored only; nothing in the engine shown here reads this flag.
+        /// When set on any of the executor's CommandAttributes, CommandInfo maps every property of
+        /// the executor by its own name instead of by its CommandProperty attributes.
         /// </summary>
         public bool AutoDiscoverProperties
         {
