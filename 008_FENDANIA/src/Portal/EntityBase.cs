@@ -36,9 +36,17 @@ namespace FENDANIA.Portal
 
         #region Object identification
 
+        /// <summary>
+        /// Identifies the entity class; by default derived from its full name (Type.GUID is empty
+        /// on Mono).
+        /// </summary>
         public virtual Guid ObjectUID
         {
-            get { return GetType().GUID; }
+            get
+            {
+                using (System.Security.Cryptography.MD5 md5 = System.Security.Cryptography.MD5.Create())
+                    return new Guid(md5.ComputeHash(System.Text.Encoding.UTF8.GetBytes(GetType().FullName)));
+            }
         }
 
         public virtual string ObjectUniqueName
@@ -318,6 +326,14 @@ namespace FENDANIA.Portal
         protected virtual bool isPropertyModified(string propertyName)
         {
             return _modifiedProperties.Contains(propertyName);
+        }
+
+        /// <summary>
+        /// True for a property the entity declares (in propertiesList).
+        /// </summary>
+        protected bool HasOwnProperty(string propertyName)
+        {
+            return indexOfProperty(propertyName) > -1;
         }
 
         #endregion Property access for subclasses
