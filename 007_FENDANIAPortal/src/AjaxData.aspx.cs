@@ -8,7 +8,6 @@ using System.Web.UI;
 using System.Web.UI.WebControls;
 using System.Web.UI.HtmlControls;
 using System.Web.Security;
-using FENDANIA.Shop.Basket;
 using System.Data.SqlTypes;
 using System.Collections.Generic;
 using System.IO;

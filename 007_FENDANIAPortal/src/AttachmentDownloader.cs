@@ -20,7 +20,7 @@ using TELVINIA.Utils.Events;
 using System.Security.Policy;
 using System.Data;
 using FENDANIA.Portal.Data;
-using TELVINIA.Utils.TypeResolver;
+using static TELVINIA.Utils.TypeResolver;
 
 namespace FENDANIA.Portal
 {
@@ -186,19 +186,19 @@ namespace FENDANIA.Portal
                 return;
             switch (evnt.RequestedStatus)
             {
-                case AsyncOpStatus.Started:
+                case AsyncOpStatus.Start:
                     Start();
                     break;
                 case AsyncOpStatus.StartPaused:
                     Start(true);
                     break;
-                case AsyncOpStatus.Ended:
+                case AsyncOpStatus.Stop:
                     Stop(evnt.WaitFor);
                     break;
-                case AsyncOpStatus.Paused:
+                case AsyncOpStatus.Pause:
                     Pause();
                     break;
-                case AsyncOpStatus.Resumed:
+                case AsyncOpStatus.Resume:
                     Resume();
                     break;
             }
@@ -314,7 +314,7 @@ namespace FENDANIA.Portal
                                         EntitySelectQueryArgs args = new EntitySelectQueryArgs();
                                         args.DBSchema = PortalController.Settings.DBSchema;
                                         args.Where = new SqlEntityCondition("IsImported", 1)
-                                            .And("FileSize", 0, ComparsionOperator.Greater);
+                                            .And("FileSize", 0, ComparsionOperator.GreaterThan);
                                         index = 0;
                                         // Factories enqueued from syncFinished already carry
                                         // NoData from deleteOldAttachments, so the key is added
@@ -565,7 +565,7 @@ namespace FENDANIA.Portal
                     // noData keeps the partial download out of validation and storage. The temp
                     // file stays on disk.
                     noData = true;
-                    PortalController.Logging.LogItem(LogItemTypes.Critical, "AttachmentDownloader",
+                    PortalController.Logging.LogItem(LogItemTypes.Error, "AttachmentDownloader",
                         string.Format("{0},{1}", attachment["IC"], attachment["U"]),
                         $"Nelze stáhnout přílohu {attachment["IC"]},{attachment["U"]}. Chybové hlášení: \"{ex.Message}\".\nCannot download attachment {attachment["IC"]},{attachment["U"]}. Error mwessage: \"{ex.Message}\"."
                         );
@@ -768,16 +768,16 @@ namespace FENDANIA.Portal
         {
             switch (newStatus)
             {
-                case AsyncOpStatus.Ended:
+                case AsyncOpStatus.Stop:
                     Stop(false);
                     break;
-                case AsyncOpStatus.Paused:
+                case AsyncOpStatus.Pause:
                     Pause();
                     break;
-                case AsyncOpStatus.Started:
+                case AsyncOpStatus.Start:
                     Start();
                     break;
-                case AsyncOpStatus.Resumed:
+                case AsyncOpStatus.Resume:
                     Resume();
                     break;
             }

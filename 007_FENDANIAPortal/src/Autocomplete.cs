@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Data.SqlClient;
 using Lucene.Net.Analysis;
-using Lucene.Net.Analysis.Czech;
 using System.IO;
 using Lucene.Net.Analysis.TokenAttributes;
 

@@ -14,13 +14,11 @@ using System.Web.UI.HtmlControls;
 using FENDANIA.HelpDesk;
 using FENDANIA.Portal.Controls;
 using FENDANIA.Portal.src;
-using TELVINIA.Web.Modules;
 using TELVINIA.Utils;
 using TELVINIA.Utils.Web;
 using TELVINIA.Web.Controls;
 using TELVINIA.Web;
 using TELVINIA.Web.Controls.Captcha;
-using FENDANIA.Portal.Common.Deprecated;
 using TELVINIA.Utils.Net;
 using System.Web.Hosting;
 

@@ -17,7 +17,6 @@ namespace FENDANIA.Portal
     using System.Web.Configuration;
     using System.Web.Security;
     using System.Web.UI;
-    using System.Web.UI.DataVisualization.Charting;
     using System.Web.UI.WebControls;
     using System.Web.UI.WebControls.WebParts;
     using System.Xml;
@@ -26,15 +25,10 @@ namespace FENDANIA.Portal
     using TELVINIA.Utils.Configuration;
     using TELVINIA.Utils.Data;
     using TELVINIA.Utils.Logging;
-    using TELVINIA.Utils.Mapping;
-    using TELVINIA.Utils.Math;
-    using TELVINIA.Utils.Permission.Integration;
-    using TELVINIA.Utils.Tools;
-    using TELVINIA.Utils.Validation;
+    using static TELVINIA.Utils.Math;
+    using static TELVINIA.Utils.Tools;
     using TELVINIA.Utils.Web;
-    using TELVINIA.Utils.XmlWrapper;
     using TELVINIA.Web;
-    using TELVINIA.Web.Extensions;
     using System.Web.Security.AntiXss;
 
     public partial class PortalController : IDisposable
@@ -108,7 +102,7 @@ namespace FENDANIA.Portal
                     if (isEmpty)
                         result = _defaultFullTextAttrs.SelectMany(x => x.Value).ToList();
                     else if (!_defaultFullTextAttrs.TryGetValue((entityPrefix).ToLowerInvariant(), out result))
-                        Logging.LogItem(LogItemTypes.Info, "GetFullTextAttributes", null, "Default entity prefix not found: " + entityPrefix, null);
+                        Logging.LogItem(LogItemTypes.Information, "GetFullTextAttributes", null, "Default entity prefix not found: " + entityPrefix, null);
                 }
                 else
                 {

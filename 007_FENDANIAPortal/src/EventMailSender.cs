@@ -1,5 +1,4 @@
 using TELVINIA.Utils.Events;
-using TELVINIA.Web.Core;
 using System;
 using System.Collections.Specialized;
 using System.Web;

@@ -11,7 +11,6 @@ using System.Web.UI.HtmlControls;
 using TELVINIA.Web;
 using TELVINIA.Utils.Collections;
 using TELVINIA.Utils.Web;
-using PortalController = FENDANIA.Portal.PortalControllerV33;
 
 namespace FENDANIA.Portal
 {

@@ -4,11 +4,9 @@ using System.Data.SqlClient;
 using Newtonsoft.Json;
 
 using TELVINIA;
-using TELVINIA.Data;
 using TELVINIA.Utils;
 using TELVINIA.Utils.Web;
 using TELVINIA.Utils.Data;
-using TELVINIA.Utils.ASPHelpers;
 
 using FENDANIA.Portal.Data;
 using FENDANIA.Shop;

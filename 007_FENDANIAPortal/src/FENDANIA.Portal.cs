@@ -4,7 +4,7 @@ using Lucene.Net.Documents;
 using Lucene.Net.Index;
 using Lucene.Net.QueryParsers;
 using TELVINIA.Web;
-using TELVINIA.Utils.TypeResolver;
+using static TELVINIA.Utils.TypeResolver;
 using FENDANIA.Portal.Controls;
 using TELVINIA.Utils.Web;
 

@@ -302,13 +302,13 @@ namespace FENDANIA.Portal
                     {
                         if (uiText.DataType == QIDataType.Bit)
                         {
-                            condition = condition.And(fieldName, 1, ComparsionOperator.GtEq);
+                            condition = condition.And(fieldName, 1, ComparsionOperator.GreaterThanOrEqual);
                         }
                         else if (uiText.DataType == QIDataType.Enumeration)
                         {
                             Condition enumCondition = condition.CreateCondition();
                             foreach (int enumValue in uiText.EnumValues)
-                                enumCondition = enumCondition.Or(fieldName, enumValue, ComparsionOperator.Eq);
+                                enumCondition = enumCondition.Or(fieldName, enumValue, ComparsionOperator.Equals);
 
                             condition = condition.And(enumCondition);
                         }
@@ -319,8 +319,8 @@ namespace FENDANIA.Portal
                             decimal minLimit = redefs[0].LimitValue;
                             decimal maxLimit = redefs[redefs.Length - 1].LimitValue;
 
-                            Condition rangeCondition = condition.CreateCondition(fieldName, minLimit, ComparsionOperator.Gt)
-                                .And(fieldName, maxLimit, ComparsionOperator.LtEq);
+                            Condition rangeCondition = condition.CreateCondition(fieldName, minLimit, ComparsionOperator.GreaterThan)
+                                .And(fieldName, maxLimit, ComparsionOperator.LessThanOrEqual);
                             condition = condition.And(rangeCondition);
                         }
                     }
@@ -390,10 +390,10 @@ namespace FENDANIA.Portal
                         }
 
                         if (fromValue != null)
-                            condition = condition.And(fieldName, fromValue, ComparsionOperator.GtEq);
+                            condition = condition.And(fieldName, fromValue, ComparsionOperator.GreaterThanOrEqual);
 
                         if (toValue != null)
-                            condition = condition.And(fieldName, toValue, ComparsionOperator.LtEq);
+                            condition = condition.And(fieldName, toValue, ComparsionOperator.LessThanOrEqual);
                     }
                 }
                 else if (values.Length == 1)
@@ -423,12 +423,12 @@ namespace FENDANIA.Portal
                         // redefinition when its limit is 0, because its lower bound is 0 as well.
                         if (limitValue == prevLimitValue)
                         {
-                            condition = condition.And(fieldName, limitValue, ComparsionOperator.Eq);
+                            condition = condition.And(fieldName, limitValue, ComparsionOperator.Equals);
                         }
                         else
                         {
-                            condition = condition.And(fieldName, prevLimitValue, ComparsionOperator.Gt)
-                                .And(fieldName, limitValue, ComparsionOperator.LtEq);
+                            condition = condition.And(fieldName, prevLimitValue, ComparsionOperator.GreaterThan)
+                                .And(fieldName, limitValue, ComparsionOperator.LessThanOrEqual);
                         }
                     }
                     else
@@ -443,7 +443,7 @@ namespace FENDANIA.Portal
                         }
                         else if (ExactAttributeValueMatch || propertyType != typeof(string))
                         {
-                            condition = condition.And(fieldName, TypeConverter.ChangeType(values[0], propertyType), ComparsionOperator.Eq);
+                            condition = condition.And(fieldName, TypeConverter.ChangeType(values[0], propertyType), ComparsionOperator.Equals);
                         }
                         else
                         {
@@ -483,12 +483,12 @@ namespace FENDANIA.Portal
 
                             if (prevLimitValue == limitValue)
                             {
-                                valueCondition = valueCondition.And(fieldName, limitValue, ComparsionOperator.Eq);
+                                valueCondition = valueCondition.And(fieldName, limitValue, ComparsionOperator.Equals);
                             }
                             else
                             {
-                                valueCondition = valueCondition.And(fieldName, prevLimitValue, ComparsionOperator.Gt)
-                                    .And(fieldName, limitValue, ComparsionOperator.LtEq);
+                                valueCondition = valueCondition.And(fieldName, prevLimitValue, ComparsionOperator.GreaterThan)
+                                    .And(fieldName, limitValue, ComparsionOperator.LessThanOrEqual);
                             }
 
                             valuesCondition = valuesCondition.Or(valueCondition);
@@ -503,7 +503,7 @@ namespace FENDANIA.Portal
                             }
                             else if (ExactAttributeValueMatch || propertyType != typeof(string))
                             {
-                                valuesCondition = valuesCondition.Or(fieldName, TypeConverter.ChangeType(value, propertyType), ComparsionOperator.Eq);
+                                valuesCondition = valuesCondition.Or(fieldName, TypeConverter.ChangeType(value, propertyType), ComparsionOperator.Equals);
                             }
                             else
                             {

@@ -18,7 +18,7 @@ namespace FENDANIA.Portal
 		protected HiddenField Help;
 		protected Panel QuestionValidationPanel;
 		protected LabelEx lbl_User_ControlQuestion;
-		protected Label SecurityQuestion;
+		protected System.Web.UI.WebControls.Label SecurityQuestion;
 		protected LabelEx lbl_User_Answer;
 		protected TextBox SecurityAnswer;
 		protected Button SubmitAnswer;

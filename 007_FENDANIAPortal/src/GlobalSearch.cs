@@ -99,7 +99,7 @@ namespace FENDANIA.Portal
 					else if (res.EntityType.Equals(_functionType))
 					{
 						Condition c1 = new Data.SqlEntityCondition("FunctionType", (int)FunctionType.OnlyForMemberPage, ComparsionOperator.Equals);
-						Condition c4 = new Data.SqlEntityCondition("SystemFunction", 1, ComparsionOperator.NotEquals);
+						Condition c4 = new Data.SqlEntityCondition("SystemFunction", 1, ComparsionOperator.Unequal);
 						// An empty condition is used when no module is given, so the And chain
 						// below stays the same shape either way.
 						Condition c5 = new Data.SqlEntityCondition();
@@ -211,7 +211,7 @@ namespace FENDANIA.Portal
 					else if (res.EntityType.Equals(_functionType))
 					{
 						Condition c1 = new Data.SqlEntityCondition("FunctionType", (int)FunctionType.OnlyForMemberPage, ComparsionOperator.Equals);
-						Condition c2 = new Data.SqlEntityCondition("SystemFunction", 1, ComparsionOperator.NotEquals);
+						Condition c2 = new Data.SqlEntityCondition("SystemFunction", 1, ComparsionOperator.Unequal);
 						Condition c3 = c1.And(c2);
 						if (c == null) c = c3; else c = c.And(c3);
 					}

@@ -6,15 +6,11 @@ using System.Web.UI.WebControls;
 
 using TELVINIA.Utils.Configuration;
 using TELVINIA.Utils;
-using FENDANIA.Portal.Properties;
 using FENDANIA.Portal.Extensions;
-using FENDANIA.Portal.Installer;
 using TELVINIA.XmlScriptEngine;
 using TELVINIA.Utils.Data;
 using System.Security.Principal;
-using FENDANIA.Portal.Utils;
 using TELVINIA.Web;
-using FENDANIA.Portal.Diagnostics;
 using System.IO.Compression;
 
 namespace FENDANIA.Portal

@@ -9,30 +9,18 @@ using System.Text;
 using System.Threading;
 using System.Xml;
 using TELVINIA;
-using TELVINIA.Caching;
-using TELVINIA.Configuration;
-using TELVINIA.Data;
-using TELVINIA.Diagnostics;
-using TELVINIA.Logging;
-using TELVINIA.Threading;
 using TELVINIA.Utils;
 using TELVINIA.Utils.Caching;
 using TELVINIA.Utils.Configuration;
 using TELVINIA.Utils.Data;
 using TELVINIA.Utils.Diagnostics;
 using TELVINIA.Utils.Events;
-using TELVINIA.Utils.JavaScript;
-using TELVINIA.Utils.Localization;
 using TELVINIA.Utils.Logging;
 using TELVINIA.Utils.Net;
-using TELVINIA.Utils.Queries;
 using TELVINIA.Utils.Security;
-using TELVINIA.Utils.Text;
 using TELVINIA.Utils.Threading;
 using TELVINIA.Utils.Web;
-using TELVINIA.Utils.XmlScriptEngine;
 using TELVINIA.Web;
-using FENDANIA.Portal.Common.Data;
 using FENDANIA.Portal.Events;
 using FENDANIA.Shop;
 
@@ -486,12 +474,12 @@ namespace FENDANIA.Portal
 
         public static void StopAsyncOperations(bool waitFor)
         {
-            Events.Invoke(new AsyncOpStatusChangeRequest(null, AsyncOpStatus.Pausing, waitFor));
+            Events.Invoke(new AsyncOpStatusChangeRequest(null, AsyncOpStatus.Pause, waitFor));
         }
 
         public static void StartAsyncOperations( bool startSynchronizations )
         {
-            AsyncOpStatusChangeRequest request = new AsyncOpStatusChangeRequest( null, AsyncOpStatus.Running, true );
+            AsyncOpStatusChangeRequest request = new AsyncOpStatusChangeRequest( null, AsyncOpStatus.Start, true );
             request[ "StartSynchronizations" ] = startSynchronizations;
             Events.Invoke( request );
         }
@@ -779,7 +767,7 @@ namespace FENDANIA.Portal
                     }
                 }
 
-                Logging.LogItem(LogItemTypes.FullDebug, functionName, null, GetMemoryInfoString());
+                Logging.LogItem(LogItemTypes.Debug, functionName, null, GetMemoryInfoString());
             }
 
             public static string GetMemoryInfoString()
@@ -1154,7 +1142,7 @@ namespace FENDANIA.Portal
                 string message, stack;
                 TELVINIA.Web.Utils.GetShutdownReason(out message, out stack);
                 var currentStack = new StackTrace(true);
-                Logging.LogItem(LogItemTypes.FullDebug, "QIPortal",null, 
+                Logging.LogItem(LogItemTypes.Debug, "QIPortal",null, 
                     $"Portal shutdown - disposing. Memory: {Diagnostics.GetMemoryInfoString()}\nThread id: {Thread.CurrentThread.ManagedThreadId}\nMessage: {message}\n---------\nShutdown stack: {stack}\n---------\nCurrent Stack: {currentStack}");
 
             }

@@ -339,12 +339,12 @@ namespace FENDANIA.Portal
    /// <param name="ex">Zalogovaná výjimka</param>
    public static void LogException(Exception ex, string login = null, string sessionID = null, string functionName = null, string correlationID = null)
    {
-    LogException(LogItemTypes.ServerError, ex, login, sessionID, functionName, correlationID);
+    LogException(LogItemTypes.Error, ex, login, sessionID, functionName, correlationID);
    }
 
    public static void LogException(Exception ex, string functionName, string correlationID)
    {
-    LogException(LogItemTypes.ServerError, ex, functionName, correlationID);
+    LogException(LogItemTypes.Error, ex, functionName, correlationID);
    }
 
    public static void LogException(LogItemTypes logItemType, Exception ex, string functionName, string correlationID)
@@ -364,7 +364,7 @@ namespace FENDANIA.Portal
 
     // The exception is recorded via SetException before the shutdown and null checks, so it is
     // stored even when nothing is logged.
-    if (logItemType == LogItemTypes.ServerError) SetException(ex); 
+    if (logItemType == LogItemTypes.Error) SetException(ex); 
     // Nothing is logged during shutdown or disposal, or when the exception chain contains a
     // ThreadAbortException, such as the one raised by Response.Redirect.
     if (QIPortalController.Instance.IsShuttingDown || QIPortalController.Instance.Status == PortalStatus.Stopping || PortalController.IsDisposing || ex == null || isThreadAbortException(ex)) return;
@@ -630,13 +630,13 @@ namespace FENDANIA.Portal
       if (string.IsNullOrEmpty(textID)) return null;
       string langID = CurrentLanguageICU;
       string orderBy = null;
-      Condition cond = new SqlEntityCondition("PortalID", textID, ComparsionOperator.Equal);
+      Condition cond = new SqlEntityCondition("PortalID", textID, ComparsionOperator.Equals);
       if (string.IsNullOrEmpty(redefinitionID))
       {
         // With no redefinition requested, a row flagged as the default redefinition is accepted,
         // as is a base row (null or "None") whose flag is null.
-        Condition orCond = new SqlEntityCondition("RedefinitionID", null, ComparsionOperator.IsNull).Or("RedefinitionID", "None", ComparsionOperator.Equal);
-        Condition subCond = new SqlEntityCondition("DefaultRedefinition", 1, ComparsionOperator.Equal)
+        Condition orCond = new SqlEntityCondition("RedefinitionID", null, ComparsionOperator.IsNull).Or("RedefinitionID", "None", ComparsionOperator.Equals);
+        Condition subCond = new SqlEntityCondition("DefaultRedefinition", 1, ComparsionOperator.Equals)
                                 .Or(orCond.And("DefaultRedefinition", null, ComparsionOperator.IsNull));
         cond = cond.And(subCond);
         // The ordering puts a flagged default redefinition ahead of base rows, so texts[0] prefers
@@ -646,14 +646,14 @@ namespace FENDANIA.Portal
       else if ("None".Equals(redefinitionID, StringComparison.InvariantCultureIgnoreCase))
       {
         Condition subCond = new SqlEntityCondition("RedefinitionID", null, ComparsionOperator.IsNull)
-                                .Or("RedefinitionID", "None", ComparsionOperator.Equal);
+                                .Or("RedefinitionID", "None", ComparsionOperator.Equals);
         cond = cond.And(subCond);
       }
       else
       {
-        cond = cond.And("RedefinitionID", redefinitionID, ComparsionOperator.Equal);
+        cond = cond.And("RedefinitionID", redefinitionID, ComparsionOperator.Equals);
       }
-      if (!string.IsNullOrEmpty(langID)) cond = cond.And("LangID", langID, ComparsionOperator.Equal);
+      if (!string.IsNullOrEmpty(langID)) cond = cond.And("LangID", langID, ComparsionOperator.Equals);
       SelectQueryArgs args = new SelectQueryArgs();
       args.Where = cond;
       if (!string.IsNullOrEmpty(orderBy)) args.AddOrderBy(new LiteralSelectColumn(orderBy));
@@ -690,9 +690,9 @@ namespace FENDANIA.Portal
       {
         return hasEnumTexts;
       }
-      Condition cond = new SqlEntityCondition("PortalID", uiTextId, ComparsionOperator.Equal);
+      Condition cond = new SqlEntityCondition("PortalID", uiTextId, ComparsionOperator.Equals);
       if (!string.IsNullOrEmpty(langID))
-        cond = cond.And("LangID", langID, ComparsionOperator.Equal);
+        cond = cond.And("LangID", langID, ComparsionOperator.Equals);
       cond = cond.And("EnumTexts", null, ComparsionOperator.IsNotNull);
       cond = cond.And("RedefinitionID", null, ComparsionOperator.IsNull);
       int cnt = EntityHelper.GetEntitiesCount<IUIText>(cond);
@@ -796,18 +796,18 @@ namespace FENDANIA.Portal
       return resTxt;
      }
      resTxt = string.Empty;
-     Condition cond = new SqlEntityCondition("PortalID", uiTextID, ComparsionOperator.Equal);
+     Condition cond = new SqlEntityCondition("PortalID", uiTextID, ComparsionOperator.Equals);
      if (!string.IsNullOrEmpty(langID))
-      cond = cond.And("LangID", langID, ComparsionOperator.Equal);
+      cond = cond.And("LangID", langID, ComparsionOperator.Equals);
      if (defaultRedefinition)
      {
-      cond = cond.And("DefaultRedefinition", true, ComparsionOperator.Equal);
+      cond = cond.And("DefaultRedefinition", true, ComparsionOperator.Equals);
      }
      else
      {
       if (!string.IsNullOrEmpty(redefinitionID))
       {
-       cond = cond.And("RedefinitionID", redefinitionID, ComparsionOperator.Equal);
+       cond = cond.And("RedefinitionID", redefinitionID, ComparsionOperator.Equals);
       }
       else
       {
@@ -906,10 +906,10 @@ namespace FENDANIA.Portal
       return resTxt;
      }
      resTxt = string.Empty;
-     Condition cond = new SqlEntityCondition("PortalID", uiTextID, ComparsionOperator.Equal);
+     Condition cond = new SqlEntityCondition("PortalID", uiTextID, ComparsionOperator.Equals);
      if (!string.IsNullOrEmpty(langID))
-      cond = cond.And("LangID", langID, ComparsionOperator.Equal);
-     cond = cond.And("DefaultRedefinition", true, ComparsionOperator.Equal);
+      cond = cond.And("LangID", langID, ComparsionOperator.Equals);
+     cond = cond.And("DefaultRedefinition", true, ComparsionOperator.Equals);
      IUIText[] texts = EntityHelper.GetEntities<IUIText>(cond);
      // Nothing is cached when no default redefinition exists, so that case queries again on every
      // call.

@@ -14,7 +14,6 @@ using System.Web.Security;
 using TELVINIA.Utils.Web;
 using FENDANIA.Portal.Data;
 using TELVINIA.Utils.Data;
-using TELVINIA.XmlScriptEngine.Entity.MSSql;
 using FENDANIA.Portal.Common;
 using FENDANIA.Portal.Events;
 
@@ -84,7 +83,7 @@ namespace FENDANIA.Portal
 				}
 				else
 				{
-					c = new SqlEntityCondition("Login", (object)user.Login, ComparsionOperator.Equal);
+					c = new SqlEntityCondition("Login", (object)user.Login, ComparsionOperator.Equals);
 				}
 
 				IQIExternalLoginRelations[] parents = Entity.GetEntities<IQIExternalLoginRelations>(c);
@@ -172,7 +171,7 @@ namespace FENDANIA.Portal
 					string message = (ticket == null ? "ticket is null\n" : "ticket is not null\n") +
 						(ticket != null && ticket.Items == null ? "ticket items is null\n" : "ticket items is not null\n") +
 						(user == null ? "user is null\n" : "user is not null\n");
-					Logging.LogItem(TELVINIA.Utils.Logging.LogItemTypes.Info, "checkAccessRightsInitialization", null, message);
+					Logging.LogItem(TELVINIA.Utils.Logging.LogItemTypes.Information, "checkAccessRightsInitialization", null, message);
 
 					throw;
 				}
@@ -591,7 +590,7 @@ namespace FENDANIA.Portal
 			/// <returns>TRUE pokud bylo prihlaseni uspesne, jinak FALSE.</returns>
 			public static bool Login(string login, string password, bool persistent, out string errorMessage)
 			{
-				Condition condition = new SqlEntityCondition("Login", login, ComparsionOperator.Equal);
+				Condition condition = new SqlEntityCondition("Login", login, ComparsionOperator.Equals);
 
 				IUser user = EntityHelper.GetEntity<IUser>(condition);
 
@@ -714,7 +713,7 @@ namespace FENDANIA.Portal
 					ticket.Invalidate();
 				}
 
-				Logging.LogItem(TELVINIA.Utils.Logging.LogItemTypes.Info, "Logout", null, $"User: {userName}");
+				Logging.LogItem(TELVINIA.Utils.Logging.LogItemTypes.Information, "Logout", null, $"User: {userName}");
 
 				BeginRequest(false);
 			}

@@ -23,22 +23,15 @@ using System.Linq;
 using System.Runtime.CompilerServices;
 using System.Runtime.Remoting.Contexts;
 using TELVINIA;
-using FENDANIA.Portal.Cache;
-using FENDANIA.Portal.DataEngine;
-using FENDANIA.Portal.Providers;
-using FENDANIA.Portal.Globalization;
 using TELVINIA.Utils;
 using TELVINIA.Utils.Data;
 using TELVINIA.Utils.Threading;
 using TELVINIA.Utils.Logging;
 using TELVINIA.Utils.Web;
-using FENDANIA.Portal.DataObjects;
-using FENDANIA.Portal.Providers.Import;
 using TELVINIA.Utils.Configuration;
 using TELVINIA.Utils.Events;
 using TELVINIA.Web;
 using FENDANIA.Portal.Security;
-using TELVINIA.Web.Configuration;
 
 namespace FENDANIA.Portal
 {
@@ -125,12 +118,12 @@ namespace FENDANIA.Portal
                 Events.AddGlobalHandler<IApplicationStatusChangedEvent>(appStatusChanged);
 
                 _isInitialized = true;
-                Logging.LogItem(LogItemTypes.Init, "QIPortal", null, $"Portal initialized, thread id: {Thread.CurrentThread.ManagedThreadId}, memory: {Diagnostics.GetMemoryInfoString()}");
+                Logging.LogItem(LogItemTypes.Information, "QIPortal", null, $"Portal initialized, thread id: {Thread.CurrentThread.ManagedThreadId}, memory: {Diagnostics.GetMemoryInfoString()}");
             }
 
             private void appStatusChanged(IApplicationStatusChangedEvent appEvent)
             {
-                if (appEvent.Status == ApplicationStatus.Dead)
+                if (appEvent.Status == ApplicationStatus.ShutDown)
                 {
                     //we are being taken down
                     Dispose();

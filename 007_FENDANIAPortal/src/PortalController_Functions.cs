@@ -9,13 +9,9 @@ using System.Web.UI;
 using TELVINIA.Utils;
 using TELVINIA.Utils.Configuration;
 using TELVINIA.Utils.Data;
-using TELVINIA.Utils.FactoryManager;
-using TELVINIA.Utils.ObjectModel;
 using TELVINIA.Web;
-using TELVINIA.Web.Files;
 using TELVINIA.Utils.Web;
 using System.Web.Hosting;
-using TELVINIA.Utils.DynamicBinding;
 using System.Web.UI.WebControls;
 
 namespace FENDANIA.Portal

@@ -1,12 +1,8 @@
 using System;
 using System.Configuration;
-using TELVINIA.Text;
 using TELVINIA.Utils;
 using TELVINIA.Utils.Configuration;
-using TELVINIA.Utils.ObjectModel;
-using TELVINIA.Utils.Security.Cryptography;
 using TELVINIA.Utils.Web;
-using TELVINIA.Web.Design.WebControls;
 
 namespace FENDANIA.Portal
 {

@@ -4,7 +4,6 @@ using System.Collections.Generic;
 using TELVINIA.Utils;
 using TELVINIA.Utils.Caching;
 using TELVINIA.Utils.Data;
-using TELVINIA.Utils.Types;
 
 namespace FENDANIA.Portal
 {

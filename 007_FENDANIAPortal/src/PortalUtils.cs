@@ -14,7 +14,6 @@ using System.Web.UI;
 
 using TELVINIA.Utils;
 using TELVINIA.Utils.Data;
-using TELVINIA.Utils.Data.Collections;
 using TELVINIA.Utils.Security;
 using TELVINIA.Web;
 using FENDANIA.Portal.Data;
@@ -776,12 +775,12 @@ namespace FENDANIA.Portal
         /// read this array at it.
         /// </summary>
         static ComparsionOperator[] _compOps = new ComparsionOperator[] {
-            ComparsionOperator.Equal, ComparsionOperator.Equal,
+            ComparsionOperator.Equals, ComparsionOperator.Equals,
             ComparsionOperator.LessThan, ComparsionOperator.LessThan,
             ComparsionOperator.GreaterThan, ComparsionOperator.GreaterThan,
-            ComparsionOperator.LessThanEqual, ComparsionOperator.LessThanEqual,
-            ComparsionOperator.GreaterThanEqual, ComparsionOperator.GreaterThanEqual,
-            ComparsionOperator.NotEqual, ComparsionOperator.NotEqual, ComparsionOperator.NotEqual,
+            ComparsionOperator.LessThanOrEqual, ComparsionOperator.LessThanOrEqual,
+            ComparsionOperator.GreaterThanOrEqual, ComparsionOperator.GreaterThanOrEqual,
+            ComparsionOperator.Unequal, ComparsionOperator.Unequal, ComparsionOperator.Unequal,
             ComparsionOperator.Like,
             ComparsionOperator.IsNull,
             ComparsionOperator.IsNotNull,
@@ -889,9 +888,9 @@ namespace FENDANIA.Portal
                 // other operators keep a null value as it is.
                 if (s_value == null)
                 {
-                    if (cOp == ComparsionOperator.Equal)
+                    if (cOp == ComparsionOperator.Equals)
                         cOp = ComparsionOperator.IsNull;
-                    else if (cOp == ComparsionOperator.NotEqual)
+                    else if (cOp == ComparsionOperator.Unequal)
                         cOp = ComparsionOperator.IsNotNull;
                 }
                 else
@@ -948,7 +947,7 @@ namespace FENDANIA.Portal
         public static ComparsionOperator GetComparsionOperator(string @operator)
         {
             if (string.IsNullOrEmpty(@operator))
-                return ComparsionOperator.Equal;
+                return ComparsionOperator.Equals;
 
             int i = Array.IndexOf(_stringOps, @operator.ToLowerInvariant());
             if (i == -1) throw new DisplayableException(string.Format("FilterOperator \"{0}\" is not valid.", @operator));

@@ -5,7 +5,6 @@ using System.Data.Common;
 
 using TELVINIA.Utils;
 using TELVINIA.Utils.Data;
-using TELVINIA.Utils.DataAccess;
 using TELVINIA.Utils.Xml;
 using TELVINIA.Web;
 

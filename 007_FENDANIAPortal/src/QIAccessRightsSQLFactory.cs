@@ -3,7 +3,6 @@ using System.Data;
 using System.Data.Common;
 using TELVINIA.Utils;
 using TELVINIA.Utils.Data;
-using TELVINIA.Utils.DataAccess;
 using TELVINIA.Utils.Xml;
 using TELVINIA.Web;
 

@@ -6,7 +6,6 @@ using TELVINIA.Utils.Collections;
 using TELVINIA.Utils.Data;
 using TELVINIA.Utils.Events;
 using FENDANIA.Portal.Data;
-using FENDANIA.Portal.Common.Xml;
 using FENDANIA.Portal.Events;
 
 namespace FENDANIA.Portal
@@ -284,7 +283,7 @@ namespace FENDANIA.Portal
 				.And("RedefinitionID", redefinitionID);
 			// A null limit drops the range filter, returning all rows for the pair.
 			if (limitValue != null)
-				condition = condition.And("LimitValue", limitValue, ComparsionOperator.GreaterOrEqual);
+				condition = condition.And("LimitValue", limitValue, ComparsionOperator.GreaterThanOrEqual);
 			return condition;
 		}
 

@@ -1,6 +1,5 @@
 using TELVINIA.Utils.Data;
 using TELVINIA.Utils.Web;
-using FENDANIA.Portal.Utils;
 using System;
 using System.IO;
 
@@ -47,7 +46,7 @@ namespace FENDANIA.Portal
 
             // The row is matched on the owning object's IC/U together with the attribute and the
             // file name.
-            Condition condition = PortalUtils.AddICUCondition("ObjectIC", "ObjectU", objectIC, objectU).And("AttributeName", attributeName, ComparsionOperator.Equal).And("FileName", entryFileName, ComparsionOperator.Equal);
+            Condition condition = PortalUtils.AddICUCondition("ObjectIC", "ObjectU", objectIC, objectU).And("AttributeName", attributeName, ComparsionOperator.Equals).And("FileName", entryFileName, ComparsionOperator.Equals);
             IQIFormattedTextImage fti = EntityHelper.GetEntity<IQIFormattedTextImage>(condition);   
             
             if (fti != null)

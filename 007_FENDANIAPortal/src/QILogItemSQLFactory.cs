@@ -58,9 +58,9 @@ namespace FENDANIA.Portal
 			// profile, trace or internal debug entry.
 			if (Tools.StringToBool(PortalController.Configuration.GetConfigurationValue(null, "CheckLogItemForExistence", "true"))
 				&& !entity.AllwaysWriteToLog
-				&& entity.LogType != TELVINIA.Utils.Logging.LogItemTypes.ProfileLog
+				&& entity.LogType != TELVINIA.Utils.Logging.LogItemTypes.Profile
 				&& entity.LogType != TELVINIA.Utils.Logging.LogItemTypes.Trace
-				&& entity.LogType != TELVINIA.Utils.Logging.LogItemTypes.InternalDebugLog
+				&& entity.LogType != TELVINIA.Utils.Logging.LogItemTypes.Debug
 				)
 			{
 				// The lookup runs only if one of the three key properties was set on the entity;
@@ -69,11 +69,11 @@ namespace FENDANIA.Portal
 					entity.IsPropertyModified("FunctionName") ||
 					entity.IsPropertyModified("CorrelationID"))
 				{
-					Condition condition = new SqlEntityCondition("LogType", entity.LogType, TELVINIA.Utils.Data.ComparsionOperator.Equal);
+					Condition condition = new SqlEntityCondition("LogType", entity.LogType, TELVINIA.Utils.Data.ComparsionOperator.Equals);
 					// A null FunctionName or CorrelationID becomes an IS NULL test, because an
 					// equality test against null would match nothing.
-					condition = createConditionCondition(condition, "FunctionName", entity.FunctionName, TELVINIA.Utils.Data.ComparsionOperator.Equal);
-					condition = createConditionCondition(condition, "CorrelationID", entity.CorrelationID, TELVINIA.Utils.Data.ComparsionOperator.Equal);
+					condition = createConditionCondition(condition, "FunctionName", entity.FunctionName, TELVINIA.Utils.Data.ComparsionOperator.Equals);
+					condition = createConditionCondition(condition, "CorrelationID", entity.CorrelationID, TELVINIA.Utils.Data.ComparsionOperator.Equals);
 					// Only rows whose Date plus one day is still later than now count, so matches
 					// older than 24 hours are ignored.
 					condition = condition.And(new EntityLiteralSelectColumn("DATEADD(DAY, 1, [Date])"), new LiteralValue("GETDATE()"), TELVINIA.Utils.Data.ComparsionOperator.GreaterThan);

@@ -13,7 +13,7 @@ using System.Web.Services.Protocols;
 
 using TELVINIA.Utils;
 using System.Xml;
-using TELVINIA.Utils.TypeResolver;
+using static TELVINIA.Utils.TypeResolver;
 using TELVINIA.Utils.Reflection;
 using TELVINIA.Utils.Extensions;
 using TELVINIA.Utils.Web;
@@ -143,7 +143,7 @@ namespace FENDANIA.Portal
 						TELVINIA.Utils.Data.ComparsionOperator.IsNull).Or("ProcessStatus", (int)SyncStatus.Success, 
 						TELVINIA.Utils.Data.ComparsionOperator.LessThan).Or(condition);
 					conditionStatus = conditionStatus.And("LogType", (int)TELVINIA.Utils.Logging.LogItemTypes.Debug, 
-						TELVINIA.Utils.Data.ComparsionOperator.NotEqual).And("LogType", (int)TELVINIA.Utils.Logging.LogItemTypes.Trace, TELVINIA.Utils.Data.ComparsionOperator.NotEqual);
+						TELVINIA.Utils.Data.ComparsionOperator.Unequal).And("LogType", (int)TELVINIA.Utils.Logging.LogItemTypes.Trace, TELVINIA.Utils.Data.ComparsionOperator.Unequal);
 					__items = EntityHelper.GetEntities<TELVINIA.Utils.Logging.ILogItem>(conditionStatus, "Date", 100);
 					__itemCounter = 0;
 				}
@@ -214,7 +214,7 @@ namespace FENDANIA.Portal
 				return;
 			}
 
-			if (item.LogType == TELVINIA.Utils.Logging.LogItemTypes.Trace || item.LogType == TELVINIA.Utils.Logging.LogItemTypes.InternalDebugLog || item.LogType == TELVINIA.Utils.Logging.LogItemTypes.ProfileLog)
+			if (item.LogType == TELVINIA.Utils.Logging.LogItemTypes.Trace || item.LogType == TELVINIA.Utils.Logging.LogItemTypes.Debug || item.LogType == TELVINIA.Utils.Logging.LogItemTypes.Profile)
 			{
 				writeInternalLog(item.LogType, buildTraceString(item.FunctionName, item.CorrelationID, item.MessageText, item.StackTrace));
 			}
@@ -224,7 +224,7 @@ namespace FENDANIA.Portal
 				// always to the database.
 				if (item.LogType == TELVINIA.Utils.Logging.LogItemTypes.Debug)
 				{
-					writeInternalLog(TELVINIA.Utils.Logging.LogItemTypes.InternalDebugLog, buildTraceString(item.FunctionName, item.CorrelationID, item.MessageText, item.StackTrace));
+					writeInternalLog(TELVINIA.Utils.Logging.LogItemTypes.Debug, buildTraceString(item.FunctionName, item.CorrelationID, item.MessageText, item.StackTrace));
 				}
 				EnqueueForSave(QILogItem.Create(item));
 			}
@@ -234,7 +234,7 @@ namespace FENDANIA.Portal
 		{
 			if (item == null) return;
 
-			if (item.LogType == TELVINIA.Utils.Logging.LogItemTypes.Trace || item.LogType == TELVINIA.Utils.Logging.LogItemTypes.InternalDebugLog || item.LogType == TELVINIA.Utils.Logging.LogItemTypes.ProfileLog)
+			if (item.LogType == TELVINIA.Utils.Logging.LogItemTypes.Trace || item.LogType == TELVINIA.Utils.Logging.LogItemTypes.Debug || item.LogType == TELVINIA.Utils.Logging.LogItemTypes.Profile)
 			{
 				writeInternalLog(item.LogType, buildTraceString(item.FunctionName, item.CorrelationID, item.MessageText, item.StackTrace));
 			}
@@ -242,7 +242,7 @@ namespace FENDANIA.Portal
 			{
 				if (item.LogType == TELVINIA.Utils.Logging.LogItemTypes.Debug)
 				{
-					writeInternalLog(TELVINIA.Utils.Logging.LogItemTypes.InternalDebugLog, buildTraceString(item.FunctionName, item.CorrelationID, item.MessageText, item.StackTrace));
+					writeInternalLog(TELVINIA.Utils.Logging.LogItemTypes.Debug, buildTraceString(item.FunctionName, item.CorrelationID, item.MessageText, item.StackTrace));
 					// When "DebugLogsToDB" is false, Debug entries go only to the internal debug
 					// log.
 					if (!_debugLogsToDb) return;
@@ -269,7 +269,7 @@ namespace FENDANIA.Portal
 
 		public void LogItem(TELVINIA.Utils.Logging.LogItemTypes type, string login, string sessionID, string functionName, string correlationID, string message, string stackTrace, bool internalItem, IDictionary<string, object> customData)
 		{
-			if (type == TELVINIA.Utils.Logging.LogItemTypes.Trace || type == TELVINIA.Utils.Logging.LogItemTypes.InternalDebugLog || type == TELVINIA.Utils.Logging.LogItemTypes.ProfileLog)
+			if (type == TELVINIA.Utils.Logging.LogItemTypes.Trace || type == TELVINIA.Utils.Logging.LogItemTypes.Debug || type == TELVINIA.Utils.Logging.LogItemTypes.Profile)
 			{
 				writeInternalLog(type, buildTraceString(functionName, correlationID, message, stackTrace));
 			}
@@ -277,7 +277,7 @@ namespace FENDANIA.Portal
 			{
 				if (type == TELVINIA.Utils.Logging.LogItemTypes.Debug)
 				{
-					writeInternalLog(TELVINIA.Utils.Logging.LogItemTypes.InternalDebugLog, buildTraceString(functionName, correlationID, message, stackTrace));
+					writeInternalLog(TELVINIA.Utils.Logging.LogItemTypes.Debug, buildTraceString(functionName, correlationID, message, stackTrace));
 				}
 				EnqueueForSave(QILogItem.Create(type, login, sessionID, functionName, correlationID, message, stackTrace, internalItem, customData));
 			}
@@ -330,11 +330,11 @@ namespace FENDANIA.Portal
 			{
 				Trace.WriteLine(text, "QIPortal");
 			}
-			if (type == TELVINIA.Utils.Logging.LogItemTypes.InternalDebugLog)
+			if (type == TELVINIA.Utils.Logging.LogItemTypes.Debug)
 			{
 				writeDebugLog(text);
 			}
-			if (type == TELVINIA.Utils.Logging.LogItemTypes.ProfileLog)
+			if (type == TELVINIA.Utils.Logging.LogItemTypes.Profile)
 			{
 				writeProfileLog(text);
 			}
@@ -502,7 +502,7 @@ namespace FENDANIA.Portal
 
 		public void LogUndefined(string login, string sessionID, string functionName, string correlationID, string message, string stackTrace)
 		{
-			QILogItem.CreateAndSave(TELVINIA.Utils.Logging.LogItemTypes.LogUndefined, login, sessionID, functionName, correlationID, message, stackTrace);
+			QILogItem.CreateAndSave(TELVINIA.Utils.Logging.LogItemTypes.Undefined, login, sessionID, functionName, correlationID, message, stackTrace);
 		}
 
 		public void LogInformation(string login, string sessionID, string functionName, string correlationID, string message, string stackTrace)
@@ -583,7 +583,7 @@ namespace FENDANIA.Portal
 
 			var condition = GetStatusCondition(true, true);
 			condition = condition.And("LogType", (int)TELVINIA.Utils.Logging.LogItemTypes.Debug,
-				TELVINIA.Utils.Data.ComparsionOperator.NotEqual).And("LogType", (int)TELVINIA.Utils.Logging.LogItemTypes.Trace, TELVINIA.Utils.Data.ComparsionOperator.NotEqual);
+				TELVINIA.Utils.Data.ComparsionOperator.Unequal).And("LogType", (int)TELVINIA.Utils.Logging.LogItemTypes.Trace, TELVINIA.Utils.Data.ComparsionOperator.Unequal);
 
 			while (!_terminateThread)
 			{

@@ -5,12 +5,9 @@ using TELVINIA.Utils;
 using TELVINIA.Utils.Reflection;
 using TELVINIA.Utils.Collections;
 using TELVINIA.Utils.Data;
-using TELVINIA.Web.Tools;
 using FENDANIA.Portal;
 using FENDANIA.Portal.Common;
-using FENDANIA.Portal.Common.Xml;
 using FENDANIA.Portal.Data;
-using FENDANIA.Portal.Data.SQL;
 
 namespace FENDANIA.Portal
 {

@@ -3,12 +3,9 @@ using System.Data.SqlClient;
 using TELVINIA.Utils;
 using TELVINIA.Utils.Collections;
 using TELVINIA.Utils.Data;
-using TELVINIA.Utils.Data.SQL;
 using FENDANIA.Portal;
 using FENDANIA.Portal.Common;
-using FENDANIA.Portal.Common.Xml;
 using FENDANIA.Portal.Data;
-using FENDANIA.Portal.Data.SQL;
 
 namespace FENDANIA.Portal
 {

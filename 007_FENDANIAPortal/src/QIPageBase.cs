@@ -478,7 +478,7 @@ namespace FENDANIA.Portal
         }
         else
         {
-          PortalController.Logging.LogItem(TELVINIA.Utils.Logging.LogItemTypes.Security, null, null, "Invalid current page position: " + pagePosString + ".\nIP address: " + Request.UserHostAddress, null);
+          PortalController.Logging.LogItem(TELVINIA.Utils.Logging.LogItemTypes.Warning, null, null, "Invalid current page position: " + pagePosString + ".\nIP address: " + Request.UserHostAddress, null);
           PortalController.Internals.AddBadIP(Request.UserHostAddress);
         }
       }

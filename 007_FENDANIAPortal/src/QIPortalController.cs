@@ -2,10 +2,8 @@ using TELVINIA.Utils;
 using TELVINIA.Utils.Data;
 using TELVINIA.Utils.Events;
 using TELVINIA.Utils.Logging;
-using TELVINIA.Utils.Service;
 using TELVINIA.Utils.Web;
 using TELVINIA.Web;
-using TELVINIA.XmlScripting;
 using System;
 using System.Security.Principal;
 using System.Threading;
@@ -72,7 +70,7 @@ namespace FENDANIA.Portal
     {
       if (PortalController.Events != null)
       {
-        ApplicationStatusChangedEvent evnt = new ApplicationStatusChangedEvent(this, ApplicationStatus.ShuttingDown);
+        ApplicationStatusChangedEvent evnt = new ApplicationStatusChangedEvent(this, ApplicationStatus.ShutDown);
         evnt["immediate"] = immediate;
 
         PortalController.Events.Invoke<IApplicationStatusChangedEvent>(evnt);
@@ -83,7 +81,7 @@ namespace FENDANIA.Portal
       try {
         IApplicationStatusChangedEvent evnt = new ApplicationStatusChangedEvent(
           this,
-          ApplicationStatus.PortalStatusChange
+          ApplicationStatus.Other
         );
 
         evnt["event"] = "PortalStatusChange";
@@ -100,7 +98,7 @@ namespace FENDANIA.Portal
 
     public void Stop(bool immediate)
     {
-      PortalController.Logging.LogItem(LogItemTypes.Security, "QIPortalController", this.GetHashCode().ToString(), PortalController.Diagnostics.GetMemoryInfoString(), null);
+      PortalController.Logging.LogItem(LogItemTypes.Warning, "QIPortalController", this.GetHashCode().ToString(), PortalController.Diagnostics.GetMemoryInfoString(), null);
 
       PortalStatus startStatus = this.Status;
 

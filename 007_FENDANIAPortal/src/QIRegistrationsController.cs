@@ -14,7 +14,6 @@ namespace FENDANIA.Portal
 	using TELVINIA.Utils.Security;
 	using TELVINIA.Utils.Xml;
 	using FENDANIA.Portal.Data;
-	using FENDANIA.Portal.Edit;
 	using FENDANIA.Portal.Security;
 
 	/// <summary>
@@ -33,7 +32,7 @@ namespace FENDANIA.Portal
 		/// </returns>
 		public bool LoginExists(string login)
 		{
-			var condition = new SqlEntityCondition(nameof(IUser.Login), login, ComparsionOperator.Equal);
+			var condition = new SqlEntityCondition(nameof(IUser.Login), login, ComparsionOperator.Equals);
 			int count = EntityHelper.GetEntitiesCount<IUser>(condition);
 			return count != 0;
 		}

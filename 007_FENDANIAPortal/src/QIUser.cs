@@ -11,7 +11,6 @@ using TELVINIA.Utils.Security;
 using FENDANIA.Portal.Events;
 using FENDANIA.Portal.Security;
 using FENDANIA.Portal.Web;
-using FENDANIA.Portal.International;
 
 namespace FENDANIA.Portal
 {

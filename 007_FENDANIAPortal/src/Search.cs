@@ -69,9 +69,9 @@ namespace FENDANIA.Portal
 					{
 						try
 						{
-							PortalController.Logging.LogItem(LogItemTypes.ForceLog, "PortalController.Search", null, "Reindexing: " + p.EntityType.Name);
+							PortalController.Logging.LogItem(LogItemTypes.Information, "PortalController.Search", null, "Reindexing: " + p.EntityType.Name);
 							p.ReIndex();
-							PortalController.Logging.LogItem(LogItemTypes.ForceLog, "PortalController.Search", null, "Finished reindexing: " + p.EntityType.Name);
+							PortalController.Logging.LogItem(LogItemTypes.Information, "PortalController.Search", null, "Finished reindexing: " + p.EntityType.Name);
 						}
 						catch (Exception ex)
 						{

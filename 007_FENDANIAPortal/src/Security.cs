@@ -160,7 +160,7 @@ SqlHelper.MakeSQLValue(Convert.ToBase64String(_securityKey)));
 
 			public static string GenerateNewPasswordToken(string login)
 			{
-				Condition loginCond = new SqlEntityCondition("Login", login, ComparsionOperator.Eq);
+				Condition loginCond = new SqlEntityCondition("Login", login, ComparsionOperator.Equals);
 				IUser user = EntityHelper.GetEntity<IUser>(loginCond);
 				return GenerateNewPasswordToken(user);
 			}
@@ -235,7 +235,7 @@ SqlHelper.MakeSQLValue(Convert.ToBase64String(_securityKey)));
 
 			public static bool ValidateNewPasswordToken(string login, string token)
 			{
-				Condition loginCond = new SqlEntityCondition("Login", login, ComparsionOperator.Eq);
+				Condition loginCond = new SqlEntityCondition("Login", login, ComparsionOperator.Equals);
 				IUser user = EntityHelper.GetEntity<IUser>(loginCond);
 				return ValidateNewPasswordToken(user, token);
 			}

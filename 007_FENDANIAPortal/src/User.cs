@@ -2,7 +2,6 @@ using System;
 using System.Security.Cryptography;
 using System.Web;
 using TELVINIA.Utils.Web;
-using TELVINIA.Web.UserData;
 using FENDANIA.Portal.Security;
 using TELVINIA.Web;
 using TELVINIA.Utils;
@@ -166,8 +165,8 @@ namespace FENDANIA.Portal
 					{
 						if (_anonymousUser == null)
 						{
-							Condition cond = new SqlEntityCondition("LoginType", 1, ComparsionOperator.Eq);
-							cond = cond.And("Active", 1, ComparsionOperator.Eq);
+							Condition cond = new SqlEntityCondition("LoginType", 1, ComparsionOperator.Equals);
+							cond = cond.And("Active", 1, ComparsionOperator.Equals);
 
 							_anonymousUser = EntityHelper.GetEntity<IUser>(cond);
 						}
@@ -306,7 +305,7 @@ namespace FENDANIA.Portal
 			{
 				string login = DecodeActivationCode(code)[0];
 
-				Condition cond = new SqlEntityCondition("Login", login, ComparsionOperator.Eq);
+				Condition cond = new SqlEntityCondition("Login", login, ComparsionOperator.Equals);
 				IQIUser user = EntityHelper.GetEntity<IUser>(cond) as IQIUser;
 
 				if (user == null) return null;

@@ -784,7 +784,7 @@ namespace FENDANIA.Portal.Controls
                 System.Web.Security.FormsAuthenticationTicket tck = System.Web.Security.FormsAuthentication.Decrypt(Help.Value);
                 loginname = tck.UserData;
             }
-            var cnd = new Data.SqlEntityCondition("Login", loginname, TELVINIA.Utils.Data.ComparsionOperator.Equal);
+            var cnd = new Data.SqlEntityCondition("Login", loginname, TELVINIA.Utils.Data.ComparsionOperator.Equals);
             IQIUser user = EntityHelper.GetEntity<IUser>(cnd) as IQIUser;
             if (user == null)
             {
@@ -816,7 +816,7 @@ namespace FENDANIA.Portal.Controls
             // from the login box, so the answer is checked against the account chosen in the
             // previous step.
             var ticket = System.Web.Security.FormsAuthentication.Decrypt(Help.Value);
-            var cnd = new Data.SqlEntityCondition("Login", ticket.UserData, TELVINIA.Utils.Data.ComparsionOperator.Equal);
+            var cnd = new Data.SqlEntityCondition("Login", ticket.UserData, TELVINIA.Utils.Data.ComparsionOperator.Equals);
             IQIUser user = (EntityHelper.GetEntity<IUser>(cnd)) as IQIUser;
             if (user == null)
             {
@@ -854,7 +854,7 @@ namespace FENDANIA.Portal.Controls
                 // SubmitAnswerClick issues after a valid answer, and which has not passed its
                 // one-hour expiry.
                 if (ticket == null || ticket.Expired || !"Answer".Equals(ticket.Name)) return;
-                var cnd = new Data.SqlEntityCondition("Login", ticket.UserData, TELVINIA.Utils.Data.ComparsionOperator.Equal);
+                var cnd = new Data.SqlEntityCondition("Login", ticket.UserData, TELVINIA.Utils.Data.ComparsionOperator.Equals);
                 IQIUser user = (EntityHelper.GetEntity<IUser>(cnd)) as IQIUser;
                 if (user == null) return;
                 ((IEntity)user)["ClearPassword"] = Password.Text;

@@ -13,7 +13,7 @@ using System.Web;
 using System.Web.Security;
 using System.Security.Principal;
 using System.IO;
-using static PortalController;
+using static FENDANIA.Portal.PortalController;
 using System.Diagnostics;
 
 // ReSharper disable once CheckNamespace
@@ -440,7 +440,7 @@ namespace FENDANIA.Portal.Controls {
                 if (!string.IsNullOrEmpty(fnDef.Keywords))
                 {
 
-                    if (Tools.StringToBool(Configuration.GetConfigurationValue("LogKeywords"))) Logging.LogItem(LogItemTypes.Query, "Keywords", "setFunctionPageData", fnDef.Keywords);
+                    if (Tools.StringToBool(Configuration.GetConfigurationValue("LogKeywords"))) Logging.LogItem(LogItemTypes.Trace, "Keywords", "setFunctionPageData", fnDef.Keywords);
                     string[] keywords = fnDef.Keywords.Split(',');
                     if (keywords.Length > 0 && seoPage != null)
                         seoPage.AddKeywords(keywords);

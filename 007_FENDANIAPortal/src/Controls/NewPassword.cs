@@ -115,12 +115,12 @@ namespace FENDANIA.Portal.Controls
             if (ulist != null && ulist.Length == 1)
             {
                 _user = ulist[0];
-                PortalController.Logging.LogItem(LogItemTypes.Info, "NewPassword", null, "New password event invoked", null);
+                PortalController.Logging.LogItem(LogItemTypes.Information, "NewPassword", null, "New password event invoked", null);
                 PortalController.Events.Invoke<INewPasswordEvent>(new NewPasswordEvent(this, _user));
             }
             else if (ulist == null)
             {
-                PortalController.Logging.LogItem(LogItemTypes.Info, "NewPassword", null,
+                PortalController.Logging.LogItem(LogItemTypes.Information, "NewPassword", null,
                     string.Format("Mail has not been sent, user not found. Email: \"{0}\", Login: \"{1}\".", _email, _login), null);
                 if (Tools.StringToBool(PortalController.Configuration.GetConfigurationValue("NewPasswordInformNonExisting")))
                 {
@@ -132,7 +132,7 @@ namespace FENDANIA.Portal.Controls
             }
             else
             {
-                PortalController.Logging.LogItem(LogItemTypes.Info, "NewPassword", null,
+                PortalController.Logging.LogItem(LogItemTypes.Information, "NewPassword", null,
                     string.Format("Multiple users found. Email: \"{0}\", Login: \"{1}\".", _email, _login), null);
                 if (Tools.StringToBool(PortalController.Configuration.GetConfigurationValue("NewPasswordInformNonExisting")))
                 {

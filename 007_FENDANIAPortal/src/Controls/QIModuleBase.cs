@@ -2,7 +2,7 @@ using System;
 using System.Web;
 using System.Web.Security;
 using TELVINIA.Utils.Web;
-using static PortalController;
+using static FENDANIA.Portal.PortalController;
 using System.Web.UI;
 using TELVINIA.Web;
 

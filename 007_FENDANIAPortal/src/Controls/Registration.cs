@@ -9,7 +9,6 @@ using System.Drawing;
 using TELVINIA.Utils;
 using TELVINIA.Utils.Data;
 using TELVINIA.Utils.Extensions;
-using TELVINIA.Utils.ResourceFiles.Language;
 using TELVINIA.Web;
 using TELVINIA.Web.Controls;
 using TELVINIA.Web.Controls.Captcha;
@@ -17,7 +16,6 @@ using TELVINIA.Web.Controls.Captcha;
 using FENDANIA.Portal;
 using FENDANIA.Portal.Entities;
 using FENDANIA.Portal.Events;
-using FENDANIA.Portal.SQLFactory;
 using FENDANIA.Portal.Web;
 using System.Text.RegularExpressions;
 

@@ -1,4 +1,3 @@
-using TELVINIA.Utils.Exceptions;
 using TELVINIA.Utils.Events;
 using TELVINIA.Utils.Threading;
 using System;

@@ -1,7 +1,6 @@
 using TELVINIA.Utils;
 using TELVINIA.Web;
 using FENDANIA.Portal;
-using FENDANIA.Web;
 using System;
 using System.Collections.Concurrent;
 using System.Configuration;

@@ -28,11 +28,11 @@ namespace FENDANIA.Portal
         /// </summary>
         public TemplateHelper(Control webControl, FunctionModule functionModule, string templateName, ProcessTokenDelegate unknownTokenDelegate,
             FormatFieldValueDelegate formatFieldValue, UnknownTemplateFieldValueDelegate unknownTemplateFieldValue)
-            : this(webControl, functionModule == FunctionModule.None ? "~/" : PortalController.Settings.GetModuleDirectory(functionModule), templateName,
+            : this(webControl, functionModule == Portal.FunctionModule.None ? "~/" : PortalController.Settings.GetModuleDirectory(functionModule), templateName,
                   unknownTokenDelegate, formatFieldValue, unknownTemplateFieldValue)
         {
             FunctionModule = functionModule;
-            if (functionModule == FunctionModule.None) CurrentTemplateFolder = null;
+            if (functionModule == Portal.FunctionModule.None) CurrentTemplateFolder = null;
         }
 
         partial void applyProperties(Control control, TokenInfo tokenInfo)

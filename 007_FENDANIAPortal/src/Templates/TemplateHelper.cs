@@ -399,7 +399,7 @@ namespace FENDANIA.Portal
             {
                 if (UnknownTemplateFieldValue != null)
                 {
-                    UnknownPropertyEventArgs args = new UnknownPropertyEventArgs(entity, prefix, property, false);
+                    UnknownPropertyEventArgs args = new UnknownPropertyEventArgs(prefix, property, tokenInfo, false);
                     UnknownTemplateFieldValue(args);
                     if (args.Handled)
                     {

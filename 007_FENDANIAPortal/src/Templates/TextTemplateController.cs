@@ -30,15 +30,7 @@ namespace FENDANIA.Portal
 
         public Page Page { get; set; }
 
-        Control ITemplateController.CurrentTemplateControl { get => TopLevelTemplateControl; }
-
-        /// <summary>
-        /// Text of a token (e.g. a property) is processed inside the template being processed.
-        /// </summary>
-        Control ITemplateController.Process(string templateText)
-        {
-            return ParseTemplate(templateText);
-        }
+        public Control CurrentTemplateControl { get => TopLevelTemplateControl; }
 
         #region parsing
 

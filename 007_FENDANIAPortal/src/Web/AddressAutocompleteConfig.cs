@@ -1,4 +1,4 @@
-using TELVINIA.Utils.ServiceContainer;
+using static TELVINIA.Utils.ServiceContainer;
 
 namespace FENDANIA.Portal.Web {
 

@@ -12,7 +12,7 @@ using TELVINIA.Utils;
 using TELVINIA.Utils.Data;
 using TELVINIA.Utils.Events;
 using TELVINIA.Utils.Logging;
-using TELVINIA.Utils.TypeResolver;
+using static TELVINIA.Utils.TypeResolver;
 using TELVINIA.Utils.Web;
 using FENDANIA.Portal;
 using FENDANIA.Portal.Data;
@@ -286,7 +286,7 @@ namespace FENDANIA.Shop
                 try {
                     // Updates only if the row still exists, so a user deleted during the send is
                     // not written back.
-                    if (EntityHelper.GetEntitiesCount<IUser>(new SqlEntityCondition("InternalID", user.InternalID, ComparsionOperator.Equal)) != 0) {
+                    if (EntityHelper.GetEntitiesCount<IUser>(new SqlEntityCondition("InternalID", user.InternalID, ComparsionOperator.Equals)) != 0) {
                         EntityHelper.UpdateEntity(user, "InternalID");
                     }
                 }
@@ -321,7 +321,7 @@ namespace FENDANIA.Shop
                 _items = null;
                 _itemCounter = 0;
                 // Statuses 3 to 5 are the failure states set by sendItem.
-                Condition condition = new SqlEntityCondition("ProcessStatus", 3, ComparsionOperator.GreaterOrEqual);
+                Condition condition = new SqlEntityCondition("ProcessStatus", 3, ComparsionOperator.GreaterThanOrEqual);
                 condition = condition.And("ProcessStatus", 5, ComparsionOperator.LessOrEqual);
 
                 condition = new SqlEntityCondition("XMLRegistrationData", null, ComparsionOperator.IsNot).And(condition);

@@ -8,11 +8,9 @@ using TELVINIA.Utils.Security;
 using TELVINIA.Utils.Events;
 using TELVINIA.Utils.Configuration;
 using FENDANIA.Portal.Events;
-using FENDANIA.Portal.Security.Events;
 using FENDANIA.Portal.src;
 using FENDANIA.Portal.Controls;
 using FENDANIA.Portal.Data;
-using TELVINIA.Web.Model;
 using TELVINIA.Utils;
 using TELVINIA.Web;
 namespace FENDANIA.Portal.Security.Controls {
@@ -20,8 +18,8 @@ namespace FENDANIA.Portal.Security.Controls {
 		private TokenInfo _tokenInfo;
 		private IButtonControl _sumbitControl;
 
-		protected Label lbl_Username;
-		protected Label lbl_Password;
+		protected System.Web.UI.WebControls.Label lbl_Username;
+		protected System.Web.UI.WebControls.Label lbl_Password;
 		protected TextBox username;
 		protected TextBox password;
 		protected Button cmdLogin;
@@ -289,7 +287,7 @@ namespace FENDANIA.Portal.Security.Controls {
 			FENDANIA.Shop.IBasket basket = PortalController.GetService<FENDANIA.Shop.IBasket>();
 			// there might be leading or trailing spaces in the username
 			user = Tools.RemoveDiacritics(user.Trim());
-			Condition cond = new SqlEntityCondition("Login", user, ComparsionOperator.Equal);
+			Condition cond = new SqlEntityCondition("Login", user, ComparsionOperator.Equals);
 			IUser userInfo = EntityHelper.GetEntity<IUser>(cond);
 			bool res = PortalController.Security.Login(userInfo, password.Text, remember, false, out message);
 			if (res) {

@@ -8,7 +8,6 @@ using System.Xml;
 using TELVINIA.Utils;
 using TELVINIA.Utils.Data;
 using FENDANIA.Portal.Data;
-using FENDANIA.Portal.Resources;
 
 namespace FENDANIA.Portal.WS.Commands
 {
@@ -57,7 +56,7 @@ namespace FENDANIA.Portal.WS.Commands
 				// log can be deleted in separate transaction
 				try
 				{
-					EntityHelper.RemoveEntities<IQILogItem>(new SqlEntityCondition("Date", dtTo, ComparsionOperator.LT));
+					EntityHelper.RemoveEntities<IQILogItem>(new SqlEntityCondition("Date", dtTo, ComparsionOperator.LessThan));
 				}
 				catch (Exception ex)
 				{

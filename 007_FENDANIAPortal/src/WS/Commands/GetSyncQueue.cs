@@ -59,9 +59,9 @@ namespace FENDANIA.Portal.WS.Commands
 						// "yyyy-MM-ddThh:mm:ss.fff+02:00";
 						DateTime dt;
 						if (DateTime.TryParse(dateFrom, out dt))
-							p = p.And("Date", dt, ComparsionOperator.GTE);
+							p = p.And("Date", dt, ComparsionOperator.GreaterThanOrEqual);
 						if (DateTime.TryParse(dateTo, out dt))
-							p = p.And("Date", dt, ComparsionOperator.LT);
+							p = p.And("Date", dt, ComparsionOperator.LessThan);
 
 						p = addMultiValue(p, "WSName", WSNames, false);
 						p = addMultiValue(p, "Method", Methods, true);
@@ -145,9 +145,9 @@ namespace FENDANIA.Portal.WS.Commands
 				if (numValues)
 					val = int.Parse(values[i]);
 				if (inner == (TELVINIA.Utils.Data.Condition)null)
-					inner = new SqlEntityCondition(colName, val, ComparsionOperator.EQ);
+					inner = new SqlEntityCondition(colName, val, ComparsionOperator.Equals);
 				else
-					inner = inner.Or(colName, val, ComparsionOperator.EQ);
+					inner = inner.Or(colName, val, ComparsionOperator.Equals);
 			}
 			return cond.And(inner);
 		}
