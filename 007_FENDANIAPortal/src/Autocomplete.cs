@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Data.SqlClient;
 using Lucene.Net.Analysis;
+using Lucene.Net.Analysis.Czech;
 using System.IO;
 using Lucene.Net.Analysis.TokenAttributes;
 

@@ -573,10 +573,10 @@ namespace FENDANIA.Portal {
 			string id = info.GetPropertyValue("ControlID");
 			if (string.IsNullOrEmpty(id)) id = info.GetPropertyValue("ID");
 
-			TELVINIA.Web.Utils.FindControlsByIDStarting(info.Controller.TopLevelTemplateControl, id, controls, true, false, 1);
+			TELVINIA.Web.Utils.FindControlsByIDStarting(info.Controller.CurrentTemplateControl, id, controls, true, false, 1);
 			if (controls.Count == 0)
 			{
-				TELVINIA.Web.Utils.FindControlsByIDStarting(info.Controller.TopLevelTemplateControl, TemplateHelper.InputFieldPrefix + id.Replace(".", "_"), controls, true, false, 1);
+				TELVINIA.Web.Utils.FindControlsByIDStarting(info.Controller.CurrentTemplateControl, TemplateHelper.InputFieldPrefix + id.Replace(".", "_"), controls, true, false, 1);
 			}
 
       LiteralControl lc = new LiteralControl();
@@ -596,10 +596,10 @@ namespace FENDANIA.Portal {
         // catches a target control that is added later in the same request.
         info.Page.PreRenderComplete += delegate
         {
-          TELVINIA.Web.Utils.FindControlsByIDStarting(info.Controller.TopLevelTemplateControl, id, controls, true, false, 1);
+          TELVINIA.Web.Utils.FindControlsByIDStarting(info.Controller.CurrentTemplateControl, id, controls, true, false, 1);
           if (controls.Count == 0)
           {
-            TELVINIA.Web.Utils.FindControlsByIDStarting(info.Controller.TopLevelTemplateControl, TemplateHelper.InputFieldPrefix + id.Replace(".", "_"), controls, true, false, 1);
+            TELVINIA.Web.Utils.FindControlsByIDStarting(info.Controller.CurrentTemplateControl, TemplateHelper.InputFieldPrefix + id.Replace(".", "_"), controls, true, false, 1);
           }
           if (controls.Count > 0) lc.Text = useName ? controls[0].UniqueID : controls[0].ClientID;
         };
@@ -777,7 +777,7 @@ namespace FENDANIA.Portal {
 					for(int i = 0; i < funcs.Length; i++)
 					{
 						var fn = funcs[i].Trim();
-						var right = (int) FunctionAccessRights.View;
+						var right = (int) AccessTypes.Read;
 						if ((PortalController.Security.GetAccessRights(fn) & right) == right)
 						{
 							fileFullName = TemplateHelper.GetTemplateFileName(tokenInfo, fn, true);
@@ -1155,7 +1155,7 @@ namespace FENDANIA.Portal {
 
 	  if (ctrl!=null) {
 		  List<Control> foundCtrls = new List<Control>();
-          TELVINIA.Web.Utils.FindControlsByIDStarting(tokenInfo.Controller.TopLevelTemplateControl, ctrl.ID, foundCtrls, true, false);
+          TELVINIA.Web.Utils.FindControlsByIDStarting(tokenInfo.Controller.CurrentTemplateControl, ctrl.ID, foundCtrls, true, false);
 		  if (foundCtrls.Count==0) TELVINIA.Web.Utils.FindControlsByIDStarting(tokenInfo.Page, ctrl.ID, foundCtrls, true, false);
 		  if (foundCtrls.Count>0) {
 		  	// The suffix is the count of controls already found with this ID prefix. With two

@@ -344,7 +344,7 @@ namespace FENDANIA.Portal
                         }
                         
                         // get attributes described by flags                    
-                        bool[] boolFlags = Tools.StringFlagsToBool(flags, ",", attrs.Count, true);
+                        bool[] boolFlags = TELVINIA.Utils.Tools.StringFlagsToBool(flags, ",", attrs.Count, true);
                         for (int i = 0; i < attrs.Count; i++) 
                         {
                             if (boolFlags[i]) attributes.Add(attrs[i]);

@@ -118,7 +118,7 @@ namespace FENDANIA.Portal
 					// Search hits are loaded again through the entity factory with condition c.
 					// Hits that fail c drop out, so the result can hold fewer items than the index
 					// returned.
-					var results = entityFactory?.GetEntitiesByICUList<IEntity>(res.IDList, c); 
+					var results = entityFactory?.GetEntitiesByICUList<IEntity>(res.IDList, c, null, int.MaxValue); 
 					if (results != null)
 					{
 						
@@ -129,7 +129,7 @@ namespace FENDANIA.Portal
 								// Tickets are also checked one by one, since the SQL condition
 								// alone does not decide access.
 								if (t.IsAccessible(null))
-									entities.Add(t);
+									entities.Add((IEntity)t);
 							}
 						}
 						else
@@ -218,7 +218,7 @@ namespace FENDANIA.Portal
 
 
 					var entityFactory = EntityHelper.GetEntityFactory(res.EntityType) as IQIEntityFactory;
-					var results = entityFactory?.GetEntitiesByICUList<IEntity>(res.IDList, c);
+					var results = entityFactory?.GetEntitiesByICUList<IEntity>(res.IDList, c, null, int.MaxValue);
 					if (results != null)
 					{
 						if (res.EntityType.Equals(_ticketType))
@@ -226,7 +226,7 @@ namespace FENDANIA.Portal
 							foreach (FENDANIA.HelpDesk.IQIHelpDeskTicket t in results)
 							{
 								if (t.IsAccessible(null))
-									entities.Add(t);
+									entities.Add((IEntity)t);
 							}
 						}
 						else
@@ -274,7 +274,7 @@ namespace FENDANIA.Portal
 			var QIPublishSPP_allow_publish_posts = TELVINIA.Utils.Tools.StringToBool(PortalController.Configuration.GetConfigurationValue("AllowPublishPosts"));
 
 			if (attributes == null)
-				attributes = PortalController.Search.GetFullTextAttributes();
+				attributes = PortalController.Search.GetFullTextAttributes(null);
 			if (attributes != null)
 			{
 				IEntitySearchProvider goodsSearch = goodsSecured ? PortalController.Search.GetProviderForEntity(_goodsType) : null;
@@ -390,7 +390,7 @@ namespace FENDANIA.Portal
 						var functionIDList = results.Select(a => new QIObjectID(a.KeyValue)).ToList();
 
 						var functionFactory = EntityHelper.GetEntityFactory(typeof(IQIFunction)) as IQIEntityFactory;
-						var functions = functionFactory?.GetEntitiesByICUList<IQIFunction>(functionIDList);
+						var functions = functionFactory?.GetEntitiesByICUList<IQIFunction>(functionIDList, null, null, int.MaxValue);
 						
 						foreach (var function in functions)
 						{

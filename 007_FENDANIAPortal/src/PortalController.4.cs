@@ -244,7 +244,7 @@ namespace FENDANIA.Portal
     {
      //default behavior => funkce je aspx stranka
      IQIFunction function = Functions.GetFunction(action);
-     if (function != null && function.FunctionType == FunctionTypes.AspxPage)
+     if (function != null && function.FunctionType == FunctionType.AspxPage)
      {
       // For an ASPX-page function with no navigation URL, the URL is built from the function name,
       // with or without ".aspx" depending on the short-URL setting.
@@ -291,6 +291,11 @@ namespace FENDANIA.Portal
    /// </summary>
    /// <param name="functionName">Jméno funkce, ze které se logování zavolalo.</param>
    /// <param name="message">Text zprávy</param>
+   public static void LogItem(LogItemTypes type, string functionName, string correlationID, string message)
+   {
+    LogItem(type, functionName, correlationID, message, null);
+   }
+
    public static void LogItem(LogItemTypes type, string functionName, string correlationID, string message, string stackTrace)
    {
     string login = null, sessionID = null;

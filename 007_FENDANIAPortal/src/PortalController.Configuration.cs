@@ -44,7 +44,7 @@ namespace FENDANIA.Portal
             {
                 IConfigManager manager = _configManager;
                 if (manager == null) return null;
-                NameValueCollection result = new NameValueCollection(manager.CommonConfiguration ?? new NameValueCollection());
+                NameValueCollection result = new NameValueCollection((manager as ConfigurationManager)?.CommonConfiguration ?? new NameValueCollection());
                 NameValueCollection section = manager.GetConfiguration(configId) as NameValueCollection;
                 if (section != null)
                     foreach (string key in section.AllKeys) result[key] = section[key];

@@ -8,7 +8,9 @@ using TELVINIA.Utils;
 using TELVINIA.Utils.Caching;
 using TELVINIA.Utils.Events;
 using TELVINIA.Utils.Logging;
+using TELVINIA.Utils.Web;
 using FENDANIA.Portal.Events;
+using FENDANIA.Portal.Mail;
 
 namespace FENDANIA.Portal
 {

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Data.SqlClient;
 using System.IO;
 using TELVINIA.Utils.Security;
@@ -370,7 +371,7 @@ namespace FENDANIA.Portal
 				if (funcs == null)
 				{
 					var fd = getExternalFuncsDefs();
-					if (fd.IsNullOrEmpty() == false)
+					if (TELVINIA.Utils.Collections.Tools.IsNullOrEmpty(fd) == false)
 					{
 						funcs = new string[fd.Length];
 
@@ -408,7 +409,7 @@ namespace FENDANIA.Portal
 				if (cache != null)
 					funcsDefs = cache.Get("QIPortalController.AllowedFunctionsDefs") as functionDefinition[];
 
-				if (funcsDefs.IsNullOrEmpty() == false)
+				if (TELVINIA.Utils.Collections.Tools.IsNullOrEmpty(funcsDefs) == false)
 					return funcsDefs;
 
 				string encoded = Configuration.GetConfigurationValue(null, "AllowedFuncs");

@@ -233,6 +233,7 @@ namespace FENDANIA.Portal
 
             public static string ControlsDirectory { get { return GetControlsDirectory(FunctionModule.QIPortal); } }
 
+            public static string GetControlsDirectory() { return GetControlsDirectory(Functions.GetCurrentFunctionModule()); }
             public static string GetControlsDirectory(FunctionModule functionModule) { return GetModuleDirectory(functionModule) + "Controls/"; }
             public static string GetControlsDirectory(IQIFunction function) { return GetModuleDirectory(function) + "Controls/"; }
             public static string GetControlsDirectory(int? functionModuleID) { return GetModuleDirectory(functionModuleID) + "Controls/"; }
@@ -249,11 +250,11 @@ namespace FENDANIA.Portal
             public static string GetImagesDirectory(int? functionModuleID) { return GetModuleDirectory(functionModuleID) + "images/"; }
 
             /// <summary>
-            /// Directory of the current skin (setting SkinDirectory, default ~/Skins/Default/).
+            /// Directory of the current skin (of WebPage.GetSkinPath).
             /// </summary>
             public static string GetSkinDirectory()
             {
-                return VirtualPathUtility.AppendTrailingSlash(Configuration.GetConfigurationValue(null, "SkinDirectory") ?? "~/Skins/Default/");
+                return VirtualPathUtility.GetDirectory(WebPage.GetSkinPath());
             }
 
             /// <summary>
@@ -294,6 +295,11 @@ namespace FENDANIA.Portal
             }
 
             public static string GetAttachmentOnDiskPhysicalDirectory() { return mapDirectory(GetAttachmentOnDiskDirectory()); }
+
+            /// <summary>
+            /// Directory of the attachments of a module kept on disk.
+            /// </summary>
+            public static string GetAttachmentOnDiskDirectory(FunctionModule functionModule) { return GetAttachmentOnDiskDirectory() + functionModule + "/"; }
 
             private static string mapDirectory(string virtualDirectory)
             {

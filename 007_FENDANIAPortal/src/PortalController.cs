@@ -39,7 +39,7 @@ namespace FENDANIA.Portal
         {
             private System.Web.HttpApplicationState _application = null;
 
-            private static Dictionary<String, (int count, long time)> _badIPList = new Dictionary<string, (int count, long time)>();
+            private static Dictionary<String, (int Score, long timeStamp)> _badIPList = new Dictionary<string, (int Score, long timeStamp)>();
             private System.Threading.Timer _timer;
             internal static Synchronizer _sync = new Synchronizer(false);
             private static IConfigManager _configManager = null;

@@ -230,7 +230,7 @@ namespace FENDANIA.Portal
 
                         SetCurrentFunctionModule(fnDef);
 
-                        if (fnDef.ProgramType == (short)FunctionProgramType.Control)
+                        if (fnDef.ProgramType == (short)ProgramType.Control)
                         {
 
                             // Nejprve zkusíme najít control v aktuální šabloně. Pokud není nalezen, použije se control aktuální položky navigace.
@@ -257,7 +257,7 @@ namespace FENDANIA.Portal
                                 ret = prepareAjax(ret, fnDef.FunctionID);
                             }
                         }
-                        else if (fnDef.ProgramType == (short)FunctionProgramType.Template)
+                        else if (fnDef.ProgramType == (short)ProgramType.Template)
                         {
                             bool processed = false;
 
@@ -292,7 +292,7 @@ namespace FENDANIA.Portal
                                 ret = prepareAjax(ret, fnDef.FunctionID);
                             }
                         }
-                        else if (fnDef.ProgramType == (short)FunctionProgramType.Text)
+                        else if (fnDef.ProgramType == (short)ProgramType.Text)
                         {
                             IQIUIText tx = PortalController.Globalization.GetUIText(fnDef.TextID) as IQIUIText;
 

@@ -454,8 +454,8 @@ namespace FENDANIA.Portal
         {
             // IC and U are always ANDed together; the logical operator only joins that pair to the
             // existing condition.
-            var icCondition = SqlEntityCondition.CreateExpression(icColumn, ic);
-            var uCondition = SqlEntityCondition.CreateExpression(uColumn, u);
+            var icCondition = SqlEntityCondition.CreateExpression(icColumn, ic, ComparsionOperator.Equals);
+            var uCondition = SqlEntityCondition.CreateExpression(uColumn, u, ComparsionOperator.Equals);
 
             if (condition == null)
                 condition = new SqlEntityCondition(icCondition, uCondition, LogicalOperator.And);

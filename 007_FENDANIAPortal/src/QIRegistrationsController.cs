@@ -430,7 +430,7 @@ namespace FENDANIA.Portal
 				if (user == null)
 				{
 					user = EntityHelper.CreateNewEntity<IUser>();
-					user[nameof(IUser.LastUpdate)] = new DateTime(1800, 1, 1);
+					user["LastUpdate"] = new DateTime(1800, 1, 1);
 				}
 
 				qiUser = user as IQIUser;

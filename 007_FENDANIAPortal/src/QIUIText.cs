@@ -153,7 +153,7 @@ namespace FENDANIA.Portal
                     // Non-breaking spaces become plain spaces before filtering. If no filter
                     // service exists, or it returns null, the unfiltered text is kept.
                     string stringValue = (value as string).Replace('\u00A0' /* non-breaking space */, ' ');
-                    FENDANIA.Portal.Web.IHtmlFilter filter = PortalController.GetService<FENDANIA.Portal.Web.IHtmlFilter>();
+                    FENDANIA.Portal.IHtmlFilter filter = PortalController.GetService<FENDANIA.Portal.IHtmlFilter>();
                     string filteredValue = (filter != null) ? filter.ProcessHtml(stringValue, this.PortalID) : null;
                     if (filteredValue == null)
                     {

@@ -10,7 +10,6 @@ using TELVINIA.Utils.Security;
 
 using FENDANIA.Portal.Events;
 using FENDANIA.Portal.Security;
-using FENDANIA.Portal.Web;
 
 namespace FENDANIA.Portal
 {
@@ -241,7 +240,7 @@ namespace FENDANIA.Portal
             get 
             {
                 int loginType = LoginType;
-                return loginType == (int)LoginTypeEnum.ltGuest || loginType == (int)LoginTypeEnum.ltVisitor;
+                return loginType == (int)FENDANIA.Portal.LoginType.Anonymous || loginType == (int)FENDANIA.Portal.LoginType.Default;
             }
         }
 

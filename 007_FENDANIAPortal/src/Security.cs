@@ -65,7 +65,7 @@ namespace FENDANIA.Portal
 
 				IQIAccessRights[] accessRights = EntityHelper.GetEntities<IQIAccessRights>(condition);
 
-				if (!Collections.Tools.IsNullOrEmpty(accessRights))
+				if (!TELVINIA.Utils.Collections.Tools.IsNullOrEmpty(accessRights))
 				{
 					for (int i = 0; i < accessRights.Length; i++)
 					{
@@ -78,7 +78,7 @@ namespace FENDANIA.Portal
 				}
 
 				var extLogins = EntityHelper.GetEntities<IQIExternalLoginRelations>(condition);
-				if (!Collections.Tools.IsNullOrEmpty(extLogins))
+				if (!TELVINIA.Utils.Collections.Tools.IsNullOrEmpty(extLogins))
 				{
 					for (int i = 0; i < extLogins.Length; i++)
 					{
@@ -392,9 +392,9 @@ SqlHelper.MakeSQLValue(Convert.ToBase64String(_securityKey)));
 
 				string dn = GetLdapDN(login);
 
-				LdapAttribute attribute = new LdapAttribute("unicodePwd", Encoding.Unicode.GetBytes(newPassword));
+				LdapAttribute attribute = new LdapAttribute("unicodePwd", (sbyte[])(System.Array)Encoding.Unicode.GetBytes(newPassword));
 
-				LdapModification ldapModification = new LdapModification(LdapModification.Replace, attribute);
+				LdapModification ldapModification = new LdapModification(LdapModification.REPLACE, attribute);
 
 				ldap.Modify(dn, ldapModification);
 			}
@@ -417,7 +417,7 @@ SqlHelper.MakeSQLValue(Convert.ToBase64String(_securityKey)));
 			{
 				LdapConnection lc = new LdapConnection();
 
-				lc.UserDefinedServerCertValidationDelegate += (sender, certificate, chain, errors) => errors == System.Net.Security.SslPolicyErrors.None;
+				lc.UserDefinedServerCertValidationDelegate += (certificate, errors) => errors == System.Net.Security.SslPolicyErrors.None;
 
 				if (_ldapSettings.ServerPort == 636)
 				{
@@ -429,11 +429,11 @@ SqlHelper.MakeSQLValue(Convert.ToBase64String(_securityKey)));
 				try
 				{
 					lc.Connect(_ldapSettings.ServerAddress, _ldapSettings.ServerPort);
-					lc.Bind(LdapConnection.LdapV3, dn, password);
+					lc.Bind(LdapConnection.Ldap_V3, dn, password);
 				}
 				catch (LdapException le)
 				{
-					if (le.ResultCode != LdapException.InvalidCredentials) // Log all but invalid password
+					if (le.ResultCode != LdapException.INVALID_CREDENTIALS) // Log all but invalid password
 					{
 						Logging.LogException(le, login, User.GetSessionId(), "ValidateExternalPassword", null);
 					}
@@ -530,6 +530,16 @@ SqlHelper.MakeSQLValue(Convert.ToBase64String(_securityKey)));
 				public byte DisallowedUserType
 				{
 					get { return _disallowedUserType; }
+				}
+
+				/// <summary>
+				/// Users a function is not for (third value of its definition).
+				/// </summary>
+				public static class DisallowedUserTypes
+				{
+					public const byte None = 0;
+					public const byte Anonymous = 1;
+					public const byte Authenticated = 2;
 				}
 			}
 		}

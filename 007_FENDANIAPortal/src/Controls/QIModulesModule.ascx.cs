@@ -162,7 +162,7 @@ namespace FENDANIA.Portal.Controls
 						// Only classic functions are filtered by function module; a function
 						// without a module is skipped when the current module is known to be null
 						// and the function has one.
-						if (function.FunctionType == (int)FuncType.Function)
+						if (function.FunctionType == FunctionType.Function)
 						{
 							// classic function => check, if module is appropriate, if not, skip it
 							if (functionModuleID == null && functionFunctionModuleID != null)

@@ -104,7 +104,7 @@ namespace FENDANIA.Portal.Controls {
                 if (!FunctionDefinition.IsAccessible()) {
                     var impersonated = !string.IsNullOrEmpty(Request["_SecExAs401"]);
                     if (PortalController.User.IsAnonymous() && !impersonated) {
-                        if (Tools.StringToBool(PortalController.Configuration.GetConfigurationValue("RedirectToMainPageWhenNoAccess"))) {
+                        if (TELVINIA.Utils.Tools.StringToBool(PortalController.Configuration.GetConfigurationValue("RedirectToMainPageWhenNoAccess"))) {
                             PortalController.Navigation.RedirectToFunction("MainPage");
                         } else {
                             if (PortalController.Navigation.IsOnLoginPage() || PortalController.Navigation.IsOnRegistrationPage()) {
@@ -137,7 +137,7 @@ namespace FENDANIA.Portal.Controls {
             base.OnLoad(e);
             startWatcher();
 
-            if (this.FunctionDefinition != null && this.FunctionDefinition.FunctionType == QIFunctionType.Module && this.Context != null && this.Visible) {
+            if (this.FunctionDefinition != null && this.FunctionDefinition.FunctionType == FunctionType.Module && this.Context != null && this.Visible) {
                 var qiFunction = this.FunctionDefinition as IQIFunction;
                 setPageTitle(qiFunction.Name);
 
@@ -150,7 +150,7 @@ namespace FENDANIA.Portal.Controls {
                         if (!string.IsNullOrEmpty(qiFunction.Keywords)) {
                             var keywordsCollection = qiFunction.Keywords.Split(',');
                             if (keywordsCollection.Length > 0) {
-                                if (Tools.StringToBool(PortalController.Configuration.GetConfigurationValue("LogKeywords"))) PortalController.Logging.LogItem(TELVINIA.Utils.Logging.LogItemTypes.Debug, "Keywords", this.GetType().Name, qiFunction.Keywords, null);
+                                if (TELVINIA.Utils.Tools.StringToBool(PortalController.Configuration.GetConfigurationValue("LogKeywords"))) PortalController.Logging.LogItem(TELVINIA.Utils.Logging.LogItemTypes.Debug, "Keywords", this.GetType().Name, qiFunction.Keywords, null);
                                 seoDataAware.AddKeywords(keywordsCollection);
                             }
                         }
@@ -300,11 +300,11 @@ namespace FENDANIA.Portal.Controls {
         }
 
         protected virtual Control getPrevStepControl() {
-            return PortalUtils.FindControlByIDEnding(this, "qiShopNavPrevStep", true, true);
+            return TELVINIA.Web.Utils.FindControlByIDEnding(this, "qiShopNavPrevStep", true, true);
         }
 
         protected virtual Control getNextStepControl() {
-            return PortalUtils.FindControlByIDStarting(this, "qiShopNavNextStep", true, true);
+            return TELVINIA.Web.Utils.FindControlByIDStarting(this, "qiShopNavNextStep", true, true);
         }
 
         protected virtual Control processTemplateToken(string tokenName) {
@@ -351,7 +351,7 @@ namespace FENDANIA.Portal.Controls {
         /// </summary>
         /// <param name="errorMessage">Chybová hláška</param>
         protected virtual void writeErrorMessage(string errorMessage) {
-            Control control = PortalUtils.FindControlByID(Page, "ErrorMessage", true);
+            Control control = TELVINIA.Web.Utils.FindControlByID(Page, "ErrorMessage", true);
             if (control != null) {
                 control.Visible = true;
                 // The message is inserted as raw markup at the top of the page's "ErrorMessage"
@@ -396,7 +396,7 @@ namespace FENDANIA.Portal.Controls {
             if (errorLabel == null) {
                 errorLabel = this;
             }
-            Control error = PortalUtils.FindControlByID(errorLabel, "Error", true);
+            Control error = TELVINIA.Web.Utils.FindControlByID(errorLabel, "Error", true);
             if (error == null) {
                 LabelEx label = new LabelEx();
                 label.Text = errorMessage;
@@ -413,7 +413,7 @@ namespace FENDANIA.Portal.Controls {
         }
 
         protected virtual void setControlText(Control control, object value) {
-            PortalUtils.SetControlValue(control, value);
+            TELVINIA.Web.Utils.SetControlValue(control, value);
         }
 
         protected virtual string getControlText(RepeaterItemEventArgs repeaterItemEventArgs, string controlName) {
@@ -425,7 +425,7 @@ namespace FENDANIA.Portal.Controls {
         }
 
         protected virtual string getControlText(Control control) {
-            return PortalUtils.GetControlValue(control);
+            return TELVINIA.Web.Utils.GetControlValue(control);
         }
 
         protected virtual void findEditControls(Control parent, ICollection<Control> result) {
@@ -453,7 +453,7 @@ namespace FENDANIA.Portal.Controls {
                 int dLoc = fullName.IndexOf(".");
                 string entityName = fullName.Substring(0, dLoc);
                 string attrName = fullName.Substring(dLoc + 1);
-                string value = PortalUtils.GetControlValue(edit);
+                string value = TELVINIA.Web.Utils.GetControlValue(edit);
 
                 if (attrName.IndexOf("^req^") > -1) {
                     attrName = attrName.Replace("^req^", "");
@@ -561,7 +561,7 @@ namespace FENDANIA.Portal.Controls {
                         if (invalidControl == null) invalidControl = control;
                     }
                 }
-                var validator = PortalUtils.FindControlByID(this, "validator_" + control.ID, true) as IValidator;
+                var validator = TELVINIA.Web.Utils.FindControlByID(this, "validator_" + control.ID, true) as IValidator;
                 if (validator != null) {
                     validator.Validate();
                     if (!validator.IsValid) {
@@ -605,7 +605,7 @@ namespace FENDANIA.Portal.Controls {
                     // property name.
                     attrName = attrName.Substring(0, attrName.Length - 5);
                 }
-                string value = PortalUtils.GetControlValue(control);
+                string value = TELVINIA.Web.Utils.GetControlValue(control);
 
                 IEntityPropertyMapper propertyMapper = null;
                 IEntity entity = null;

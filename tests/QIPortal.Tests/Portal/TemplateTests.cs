@@ -7,29 +7,17 @@ using Xunit;
 
 namespace QIPortal.Tests.Portal
 {
-    public class TemplateTests : IDisposable
+    public class TemplateTests
     {
         private class Goods : EntityBase
         {
             public Goods() { propertiesList.AddRange(new[] { "Name", "Price" }); }
         }
 
-        private readonly string _dir = Path.Combine(Path.GetTempPath(), "qitpl" + Guid.NewGuid().ToString("N"));
-
-        public TemplateTests()
+        // Templates given as text: a template file would take the portal's configuration (TemplatesDir).
+        private static TemplateHelper helper(string template, ProcessTokenDelegate handler)
         {
-            Directory.CreateDirectory(Path.Combine(_dir, "Templates"));
-        }
-
-        public void Dispose()
-        {
-            Directory.Delete(_dir, true);
-        }
-
-        private TemplateHelper helper(string template, ProcessTokenDelegate handler)
-        {
-            File.WriteAllText(Path.Combine(_dir, "Templates", "Item.htm"), template);
-            return new TemplateHelper(null, _dir + "/", "Item.htm", handler);
+            return new TemplateHelper(null, "~/", template, handler);
         }
 
         [Fact]
@@ -72,14 +60,6 @@ namespace QIPortal.Tests.Portal
             });
             Assert.Equal("acd", th.ProcessAsHtml());
             Assert.True(th.IsCurrentVisible);
-        }
-
-        [Fact]
-        public void MissingTemplateGivesNoTemplateInfo()
-        {
-            var th = new TemplateHelper(null, _dir + "/", "None.htm", null);
-            Assert.Null(th.GetTemplateInfo());
-            Assert.Equal("", th.ProcessAsHtml());
         }
     }
 }

@@ -97,6 +97,25 @@ namespace TELVINIA.Web
             return found.Count > 0 ? found[0] : null;
         }
 
+        /// <summary>
+        /// First control whose ID ends with <paramref name="idEnd"/>.
+        /// </summary>
+        public static Control FindControlByIDEnding(Control parent, string idEnd, bool recursive, bool ignoreCase)
+        {
+            if (parent == null || idEnd == null) return null;
+            StringComparison comparison = ignoreCase ? StringComparison.OrdinalIgnoreCase : StringComparison.Ordinal;
+            foreach (Control c in parent.Controls)
+            {
+                if (c.ID != null && c.ID.EndsWith(idEnd, comparison)) return c;
+                if (recursive && c.HasControls())
+                {
+                    Control found = FindControlByIDEnding(c, idEnd, true, ignoreCase);
+                    if (found != null) return found;
+                }
+            }
+            return null;
+        }
+
         public static void FindControlsByIDStarting(Control parent, string idStart, IList<Control> found, bool recursive, bool ignoreCase)
         {
             FindControlsByIDStarting(parent, idStart, found, recursive, ignoreCase, 0);
