@@ -177,8 +177,8 @@ namespace TELVINIA.Web.Controls
                 _monthNames[0], _monthNames[1], _monthNames[2], _monthNames[3], _monthNames[4], _monthNames[5], _monthNames[6],
                 _monthNames[7], _monthNames[8], _monthNames[9], _monthNames[10], _monthNames[11]);
 
-            string paramList = string.Format("{{DayNames: {0}, ShortDayNames: {4}, MonthNames: {1}, Today: '{2}', Empty: '{3}'}}", dayNames, monthNames,
-                _todayMsg, _dateEmptyMsg, shortDayNames);
+            string paramList = string.Format("{{DayNames: {0}, MonthNames: {1}, Today: '{2}', Empty: '{3}'}}", shortDayNames, monthNames,
+                _todayMsg, _dateEmptyMsg);
 
             // '@' is replaced so the id can be part of the script variable name qiCal_<id>. The id
             // also goes into the startup-script key, so each control gets its own script.
