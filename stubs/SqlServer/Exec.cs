@@ -15,12 +15,15 @@ namespace QIPortal.Stubs.SqlServer
 	partial class TdsSession
 	{
 		bool nocount, fmtonly, returned;
+		/// <summary>Declared T-SQL types of variables and parameters, for the type of a selected variable.</summary>
+		readonly Dictionary<string, string> varTypes = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
 		long rowCount;
 		int returnStatus;
 
-		void RunBatch(string sql, Dictionary<string, object> vars, TdsWriter w, bool inProc)
+		void RunBatch(string sql, Dictionary<string, object> vars, TdsWriter w, bool inProc, string declarations = null)
 		{
 			if (vars != null && vars.Count > 0) SetVariables(vars);
+			if (declarations != null) Declare(TSql.Tokenize(declarations));
 			var nodes = new TSqlParser(TSql.Tokenize(sql)).ParseAll();
 			returned = false;
 			RunNodes(nodes, w, inProc);
@@ -41,6 +44,13 @@ namespace QIPortal.Stubs.SqlServer
 			cmd.CommandText = "SET " + string.Join(", ", sets);
 			running = cmd;
 			cmd.ExecuteNonQuery();
+		}
+
+		/// <summary>Notes the types of "@a int, @b nvarchar(10) = ..." declarations.</summary>
+		void Declare(List<Tok> declarations)
+		{
+			foreach (var d in TSql.SplitCommas(declarations))
+				if (d.Count > 1 && d[0].T == TT.Var) varTypes[d[0].S] = d[1].U == "AS" && d.Count > 2 ? d[2].Name : d[1].Name;
 		}
 
 		void RunNodes(List<Node> nodes, TdsWriter w, bool inProc)
@@ -98,6 +108,7 @@ namespace QIPortal.Stubs.SqlServer
 					rowCount = 1;
 					return;
 				case "DECLARE":
+					Declare(t.GetRange(1, t.Count - 1));
 					foreach (var d in TSql.SplitCommas(t.GetRange(1, t.Count - 1)))
 					{
 						if (d.Count == 0 || d[0].T != TT.Var) continue;
@@ -137,6 +148,7 @@ namespace QIPortal.Stubs.SqlServer
 				}
 			}
 			if (fmtonly && k != "SELECT") return;
+			string[] hints = k == "SELECT" ? TSql.SelectTypes(t, varTypes) : null;
 			string sql = TSql.Rewrite(t, rowCount, out bool assign);
 			if (sql == null) return;
 			using var cmd = new MySqlCommand(sql, db);
@@ -147,7 +159,8 @@ namespace QIPortal.Stubs.SqlServer
 			{
 				if (r.FieldCount == 0) continue;
 				rows = true;
-				rowCount = Result(r, assign ? null : w);
+				rowCount = Result(r, assign ? null : w, hints);
+				hints = null;
 				if (!assign) w.Done(inProc ? 0xFF : 0xFD, nocount ? 0x01 : 0x11, 0xC1, rowCount);
 			} while (r.NextResult());
 			if (!rows)
@@ -186,7 +199,11 @@ namespace QIPortal.Stubs.SqlServer
 			cmd.Parameters.AddWithValue("@body", TSql.Emit(t.GetRange(asAt + 1, t.Count - asAt - 1)));
 			cmd.CommandText = (verb == "CREATE" && t[1].U != "OR" ? "INSERT" : "REPLACE") + " INTO tsql_procedures (name, params, body) VALUES (@name, @params, @body)";
 			running = cmd;
-			cmd.ExecuteNonQuery();
+			try { cmd.ExecuteNonQuery(); }
+			catch (MySqlException e) when (e.ErrorCode == MySqlErrorCode.DuplicateKeyEntry)
+			{
+				throw new TSqlException(2714, 16, "There is already an object named '" + name + "' in the database.");
+			}
 		}
 
 		/// <summary>EXEC [@r =] proc args: the arguments are computed by MariaDB, then the procedure runs.</summary>
@@ -247,7 +264,7 @@ namespace QIPortal.Stubs.SqlServer
 			}
 			bool savedNocount = nocount;
 			returnStatus = 0;
-			RunBatch(body, values, w, true);
+			RunBatch(body, values, w, true, ps);
 			nocount = savedNocount;
 			returned = false;
 			return returnStatus;
@@ -258,7 +275,7 @@ namespace QIPortal.Stubs.SqlServer
 		enum Kind { Bit, TinyInt, SmallInt, Int, BigInt, Decimal, Float, Real, DateTime, NVarChar, NVarCharMax, VarBinary, VarBinaryMax, Guid }
 
 		/// <summary>Sends one result set (or only reads it when w is null); returns the number of rows.</summary>
-		long Result(MySqlDataReader r, TdsWriter w)
+		long Result(MySqlDataReader r, TdsWriter w, string[] hints)
 		{
 			var schema = r.GetColumnSchema();
 			var rows = new List<object[]>();
@@ -284,7 +301,13 @@ namespace QIPortal.Stubs.SqlServer
 				var type = col.DataType;
 				bool computed = string.IsNullOrEmpty(col.BaseColumnName);
 				Kind k;
-				if (type == typeof(bool)) k = Kind.Bit;
+				string hint = hints != null && c < hints.Length ? hints[c] : null;
+				if (hint == "int") k = Kind.Int;
+				else if (hint == "bigint") k = Kind.BigInt;
+				else if (hint == "smallint") k = Kind.SmallInt;
+				else if (hint == "tinyint") k = Kind.TinyInt;
+				else if (hint == "bit") k = Kind.Bit;
+				else if (type == typeof(bool)) k = Kind.Bit;
 				else if (type == typeof(byte)) k = Kind.TinyInt;
 				else if (type == typeof(sbyte) || type == typeof(short)) k = Kind.SmallInt;
 				else if (type == typeof(ushort) || type == typeof(int)) k = Kind.Int;

@@ -1,6 +1,7 @@
 // Stand-in for Microsoft SQL Server: listens on 127.0.0.1 for TDS 7.4 (the protocol System.Data.SqlClient speaks)
 // and hands every statement to MariaDB (TSql.cs rewrites the T-SQL the product sends). Every answer comes from the
-// database. Settings (environment): QIPORTAL_SQL_PORT (14330), QIPORTAL_MARIADB_PORT (13306), QIPORTAL_SQL_DATABASE (qiportal).
+// database. Settings (environment): QIPORTAL_SQL_PORT (14330), QIPORTAL_MARIADB_HOST (localhost), QIPORTAL_MARIADB_PORT (13306),
+// QIPORTAL_SQL_DATABASE (qiportal, the database when the login names none).
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -76,6 +77,7 @@ namespace QIPortal.Stubs.SqlServer
 			}
 			catch (IOException) { }
 			catch (SocketException) { }
+			catch (Exception e) { Console.Error.WriteLine(e); }
 			finally
 			{
 				db?.Dispose();
@@ -173,9 +175,9 @@ namespace QIPortal.Stubs.SqlServer
 			{
 				var csb = new MySqlConnectionStringBuilder
 				{
-					Server = "127.0.0.1", Port = uint.Parse(Program.Setting("QIPORTAL_MARIADB_PORT", "13306")),
+					Server = Program.Setting("QIPORTAL_MARIADB_HOST", "localhost"), Port = uint.Parse(Program.Setting("QIPORTAL_MARIADB_PORT", "13306")),
 					UserID = user, Password = Encoding.Unicode.GetString(pw), Database = database,
-					AllowUserVariables = true, GuidFormat = MySqlGuidFormat.Char36, Pooling = false, TreatTinyAsBoolean = true,
+					AllowUserVariables = true, NoBackslashEscapes = true, GuidFormat = MySqlGuidFormat.Char36, Pooling = false, TreatTinyAsBoolean = true,
 					ConvertZeroDateTime = true, CharacterSet = "utf8mb4", DefaultCommandTimeout = 0,
 				};
 				db = new MySqlConnection(csb.ConnectionString);
@@ -237,6 +239,12 @@ namespace QIPortal.Stubs.SqlServer
 				}
 				catch (TSqlException e) { w.Error(e); w.Done(0xFD, 0x02, 0, 0); }
 				catch (MySqlException e) { ReportDbError(e, w); w.Done(0xFD, 0x02, 0, 0); }
+				catch (Exception e)
+				{
+					Console.Error.WriteLine(e);
+					w.Error(new TSqlException(50000, 16, "The stand-in could not run this: " + e.Message));
+					w.Done(0xFD, 0x02, 0, 0);
+				}
 			});
 			// An ATTENTION packet may come while the statement runs: cancel it and acknowledge.
 			while (!work.Wait(50))
@@ -312,12 +320,12 @@ namespace QIPortal.Stubs.SqlServer
 			if (isolation > 0 && isolation < levels.Length) Db("SET TRANSACTION ISOLATION LEVEL " + levels[isolation]);
 			Db("START TRANSACTION");
 			transactionId = Interlocked.Increment(ref lastTransactionId);
-			w.Byte(0xE3); w.UShort(12); w.Byte(8); w.Byte(8); w.Long(transactionId); w.Byte(0);
+			w.Byte(0xE3); w.UShort(11); w.Byte(8); w.Byte(8); w.Long(transactionId); w.Byte(0);
 		}
 
 		void EndTransaction(TdsWriter w, int type)
 		{
-			w.Byte(0xE3); w.UShort(12); w.Byte(type); w.Byte(0); w.Byte(8); w.Long(transactionId);
+			w.Byte(0xE3); w.UShort(11); w.Byte(type); w.Byte(0); w.Byte(8); w.Long(transactionId);
 			transactionId = 0;
 		}
 
@@ -349,7 +357,7 @@ namespace QIPortal.Stubs.SqlServer
 			{
 				var vars = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase);
 				for (int i = 2; i < args.Count; i++) vars[args[i].Key] = args[i].Value;
-				RunBatch((string)args[0].Value, vars, w, true);
+				RunBatch((string)args[0].Value, vars, w, true, args.Count > 1 ? args[1].Value as string : null);
 				w.Byte(0x79); w.Int(0);
 				w.Done(0xFE, 0, 0, 0);
 			}

@@ -118,7 +118,12 @@ namespace QIPortal.Stubs.SqlServer
 			foreach (var t in tokens) { if (t.Space && sb.Length > 0) sb.Append(' '); sb.Append(t.S); }
 			return sb.ToString();
 		}
-		static List<Tok> Toks(string sql) => Tokenize(sql);
+		static List<Tok> Toks(string sql)
+		{
+			var list = Tokenize(sql);
+			if (list.Count > 0) list[0].Space = true;
+			return list;
+		}
 
 		public static int Close(List<Tok> t, int open)
 		{
@@ -377,6 +382,36 @@ namespace QIPortal.Stubs.SqlServer
 			return Emit(t);
 		}
 
+		/// <summary>The declared T-SQL integer/bit type of each item of a SELECT list, where the item is a variable or a
+		/// CAST/CONVERT to such a type (MariaDB widens both to BIGINT); null elsewhere.</summary>
+		public static string[] SelectTypes(List<Tok> t, Dictionary<string, string> varTypes)
+		{
+			int i = 1;
+			if (i < t.Count && t[i].U == "DISTINCT") i++;
+			if (i < t.Count && t[i].U == "TOP") i += t[i + 1].Is("(") ? Close(t, i + 1) - i + 1 : 2;
+			int end = i, depth = 0;
+			for (; end < t.Count; end++)
+			{
+				if (t[end].Is("(")) depth++; else if (t[end].Is(")")) depth--;
+				else if (depth == 0 && (t[end].U == "FROM" || t[end].U == "INTO" || t[end].U == "WHERE" || t[end].U == "UNION" || t[end].U == "ORDER" || t[end].U == "GROUP")) break;
+			}
+			var items = SplitCommas(t.GetRange(i, end - i));
+			var types = new string[items.Count];
+			for (int c = 0; c < items.Count; c++)
+			{
+				var item = items[c];
+				if (item.Count >= 2 && item[item.Count - 1].IsName && (item.Count == 2 || item[item.Count - 2].U == "AS" || item[item.Count - 2].Is(")")))
+					item = item.GetRange(0, item.Count - (item[item.Count - 2].U == "AS" ? 2 : 1));
+				string type = null;
+				if (item.Count == 1 && item[0].T == TT.Var) varTypes.TryGetValue(item[0].S, out type);
+				else if (item.Count > 3 && item[0].U == "CONVERT" && item[1].Is("(")) type = item[2].Name;
+				else if (item.Count > 3 && item[0].U == "CAST" && item[1].Is("(") && item[item.Count - 1].Is(")") && Close(item, 1) == item.Count - 1)
+					type = item[item.Count - 2].Name;
+				types[c] = type?.ToLowerInvariant();
+			}
+			return types;
+		}
+
 		static readonly HashSet<string> Keywords = new HashSet<string>(StringComparer.OrdinalIgnoreCase)
 		{ "ADD", "COLUMN", "TABLE", "ALTER", "MODIFY", "CONSTRAINT", "KEY", "BY", "ON", "AS", "SELECT", "CREATE", "DEFAULT", "NULL", "NOT", "PRIMARY", "UNIQUE", "INDEX", "CAST", "CONVERT" };
 		static bool IsKeyword(Tok t) => t.T == TT.Word && Keywords.Contains(t.S);
@@ -586,6 +621,7 @@ namespace QIPortal.Stubs.SqlServer
 		Node Statement()
 		{
 			while (p < t.Count && t[p].Is(";")) p++;
+			if (p >= t.Count) throw new TSqlException(102, 15, "Incorrect syntax near the end of the batch.");
 			string k = U(p);
 			if (k == "IF" || k == "WHILE")
 			{
@@ -639,7 +675,7 @@ namespace QIPortal.Stubs.SqlServer
 				else if (k.Is(")")) depth--;
 				else if (u == "CASE") cases++;
 				else if (u == "END" && cases > 0) cases--;
-				else if (depth == 0 && cases == 0 && k.T == TT.Word && p > start && Starts(first, u, p, values, select, set, main)) break;
+				else if (depth == 0 && cases == 0 && k.T == TT.Word && p > start && Starts(first, start, u, p, values, select, set, main)) break;
 				if (depth == 0 && k.T == TT.Word)
 				{
 					if (u == "VALUES") values = true;
@@ -654,24 +690,27 @@ namespace QIPortal.Stubs.SqlServer
 			return list;
 		}
 
-		bool Starts(string first, string u, int i, bool values, bool select, bool set, bool main)
+		bool Starts(string first, int start, string u, int i, bool values, bool select, bool set, bool main)
 		{
 			string prev = i > 0 ? U(i - 1) : "";
 			switch (u)
 			{
-				case "IF": case "WHILE": case "ELSE": case "DECLARE": case "PRINT": case "RETURN": case "EXEC": case "EXECUTE":
+				case "IF":
+					return !(prev == "TABLE" || prev == "INDEX" || prev == "PROC" || prev == "PROCEDURE" || prev == "VIEW" || prev == "DATABASE"
+						|| prev == "COLUMN" || prev == "CONSTRAINT" || prev == "FUNCTION" || prev == "TRIGGER");
+				case "WHILE": case "ELSE": case "DECLARE": case "PRINT": case "RETURN": case "EXEC": case "EXECUTE":
 				case "TRUNCATE": case "USE": case "COMMIT": case "ROLLBACK": case "GO": case "END": case "CREATE": case "MERGE": case "RAISERROR":
 					return true;
 				case "BEGIN": return true;
 				case "DROP": case "ALTER": return first != "ALTER";
 				case "INSERT": case "UPDATE": case "DELETE":
-					if (prev == "ON" || prev == "FOR" || first == "CREATE" || first == "ALTER") return false;
+					if (prev == "ON" || prev == "FOR" || prev == ",") return false;
 					return !(first == "WITH" && !main);
 				case "SELECT":
 					if (prev == "UNION" || prev == "ALL" || prev == "EXCEPT" || prev == "INTERSECT") return false;
 					if (first == "INSERT" && !values && !select) return false;
 					if (first == "WITH" && !main) return false;
-					if (first == "CREATE" && !select) return false;
+					if (first == "CREATE" && U(start + 1) == "VIEW" && !select) return false;
 					return true;
 				case "SET":
 					if (first == "UPDATE" && !set) return false;
