@@ -128,6 +128,13 @@ namespace QIPortal.Stubs.SqlServer
 					rowCount = 0;
 					return;
 				case "PRINT": case "GO": return;
+				case "RAISERROR":
+				{
+					var a = TSql.SplitCommas(t[1].Is("(") ? t.GetRange(2, TSql.Close(t, 1) - 2) : t.GetRange(1, t.Count - 1));
+					string text = Convert.ToString(Scalar("SELECT " + TSql.Rewrite(a[0], rowCount, out _)), CultureInfo.InvariantCulture);
+					int severity = a.Count > 1 ? Convert.ToInt32(Scalar("SELECT " + TSql.Rewrite(a[1], rowCount, out _))) : 16;
+					throw new TSqlException(50000, severity, text);
+				}
 				case "RETURN":
 					if (t.Count > 1) returnStatus = Convert.ToInt32(Scalar("SELECT " + TSql.Rewrite(t.GetRange(1, t.Count - 1), rowCount, out _)));
 					returned = true;
@@ -290,6 +297,7 @@ namespace QIPortal.Stubs.SqlServer
 				rows.Add(row);
 			}
 			if (w == null) return rows.Count;
+			if (fmtonly) rows.Clear();
 			int n = schema.Count;
 			var kinds = new Kind[n];
 			var size = new int[n];
@@ -351,7 +359,9 @@ namespace QIPortal.Stubs.SqlServer
 					case Kind.VarBinary: w.Byte(0xA5); w.UShort(size[c]); break;
 					case Kind.VarBinaryMax: w.Byte(0xA5); w.UShort(0xFFFF); break;
 				}
-				w.BVarChar(schema[c].ColumnName ?? "");
+				// a column keeps the case of its definition, as in SQL Server, unless the query renames it
+				string name = schema[c].ColumnName ?? "", baseName = schema[c].BaseColumnName;
+				w.BVarChar(!string.IsNullOrEmpty(baseName) && name.Equals(baseName, StringComparison.OrdinalIgnoreCase) ? baseName : name);
 			}
 			foreach (var row in rows)
 			{

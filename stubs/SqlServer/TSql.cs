@@ -247,6 +247,15 @@ namespace QIPortal.Stubs.SqlServer
 			{ "sysproperties", "(SELECT CRC32(LOWER(TABLE_NAME)) AS id, ORDINAL_POSITION AS smallid, 'MS_Description' AS name, COLUMN_COMMENT AS value FROM information_schema.COLUMNS WHERE TABLE_SCHEMA = DATABASE())" },
 		};
 
+		/// <summary>A derived table needs an alias in MariaDB: the view's own name, unless the query gives one.</summary>
+		static string Alias(List<Tok> t, int next, string name)
+		{
+			bool given = next < t.Count && (t[next].U == "AS" || (t[next].IsName && !Keywords.Contains(t[next].S) && !Clauses.Contains(t[next].S)));
+			return given ? "" : " AS " + name;
+		}
+		static readonly HashSet<string> Clauses = new HashSet<string>(StringComparer.OrdinalIgnoreCase)
+		{ "WHERE", "JOIN", "INNER", "LEFT", "RIGHT", "FULL", "CROSS", "ORDER", "GROUP", "HAVING", "UNION", "WITH" };
+
 		/// <summary>Rewrites one T-SQL statement into MariaDB's dialect. Returns null for a statement MariaDB has no use for.
 		/// assignOnly: a SELECT that only sets variables (its rows are not sent).</summary>
 		public static string Rewrite(List<Tok> src, long rowCount, out bool assignOnly)
@@ -262,10 +271,10 @@ namespace QIPortal.Stubs.SqlServer
 				if (t[i].IsName && i + 2 < t.Count && t[i + 1].Is(".") && t[i + 2].IsName)
 				{
 					string two = t[i].Name + "." + t[i + 2].Name;
-					if (SystemViews.TryGetValue(two, out string view)) { Replace(t, i, i + 2, view); continue; }
+					if (SystemViews.TryGetValue(two, out string view)) { Replace(t, i, i + 2, view + Alias(t, i + 3, t[i + 2].Name)); continue; }
 					if (t[i].Name.Equals("dbo", StringComparison.OrdinalIgnoreCase)) { t[i + 2].Space = t[i].Space; t.RemoveRange(i, 2); i--; continue; }
 				}
-				if (t[i].T == TT.Word && SystemViews.TryGetValue(t[i].S, out string v1) && (i == 0 || !t[i - 1].Is("."))) Replace(t, i, i, v1);
+				if (t[i].T == TT.Word && SystemViews.TryGetValue(t[i].S, out string v1) && (i == 0 || !t[i - 1].Is("."))) Replace(t, i, i, v1 + Alias(t, i + 1, t[i].S));
 				else if (t[i].T == TT.Word && t[i].S.Equals("TABLE_CATALOG", StringComparison.OrdinalIgnoreCase)) t[i].S = "TABLE_SCHEMA";
 			}
 
@@ -276,6 +285,12 @@ namespace QIPortal.Stubs.SqlServer
 				{
 					if (t[i].U == "WITH" && i + 1 < t.Count && (t[i + 1].U == "CHECK" || t[i + 1].U == "NOCHECK")) { t.RemoveRange(i, 2); i--; }
 					else if (t[i].U == "ALTER" && i + 1 < t.Count && t[i + 1].U == "COLUMN") t[i].S = "MODIFY";
+					else if (t[i].U == "DROP" && i + 1 < t.Count && t[i + 1].U == "COLUMN")
+					{
+						for (int j = i + 2, depth = 0; j < t.Count; j++)
+							if (t[j].Is(",") && depth == 0) { t.InsertRange(j + 1, Toks("DROP COLUMN")); j += 2; }
+						break;
+					}
 					else if (t[i].U == "ADD")
 					{
 						// ADD CONSTRAINT x DEFAULT (v) FOR col  ->  ALTER COLUMN col SET DEFAULT (v)
