@@ -217,6 +217,8 @@ namespace QIPortal.Stubs.SqlServer
 		{
 			db.ResetConnectionAsync().GetAwaiter().GetResult();
 			transactionId = 0;
+			fmtonly = false;
+			varTypes.Clear();
 			InitSession();
 		}
 

@@ -363,6 +363,7 @@ namespace QIPortal.Stubs.SqlServer
 					else if (v == "@@IDENTITY") Replace(t, i, i, "CAST(LAST_INSERT_ID() AS DECIMAL(38,0))");
 					continue;
 				}
+				if (k.T == TT.Str && k.S[0] != '\'') k.S = k.S.Substring(1); // N'...': the connection is utf8mb4 already
 				if (k.T == TT.Word && (u == "COLLATE") && i + 1 < t.Count) { t.RemoveRange(i, 2); i--; continue; }
 				if (k.T == TT.Word && (u == "CLUSTERED" || u == "NONCLUSTERED" || u == "ROWGUIDCOL" || u == "TEXTIMAGE_ON"))
 				{
@@ -449,6 +450,12 @@ namespace QIPortal.Stubs.SqlServer
 				else if (t[j].Is(")") && --depth < 0) { at = j; break; }
 			}
 			t.InsertRange(at, Toks("LIMIT " + count));
+			// MariaDB takes no LIMIT directly in an IN/ANY/ALL subquery: one more derived table holds it
+			if (i >= 3 && t[i - 2].Is("(") && (t[i - 3].U == "IN" || t[i - 3].U == "ANY" || t[i - 3].U == "ALL" || t[i - 3].U == "SOME"))
+			{
+				t.InsertRange(at + Toks("LIMIT " + count).Count, Toks(") AS top_rows"));
+				t.InsertRange(i - 1, Toks("SELECT * FROM ("));
+			}
 		}
 
 		/// <summary>LIKE 'a[_]b' -> LIKE 'a\_b' ESCAPE '\' (MariaDB's LIKE has no bracket classes).</summary>
@@ -486,7 +493,7 @@ namespace QIPortal.Stubs.SqlServer
 				case "GETDATE": case "CURRENT_TIMESTAMP": Replace(t, i, close, "NOW(3)"); break;
 				case "GETUTCDATE": Replace(t, i, close, "UTC_TIMESTAMP(3)"); break;
 				case "SYSDATETIME": Replace(t, i, close, "NOW(6)"); break;
-				case "NEWID": Replace(t, i, close, "UUID()"); break;
+				case "NEWID": Replace(t, i, close, i > 0 && t[i - 1].U == "BY" ? "RAND()" : "UUID()"); break;
 				case "ISNULL": t[i].S = "IFNULL"; break;
 				case "LEN": Replace(t, i, close, "CHAR_LENGTH(RTRIM(" + A(0) + "))"); break;
 				case "CHARINDEX": t[i].S = "LOCATE"; break;

@@ -192,6 +192,22 @@ END");
 		}
 
 		[Fact]
+		public void ServerInfoAndColumnSchemaComeFromTheDatabase()
+		{
+			CreateGoods("qi_SqlSchema");
+			SqlHelper.SqlServerInfo info = SqlHelper.GetSqlServerInfo(cs);
+			Assert.NotNull(info);
+			Assert.True(info.Is2005OrNewer);
+			Assert.Contains("_ai_ci", info.Collation);
+			using (var sql = Helper())
+			{
+				DataRow row = (DataRow)Assert.Single(sql.GetSqlTableSchemaEx("qi_SqlSchema", "Na%").Rows);
+				Assert.Equal("Name", row["COLUMN_NAME"]);
+				Assert.Equal(DBNull.Value, row["COLUMN_DESCRIPTION"]);
+			}
+		}
+
+		[Fact]
 		public void ComparisonIgnoresCaseAndAccents()
 		{
 			CreateGoods("qi_SqlCollation");
