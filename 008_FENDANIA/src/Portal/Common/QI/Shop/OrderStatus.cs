@@ -1,8 +1,6 @@
 using TELVINIA.Utils.Data;
-using QI.Data;
 using FENDANIA.Portal;
 using FENDANIA.Shop;
-using FENDANIA.Shop.ReferencesController;
 
 
 namespace FENDANIA.Portal.Common.QI.Shop
@@ -17,5 +15,7 @@ namespace FENDANIA.Portal.Common.QI.Shop
         InWebProgress,
         Closed,
         InTechnologicalDevice,
+        // A registered order waits in the queue; on-hold orders are below it.
+        InQueue = Registered,
     }
 }
