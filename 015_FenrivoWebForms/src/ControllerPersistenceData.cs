@@ -75,7 +75,7 @@ public class ControllerPersistenceData
             {
                 using var cs = new CryptoStream(fs, encryptor, CryptoStreamMode.Write);
                 using var sw = new StreamWriter(cs, Encoding.UTF8);
-                var writer = XmlWriter.Create(sw, new XmlWriterSettings()
+                using var writer = XmlWriter.Create(sw, new XmlWriterSettings()
                 {
                     Encoding = Encoding.UTF8,
                     Indent = true,
@@ -85,7 +85,7 @@ public class ControllerPersistenceData
             else
             { 
                 using var sw = new StreamWriter(fs, Encoding.UTF8);
-                var writer = XmlWriter.Create(sw, new XmlWriterSettings()
+                using var writer = XmlWriter.Create(sw, new XmlWriterSettings()
                 {
                     Encoding = Encoding.UTF8,
                     Indent = true,

@@ -25,7 +25,7 @@ namespace Fenrivo.WebForms {
         public List<FavouriteItem> Items;
 
         private static string GetFileName(string userId) {
-            DirectoryInfo dir = new DirectoryInfo(HostingEnvironment.MapPath(QI.Controller.RootDir + "/FavouriteItems/"));
+            DirectoryInfo dir = new DirectoryInfo(HostingEnvironment.MapPath(QI.Controller.RootDir + "FavouriteItems/"));
             if(!dir.Exists) {
                 dir.Create();
             }
@@ -66,11 +66,9 @@ namespace Fenrivo.WebForms {
                 // File.Create truncates any existing file, so the whole list is rewritten each
                 // time.
                 using(var fileStream = File.Create(_fileName)) {
-                    var xmlWriter = XmlWriter.Create(new StreamWriter(fileStream, Encoding.UTF8), new XmlWriterSettings { Encoding = Encoding.UTF8, Indent = true });
-                    xmlSerializer.Serialize(xmlWriter, this);
-                    // The XmlWriter and StreamWriter are not disposed, so their buffers are not
-                    // flushed by this call.
-                    fileStream.Flush();
+                    using(var xmlWriter = XmlWriter.Create(new StreamWriter(fileStream, Encoding.UTF8), new XmlWriterSettings { Encoding = Encoding.UTF8, Indent = true })) {
+                        xmlSerializer.Serialize(xmlWriter, this);
+                    }
                 }
             } catch(Exception exc) {
                 QI.Controller.WriteToLog(exc);

@@ -26,7 +26,7 @@ namespace Fenrivo.WebForms
 {
     public class GetData : HttpTaskAsyncHandler, IRequiresSessionState
     {
-        private readonly string[] _regRequiredFields = { "regSex", "regFirstName", "regSureName", "regPassword", "regMobile", "regEmail", "regContractNumber" };
+        private readonly string[] _regRequiredFields = { "regSex", "regFirstName", "regSurname", "regPassword", "regMobile", "regEmail", "regContractNumber" };
         private readonly Dictionary<string, int> _regSizes = new Dictionary<string, int>() { 
             { "regFirstName", 20 }, 
             { "regSurname", 30}, 
@@ -98,6 +98,7 @@ namespace Fenrivo.WebForms
 
         public override async Task ProcessRequestAsync(HttpContext context)
         {
+            HttpContextAccessor.HttpContext = context;
             HttpContext ctx = HttpContextAccessor.HttpContext;
             if (ctx != context)
                 Controller.WriteToLog("ctx != context");
@@ -488,7 +489,7 @@ namespace Fenrivo.WebForms
                                 if (!string.IsNullOrEmpty(token))
                                 {
                                     string url = controller.Config.Server;
-                                    url = url.Substring(0, url.IndexOf('?')) + token;
+                                    url = url.Split('?')[0] + token;
                                     using (HttpClient client = new HttpClient())
                                     {
                                         client.Timeout = TimeSpan.FromMinutes(2);
@@ -560,7 +561,7 @@ namespace Fenrivo.WebForms
                                 string b = ctx.GetRequestValue("IsHtml");
                                 bool isHtml = "1".Equals(b) || "true".Equals(b, StringComparison.InvariantCultureIgnoreCase);
                                 string url = controller.Config.Server;
-                                url = url.Substring(0, url.IndexOf('?')) + token + "&sessionID=" + controller.SessionTicket;
+                                url = url.Split('?')[0] + token + "&sessionID=" + controller.SessionTicket;
 
                                 using (HttpClient client = new HttpClient())
                                 {
@@ -621,7 +622,7 @@ namespace Fenrivo.WebForms
         private static async Task<DataDTO> SetSignedData(string token, string xmlSignature)
         {
             string url = Controller.Current.Config.Server;
-            url = url.Substring(0, url.IndexOf('?')) + token;
+            url = url.Split('?')[0] + token;
             var content = new StringContent($"signatureXml=" + WebUtility.UrlEncode(xmlSignature), null, "application/x-www-form-urlencoded");
             content.Headers.ContentType.CharSet = "";
             HttpResponseMessage response;
@@ -841,7 +842,7 @@ namespace Fenrivo.WebForms
             if (!string.IsNullOrEmpty(wfsid))
             {
                 string decrypted = Decrypt(wfsid);
-                success = decrypted.Substring(decrypted.IndexOf('|') + 1) == ctx.Session.SessionID && controller.CheckSessionID(wfsid);
+                success = decrypted != null && decrypted.Substring(decrypted.IndexOf('|') + 1) == ctx.Session.SessionID && controller.CheckSessionID(wfsid);
             }
             if (!success)
             {

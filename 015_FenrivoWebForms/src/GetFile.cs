@@ -12,6 +12,7 @@ namespace Fenrivo.WebForms {
         }
 
         public override Task ProcessRequestAsync(HttpContext context) {
+            HttpContextAccessor.HttpContext = context;
             var ctx = HttpContextAccessor.HttpContext;
             if(ctx != context) {
                 Controller.WriteToLog("ctx != context", false);

@@ -1,7 +1,5 @@
 using Fenrivo.WebForms.Common.DTO;
 using CorePCL;
-using Dingo.Common.WCF;
-using Dingo.Common.WCF.BasicAuth;
 using Newtonsoft.Json;
 using QI;
 using QI.AppServerService;
@@ -49,7 +47,7 @@ namespace Fenrivo.WebForms.QI
                 if (Controller.RunningInPortal)
                 {
                     root = !String.IsNullOrEmpty(Controller.ConfigFile)
-                        ? Path.GetDirectoryName(Controller.ConfigFile) ?? ""
+                        ? (Path.GetDirectoryName(Controller.ConfigFile) ?? "") + "/"
                         : "~/Modules/QIWebForms/";
                 }
 
@@ -191,7 +189,7 @@ namespace Fenrivo.WebForms.QI
             internal set { _session.Configuration.SessionTicket = value; }
         }
 
-        internal Configuration SessionConfiguration
+        internal global::QI.Configuration SessionConfiguration
         {
             get { return _session.Configuration.SessionConfiguration; }
             set { _session.Configuration.SessionConfiguration = value; }
@@ -599,11 +597,13 @@ namespace Fenrivo.WebForms.QI
 
         public Task<List<FavouriteItem>> GetFavouriteItems()
         {
+            _favouriteItems ??= FavouriteItems.LoadFromFile(SessionUserName);
             return Task.FromResult(_favouriteItems.Items);
         }
 
         public void SetFavouriteItems(List<FavouriteItem> items)
         {
+            _favouriteItems ??= FavouriteItems.LoadFromFile(SessionUserName);
             _favouriteItems.Items = new List<FavouriteItem>(items);
             _favouriteItems.Save();
         }
@@ -615,7 +615,7 @@ namespace Fenrivo.WebForms.QI
 
         public Task<List<FavouriteItem>> AddFavouriteItem(FavouriteItem item)
         {
-            FavouriteItems favourite = _favouriteItems;
+            FavouriteItems favourite = _favouriteItems ??= FavouriteItems.LoadFromFile(SessionUserName);
             if (!favourite.Items.Exists(i => i.FormID == item.FormID && i.MasterID == item.MasterID))
             {
                 favourite.Items.Add(item);
@@ -631,8 +631,9 @@ namespace Fenrivo.WebForms.QI
 
         public Task<List<FavouriteItem>> RemoveFavouriteItem(FavouriteItem item)
         {
-            FavouriteItems favourite = _favouriteItems;
+            FavouriteItems favourite = _favouriteItems ??= FavouriteItems.LoadFromFile(SessionUserName);
             favourite.Items.RemoveAll(i => i.FormID == item.FormID && i.MasterID == item.MasterID);
+            favourite.Save();
             return Task.FromResult(favourite.Items);
         }
 

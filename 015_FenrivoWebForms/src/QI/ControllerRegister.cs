@@ -43,7 +43,7 @@ namespace Fenrivo.WebForms.QI
                 _controllers.Add(instance);
                 if (readPersistedData && !string.IsNullOrEmpty(instance.AspNetSessionId))
                 {
-                    var data = GetControllerData(instance.AspNetSessionId, decryptor: Controller.GetDecryptor(instance.Config, throwIfNull: false));
+                    var data = GetControllerData(instance.AspNetSessionId, decryptor: Controller.GetDecryptor(instance.Config, forceNew: false));
                     var httpContext = HttpContextAccessor.HttpContext!;
                     if (data != null)
                     {
