@@ -236,6 +236,7 @@ namespace Fenrivo.WebForms.QI
                     await Logout();
                 }
                 var result = await _session.LoginAsync(username, password, extAppId, false).ConfigureAwait(true);
+                SetCurrentContext(ctx);
                 bool success = result.Status == QISession.ResultStatusEnum.OK;
                 if (success)
                 {
