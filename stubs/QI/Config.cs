@@ -71,8 +71,14 @@ namespace QI
         {
             lock (this)
             {
-                using (var fs = File.Create(fileName))
+                // written beside it, then put in its place: a reader never sees a part-written file
+                string temp = fileName + "." + Guid.NewGuid().ToString("N") + ".tmp";
+                using (var fs = File.Create(temp))
                     new XmlSerializer(typeof(Config)).Serialize(fs, this);
+                if (File.Exists(fileName))
+                    File.Replace(temp, fileName, null);
+                else
+                    File.Move(temp, fileName);
                 _fileName = fileName;
             }
             Watch();
@@ -86,6 +92,7 @@ namespace QI
                 return;
             _watcher = new FileSystemWatcher(Path.GetDirectoryName(Path.GetFullPath(_fileName)), Path.GetFileName(_fileName));
             _watcher.Changed += (s, e) => Reload();
+            _watcher.Renamed += (s, e) => Reload();
             _watcher.EnableRaisingEvents = true;
         }
 
