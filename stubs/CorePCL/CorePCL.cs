@@ -34,10 +34,10 @@ namespace CorePCL
         void DeleteFile(string name);
     }
 
-    /// <summary>IIsolatedStorage on a folder of the file system (default: QIClient under the temp folder).</summary>
+    /// <summary>IIsolatedStorage on a folder of the file system (default: App_Data/QIClient in the application's folder).</summary>
     public class FileSystemStorage : IIsolatedStorage
     {
-        public FileSystemStorage() : this(Path.Combine(Path.GetTempPath(), "QIClient")) { }
+        public FileSystemStorage() : this(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "App_Data", "QIClient")) { }
 
         public FileSystemStorage(string rootDir)
         {
