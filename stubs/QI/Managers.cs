@@ -4,6 +4,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Threading.Tasks;
+using System.Xml.Linq;
 using CorePCL;
 using QI.Common.Model;
 using QI.DataModel;
@@ -116,7 +117,10 @@ namespace QI.Common
                 await data.CopyToAsync(target);
         }
 
-        /// <summary>Sends the stored file to the server; true when it was accepted.</summary>
+        /// <summary>
+        /// Sends the stored file to the server in one part (CreateAttachment, HelpDeskAttachment with the MD5 of
+        /// part and file); true when the server accepted it (ResponseStatus 0).
+        /// </summary>
         public Task<bool> UploadAttachment(string key)
         {
             byte[] data;
@@ -126,13 +130,19 @@ namespace QI.Common
                 source.CopyTo(ms);
                 data = ms.ToArray();
             }
+            string md5;
+            using (var alg = System.Security.Cryptography.MD5.Create())
+                md5 = BitConverter.ToString(alg.ComputeHash(data)).Replace("-", "").ToLowerInvariant();
             string ticket = _session.Configuration.SessionTicket;
-            string xmlIn = new System.Xml.Linq.XElement("Attachment", new System.Xml.Linq.XAttribute("Key", key)).ToString();
+            string xmlIn = new XElement("CreateAttachment", new XElement("HelpDeskAttachment",
+                new XAttribute("InternalID", key), new XAttribute("FileName", key), new XAttribute("BytesSent", 0), new XAttribute("IsLastPart", 1),
+                new XAttribute("MD5HashPart", md5), new XAttribute("MD5HashFull", md5))).ToString();
             return Task.Run(() =>
             {
                 string xmlOut = null;
                 _session.Service.CreateAttachment(ticket, _session.ExtAppId, null, xmlIn, ref xmlOut, data);
-                return true;
+                var result = XElement.Parse(xmlOut).Element("HelpDeskAttachment");
+                return (string)result?.Attribute("ResponseStatus") == "0";
             });
         }
 

@@ -137,11 +137,12 @@ namespace QIPortal.Tests.WebForms
 		}
 
 		[Fact]
-		public void GetQrCode_WithoutSessionId_Refused()
+		public void GetQrCode_WithForgedSessionId_Refused()
 		{
 			var browser = _site.NewBrowser();
 			Login(browser);
-			browser.Headers["X-WFSid"] = "forged";
+			// base64 that does not decrypt
+			browser.Headers["X-WFSid"] = Convert.ToBase64String(new byte[16]);
 
 			var response = browser.Send("POST", "/" + Route + "GetQrCode", Json(new { Data = "x" }));
 
