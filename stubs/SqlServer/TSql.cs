@@ -318,7 +318,6 @@ namespace QIPortal.Stubs.SqlServer
 			if (first == "CREATE" && t.Count > 2 && t[1].U == "TABLE" && t[2].Name.StartsWith("#")) Replace(t, 0, 1, "CREATE TEMPORARY TABLE");
 			if (first == "DELETE" && t.Count > 1 && t[1].U != "FROM" && t[1].U != "TOP") t.Insert(1, new Tok(TT.Word, "FROM"));
 			if (first == "WITH" && t.Count > 1 && t[1].U != "RECURSIVE") t.Insert(1, new Tok(TT.Word, "RECURSIVE"));
-			if (first == "SET" && t.Count > 1 && t[1].T == TT.Var) { }
 			if (first == "SELECT" && t.Count > 2 && t[1].T == TT.Var && t[2].Is("="))
 			{
 				// SELECT @v = expr, ...  ->  SELECT @v := expr, ...  (rows not sent; the last row sets the value, as in T-SQL)
@@ -342,8 +341,7 @@ namespace QIPortal.Stubs.SqlServer
 					{
 						var name = t[i + 1];
 						t.RemoveRange(i, 2);
-						int at = first == "WITH" ? 0 : 0;
-						t.InsertRange(at, Toks((name.Name.StartsWith("#") ? "CREATE TEMPORARY TABLE " : "CREATE TABLE ") + name.S + " AS"));
+						t.InsertRange(0, Toks((name.Name.StartsWith("#") ? "CREATE TEMPORARY TABLE " : "CREATE TABLE ") + name.S + " AS"));
 						break;
 					}
 				}
