@@ -1,0 +1,1 @@
+<%@ WebService Language="C#" Class="FENDANIA.Portal.Web.FormTest, FENDANIA.Portal.Web" %>

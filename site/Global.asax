@@ -1,0 +1,1 @@
+<%@ Application Inherits="FENDANIA.Portal.Web.Global" Language="C#" %>
