@@ -4,8 +4,8 @@
 # installer (WebInstaller.aspx?Exec=InstallDB, Installation.config -> Install.InstallDB) and serves site/ on
 # http://127.0.0.1:8080/ (stubs/Xsp4 in place of xsp4, which does not start on Mono 6.8). stop.sh stops it all.
 # Settings (environment): QIPORTAL_WEB_PORT (8080), QIPORTAL_SITE (the site folder, site/), QIPORTAL_NO_BUILD=1
-# (use the assemblies already built), and those of stubs/SqlServer/start.sh (QIPORTAL_SQL_PORT, QIPORTAL_MARIADB_PORT,
-# QIPORTAL_SQL_USER, QIPORTAL_SQL_PASSWORD, QIPORTAL_SQL_DATABASE); the site's web.config and Installation.config
+# (use the assemblies already built), QIPORTAL_RUN (folder of the pid and log files, stubs/Xsp4/.run/), and those of
+# stubs/SqlServer/start.sh (QIPORTAL_SQL_PORT, QIPORTAL_MARIADB_PORT, QIPORTAL_SQL_USER, QIPORTAL_SQL_PASSWORD, QIPORTAL_SQL_DATABASE); the site's web.config and Installation.config
 # name the same server and database.
 set -euo pipefail
 here="$(cd "$(dirname "$0")" && pwd)"
@@ -13,7 +13,7 @@ site="$(cd "${QIPORTAL_SITE:-$here/site}" && pwd)"
 port="${QIPORTAL_WEB_PORT:-8080}"
 export QIPORTAL_SQL_PORT="${QIPORTAL_SQL_PORT:-14330}" QIPORTAL_MARIADB_PORT="${QIPORTAL_MARIADB_PORT:-13306}"
 db="${QIPORTAL_SQL_DATABASE:-qiportal}"
-run="$here/stubs/Xsp4/.run"
+run="${QIPORTAL_RUN:-$here/stubs/Xsp4/.run}"
 export MONO_IOMAP=all
 mkdir -p "$run"
 
