@@ -63,7 +63,14 @@ if [ "$(sql "SELECT COUNT(*) FROM information_schema.TABLES WHERE TABLE_SCHEMA =
 XML
 	iport=$((port + 1))
 	serve "$inst" "$iport" "$run/install.pid" "$run/install.log"
-	curl -s -m 600 -o "$run/install.out" "http://127.0.0.1:$iport/WebInstaller.aspx?Exec=InstallDB" || true
+	python3 - "http://127.0.0.1:$iport/WebInstaller.aspx?Exec=InstallDB" "$run/install.out" <<'PY' || true
+import sys, urllib.request, urllib.error
+try:
+	body = urllib.request.urlopen(sys.argv[1], timeout=600).read()
+except urllib.error.HTTPError as e:
+	body = e.read()
+open(sys.argv[2], "wb").write(body)
+PY
 	kill "$(cat "$run/install.pid")" 2>/dev/null || true
 	rm -f "$run/install.pid"
 	if [ "$(sql "SELECT COUNT(*) FROM information_schema.TABLES WHERE TABLE_SCHEMA = '$db' AND TABLE_NAME = 'qi_configuration'")" = 0 ]; then

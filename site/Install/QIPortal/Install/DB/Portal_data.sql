@@ -20,11 +20,12 @@ INSERT INTO {DBOwner}[qi_NumberSeries] ([Name], [Value]) VALUES ('TempID', 0)
 INSERT INTO {DBOwner}[qi_NumberSeries] ([Name], [Value]) VALUES ('OrderNumber', 0)
 INSERT INTO {DBOwner}[qi_NumberSeries] ([Name], [Value]) VALUES ('ShopOrderNumber', 0)
 
--- Functions: the main page and the not-found page (Functions.GetFunctionUrl("MainPage"), Global's "PageNotFound")
+-- Functions: the main page and the not-found page (Functions.GetFunctionUrl("MainPage"), Global's "PageNotFound"),
+-- both shown as their UI text (ProgramType 2: Text)
 INSERT INTO {DBOwner}[qi_Functions] ([IC], [U], [FunctionModuleID], [FunctionID], [Name], [ProgramType], [SystemFunction], [FunctionType], [TextID], [ISLoginRequired])
-	VALUES (1, 1, -1, 'MainPage', 'Main page', 1, 1, 0, 'Function.MainPage', 0)
+	VALUES (1, 1, -1, 'MainPage', 'Main page', 2, 1, 0, 'Function.MainPage', 0)
 INSERT INTO {DBOwner}[qi_Functions] ([IC], [U], [FunctionModuleID], [FunctionID], [Name], [ProgramType], [SystemFunction], [FunctionType], [TextID], [ISLoginRequired])
-	VALUES (2, 1, -1, 'PageNotFound', 'Page not found', 1, 1, 0, 'Function.PageNotFound', 0)
+	VALUES (2, 1, -1, 'PageNotFound', 'Page not found', 2, 1, 0, 'Function.PageNotFound', 0)
 
 -- Layout: the main module in the skin's ContentPane, showing the main page by default
 INSERT INTO {DBOwner}[qi_Modules] ([ModuleID], [PaneName], [Order], [TitleTextID], [ModuleType], [FunctionModuleID], [DeniedFunctions], [ContainerPath])
