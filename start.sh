@@ -74,7 +74,7 @@ PY
 	kill "$(cat "$run/install.pid")" 2>/dev/null || true
 	rm -f "$run/install.pid"
 	if [ "$(sql "SELECT COUNT(*) FROM information_schema.TABLES WHERE TABLE_SCHEMA = '$db' AND TABLE_NAME = 'qi_configuration'")" = 0 ]; then
-		echo "Database install failed; see $inst/WebInstaller.err, $inst/WebInstaller.log, $run/install.out" >&2
+		echo "Database install failed; see $run/install.log (web host), $run/install.out (answer), $inst/WebInstaller.err" >&2
 		sed -n 's/.*<h2 class="exceptionMessage">\([^<]*\)<.*/\1/p' "$run/install.out" >&2
 		head -20 "$inst/WebInstaller.err" >&2 2>/dev/null || true
 		exit 1
