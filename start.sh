@@ -47,6 +47,12 @@ serve() {
 	return 1
 }
 
+# The installation's data key (~/qidata.bin, read by AesQI, which encodes stored passwords and settings), made once
+# per site: 32 random bytes in the AES-CBC form AesQI reads them in.
+if [ ! -f "$site/qidata.bin" ]; then
+	openssl rand 32 | openssl enc -aes-256-cbc -K "$(printf '0%.0s' $(seq 64))" -iv "$(printf '0%.0s' $(seq 32))" -out "$site/qidata.bin"
+fi
+
 # First start: the database through the product's installer, run from an install folder beside the site (the site's
 # own Global.asax initialises the portal from the database, which does not exist yet).
 sql "CREATE DATABASE IF NOT EXISTS \`$db\`"
@@ -55,6 +61,7 @@ if [ "$(sql "SELECT COUNT(*) FROM information_schema.TABLES WHERE TABLE_SCHEMA =
 	rm -rf "$inst" && mkdir -p "$inst/Install/QIPortal/Install"
 	cp "$site/Installation.config" "$site/WebInstaller.aspx" "$inst/"
 	ln -s "$site/bin" "$inst/bin"
+	ln -s "$site/qidata.bin" "$inst/qidata.bin"
 	ln -s "$site/Install/QIPortal/Install/DB" "$inst/Install/QIPortal/Install/DB"
 	cat >"$inst/web.config" <<'XML'
 <configuration><system.web><compilation debug="false" /><httpModules>

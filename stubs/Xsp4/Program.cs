@@ -188,6 +188,9 @@ namespace QIPortal.Stubs.Xsp4
 			}
 		}
 		public override void SendResponseFromFile(IntPtr handle, long offset, long length) => throw new NotSupportedException();
+		// The request ends with EndOfRequest, or (errors before the application starts) with the final flush.
+		public override void FlushResponse(bool finalFlush) { if (finalFlush) Done.Set(); }
+		public override void CloseConnection() => Done.Set();
 		public override void EndOfRequest() => Done.Set();
 	}
 }
