@@ -50,7 +50,9 @@ serve() {
 # The installation's data key (~/qidata.bin, read by AesQI, which encodes stored passwords and settings), made once
 # per site: 32 random bytes in the AES-CBC form AesQI reads them in.
 if [ ! -f "$site/qidata.bin" ]; then
-	openssl rand 32 | openssl enc -aes-256-cbc -K "$(printf '0%.0s' $(seq 64))" -iv "$(printf '0%.0s' $(seq 32))" -out "$site/qidata.bin"
+	QIDATA="$site/qidata.bin" csharp -e 'var aes = new System.Security.Cryptography.RijndaelManaged { Key = new byte[32], IV = new byte[16] };
+		var k = new byte[32]; System.Security.Cryptography.RandomNumberGenerator.Create().GetBytes(k);
+		System.IO.File.WriteAllBytes(System.Environment.GetEnvironmentVariable("QIDATA"), aes.CreateEncryptor().TransformFinalBlock(k, 0, 32));'
 fi
 
 # First start: the database through the product's installer, run from an install folder beside the site (the site's
