@@ -156,6 +156,7 @@ namespace QIPortal.Stubs.SqlServer
 		bool Login(byte[] msg)
 		{
 			packetSize = BitConverter.ToInt32(msg, 8);
+			if (packetSize < 512 || packetSize > 32767) packetSize = 4096;
 			string Field(int index)
 			{
 				int off = BitConverter.ToUInt16(msg, 36 + index * 4), len = BitConverter.ToUInt16(msg, 38 + index * 4);
@@ -176,7 +177,8 @@ namespace QIPortal.Stubs.SqlServer
 				var csb = new MySqlConnectionStringBuilder
 				{
 					Server = Program.Setting("QIPORTAL_MARIADB_HOST", "localhost"), Port = uint.Parse(Program.Setting("QIPORTAL_MARIADB_PORT", "13306")),
-					UserID = user, Password = Encoding.Unicode.GetString(pw), Database = database,
+					// SQL Server's master database has no MariaDB counterpart: such a session starts in no database
+					UserID = user, Password = Encoding.Unicode.GetString(pw), Database = database.Equals("master", StringComparison.OrdinalIgnoreCase) ? "" : database,
 					AllowUserVariables = true, NoBackslashEscapes = true, GuidFormat = MySqlGuidFormat.Char36, Pooling = false, TreatTinyAsBoolean = true,
 					ConvertZeroDateTime = true, CharacterSet = "utf8mb4", DefaultCommandTimeout = 0,
 				};
