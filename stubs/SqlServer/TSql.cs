@@ -318,7 +318,8 @@ namespace QIPortal.Stubs.SqlServer
 			if (first == "CREATE" && t.Count > 2 && t[1].U == "TABLE" && t[2].Name.StartsWith("#")) Replace(t, 0, 1, "CREATE TEMPORARY TABLE");
 			if (first == "DELETE" && t.Count > 1 && t[1].U != "FROM" && t[1].U != "TOP") t.Insert(1, new Tok(TT.Word, "FROM"));
 			if (first == "WITH" && t.Count > 1 && t[1].U != "RECURSIVE") t.Insert(1, new Tok(TT.Word, "RECURSIVE"));
-			if (first == "SELECT" && t.Count > 2 && t[1].T == TT.Var && t[2].Is("="))
+			int item = t.Count > 2 && t[1].U == "TOP" ? (t[2].Is("(") ? Close(t, 2) + 1 : 3) : 1;
+			if (first == "SELECT" && item + 1 < t.Count && t[item].T == TT.Var && t[item + 1].Is("="))
 			{
 				// SELECT @v = expr, ...  ->  SELECT @v := expr, ...  (rows not sent; the last row sets the value, as in T-SQL)
 				assignOnly = true;
@@ -326,7 +327,7 @@ namespace QIPortal.Stubs.SqlServer
 				for (int i = 1; i < t.Count; i++)
 				{
 					if (t[i].Is("(")) depth++; else if (t[i].Is(")")) depth--;
-					else if (depth == 0 && t[i].T == TT.Var && i + 1 < t.Count && t[i + 1].Is("=") && (t[i - 1].Is(",") || i == 1)) t[i + 1].S = ":=";
+					else if (depth == 0 && t[i].T == TT.Var && i + 1 < t.Count && t[i + 1].Is("=") && (t[i - 1].Is(",") || i == item)) t[i + 1].S = ":=";
 				}
 			}
 
@@ -427,7 +428,7 @@ namespace QIPortal.Stubs.SqlServer
 		}
 
 		static readonly HashSet<string> Keywords = new HashSet<string>(StringComparer.OrdinalIgnoreCase)
-		{ "ADD", "COLUMN", "TABLE", "ALTER", "MODIFY", "CONSTRAINT", "KEY", "BY", "ON", "AS", "SELECT", "CREATE", "DEFAULT", "NULL", "NOT", "PRIMARY", "UNIQUE", "INDEX", "CAST", "CONVERT" };
+		{ "ADD", "COLUMN", "TABLE", "REFERENCES", "ALTER", "MODIFY", "CONSTRAINT", "KEY", "BY", "ON", "AS", "SELECT", "CREATE", "DEFAULT", "NULL", "NOT", "PRIMARY", "UNIQUE", "INDEX", "CAST", "CONVERT" };
 		static bool IsKeyword(Tok t) => t.T == TT.Word && Keywords.Contains(t.S);
 
 		/// <summary>TOP n [PERCENT] at t[i]: removed, LIMIT n put at the end of its query.</summary>
