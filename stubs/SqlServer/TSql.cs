@@ -388,6 +388,7 @@ namespace QIPortal.Stubs.SqlServer
 					i = RewriteType(t, i, false) - 1;
 					continue;
 				}
+				if (k.Is("*") && i > 0 && t[i - 1].Is(",")) { k.S = Source(t, i) + ".*"; continue; }
 				if (k.T == TT.Word && (u == "SELECT" || u == "UPDATE" || u == "DELETE") && i + 1 < t.Count && t[i + 1].U == "TOP") { Top(t, i + 1); continue; }
 				if (u == "LIKE" && i + 1 < t.Count && t[i + 1].T == TT.Str && t[i + 1].S.Contains('[')) { LikePattern(t, i + 1); continue; }
 				if (k.T == TT.Word && i + 1 < t.Count && t[i + 1].Is("(") && (i == 0 || !t[i - 1].Is(".")))
@@ -397,8 +398,8 @@ namespace QIPortal.Stubs.SqlServer
 			return Emit(t);
 		}
 
-		/// <summary>The declared T-SQL integer/bit type of each item of a SELECT list, where the item is a variable or a
-		/// CAST/CONVERT to such a type (MariaDB widens both to BIGINT); null elsewhere.</summary>
+		/// <summary>The declared T-SQL integer/bit type of each item of a SELECT list, where the item is a variable, a
+		/// CAST/CONVERT to such a type or a ranking function (MariaDB widens or narrows them); null elsewhere.</summary>
 		public static string[] SelectTypes(List<Tok> t, Dictionary<string, string> varTypes)
 		{
 			int i = 1;
@@ -419,6 +420,7 @@ namespace QIPortal.Stubs.SqlServer
 					item = item.GetRange(0, item.Count - (item[item.Count - 2].U == "AS" ? 2 : 1));
 				string type = null;
 				if (item.Count == 1 && item[0].T == TT.Var) varTypes.TryGetValue(item[0].S, out type);
+				else if (item.Count > 2 && (item[0].U == "ROW_NUMBER" || item[0].U == "RANK" || item[0].U == "DENSE_RANK" || item[0].U == "COUNT_BIG")) type = "bigint";
 				else if (item.Count > 3 && item[0].U == "CONVERT" && item[1].Is("(")) type = item[2].Name;
 				else if (item.Count > 3 && item[0].U == "CAST" && item[1].Is("(") && item[item.Count - 1].Is(")") && Close(item, 1) == item.Count - 1)
 					type = item[item.Count - 2].Name;
@@ -430,6 +432,24 @@ namespace QIPortal.Stubs.SqlServer
 		static readonly HashSet<string> Keywords = new HashSet<string>(StringComparer.OrdinalIgnoreCase)
 		{ "ADD", "COLUMN", "TABLE", "REFERENCES", "ALTER", "MODIFY", "CONSTRAINT", "KEY", "BY", "ON", "AS", "SELECT", "CREATE", "DEFAULT", "NULL", "NOT", "PRIMARY", "UNIQUE", "INDEX", "CAST", "CONVERT" };
 		static bool IsKeyword(Tok t) => t.T == TT.Word && Keywords.Contains(t.S);
+
+		/// <summary>"SELECT a, * FROM x": MariaDB takes a bare * only first, so it is qualified with the FROM's alias or name.</summary>
+		static string Source(List<Tok> t, int star)
+		{
+			int depth = 0, j = star + 1;
+			for (; j < t.Count; j++)
+			{
+				if (t[j].Is("(")) depth++;
+				else if (t[j].Is(")") && --depth < 0) break;
+				else if (depth == 0 && t[j].U == "FROM") break;
+			}
+			if (j + 1 >= t.Count || t[j].U != "FROM") throw new TSqlException(102, 15, "Incorrect syntax near '*'.");
+			int at = t[j + 1].Is("(") ? Close(t, j + 1) : j + 1;
+			while (at + 2 < t.Count && t[at + 1].Is(".") && t[at + 2].IsName) at += 2;
+			int alias = at + 1 < t.Count && t[at + 1].U == "AS" ? at + 2 : at + 1;
+			if (alias < t.Count && t[alias].IsName && !Keywords.Contains(t[alias].S) && !Clauses.Contains(t[alias].S)) return t[alias].S;
+			return t[at].S;
+		}
 
 		/// <summary>TOP n [PERCENT] at t[i]: removed, LIMIT n put at the end of its query.</summary>
 		static void Top(List<Tok> t, int i)
@@ -494,6 +514,7 @@ namespace QIPortal.Stubs.SqlServer
 				case "SYSDATETIME": Replace(t, i, close, "NOW(6)"); break;
 				case "NEWID": Replace(t, i, close, i > 0 && t[i - 1].U == "BY" ? "RAND()" : "UUID()"); break;
 				case "ISNULL": t[i].S = "IFNULL"; break;
+				case "COUNT_BIG": t[i].S = "COUNT"; break;
 				case "LEN": Replace(t, i, close, "CHAR_LENGTH(RTRIM(" + A(0) + "))"); break;
 				case "CHARINDEX": t[i].S = "LOCATE"; break;
 				case "DB_NAME": if (a.Count == 1 && a[0].Count == 0) Replace(t, i, close, "DATABASE()"); break;
