@@ -39,7 +39,7 @@ SQL
 fi
 
 # The stand-in runs from its own copy, so that a build of the solution never overwrites the running files.
-dotnet build "$here/SqlServer.csproj" -nologo -clp:ErrorsOnly -v:q >/dev/null
+dotnet build "$here/SqlServer.csproj" -nologo -clp:ErrorsOnly -v:q
 if [ -f "$data/standin.pid" ] && kill -0 "$(cat "$data/standin.pid")" 2>/dev/null; then
 	kill "$(cat "$data/standin.pid")"
 	sleep 1
