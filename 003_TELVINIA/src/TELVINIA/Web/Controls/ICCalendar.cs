@@ -199,7 +199,7 @@ namespace TELVINIA.Web.Controls
         {
             // The common.js include key marks the page as done, so the stylesheet link and the
             // includes are added at most once per page.
-            if (!page.ClientScript.IsClientScriptBlockRegistered("QIPortal_IC_Controls_common"))
+            if (!page.ClientScript.IsClientScriptIncludeRegistered("QIPortal_IC_Controls_common"))
             {
                 // If common.js is missing, nothing is added here, but the startup script is still
                 // emitted. page.Header must exist, which needs a server-side head element.
