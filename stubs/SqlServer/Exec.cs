@@ -151,6 +151,12 @@ namespace QIPortal.Stubs.SqlServer
 					int j = 1;
 					if (t[j].U == "OR") j += 2;
 					if (t[j].U == "PROC" || t[j].U == "PROCEDURE") { Procedure(t, j); return; }
+					if (t[j].U == "FUNCTION" && k != "DROP")
+					{
+						if (k == "ALTER" || j > 1) Db(TSql.Rewrite(TSql.Tokenize("DROP FUNCTION IF EXISTS " + TSql.Emit(t.GetRange(j + 1, 1 + (j + 2 < t.Count && t[j + 2].Is(".") ? 2 : 0)))), rowCount, out _));
+						Db(TSqlFunction.Translate(t, j, rowCount));
+						return;
+					}
 					break;
 				}
 			}

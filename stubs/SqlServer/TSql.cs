@@ -212,7 +212,7 @@ namespace QIPortal.Stubs.SqlServer
 		}
 
 		/// <summary>Replaces the type at t[i] (with its arguments) by MariaDB's; returns the index after it.</summary>
-		static int RewriteType(List<Tok> t, int i, bool cast)
+		public static int RewriteType(List<Tok> t, int i, bool cast)
 		{
 			var a = new List<string>();
 			int end = i;
@@ -338,7 +338,7 @@ namespace QIPortal.Stubs.SqlServer
 				for (int i = 1; i < t.Count; i++)
 				{
 					if (t[i].Is("(")) depth++; else if (t[i].Is(")")) depth--;
-					else if (depth == 0 && t[i].U == "INTO" && i + 1 < t.Count && t[i + 1].IsName)
+					else if (depth == 0 && t[i].U == "INTO" && i + 1 < t.Count && t[i + 1].IsName && !t[i + 1].Name.StartsWith("@"))
 					{
 						var name = t[i + 1];
 						t.RemoveRange(i, 2);
@@ -640,6 +640,98 @@ namespace QIPortal.Stubs.SqlServer
 		}
 	}
 
+	/// <summary>CREATE FUNCTION (scalar): the T-SQL body becomes a MariaDB stored function. Variables and parameters
+	/// keep their names as quoted identifiers (`@x`), so they never hide a column.</summary>
+	static class TSqlFunction
+	{
+		public static string Translate(List<Tok> t, int at, long rowCount)
+		{
+			int end = at + 1;
+			while (end + 2 < t.Count && t[end + 1].Is(".")) end += 2;
+			string name = t[end].S;
+			int returns = t.FindIndex(end, x => x.U == "RETURNS");
+			var ps = t.GetRange(end + 1, returns - end - 1);
+			if (ps.Count > 0 && ps[0].Is("(")) ps = ps.GetRange(1, ps.Count - 2);
+			var parameters = TSql.SplitCommas(ps).Where(d => d.Count > 1).Select(d => Local(d[0]) + " " + Type(d.GetRange(1, d.Count - 1)));
+			int asAt = t.FindIndex(returns, x => x.U == "AS" || x.U == "BEGIN");
+			string result = Type(t.GetRange(returns + 1, asAt - returns - 1).TakeWhile(x => x.U != "WITH").ToList());
+			if (t[asAt].U == "AS") asAt++;
+			var declares = new StringBuilder();
+			var body = new StringBuilder();
+			foreach (var node in new TSqlParser(t.GetRange(asAt, t.Count - asAt)).ParseAll()) Node(node, body, declares, rowCount);
+			string code = body.ToString().Trim();
+			if (code.StartsWith("BEGIN ")) code = "BEGIN " + declares + code.Substring(6);
+			else code = "BEGIN " + declares + code + " END";
+			return "CREATE FUNCTION " + name + " (" + string.Join(", ", parameters) + ") RETURNS " + result + " READS SQL DATA " + code;
+		}
+
+		static string Local(Tok v) => TSql.Quote(v.S).S;
+		static string Type(List<Tok> type)
+		{
+			var list = new List<Tok>(type);
+			TSql.RewriteType(list, 0, false);
+			return TSql.Emit(list);
+		}
+
+		static string Sql(List<Tok> t, long rowCount)
+		{
+			var local = t.Select(x => x.T == TT.Var && !x.S.StartsWith("@@") ? new Tok(TT.Quoted, Local(x), x.Space) : x).ToList();
+			return TSql.Rewrite(local, rowCount, out _);
+		}
+
+		static void Node(Node n, StringBuilder sb, StringBuilder declares, long rowCount)
+		{
+			if (n.Block != null)
+			{
+				sb.Append("BEGIN ");
+				foreach (var c in n.Block) Node(c, sb, declares, rowCount);
+				sb.Append("END; ");
+				return;
+			}
+			if (n.Cond != null)
+			{
+				sb.Append(n.Loop ? "WHILE " : "IF ").Append(Sql(n.Cond, rowCount)).Append(n.Loop ? " DO " : " THEN ");
+				Node(n.Then, sb, declares, rowCount);
+				if (n.Else != null) { sb.Append("ELSE "); Node(n.Else, sb, declares, rowCount); }
+				sb.Append(n.Loop ? "END WHILE; " : "END IF; ");
+				return;
+			}
+			var t = n.Tokens;
+			string k = t[0].U;
+			if (k == "DECLARE")
+			{
+				foreach (var d in TSql.SplitCommas(t.GetRange(1, t.Count - 1)).Where(d => d.Count > 1))
+				{
+					int eq = d.FindIndex(x => x.Is("="));
+					declares.Append("DECLARE ").Append(Local(d[0])).Append(' ').Append(Type(d.GetRange(d[1].U == "AS" ? 2 : 1, (eq < 0 ? d.Count : eq) - (d[1].U == "AS" ? 2 : 1)))).Append("; ");
+					if (eq > 0) sb.Append("SET ").Append(Local(d[0])).Append(" = ").Append(Sql(d.GetRange(eq + 1, d.Count - eq - 1), rowCount)).Append("; ");
+				}
+				return;
+			}
+			if (k == "SELECT" && t.Count > 2 && t[1].T == TT.Var && t[2].Is("="))
+			{
+				// SELECT @a = x, @b = y FROM ...  ->  SELECT x, y INTO `@a`, `@b` FROM ...
+				int depth = 0, from = t.Count;
+				var targets = new List<string>();
+				var items = new List<Tok>();
+				for (int i = 1; i < t.Count; i++)
+				{
+					if (t[i].Is("(")) depth++; else if (t[i].Is(")")) depth--;
+					if (depth == 0 && t[i].U == "FROM") { from = i; break; }
+					if (depth == 0 && t[i].T == TT.Var && i + 1 < t.Count && t[i + 1].Is("=") && (i == 1 || t[i - 1].Is(","))) { targets.Add(Local(t[i])); i++; continue; }
+					items.Add(t[i]);
+				}
+				var select = new List<Tok> { new Tok(TT.Word, "SELECT") };
+				select.AddRange(items);
+				select.AddRange(TSql.Tokenize("INTO " + string.Join(", ", targets)));
+				select.AddRange(t.GetRange(from, t.Count - from));
+				sb.Append(Sql(select, rowCount)).Append("; ");
+				return;
+			}
+			sb.Append(Sql(t, rowCount)).Append("; ");
+		}
+	}
+
 	/// <summary>Splits a batch into statements and control-of-flow nodes.</summary>
 	class TSqlParser
 	{
@@ -690,7 +782,7 @@ namespace QIPortal.Stubs.SqlServer
 			{
 				int j = p + 1;
 				if (U(j) == "OR") j += 2;
-				if (U(j) == "PROC" || U(j) == "PROCEDURE")
+				if (U(j) == "PROC" || U(j) == "PROCEDURE" || U(j) == "FUNCTION")
 				{
 					int start = p;
 					while (p < t.Count && U(p) != "GO") p++;
