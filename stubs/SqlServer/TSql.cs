@@ -212,7 +212,7 @@ namespace QIPortal.Stubs.SqlServer
 		}
 
 		/// <summary>Replaces the type at t[i] (with its arguments) by MariaDB's; returns the index after it.</summary>
-		static int RewriteType(List<Tok> t, int i, bool cast)
+		public static int RewriteType(List<Tok> t, int i, bool cast)
 		{
 			var a = new List<string>();
 			int end = i;
@@ -318,8 +318,8 @@ namespace QIPortal.Stubs.SqlServer
 			if (first == "CREATE" && t.Count > 2 && t[1].U == "TABLE" && t[2].Name.StartsWith("#")) Replace(t, 0, 1, "CREATE TEMPORARY TABLE");
 			if (first == "DELETE" && t.Count > 1 && t[1].U != "FROM" && t[1].U != "TOP") t.Insert(1, new Tok(TT.Word, "FROM"));
 			if (first == "WITH" && t.Count > 1 && t[1].U != "RECURSIVE") t.Insert(1, new Tok(TT.Word, "RECURSIVE"));
-			if (first == "SET" && t.Count > 1 && t[1].T == TT.Var) { }
-			if (first == "SELECT" && t.Count > 2 && t[1].T == TT.Var && t[2].Is("="))
+			int item = t.Count > 2 && t[1].U == "TOP" ? (t[2].Is("(") ? Close(t, 2) + 1 : 3) : 1;
+			if (first == "SELECT" && item + 1 < t.Count && t[item].T == TT.Var && t[item + 1].Is("="))
 			{
 				// SELECT @v = expr, ...  ->  SELECT @v := expr, ...  (rows not sent; the last row sets the value, as in T-SQL)
 				assignOnly = true;
@@ -327,7 +327,7 @@ namespace QIPortal.Stubs.SqlServer
 				for (int i = 1; i < t.Count; i++)
 				{
 					if (t[i].Is("(")) depth++; else if (t[i].Is(")")) depth--;
-					else if (depth == 0 && t[i].T == TT.Var && i + 1 < t.Count && t[i + 1].Is("=") && (t[i - 1].Is(",") || i == 1)) t[i + 1].S = ":=";
+					else if (depth == 0 && t[i].T == TT.Var && i + 1 < t.Count && t[i + 1].Is("=") && (t[i - 1].Is(",") || i == item)) t[i + 1].S = ":=";
 				}
 			}
 
@@ -338,12 +338,11 @@ namespace QIPortal.Stubs.SqlServer
 				for (int i = 1; i < t.Count; i++)
 				{
 					if (t[i].Is("(")) depth++; else if (t[i].Is(")")) depth--;
-					else if (depth == 0 && t[i].U == "INTO" && i + 1 < t.Count && t[i + 1].IsName)
+					else if (depth == 0 && t[i].U == "INTO" && i + 1 < t.Count && t[i + 1].IsName && !t[i + 1].Name.StartsWith("@"))
 					{
 						var name = t[i + 1];
 						t.RemoveRange(i, 2);
-						int at = first == "WITH" ? 0 : 0;
-						t.InsertRange(at, Toks((name.Name.StartsWith("#") ? "CREATE TEMPORARY TABLE " : "CREATE TABLE ") + name.S + " AS"));
+						t.InsertRange(0, Toks((name.Name.StartsWith("#") ? "CREATE TEMPORARY TABLE " : "CREATE TABLE ") + name.S + " AS"));
 						break;
 					}
 				}
@@ -389,6 +388,7 @@ namespace QIPortal.Stubs.SqlServer
 					i = RewriteType(t, i, false) - 1;
 					continue;
 				}
+				if (k.Is("*") && i > 0 && t[i - 1].Is(",")) { k.S = Source(t, i) + ".*"; continue; }
 				if (k.T == TT.Word && (u == "SELECT" || u == "UPDATE" || u == "DELETE") && i + 1 < t.Count && t[i + 1].U == "TOP") { Top(t, i + 1); continue; }
 				if (u == "LIKE" && i + 1 < t.Count && t[i + 1].T == TT.Str && t[i + 1].S.Contains('[')) { LikePattern(t, i + 1); continue; }
 				if (k.T == TT.Word && i + 1 < t.Count && t[i + 1].Is("(") && (i == 0 || !t[i - 1].Is(".")))
@@ -398,8 +398,8 @@ namespace QIPortal.Stubs.SqlServer
 			return Emit(t);
 		}
 
-		/// <summary>The declared T-SQL integer/bit type of each item of a SELECT list, where the item is a variable or a
-		/// CAST/CONVERT to such a type (MariaDB widens both to BIGINT); null elsewhere.</summary>
+		/// <summary>The declared T-SQL integer/bit type of each item of a SELECT list, where the item is a variable, a
+		/// CAST/CONVERT to such a type or a ranking function (MariaDB widens or narrows them); null elsewhere.</summary>
 		public static string[] SelectTypes(List<Tok> t, Dictionary<string, string> varTypes)
 		{
 			int i = 1;
@@ -420,6 +420,7 @@ namespace QIPortal.Stubs.SqlServer
 					item = item.GetRange(0, item.Count - (item[item.Count - 2].U == "AS" ? 2 : 1));
 				string type = null;
 				if (item.Count == 1 && item[0].T == TT.Var) varTypes.TryGetValue(item[0].S, out type);
+				else if (item.Count > 2 && (item[0].U == "ROW_NUMBER" || item[0].U == "RANK" || item[0].U == "DENSE_RANK" || item[0].U == "COUNT_BIG")) type = "bigint";
 				else if (item.Count > 3 && item[0].U == "CONVERT" && item[1].Is("(")) type = item[2].Name;
 				else if (item.Count > 3 && item[0].U == "CAST" && item[1].Is("(") && item[item.Count - 1].Is(")") && Close(item, 1) == item.Count - 1)
 					type = item[item.Count - 2].Name;
@@ -429,8 +430,26 @@ namespace QIPortal.Stubs.SqlServer
 		}
 
 		static readonly HashSet<string> Keywords = new HashSet<string>(StringComparer.OrdinalIgnoreCase)
-		{ "ADD", "COLUMN", "TABLE", "ALTER", "MODIFY", "CONSTRAINT", "KEY", "BY", "ON", "AS", "SELECT", "CREATE", "DEFAULT", "NULL", "NOT", "PRIMARY", "UNIQUE", "INDEX", "CAST", "CONVERT" };
+		{ "ADD", "COLUMN", "TABLE", "REFERENCES", "ALTER", "MODIFY", "CONSTRAINT", "KEY", "BY", "ON", "AS", "SELECT", "CREATE", "DEFAULT", "NULL", "NOT", "PRIMARY", "UNIQUE", "INDEX", "CAST", "CONVERT" };
 		static bool IsKeyword(Tok t) => t.T == TT.Word && Keywords.Contains(t.S);
+
+		/// <summary>"SELECT a, * FROM x": MariaDB takes a bare * only first, so it is qualified with the FROM's alias or name.</summary>
+		static string Source(List<Tok> t, int star)
+		{
+			int depth = 0, j = star + 1;
+			for (; j < t.Count; j++)
+			{
+				if (t[j].Is("(")) depth++;
+				else if (t[j].Is(")") && --depth < 0) break;
+				else if (depth == 0 && t[j].U == "FROM") break;
+			}
+			if (j + 1 >= t.Count || t[j].U != "FROM") throw new TSqlException(102, 15, "Incorrect syntax near '*'.");
+			int at = t[j + 1].Is("(") ? Close(t, j + 1) : j + 1;
+			while (at + 2 < t.Count && t[at + 1].Is(".") && t[at + 2].IsName) at += 2;
+			int alias = at + 1 < t.Count && t[at + 1].U == "AS" ? at + 2 : at + 1;
+			if (alias < t.Count && t[alias].IsName && !Keywords.Contains(t[alias].S) && !Clauses.Contains(t[alias].S)) return t[alias].S;
+			return t[at].S;
+		}
 
 		/// <summary>TOP n [PERCENT] at t[i]: removed, LIMIT n put at the end of its query.</summary>
 		static void Top(List<Tok> t, int i)
@@ -495,6 +514,7 @@ namespace QIPortal.Stubs.SqlServer
 				case "SYSDATETIME": Replace(t, i, close, "NOW(6)"); break;
 				case "NEWID": Replace(t, i, close, i > 0 && t[i - 1].U == "BY" ? "RAND()" : "UUID()"); break;
 				case "ISNULL": t[i].S = "IFNULL"; break;
+				case "COUNT_BIG": t[i].S = "COUNT"; break;
 				case "LEN": Replace(t, i, close, "CHAR_LENGTH(RTRIM(" + A(0) + "))"); break;
 				case "CHARINDEX": t[i].S = "LOCATE"; break;
 				case "DB_NAME": if (a.Count == 1 && a[0].Count == 0) Replace(t, i, close, "DATABASE()"); break;
@@ -620,6 +640,98 @@ namespace QIPortal.Stubs.SqlServer
 		}
 	}
 
+	/// <summary>CREATE FUNCTION (scalar): the T-SQL body becomes a MariaDB stored function. Variables and parameters
+	/// keep their names as quoted identifiers (`@x`), so they never hide a column.</summary>
+	static class TSqlFunction
+	{
+		public static string Translate(List<Tok> t, int at, long rowCount)
+		{
+			int end = at + 1;
+			while (end + 2 < t.Count && t[end + 1].Is(".")) end += 2;
+			string name = t[end].S;
+			int returns = t.FindIndex(end, x => x.U == "RETURNS");
+			var ps = t.GetRange(end + 1, returns - end - 1);
+			if (ps.Count > 0 && ps[0].Is("(")) ps = ps.GetRange(1, ps.Count - 2);
+			var parameters = TSql.SplitCommas(ps).Where(d => d.Count > 1).Select(d => Local(d[0]) + " " + Type(d.GetRange(1, d.Count - 1)));
+			int asAt = t.FindIndex(returns, x => x.U == "AS" || x.U == "BEGIN");
+			string result = Type(t.GetRange(returns + 1, asAt - returns - 1).TakeWhile(x => x.U != "WITH").ToList());
+			if (t[asAt].U == "AS") asAt++;
+			var declares = new StringBuilder();
+			var body = new StringBuilder();
+			foreach (var node in new TSqlParser(t.GetRange(asAt, t.Count - asAt)).ParseAll()) Node(node, body, declares, rowCount);
+			string code = body.ToString().Trim();
+			if (code.StartsWith("BEGIN ")) code = "BEGIN " + declares + code.Substring(6);
+			else code = "BEGIN " + declares + code + " END";
+			return "CREATE FUNCTION " + name + " (" + string.Join(", ", parameters) + ") RETURNS " + result + " READS SQL DATA " + code;
+		}
+
+		static string Local(Tok v) => TSql.Quote(v.S).S;
+		static string Type(List<Tok> type)
+		{
+			var list = new List<Tok>(type);
+			TSql.RewriteType(list, 0, false);
+			return TSql.Emit(list);
+		}
+
+		static string Sql(List<Tok> t, long rowCount)
+		{
+			var local = t.Select(x => x.T == TT.Var && !x.S.StartsWith("@@") ? new Tok(TT.Quoted, Local(x), x.Space) : x).ToList();
+			return TSql.Rewrite(local, rowCount, out _);
+		}
+
+		static void Node(Node n, StringBuilder sb, StringBuilder declares, long rowCount)
+		{
+			if (n.Block != null)
+			{
+				sb.Append("BEGIN ");
+				foreach (var c in n.Block) Node(c, sb, declares, rowCount);
+				sb.Append("END; ");
+				return;
+			}
+			if (n.Cond != null)
+			{
+				sb.Append(n.Loop ? "WHILE " : "IF ").Append(Sql(n.Cond, rowCount)).Append(n.Loop ? " DO " : " THEN ");
+				Node(n.Then, sb, declares, rowCount);
+				if (n.Else != null) { sb.Append("ELSE "); Node(n.Else, sb, declares, rowCount); }
+				sb.Append(n.Loop ? "END WHILE; " : "END IF; ");
+				return;
+			}
+			var t = n.Tokens;
+			string k = t[0].U;
+			if (k == "DECLARE")
+			{
+				foreach (var d in TSql.SplitCommas(t.GetRange(1, t.Count - 1)).Where(d => d.Count > 1))
+				{
+					int eq = d.FindIndex(x => x.Is("="));
+					declares.Append("DECLARE ").Append(Local(d[0])).Append(' ').Append(Type(d.GetRange(d[1].U == "AS" ? 2 : 1, (eq < 0 ? d.Count : eq) - (d[1].U == "AS" ? 2 : 1)))).Append("; ");
+					if (eq > 0) sb.Append("SET ").Append(Local(d[0])).Append(" = ").Append(Sql(d.GetRange(eq + 1, d.Count - eq - 1), rowCount)).Append("; ");
+				}
+				return;
+			}
+			if (k == "SELECT" && t.Count > 2 && t[1].T == TT.Var && t[2].Is("="))
+			{
+				// SELECT @a = x, @b = y FROM ...  ->  SELECT x, y INTO `@a`, `@b` FROM ...
+				int depth = 0, from = t.Count;
+				var targets = new List<string>();
+				var items = new List<Tok>();
+				for (int i = 1; i < t.Count; i++)
+				{
+					if (t[i].Is("(")) depth++; else if (t[i].Is(")")) depth--;
+					if (depth == 0 && t[i].U == "FROM") { from = i; break; }
+					if (depth == 0 && t[i].T == TT.Var && i + 1 < t.Count && t[i + 1].Is("=") && (i == 1 || t[i - 1].Is(","))) { targets.Add(Local(t[i])); i++; continue; }
+					items.Add(t[i]);
+				}
+				var select = new List<Tok> { new Tok(TT.Word, "SELECT") };
+				select.AddRange(items);
+				select.AddRange(TSql.Tokenize("INTO " + string.Join(", ", targets)));
+				select.AddRange(t.GetRange(from, t.Count - from));
+				sb.Append(Sql(select, rowCount)).Append("; ");
+				return;
+			}
+			sb.Append(Sql(t, rowCount)).Append("; ");
+		}
+	}
+
 	/// <summary>Splits a batch into statements and control-of-flow nodes.</summary>
 	class TSqlParser
 	{
@@ -670,7 +782,7 @@ namespace QIPortal.Stubs.SqlServer
 			{
 				int j = p + 1;
 				if (U(j) == "OR") j += 2;
-				if (U(j) == "PROC" || U(j) == "PROCEDURE")
+				if (U(j) == "PROC" || U(j) == "PROCEDURE" || U(j) == "FUNCTION")
 				{
 					int start = p;
 					while (p < t.Count && U(p) != "GO") p++;
