@@ -228,7 +228,7 @@ namespace Fenrivo.WebForms.QI
             string extAppId = ExtAppId ?? Config.ExtAppId;
             WriteToLog("Calling Login for user: " + username + ", ExtAppId: " + extAppId);
 
-            var ctx = System.Web.HttpContext.Current;
+            var ctx = HttpContextAccessor.HttpContext;
             try
             {
                 if (_session.IsLogged)

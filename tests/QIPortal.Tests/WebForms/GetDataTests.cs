@@ -96,6 +96,24 @@ namespace QIPortal.Tests.WebForms
 		}
 
 		[Fact]
+		public void GetForm_TicketExpired_LogsInAgainAndRetries()
+		{
+			var tickets = new System.Collections.Concurrent.ConcurrentQueue<string>();
+			var login = _site.Operations["LoginMobileExt"];
+			_site.Operations["LoginMobileExt"] = a => { tickets.Enqueue(login(a) + "-" + tickets.Count); return tickets.Last(); };
+			_site.Operations["MCLGetFunction"] = a => a["Ticket"] == tickets.First()
+				? throw new QIFault("Client.SessionError", "Ticket is invalid.")
+				: "<Form PFID=\"12,1\" PFPFID=\"12,1\" Caption=\"Stock\" TimeStamp=\"1\"><DataModule /></Form>";
+			var browser = _site.NewBrowser();
+			Login(browser);
+
+			var dto = JObject.Parse(browser.Send("GET", "/" + Route + "GetForm?PFPFID=12,1").Text);
+
+			Assert.Equal("Stock", (string)dto["FormData"]["Caption"]);
+			Assert.Equal(2, tickets.Count);
+		}
+
+		[Fact]
 		public void FavouriteItems_AddGetRemove_KeptInUsersFile()
 		{
 			var browser = _site.NewBrowser();

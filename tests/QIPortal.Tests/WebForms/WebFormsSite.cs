@@ -122,7 +122,7 @@ namespace QIPortal.Tests.WebForms
 			{
 				status = 500;
 				content = new XElement(env + "Fault",
-					new XElement("faultcode", "SOAP-ENV:Server"),
+					new XElement("faultcode", "SOAP-ENV:" + (ex is QIFault fault ? fault.Code : "Server")),
 					new XElement("faultstring", ex.Message),
 					new XElement("detail", new XElement("MainMsg", ex.Message)));
 			}
@@ -140,6 +140,17 @@ namespace QIPortal.Tests.WebForms
 			}
 			catch (IOException) { }
 		}
+	}
+
+	/// <summary>A fault with its own faultcode (Client.SessionError: the ticket is no longer valid).</summary>
+	public class QIFault : Exception
+	{
+		public QIFault(string code, string message) : base(message)
+		{
+			Code = code;
+		}
+
+		public string Code { get; }
 	}
 
 	/// <summary>Puts 015's GetData on the route the portal gives it (QIWebForms/Data/GetData/{DataType}).</summary>
