@@ -136,6 +136,25 @@ namespace QIPortal.Tests.WebForms
 		}
 
 		[Fact]
+		public void Register_SendsRequestUnderRegistrationLogin()
+		{
+			string xmlIn = null;
+			_site.Operations["MCLLoginRegistrationRequest_ex"] = a => a["User"] == "registrar" && a["Password"] == "reg-pwd" ? (xmlIn = a["XmlIn"]) : throw new Exception("Incorrect password");
+			_site.OutParameters["MCLLoginRegistrationRequest_ex"] = a => new Dictionary<string, string> { ["NewAccount"] = "1", ["Message"] = "Account created." };
+			string[] reg = { "regSex=F", "regFirstName=Anna", "regSurname=Nova", "regLogin=anna2", "regPassword=Secret1!", "regMobile=123456", "regEmail=anna@example.test", "regContractNumber=C-1" };
+
+			var dto = JObject.Parse(_site.NewBrowser().Send("POST", "/" + Route + "Register", Json(reg)).Text);
+
+			Assert.Equal("Account created.", (string)dto["Data"]);
+			Assert.Equal("Nova", (string)System.Xml.Linq.XElement.Parse(xmlIn).Element("Surname"));
+
+			dto = JObject.Parse(_site.NewBrowser().Send("POST", "/" + Route + "Register", Json(reg.Select(r => r == "regSurname=Nova" ? "regSurname=" : r))).Text);
+
+			Assert.Equal("exception", (string)dto["Type"]);
+			Assert.Equal("regSurname", (string)dto["Data"]["FieldId"]);
+		}
+
+		[Fact]
 		public void GetQrCode_AnswersPngOfPostedText()
 		{
 			const string text = "https://example.test/order/4711";

@@ -31,6 +31,8 @@ namespace QIPortal.Tests.WebForms
 
 		/// <summary>Answers by operation name, from the call's arguments; an exception becomes a SOAP fault.</summary>
 		public ConcurrentDictionary<string, Func<Dictionary<string, string>, string>> Operations { get; } = new ConcurrentDictionary<string, Func<Dictionary<string, string>, string>>();
+		/// <summary>Out (ref) parameters of an operation's answer, from the call's arguments.</summary>
+		public ConcurrentDictionary<string, Func<Dictionary<string, string>, Dictionary<string, string>>> OutParameters { get; } = new ConcurrentDictionary<string, Func<Dictionary<string, string>, Dictionary<string, string>>>();
 		/// <summary>Plain (not SOAP) posts the QI server got: address and body.</summary>
 		public ConcurrentQueue<(string Url, string Body)> Posts { get; } = new ConcurrentQueue<(string, string)>();
 
@@ -51,7 +53,7 @@ namespace QIPortal.Tests.WebForms
 			_qi.Prefixes.Add("http://127.0.0.1:" + qiPort + "/");
 			_qi.Start();
 			new Thread(Serve) { IsBackground = true }.Start();
-			new global::QI.Config { Server = QIUrl, ExtAppId = "WF-TEST", UseFormCache = true }.Save(Path.Combine(Root, "WebForms.config"));
+			new global::QI.Config { Server = QIUrl, ExtAppId = "WF-TEST", UseFormCache = true, RegistrationEnabled = true, RegistrationLogin = "registrar", RegistrationPassword = "reg-pwd" }.Save(Path.Combine(Root, "WebForms.config"));
 
 			_host = (SiteHost)ApplicationHost.CreateApplicationHost(typeof(SiteHost), "/", Root);
 		}
@@ -117,6 +119,9 @@ namespace QIPortal.Tests.WebForms
 					throw new InvalidOperationException("Operation " + op + " not known.");
 				XNamespace m = "urn:AppServer";
 				content = new XElement(m + (op + "Response"), new XElement(op + "Result", answer(args)));
+				if (OutParameters.TryGetValue(op, out var outs))
+					foreach (var o in outs(args))
+						content.Add(new XElement(o.Key, o.Value));
 			}
 			catch (Exception ex)
 			{
