@@ -41,8 +41,20 @@ namespace QIPortal.Tests.WebForms
 			Root = Path.Combine(Path.GetTempPath(), "qiwf-" + Guid.NewGuid().ToString("N"));
 			string bin = Path.Combine(Root, "bin");
 			Directory.CreateDirectory(bin);
-			foreach (string dll in Directory.GetFiles(AppDomain.CurrentDomain.BaseDirectory, "*.dll"))
-				File.Copy(dll, Path.Combine(bin, Path.GetFileName(dll)));
+			// this assembly, and 015 with what it uses from the build's folder
+			File.Copy(typeof(WebFormsSite).Assembly.Location, Path.Combine(bin, Path.GetFileName(typeof(WebFormsSite).Assembly.Location)));
+			var todo = new Queue<System.Reflection.Assembly>(new[] { typeof(GetData).Assembly });
+			var copied = new HashSet<string>();
+			while (todo.Count > 0)
+			{
+				var assembly = todo.Dequeue();
+				if (!copied.Add(assembly.GetName().Name))
+					continue;
+				File.Copy(assembly.Location, Path.Combine(bin, Path.GetFileName(assembly.Location)));
+				foreach (var name in assembly.GetReferencedAssemblies())
+					if (File.Exists(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, name.Name + ".dll")))
+						todo.Enqueue(System.Reflection.Assembly.Load(name));
+			}
 			File.WriteAllText(Path.Combine(Root, "web.config"),
 				"<configuration><system.web><compilation debug=\"true\" /><sessionState mode=\"InProc\" timeout=\"20\" /><authentication mode=\"None\" />"
 				+ "<httpModules><add name=\"GetDataRoute\" type=\"" + typeof(GetDataRouteModule).AssemblyQualifiedName + "\" /></httpModules>"
