@@ -1,6 +1,10 @@
 // Stands in for the QI client library's session (QI.QISession, not served): signs in to the QI application
-// server (LoginMobileExt, then MCLGetConfiguration), keeps the ticket and calls the MCL operations with it.
-// Forms travel as XML (XmlHelper); a fault whose code ends in "SessionError" gives Error_SessionError.
+// server (LoginMobileExt, then MCLGetConfiguration), keeps the ticket and calls the MCL operations with it:
+// MCLGetFunction, MCLGetSelectFunction, MCLExecuteSelectFunction, MCLExecuteFunction, MCLSetData,
+// MCLProcessData (answer: a Form), MCLLoginRegistrationRequest_ex, MCLLoginNia_ex, Logout; attachments go
+// with CreateAttachment. What goes and comes is the XmlSerializer form of the classes here and in DataModel.cs
+// (Form, Configuration, SelectFunction, Function, Registration, NiaLogin); an empty answer is no form.
+// A fault whose faultcode ends in "SessionError" (ticket unknown or expired) gives Error_SessionError.
 using System;
 using System.IO;
 using System.Linq;
