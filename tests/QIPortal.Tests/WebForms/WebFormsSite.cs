@@ -31,6 +31,8 @@ namespace QIPortal.Tests.WebForms
 
 		/// <summary>Answers by operation name, from the call's arguments; an exception becomes a SOAP fault.</summary>
 		public ConcurrentDictionary<string, Func<Dictionary<string, string>, string>> Operations { get; } = new ConcurrentDictionary<string, Func<Dictionary<string, string>, string>>();
+		/// <summary>Out (ref) parameters of an operation's answer, from the call's arguments.</summary>
+		public ConcurrentDictionary<string, Func<Dictionary<string, string>, Dictionary<string, string>>> OutParameters { get; } = new ConcurrentDictionary<string, Func<Dictionary<string, string>, Dictionary<string, string>>>();
 		/// <summary>Plain (not SOAP) posts the QI server got: address and body.</summary>
 		public ConcurrentQueue<(string Url, string Body)> Posts { get; } = new ConcurrentQueue<(string, string)>();
 
@@ -39,8 +41,20 @@ namespace QIPortal.Tests.WebForms
 			Root = Path.Combine(Path.GetTempPath(), "qiwf-" + Guid.NewGuid().ToString("N"));
 			string bin = Path.Combine(Root, "bin");
 			Directory.CreateDirectory(bin);
-			foreach (string dll in Directory.GetFiles(AppDomain.CurrentDomain.BaseDirectory, "*.dll"))
-				File.Copy(dll, Path.Combine(bin, Path.GetFileName(dll)));
+			// this assembly, and 015 with what it uses from the build's folder
+			File.Copy(typeof(WebFormsSite).Assembly.Location, Path.Combine(bin, Path.GetFileName(typeof(WebFormsSite).Assembly.Location)));
+			var todo = new Queue<System.Reflection.Assembly>(new[] { typeof(GetData).Assembly });
+			var copied = new HashSet<string>();
+			while (todo.Count > 0)
+			{
+				var assembly = todo.Dequeue();
+				if (!copied.Add(assembly.GetName().Name))
+					continue;
+				File.Copy(assembly.Location, Path.Combine(bin, Path.GetFileName(assembly.Location)));
+				foreach (var name in assembly.GetReferencedAssemblies())
+					if (File.Exists(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, name.Name + ".dll")))
+						todo.Enqueue(System.Reflection.Assembly.Load(name));
+			}
 			File.WriteAllText(Path.Combine(Root, "web.config"),
 				"<configuration><system.web><compilation debug=\"true\" /><sessionState mode=\"InProc\" timeout=\"20\" /><authentication mode=\"None\" />"
 				+ "<httpModules><add name=\"GetDataRoute\" type=\"" + typeof(GetDataRouteModule).AssemblyQualifiedName + "\" /></httpModules>"
@@ -51,7 +65,7 @@ namespace QIPortal.Tests.WebForms
 			_qi.Prefixes.Add("http://127.0.0.1:" + qiPort + "/");
 			_qi.Start();
 			new Thread(Serve) { IsBackground = true }.Start();
-			new global::QI.Config { Server = QIUrl, ExtAppId = "WF-TEST", UseFormCache = true }.Save(Path.Combine(Root, "WebForms.config"));
+			new global::QI.Config { Server = QIUrl, ExtAppId = "WF-TEST", UseFormCache = true, RegistrationEnabled = true, RegistrationLogin = "registrar", RegistrationPassword = "reg-pwd" }.Save(Path.Combine(Root, "WebForms.config"));
 
 			_host = (SiteHost)ApplicationHost.CreateApplicationHost(typeof(SiteHost), "/", Root);
 		}
@@ -117,12 +131,15 @@ namespace QIPortal.Tests.WebForms
 					throw new InvalidOperationException("Operation " + op + " not known.");
 				XNamespace m = "urn:AppServer";
 				content = new XElement(m + (op + "Response"), new XElement(op + "Result", answer(args)));
+				if (OutParameters.TryGetValue(op, out var outs))
+					foreach (var o in outs(args))
+						content.Add(new XElement(o.Key, o.Value));
 			}
 			catch (Exception ex)
 			{
 				status = 500;
 				content = new XElement(env + "Fault",
-					new XElement("faultcode", "SOAP-ENV:Server"),
+					new XElement("faultcode", "SOAP-ENV:" + (ex is QIFault fault ? fault.Code : "Server")),
 					new XElement("faultstring", ex.Message),
 					new XElement("detail", new XElement("MainMsg", ex.Message)));
 			}
@@ -140,6 +157,17 @@ namespace QIPortal.Tests.WebForms
 			}
 			catch (IOException) { }
 		}
+	}
+
+	/// <summary>A fault with its own faultcode (Client.SessionError: the ticket is no longer valid).</summary>
+	public class QIFault : Exception
+	{
+		public QIFault(string code, string message) : base(message)
+		{
+			Code = code;
+		}
+
+		public string Code { get; }
 	}
 
 	/// <summary>Puts 015's GetData on the route the portal gives it (QIWebForms/Data/GetData/{DataType}).</summary>
