@@ -5,6 +5,8 @@
 # in data/Users.xml, serves catalogue data (goods, groups, prices, params, texts, configuration...) from
 # data/<Operation>.xml, and keeps what it is sent (orders, tickets, attachments, logs, registrations)
 # under received/ (QI_APPSERVER_RECEIVED), from which it also numbers new records (IC, U).
+# The MCL calls of the web forms' client (QISession of stubs/QI) get the forms of data/Forms.xml as <Form>
+# XML; an unknown ticket faults with soap:Client.SessionError ("Ticket is invalid.").
 # Python 3 standard library only.
 import base64, datetime, hashlib, json, os, re, sys, threading, uuid
 import xml.etree.ElementTree as ET
@@ -20,7 +22,10 @@ tickets = {}
 
 
 class Fault(Exception):
-	pass
+	"""A SOAP fault: its faultstring, and faultcode (soap:Client.SessionError: the ticket is unknown or expired)."""
+	def __init__(self, msg, code="soap:Server"):
+		Exception.__init__(self, msg)
+		self.code = code
 
 
 def now():
@@ -59,10 +64,21 @@ def keep(op, text):
 		f.write(text)
 
 
+def users():
+	"""The users of data/Users.xml, and over them those registered since (received/Users.xml), by login."""
+	found = {}
+	for path in (os.path.join(DATA, "Users.xml"), os.path.join(RECEIVED, "Users.xml")):
+		if os.path.exists(path):
+			found.update((u.get("Login"), u) for u in ET.parse(path).getroot())
+	return found
+
+
 def check_user(user, password):
-	users = ET.parse(os.path.join(DATA, "Users.xml")).getroot()
-	if not any(u.get("Login") == user and u.get("Password") == password for u in users):
-		raise Fault("Invalid user name or password.")
+	u = users().get(user)
+	if u is None:
+		raise Fault("Invalid user name or password: unknown user %s." % user)
+	if u.get("Password") != password:
+		raise Fault("Invalid user name or password: incorrect password.")
 
 
 def number(elem):
@@ -233,6 +249,148 @@ def qiws_test(op, p):
 	return {"XmlOut": xml_out(res)}
 
 
+# ---- MCL calls of the web forms: forms of data/Forms.xml; the answer ("Result") is a <Form> ----
+
+def find_form(pfpfid):
+	for form in ET.parse(os.path.join(DATA, "Forms.xml")).getroot():
+		if form.get("PFPFID") == pfpfid:
+			form.tail = None
+			return form
+	raise Fault("Function %s not found." % pfpfid)
+
+
+def records(ds):
+	"""The dataset's records: its own, or one per row of data/<Source>.xml (RecID IC,U; a value per field)."""
+	if ds.get("Source"):
+		for i, row in enumerate(ET.parse(os.path.join(DATA, ds.get("Source") + ".xml")).getroot()):
+			rec = ET.SubElement(ds, "Record", {"RecID": "%s,%s" % (row.get("IC"), row.get("U")), "RecNo": str(i)})
+			for f in ds.findall("Field"):
+				if row.get(f.get("Name")) is not None:
+					ET.SubElement(rec, "FieldValue", {"Name": f.get("Name"), "Value": row.get(f.get("Name"))})
+	return ds.findall("Record")
+
+
+def form_part(form, master_id=None, definition=True, data=True, filter=None, start=0, count=0):
+	"""The form with its definition (fields) and/or data (records): MasterID keeps the records of that master,
+	Filter (field=value) those with that value in datasets having the field, RecNoStart/RecNoCount (0: all) a page."""
+	name, _, value = (filter or "").partition("=")
+	for ds in form.iter("Dataset"):
+		fields, recs = ds.findall("Field"), records(ds)
+		for e in fields + recs:
+			ds.remove(e)
+		if definition:
+			ds.extend(fields)
+		if data:
+			if master_id:
+				ds.set("MasterIDParent", master_id)
+			recs = [r for r in recs if (not master_id or r.get("MasterIDParent") in (None, master_id))
+				and (not filter or name not in [f.get("Name") for f in fields]
+					or any(v.get("Name") == name and v.get("Value") == value for v in r))]
+			ds.extend(recs[start:start + count] if count else recs[start:])
+	return form
+
+
+def get_configuration(op, p):
+	"""The user's main menu (his MainMenuID, else that of data/Forms.xml), caption and the texts of data/UITexts.xml."""
+	u = users()[tickets.get(p.get("Ticket")) or p.get("User")]
+	conf = ET.Element("Configuration")
+	ET.SubElement(conf, "MainMenuID").text = u.get("MainMenuID") or ET.parse(os.path.join(DATA, "Forms.xml")).getroot().get("MainMenuID")
+	ET.SubElement(conf, "UserCaption").text = u.get("Caption") or u.get("Login")
+	texts = ET.SubElement(conf, "Texts")
+	for t in ET.parse(os.path.join(DATA, "UITexts.xml")).getroot():
+		ET.SubElement(texts, "LocalizedText", {"Name": t.get("IC"), "Value": t.get("ShortText")})
+	return {"Result": xml_out(conf)}
+
+
+def get_function(op, p):
+	form = find_form(p.get("FunctionID"))
+	return {"Result": xml_out(form_part(form, p.get("MasterID"), p.get("GetDefinition") == "true", p.get("GetData") == "true",
+		p.get("Filter"), int(p.get("RecNoStart") or 0), int(p.get("RecNoCount") or 0)))}
+
+
+def select_field(p):
+	"""Field FieldName of dataset DSPFID; its SelectPFPFID names the form its value is chosen from (column SelectField)."""
+	for ds in ET.parse(os.path.join(DATA, "Forms.xml")).getroot().iter("Dataset"):
+		for f in ds.findall("Field"):
+			if ds.get("DSPFID") == p.get("DSPFID") and f.get("Name") == p.get("FieldName"):
+				return f
+	raise Fault("Field %s not found in dataset %s." % (p.get("FieldName"), p.get("DSPFID")))
+
+
+def get_select_function(op, p):
+	"""The data of the form the field's value is chosen from (no form when it has none), Filter narrowing it."""
+	f = select_field(p)
+	if not f.get("SelectPFPFID"):
+		return {"Result": ""}
+	return {"Result": xml_out(form_part(find_form(f.get("SelectPFPFID")), definition=False, filter=p.get("Filter")))}
+
+
+def execute_select_function(op, p):
+	"""The data form back with the chosen record's SelectField value in field FieldName of the original record."""
+	f = select_field(p)
+	form, sel = parse_in(p.get("XmlData")), parse_in(p.get("XmlDataSelectFunction"))
+	chosen, orig = sel.find("CurrentRecord"), sel.find("OriginalRecord")
+	value = next((v.get("Value") for v in (chosen if chosen is not None else []) if v.get("Name") == f.get("SelectField")), None)
+	if value is None or orig is None:
+		raise Fault("No record chosen for %s." % p.get("FieldName"))
+	for ds in form.iter("Dataset"):
+		for rec in ds.findall("Record"):
+			if ds.get("DSPFID") == p.get("DSPFID") and (rec.get("RecID") or rec.get("RecNo")) == (orig.get("RecID") or orig.get("RecNo")):
+				fv = next((v for v in rec.findall("FieldValue") if v.get("Name") == p.get("FieldName")), None)
+				if fv is None:
+					fv = ET.SubElement(rec, "FieldValue", {"Name": p.get("FieldName")})
+				fv.set("Value", value)
+	return {"Result": xml_out(form)}
+
+
+def execute_function(op, p):
+	"""Opens form PFPFID for the record the function was called on (its RecID the master)."""
+	rec = parse_in(p.get("xmlData")).find("Record")
+	return {"Result": xml_out(form_part(find_form(p.get("PFPFID")), rec.get("RecID") if rec is not None else None))}
+
+
+def form_data(op, p):
+	"""MCLSetData / MCLProcessData: records checked for the fields the form requires, new ones (no RecID) numbered,
+	kept; the form comes back."""
+	form = parse_in(p.get("XmlData") or p.get("xmlData"))
+	defs = {ds.get("DSPFID"): ds for ds in find_form(form.get("PFPFID")).iter("Dataset")}
+	for ds in form.iter("Dataset"):
+		required = [f.get("Name") for f in defs.get(ds.get("DSPFID"), ds).findall("Field") if f.get("Required") == "true"]
+		for i, rec in enumerate(ds.findall("Record")):
+			values = {v.get("Name"): v.get("Value") for v in rec.findall("FieldValue")}
+			missing = [n for n in required if not values.get(n)]
+			if missing:
+				raise Fault("%s: %s required." % (defs.get(ds.get("DSPFID"), ds).get("Caption"), ", ".join(missing)))
+			if not rec.get("RecID"):
+				rec.set("RecID", next_ic() + ",1")
+			rec.set("RecNo", str(i))
+	keep(op, xml_out(form))
+	return {"Result": xml_out(form)}
+
+
+def login_registration(op, p):
+	"""A new account from XmlIn (Registration: Login, Password, FirstName, Surname...), kept in received/Users.xml;
+	a user registering his own login (first password) gets that password. NewAccount 1: done, Message tells."""
+	reg = parse_in(p.get("XmlIn"))
+	keep(op, xml_out(reg))
+	login, password = reg.findtext("Login") or "", reg.findtext("Password") or ""
+	caller = tickets.get(p.get("Ticket")) or p.get("User")
+	if not login or not password:
+		return {"Result": "", "NewAccount": 0, "Message": "Login and password are required."}
+	if login in users() and login != caller:
+		return {"Result": "", "NewAccount": 0, "Message": "Login %s already exists." % login}
+	path = os.path.join(RECEIVED, "Users.xml")
+	root = ET.parse(path).getroot() if os.path.exists(path) else ET.Element("Users")
+	for u in root.findall("User"):
+		if u.get("Login") == login:
+			root.remove(u)
+	caption = " ".join(n for n in (reg.findtext("FirstName"), reg.findtext("Surname")) if n)
+	ET.SubElement(root, "User", {"Login": login, "Password": password, "Caption": caption or login})
+	with open(path, "w", encoding="utf-8") as f:
+		f.write(xml_out(root))
+	return {"Result": "", "NewAccount": 1, "Message": ("Password of %s set." if login == caller else "Account %s created.") % login}
+
+
 HANDLERS = {
 	"CreateOrder": create_order,
 	"CreateTicket": create_record({"HelpDeskTicket"}),
@@ -245,6 +403,14 @@ HANDLERS = {
 	"UpdateFinished": store_only(None),
 	"ConnectionTrace": connection_trace,
 	"QIWSTest": qiws_test,
+	"MCLGetConfiguration": get_configuration,
+	"MCLGetFunction": get_function,
+	"MCLGetSelectFunction": get_select_function,
+	"MCLExecuteSelectFunction": execute_select_function,
+	"MCLExecuteFunction": execute_function,
+	"MCLSetData": form_data,
+	"MCLProcessData": form_data,
+	"MCLLoginRegistrationRequest": login_registration,
 }
 
 
@@ -256,15 +422,16 @@ def call(op, p):
 		return {op + "Result": ticket}
 	if op == "Logout":
 		if tickets.pop(p.get("Ticket"), None) is None:
-			raise Fault("Ticket is invalid.")
+			raise Fault("Ticket is invalid.", "soap:Client.SessionError")
 		return {}
 	name = op[:-3] if op.endswith("_ex") else op
 	if op.endswith("_ex"):
 		check_user(p.get("User"), p.get("Password"))
 	elif "Ticket" in p and p["Ticket"] not in tickets:
-		raise Fault("Ticket is invalid.")
+		raise Fault("Ticket is invalid.", "soap:Client.SessionError")
 	if name in HANDLERS:
-		return HANDLERS[name](name, p)
+		out = HANDLERS[name](name, p)
+		return {(op + "Result" if k == "Result" else k): v for k, v in out.items()}
 	if os.path.exists(os.path.join(DATA, name + ".xml")):
 		return catalogue(name, p)
 	raise Fault("Method %s is not supported by this server." % op)
@@ -287,6 +454,8 @@ def soap_response(op, out):
 	for name, value in out.items():
 		if isinstance(value, bytes):
 			parts.append('<%s xsi:type="xsd:base64Binary">%s</%s>' % (name, base64.b64encode(value).decode(), name))
+		elif isinstance(value, int):
+			parts.append('<%s xsi:type="xsd:int">%d</%s>' % (name, value, name))
 		else:
 			text = (value or "").replace("&", "&amp;").replace("<", "&lt;").replace(">", "&gt;")
 			parts.append('<%s xsi:type="xsd:string">%s</%s>' % (name, text, name))
@@ -295,10 +464,10 @@ def soap_response(op, out):
 		'<tns:%sResponse xmlns:tns="urn:AppServer">%s</tns:%sResponse></soap:Body></soap:Envelope>' % (SOAP, XSI, op, "".join(parts), op))
 
 
-def soap_fault(msg):
+def soap_fault(msg, code="soap:Server"):
 	msg = msg.replace("&", "&amp;").replace("<", "&lt;").replace(">", "&gt;")
 	return ('<?xml version="1.0" encoding="utf-8"?><soap:Envelope xmlns:soap="%s"><soap:Body><soap:Fault>'
-		'<faultcode>soap:Server</faultcode><faultstring>%s</faultstring><detail /></soap:Fault></soap:Body></soap:Envelope>' % (SOAP, msg))
+		'<faultcode>%s</faultcode><faultstring>%s</faultstring><detail /></soap:Fault></soap:Body></soap:Envelope>' % (SOAP, code, msg))
 
 
 class Handler(BaseHTTPRequestHandler):
@@ -311,7 +480,7 @@ class Handler(BaseHTTPRequestHandler):
 			with lock:
 				status, text = 200, soap_response(op, call(op, soap_params(call_elem, body)))
 		except Fault as e:
-			status, text = 500, soap_fault(str(e))
+			status, text = 500, soap_fault(str(e), e.code)
 		except Exception as e:
 			status, text = 500, soap_fault("%s: %s" % (type(e).__name__, e))
 		data = text.encode("utf-8")

@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Reflection;
 using System.Web.Services.Protocols;
@@ -132,6 +133,27 @@ namespace QIPortal.Tests.QIConnection
 			XmlElement att = doc.DocumentElement["HelpDeskAttachment"];
 			Assert.Equal("0", att.GetAttribute("ResponseStatus"));
 			Assert.NotEqual("", att.GetAttribute("IC"));
+		}
+
+		// The web forms' client (QISession of the QI stand-in) against the ERP stand-in: the main menu named by
+		// MCLGetConfiguration comes through MCLGetFunction; a refused ticket is a session error (015 logs in again).
+		[Fact]
+		public void QISession_LogsInAndGetsMainMenu_StaleTicketIsSessionError()
+		{
+			var session = new global::QI.QISession();
+			session.SetUrl(_server.Url);
+			Assert.Contains("incorrect password", session.LoginAsync("portal", "wrong", "APP1", false).Result.Exception.Message);
+
+			Assert.True(session.LoginAsync("portal", "portal", "APP1", false).Result.IsOK());
+			string menu = session.Configuration.SessionConfiguration.MainMenuID;
+			var result = session.GetFormAsync(menu, null, true, true, null).Result;
+			Assert.True(result.IsOK(), result.Exception?.ToString());
+			var ds = result.Form.DataModule.Datasets.Single();
+			Assert.Equal(new[] { "PFPFID", "Caption" }, ds.Fields.Select(f => f.Name));
+			Assert.Contains(ds.Records, r => r.FieldValues.Any(v => v.Name == "Caption" && v.Value == "Partners"));
+
+			session.Configuration.SessionTicket = "stale";
+			Assert.Equal(global::QI.QISession.ResultStatusEnum.Error_SessionError, session.GetFormAsync(menu, null, false, true, null).Result.Status);
 		}
 
 		[Fact]
