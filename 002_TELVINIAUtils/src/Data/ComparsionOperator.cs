@@ -14,6 +14,18 @@ namespace TELVINIA.Utils.Data {
     Like,
     IsNull,
     IsNotNull,
-    NotLike
+    NotLike,
+
+    // Other names the callers use for the operators above.
+    Equal = Equals, Eq = Equals, EQ = Equals, EqualsTo = Equals,
+    NotEqual = Unequal, NotEquals = Unequal, NotEQ = Unequal,
+    Gt = GreaterThan, Greater = GreaterThan, More = GreaterThan,
+    GreaterThanOrEquals = GreaterThanOrEqual, GreaterThanEqual = GreaterThanOrEqual, GreaterOrEqual = GreaterThanOrEqual,
+    GreaterThanOrEqualsTo = GreaterThanOrEqual, GtEq = GreaterThanOrEqual, Ge = GreaterThanOrEqual, GTE = GreaterThanOrEqual,
+    LT = LessThan,
+    LessThanOrEquals = LessThanOrEqual, LessThanEqual = LessThanOrEqual, LessOrEqual = LessThanOrEqual,
+    LesserThanOrEqualsTo = LessThanOrEqual, LtEq = LessThanOrEqual,
+    LikeOr = Like, Bw = Like, NotLikeOr = NotLike,
+    Is = IsNull, Null = IsNull, IsNot = IsNotNull
   }
 }
