@@ -17,7 +17,18 @@ namespace TELVINIA.Utils.Logging
     Debug,
     Trace,
     TraceDebug,
-    Profile
+    Profile,
+
+    // Other names the callers use for the types above.
+    LogUndefined = Undefined,
+    Info = Information, Notification = Information, Audit = Information, StringInfo = Information,
+    Init = Information, Query = Information, ForceLog = Information,
+    LogWarning = Warning, PortalWarning = Warning, Inaccurateness = Warning,
+    LogError = Error, Critical = Error, CriticalError = Error, UnknownError = Error, ProcessError = Error, Failure = Error,
+    ServerError = Exception,
+    LogDebug = Debug, FullDebug = Debug,
+    InternalDebugLog = TraceDebug,
+    ProfileLog = Profile
   }
 
   /// <summary>
@@ -27,6 +38,9 @@ namespace TELVINIA.Utils.Logging
   {
     ExceptionOnly,
     Basic,
-    Extended
+    Extended,
+
+    Limited = Basic,
+    Detail = Extended
   }
 }
