@@ -25,6 +25,14 @@ namespace TELVINIA.Utils.Events
     Start,
     ShutDown,
     BeginUpdate,
-    EndUpdate
+    EndUpdate,
+    /// <summary>
+    /// The portal's own status changed; the event's items "orgStatus" and "newStatus" name the old and new one.
+    /// </summary>
+    PortalStatusChange,
+
+    // Other names the callers use for the statuses above.
+    ShuttingDown = ShutDown,
+    Dead = ShutDown
   }
 }

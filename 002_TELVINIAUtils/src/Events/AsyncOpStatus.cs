@@ -13,6 +13,14 @@ namespace TELVINIA.Utils.Events
 		StartPaused = 2,
 		Stop = 3,
 		Pause = 4,
-		Resume = 5
+		Resume = 5,
+
+		// Other names the callers use for the values above.
+		Started = Start,
+		Running = Start,
+		Ended = Stop,
+		Pausing = Stop,
+		Paused = Pause,
+		Resumed = Resume
 	}
 }
