@@ -44,6 +44,16 @@ namespace FENDANIA.Portal
 		///	QI.WebForms Function Module.
 		/// </summary>
 		QIWebForms = 3,
+
+		// Other names the callers use for the modules above. Enum.ToString() of a value with
+		// several names may give any of them, so code that needs the module's name maps the value.
+		Undefined = Unknown,
+		NoModule = None,
+		Core = QIPortal, Portal = QIPortal, Account = QIPortal, Global = QIPortal, Any = QIPortal, ANY = QIPortal,
+		Shop = QIShop,
+		HelpDesk = QIHelpDesk, Ticket = QIHelpDesk, TicketEventLog = QIHelpDesk,
+		Publish = QIPublish, QPublish = QIPublish, QIPublic = QIPublish,
+		SP_Design = QIWebForms,
 	}
 
 	/// <summary>
