@@ -6,6 +6,10 @@ namespace FENDANIA.Portal
         Image = 1,
         LinkToFile = 2,
         TextNote = 3,
-        WebLink = 4
+        WebLink = 4,
+
+        // Other names the callers use for the types above.
+        Text = TextNote,
+        Link = WebLink, ExternalLink = WebLink
     }
 }

@@ -23,5 +23,9 @@ namespace FENDANIA.Shop
         OrderServiceYesNo = 121,
         OrderServiceByItemsCount = 122,
         OrderServiceByItemsPrice = 123,
+
+        // Other names the shop uses for the types above.
+        Goods = Normal, Physical = Normal, Material = Normal,
+        GoodsSet = Set,
     }
 }
