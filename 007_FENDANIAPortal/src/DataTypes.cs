@@ -95,6 +95,12 @@ namespace FENDANIA.Portal
 		/// </summary>
 		BigInt = 16,
 
+		// Other names the callers use for the types above.
+		TEXT = Text,
+		Int = Integer, INT = Integer, Int32 = Integer, Int16 = SmallInt,
+		FLOAT = Numeric, FLOAT4 = Numeric, MONEY = Numeric, Decimal = Numeric,
+		Boolean = Bit, BitBool = Bit, StringBoolean = Bit,
+
 		#endregion Public Members
 	}
 

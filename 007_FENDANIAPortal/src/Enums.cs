@@ -85,6 +85,10 @@ namespace FENDANIA.Portal
 		///	Portal is being updated.
 		/// </summary>
 		Updating = 4,
+
+		// Other names the callers use. The status-change event hands the status on by its name
+		// (ToString) and the portal compares that name, so only Starting takes one.
+		Initializing = Starting,
 	}
 
 	/// <summary>
@@ -106,5 +110,10 @@ namespace FENDANIA.Portal
 		///	Administrator.
 		/// </summary>
 		Admin = 2,
+
+		/// <summary>
+		///	Name the shop uses for the ordinary user: no access to the organization's data.
+		/// </summary>
+		None = User,
 	}
 }
