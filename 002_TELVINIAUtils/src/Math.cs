@@ -118,6 +118,9 @@ namespace TELVINIA.Utils {
 					case RoundType.Truncate:
 						n = System.Math.Truncate(n);
 						break;
+					case RoundType.BankersRound:
+						n = System.Math.Round(n, MidpointRounding.ToEven);
+						break;
 				}
 				// Undo the scaling: 2355 becomes 23.55, and 57 becomes 570.
 				for(a = 1; a <= System.Math.Abs(dig); a++) {					
@@ -135,12 +138,18 @@ namespace TELVINIA.Utils {
 			Down,
 			HalfOrder,
 			Truncate,
+			// Banker's rounding: a fraction of exactly one half goes to the even neighbour (2.5 -> 2, 3.5 -> 4).
+			BankersRound,
 			// Names the shop uses for the same kinds of rounding (QIRoundingMethods, prices, VAT).
 			Math = Mathematical,
 			Round = Mathematical,
 			Hi = Up,
 			Lo = Down,
-			MathQuarterly = HalfOrder
+			MathQuarterly = HalfOrder,
+			RoundUp = Up,
+			RoundDown = Down,
+			// Rounding to fifty hundredths (haléř, groš) is rounding to the nearest half.
+			FiftyGrRound = HalfOrder
 		}
 
 		/// <summary>
