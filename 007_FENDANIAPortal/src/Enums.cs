@@ -44,6 +44,16 @@ namespace FENDANIA.Portal
 		///	QI.WebForms Function Module.
 		/// </summary>
 		QIWebForms = 3,
+
+		// Other names the callers use for the modules above. Enum.ToString() of a value with
+		// several names may give any of them, so code that needs the module's name maps the value.
+		Undefined = Unknown,
+		NoModule = None,
+		Core = QIPortal, Portal = QIPortal, Account = QIPortal, Global = QIPortal, Any = QIPortal, ANY = QIPortal,
+		Shop = QIShop,
+		HelpDesk = QIHelpDesk, Ticket = QIHelpDesk, TicketEventLog = QIHelpDesk,
+		Publish = QIPublish, QPublish = QIPublish, QIPublic = QIPublish,
+		SP_Design = QIWebForms,
 	}
 
 	/// <summary>
@@ -75,6 +85,10 @@ namespace FENDANIA.Portal
 		///	Portal is being updated.
 		/// </summary>
 		Updating = 4,
+
+		// Other names the callers use. The status-change event hands the status on by its name
+		// (ToString) and the portal compares that name, so only Starting takes one.
+		Initializing = Starting,
 	}
 
 	/// <summary>
@@ -96,5 +110,10 @@ namespace FENDANIA.Portal
 		///	Administrator.
 		/// </summary>
 		Admin = 2,
+
+		/// <summary>
+		///	Name the shop uses for the ordinary user: no access to the organization's data.
+		/// </summary>
+		None = User,
 	}
 }

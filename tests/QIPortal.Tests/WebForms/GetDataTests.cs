@@ -96,6 +96,24 @@ namespace QIPortal.Tests.WebForms
 		}
 
 		[Fact]
+		public void GetForm_TicketExpired_LogsInAgainAndRetries()
+		{
+			var tickets = new System.Collections.Concurrent.ConcurrentQueue<string>();
+			var login = _site.Operations["LoginMobileExt"];
+			_site.Operations["LoginMobileExt"] = a => { tickets.Enqueue(login(a) + "-" + tickets.Count); return tickets.Last(); };
+			_site.Operations["MCLGetFunction"] = a => a["Ticket"] == tickets.First()
+				? throw new QIFault("Client.SessionError", "Ticket is invalid.")
+				: "<Form PFID=\"12,1\" PFPFID=\"12,1\" Caption=\"Stock\" TimeStamp=\"1\"><DataModule /></Form>";
+			var browser = _site.NewBrowser();
+			Login(browser);
+
+			var dto = JObject.Parse(browser.Send("GET", "/" + Route + "GetForm?PFPFID=12,1").Text);
+
+			Assert.Equal("Stock", (string)dto["FormData"]["Caption"]);
+			Assert.Equal(2, tickets.Count);
+		}
+
+		[Fact]
 		public void FavouriteItems_AddGetRemove_KeptInUsersFile()
 		{
 			var browser = _site.NewBrowser();
@@ -115,6 +133,25 @@ namespace QIPortal.Tests.WebForms
 
 			Assert.Empty(items);
 			Assert.DoesNotContain("Orders", File.ReadAllText(file));
+		}
+
+		[Fact]
+		public void Register_SendsRequestUnderRegistrationLogin()
+		{
+			string xmlIn = null;
+			_site.Operations["MCLLoginRegistrationRequest_ex"] = a => a["User"] == "registrar" && a["Password"] == "reg-pwd" ? (xmlIn = a["XmlIn"]) : throw new Exception("Incorrect password");
+			_site.OutParameters["MCLLoginRegistrationRequest_ex"] = a => new Dictionary<string, string> { ["NewAccount"] = "1", ["Message"] = "Account created." };
+			string[] reg = { "regSex=F", "regFirstName=Anna", "regSurname=Nova", "regLogin=anna2", "regPassword=Secret1!", "regMobile=123456", "regEmail=anna@example.test", "regContractNumber=C-1" };
+
+			var dto = JObject.Parse(_site.NewBrowser().Send("POST", "/" + Route + "Register", Json(reg)).Text);
+
+			Assert.Equal("Account created.", (string)dto["Data"]);
+			Assert.Equal("Nova", (string)System.Xml.Linq.XElement.Parse(xmlIn).Element("Surname"));
+
+			dto = JObject.Parse(_site.NewBrowser().Send("POST", "/" + Route + "Register", Json(reg.Select(r => r == "regSurname=Nova" ? "regSurname=" : r))).Text);
+
+			Assert.Equal("exception", (string)dto["Type"]);
+			Assert.Equal("regSurname", (string)dto["Data"]["FieldId"]);
 		}
 
 		[Fact]
