@@ -50,6 +50,19 @@ namespace QIPortal.Stubs.Xsp4
 			return 0;
 		}
 
+		static readonly string[] defaultDocuments = { "Default.aspx", "default.aspx", "index.aspx", "index.html", "index.htm", "default.htm" };
+
+		/// <summary>A folder's URL serves its default document, as xsp4 does.</summary>
+		static string WithDefaultDocument(string rawUrl)
+		{
+			int q = rawUrl.IndexOf('?');
+			string path = q < 0 ? rawUrl : rawUrl.Substring(0, q), query = q < 0 ? "" : rawUrl.Substring(q);
+			string dir = Path.Combine(root, HttpUtility.UrlDecode(path).TrimStart('/'));
+			if (!Directory.Exists(dir)) return rawUrl;
+			string doc = defaultDocuments.FirstOrDefault(d => File.Exists(Path.Combine(dir, d)));
+			return doc == null ? rawUrl : path.TrimEnd('/') + "/" + doc + query;
+		}
+
 		static Host GetHost(bool renew)
 		{
 			lock (hostLock)
@@ -74,6 +87,7 @@ namespace QIPortal.Stubs.Xsp4
 				}
 				string[] headers = req.Headers.AllKeys.Select(k => k + ": " + req.Headers[k]).ToArray();
 				string remote = req.RemoteEndPoint.Address.ToString();
+				string url = WithDefaultDocument(req.RawUrl);
 				string[] outHeaders;
 				byte[] outBody;
 				int status;
@@ -81,11 +95,11 @@ namespace QIPortal.Stubs.Xsp4
 				Host h = GetHost(false);
 				try
 				{
-					outHeaders = h.Process(req.HttpMethod, req.RawUrl, headers, body, remote, out outBody, out status, out statusText);
+					outHeaders = h.Process(req.HttpMethod, url, headers, body, remote, out outBody, out status, out statusText);
 				}
 				catch (AppDomainUnloadedException)
 				{
-					outHeaders = GetHost(true).Process(req.HttpMethod, req.RawUrl, headers, body, remote, out outBody, out status, out statusText);
+					outHeaders = GetHost(true).Process(req.HttpMethod, url, headers, body, remote, out outBody, out status, out statusText);
 				}
 				res.StatusCode = status;
 				if (!string.IsNullOrEmpty(statusText)) res.StatusDescription = statusText;
