@@ -26,6 +26,84 @@ namespace FENDANIA.Portal
             private static readonly Regex _bsRegex = new Regex(@"Bootstrap\s+v(\d+)\.", RegexOptions.IgnoreCase | RegexOptions.Compiled);
 
             /// <summary>
+            /// ID of the label that shows the title of a module in its container.
+            /// </summary>
+            public const string ModuleTitleLabelName = "ModuleTitle";
+
+            /// <summary>
+            /// Query string items the ajax data requests add (taken out of the links they make).
+            /// </summary>
+            public static readonly string[] AjaxQueryStringProperties = { "ax_dataType", "_" };
+
+            /// <summary>
+            /// The page of the current request.
+            /// </summary>
+            public static Page Instance
+            {
+                get { return System.Web.HttpContext.Current?.Handler as Page; }
+            }
+
+            /// <summary>
+            /// The request is an ajax request: a partial postback of an update panel or a request of AjaxData.aspx.
+            /// </summary>
+            public static bool IsAjaxRequest()
+            {
+                System.Web.HttpContext context = System.Web.HttpContext.Current;
+                if (context == null) return false;
+                Page page = context.Handler as Page;
+                if (page != null && ScriptManager.GetCurrent(page)?.IsInAsyncPostBack == true) return true;
+                System.Web.HttpRequest request = context.Request;
+                return request.Path.EndsWith("AjaxData.aspx", StringComparison.OrdinalIgnoreCase)
+                    || "XMLHttpRequest".Equals(request.Headers["X-Requested-With"], StringComparison.OrdinalIgnoreCase)
+                    || request.Headers["X-MicrosoftAjax"] != null;
+            }
+
+            /// <summary>
+            /// The script manager of the page (made and put first in its form when ajax is enabled); null without ajax.
+            /// </summary>
+            public static ScriptManager RegisterScriptManager(Page page)
+            {
+                ScriptManager manager = ScriptManager.GetCurrent(page);
+                if (manager != null || !Settings.AjaxEnabled) return manager;
+                manager = new ScriptManager { ID = "QIScriptManager", EnablePartialRendering = true, EnablePageMethods = false };
+                Control form = page.Form ?? (Control)page;
+                form.Controls.AddAt(0, manager);
+                return manager;
+            }
+
+            /// <summary>
+            /// The layout of a page: the main control, which shows the skin with the modules of the current function.
+            /// </summary>
+            public static Control GetLayout(Page page)
+            {
+                return page.LoadControl(typeof(FENDANIA.Portal.Controls.Main), null);
+            }
+
+            /// <summary>
+            /// Loads the skin control; <paramref name="panes"/> are its place holders for modules (IDs ending "Pane"),
+            /// <paramref name="length"/> the size of its file.
+            /// </summary>
+            public static Control GetSkinControl(string skinPath, out List<Control> panes, out long length)
+            {
+                panes = new List<Control>();
+                string file = System.Web.Hosting.HostingEnvironment.MapPath(skinPath);
+                length = file != null && System.IO.File.Exists(file) ? new System.IO.FileInfo(file).Length : 0;
+                Page page = Instance ?? new Page();
+                Control skin = page.LoadControl(skinPath);
+                findPanes(skin, panes);
+                return skin;
+            }
+
+            private static void findPanes(Control parent, List<Control> panes)
+            {
+                foreach (Control c in parent.Controls)
+                {
+                    if (c.ID != null && c.ID.EndsWith("Pane", StringComparison.OrdinalIgnoreCase)) panes.Add(c);
+                    if (c.HasControls()) findPanes(c, panes);
+                }
+            }
+
+            /// <summary>
             /// Path of the skin control of the pages (setting SkinSrc, default ~/Skins/Default/Default.ascx).
             /// </summary>
             public static string GetSkinPath()

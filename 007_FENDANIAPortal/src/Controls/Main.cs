@@ -56,7 +56,7 @@ namespace FENDANIA.Portal.Controls {
                     Logging.LogItem(LogItemTypes.Error, "Main", null, "Cannot read functions.");
                     break;
                 }
-                PortalController.Events.Invoke<IPortalInitializedEvent>(new PortalInitializedEvent(this));
+                PortalController.Events.Invoke<IPortalInitializedEvent>(new PortalInitializedEvent(this, null));
                 System.Threading.Thread.Sleep(100);
             }
 
@@ -103,7 +103,7 @@ namespace FENDANIA.Portal.Controls {
 				Response.End();
 			}
 			if ("ConfirmRegLink".Equals(Request["QIShopAction"])) {
-                string link = User.CreateActivationLink(Request["login"]);
+                string link = PortalController.User.CreateActivationLink(Request["login"]);
                 Response.Clear();
                 Response.Write(link);
                 Response.End();
@@ -178,7 +178,7 @@ namespace FENDANIA.Portal.Controls {
                 #endregion
                 if (cont == null && !isError)
                 {
-                    if (Context.Items["System.Logout"] != null && User.IsAnonymous() && fnDef != null && !fnDef.IsAccessible())
+                    if (Context.Items["System.Logout"] != null && PortalController.User.IsAnonymous() && fnDef != null && !fnDef.IsAccessible())
                     {
                         Navigation.Redirect("~");
                         return;
@@ -285,7 +285,7 @@ namespace FENDANIA.Portal.Controls {
 					}
 					if (Tools.StringToBool(Configuration.GetConfigurationValue("LogAccessRightsException"))) {
 						string userLogin = "*null user*";
-                        IUser user = User.CurrentUser;
+                        IUser user = PortalController.User.CurrentUser;
                         if (user != null) userLogin = user.Login;
                         Logging.LogException(new Exception(string.Format("User \"{0}\" has no access to function \"{1}\".", userLogin, accEx.Function), ex));
                     }
@@ -348,7 +348,7 @@ namespace FENDANIA.Portal.Controls {
             string login = credentialParts[0];
             string password = credentialParts[1];
 
-            IUser currentUser = User.CurrentUser;
+            IUser currentUser = PortalController.User.CurrentUser;
             if (context.User.Identity != null && context.User.Identity.IsAuthenticated)
             {
                 // is the same user just logged in (only one session possible) - yes, never log out user
@@ -358,10 +358,10 @@ namespace FENDANIA.Portal.Controls {
                 {
                     return;
                 }
-                if (currentUser != null && !currentUser.IsAnonymous) Security.Logout(true, true);
+                if (currentUser != null && !currentUser.IsAnonymous) PortalController.Security.Logout(true, true);
                 else RemoveBasicUserServices();
             }
-            if (!Security.Login(login, password, out string message))
+            if (!PortalController.Security.Login(login, password, out string message))
             {
                 Response.AppendHeader("WWW-Authenticate", "Basic");
                 Response.StatusCode = 200;

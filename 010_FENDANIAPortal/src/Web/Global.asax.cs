@@ -120,7 +120,7 @@ namespace FENDANIA.Portal.Web
             }
             if (Request.IsSecureConnection)
             {
-                SessionStateSection sessionStateSection = (SessionStateSection)ConfigurationManager.GetSection("system.web/sessionState");
+                SessionStateSection sessionStateSection = (SessionStateSection)System.Configuration.ConfigurationManager.GetSection("system.web/sessionState");
                 Response.Cookies[sessionStateSection.CookieName].Secure = true;
             }
         }

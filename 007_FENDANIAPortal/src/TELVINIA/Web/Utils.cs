@@ -90,6 +90,19 @@ namespace TELVINIA.Web
             return null;
         }
 
+        /// <summary>
+        /// Adds to <paramref name="found"/> all controls with the ID (case-insensitive), in all depths.
+        /// </summary>
+        public static void FindControlsByID(Control parent, string id, IList<Control> found)
+        {
+            if (parent == null || id == null) return;
+            foreach (Control c in parent.Controls)
+            {
+                if (string.Equals(c.ID, id, StringComparison.OrdinalIgnoreCase)) found.Add(c);
+                if (c.HasControls()) FindControlsByID(c, id, found);
+            }
+        }
+
         public static Control FindControlByIDStarting(Control parent, string idStart, bool recursive, bool ignoreCase)
         {
             List<Control> found = new List<Control>();
