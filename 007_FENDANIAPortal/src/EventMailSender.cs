@@ -7,6 +7,7 @@ using System.Web.UI;
 using TELVINIA.Utils;
 using TELVINIA.Utils.Logging;
 using TELVINIA.Utils.Web;
+using FENDANIA.Portal.Events;
 
 namespace FENDANIA.Portal
 {

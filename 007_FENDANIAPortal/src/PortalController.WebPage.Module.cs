@@ -181,7 +181,7 @@ namespace FENDANIA.Portal
                     Order = row[2] == null || row[2] is DBNull ? 0 : Convert.ToInt32(row[2]);
                     TitleTextID = row[3] as string;
                     ModuleType = row[4] as string;
-                    FunctionModuleID = row[5] == null || row[5] is DBNull ? (int?)null : Convert.ToInt32(row[5]);
+                    FunctionModuleID = row[5] == null || row[5] is DBNull ? null : Convert.ToString(row[5]);
                     DeniedFunctions = row[6] as string;
                     ContainerPath = row[7] as string;
                 }
@@ -194,7 +194,10 @@ namespace FENDANIA.Portal
                 /// The control of the module (path of an .ascx or a type name).
                 /// </summary>
                 public string ModuleType { get; }
-                public int? FunctionModuleID { get; }
+                /// <summary>
+                /// Function module the module is shown in (name or id), empty for all.
+                /// </summary>
+                public string FunctionModuleID { get; }
                 /// <summary>
                 /// Functions (separated by ';') on whose pages the module is not shown.
                 /// </summary>

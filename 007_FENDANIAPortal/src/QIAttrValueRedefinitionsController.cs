@@ -280,7 +280,7 @@ namespace FENDANIA.Portal
 		private Condition buildCondition(string portalID, string redefinitionID, object limitValue)
 		{
 			Condition condition = new SqlEntityCondition("PortalID", portalID)
-				.And("RedefinitionID", redefinitionID);
+				.And("RedefinitionID", redefinitionID, ComparsionOperator.Equals);
 			// A null limit drops the range filter, returning all rows for the pair.
 			if (limitValue != null)
 				condition = condition.And("LimitValue", limitValue, ComparsionOperator.GreaterThanOrEqual);
@@ -290,9 +290,9 @@ namespace FENDANIA.Portal
 		private Condition buildEnumCondition(string portalID, string redefinitionID, object limitValue)
 		{
 			Condition condition = new SqlEntityCondition("PortalID", portalID)
-				.And("RedefinitionID", redefinitionID);
+				.And("RedefinitionID", redefinitionID, ComparsionOperator.Equals);
 			if (limitValue != null)
-				condition = condition.And("RedefinitionValue", limitValue);
+				condition = condition.And("RedefinitionValue", limitValue, ComparsionOperator.Equals);
 			return condition;
 		}
 	}

@@ -744,13 +744,13 @@ namespace FENDANIA.Portal.Controls
         private TextBox Login;
         private TextBox Password;
         private TextBox PasswordConfirm;
-        private Label SecurityQuestion;
+        private System.Web.UI.WebControls.Label SecurityQuestion;
         private TextBox SecurityAnswer;
         private HiddenField Help;
 
         private int _step = 0;
 
-        public ForgottenPasswordHelper(Panel messagePanel, Panel loginPanel, Panel questionValidationPanel, Panel newPasswordPanel, Panel finishedPanel, TextBox login, TextBox password, TextBox passwordConfirm, Label securityQuestion, TextBox securityAnswer, HiddenField help)
+        public ForgottenPasswordHelper(Panel messagePanel, Panel loginPanel, Panel questionValidationPanel, Panel newPasswordPanel, Panel finishedPanel, TextBox login, TextBox password, TextBox passwordConfirm, System.Web.UI.WebControls.Label securityQuestion, TextBox securityAnswer, HiddenField help)
         {
             this.MessagePanel = messagePanel;
             this.LoginPanel = loginPanel;

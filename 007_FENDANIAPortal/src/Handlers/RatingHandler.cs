@@ -134,9 +134,9 @@ namespace FENDANIA.Portal.Handlers
                 return "-1";
 
             var condition = new FENDANIA.Portal.Data.SqlEntityCondition("LoginIC", currentUser.IC)
-                .And("LoginU", currentUser.U)
-                .And("GoodsIC", goodsIC)
-                .And("GoodsU", goodsU);
+                .And("LoginU", currentUser.U, TELVINIA.Utils.Data.ComparsionOperator.Equals)
+                .And("GoodsIC", goodsIC, TELVINIA.Utils.Data.ComparsionOperator.Equals)
+                .And("GoodsU", goodsU, TELVINIA.Utils.Data.ComparsionOperator.Equals);
 
             var rating = EntityHelper.GetEntity<FENDANIA.Shop.IQIGoodsRating>(condition);
             return (rating?.RatingValue.ToString()) ?? "0";
@@ -179,9 +179,9 @@ namespace FENDANIA.Portal.Handlers
                 return "-1";
 
             var condition = new FENDANIA.Portal.Data.SqlEntityCondition("GoodsIC", ic)
-                .And("GoodsU", u);
+                .And("GoodsU", u, TELVINIA.Utils.Data.ComparsionOperator.Equals);
             if (ratingValue > -1)
-                condition = condition.And("RatingValue", ratingValue);
+                condition = condition.And("RatingValue", ratingValue, TELVINIA.Utils.Data.ComparsionOperator.Equals);
 
             return EntityHelper.GetEntitiesCount<FENDANIA.Shop.IQIGoodsRating>(condition).ToString();
         }
@@ -221,9 +221,9 @@ namespace FENDANIA.Portal.Handlers
 
             var currentUser = PortalController.User.CurrentUser as IQIUser;
             var condition = new FENDANIA.Portal.Data.SqlEntityCondition("LoginIC", currentUser.IC)
-                .And("LoginU", currentUser.U)
-                .And("GoodsIC", goodsIC)
-                .And("GoodsU", goodsU);
+                .And("LoginU", currentUser.U, TELVINIA.Utils.Data.ComparsionOperator.Equals)
+                .And("GoodsIC", goodsIC, TELVINIA.Utils.Data.ComparsionOperator.Equals)
+                .And("GoodsU", goodsU, TELVINIA.Utils.Data.ComparsionOperator.Equals);
 
             // This user's earlier rating of this goods decides whether the count grows or an old
             // value is replaced.

@@ -241,7 +241,7 @@ namespace FENDANIA.Portal.Security.Controls {
 		private void btnForgottenPasswordClick(object sender, EventArgs e) {
 			loginForm.Visible = false;
 			if (forgottenPwd == null) {
-				forgottenPwd = PortalUtils.GetControl("ForgottenPassword.ascx");
+				forgottenPwd = PortalUtils.GetControl("ForgottenPassword.ascx", PortalController.GetUser());
 				if (forgottenPwd != null) {
 					if (forgottenPwdPanel != null) forgottenPwdPanel.Controls.Add(forgottenPwd);
 					else Controls.Add(forgottenPwd);
@@ -257,7 +257,7 @@ namespace FENDANIA.Portal.Security.Controls {
 			loginForm.Visible = false;
 			if (newPwd == null) newPwd = forgottenPwd;  // this is for giving access to the XMLScript of the New Password function 
 			if (newPwd == null) {
-				newPwd = PortalUtils.GetControl("NewPassword.ascx");
+				newPwd = PortalUtils.GetControl("NewPassword.ascx", PortalController.GetUser());
 				if (newPwd != null) {
 					if (newPwdPanel != null) newPwdPanel.Controls.Add(newPwd);
 					else Controls.Add(newPwd);
@@ -295,7 +295,7 @@ namespace FENDANIA.Portal.Security.Controls {
 				IUserAuthenticatedEvent evt = new UserAuthenticatedEvent(null, userInfo, PortalController.GetTicket());
 				evt["TokenInfo"] = _tokenInfo;
 				PortalController.Events.Invoke<IUserAuthenticatedEvent>(evt);
-				TELVINIA.Utils.ServiceContainer.ServiceContainer sic = PortalController.GetServiceContainer();
+				TELVINIA.Utils.ServiceContainer sic = PortalController.GetServiceContainer();
 				sic.RemoveService<FENDANIA.Portal.IUser>();
 				sic.RemoveService<FENDANIA.Portal.IOrganization>();
 				sic.RemoveService<FENDANIA.Portal.IPerson>();

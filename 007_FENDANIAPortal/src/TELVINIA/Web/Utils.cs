@@ -66,7 +66,7 @@ namespace TELVINIA.Web
 
         #region controls
 
-        public static Control FindControlByID(Control parent, string id)
+        public static Control FindControlByID(this Control parent, string id)
         {
             return FindControlByID(parent, id, true);
         }
@@ -74,7 +74,7 @@ namespace TELVINIA.Web
         /// <summary>
         /// Finds the control with the given ID (case-insensitive) among the children of <paramref name="parent"/>, in all depths when <paramref name="recursive"/>.
         /// </summary>
-        public static Control FindControlByID(Control parent, string id, bool recursive)
+        public static Control FindControlByID(this Control parent, string id, bool recursive)
         {
             if (parent == null || string.IsNullOrEmpty(id)) return null;
             foreach (Control c in parent.Controls)
@@ -149,7 +149,7 @@ namespace TELVINIA.Web
             }
         }
 
-        public static T FindControlByType<T>(Control parent, bool recursive) where T : Control
+        public static T FindControlByType<T>(this Control parent, bool recursive) where T : Control
         {
             if (parent == null) return null;
             foreach (Control c in parent.Controls)
@@ -197,7 +197,7 @@ namespace TELVINIA.Web
         /// <summary>
         /// The value a user enters or sees in the control.
         /// </summary>
-        public static string GetControlValue(Control control)
+        public static string GetControlValue(this Control control)
         {
             switch (control)
             {
@@ -215,7 +215,7 @@ namespace TELVINIA.Web
             }
         }
 
-        public static void SetControlValue(Control control, object value)
+        public static void SetControlValue(this Control control, object value)
         {
             string text = value == null ? "" : Convert.ToString(value, CultureInfo.CurrentCulture);
             switch (control)
