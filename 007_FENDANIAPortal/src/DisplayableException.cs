@@ -14,5 +14,14 @@ namespace FENDANIA.Portal
         public DisplayableException(string message, Exception innerException) : base(message, innerException)
         {
         }
+
+        /// <param name="code">what went wrong, for the code that shows it (e.g. "NewPwdLinkExpired")</param>
+        /// <param name="message">the text for the user</param>
+        public DisplayableException(string code, string message) : base(message)
+        {
+            Code = code;
+        }
+
+        public string Code { get; }
     }
 }

@@ -60,7 +60,7 @@ public class LoginInfo : QIUserControl
       _templateHelper.AddEntity("User", user);
       // Only UserLoginType.User uses the template; every other login type fills the fixed labels
       // below.
-      if (user.LoginType == FENDANIA.Portal.UserLoginType.User)
+      if (user.LoginType == (int)FENDANIA.Portal.LoginType.Normal)
       {
         _templateHelper.TemplateName = "LoginInfoUser.htm";
         _templateHelper.AddEntity("Organization", organization);             

@@ -222,7 +222,7 @@ namespace FENDANIA.Portal.Controls
                 return;
             string token = Request["token"];
             IQIUser user = getUserFromToken(token);
-            if (user == null || (user.Active != (int)EntityActiveState.Active && user.Active != (int)EntityActiveState.NotAccepted))
+            if (user == null || (user.Active != (int)UsersActive.Active && user.Active != (int)UsersActive.NotActiveTmp))
                 return;
             IOrganization org = null;
             IOrganization org2 = null;
@@ -280,11 +280,11 @@ namespace FENDANIA.Portal.Controls
             string login = PortalController.Security.GetLoginFromToken(token, out sentTime);
             Condition cond = new FENDANIA.Portal.Data.SqlEntityCondition("Login", login, ComparsionOperator.Equals);
             IQIUser user = EntityHelper.GetEntity<IUser>(cond) as IQIUser;
-            if (user == null || (user.Active != (int)EntityActiveState.Active && user.Active != (int)EntityActiveState.NotAccepted))
+            if (user == null || (user.Active != (int)UsersActive.Active && user.Active != (int)UsersActive.NotActiveTmp))
             {
                 return null;
             }
-            if (user.Active != (int)EntityActiveState.NotAccepted)
+            if (user.Active != (int)UsersActive.NotActiveTmp)
             {
                 int timeout;
                 if (!int.TryParse(PortalController.Configuration.GetConfigurationValue(null, "NewPasswordTimeout", "2"), out timeout))

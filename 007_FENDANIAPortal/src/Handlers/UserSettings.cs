@@ -86,8 +86,8 @@ namespace FENDANIA.Portal.Handlers
             }
             else
             {
-                condition = new FENDANIA.Portal.Data.SqlEntityCondition("LoginType", UserLoginTypes.AnonymousUser, ComparsionOperator.Equals)
-                    .And("Active", QIBoolean.Yes, ComparsionOperator.Equals);
+                condition = new FENDANIA.Portal.Data.SqlEntityCondition("LoginType", (int)LoginType.Anonymous, ComparsionOperator.Equals)
+                    .And("Active", 1, ComparsionOperator.Equals);
             }
             var users = EntityHelper.GetEntities<IUser>(condition, null, 1);
             if (!Tools.IsNullOrEmpty(users))
