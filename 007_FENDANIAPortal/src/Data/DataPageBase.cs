@@ -376,7 +376,7 @@ namespace FENDANIA.Portal.Data
 
                         if (mapper == null)
                         {
-                            mapper = entity;
+                            mapper = entity as IEntityPropertyMapper;
                         }
                         if (propertiesList == null)
                         {
@@ -487,7 +487,7 @@ namespace FENDANIA.Portal.Data
                         }
                         if (mapper == null)
                         {
-                            mapper = entity;
+                            mapper = entity as IEntityPropertyMapper;
                         }
                         if (propertiesList == null)
                         {

@@ -41,6 +41,15 @@ namespace FENDANIA.Portal
             else CommonTemplateTokenHandlers.SetControlAttributes(control, tokenInfo);
         }
 
+        /// <summary>
+        /// Adds the entity under the prefix of its definition (e.g. "Goods"), else under its type name.
+        /// </summary>
+        public void AddEntity(IEntity entity)
+        {
+            if (entity == null) return;
+            AddEntity(PortalController.Entity.GetEntityDefinition(entity.GetType())?.Prefix ?? entity.GetType().Name, entity);
+        }
+
         static partial void resolveTemplateStyleDirectory(ref string directory)
         {
             directory = PortalController.Configuration.GetConfigurationValue("TemplatesDir");

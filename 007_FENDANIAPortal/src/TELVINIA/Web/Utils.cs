@@ -215,6 +215,23 @@ namespace TELVINIA.Web
             }
         }
 
+        /// <summary>
+        /// The value of the control; with <paramref name="recursive"/> a control without own value gives the first value of its children
+        /// (e.g. the url a literal inside an attachment control holds).
+        /// </summary>
+        public static string GetControlValue(this Control control, bool recursive)
+        {
+            string value = GetControlValue(control);
+            if (!string.IsNullOrEmpty(value) || !recursive || control == null) return value;
+            if (control is LiteralControl literal) return literal.Text;
+            foreach (Control child in control.Controls)
+            {
+                value = child is LiteralControl childLiteral ? childLiteral.Text : GetControlValue(child, true);
+                if (!string.IsNullOrEmpty(value)) return value;
+            }
+            return value;
+        }
+
         public static void SetControlValue(this Control control, object value)
         {
             string text = value == null ? "" : Convert.ToString(value, CultureInfo.CurrentCulture);
