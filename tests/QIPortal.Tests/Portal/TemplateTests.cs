@@ -40,26 +40,25 @@ namespace QIPortal.Tests.Portal
         }
 
         [Fact]
-        public void PairTokenHoldsItsContentAndHidesIt()
+        public void SectionsShowTheirContentByRecordAndExpression()
         {
-            var th = helper("a[If Show=0]b[$Goods.Name][/If]c[If Show=1]d[/If]", ti =>
+            string Render(int recNo, decimal price)
             {
-                var h = TemplateHelper.GetInstanceFromToken(ti);
-                ti.Handled = true;
-                ti.IgnoreProperties = true;
-                if (ti.TokenName == "If")
-                {
-                    ti.PairType = TokenPairType.OpenTag;
-                    bool show = ti.GetPropertyValue("Show") == "1";
-                    h.RegisterPairToken(show);
-                    return new PlaceHolder { Visible = show };
-                }
-                ti.PairType = TokenPairType.CloseTag;
-                h.UnregisterPairToken();
-                return null;
-            });
-            Assert.Equal("acd", th.ProcessAsHtml());
-            Assert.True(th.IsCurrentVisible);
+                var th = helper("<[Section ShowEvery=odd]o[/Section][Section ShowEvery=even]e[$Goods.Name][/Section][Section HideIf=\"[$Goods.Price] > 10\"]cheap[/Section]>",
+                    ti => ti.TokenName.ToLowerInvariant() == "section" ? CommonTemplateTokenHandlers.ProcessSection(ti, recNo, 3)
+                        : ti.TokenName.ToLowerInvariant() == "/section" ? CommonTemplateTokenHandlers.ProcessSectionEnd(ti) : null);
+                var goods = new Goods();
+                goods["Name"] = "Tea";
+                goods["Price"] = price;
+                th.AddEntity("Goods", goods);
+                string html = th.ProcessAsHtml();
+                Assert.True(th.IsCurrentVisible);
+                return html;
+            }
+
+            Assert.Equal("<ocheap>", Render(1, 5));
+            Assert.Equal("<eTea>", Render(2, 12));
+            Assert.Equal("<o>", Render(3, 10.5m));
         }
     }
 }
