@@ -12,7 +12,7 @@ using ICSharpCode.SharpZipLib.Core;
 using System.Data.SqlClient;
 using TELVINIA.XmlScriptEngine;
 using System.Web.Hosting;
-using TELVINIA.Utils.ServiceContainer;
+using static TELVINIA.Utils.ServiceContainer;
 using TELVINIA.Utils.Configuration;
 using System.Web;
 using TELVINIA.Utils.Web;
@@ -399,15 +399,15 @@ namespace FENDANIA.Portal.Installer
 				// security on the same server.
 				if (string.IsNullOrEmpty(cStringAdmin))
 				{
-					csb.SetProperty(SqlConnectionStringBuilder.KnownProperties.Database, "master");
+					csb.SetProperty(SqlConnectionStringBuilder.KnownProperties.InitialCatalog, "master");
 					csb.SetProperty(SqlConnectionStringBuilder.KnownProperties.UserID, "");
 					csb.SetProperty(SqlConnectionStringBuilder.KnownProperties.Password, "");
 					csb.SetProperty(SqlConnectionStringBuilder.KnownProperties.IntegratedSecurity, Boolean.TrueString);
 					cStringAdmin = csb.ConnectionString;
 				}
-				if (csb.GetProperty(SqlConnectionStringBuilder.KnownProperties.Database).Equals("master", StringComparison.InvariantCultureIgnoreCase))
+				if (csb.GetProperty(SqlConnectionStringBuilder.KnownProperties.InitialCatalog).Equals("master", StringComparison.InvariantCultureIgnoreCase))
 				{
-					csb.SetProperty(SqlConnectionStringBuilder.KnownProperties.Database, "master");
+					csb.SetProperty(SqlConnectionStringBuilder.KnownProperties.InitialCatalog, "master");
 				}
 				if (!SqlHelper.TestConnection(cStringAdmin, out lastException))
 					throw lastException;
@@ -419,7 +419,7 @@ namespace FENDANIA.Portal.Installer
 			}
 			else
 			{
-				DBName = csb.GetProperty(SqlConnectionStringBuilder.KnownProperties.Database);
+				DBName = csb.GetProperty(SqlConnectionStringBuilder.KnownProperties.InitialCatalog);
 			}
 
 			string DBCollate = null;
@@ -662,7 +662,7 @@ namespace FENDANIA.Portal.Installer
 			string cString = getConfigValue(variables, "ConnectionString");
 
 			SqlConnectionStringBuilder csb = new SqlConnectionStringBuilder(cString);
-			string DBName = csb.GetProperty(SqlConnectionStringBuilder.KnownProperties.Database);
+			string DBName = csb.GetProperty(SqlConnectionStringBuilder.KnownProperties.InitialCatalog);
 
 			string strDBOwner = getConfigValue(variables, "DBOwner");
 			string DBOwner = strDBOwner;
