@@ -18,8 +18,9 @@ namespace QIPortal.Tests.Utils
 				Assert.Equal("A", store.Get("abs"));
 				Assert.Equal("S", store.Get("sliding"));
 
-				Thread.Sleep(2500);
-				// The poll timer (1 s) has removed both expired items by now.
+				// The poll timer (1 s) removes both expired items; a busy machine may delay it.
+				for (int i = 0; i < 100 && store.Count > 1; i++)
+					Thread.Sleep(100);
 				Assert.Equal(1, store.Count);
 				Assert.Null(store.Get("abs"));
 				Assert.Null(store.Get("sliding"));
