@@ -46,14 +46,14 @@ namespace FENDANIA.Portal
 		QIWebForms = 3,
 
 		// Other names the callers use for the modules above. Enum.ToString() of a value with
-		// several names may give any of them, so code that needs the module's name maps the value.
+		// several names may give any of them, so code that needs the module's name maps the value
+		// (QIWebForms takes no other name: SetFunctionModuleStyles names its CSS file by ToString()).
 		Undefined = Unknown,
-		NoModule = None,
-		Core = QIPortal, Portal = QIPortal, Account = QIPortal, Global = QIPortal, Any = QIPortal, ANY = QIPortal,
+		NoModule = None, CMS = None,
+		Core = QIPortal, Portal = QIPortal, Account = QIPortal, Global = QIPortal, Any = QIPortal, ANY = QIPortal, JavaScript = QIPortal,
 		Shop = QIShop,
 		HelpDesk = QIHelpDesk, Ticket = QIHelpDesk, TicketEventLog = QIHelpDesk,
 		Publish = QIPublish, QPublish = QIPublish, QIPublic = QIPublish,
-		SP_Design = QIWebForms,
 	}
 
 	/// <summary>
