@@ -1,5 +1,4 @@
 using TELVINIA.Utils.Events;
-using TELVINIA.Web.Core;
 using System;
 using System.Collections.Specialized;
 using System.Web;
@@ -8,6 +7,7 @@ using System.Web.UI;
 using TELVINIA.Utils;
 using TELVINIA.Utils.Logging;
 using TELVINIA.Utils.Web;
+using FENDANIA.Portal.Events;
 
 namespace FENDANIA.Portal
 {

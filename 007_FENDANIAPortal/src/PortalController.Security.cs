@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Data.SqlClient;
 using System.IO;
 using TELVINIA.Utils.Security;
@@ -14,7 +15,6 @@ using System.Web.Security;
 using TELVINIA.Utils.Web;
 using FENDANIA.Portal.Data;
 using TELVINIA.Utils.Data;
-using TELVINIA.XmlScriptEngine.Entity.MSSql;
 using FENDANIA.Portal.Common;
 using FENDANIA.Portal.Events;
 
@@ -84,7 +84,7 @@ namespace FENDANIA.Portal
 				}
 				else
 				{
-					c = new SqlEntityCondition("Login", (object)user.Login, ComparsionOperator.Equal);
+					c = new SqlEntityCondition("Login", (object)user.Login, ComparsionOperator.Equals);
 				}
 
 				IQIExternalLoginRelations[] parents = Entity.GetEntities<IQIExternalLoginRelations>(c);
@@ -172,7 +172,7 @@ namespace FENDANIA.Portal
 					string message = (ticket == null ? "ticket is null\n" : "ticket is not null\n") +
 						(ticket != null && ticket.Items == null ? "ticket items is null\n" : "ticket items is not null\n") +
 						(user == null ? "user is null\n" : "user is not null\n");
-					Logging.LogItem(TELVINIA.Utils.Logging.LogItemTypes.Info, "checkAccessRightsInitialization", null, message);
+					Logging.LogItem(TELVINIA.Utils.Logging.LogItemTypes.Information, "checkAccessRightsInitialization", null, message);
 
 					throw;
 				}
@@ -371,7 +371,7 @@ namespace FENDANIA.Portal
 				if (funcs == null)
 				{
 					var fd = getExternalFuncsDefs();
-					if (fd.IsNullOrEmpty() == false)
+					if (TELVINIA.Utils.Collections.Tools.IsNullOrEmpty(fd) == false)
 					{
 						funcs = new string[fd.Length];
 
@@ -409,7 +409,7 @@ namespace FENDANIA.Portal
 				if (cache != null)
 					funcsDefs = cache.Get("QIPortalController.AllowedFunctionsDefs") as functionDefinition[];
 
-				if (funcsDefs.IsNullOrEmpty() == false)
+				if (TELVINIA.Utils.Collections.Tools.IsNullOrEmpty(funcsDefs) == false)
 					return funcsDefs;
 
 				string encoded = Configuration.GetConfigurationValue(null, "AllowedFuncs");
@@ -591,7 +591,7 @@ namespace FENDANIA.Portal
 			/// <returns>TRUE pokud bylo prihlaseni uspesne, jinak FALSE.</returns>
 			public static bool Login(string login, string password, bool persistent, out string errorMessage)
 			{
-				Condition condition = new SqlEntityCondition("Login", login, ComparsionOperator.Equal);
+				Condition condition = new SqlEntityCondition("Login", login, ComparsionOperator.Equals);
 
 				IUser user = EntityHelper.GetEntity<IUser>(condition);
 
@@ -714,7 +714,7 @@ namespace FENDANIA.Portal
 					ticket.Invalidate();
 				}
 
-				Logging.LogItem(TELVINIA.Utils.Logging.LogItemTypes.Info, "Logout", null, $"User: {userName}");
+				Logging.LogItem(TELVINIA.Utils.Logging.LogItemTypes.Information, "Logout", null, $"User: {userName}");
 
 				BeginRequest(false);
 			}

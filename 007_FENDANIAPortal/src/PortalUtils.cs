@@ -14,7 +14,6 @@ using System.Web.UI;
 
 using TELVINIA.Utils;
 using TELVINIA.Utils.Data;
-using TELVINIA.Utils.Data.Collections;
 using TELVINIA.Utils.Security;
 using TELVINIA.Web;
 using FENDANIA.Portal.Data;
@@ -455,8 +454,8 @@ namespace FENDANIA.Portal
         {
             // IC and U are always ANDed together; the logical operator only joins that pair to the
             // existing condition.
-            var icCondition = SqlEntityCondition.CreateExpression(icColumn, ic);
-            var uCondition = SqlEntityCondition.CreateExpression(uColumn, u);
+            var icCondition = SqlEntityCondition.CreateExpression(icColumn, ic, ComparsionOperator.Equals);
+            var uCondition = SqlEntityCondition.CreateExpression(uColumn, u, ComparsionOperator.Equals);
 
             if (condition == null)
                 condition = new SqlEntityCondition(icCondition, uCondition, LogicalOperator.And);
@@ -776,12 +775,12 @@ namespace FENDANIA.Portal
         /// read this array at it.
         /// </summary>
         static ComparsionOperator[] _compOps = new ComparsionOperator[] {
-            ComparsionOperator.Equal, ComparsionOperator.Equal,
+            ComparsionOperator.Equals, ComparsionOperator.Equals,
             ComparsionOperator.LessThan, ComparsionOperator.LessThan,
             ComparsionOperator.GreaterThan, ComparsionOperator.GreaterThan,
-            ComparsionOperator.LessThanEqual, ComparsionOperator.LessThanEqual,
-            ComparsionOperator.GreaterThanEqual, ComparsionOperator.GreaterThanEqual,
-            ComparsionOperator.NotEqual, ComparsionOperator.NotEqual, ComparsionOperator.NotEqual,
+            ComparsionOperator.LessThanOrEqual, ComparsionOperator.LessThanOrEqual,
+            ComparsionOperator.GreaterThanOrEqual, ComparsionOperator.GreaterThanOrEqual,
+            ComparsionOperator.Unequal, ComparsionOperator.Unequal, ComparsionOperator.Unequal,
             ComparsionOperator.Like,
             ComparsionOperator.IsNull,
             ComparsionOperator.IsNotNull,
@@ -889,9 +888,9 @@ namespace FENDANIA.Portal
                 // other operators keep a null value as it is.
                 if (s_value == null)
                 {
-                    if (cOp == ComparsionOperator.Equal)
+                    if (cOp == ComparsionOperator.Equals)
                         cOp = ComparsionOperator.IsNull;
-                    else if (cOp == ComparsionOperator.NotEqual)
+                    else if (cOp == ComparsionOperator.Unequal)
                         cOp = ComparsionOperator.IsNotNull;
                 }
                 else
@@ -948,7 +947,7 @@ namespace FENDANIA.Portal
         public static ComparsionOperator GetComparsionOperator(string @operator)
         {
             if (string.IsNullOrEmpty(@operator))
-                return ComparsionOperator.Equal;
+                return ComparsionOperator.Equals;
 
             int i = Array.IndexOf(_stringOps, @operator.ToLowerInvariant());
             if (i == -1) throw new DisplayableException(string.Format("FilterOperator \"{0}\" is not valid.", @operator));

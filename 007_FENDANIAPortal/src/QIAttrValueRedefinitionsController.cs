@@ -6,7 +6,6 @@ using TELVINIA.Utils.Collections;
 using TELVINIA.Utils.Data;
 using TELVINIA.Utils.Events;
 using FENDANIA.Portal.Data;
-using FENDANIA.Portal.Common.Xml;
 using FENDANIA.Portal.Events;
 
 namespace FENDANIA.Portal
@@ -281,19 +280,19 @@ namespace FENDANIA.Portal
 		private Condition buildCondition(string portalID, string redefinitionID, object limitValue)
 		{
 			Condition condition = new SqlEntityCondition("PortalID", portalID)
-				.And("RedefinitionID", redefinitionID);
+				.And("RedefinitionID", redefinitionID, ComparsionOperator.Equals);
 			// A null limit drops the range filter, returning all rows for the pair.
 			if (limitValue != null)
-				condition = condition.And("LimitValue", limitValue, ComparsionOperator.GreaterOrEqual);
+				condition = condition.And("LimitValue", limitValue, ComparsionOperator.GreaterThanOrEqual);
 			return condition;
 		}
 
 		private Condition buildEnumCondition(string portalID, string redefinitionID, object limitValue)
 		{
 			Condition condition = new SqlEntityCondition("PortalID", portalID)
-				.And("RedefinitionID", redefinitionID);
+				.And("RedefinitionID", redefinitionID, ComparsionOperator.Equals);
 			if (limitValue != null)
-				condition = condition.And("RedefinitionValue", limitValue);
+				condition = condition.And("RedefinitionValue", limitValue, ComparsionOperator.Equals);
 			return condition;
 		}
 	}

@@ -8,11 +8,9 @@ using TELVINIA.Utils.Security;
 using TELVINIA.Utils.Events;
 using TELVINIA.Utils.Configuration;
 using FENDANIA.Portal.Events;
-using FENDANIA.Portal.Security.Events;
 using FENDANIA.Portal.src;
 using FENDANIA.Portal.Controls;
 using FENDANIA.Portal.Data;
-using TELVINIA.Web.Model;
 using TELVINIA.Utils;
 using TELVINIA.Web;
 namespace FENDANIA.Portal.Security.Controls {
@@ -20,8 +18,8 @@ namespace FENDANIA.Portal.Security.Controls {
 		private TokenInfo _tokenInfo;
 		private IButtonControl _sumbitControl;
 
-		protected Label lbl_Username;
-		protected Label lbl_Password;
+		protected System.Web.UI.WebControls.Label lbl_Username;
+		protected System.Web.UI.WebControls.Label lbl_Password;
 		protected TextBox username;
 		protected TextBox password;
 		protected Button cmdLogin;
@@ -243,7 +241,7 @@ namespace FENDANIA.Portal.Security.Controls {
 		private void btnForgottenPasswordClick(object sender, EventArgs e) {
 			loginForm.Visible = false;
 			if (forgottenPwd == null) {
-				forgottenPwd = PortalUtils.GetControl("ForgottenPassword.ascx");
+				forgottenPwd = PortalUtils.GetControl("ForgottenPassword.ascx", PortalController.GetUser());
 				if (forgottenPwd != null) {
 					if (forgottenPwdPanel != null) forgottenPwdPanel.Controls.Add(forgottenPwd);
 					else Controls.Add(forgottenPwd);
@@ -259,7 +257,7 @@ namespace FENDANIA.Portal.Security.Controls {
 			loginForm.Visible = false;
 			if (newPwd == null) newPwd = forgottenPwd;  // this is for giving access to the XMLScript of the New Password function 
 			if (newPwd == null) {
-				newPwd = PortalUtils.GetControl("NewPassword.ascx");
+				newPwd = PortalUtils.GetControl("NewPassword.ascx", PortalController.GetUser());
 				if (newPwd != null) {
 					if (newPwdPanel != null) newPwdPanel.Controls.Add(newPwd);
 					else Controls.Add(newPwd);
@@ -289,7 +287,7 @@ namespace FENDANIA.Portal.Security.Controls {
 			FENDANIA.Shop.IBasket basket = PortalController.GetService<FENDANIA.Shop.IBasket>();
 			// there might be leading or trailing spaces in the username
 			user = Tools.RemoveDiacritics(user.Trim());
-			Condition cond = new SqlEntityCondition("Login", user, ComparsionOperator.Equal);
+			Condition cond = new SqlEntityCondition("Login", user, ComparsionOperator.Equals);
 			IUser userInfo = EntityHelper.GetEntity<IUser>(cond);
 			bool res = PortalController.Security.Login(userInfo, password.Text, remember, false, out message);
 			if (res) {
@@ -297,7 +295,7 @@ namespace FENDANIA.Portal.Security.Controls {
 				IUserAuthenticatedEvent evt = new UserAuthenticatedEvent(null, userInfo, PortalController.GetTicket());
 				evt["TokenInfo"] = _tokenInfo;
 				PortalController.Events.Invoke<IUserAuthenticatedEvent>(evt);
-				TELVINIA.Utils.ServiceContainer.ServiceContainer sic = PortalController.GetServiceContainer();
+				TELVINIA.Utils.ServiceContainer sic = PortalController.GetServiceContainer();
 				sic.RemoveService<FENDANIA.Portal.IUser>();
 				sic.RemoveService<FENDANIA.Portal.IOrganization>();
 				sic.RemoveService<FENDANIA.Portal.IPerson>();

@@ -66,7 +66,7 @@ namespace TELVINIA.Web
 
         #region controls
 
-        public static Control FindControlByID(Control parent, string id)
+        public static Control FindControlByID(this Control parent, string id)
         {
             return FindControlByID(parent, id, true);
         }
@@ -74,7 +74,7 @@ namespace TELVINIA.Web
         /// <summary>
         /// Finds the control with the given ID (case-insensitive) among the children of <paramref name="parent"/>, in all depths when <paramref name="recursive"/>.
         /// </summary>
-        public static Control FindControlByID(Control parent, string id, bool recursive)
+        public static Control FindControlByID(this Control parent, string id, bool recursive)
         {
             if (parent == null || string.IsNullOrEmpty(id)) return null;
             foreach (Control c in parent.Controls)
@@ -90,11 +90,43 @@ namespace TELVINIA.Web
             return null;
         }
 
+        /// <summary>
+        /// Adds to <paramref name="found"/> all controls with the ID (case-insensitive), in all depths.
+        /// </summary>
+        public static void FindControlsByID(Control parent, string id, IList<Control> found)
+        {
+            if (parent == null || id == null) return;
+            foreach (Control c in parent.Controls)
+            {
+                if (string.Equals(c.ID, id, StringComparison.OrdinalIgnoreCase)) found.Add(c);
+                if (c.HasControls()) FindControlsByID(c, id, found);
+            }
+        }
+
         public static Control FindControlByIDStarting(Control parent, string idStart, bool recursive, bool ignoreCase)
         {
             List<Control> found = new List<Control>();
             FindControlsByIDStarting(parent, idStart, found, recursive, ignoreCase, 1);
             return found.Count > 0 ? found[0] : null;
+        }
+
+        /// <summary>
+        /// First control whose ID ends with <paramref name="idEnd"/>.
+        /// </summary>
+        public static Control FindControlByIDEnding(Control parent, string idEnd, bool recursive, bool ignoreCase)
+        {
+            if (parent == null || idEnd == null) return null;
+            StringComparison comparison = ignoreCase ? StringComparison.OrdinalIgnoreCase : StringComparison.Ordinal;
+            foreach (Control c in parent.Controls)
+            {
+                if (c.ID != null && c.ID.EndsWith(idEnd, comparison)) return c;
+                if (recursive && c.HasControls())
+                {
+                    Control found = FindControlByIDEnding(c, idEnd, true, ignoreCase);
+                    if (found != null) return found;
+                }
+            }
+            return null;
         }
 
         public static void FindControlsByIDStarting(Control parent, string idStart, IList<Control> found, bool recursive, bool ignoreCase)
@@ -117,7 +149,7 @@ namespace TELVINIA.Web
             }
         }
 
-        public static T FindControlByType<T>(Control parent, bool recursive) where T : Control
+        public static T FindControlByType<T>(this Control parent, bool recursive) where T : Control
         {
             if (parent == null) return null;
             foreach (Control c in parent.Controls)
@@ -165,7 +197,7 @@ namespace TELVINIA.Web
         /// <summary>
         /// The value a user enters or sees in the control.
         /// </summary>
-        public static string GetControlValue(Control control)
+        public static string GetControlValue(this Control control)
         {
             switch (control)
             {
@@ -183,7 +215,7 @@ namespace TELVINIA.Web
             }
         }
 
-        public static void SetControlValue(Control control, object value)
+        public static void SetControlValue(this Control control, object value)
         {
             string text = value == null ? "" : Convert.ToString(value, CultureInfo.CurrentCulture);
             switch (control)
