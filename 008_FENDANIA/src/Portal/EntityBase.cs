@@ -331,7 +331,7 @@ namespace FENDANIA.Portal
         /// <summary>
         /// True for a property the entity declares (in propertiesList).
         /// </summary>
-        protected bool HasOwnProperty(string propertyName)
+        protected virtual bool HasOwnProperty(string propertyName)
         {
             return indexOfProperty(propertyName) > -1;
         }

@@ -1,0 +1,93 @@
+using System;
+using System.Collections.Generic;
+using FENDANIA.Portal;
+
+namespace FENDANIA.Shop
+{
+    /// <summary>
+    /// Hodnota rozlišovacího atributu.
+    /// </summary>
+    public class QIDistingAttrValues : EntityBase, IQIDistingAttrValues
+    {
+        /// <summary>
+        /// Persistable properties (the columns of the table); the common QI properties are added
+        /// to the property list by the constructor.
+        /// </summary>
+        public static readonly string[] EntityProperties = { "AttributeIC", "AttributeU", "Value", "DisplayValue" };
+
+        public QIDistingAttrValues()
+        {
+            initialize();
+        }
+
+        private void initialize()
+        {
+            propertiesList.Clear();
+            propertiesList.AddRange(QIEntityHelper.QICommonEntityProperties);
+            propertiesList.AddRange(EntityProperties);
+        }
+
+        public long AttributeIC
+        {
+            get { return GetPropertyWithNoCheck<long>("AttributeIC"); }
+            set { SetPropertyWithNoCheck("AttributeIC", value); }
+        }
+        public int AttributeU
+        {
+            get { return GetPropertyWithNoCheck<int>("AttributeU"); }
+            set { SetPropertyWithNoCheck("AttributeU", value); }
+        }
+        public string Value
+        {
+            get { return GetPropertyWithNoCheck<string>("Value"); }
+            set { SetPropertyWithNoCheck("Value", value); }
+        }
+        public string DisplayValue
+        {
+            get { return GetPropertyWithNoCheck<string>("DisplayValue"); }
+            set { SetPropertyWithNoCheck("DisplayValue", value); }
+        }
+        public DateTime LastUpdate
+        {
+            get { return GetPropertyWithNoCheck<DateTime>("LastUpdate"); }
+            set { SetPropertyWithNoCheck("LastUpdate", value); }
+        }
+        public long IC
+        {
+            get { return GetPropertyWithNoCheck<long>("IC"); }
+            set { SetPropertyWithNoCheck("IC", value); }
+        }
+        public int U
+        {
+            get { return GetPropertyWithNoCheck<int>("U"); }
+            set { SetPropertyWithNoCheck("U", value); }
+        }
+
+        /// <summary>
+        /// Compares by the IC and U pair alone.
+        /// </summary>
+        public bool Equals(long ic, int u)
+        {
+            return IC == ic && U == u;
+        }
+
+        /// <summary>
+        /// Equal when the key (IC, U) is.
+        /// </summary>
+        public override bool Equals(IEntity entity)
+        {
+            QIDistingAttrValues other = entity as QIDistingAttrValues;
+            if (other == null)
+                return false;
+            return IC.Equals(other.IC) &&
+                U.Equals(other.U);
+        }
+
+        public override object Clone()
+        {
+            QIDistingAttrValues entity = new QIDistingAttrValues();
+            CloneTo(entity);
+            return entity;
+        }
+    }
+}
