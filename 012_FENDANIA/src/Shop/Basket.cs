@@ -7,7 +7,6 @@ using TELVINIA.Utils.Collections;
 using TELVINIA.Utils.Web;
 using FENDANIA.Portal;
 using FENDANIA.Portal.Data;
-using FENDANIA.Portal.EntityHelpers;
 using TELVINIA.Utils;
 
 namespace FENDANIA.Shop

@@ -2,9 +2,6 @@ using System;
 using System.Linq;
 using FENDANIA.Portal;
 using TELVINIA.Utils.Collections;
-using TELVINIA.Utils.Text;
-using FENDANIA.Portal.Logic;
-using FENDANIA.Portal.Logic.Mailer;
 using TELVINIA.Utils;
 
 

@@ -6,7 +6,6 @@ using System.Data.SqlClient;
 using System.Data.Sql;
 using System.Data.SqlTypes;
 
-using FENDANIA.Data;
 using FENDANIA.Portal;
 using TemplateHelper = FENDANIA.Portal.TemplateHelper;
 using PortalController = FENDANIA.Portal.PortalController;

@@ -9,7 +9,6 @@ using System.Web.UI.WebControls;
 using System.Web.UI.WebControls.WebParts;
 using System.Web.UI.HtmlControls;
 
-using TELVINIA.Web.Data;
 using FENDANIA.Portal;
 
 namespace FENDANIA.Shop

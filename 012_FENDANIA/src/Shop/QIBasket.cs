@@ -10,7 +10,6 @@ using FENDANIA.Portal.Common;
 using System.Collections.Generic;
 using System.Linq;
 using System.Xml.Linq;
-using FENDANIA.Portal.Configuration;
 using FENDANIA.Portal.Data;
 using FENDANIA.Portal.Events;
 

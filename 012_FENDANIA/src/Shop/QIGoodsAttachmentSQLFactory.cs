@@ -3,13 +3,11 @@ using System.Collections.Generic;
 using System.Linq;
 using System.IO;
 using System.Web.Hosting;
-using FENDANIA.Portal.Types;
 using TELVINIA.Utils.Data;
 using TELVINIA.Utils.Security;
 using FENDANIA.Portal;
 using FENDANIA.Portal.Events;
 using FENDANIA.Portal.Data;
-using FENDANIA.Portal.Core;
 
 namespace FENDANIA.Shop
 {

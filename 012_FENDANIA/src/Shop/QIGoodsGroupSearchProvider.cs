@@ -16,7 +16,7 @@ using FENDANIA.Portal;
 using TELVINIA.Web.Search;
 using TELVINIA.Utils.Data;
 using TELVINIA.Utils.Collections;
-using TELVINIA.Utils.TypeResolver;
+using static TELVINIA.Utils.TypeResolver;
 using TELVINIA.Utils.Logging;
 using TELVINIA.Utils.Extensions;
 using Lucene.Net.Analysis;

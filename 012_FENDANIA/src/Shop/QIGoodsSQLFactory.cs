@@ -12,7 +12,6 @@ namespace FENDANIA.Shop
     using TELVINIA.Utils.Logging;
     using FENDANIA.Portal;
     using FENDANIA.Portal.Data;
-    using FENDANIA.Portal.Sync;
     using System.Linq;
     using Portal.Events;
 

@@ -22,8 +22,6 @@ using System.Linq;
 using System.Web.Services.Protocols;
 using System.IO;
 using TELVINIA.Utils.Security;
-using TELVINIA.Utils.Texts;
-using RestSharp;
 using Newtonsoft.Json;
 
 

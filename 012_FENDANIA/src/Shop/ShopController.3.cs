@@ -14,7 +14,6 @@ using TELVINIA.Utils;
 using TELVINIA.Utils.IO;
 using TELVINIA.Utils.Web;
 using FENDANIA.Portal;
-using TELVINIA.Utils.Data.Mapping;
 
 namespace FENDANIA.Shop
 {

@@ -9,9 +9,6 @@ using FENDANIA.Portal;
 using FENDANIA.Portal.Data;
 using FENDANIA.Portal.Events;
 using FENDANIA.Portal.Common;
-using FENDANIA.Portal.Customization;
-using FENDANIA.Portal.Dynamic;
-using FENDANIA.Portal.Logging;
 using FENDANIA.Portal.Mail;
 using FENDANIA.Portal.Payments;
 

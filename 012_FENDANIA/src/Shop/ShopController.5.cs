@@ -2,12 +2,10 @@ using System;
 using System.Collections.Generic;
 using System.Collections.Specialized;
 using System.Web.Configuration;
-using TELVINIA.Data;
 using TELVINIA.Utils;
 using TELVINIA.Utils.Collections;
 using TELVINIA.Utils.Data;
 using TELVINIA.Utils.Security;
-using TELVINIA.Utils.Text;
 using FENDANIA.Portal;
 
 namespace FENDANIA.Shop

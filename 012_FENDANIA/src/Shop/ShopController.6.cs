@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using TELVINIA.Utils.Caching;
 using TELVINIA.Utils.Collections;
-using TELVINIA.Utils.ISO3166;
 using TELVINIA.Utils.Web;
 using TELVINIA.Utils.Data;
 using Newtonsoft.Json;

@@ -9,7 +9,6 @@ using TELVINIA.Utils.Web;
 using FENDANIA.Portal;
 using FENDANIA.Portal.Data;
 using FENDANIA.Portal.Events;
-using FENDANIA.Portal.Events.Publisher;
 
 namespace FENDANIA.Shop
 {

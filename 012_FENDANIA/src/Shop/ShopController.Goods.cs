@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Collections;
-using FENDANIA.Shop.Services;
 using TELVINIA.Utils;
 using TELVINIA.Utils.Collections;
 using FENDANIA.Portal;

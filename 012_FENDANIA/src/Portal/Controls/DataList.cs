@@ -11,7 +11,6 @@ using TELVINIA.Utils.Data;
 using TELVINIA.Utils.Logging;
 using FENDANIA.Portal;
 using FENDANIA.Portal.Data;
-using FENDANIA.Portal.Web.Controls;
 
 namespace FENDANIA.Portal.Controls
 {

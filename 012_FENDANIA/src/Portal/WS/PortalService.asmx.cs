@@ -17,7 +17,7 @@ using TELVINIA.Utils.Data;
 using TELVINIA.Utils.Events;
 using TELVINIA.Utils.Logging;
 using TELVINIA.Utils.Security;
-using TELVINIA.Utils.TypeResolver;
+using static TELVINIA.Utils.TypeResolver;
 using TELVINIA.Utils.Web;
 using TELVINIA.Utils.Xml;
 using TELVINIA.Web;
@@ -25,13 +25,10 @@ using FENDANIA.HelpDesk;
 using FENDANIA.Portal;
 using FENDANIA.Portal.Common;
 using FENDANIA.Portal.Events;
-using FENDANIA.Portal.Installer;
 using FENDANIA.Portal.Security;
 using FENDANIA.Publish;
 using FENDANIA.Shop;
-using FENDANIA.Shop.Import;
 using FENDANIA.Shop.WS;
-using QI.Web;
 using Install = FENDANIA.Portal.Installer.Install;
 
 namespace FENDANIA.Portal.WS

@@ -9,8 +9,6 @@ using TELVINIA.Web;
 using FENDANIA.Portal;
 using FENDANIA.Portal.Controls;
 using FENDANIA.Portal.Data;
-using FENDANIA.Portal.Items;
-using FENDANIA.Portal.Data.Queries;
 using FENDANIA.Portal.Events;
 using FENDANIA.Portal.Payments;
 using TELVINIA.Utils.Logging;

@@ -5,12 +5,8 @@ using System.Web.UI;
 using System.Web.UI.HtmlControls;
 using System.Web.UI.WebControls;
 
-using FENDANIA.Web;
 using FENDANIA.Portal;
 using FENDANIA.Portal.Controls;
-using FENDANIA.Shop.Domain;
-using FENDANIA.BusinessLogic;
-using FENDANIA.Search;
 using Lucene.Net.Index;
 using Lucene.Net.Documents;
 

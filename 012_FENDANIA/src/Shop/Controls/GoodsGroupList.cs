@@ -1,10 +1,8 @@
 using System;
 using System.Web.UI;
 
-using TELVINIA.IO;
 using FENDANIA.Portal.Controls;
 using FENDANIA.Portal;
-using FENDANIA.Portal.Globalization;
 
 namespace FENDANIA.Shop.Controls
 {

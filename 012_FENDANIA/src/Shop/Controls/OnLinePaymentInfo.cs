@@ -4,7 +4,6 @@ using TELVINIA.Utils;
 using TELVINIA.Utils.Web;
 using FENDANIA.Portal;
 using FENDANIA.Portal.Controls;
-using FENDANIA.Portal.Items;
 using FENDANIA.Portal.Security;
 using FENDANIA.Portal.Payments;
 using TELVINIA.Utils.Logging;

@@ -7,15 +7,11 @@ using System.Web.UI.HtmlControls;
 using System.Web.UI;
 using TELVINIA.Utils.Data;
 using TELVINIA.Web;
-using TELVINIA.Utils.Resources;
 using FENDANIA.Shop.Controls;
 using FENDANIA.Portal;
-using FENDANIA.Portal.Messaging;
-using FENDANIA.Portal.Search;
 using FENDANIA.Portal.Payments;
 using FENDANIA.Portal.Data;
 using System.Runtime.Remoting.Contexts;
-using FENDANIA.Portal.Referencies;
 
 namespace FENDANIA.Shop.Controls
 {

@@ -10,13 +10,11 @@ using System.Web.UI.WebControls;
 using System.Web.UI.WebControls.WebParts;
 using System.Web.UI.HtmlControls;
 
-using FENDANIA.Portal.Interfaces;
 using FENDANIA.Portal;
 using FENDANIA.Portal.Security;
 
 using TELVINIA.Utils;
 using TELVINIA.Utils.Collections;
-using TELVINIA.Utils.Resources;
 using TELVINIA.Utils.Security;
 using TELVINIA.Web;
 

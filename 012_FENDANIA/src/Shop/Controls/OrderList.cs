@@ -4,7 +4,6 @@ using System.Web.UI.WebControls;
 
 using FENDANIA.Portal;
 using FENDANIA.Portal.Controls;
-using FENDANIA.Portal.Interfaces;
 
 using TELVINIA.Web.Controls;
 

@@ -12,7 +12,6 @@ using TELVINIA.Utils.Data;
 using FENDANIA.Portal;
 using FENDANIA.Portal.Controls;
 using FENDANIA.Portal.Data;
-using FENDANIA.Portal.Tools;
 using System.Globalization;
 using TELVINIA.Web;
 

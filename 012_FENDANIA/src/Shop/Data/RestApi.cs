@@ -10,10 +10,7 @@ using TELVINIA.Utils.Web;
 using TELVINIA.Utils.Xml;
 using FENDANIA.Portal;
 using FENDANIA.Portal.Controls;
-using FENDANIA.Portal.Debugging;
 using FENDANIA.Portal.Extensions;
-using FENDANIA.Portal.Installer;
-using FENDANIA.Portal.Services;
 
 namespace FENDANIA.Shop.Data
 {

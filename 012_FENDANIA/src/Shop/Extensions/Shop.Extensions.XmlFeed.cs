@@ -22,9 +22,7 @@ using TELVINIA.Utils.Logging;
 using TELVINIA.Utils.Events;
 using TELVINIA.Utils.Web;
 using FENDANIA.Portal.Events;
-using FENDANIA.Shop.Web;
 using TELVINIA.Utils.Data;
-using FENDANIA.Shop.Configuration;
 using System.Diagnostics;
 using TELVINIA.Utils.Xml;
 

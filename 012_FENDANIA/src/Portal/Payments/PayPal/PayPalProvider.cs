@@ -25,7 +25,6 @@ using System.Web.UI;
 using System.Web.UI.WebControls;
 using System.Globalization;
 using FENDANIA.Portal.Security;
-using FENDANIA.Portal.Core;
 
 namespace FENDANIA.Portal.Payments.PayPal
 {
