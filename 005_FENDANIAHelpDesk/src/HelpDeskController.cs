@@ -251,9 +251,8 @@ namespace FENDANIA.HelpDesk
             {
                 if (file != null && file.ContentLength > 0)
                 {
-                    // This uses GetTempUploadDirectory, which is not the physical-path variant
-                    // used elsewhere in this class.
-                    string path = PortalController.Settings.GetTempUploadDirectory(FunctionModule.HelpDesk);
+                    // The physical temp directory, where the readers of this class look for it.
+                    string path = PortalController.Settings.GetPhysicalTempUploadDirectory(FunctionModule.HelpDesk);
                     if (!Directory.Exists(path)) Directory.CreateDirectory(path);
 
                     string fileName = GetAttachmentFileName(attachment);
@@ -589,8 +588,8 @@ namespace FENDANIA.HelpDesk
 
         /// <summary>
         /// The static constructor runs once per application domain, before the first use of
-        /// HelpDeskController. At that point it clears all temp uploads, including any left from
-        /// earlier runs.
+        /// HelpDeskController. At that point it clears the temp uploads left from earlier runs
+        /// that no ticket description took (attachments waiting for the ERP sync stay).
         /// </summary>
         static HelpDeskController()
         {
@@ -609,6 +608,9 @@ namespace FENDANIA.HelpDesk
                 string[] files = Directory.GetFiles(path, "*.*");
                 foreach(string file in files)
                 {
+                    // Only "<guid>_<name>" uploads; a taken one is renamed to its attachment's keys.
+                    Guid uploadId;
+                    if (!Guid.TryParse(Path.GetFileName(file).Split('_')[0], out uploadId)) continue;
                     // Files that cannot be deleted, e.g. because they are in use, are skipped
                     // silently.
                     try

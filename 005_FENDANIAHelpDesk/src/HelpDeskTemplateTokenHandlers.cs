@@ -116,6 +116,7 @@ namespace FENDANIA.HelpDesk
 
             var lnk = new System.Web.UI.WebControls.HyperLink();
             lnk.NavigateUrl = link;
+            lnk.Text = text;
             return lnk;
         }
 

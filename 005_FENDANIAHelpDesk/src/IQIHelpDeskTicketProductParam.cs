@@ -1,6 +1,5 @@
 using System.Web;
 using TELVINIA.Utils;
-using TELVINIA.Utils.SystemConfig;
 using FENDANIA.Portal;
 
 namespace FENDANIA.HelpDesk

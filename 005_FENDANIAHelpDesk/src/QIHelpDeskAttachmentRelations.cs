@@ -10,6 +10,7 @@ namespace FENDANIA.HelpDesk
         #region Constructor(s).
         public QIHelpDeskAttachmentRelations()
         {
+            propertiesList.AddRange(EntityProperties);
         }
         #endregion
 

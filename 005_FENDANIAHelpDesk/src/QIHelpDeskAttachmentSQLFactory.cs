@@ -139,7 +139,7 @@ namespace FENDANIA.HelpDesk
 					string uploadPath;
 
 					// Zápis dat do souboru
-					uploadPath = HostingEnvironment.MapPath(PortalController.Settings.GetUploadDirectory(FunctionModule.Ticket));
+					uploadPath = HostingEnvironment.MapPath(PortalController.Settings.GetUploadDirectory(FunctionModule.HelpDesk));
 
 					// Import-mode saves write into an "Import" subfolder of the upload directory,
 					// not into the upload directory itself.
@@ -187,7 +187,7 @@ namespace FENDANIA.HelpDesk
 				if (entity.IsImported) {
 					// If there is already an existing attachment with same file name, size and md5 hash, skip the import
 					if (entity.FileSize > 0 && entity.MD5Hash != null) {
-						var uploadPath = PortalController.Settings.GetPhysicalUploadDirectory(FunctionModule.Ticket);
+						var uploadPath = PortalController.Settings.GetPhysicalUploadDirectory(FunctionModule.HelpDesk);
 						var filePath = String.Format("{0}{1}", uploadPath, HelpDeskController.Attachments.GetAttachmentFileName(entity));
 
 						if (File.Exists(filePath)) {
@@ -254,7 +254,7 @@ namespace FENDANIA.HelpDesk
 					if (entity.FileSize == -1 && fromPortal)
 					{
 						// V této situaci se FileSize doplní
-						string filePath = PortalController.Settings.GetUploadDirectory(FunctionModule.Ticket) + entity.FileName;
+						string filePath = PortalController.Settings.GetUploadDirectory(FunctionModule.HelpDesk) + entity.FileName;
 						FileInfo fi = new FileInfo(filePath);
 
 						if (!fi.Exists)
@@ -334,7 +334,7 @@ namespace FENDANIA.HelpDesk
 		protected override void removeEntity(QIHelpDeskAttachment attachment) {
 			string path;
 
-			path = attachment.ProcessStatus < (int)HelpDeskAttachmentProcessStatus.Uploaded ? PortalController.Settings.GetPhysicalTempUploadDirectory(FunctionModule.Ticket) : PortalController.Settings.GetPhysicalUploadDirectory(FunctionModule.Ticket);
+			path = attachment.ProcessStatus < (int)HelpDeskAttachmentProcessStatus.Uploaded ? PortalController.Settings.GetPhysicalTempUploadDirectory(FunctionModule.HelpDesk) : PortalController.Settings.GetPhysicalUploadDirectory(FunctionModule.HelpDesk);
 			path = String.Format("{0}{1}", path, HelpDeskController.Attachments.GetAttachmentFileName(null as IQIHelpDeskTicket, attachment));
 
 			File.Delete(path);
@@ -349,12 +349,12 @@ namespace FENDANIA.HelpDesk
 		protected override void removeAllEntities() {
 			base.removeAllEntities();
 
-			DirectoryInfo di = new DirectoryInfo(PortalController.Settings.GetPhysicalUploadDirectory(FunctionModule.Ticket));
+			DirectoryInfo di = new DirectoryInfo(PortalController.Settings.GetPhysicalUploadDirectory(FunctionModule.HelpDesk));
 			foreach (var fi in di.GetFiles()) {
 				fi.Delete();
 			}
 
-			di = new DirectoryInfo(PortalController.Settings.GetPhysicalTempUploadDirectory(FunctionModule.Ticket));
+			di = new DirectoryInfo(PortalController.Settings.GetPhysicalTempUploadDirectory(FunctionModule.HelpDesk));
 			foreach (var fi in di.GetFiles()) {
 				fi.Delete();
 			}
@@ -391,7 +391,7 @@ namespace FENDANIA.HelpDesk
 					// IC musí být bigint (0 = 0)
 					if ((int)oi[1] == 0) {
 						fileName = String.Format("{0}_{1}_{2}_{3}_{4}", oi[2], oi[3], oi[0], oi[1], Path.GetFileName(oi[4] as string));
-						path = String.Format("{0}{1}", PortalController.Settings.GetPhysicalUploadDirectory(FunctionModule.Ticket), fileName);
+						path = String.Format("{0}{1}", PortalController.Settings.GetPhysicalUploadDirectory(FunctionModule.HelpDesk), fileName);
 
 						File.Delete(path);
 					}

@@ -2,7 +2,6 @@ using System;
 
 using TELVINIA.Utils.Data;
 using TELVINIA.Utils.Logging;
-using TELVINIA.Utils.Reporting;
 
 using FENDANIA.Portal;
 

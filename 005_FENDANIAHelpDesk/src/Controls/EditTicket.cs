@@ -383,9 +383,9 @@ namespace FENDANIA.HelpDesk.Controls
                 else if (propertyNameLower.StartsWith("deviceversion."))
                 {
                     propertyName = propertyName.Substring(14);
-                    entity = ticket.DeviceInstance;
+                    entity = ticket.DeviceVersionInstance;
                     if (entity == null)
-                        entity = EntityHelper.CreateNewEntity<IQIHelpDeskDevice>();
+                        entity = EntityHelper.CreateNewEntity<IQIHelpDeskDeviceVersion>();
                 }
                 else if (propertyNameLower.StartsWith("product."))
                 {

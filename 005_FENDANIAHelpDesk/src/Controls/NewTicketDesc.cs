@@ -289,7 +289,7 @@ namespace FENDANIA.HelpDesk.Controls
             object newValue = TypeConverter.ChangeType(value, t);
             object oldValue = ticketDesc[attrName];
             if ((oldValue == null && !string.IsNullOrEmpty(attrName)) || !oldValue.Equals(newValue))
-              ticketDesc[attrName] = value;
+              ticketDesc[attrName] = newValue;
           }
         }
         return true;

@@ -79,7 +79,7 @@ namespace FENDANIA.HelpDesk.Data
 		public override int ReadData(NameValueCollection @params, ArrayList entitiesList, int pSize, int pNumber)
 		{
 			var list = new List<IQIHelpDeskTopic>();
-			var count = readData(@params, list, pSize, pNumber, "Version");
+			var count = readData(@params, list, pSize, pNumber, "TopicName");
 
 			entitiesList.Clear();
 			entitiesList.AddRange(list);
