@@ -11,18 +11,13 @@ using System.Web.Hosting;
 using System.Web.UI;
 using TELVINIA.Utils;
 using TELVINIA.Utils.Collections;
-using TELVINIA.Utils.Communication.Models;
 using TELVINIA.Utils.Data;
 using TELVINIA.Utils.Extensions;
-using TELVINIA.Utils.Logging.Exceptions;
 using TELVINIA.Utils.Security;
 using TELVINIA.Utils.Web;
 using FENDANIA.Portal;
-using FENDANIA.Portal.BackgroundService;
-using FENDANIA.Portal.User;
+using static FENDANIA.Portal.User;
 using FENDANIA.Shop;
-using FENDANIA.Shop.Payment;
-using FENDANIA.Shop.Services;
 using System.Web.Security;
 
 namespace FENDANIA.HelpDesk

@@ -9,7 +9,6 @@ using System.Linq;
 using TELVINIA.Utils.Collections;
 using TELVINIA.Utils.Data;
 using TELVINIA.Utils.Web;
-using TELVINIA.Web.UI;
 
 using FENDANIA.HelpDesk.Data;
 using FENDANIA.Portal;

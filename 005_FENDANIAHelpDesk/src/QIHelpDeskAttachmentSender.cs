@@ -11,7 +11,7 @@ using System.Threading;
 
 using TELVINIA.Utils.Data;
 using TELVINIA.Utils.Configuration;
-using TELVINIA.Utils.TypeResolver;
+using static TELVINIA.Utils.TypeResolver;
 using TELVINIA.Utils.IO;
 using TELVINIA.Utils.Web;
 using TELVINIA.Utils.Logging;

@@ -5,7 +5,7 @@ using System.IO;
 using FENDANIA.Portal;
 
 using TELVINIA.Utils;
-using TELVINIA.Utils.TypeResolver;
+using static TELVINIA.Utils.TypeResolver;
 using TELVINIA.Utils.Data;
 using TELVINIA.Utils.Configuration;
 using TELVINIA.Utils.Web;

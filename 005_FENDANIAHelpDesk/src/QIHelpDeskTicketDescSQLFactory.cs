@@ -5,7 +5,6 @@ using System.Data.SqlClient;
 using System.Threading;
 using TELVINIA.Utils.Data;
 using TELVINIA.Utils.Logging;
-using FENDANIA.DataServices.Sync;
 using FENDANIA.Portal;
 using TELVINIA.Utils;
 using System.Linq;

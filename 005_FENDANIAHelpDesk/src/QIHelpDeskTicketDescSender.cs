@@ -12,12 +12,11 @@ using System.Threading;
 
 using FENDANIA.Portal.Data;
 using FENDANIA.Portal;
-using FENDANIA.Portal.Globalization;
 
 using TELVINIA.Utils;
 using TELVINIA.Utils.Data;
 using TELVINIA.Utils.Logging;
-using TELVINIA.Utils.TypeResolver;
+using static TELVINIA.Utils.TypeResolver;
 
 namespace FENDANIA.HelpDesk
 {

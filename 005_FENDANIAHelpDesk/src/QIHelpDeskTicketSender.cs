@@ -5,7 +5,7 @@ using System.Reflection;
 using System.Xml;
 
 using TELVINIA.Utils.Data;
-using TELVINIA.Utils.TypeResolver;
+using static TELVINIA.Utils.TypeResolver;
 using FENDANIA.Portal;
 using FENDANIA.Portal.Data;
 using FENDANIA.Portal.Security;

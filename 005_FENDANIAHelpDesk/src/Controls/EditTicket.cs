@@ -8,7 +8,6 @@ using FENDANIA.Portal.Data;
 using TELVINIA.Utils;
 using TELVINIA.Web;
 using TELVINIA.Web.Controls;
-using FENDANIA.Shop.Entities;
 
 namespace FENDANIA.HelpDesk.Controls
 {

@@ -10,13 +10,9 @@ using TELVINIA.Utils.Data;
 using TELVINIA.Utils;
 using System.Web.SessionState;
 using TELVINIA.Utils.Logging;
-using FENDANIA.Portal.Configuration;
 using FENDANIA.Portal.Controls;
-using FENDANIA.Portal.Validation;
-using TELVINIA.Utils.Cryptography;
 using TELVINIA.Utils.Web;
 using Lucene.Net.Search;
-using Lucene.Net.QueryParser.Ext;
 using TELVINIA.Web;
 
 namespace FENDANIA.HelpDesk.Controls

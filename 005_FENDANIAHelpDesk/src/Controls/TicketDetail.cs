@@ -14,8 +14,6 @@ using FENDANIA.Portal.Controls;
 using FENDANIA.Portal.Security;
 using TELVINIA.Utils;
 using TELVINIA.Utils.Security;
-using TELVINIA.Utils.Document;
-using TELVINIA.Utils.Exceptions;
 using TELVINIA.Utils.Web;
 using TELVINIA.Web;
 

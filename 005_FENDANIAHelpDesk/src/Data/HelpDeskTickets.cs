@@ -7,7 +7,6 @@ using System.Xml;
 using FENDANIA.Portal;
 using FENDANIA.Portal.Data;
 using FENDANIA.Portal.Extensions;
-using FENDANIA.Portal.Logging;
 using TELVINIA.Utils.Data;
 using TELVINIA.Utils.Security;
 using Newtonsoft.Json;

@@ -6,7 +6,6 @@ using System.Globalization;
 using System.Web;
 using FENDANIA.Portal.Data;
 using FENDANIA.Portal.Extensions;
-using FENDANIA.Portal.Logging;
 using FENDANIA.Portal;
 using TELVINIA.Utils.Data;
 using TELVINIA.Utils.Security;
