@@ -19,6 +19,7 @@ using FENDANIA.Portal;
 using static FENDANIA.Portal.User;
 using FENDANIA.Shop;
 using System.Web.Security;
+using Math = System.Math;
 
 namespace FENDANIA.HelpDesk
 {
@@ -666,7 +667,7 @@ namespace FENDANIA.HelpDesk
                 attributes = sqlHelper.ExecSqlReaderToArrayList(sql);
             }
 
-            if (attributes.IsNullOrEmpty())
+            if (attributes == null || attributes.Count == 0)
             {
                 //if none are setup in qi_attribute use default Columns of List
                 if (tokenInfo != null && tokenInfo.HasProperty("items"))

@@ -150,7 +150,7 @@ namespace FENDANIA.HelpDesk
             Control result = new Control();
 
             TemplateHelper helper = TemplateHelper.GetInstanceFromToken(tokenInfo);
-            string baseDir = PortalController.Settings.GetModuleDirectory(FunctionModule.User);
+            string baseDir = PortalController.Settings.GetModuleDirectory(FunctionModule.HelpDesk);
 
 
             TemplateHelper headerTemplate = new TemplateHelper(helper.WebControl, baseDir,

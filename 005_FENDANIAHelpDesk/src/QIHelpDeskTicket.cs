@@ -1003,8 +1003,8 @@ namespace FENDANIA.HelpDesk
 
       // Only user edits are tracked. Reading, loading and the sync properties in _syncProps are
       // written to the base store directly.
-      if(((State & DataObjectState.Read) != DataObjectState.Read &&
-         (State & DataObjectState.Loading) != DataObjectState.Loading && // je to v rámci načítání (naplňování dat z databáze)
+      if(((State & EntityState.SettingVirtualProps) != EntityState.SettingVirtualProps &&
+         (State & EntityState.Loading) != EntityState.Loading && // je to v rámci načítání (naplňování dat z databáze)
          Array.IndexOf(_syncProps, pn) == -1)) {
         
         // XMLTicketData, User and Organization are never recorded as changes.
@@ -1093,8 +1093,8 @@ namespace FENDANIA.HelpDesk
     /// </summary>
     private bool setPropertyToXML(string propertyName, object value)
     {
-      if((State & DataObjectState.Read) == DataObjectState.Read ||
-         (State & DataObjectState.Loading) == DataObjectState.Loading) { // je to v rámci načítání (naplňování dat z databáze)
+      if((State & EntityState.SettingVirtualProps) == EntityState.SettingVirtualProps ||
+         (State & EntityState.Loading) == EntityState.Loading) { // je to v rámci načítání (naplňování dat z databáze)
         return false;
       }
       string pn = propertyName.ToLowerInvariant();
@@ -1169,8 +1169,8 @@ namespace FENDANIA.HelpDesk
           // The change list is consulted unless the object is only partly loaded and still
           // unmodified, and never for the sync bookkeeping properties, which always live in the
           // base store.
-          if(((State & DataObjectState.LoadedPartially) != DataObjectState.LoadedPartially ||
-             (State & DataObjectState.Modified) == DataObjectState.Modified) &&
+          if(((State & EntityState.NotLoaded) != EntityState.NotLoaded ||
+             (State & EntityState.Modified) == EntityState.Modified) &&
              Array.IndexOf(_syncProps, propertyName.ToLowerInvariant()) == -1) {
             
             // Keys in the change list are stored without the "ext_" prefix, so an "ext_Foo" read

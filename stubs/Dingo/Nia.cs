@@ -16,6 +16,7 @@ namespace Dingo.Authentication.Nia
         string SamlResponse { get; }
         string SessionIndex { get; }
         string PersonalId { get; }
+        string Saml2Token { get; }
     }
 
     public class NiaAuthResult : INiaAuthResult

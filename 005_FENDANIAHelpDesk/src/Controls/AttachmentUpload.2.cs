@@ -11,6 +11,7 @@ using FENDANIA.Portal;
 using TELVINIA.Utils;
 using TELVINIA.Utils.Web;
 using Newtonsoft.Json;
+using Math = System.Math;
 
 namespace FENDANIA.HelpDesk.Controls
 {

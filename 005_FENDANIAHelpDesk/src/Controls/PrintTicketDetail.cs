@@ -76,7 +76,7 @@ namespace FENDANIA.HelpDesk.Controls
 						if (id[0] == '_')
 						{
 							id = id.Substring(1);
-							var aes = new Security.AesQI(PortalController.Settings.ExtAppID);
+							var aes = new FENDANIA.Portal.Security.AesQI(PortalController.Settings.ExtAppID);
 							try
 							{
 								encodedIC = aes.Decrypt(id);

@@ -532,10 +532,10 @@ namespace FENDANIA.HelpDesk.Controls
 					tokenInfo.Handled = true;
 					tokenInfo.IgnoreProperties = true;
 					CommonTemplateTokenHandlers.SetControlAttributes(ctr, tokenInfo);
-					string reportPage = PortalController.Settings.GetModuleDirectory(FunctionModule.Application) + "user_PrintTicketDetail.aspx";
+					string reportPage = PortalController.Settings.GetModuleDirectory(FunctionModule.HelpDesk) + "user_PrintTicketDetail.aspx";
 					// A "user_" page in the application folder overrides the standard print page.
 					if (!System.IO.File.Exists(MapPath(reportPage)))
-						reportPage = PortalController.Settings.GetModuleDirectory(FunctionModule.Application) + "PrintTicketDetail.aspx";
+						reportPage = PortalController.Settings.GetModuleDirectory(FunctionModule.HelpDesk) + "PrintTicketDetail.aspx";
 					string prms = string.Empty;
 					// The encrypted "id" is forwarded so the print page can resolve the ticket the
 					// same way.

@@ -38,7 +38,7 @@ namespace FENDANIA.HelpDesk.Controls
 			string ticketId = instanceTicket.Items["System.LastHelpdeskTicketSaved"] as string;
 			if (string.IsNullOrEmpty(ticketId)) return;
 
-			_ticket = PortalController.Entity.GetEntityById<IQIHelpDeskTicket>(ticketId);
+			_ticket = EntityHelper.GetEntityById<IQIHelpDeskTicket>(ticketId);
 			if (_ticket == null) return;
 
 			_ticketHash = (HelpDeskController.Security as HelpDeskSecurity).CalculateHash(_ticket);
@@ -54,7 +54,7 @@ namespace FENDANIA.HelpDesk.Controls
 				string ticketDescId = instanceTicket.Items["System.LastHelpdeskTicketDescSaved"] as string;
 				if (!string.IsNullOrEmpty(ticketDescId))
 				{
-					IQIHelpDeskTicketDesc desc = PortalController.Entity.GetEntityById<IQIHelpDeskTicketDesc>(ticketDescId);
+					IQIHelpDeskTicketDesc desc = EntityHelper.GetEntityById<IQIHelpDeskTicketDesc>(ticketDescId);
 					if (desc != null)
 					{
 						_templateHelper.AddEntity("TicketDesc", desc);
