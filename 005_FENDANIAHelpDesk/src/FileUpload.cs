@@ -44,10 +44,10 @@ namespace FENDANIA.Helpdesk.src
       // Throws FormatException on a non-numeric MaxNumberOfFiles.
       int maxNumberOfFiles = _maxNumberOfFiles == null ? int.MaxValue : int.Parse(_maxNumberOfFiles);
 
-      PortalController.WebPage.RegisterScriptInclude(FunctionModule.All, (Page)HttpContext.Current.Handler, "UppyFileUpload", "UppyFileUpload.min.js", "UppyFileUpload.js");
+      PortalController.WebPage.RegisterScriptInclude(FunctionModule.All, PortalController.WebPage.Instance, "UppyFileUpload", "UppyFileUpload.min.js", "UppyFileUpload.js");
       // The locale file name comes from SetCurrentLocale, so only the mapped names or "en" are
       // ever requested.
-      PortalController.WebPage.RegisterScriptInclude(FunctionModule.All, (Page)HttpContext.Current.Handler, "UppyFileUploadLocale", "uppyFileUploadLocales/" + language + ".min.js", "uppyFileUploadLocales/" + language + ".js");
+      PortalController.WebPage.RegisterScriptInclude(FunctionModule.All, PortalController.WebPage.Instance, "UppyFileUploadLocale", "uppyFileUploadLocales/" + language + ".min.js", "uppyFileUploadLocales/" + language + ".js");
 
       // Registered at PreRender; every widget uses the key "UppyFileUpload" and the fixed id from
       // CreateId.
