@@ -174,7 +174,7 @@ namespace FENDANIA.HelpDesk
         // Save an entity with update test set
         protected override void saveEntityWithCondition(QIHelpDeskTicket entity, string updateTestCondition, bool useTransaction)
         {
-            if (entity.IsPropertyEmpty("RegistrationDate")) Debugger.Launch();
+            if (entity.IsPropertyEmpty("RegistrationDate") && Debugger.IsAttached) Debugger.Break();
             // Save the updateOnly state in case we are overriding it so that we can correctly restore that state when we are done.
             bool oldUpdateOnly = updateOnly;
             // A per-entity flag takes precedence over the user parameter; the factory's updateOnly
