@@ -28,11 +28,17 @@ namespace FENDANIA.Portal
         /// </summary>
         public TemplateHelper(Control webControl, FunctionModule functionModule, string templateName, ProcessTokenDelegate unknownTokenDelegate,
             FormatFieldValueDelegate formatFieldValue, UnknownTemplateFieldValueDelegate unknownTemplateFieldValue)
-            : this(webControl, functionModule == FunctionModule.None ? "~/" : PortalController.Settings.GetModuleDirectory(functionModule), templateName,
+            : this(webControl, functionModule == Portal.FunctionModule.None ? "~/" : PortalController.Settings.GetModuleDirectory(functionModule), templateName,
                   unknownTokenDelegate, formatFieldValue, unknownTemplateFieldValue)
         {
             FunctionModule = functionModule;
-            if (functionModule == FunctionModule.None) CurrentTemplateFolder = null;
+            if (functionModule == Portal.FunctionModule.None) CurrentTemplateFolder = null;
+        }
+
+        partial void applyProperties(Control control, TokenInfo tokenInfo)
+        {
+            if (control is ITokenAware tokenAware) tokenAware.SetToken(tokenInfo);
+            else CommonTemplateTokenHandlers.SetControlAttributes(control, tokenInfo);
         }
 
         static partial void resolveTemplateStyleDirectory(ref string directory)
@@ -81,7 +87,7 @@ namespace FENDANIA.Portal
             if (name[0] == '~' || name[0] == '/') return exists(name) || returnWhenMissing ? name : null;
 
             TemplateHelper helper = GetInstanceFromToken(tokenInfo);
-            FunctionModule module = tokenInfo?.FunctionModule ?? helper?.FunctionModule ?? PortalController.Functions.GetCurrentFunctionModule();
+            FunctionModule module = (FunctionModule?)tokenInfo?.FunctionModule ?? helper?.FunctionModule ?? PortalController.Functions.GetCurrentFunctionModule();
             string directory = helper != null && helper.TemplateDirectory != null && tokenInfo?.FunctionModule == null
                 ? helper.TemplateDirectory + (helper.CurrentTemplateFolder ?? "")
                 : PortalController.Settings.GetTemplatesDirectory(module);
