@@ -4,8 +4,8 @@
 # installer (WebInstaller.aspx?Exec=InstallDB, Installation.config -> Install.InstallDB) and serves site/ on
 # http://127.0.0.1:8080/ (stubs/Xsp4 in place of xsp4, which does not start on Mono 6.8). stop.sh stops it all.
 # Settings (environment): QIPORTAL_WEB_PORT (8080), QIPORTAL_SITE (the site folder, site/), QIPORTAL_NO_BUILD=1
-# (use the assemblies already built), and those of stubs/SqlServer/start.sh (QIPORTAL_SQL_PORT, QIPORTAL_MARIADB_PORT,
-# QIPORTAL_SQL_USER, QIPORTAL_SQL_PASSWORD, QIPORTAL_SQL_DATABASE); the site's web.config and Installation.config
+# (use the assemblies already built), QIPORTAL_RUN (folder of the pid and log files, stubs/Xsp4/.run/), and those of
+# stubs/SqlServer/start.sh (QIPORTAL_SQL_PORT, QIPORTAL_MARIADB_PORT, QIPORTAL_SQL_USER, QIPORTAL_SQL_PASSWORD, QIPORTAL_SQL_DATABASE); the site's web.config and Installation.config
 # name the same server and database.
 set -euo pipefail
 here="$(cd "$(dirname "$0")" && pwd)"
@@ -13,7 +13,7 @@ site="$(cd "${QIPORTAL_SITE:-$here/site}" && pwd)"
 port="${QIPORTAL_WEB_PORT:-8080}"
 export QIPORTAL_SQL_PORT="${QIPORTAL_SQL_PORT:-14330}" QIPORTAL_MARIADB_PORT="${QIPORTAL_MARIADB_PORT:-13306}"
 db="${QIPORTAL_SQL_DATABASE:-qiportal}"
-run="$here/stubs/Xsp4/.run"
+run="${QIPORTAL_RUN:-$here/stubs/Xsp4/.run}"
 export MONO_IOMAP=all
 mkdir -p "$run"
 
@@ -63,11 +63,18 @@ if [ "$(sql "SELECT COUNT(*) FROM information_schema.TABLES WHERE TABLE_SCHEMA =
 XML
 	iport=$((port + 1))
 	serve "$inst" "$iport" "$run/install.pid" "$run/install.log"
-	curl -s -m 600 -o "$run/install.out" "http://127.0.0.1:$iport/WebInstaller.aspx?Exec=InstallDB" || true
+	python3 - "http://127.0.0.1:$iport/WebInstaller.aspx?Exec=InstallDB" "$run/install.out" <<'PY' || true
+import sys, urllib.request, urllib.error
+try:
+	body = urllib.request.urlopen(sys.argv[1], timeout=600).read()
+except urllib.error.HTTPError as e:
+	body = e.read()
+open(sys.argv[2], "wb").write(body)
+PY
 	kill "$(cat "$run/install.pid")" 2>/dev/null || true
 	rm -f "$run/install.pid"
 	if [ "$(sql "SELECT COUNT(*) FROM information_schema.TABLES WHERE TABLE_SCHEMA = '$db' AND TABLE_NAME = 'qi_configuration'")" = 0 ]; then
-		echo "Database install failed; see $inst/WebInstaller.err, $inst/WebInstaller.log, $run/install.out" >&2
+		echo "Database install failed; see $run/install.log (web host), $run/install.out (answer), $inst/WebInstaller.err" >&2
 		sed -n 's/.*<h2 class="exceptionMessage">\([^<]*\)<.*/\1/p' "$run/install.out" >&2
 		head -20 "$inst/WebInstaller.err" >&2 2>/dev/null || true
 		exit 1
