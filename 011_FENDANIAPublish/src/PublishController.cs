@@ -152,7 +152,7 @@ namespace FENDANIA.Publish {
       }
 
       public static string CreateGroupLink(IQIPublishPostGroup group, bool displayRoot) {
-        return CreateGroupLink(group, displayRoot);
+        return Controller.CreateGroupLink(group, displayRoot);
       }
 
       public static void ClearSelectedGroup() {

@@ -349,7 +349,7 @@ namespace FENDANIA.Publish
             if (posts == null) return;
 
             var criteria = FENDANIA.Portal.PortalUtils.AddICUCondition("PostIC", "PostU", posts.Cast<FENDANIA.Portal.IQIObjectBase>().ToList())
-                            .And("SearchCode", "MainPicture");
+                            .And("SearchCode", "MainPicture", TELVINIA.Utils.Data.ComparsionOperator.Equals);
             
             var factory = FENDANIA.Portal.EntityHelper.GetEntityFactory<IQIPublishPostAttachmentRelations>();
 
@@ -422,13 +422,13 @@ namespace FENDANIA.Publish
                     var codes = attachmentId.Split(new char[] { ',', ';' });
                     List<string> excomponents = new List<string>();
 
-                    var cond = new FENDANIA.Portal.Data.SqlEntityCondition("PostIC", post.IC).And("PostU", post.U);
+                    var cond = new FENDANIA.Portal.Data.SqlEntityCondition("PostIC", post.IC).And("PostU", post.U, TELVINIA.Utils.Data.ComparsionOperator.Equals);
                     var type = tokenInfo?.GetPropertyValue("Type");
                     if (!string.IsNullOrEmpty(type))
                     {
                         if (int.TryParse(type, out var iType))
                         {
-                            cond = cond.And("Type", iType);
+                            cond = cond.And("Type", iType, TELVINIA.Utils.Data.ComparsionOperator.Equals);
                         }
                     }
                     TELVINIA.Utils.Data.Condition scond = new FENDANIA.Portal.Data.SqlEntityCondition();
@@ -463,7 +463,7 @@ namespace FENDANIA.Publish
                             }
                             else
                             {
-                                scond = scond.Or("SearchCode", attCode);
+                                scond = scond.Or("SearchCode", attCode, TELVINIA.Utils.Data.ComparsionOperator.Equals);
                             }
                         }
                     }
@@ -545,7 +545,7 @@ namespace FENDANIA.Publish
                 {
                     if (int.TryParse(type, out var iType))
                     {
-                        cond = cond.And("Type", iType);
+                        cond = cond.And("Type", iType, TELVINIA.Utils.Data.ComparsionOperator.Equals);
                     }
                 }
                 TELVINIA.Utils.Data.Condition scond = new FENDANIA.Portal.Data.SqlEntityCondition();
@@ -582,7 +582,7 @@ namespace FENDANIA.Publish
                         }
                         else
                         {
-                            scond = scond.Or("SearchCode", attCode);
+                            scond = scond.Or("SearchCode", attCode, TELVINIA.Utils.Data.ComparsionOperator.Equals);
                         }
                     }
                 }
@@ -655,7 +655,7 @@ namespace FENDANIA.Publish
                     {
                         var att = new QIPublishPostAttachment();
                         att["Name"] = tokenInfo.GetPropertyValue("DefaultImage");
-                        att["Type"] = FENDANIA.Portal.QIAttachmentTypes.EmbImage;
+                        att["Type"] = FENDANIA.Portal.QIAttachmentTypes.Image;
                         att["SearchCode"] = "*default*";
                         atts = new IQIPublishPostAttachment[] { att };
                     }
@@ -772,7 +772,7 @@ namespace FENDANIA.Publish
                         continue;
                     }
                     
-                    if (type == FENDANIA.Portal.QIAttachmentTypes.Content)
+                    if (type == FENDANIA.Portal.QIAttachmentTypes.TextNote)
                     {
                         if (attachment.Data != null)
                         {
@@ -816,7 +816,7 @@ namespace FENDANIA.Publish
                             }
                         }
                     }
-                    else if (type == FENDANIA.Portal.QIAttachmentTypes.Document
+                    else if (type == FENDANIA.Portal.QIAttachmentTypes.LinkToFile
                         && !showAsImage)
                     {
                         if (attachment.DataLength > 0)
@@ -951,7 +951,7 @@ namespace FENDANIA.Publish
                             // "aspx".
                             if ((Array.IndexOf(FENDANIA.Portal.PortalController.Settings.SupportedImageFormats, extension) == -1 ||
                                  !TELVINIA.Utils.Tools.StringToBool(FENDANIA.Portal.PortalController.Configuration.GetConfigurationValue(null, "UseAttachmentFormatExtension", "true")) ||
-                                 !TELVINIA.Utils.Tools.StringToBool(tokenInfo.GetPropertyValue("UseFormatExtension", "true"))) ||
+                                 !TELVINIA.Utils.Tools.StringToBool((tokenInfo.GetPropertyValue("UseFormatExtension") ?? "true"))) ||
                                 Environment.Version.Major < 4)
                             {
                                 extension = "aspx";
@@ -1248,7 +1248,7 @@ namespace FENDANIA.Publish
             string suffix = extension;
             if (!(Array.IndexOf(FENDANIA.Portal.PortalController.Settings.SupportedImageFormats, extension) != -1 &&
                   TELVINIA.Utils.Tools.StringToBool(FENDANIA.Portal.PortalController.Configuration.GetConfigurationValue(null, "UseAttachmentFormatExtension", "true")) &&
-                  TELVINIA.Utils.Tools.StringToBool(tokenInfo.GetPropertyValue("UseFormatExtension", "true"))))
+                  TELVINIA.Utils.Tools.StringToBool((tokenInfo.GetPropertyValue("UseFormatExtension") ?? "true"))))
             {
                 suffix = "aspx";
             }

@@ -85,7 +85,7 @@ namespace FENDANIA.Publish
                     {
                         // Reloads the saved attachments so PostIC, PostU and SearchCode come from
                         // the stored state rather than the event payload.
-                        IQIPublishPostAttachment[] atts = PortalController.Entity.GetEntitiesByICUList<IQIPublishPostAttachment>(list, null, true);
+                        IQIPublishPostAttachment[] atts = (EntityHelper.GetEntityFactory<IQIPublishPostAttachment>() as IQIEntityFactory)?.GetEntitiesByICUList<IQIPublishPostAttachment>(list, null, null, int.MaxValue)?.ToArray();
                         if (atts != null && atts.Length > 0)
                         {
                             for (int j = 0; j < atts.Length; j++)
@@ -317,11 +317,11 @@ namespace FENDANIA.Publish
                 }
             }
             byte[] data = null;
-            // Only types up to Object are read from disk; later enum values always use the stored
+            // Only images and files (types up to LinkToFile) are read from disk; later enum values always use the stored
             // Data.
-            if (PortalController.Settings.AttachmentsStoredOnDisk && attachment.Type <= QIAttachmentTypes.Object)
+            if (PortalController.Settings.AttachmentsStoredOnDisk && attachment.Type <= QIAttachmentTypes.LinkToFile)
             {
-                DirectoryInfo di = new DirectoryInfo(PortalController.Settings.GetAttachmentOnDiskPhysicalDirectory(FunctionModule.Publish));
+                DirectoryInfo di = new DirectoryInfo(HostingEnvironment.MapPath(PortalController.Settings.GetAttachmentOnDiskDirectory(FunctionModule.Publish)));
                 if (di.Exists)
                 {
                     string filePath = Path.Combine(di.FullName, PortalUtils.GetAttachmentOnDiskFileName(attachment));

@@ -42,7 +42,7 @@ namespace FENDANIA.Publish
         {
             // Rebuilds only after an approved sync of Posts or PostGroups with method type 2, 4 or
             // 5.
-            if (evnt.ProcessStatus == InstallChunkProcStatus.ApproveOK && ("Posts".Equals(evnt.SyncName) || "PostGroups".Equals(evnt.SyncName)) &&
+            if (evnt.ProcessStatus == FENDANIA.Portal.ProcessStatus.Finished && ("Posts".Equals(evnt.SyncName) || "PostGroups".Equals(evnt.SyncName)) &&
                 ("2".Equals(evnt.SyncMethodType) || "4".Equals(evnt.SyncMethodType) || "5".Equals(evnt.SyncMethodType)))
             {
                 Refresh();

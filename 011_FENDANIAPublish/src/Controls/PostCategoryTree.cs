@@ -288,7 +288,7 @@ namespace FENDANIA.Publish.Controls
 			// path, it falls back to expanding by the token's Post, as "main" does.
 			if ("current".Equals(expand))
 			{
-				string selectedGroupValue = PublishController.PostList.GetSelectedGroup();
+				string selectedGroupValue = PublishController.PostGroups.GetSelectedGroup();
 				if (selectedGroupValue != null)
 				{
 					long selectedGroupIC;
@@ -382,7 +382,7 @@ namespace FENDANIA.Publish.Controls
 			// Ticket items live longer than the request. The same keys are cleared in
 			// getSelectedPostGroup and selectedNodeChanged.
 			string pgVal = PortalController.GetTicket().Items["System.SelectedPostGroupValuePath"] as string;
-			string currentPG = PublishController.PostList.GetSelectedGroup();
+			string currentPG = PublishController.PostGroups.GetSelectedGroup();
 			if (!String.IsNullOrEmpty(getPostGroup()))
 			{
 				if (String.IsNullOrEmpty(pgVal) || (!String.IsNullOrEmpty(currentPG) && !getPostGroup().Equals(currentPG)))
@@ -725,7 +725,7 @@ namespace FENDANIA.Publish.Controls
 				// redirects, so the rest of this request's processing is abandoned.
 				var items = PortalController.GetTicket().Items; items.Remove("System.SelectedPostGroupValuePath"); items.Remove("System.SelectedPostGroupPaths");
 				items["System.SelectedPostGroupValuePath"] = node.ValuePath;
-				PublishController.PostList.SetSelectedGroup(node.Value);
+				PublishController.PostGroups.SetSelectedGroup(node.Value);
 				PortalController.Navigation.Redirect(PublishController.PostGroups.CreateGroupLink(PublishController.PostGroups.GetGroup(node.Value)));
 			}
 		}

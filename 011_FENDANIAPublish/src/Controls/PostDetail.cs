@@ -218,7 +218,7 @@ namespace FENDANIA.Publish.Controls
 					// A user_ customised print page is used when it exists, otherwise the standard
 					// one.
 					if(!System.IO.File.Exists(MapPath(url))) url = FENDANIA.Portal.PortalController.Settings.GetModuleDirectory(FENDANIA.Portal.FunctionModule.QPublish) + "PrintPostDetail.aspx";
-					(ret as WebControl).Attributes["onclick"] = string.Format("window.open('{0}?icu={1}'); return false;", ResolveUrl(url), tokenInfo.GetPropertyValue("PostIC") + "_" + tokenInfo.GetPropertyValue("PostU"));
+					(ret as WebControl).Attributes["onclick"] = string.Format("window.open('{0}?PostIC={1}&PostU={2}'); return false;", ResolveUrl(url), tokenInfo.GetPropertyValue("PostIC") ?? PostIC.ToString(), tokenInfo.GetPropertyValue("PostU") ?? PostU.ToString());
 				}
 			}
 

@@ -544,7 +544,7 @@ namespace FENDANIA.Publish.Controls
 		{
 			// This rounds up, for example 45 records with a page size of 10 give 5 pages; a page
 			// size of 0 makes the decimal division throw.
-			get {return (int)Math.Ceiling(((decimal)recCount)/(decimal)pageSize);}
+			get {return (int)System.Math.Ceiling(((decimal)recCount)/(decimal)pageSize);}
 		}
 
 		#endregion

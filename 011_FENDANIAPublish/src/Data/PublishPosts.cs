@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using TELVINIA.Utils.Data;
 using FENDANIA.Portal;
 using FENDANIA.Portal.Data;
-using FENDANIA.Portal.CoreModule.Folders;
 using System.Text.RegularExpressions;
 using System.Globalization;
 
