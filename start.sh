@@ -47,6 +47,14 @@ serve() {
 	return 1
 }
 
+# The installation's data key (~/qidata.bin, read by AesQI, which encodes stored passwords and settings), made once
+# per site: 32 random bytes in the AES-CBC form AesQI reads them in.
+if [ ! -f "$site/qidata.bin" ]; then
+	QIDATA="$site/qidata.bin" csharp -e 'var aes = new System.Security.Cryptography.RijndaelManaged { Key = new byte[32], IV = new byte[16] };
+		var k = new byte[32]; System.Security.Cryptography.RandomNumberGenerator.Create().GetBytes(k);
+		System.IO.File.WriteAllBytes(System.Environment.GetEnvironmentVariable("QIDATA"), aes.CreateEncryptor().TransformFinalBlock(k, 0, 32));'
+fi
+
 # First start: the database through the product's installer, run from an install folder beside the site (the site's
 # own Global.asax initialises the portal from the database, which does not exist yet).
 sql "CREATE DATABASE IF NOT EXISTS \`$db\`"
@@ -55,6 +63,7 @@ if [ "$(sql "SELECT COUNT(*) FROM information_schema.TABLES WHERE TABLE_SCHEMA =
 	rm -rf "$inst" && mkdir -p "$inst/Install/QIPortal/Install"
 	cp "$site/Installation.config" "$site/WebInstaller.aspx" "$inst/"
 	ln -s "$site/bin" "$inst/bin"
+	ln -s "$site/qidata.bin" "$inst/qidata.bin"
 	ln -s "$site/Install/QIPortal/Install/DB" "$inst/Install/QIPortal/Install/DB"
 	cat >"$inst/web.config" <<'XML'
 <configuration><system.web><compilation debug="false" /><httpModules>
