@@ -6,7 +6,6 @@ using System.Globalization;
 using System.Web;
 using FENDANIA.Portal.Data;
 using FENDANIA.Portal.Extensions;
-using FENDANIA.Portal.Logging;
 using FENDANIA.Portal;
 using TELVINIA.Utils.Data;
 using TELVINIA.Utils.Security;
@@ -79,7 +78,7 @@ namespace FENDANIA.HelpDesk.Data
 		public override int ReadData(NameValueCollection @params, ArrayList entitiesList, int pSize, int pNumber)
 		{
 			var list = new List<IQIHelpDeskTopic>();
-			var count = readData(@params, list, pSize, pNumber, "Version");
+			var count = readData(@params, list, pSize, pNumber, "TopicName");
 
 			entitiesList.Clear();
 			entitiesList.AddRange(list);
