@@ -7,7 +7,7 @@ namespace FENDANIA.Portal
 	/// <summary>
 	///	Represents an entry in the QILog.
 	/// </summary>
-	public interface IQILogItem : ILogItem
+	public interface IQILogItem : ILogItem, IEntity
 	{
 		#region Public Members
 

@@ -112,6 +112,8 @@ namespace FENDANIA.Portal
 
                 registerEntities(sc);
 
+                addService<ILogProvider>(sc, () => new QILogProvider());
+
                 TemplateHelper.AddGlobalTokenHandler(CommonTemplateTokenHandlers.ProcessToken);
             }
 
