@@ -270,8 +270,8 @@ namespace FENDANIA.Portal
             /// </summary>
             public static string GetUploadDirectory(FunctionModule functionModule)
             {
-                string dir = Configuration.GetConfigurationValue(null, "FileUploadPath" + functionModule);
-                return VirtualPathUtility.AppendTrailingSlash(string.IsNullOrEmpty(dir) ? "~/Upload/" + functionModule + "/" : dir);
+                string dir = Configuration.GetConfigurationValue(null, "FileUploadPath" + moduleName(functionModule));
+                return VirtualPathUtility.AppendTrailingSlash(string.IsNullOrEmpty(dir) ? "~/Upload/" + moduleName(functionModule) + "/" : dir);
             }
 
             public static string GetTempUploadDirectory(FunctionModule functionModule) { return GetUploadDirectory(functionModule) + "temp/"; }
@@ -284,7 +284,7 @@ namespace FENDANIA.Portal
             /// <summary>
             /// Directory of the full-text indexes of a module (App_Data/FullText/{module}/).
             /// </summary>
-            public static string GetFullTextPhysicalDirectory(FunctionModule functionModule) { return mapDirectory("~/App_Data/FullText/" + functionModule + "/"); }
+            public static string GetFullTextPhysicalDirectory(FunctionModule functionModule) { return mapDirectory("~/App_Data/FullText/" + moduleName(functionModule) + "/"); }
 
             /// <summary>
             /// Directory of the attachments kept on disk (setting AttachmentOnDiskPath, default ~/App_Data/Attachments/).
@@ -299,7 +299,23 @@ namespace FENDANIA.Portal
             /// <summary>
             /// Directory of the attachments of a module kept on disk.
             /// </summary>
-            public static string GetAttachmentOnDiskDirectory(FunctionModule functionModule) { return GetAttachmentOnDiskDirectory() + functionModule + "/"; }
+            public static string GetAttachmentOnDiskDirectory(FunctionModule functionModule) { return GetAttachmentOnDiskDirectory() + moduleName(functionModule) + "/"; }
+
+            /// <summary>
+            /// Name of a function module for paths and setting names (the enum's values have several names).
+            /// </summary>
+            private static string moduleName(FunctionModule functionModule)
+            {
+                switch (functionModule)
+                {
+                    case FunctionModule.QIShop: return "QIShop";
+                    case FunctionModule.QIHelpDesk: return "QIHelpDesk";
+                    case FunctionModule.QIPublish: return "QIPublish";
+                    case FunctionModule.QIWebForms: return "QIWebForms";
+                    case FunctionModule.None: return "None";
+                    default: return "QIPortal";
+                }
+            }
 
             private static string mapDirectory(string virtualDirectory)
             {
