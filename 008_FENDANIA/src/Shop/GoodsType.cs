@@ -27,5 +27,11 @@ namespace FENDANIA.Shop
         // Other names the shop uses for the types above.
         Goods = Normal, Physical = Normal, Material = Normal,
         GoodsSet = Set,
+        // Bounds of the service blocks, as the shop compares them (>=, <=): goods-level (item) services,
+        // basket-level and order-level services; ServiceRelated..OrderRelated_ServiceBilling spans all of them.
+        ServiceRelated = GoodsServiceUserCount,
+        ServiceRelated_ServiceFree = GoodsServiceUserCount, ServiceRelated_ServiceBilling = GoodsServiceByItemsPrice,
+        BasketService = BasketServiceUserCount,
+        OrderRelated_ServiceFree = OrderServiceUserCount, OrderRelated_ServiceBilling = OrderServiceByItemsPrice,
     }
 }
