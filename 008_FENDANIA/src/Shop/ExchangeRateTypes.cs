@@ -7,6 +7,8 @@ namespace FENDANIA.Shop
     {
         Accounting = 0,
         Business = 1,
-        Dual = 2
+        Dual = 2,
+        // Name the shop uses where it asks for the "DUAL" rate (GetRate turns any type into Dual for it).
+        DateAccess = Dual
     }
 }
