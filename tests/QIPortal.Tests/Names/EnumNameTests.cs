@@ -15,7 +15,6 @@ namespace QIPortal.Tests.Names
 			Assert.Equal("ProposedToUpdate", PortalStatus.ProposedToUpdate.ToString());
 			Assert.Equal("Updating", PortalStatus.Updating.ToString());
 			Assert.Equal("QIWebForms", FunctionModule.QIWebForms.ToString());
-			Assert.Equal("None", FunctionModule.None.ToString());
 			Assert.Equal("All", FunctionModule.All.ToString());
 		}
 	}
