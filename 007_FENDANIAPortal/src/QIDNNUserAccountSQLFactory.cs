@@ -53,7 +53,7 @@ namespace FENDANIA.Portal {
             // Raised here, after the password is decrypted, because the override below is empty
             // and the base save must not raise it again.
             base.invokeBeforeEntitySavedEvent(entity);
-            if (entity.LoginType == (int)PortalController.Security.LoginType.UserLogin) {
+            if (entity.LoginType == (int)LoginType.Normal) {
                 base.saveEntity(entity, updateTestColumns, useTransaction);
             }
             else base.saveEntity(entity, updateTestColumns, useTransaction);

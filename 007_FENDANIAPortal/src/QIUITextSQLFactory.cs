@@ -82,7 +82,7 @@ namespace FENDANIA.Portal
         {
             // After the UITexts sync finishes, all cached queries are dropped, because they may
             // hold stale texts.
-            if (_sqlTableName.Equals(eventArgs.SyncName) && eventArgs.ProcessStatus == AppProcessStatus.Finished)
+            if (_sqlTableName.Equals(eventArgs.SyncName) && eventArgs.ProcessStatus == ProcessStatus.Finished)
             {
                 _cache.RemoveAll();
 

@@ -131,13 +131,13 @@ namespace FENDANIA.Portal
 				if (user.Active != 2)
 				{
 					user["XMLRegistrationData"] = null;
-					user.AddModifiedProperty("XMLRegistrationData");
+					user.MarkPropertyAsModified("XMLRegistrationData");
 				}
 			}
 			else
 			{
                 user.RegistrationData?.UpdateXml();
-                if (user.ProcessStatus != eProcessStatus.PS_OK
+                if (user.ProcessStatus != (int)SyncStatus.Success
                     && string.IsNullOrEmpty(user.XMLRegistrationData))
                 {
                     try
@@ -151,7 +151,7 @@ namespace FENDANIA.Portal
                             );
                     }
                     catch (Exception) { }
-                    user["ProcessStatus"] = eProcessStatus.PS_OK;
+                    user["ProcessStatus"] = (int)SyncStatus.Success;
                 }
 			}
 			

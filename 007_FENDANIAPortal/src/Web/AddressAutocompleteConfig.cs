@@ -1,4 +1,4 @@
-using static TELVINIA.Utils.ServiceContainer;
+using TELVINIA.Utils;
 
 namespace FENDANIA.Portal.Web {
 
