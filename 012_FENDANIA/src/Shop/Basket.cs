@@ -36,7 +36,7 @@ namespace FENDANIA.Shop
                         IGoods goods = goodsList[i];
                         IQIGoods qiGoods = goods as IQIGoods;
                         if (qiGoods != null)
-                            if (qiGoods.GoodsType == GoodsType.Service || qiGoods.IsGoodsSet || qiGoods.IsGoodsSetItem)
+                            if (qiGoods.GoodsType == (int)GoodsType.Service || qiGoods.IsGoodsSet || qiGoods.IsGoodsSetItem)
                                 continue;
                         IBasketItem bi = basket.GetItemByGoods(goods);
                         // This writes into the caller's quantities array, so the caller sees the
@@ -271,12 +271,12 @@ namespace FENDANIA.Shop
                 // The precedence of keepUserBasket, from lowest to highest, is: global setting
                 // ("false" by default), then the "Login" section, then the token property, then
                 // the query string. The last source present wins.
-                bool keepUserBasket = Tools.StringToBool(PortalController.Configuration.GetConfigurationValue("Login", "KeepUserBasket", PortalController.Configuration.GetConfigurationValue(null, "KeepUserBasket", "false")));
+                bool keepUserBasket = TELVINIA.Utils.Tools.StringToBool(PortalController.Configuration.GetConfigurationValue("Login", "KeepUserBasket", PortalController.Configuration.GetConfigurationValue(null, "KeepUserBasket", "false")));
                 if (tokenInfo != null && tokenInfo.HasProperty("KeepUserBasket"))
-                    keepUserBasket = Tools.StringToBool(tokenInfo.GetPropertyValue("KeepUserBasket"));
+                    keepUserBasket = TELVINIA.Utils.Tools.StringToBool(tokenInfo.GetPropertyValue("KeepUserBasket"));
                 System.Web.HttpRequest request = TELVINIA.Utils.Web.HttpCallContext.Current.Request;
                 if (request.QueryString["KeepUserBasket"] != null)
-                    keepUserBasket = Tools.StringToBool(request.QueryString["KeepUserBasket"]);
+                    keepUserBasket = TELVINIA.Utils.Tools.StringToBool(request.QueryString["KeepUserBasket"]);
 
                 IBasket basket = PortalController.GetService<IBasket>();
                 if (!keepUserBasket)
@@ -287,9 +287,9 @@ namespace FENDANIA.Shop
                     {
                         // This is resolved the same way, but the default is "true", which merges
                         // the anonymous basket into the user's basket.
-                        bool appendToBasket = Tools.StringToBool(PortalController.Configuration.GetConfigurationValue("Login", "AppendToUserBasket", PortalController.Configuration.GetConfigurationValue(null, "AppendToUserBasket", "true")));
+                        bool appendToBasket = TELVINIA.Utils.Tools.StringToBool(PortalController.Configuration.GetConfigurationValue("Login", "AppendToUserBasket", PortalController.Configuration.GetConfigurationValue(null, "AppendToUserBasket", "true")));
                         if (tokenInfo != null && tokenInfo.HasProperty("AppendToUserBasket"))
-                            appendToBasket = Tools.StringToBool(tokenInfo.GetPropertyValue("AppendToUserBasket"));
+                            appendToBasket = TELVINIA.Utils.Tools.StringToBool(tokenInfo.GetPropertyValue("AppendToUserBasket"));
                         if (!appendToBasket)
                         {
                             // When not appending, the target user's stored basket is cleared

@@ -9,8 +9,6 @@ using System.Data.SqlTypes;
 using FENDANIA.Portal;
 using TemplateHelper = FENDANIA.Portal.TemplateHelper;
 using PortalController = FENDANIA.Portal.PortalController;
-using IPortal = FENDANIA.Portal.IPortal;
-using Portal = FENDANIA.Portal.Portal;
 using Tools = TELVINIA.Utils.Tools;
 using Collections = TELVINIA.Utils.Collections;
 

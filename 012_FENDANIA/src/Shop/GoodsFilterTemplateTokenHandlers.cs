@@ -12,6 +12,7 @@ using TELVINIA.Utils;
 using TELVINIA.Utils.Extensions;
 using FENDANIA.Portal;
 using FENDANIA.Portal.Controls;
+using Label = System.Web.UI.WebControls.Label;
 
 namespace FENDANIA.Shop
 {

@@ -2805,8 +2805,8 @@ ORDER BY q.ParamIC, q.ParamU
 
             if (priceAttribute.ValuesSelectionType == 1)
             {
-                string[] vals = priceAttribute.Values;
-                if (!TELVINIA.Utils.Collections.Tools.IsNullOrEmpty(vals))
+                string[] priceValues = priceAttribute.Values;
+                if (!TELVINIA.Utils.Collections.Tools.IsNullOrEmpty(priceValues))
                 {
                     TELVINIA.Utils.Data.Condition atrr = getAttributeCondition(priceAttribute);
                     if (atrr != null)

@@ -363,7 +363,7 @@ namespace FENDANIA.Shop
             // Variant values are taken only for plain goods. For other goods types, null values
             // are passed, which match only lines without variant values.
             IList<IQIGoodsDistingAttrValue> addDistingAttrValues = null;
-            if (goods.GoodsType == GoodsType.Goods)
+            if (goods.GoodsType == (int)GoodsType.Goods)
             {
                 var qiGoodsDistingAttrs = ShopController.Goods.GetGoodsDistingAttrs(goods);
                 if (qiGoodsDistingAttrs != null)
@@ -410,7 +410,7 @@ namespace FENDANIA.Shop
             IList<IQIGoodsDistingAttrValue> settings = null;
             // Variant values set on the goods take precedence. When there are none, the current
             // attribute values are used.
-            if (qiGoods.GoodsType == GoodsType.Goods && qiGoods.HasDistingAttrs)
+            if (qiGoods.GoodsType == (int)GoodsType.Goods && qiGoods.HasDistingAttrs)
             {
                 settings = qiGoods.DistingAttrValues;
                 if (settings == null || settings.Count == 0)
@@ -847,7 +847,7 @@ namespace FENDANIA.Shop
             {
                 IQIGoods qiGoods = goods as IQIGoods;
                 IList<IQIGoodsDistingAttrValue> distingAttrValues = null;
-                if (qiGoods.GoodsType == GoodsType.Goods && qiGoods.HasDistingAttrs)
+                if (qiGoods.GoodsType == (int)GoodsType.Goods && qiGoods.HasDistingAttrs)
                 {
                     var qiGoodsDistingAttrs = ShopController.Goods.GetGoodsDistingAttrs(qiGoods);
                     if (qiGoodsDistingAttrs != null)

@@ -148,7 +148,7 @@ namespace FENDANIA.Shop
 				_savingInTransaction = true;
 				// The sequence is materialized once, so the before-save events, the base save and
 				// the saved events all see the same items.
-				IEnumerable<QIGoodsAttachment> entitiesList = (entities as List<QIGoodsAttachment>) ?? (entities as QIGoodsAttachment[] ?? entities.ToArray());
+				IEnumerable<QIGoodsAttachment> entitiesList = (IEnumerable<QIGoodsAttachment>)(entities as List<QIGoodsAttachment>) ?? (entities as QIGoodsAttachment[] ?? entities.ToArray());
 				foreach (QIGoodsAttachment entity in entitiesList)
 				{
 					invokeBeforeEntitySavedEvent(entity);

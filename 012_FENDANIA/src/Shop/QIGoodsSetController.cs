@@ -68,7 +68,7 @@ namespace FENDANIA.Shop
         /// </summary>
         public QIGoodsSetController(IQIGoods goodsSet, TokenInfo tokenInfo)
         {
-            if (goodsSet == null || goodsSet.GoodsType != GoodsType.GoodsSet)
+            if (goodsSet == null || goodsSet.GoodsType != (int)GoodsType.GoodsSet)
                 throw new Exception("Goods is not of the set type.");
 
             Initialize(goodsSet.IC, goodsSet.U, tokenInfo);

@@ -106,10 +106,10 @@ namespace FENDANIA.Shop
 
                         // If the preferred method is disabled or not found, the organisation's own
                         // allowed methods are used next.
-                        if (Tools.IsNullOrEmpty(shipmentMethods))
+                        if (TELVINIA.Utils.Collections.Tools.IsNullOrEmpty(shipmentMethods))
                         {
                             IShipmentMethod[] allowedShipmentMethods = GetShipmentMethods(org);
-                            if(!Tools.IsNullOrEmpty(allowedShipmentMethods))
+                            if(!TELVINIA.Utils.Collections.Tools.IsNullOrEmpty(allowedShipmentMethods))
                                 shipmentMethods = new List<IShipmentMethod>(allowedShipmentMethods);
                         }
                     }
@@ -118,13 +118,13 @@ namespace FENDANIA.Shop
                     allowedLoginType = AllowedLoginType.Person;
                 // The methods allowed for the login type are the last fallback, and they also
                 // serve users who are not organisations.
-                if (Tools.IsNullOrEmpty(shipmentMethods))
+                if (TELVINIA.Utils.Collections.Tools.IsNullOrEmpty(shipmentMethods))
                 {
                     IShipmentMethod[] allowedShipmentMethods = GetShipmentMethods(allowedLoginType);
-                    if (!Tools.IsNullOrEmpty(allowedShipmentMethods))
+                    if (!TELVINIA.Utils.Collections.Tools.IsNullOrEmpty(allowedShipmentMethods))
                         shipmentMethods = new List<IShipmentMethod>(allowedShipmentMethods);
                 }
-                if (Tools.IsNullOrEmpty(shipmentMethods))
+                if (TELVINIA.Utils.Collections.Tools.IsNullOrEmpty(shipmentMethods))
                     return;
                 // A preferred shipment method from the organisation is kept even if the basket
                 // exceeds its size or weight limits. Only methods from the general lists are
@@ -429,7 +429,7 @@ namespace FENDANIA.Shop
 
                     // An organisation whose preferred payment is off or not found gets the payment
                     // methods linked to its shipments, with the organisation passed in.
-                    if (Tools.IsNullOrEmpty(paymentMethods))
+                    if (TELVINIA.Utils.Collections.Tools.IsNullOrEmpty(paymentMethods))
                     {
                         paymentMethods = new List<IPaymentMethod>(GetPaymentMethodsForShipments(shipmentMethods,
                             allowedLoginType, org));
@@ -438,7 +438,7 @@ namespace FENDANIA.Shop
 
                 // Non-organisation users, and organisations for which nothing was found above,
                 // fall back to the list for the login type alone.
-                if (Tools.IsNullOrEmpty(paymentMethods))
+                if (TELVINIA.Utils.Collections.Tools.IsNullOrEmpty(paymentMethods))
                 {
                     paymentMethods = new List<IPaymentMethod>(GetPaymentMethodsForShipments(shipmentMethods,
                         allowedLoginType));
@@ -458,7 +458,7 @@ namespace FENDANIA.Shop
 
                 List<IQIPaymentService> filteredPaymentServices = null;
                 IQIPaymentService[] allPaymentServices = GetAllPaymentServices();
-                if (!Tools.IsNullOrEmpty(allPaymentServices))
+                if (!TELVINIA.Utils.Collections.Tools.IsNullOrEmpty(allPaymentServices))
                 {
                     filteredPaymentServices = new List<IQIPaymentService>(allPaymentServices);
                 }
@@ -516,7 +516,7 @@ namespace FENDANIA.Shop
                 }
 
                 IQIRelatedPaymentShipmentMethod[] allRelatedPaymentShipmentMethods = getAllRelatedPaymentShipmentMethods();
-                if (!Tools.IsNullOrEmpty(allRelatedPaymentShipmentMethods))
+                if (!TELVINIA.Utils.Collections.Tools.IsNullOrEmpty(allRelatedPaymentShipmentMethods))
                 {
                     // Each shipment gets the ids of the offered payments linked to it. A shipment
                     // with no linked payment among those offered keeps PaymentsIds unset.
@@ -580,15 +580,15 @@ namespace FENDANIA.Shop
                 // used only when that one is empty.
                 if(allowedLoginType == AllowedLoginType.Organization && organization != null)
                     paymentMethods = GetPaymentMethods(organization);
-                if(Tools.IsNullOrEmpty(paymentMethods))
+                if(TELVINIA.Utils.Collections.Tools.IsNullOrEmpty(paymentMethods))
                     paymentMethods = GetPaymentMethods(allowedLoginType);
 
                 List<IPaymentMethod> availablePaymentMethods = new List<IPaymentMethod>();
                 // With no links defined at all, every payment method from the lists is available
                 // regardless of shipment.
-                if (Tools.IsNullOrEmpty(relatedPaymentShipmentMethods))
+                if (TELVINIA.Utils.Collections.Tools.IsNullOrEmpty(relatedPaymentShipmentMethods))
                 {
-                    if (!Tools.IsNullOrEmpty(paymentMethods))
+                    if (!TELVINIA.Utils.Collections.Tools.IsNullOrEmpty(paymentMethods))
                         availablePaymentMethods.AddRange(paymentMethods);
                 }
                 else
@@ -627,7 +627,7 @@ namespace FENDANIA.Shop
                         if (!found)
                         {
                             availablePaymentMethods.Clear();
-                            if (!Tools.IsNullOrEmpty(paymentMethods))
+                            if (!TELVINIA.Utils.Collections.Tools.IsNullOrEmpty(paymentMethods))
                                 availablePaymentMethods.AddRange(paymentMethods);
                             break;
                         }

@@ -41,7 +41,7 @@ namespace FENDANIA.Shop
             {
                 // Cached lists are dropped only when a sync finishes successfully. Intermediate
                 // statuses are ignored.
-                if (appEvent.ProcessStatus == (int)SyncProcessStatus.synchronized)
+                if (appEvent.ProcessStatus == SyncProcessStatuses.Synchronized)
                 {
                     ICacheStore cache = PortalController.GetCache();
                     if (cache != null)

@@ -398,7 +398,7 @@ namespace FENDANIA.Shop
             {
                 IGoods[] goodsList = EntityHelper.GetEntities<IGoods>(cond);
 
-                if (Tools.IsNullOrEmpty(goodsList)) return null;
+                if (TELVINIA.Utils.Collections.Tools.IsNullOrEmpty(goodsList)) return null;
 
                 decimal[] quantities = new decimal[goodsList.Length];
 

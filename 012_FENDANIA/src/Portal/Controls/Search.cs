@@ -309,9 +309,7 @@ namespace FENDANIA.Portal.Controls
 						fsGC.ClearFilters();
 					}
 
-					var gl = ShopController.GoodsList;
-
-					gl.SetSelectedGoodsSorting("FullTextScoring");
+					ShopController.GoodsList.SetSelectedGoodsSorting("FullTextScoring");
 
 					var searchUrl = "~/" + PortalController.Navigation.BuildUrl("GoodsList") + "?FullText=" + PortalController.Search.EncodeSearchString(keywords);
 					var redirUrl = searchUrl;

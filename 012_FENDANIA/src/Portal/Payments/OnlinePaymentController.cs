@@ -79,7 +79,7 @@ namespace FENDANIA.Portal.Payments
             for (int i = 0; i < Instances.Length; i++)
             {
                 IOnlinePaymentProvider p = Instances[i];
-                if (p.GetType().IsSubclassOf(providerType))
+                if (providerType.IsInstanceOfType(p))
                     return p;
             }
             return null;

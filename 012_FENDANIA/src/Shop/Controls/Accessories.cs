@@ -12,6 +12,7 @@ using TELVINIA.Web;
 using FENDANIA.Portal;
 using FENDANIA.Portal.Controls;
 using FENDANIA.Portal.Entities;
+using Label = System.Web.UI.WebControls.Label;
 
 
 namespace FENDANIA.Shop.Controls

@@ -71,7 +71,7 @@ namespace FENDANIA.Shop.Controls
             base.OnInit(e);
 
             var goodsListFromBasket = ShopController.Goods.GetGoodsListFromBasket();
-            if (Tools.IsNullOrEmpty(goodsListFromBasket))
+            if (TELVINIA.Utils.Collections.Tools.IsNullOrEmpty(goodsListFromBasket))
             {
                 authorizedPart.Visible = false;
                 if (emptyInfo != null)

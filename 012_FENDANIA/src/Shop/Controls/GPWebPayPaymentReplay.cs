@@ -13,6 +13,7 @@ using FENDANIA.Portal.Events;
 using FENDANIA.Portal.Payments;
 using TELVINIA.Utils.Logging;
 using FENDANIA.Portal.Payments.GPWebPay;
+using Label = System.Web.UI.WebControls.Label;
 
 namespace FENDANIA.Shop.Controls
 {

@@ -10,6 +10,7 @@ using FENDANIA.Portal.Data;
 using FENDANIA.Portal.Events;
 using FENDANIA.Portal.Payments;
 using FENDANIA.Portal.Payments.GoPay;
+using Label = System.Web.UI.WebControls.Label;
 
 namespace FENDANIA.Shop.Controls
 {

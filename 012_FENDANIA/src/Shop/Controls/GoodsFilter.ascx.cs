@@ -9,6 +9,7 @@ using FENDANIA.Portal;
 using FENDANIA.Portal.Controls;
 using Lucene.Net.Index;
 using Lucene.Net.Documents;
+using Label = System.Web.UI.WebControls.Label;
 
 #endregion
 

@@ -20,6 +20,7 @@ using TELVINIA.Web;
 
 using FENDANIA.Portal.Controls;
 using TELVINIA.Web.Controls;
+using Label = System.Web.UI.WebControls.Label;
 
 namespace FENDANIA.Shop.Controls
 {

@@ -6,6 +6,7 @@ using FENDANIA.Portal;
 using FENDANIA.Portal.Controls;
 
 using TELVINIA.Web.Controls;
+using Label = System.Web.UI.WebControls.Label;
 
 namespace FENDANIA.Shop.Controls
 {

@@ -13,6 +13,7 @@ using System.Web.UI.WebControls;
 using FENDANIA.Portal.Events;
 using FENDANIA.Portal.Payments;
 using FENDANIA.Portal.Payments.PayPal;
+using Label = System.Web.UI.WebControls.Label;
 
 namespace FENDANIA.Shop.Controls
 {

@@ -352,7 +352,7 @@ namespace FENDANIA.Shop.Controls
                             if(string.IsNullOrEmpty(priceText))
                             {
                                 priceText = PortalController.FormatPrice(curPrice);
-                                def.currency = Currency.GetCurrency();
+                                def.currency = ShopController.Currency.GetCurrency();
                             }
                             def.price = priceText;
                         }
@@ -461,7 +461,7 @@ namespace FENDANIA.Shop.Controls
                                 if(string.IsNullOrEmpty(priceText))
                                 {
                                     priceText = PortalController.FormatPrice(curPrice);
-                                    def.currency = Currency.GetCurrency();
+                                    def.currency = ShopController.Currency.GetCurrency();
                                 }
                                 def.price = priceText;
                             }
@@ -793,8 +793,8 @@ namespace FENDANIA.Shop.Controls
         {
             decimal resultPrice;
 
-            string accSID = Currency.GetShopISOCurrencyRecord();
-            string userISO = Currency.GetISOCurrency();
+            string accSID = ShopController.Currency.GetShopISOCurrencyRecord();
+            string userISO = ShopController.Currency.GetISOCurrency();
 
             if (accSID.Equals(userISO, StringComparison.InvariantCultureIgnoreCase))
                 return shopPrice;

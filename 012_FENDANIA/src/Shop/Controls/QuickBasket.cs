@@ -356,7 +356,7 @@ namespace FENDANIA.Shop.Controls
                             if (founded)
                             {
                                 // Ověříme, že zboží nemá povinné atributy
-                                if (!(qiGood.GoodsType == GoodsType.Physical || qiGood.IsVariant) || qiGood.HasDistingAttrs)
+                                if (!(qiGood.GoodsType == (int)GoodsType.Physical || qiGood.IsVariant) || qiGood.HasDistingAttrs)
                                 {
 
                                     sb.Insert(1, string.Format("<tr class=\"Normal QuickBasketInvType\"><td>{0}</td><td style=\"width:50px;\">&nbsp;</td><td>{1}</td></tr>",

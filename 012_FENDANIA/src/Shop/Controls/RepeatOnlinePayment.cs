@@ -50,7 +50,7 @@ namespace FENDANIA.Shop.Controls
                 return;
             }
 
-            if (order.PaymentStatus == PaymentStatus.Success)
+            if (order.PaymentStatus == (int)PaymentStatus.Success)
                 processOrderPaid(order);
             else
             {
@@ -60,13 +60,13 @@ namespace FENDANIA.Shop.Controls
                     throw new DisplayableException($"Payment provider not found.");
                 }
                 provider.CheckPaymentStatus(order);
-                if (order.PaymentStatus == PaymentStatus.Success)
+                if (order.PaymentStatus == (int)PaymentStatus.Success)
                 {
                     processOrderPaid(order);
                 }
                 else
                 {
-                    if (order.PaymentStatus != PaymentStatus.Pending)
+                    if (order.PaymentStatus != (int)PaymentStatus.Pending)
                     {
                         var oldPaymentNumber = order.PaymentNumber;
                         var newPaymentNumber = ShopController.Order.CreatePaymentNumber();

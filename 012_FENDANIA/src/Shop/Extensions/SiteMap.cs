@@ -17,6 +17,7 @@ using System.Web.Hosting;
 using FENDANIA.Portal.Controls;
 using System.Web.UI;
 using System.Globalization;
+using ProcessStatus = FENDANIA.Portal.ProcessStatus;
 
 namespace FENDANIA.Shop.Extensions
 {
@@ -264,7 +265,7 @@ namespace FENDANIA.Shop.Extensions
                         _lastQueueOrderNumber = -1;
                         // Only a COMPLETED status schedules a rebuild. Any other status of a
                         // matched event just clears the pending queue number.
-                        if (sscEvent.ProcessStatus == ProcessStatus.COMPLETED)
+                        if (sscEvent.ProcessStatus == ProcessStatus.Finished)
                         {
                             lock (_sync)
                             {
@@ -277,7 +278,7 @@ namespace FENDANIA.Shop.Extensions
                             _timer = new System.Threading.Timer(doGenerate, null, _startDelay, 0);
                         }
                     }
-                    else if (sscEvent.ProcessStatus < ProcessStatus.COMPLETED) 
+                    else if (sscEvent.ProcessStatus < ProcessStatus.Finished) 
                     { 
                         if (_isGenerating) 
                         { 

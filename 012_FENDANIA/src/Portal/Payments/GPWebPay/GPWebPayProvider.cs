@@ -6,6 +6,7 @@ using TELVINIA.Web;
 using FENDANIA;
 using FENDANIA.Portal;
 using FENDANIA.Portal.Common;
+using FENDANIA.Portal.Common.QI.Shop;
 using FENDANIA.Portal.Data;
 using FENDANIA.Shop;
 using FENDANIA.Shop.Controls;
@@ -50,7 +51,7 @@ namespace FENDANIA.Portal.Payments.GPWebPay
 
         private void handleSyncFinishedEvent(Portal.Events.ISyncStatusChangedEvent eventArgs)
         {
-            if (eventArgs.ProcessStatus == Portal.Common.ProcessStatus.FinishedOk)
+            if (eventArgs.ProcessStatus == Portal.ProcessStatus.Finished)
             {
                 if ("PaymentMethods".Equals(eventArgs.SyncName))
                 {
@@ -207,9 +208,9 @@ namespace FENDANIA.Portal.Payments.GPWebPay
         public void CheckPaymentStatus(IQIOrder order)
         {
             // Only GPWebPay orders that are at least InQueue and not yet completed are checked.
-            if (order == null || !IsGPWebPayPayment(order) || order.OrderStatus < OrderStatus.InQueue || order.PaymentStatus == PaymentStatus.Completed) return;
+            if (order == null || !IsGPWebPayPayment(order) || order.OrderStatus < (int)OrderStatus.InQueue || order.PaymentStatus == (int)PaymentStatus.Completed) return;
             // Refunded is kept as is because the web service reply cannot confirm that state.
-            if (order.PaymentStatus == PaymentStatus.Refunded) return;  //unfortunalty GPWebPay WS API don't support refunded invoice status, so we must leave the status there and do no updates
+            if (order.PaymentStatus == (int)PaymentStatus.Refunded) return;  //unfortunalty GPWebPay WS API don't support refunded invoice status, so we must leave the status there and do no updates
 
             initConfigData();
             if (_configData == null)
@@ -222,7 +223,7 @@ namespace FENDANIA.Portal.Payments.GPWebPay
             byte[] pkbytes; string pkpwd;
             getPrivateCertInfo(out pkbytes, out pkpwd);
 
-            var api = new WS();
+            var api = new FENDANIA.Shop.Payments.GPWebPay.WS();
             string res = api.GetPaymentStatus(pkbytes, pkpwd, _configData.WSUrl, _configData.URLBankCode, _configData.MerchantNumber, order.PaymentNumber);
 
             if (!string.IsNullOrEmpty(res))
@@ -261,7 +262,7 @@ namespace FENDANIA.Portal.Payments.GPWebPay
                 }
                 else if ("CAPTURED".Equals(state) && transactionResult >= 7 && transactionResult <= 9) //payment ok,last state we could write from previous check
                 {
-                    if (order.PaymentStatus != PaymentStatus.Completed)
+                    if (order.PaymentStatus != (int)PaymentStatus.Completed)
                     {
                         order["PaymentStatus"] = (int)PaymentStatus.Completed;
                         order["OrderStatus"] = (int)OrderStatus.InQueue; //back to normal from on hold
@@ -276,7 +277,7 @@ namespace FENDANIA.Portal.Payments.GPWebPay
                     // An unpaid order that already reached the queue is cancelled and its items go
                     // back into the basket before the payment fields are updated.
                     if (order.OrderStatus >= OrderStatus.InQueue) ShopController.Order.CancelOrderAndPutToBasketAgain(order);
-                    if (order.PaymentStatus != PaymentStatus.Cancelled)
+                    if (order.PaymentStatus != (int)PaymentStatus.Cancelled)
                     {
                         order["PaymentStatus"] = (int)PaymentStatus.Cancelled;
                         order["ProcessStatus"] = 99;
@@ -287,7 +288,7 @@ namespace FENDANIA.Portal.Payments.GPWebPay
                 }
                 else if ("REFUNDED".Equals(state))
                 {
-                    if (order.PaymentStatus != PaymentStatus.Refunded)
+                    if (order.PaymentStatus != (int)PaymentStatus.Refunded)
                     {
                         order["PaymentStatus"] = (int)PaymentStatus.Refunded;
                         order["OrderStatus"] = (int)OrderStatus.InQueue;
@@ -323,7 +324,7 @@ namespace FENDANIA.Portal.Payments.GPWebPay
             byte[] pkbytes; string pkpwd;
             getPrivateCertInfo(out pkbytes, out pkpwd);
 
-            var api = new WS();
+            var api = new FENDANIA.Shop.Payments.GPWebPay.WS();
             return api.GetPaymentStatus(pkbytes, pkpwd, _configData.WSUrl, _configData.URLBankCode, _configData.MerchantNumber, paymentNumber);
         }
 
@@ -482,7 +483,7 @@ namespace FENDANIA.Portal.Payments.GPWebPay
             while (true)
             {
                 order = EntityHelper.GetEntity<IOrder>(condition) as IQIOrder;
-                if (order != null && order.ProcessStatus == Orders.ProcessStatus.ProcessingOnline)
+                if (order != null && order.ProcessStatus == OrderStatuses.PaymentProcessInProgress)
                 {
                     Thread.Sleep(1000); //wait for processing the order first!!
                 }
@@ -520,7 +521,7 @@ namespace FENDANIA.Portal.Payments.GPWebPay
             }
 
             // A completed order is never downgraded; a later failing reply is only logged.
-            if (order.PaymentStatus == PaymentStatus.Completed) //we've already completed this order - we might skip or cancel the order here.
+            if (order.PaymentStatus == (int)PaymentStatus.Completed) //we've already completed this order - we might skip or cancel the order here.
             {
                 if (status != PaymentStatus.Completed)
                 {
