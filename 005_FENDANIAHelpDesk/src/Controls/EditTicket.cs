@@ -8,7 +8,6 @@ using FENDANIA.Portal.Data;
 using TELVINIA.Utils;
 using TELVINIA.Web;
 using TELVINIA.Web.Controls;
-using FENDANIA.Shop.Entities;
 
 namespace FENDANIA.HelpDesk.Controls
 {
@@ -383,9 +382,9 @@ namespace FENDANIA.HelpDesk.Controls
                 else if (propertyNameLower.StartsWith("deviceversion."))
                 {
                     propertyName = propertyName.Substring(14);
-                    entity = ticket.DeviceInstance;
+                    entity = ticket.DeviceVersionInstance;
                     if (entity == null)
-                        entity = EntityHelper.CreateNewEntity<IQIHelpDeskDevice>();
+                        entity = EntityHelper.CreateNewEntity<IQIHelpDeskDeviceVersion>();
                 }
                 else if (propertyNameLower.StartsWith("product."))
                 {

@@ -7,9 +7,7 @@ using TELVINIA.Utils;
 using TELVINIA.Web;
 using TELVINIA.Utils.Web;
 using FENDANIA.Portal;
-using FENDANIA.Portal.Validation;
 using FENDANIA.Portal.Controls;
-using FENDANIA.Portal.Configuration;
 using TELVINIA.Utils.Data;
 using FENDANIA.Portal.Data;
 using TELVINIA.Utils.Logging;
@@ -289,7 +287,7 @@ namespace FENDANIA.HelpDesk.Controls
             object newValue = TypeConverter.ChangeType(value, t);
             object oldValue = ticketDesc[attrName];
             if ((oldValue == null && !string.IsNullOrEmpty(attrName)) || !oldValue.Equals(newValue))
-              ticketDesc[attrName] = value;
+              ticketDesc[attrName] = newValue;
           }
         }
         return true;

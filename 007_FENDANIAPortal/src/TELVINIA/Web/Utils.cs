@@ -66,7 +66,7 @@ namespace TELVINIA.Web
 
         #region controls
 
-        public static Control FindControlByID(Control parent, string id)
+        public static Control FindControlByID(this Control parent, string id)
         {
             return FindControlByID(parent, id, true);
         }
@@ -74,7 +74,7 @@ namespace TELVINIA.Web
         /// <summary>
         /// Finds the control with the given ID (case-insensitive) among the children of <paramref name="parent"/>, in all depths when <paramref name="recursive"/>.
         /// </summary>
-        public static Control FindControlByID(Control parent, string id, bool recursive)
+        public static Control FindControlByID(this Control parent, string id, bool recursive)
         {
             if (parent == null || string.IsNullOrEmpty(id)) return null;
             foreach (Control c in parent.Controls)
@@ -88,6 +88,19 @@ namespace TELVINIA.Web
                 if (found != null) return found;
             }
             return null;
+        }
+
+        /// <summary>
+        /// Adds to <paramref name="found"/> all controls with the ID (case-insensitive), in all depths.
+        /// </summary>
+        public static void FindControlsByID(Control parent, string id, IList<Control> found)
+        {
+            if (parent == null || id == null) return;
+            foreach (Control c in parent.Controls)
+            {
+                if (string.Equals(c.ID, id, StringComparison.OrdinalIgnoreCase)) found.Add(c);
+                if (c.HasControls()) FindControlsByID(c, id, found);
+            }
         }
 
         public static Control FindControlByIDStarting(Control parent, string idStart, bool recursive, bool ignoreCase)
@@ -136,7 +149,7 @@ namespace TELVINIA.Web
             }
         }
 
-        public static T FindControlByType<T>(Control parent, bool recursive) where T : Control
+        public static T FindControlByType<T>(this Control parent, bool recursive) where T : Control
         {
             if (parent == null) return null;
             foreach (Control c in parent.Controls)
@@ -184,7 +197,7 @@ namespace TELVINIA.Web
         /// <summary>
         /// The value a user enters or sees in the control.
         /// </summary>
-        public static string GetControlValue(Control control)
+        public static string GetControlValue(this Control control)
         {
             switch (control)
             {
@@ -202,7 +215,24 @@ namespace TELVINIA.Web
             }
         }
 
-        public static void SetControlValue(Control control, object value)
+        /// <summary>
+        /// The value of the control; with <paramref name="recursive"/> a control without own value gives the first value of its children
+        /// (e.g. the url a literal inside an attachment control holds).
+        /// </summary>
+        public static string GetControlValue(this Control control, bool recursive)
+        {
+            string value = GetControlValue(control);
+            if (!string.IsNullOrEmpty(value) || !recursive || control == null) return value;
+            if (control is LiteralControl literal) return literal.Text;
+            foreach (Control child in control.Controls)
+            {
+                value = child is LiteralControl childLiteral ? childLiteral.Text : GetControlValue(child, true);
+                if (!string.IsNullOrEmpty(value)) return value;
+            }
+            return value;
+        }
+
+        public static void SetControlValue(this Control control, object value)
         {
             string text = value == null ? "" : Convert.ToString(value, CultureInfo.CurrentCulture);
             switch (control)
