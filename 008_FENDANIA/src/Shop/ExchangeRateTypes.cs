@@ -9,6 +9,8 @@ namespace FENDANIA.Shop
         Business = 1,
         Dual = 2,
         // Name the shop uses where it asks for the "DUAL" rate (GetRate turns any type into Dual for it).
-        DateAccess = Dual
+        DateAccess = Dual,
+        // The type the shop converts prices with when the caller names none: the business (sales) rate.
+        Default = Business
     }
 }

@@ -601,7 +601,7 @@ namespace FENDANIA.Shop
 					entityFactory = EntityHelper.GetEntityFactory<IGoodsOrganizationPrice>();
 				}
 
-				IGoodsOrganizationPrice[] goodsPrices = entityFactory.GetEntities<IGoodsOrganizationPrice>(goodsCondition, "PriceType", Int32.MaxValue);
+				IGoodsOrganizationPrice[] goodsPrices = entityFactory.GetEntities<IGoodsOrganizationPrice>(goodsCondition, "PriceType", Int32.MaxValue)?.ToArray();
 				if (goodsPrices != null)
 				{
 					goodsOrganizationPrices.AddRange(goodsPrices);
@@ -724,7 +724,7 @@ namespace FENDANIA.Shop
 
 					goodsCondition = goodsCondition.And(organizationCondition);
 
-					IGoodsOrganizationPrice[] goodsPrices = entityFactory.GetEntities<IGoodsOrganizationPrice>(goodsCondition, "PriceType", Int32.MaxValue);
+					IGoodsOrganizationPrice[] goodsPrices = entityFactory.GetEntities<IGoodsOrganizationPrice>(goodsCondition, "PriceType", Int32.MaxValue)?.ToArray();
 					if (goodsPrices != null)
 					{
 						goodsOrganizationPrices.AddRange(goodsPrices);

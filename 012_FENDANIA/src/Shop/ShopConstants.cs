@@ -188,14 +188,14 @@ namespace FENDANIA.Shop
 namespace FENDANIA.Shop.Shared.FilterGoods
 {
     /// <summary>
-    /// Typ parametru zboží (QIParam.ParamType).
+    /// Typ parametru zboží (QIParam.ParamType); číselný je typ 0 (jen ten mění rozsah hodnot filtru).
     /// </summary>
     public enum ParameterType
     {
-        Text = 0,
-        Number = 1,
-        Existence = 2,
-        Reference = 3
+        Number = 0,
+        Existence = 1,
+        Reference = 2,
+        Text = 3
     }
 
     /// <summary>
