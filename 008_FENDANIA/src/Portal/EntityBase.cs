@@ -350,7 +350,7 @@ namespace FENDANIA.Portal
             _state |= EntityState.Modified;
         }
 
-        protected void ClearModifiedProperties()
+        public void ClearModifiedProperties()
         {
             _modifiedProperties.Clear();
         }

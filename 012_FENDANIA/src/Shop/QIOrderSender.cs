@@ -373,7 +373,7 @@ namespace FENDANIA.Shop
           paymentElement.SetAttribute("PaymentNumber", order.PaymentNumber);
           // The server receives the absolute value of the status. -1 (cancelled) is sent as 2,
           // while any other negative status loses its sign.
-          string paymentStatus = order.IsPropertyEmpty("PaymentStatus") ? "0" : Math.Abs(order.PaymentStatus).ToString();
+          string paymentStatus = order.IsPropertyEmpty("PaymentStatus") ? "0" : System.Math.Abs(order.PaymentStatus).ToString();
           if (order.PaymentStatus == -1)
             paymentStatus = "2"; //? server nezna cancelled (=-1)
           paymentElement.SetAttribute("PaymentStatus", paymentStatus);

@@ -276,7 +276,7 @@ namespace FENDANIA.Portal.Payments.GPWebPay
                 {
                     // An unpaid order that already reached the queue is cancelled and its items go
                     // back into the basket before the payment fields are updated.
-                    if (order.OrderStatus >= OrderStatus.InQueue) ShopController.Order.CancelOrderAndPutToBasketAgain(order);
+                    if (order.OrderStatus >= (int)OrderStatus.InQueue) ShopController.Order.CancelOrderAndPutToBasketAgain(order);
                     if (order.PaymentStatus != (int)PaymentStatus.Cancelled)
                     {
                         order["PaymentStatus"] = (int)PaymentStatus.Cancelled;

@@ -44,7 +44,7 @@ namespace FENDANIA.Portal.Payments.PayPal
 
 		void HandleSyncFinishedEvent(ISyncStatusChangedEvent eventArgs)
 		{
-			if(eventArgs.ProcessStatus==SyncStatuses.Finished && "PaymentMethods".Equals(eventArgs.SyncName))
+			if(eventArgs.ProcessStatus==ProcessStatus.Finished && "PaymentMethods".Equals(eventArgs.SyncName))
 			{
 				_configData=null;
 				initConfigData();

@@ -61,7 +61,7 @@ namespace FENDANIA.Shop.Payments.GPWebPay
         private string getPaymentStatus_string(byte[] privateCert, string privateKeyPass, string url, string bankName, string merchantNumber, string orderNumber)
         {
             IPortalPersistence _persistence = PortalController.GetService<IPortalPersistence>();
-            string statusCounter = _persistence?.Get("GPOrderStatusCounter", orderNumber.ToString());
+            string statusCounter = _persistence?.Get("GPOrderStatusCounter", orderNumber.ToString(), null);
             if (statusCounter == null)
                 statusCounter = "0";
 
@@ -106,7 +106,7 @@ namespace FENDANIA.Shop.Payments.GPWebPay
         private string getPaymentStatus_WS(byte[] privateCert, string privateKeyPass, string url, string bankName, string merchantNumber, string orderNumber)
         {
             IPortalPersistence _persistence = PortalController.GetService<IPortalPersistence>();
-            string statusCounter = _persistence?.Get("GPOrderStatusCounter", orderNumber.ToString());
+            string statusCounter = _persistence?.Get("GPOrderStatusCounter", orderNumber.ToString(), null);
             if (statusCounter == null)
                 statusCounter = "0";
 
