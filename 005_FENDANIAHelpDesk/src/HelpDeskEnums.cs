@@ -25,4 +25,21 @@ namespace FENDANIA.HelpDesk
 	{
 		NotSet = 0
 	}
+
+	/// <summary>
+	/// How the values of a list filter attribute are chosen (ValuesSelectionType: 2 is a range,
+	/// 3 a yes/no, as the filter controller reads them).
+	/// </summary>
+	public enum FilterValuesSelectionType
+	{
+		Multi = 1
+	}
+
+	/// <summary>
+	/// What a list filter attribute's items show (ValuesDisplayType); Value: the values themselves.
+	/// </summary>
+	public enum FilterValuesDisplayType
+	{
+		Value = 1
+	}
 }

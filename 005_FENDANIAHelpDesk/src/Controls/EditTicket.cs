@@ -953,7 +953,7 @@ namespace FENDANIA.HelpDesk.Controls
                 // the posted value before validation.
                 if ((edit is System.Web.UI.WebControls.TextBox) && value != formValue)
                 {
-                    PortalController.Logging.LogItem(TELVINIA.Utils.Logging.LogItemTypes.Warning, "Invalid edit (" + value + ") and form (" + formValue + ") values.");
+                    PortalController.Logging.LogItem(TELVINIA.Utils.Logging.LogItemTypes.Warning, FunctionName, null, "Invalid edit (" + value + ") and form (" + formValue + ") values.");
                     Utils.SetControlValue(edit, formValue);
                 }
 

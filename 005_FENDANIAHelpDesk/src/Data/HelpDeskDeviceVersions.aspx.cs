@@ -2,6 +2,7 @@ using System;
 using System.Collections;
 using System.Collections.Specialized;
 using System.Collections.Generic;
+using FENDANIA.Portal;
 using FENDANIA.Portal.Data;
 using TELVINIA.Utils.Data;
 using System.Xml;

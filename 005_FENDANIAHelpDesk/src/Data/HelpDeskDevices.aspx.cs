@@ -141,7 +141,7 @@ namespace FENDANIA.HelpDesk.Data
             if (!string.IsNullOrEmpty(productIC))
             {
 
-                IQIHelpDeskProduct iQIHelpDeskProduct = PortalController.Entity.GetEntityByICU<IQIHelpDeskProduct>(productIC);
+                IQIHelpDeskProduct iQIHelpDeskProduct = PortalUtils.SplitICU(productIC, out long pIC, out int pU) ? PortalController.Entity.GetEntityByICU<IQIHelpDeskProduct>(pIC, pU) : null;
                 if (iQIHelpDeskProduct != null && iQIHelpDeskProduct.ProductType == 1)
                 {
                     condition = PortalUtils.AddICUCondition(condition, "ProductRepresentativeIC", "ProductRepresentativeU", productIC, LogicalOperator.And);

@@ -64,7 +64,7 @@ namespace FENDANIA.HelpDesk.Data
                                          xtw.WriteElementString("Importance", helpDeskImportances == null ? "0" : helpDeskImportances.Length.ToString(CultureInfo.InvariantCulture));
                                      else
                                      {
-                                         FENDANIA.HelpDesk.Data.IQIHelpDeskImportance iQIHelpDeskImportance = helpDeskImportances[0];
+                                         IQIHelpDeskImportance iQIHelpDeskImportance = helpDeskImportances[0];
 
                                          xtw.WriteStartElement("Importance");
                                          // The ICU attribute has the form "IC_U", for example
