@@ -42,4 +42,56 @@ namespace FENDANIA.HelpDesk
 	{
 		Value = 1
 	}
+
+	/// <summary>
+	/// ProcessStatus of a ticket as its factory reads it: Normal (0, to be sent) and Unprocessed (2,
+	/// the value its warning names) are the ones after which the full-text index is updated.
+	/// </summary>
+	public static class TicketProcessStatus
+	{
+		public const int Normal = 0;
+		public const int Unprocessed = 2;
+	}
+
+	/// <summary>
+	/// ProcessStatus of the sync with the ERP, as the senders set it: Pending (0) is picked up,
+	/// Processing (1) is being sent, Processed (2) is done, Error (3) failed.
+	/// </summary>
+	public enum RelationProcessStatus
+	{
+		Pending = 0,
+		Processing = 1,
+		Processed = 2,
+		Error = 3
+	}
+
+	/// <summary>
+	/// ProcessStatus of a description: New (0) is written by the portal; Looked (4) is outside the
+	/// send cycle (0-3 and 5 are the sender's).
+	/// </summary>
+	public enum HelpDeskTicketDescProcessStatus
+	{
+		New = 0,
+		Looked = 4
+	}
+
+	/// <summary>
+	/// ProcessStatus of an attachment: below Uploaded (2) its file waits in the temp directory;
+	/// NotUploaded (4, outside the send cycle) is an imported one whose file is in the upload directory.
+	/// </summary>
+	public enum HelpDeskAttachmentProcessStatus
+	{
+		Uploaded = 2,
+		NotUploaded = 4
+	}
+
+	/// <summary>
+	/// System.ImportMethodType of an imported entity: ImportByUpdate (5) is what the senders set
+	/// when they write the ERP's answer back; DataLoad a full load of the data (0 means none).
+	/// </summary>
+	public enum ImportMethodTypes
+	{
+		DataLoad = 1,
+		ImportByUpdate = 5
+	}
 }

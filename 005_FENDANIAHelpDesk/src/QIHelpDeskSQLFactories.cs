@@ -208,7 +208,7 @@ namespace FENDANIA.HelpDesk
 
                 // Only a normal save or a Replace-mode import can trigger a reindex; other import
                 // methods never set the flag.
-                if (!fromXMLImport || importMethodType == (int)EntityImportMethodType.Replace)
+                if (!fromXMLImport || importMethodType == (int)ImportMethodTypes.DataLoad)
                 {
                     // Tickets in any process status other than Normal or Unprocessed are never
                     // reindexed on save.

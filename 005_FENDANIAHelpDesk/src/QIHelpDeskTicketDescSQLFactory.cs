@@ -71,7 +71,7 @@ namespace FENDANIA.HelpDesk
 			}
 
 			// If the process status is in New or Looked state, it means the ticket is pending indexing, but only if a relevant attribute has been changed
-			if ((!importState || importMethodType == (int)QIImportMethodTypes.DataLoad) && (entity.ProcessStatus == (int)HelpDeskTicketDescProcessStatus.New || entity.ProcessStatus == (int)HelpDeskTicketDescProcessStatus.Looked)) {
+			if ((!importState || importMethodType == (int)ImportMethodTypes.DataLoad) && (entity.ProcessStatus == (int)HelpDeskTicketDescProcessStatus.New || entity.ProcessStatus == (int)HelpDeskTicketDescProcessStatus.Looked)) {
 
 				IList<string> indexAttributes = PortalController.Search.GetFullTextAttributes("TicketDesc", false);
 

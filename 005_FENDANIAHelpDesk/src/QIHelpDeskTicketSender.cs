@@ -76,7 +76,7 @@ namespace FENDANIA.HelpDesk
 
             // A closed ticket is not sent while any of its messages are not yet Processed. It is
             // picked up again on a later run.
-            if (ticket.TicketStatus == (int)QIHelpDeskTicketStatuses.Closed)
+            if (ticket.TicketStatus == (int)HelpDeskTicketStatus.Closed)
             {
                 Condition cNotProcessed = PortalUtils.AddICUCondition("TicketIC", "TicketU", ticket.IC, ticket.U).
                     And("ProcessStatus", (int)RelationProcessStatus.Processed, ComparsionOperator.NotEQ);
@@ -232,7 +232,7 @@ namespace FENDANIA.HelpDesk
                 setAttributeIfNotEmpty(elRoot, epm, ticket, "RecipientU");
 
                 // TicketStatus is sent only when this save is the change that closed the ticket.
-                bool isClosed = ticket.IsPropertyModified("TicketStatus") && ticket.TicketStatus == (int)QIHelpDeskTicketStatuses.Closed;
+                bool isClosed = ticket.IsPropertyModified("TicketStatus") && ticket.TicketStatus == (int)HelpDeskTicketStatus.Closed;
                 if (isClosed)
                 {
                     setAttributeIfNotEmpty(elRoot, epm, ticket, "TicketStatus");
