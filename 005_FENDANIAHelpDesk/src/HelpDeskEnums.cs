@@ -54,35 +54,23 @@ namespace FENDANIA.HelpDesk
 	}
 
 	/// <summary>
-	/// ProcessStatus of the sync with the ERP, as the senders set it: Pending (0) is picked up,
-	/// Processing (1) is being sent, Processed (2) is done, Error (3) failed.
-	/// </summary>
-	public enum RelationProcessStatus
-	{
-		Pending = 0,
-		Processing = 1,
-		Processed = 2,
-		Error = 3
-	}
-
-	/// <summary>
-	/// ProcessStatus of a description: New (0) is written by the portal; Looked (4) is outside the
-	/// send cycle (0-3 and 5 are the sender's).
+	/// ProcessStatus of a description: New (0) is written by the portal; Looked (6) is outside the
+	/// send cycle (SyncStatus 0-4 and the service error 5 are the sender's).
 	/// </summary>
 	public enum HelpDeskTicketDescProcessStatus
 	{
 		New = 0,
-		Looked = 4
+		Looked = 6
 	}
 
 	/// <summary>
 	/// ProcessStatus of an attachment: below Uploaded (2) its file waits in the temp directory;
-	/// NotUploaded (4, outside the send cycle) is an imported one whose file is in the upload directory.
+	/// NotUploaded (6, outside the send cycle) is an imported one whose file is in the upload directory.
 	/// </summary>
 	public enum HelpDeskAttachmentProcessStatus
 	{
 		Uploaded = 2,
-		NotUploaded = 4
+		NotUploaded = 6
 	}
 
 	/// <summary>

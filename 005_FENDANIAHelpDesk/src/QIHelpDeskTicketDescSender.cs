@@ -169,7 +169,7 @@ namespace FENDANIA.HelpDesk
 
 			// The status, start date and retry count are saved before the remote call, so a crash
 			// during the call still leaves a record of the attempt.
-			ticketDesc["ProcessStatus"] = (int)Status.Processing;
+			ticketDesc["ProcessStatus"] = (int)SyncStatus.InProgress;
 			if (ticketDesc.IsPropertyEmpty ("SyncStartDate"))
 				ticketDesc["SyncStartDate"] = DateTime.Now;
 			ticketDesc.SyncRetryCount++;
@@ -338,7 +338,7 @@ namespace FENDANIA.HelpDesk
 				ticketDesc.XMLTicketDescData = null;
 				ticketDesc.ErrorMessage = null;
 				ticketDesc.SyncRetryCount = 0;
-				ticketDesc.ProcessStatus = (int)Status.Success;
+				ticketDesc.ProcessStatus = (int)SyncStatus.Success;
 				ticketDesc.SyncEndDate = DateTime.Now;
 
 				// Copy Ticket data in to Saved ticket data.
@@ -509,7 +509,7 @@ namespace FENDANIA.HelpDesk
 				{
 					// During a portal update the attempt is not counted: the description goes back
 					// to Waiting and the increment made above is undone.
-					ticketDesc.ProcessStatus = (int)Status.Waiting;
+					ticketDesc.ProcessStatus = (int)SyncStatus.Waiting;
 					ticketDesc.ErrorMessage = "";
 					ticketDesc.SyncRetryCount--;
 				}
@@ -545,7 +545,7 @@ namespace FENDANIA.HelpDesk
 				// so repeated failures do not append the same text over and over.
 				skip = (!String.IsNullOrEmpty (ticketDesc.ErrorMessage) && ticketDesc.ErrorMessage.IndexOf (e.Message) > -1);
 
-				ticketDesc.ProcessStatus = (int)Status.Error;
+				ticketDesc.ProcessStatus = (int)SyncStatus.UnknownError;
 				if (!skip)
 				{
 					PortalController.Logging.LogException (e, "HelpDeskTicketDescSender", ticketDesc.InternalID.ToString());

@@ -79,7 +79,7 @@ namespace FENDANIA.HelpDesk
             if (ticket.TicketStatus == (int)HelpDeskTicketStatus.Closed)
             {
                 Condition cNotProcessed = PortalUtils.AddICUCondition("TicketIC", "TicketU", ticket.IC, ticket.U).
-                    And("ProcessStatus", (int)RelationProcessStatus.Processed, ComparsionOperator.NotEQ);
+                    And("ProcessStatus", (int)SyncStatus.Success, ComparsionOperator.NotEQ);
 
                 int callsUnprocessed = EntityHelper.GetEntitiesCount<IQIHelpDeskTicketDesc>(cNotProcessed);
                 if (callsUnprocessed > 0)
@@ -99,8 +99,8 @@ namespace FENDANIA.HelpDesk
 
                 // The previous error text is cleared only when a fresh send starts from Pending.
                 // On a retry after an error, new messages are appended to the old text.
-                if (ticket.ProcessStatus == (int)RelationProcessStatus.Pending) ticket.ErrorMessage = "";
-                ticket["ProcessStatus"] = RelationProcessStatus.Processing;
+                if (ticket.ProcessStatus == (int)SyncStatus.Waiting) ticket.ErrorMessage = "";
+                ticket["ProcessStatus"] = SyncStatus.InProgress;
 
                 // SyncStartDate records the first attempt and is kept across retries.
                 if(ticket.IsPropertyEmpty("SyncStartDate"))
@@ -359,7 +359,7 @@ namespace FENDANIA.HelpDesk
 
                 ticket.ErrorMessage = null;
                 ticket.SyncRetryCount = 0;
-                ticket.ProcessStatus = (int)RelationProcessStatus.Processed;
+                ticket.ProcessStatus = (int)SyncStatus.Success;
                 ticket.SyncEndDate = DateTime.Now;
 
                 // Transfer also child entities in case when the ticket's ICU has changed
@@ -400,7 +400,7 @@ namespace FENDANIA.HelpDesk
                 // counted as a failure.
                 if (PortalController.IsUpdating)
                 {
-                    ticket.ProcessStatus = (int)RelationProcessStatus.Pending;
+                    ticket.ProcessStatus = (int)SyncStatus.Waiting;
                     ticket.ErrorMessage = "";
                     ticket.SyncRetryCount--;
                 }
@@ -433,7 +433,7 @@ namespace FENDANIA.HelpDesk
                 // not logged and appended again on every retry. The status is still set to Error.
                 bool clear = !string.IsNullOrEmpty(ticket.ErrorMessage) && ticket.ErrorMessage.IndexOf(ex.Message) > -1;
 
-                ticket.ProcessStatus = (int)RelationProcessStatus.Error;
+                ticket.ProcessStatus = (int)SyncStatus.UnknownError;
 
                 if (!clear)
                 {
