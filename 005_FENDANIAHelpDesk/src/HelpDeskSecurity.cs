@@ -337,7 +337,7 @@ namespace FENDANIA.HelpDesk
 
 
             //podmínka pro dohledání záznamů k požadavku
-            IEntityPropertyMapper dm = FENDANIA.Portal.EntityHelper.GetEntityPropertyMapper<QIHelpDeskTicketDesc>();
+            IEntityPropertyMapper dm = FENDANIA.Portal.EntityHelper.GetEntityPropertyMapper<IQIHelpDeskTicketDesc>();
             string[] props = dm.GetPropertiesList();
 
             Condition condition = PortalUtils.AddICUCondition("TicketIC", "TicketU", ticket.IC, ticket.U);
