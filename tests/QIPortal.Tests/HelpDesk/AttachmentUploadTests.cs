@@ -4,7 +4,6 @@ using System.IO;
 using FENDANIA.HelpDesk;
 using FENDANIA.Portal;
 using Moq;
-using QIPortal.Tests.Entities;
 using TELVINIA.Utils.Security;
 using Xunit;
 
@@ -16,7 +15,7 @@ namespace QIPortal.Tests.HelpDesk
 	/// attachment factory stands in for the database and gives each saved attachment its keys, as the SQL factory does.
 	/// </summary>
 	[Collection("EntityServices")]
-	public class AttachmentUploadTests : EntityServicesTestBase
+	public class AttachmentUploadTests : HelpDeskTestBase
 	{
 		private readonly List<QIHelpDeskAttachment> _saved = new List<QIHelpDeskAttachment>();
 		private readonly string _tempDir = PortalController.Settings.GetPhysicalTempUploadDirectory(FunctionModule.HelpDesk);

@@ -2,11 +2,6 @@ using System;
 using System.Text;
 using FENDANIA.HelpDesk;
 using FENDANIA.Portal;
-using Moq;
-using QIPortal.Tests.Entities;
-using FENDANIA.Portal.Events;
-using TELVINIA.Utils;
-using TELVINIA.Utils.Events;
 using Xunit;
 
 namespace QIPortal.Tests.HelpDesk
@@ -16,7 +11,7 @@ namespace QIPortal.Tests.HelpDesk
 	/// (organisation, public ticket, close) are never granted, so what is left is the owner's rights and the status masks.
 	/// </summary>
 	[Collection("EntityServices")]
-	public class HelpDeskSecurityTests : EntityServicesTestBase
+	public class HelpDeskSecurityTests : HelpDeskTestBase
 	{
 		// Self-signed RSA certificate and the RSA/SHA-256 signature of its key over the ASCII text "A1B2C3D4E5F6"
 		// (made with openssl: req -x509 -newkey rsa:1024; dgst -sha256 -sign).
@@ -24,16 +19,6 @@ namespace QIPortal.Tests.HelpDesk
 		private const string Signature = "gkgq25QlOaTKokeqF6ZDdN/GveW+BjJ9hYU75ErOYk4gbZo/UCT5ewfu3os1oSqtBk9V9QC+q9m0JtVUmbz49qap+1NsZIyg+9Wl2BfD+vM26xzl2B6jt9Vh2Iqi9jF/b7xoLx1PTBxJQhLOuLJfoJBktiWofTG5hwgtcSpr5nM=";
 
 		private readonly HelpDeskSecurity _security = new HelpDeskSecurity();
-
-		public HelpDeskSecurityTests()
-		{
-			// No UI text is stored: the messages are the defaults the code gives.
-			Factories.AddFactory(typeof(IUIText), new Mock<IEntityFactory>().Object);
-			Mappers.AddMapper(typeof(QIHelpDeskTicket), new QIHelpDeskTicketPropertyMapper());
-			// The application's events, as the portal's initialisation registers them (PortalController.Security subscribes).
-			if (ServiceContainer.ApplicationServiceContainer.GetService<IAppEventsController>() == null)
-				ServiceContainer.ApplicationServiceContainer.AddService(typeof(IAppEventsController), new AppEventsController());
-		}
 
 		private static QIUser user(long ic, long organizationIC)
 		{

@@ -1,6 +1,5 @@
 using System.Xml.Linq;
 using FENDANIA.HelpDesk;
-using QIPortal.Tests.Entities;
 using TELVINIA.Utils.Collections;
 using Xunit;
 
@@ -11,11 +10,10 @@ namespace QIPortal.Tests.HelpDesk
 	/// columns keep the values as loaded.
 	/// </summary>
 	[Collection("EntityServices")]
-	public class TicketChangeListTests : EntityServicesTestBase
+	public class TicketChangeListTests : HelpDeskTestBase
 	{
 		private QIHelpDeskTicket loadedTicket()
 		{
-			Mappers.AddMapper(typeof(QIHelpDeskTicket), new QIHelpDeskTicketPropertyMapper());
 			var row = new NameObjectCollection();
 			row.Add("IC", 7L);
 			row.Add("U", 1);
