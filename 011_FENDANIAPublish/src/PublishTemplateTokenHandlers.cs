@@ -351,7 +351,7 @@ namespace FENDANIA.Publish
             var criteria = FENDANIA.Portal.PortalUtils.AddICUCondition("PostIC", "PostU", posts.Cast<FENDANIA.Portal.IQIObjectBase>().ToList())
                             .And("SearchCode", "MainPicture", TELVINIA.Utils.Data.ComparsionOperator.Equals);
             
-            var factory = FENDANIA.Portal.EntityHelper.GetEntityFactory<IQIPublishPostAttachmentRelations>();
+            var factory = FENDANIA.Portal.EntityHelper.GetEntityFactory<IQIPublishPostAttachment>();
 
             try
             {
