@@ -13,7 +13,7 @@ using System.Web.UI;
 using System.Xml;
 using TELVINIA.QIPortal.Extensions.TemplateHandlers;
 using TELVINIA.Utils.Data;
-using TELVINIA.Utils.TypeResolver;
+using static TELVINIA.Utils.TypeResolver;
 using TELVINIA.Utils.Xml;
 using Microsoft.CSharp;
 using FENDANIA.HelpDesk;

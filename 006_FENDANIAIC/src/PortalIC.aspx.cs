@@ -8,7 +8,6 @@ using System.Web.UI.WebControls;
 
 using FENDANIA.Portal;
 
-using TELVINIA.Utils.Log;
 
 namespace FENDANIA.IC
 {
@@ -104,7 +103,7 @@ function doLogin()
 	if ((window.parent != null) && (window.parent.ICApp))
 	{{
 		window.parent.ICApp.loginPortalUser('{0}', '{1}', '{2}', '{3}'{4});
-		window.location.replace('PortalIC.aspx?act=2');
+		window.location.replace('PortalIC.aspx?portalAct=2');
 		return;
 	}}
 

@@ -14,7 +14,7 @@ using Fenrivo.WebForms;
 using Fenrivo.WebForms.QI;
 using TELVINIA.Utils;
 using TELVINIA.Utils.Events;
-using TELVINIA.Utils.TypeResolver;
+using static TELVINIA.Utils.TypeResolver;
 using TELVINIA.Utils.Web;
 using Newtonsoft.Json;
 using FENDANIA.Portal;
@@ -245,9 +245,9 @@ namespace FENDANIA.WebForms
         private void RegisterStyles(TokenInfo tokenInfo)
         {
             Page page = tokenInfo.Page ?? Main.Instance.Page;
-            PortalController.WebPage.RegisterStyleSheet(FunctionModule.SP_Design, page, "wf-WebForms", "WebForms.min.css", "WebForms.css", true);
-            PortalController.WebPage.RegisterStyleSheet(FunctionModule.SP_Design, page, "QIWebForms", "QIWebForms.min.css", "QIWebForms.css", false);
-            PortalController.WebPage.RegisterStyleSheet(FunctionModule.SP_Design, page, "wf-WebForms_user", "user_WebForms.min.css", "user_WebForms.css", false);
+            PortalController.WebPage.RegisterStyleSheet(FunctionModule.QIWebForms, page, "wf-WebForms", "WebForms.min.css", "WebForms.css", true);
+            PortalController.WebPage.RegisterStyleSheet(FunctionModule.QIWebForms, page, "QIWebForms", "QIWebForms.min.css", "QIWebForms.css", false);
+            PortalController.WebPage.RegisterStyleSheet(FunctionModule.QIWebForms, page, "wf-WebForms_user", "user_WebForms.min.css", "user_WebForms.css", false);
 
             // Font Awesome is added only if no registered stylesheet key or path contains
             // "fontawesome", ignoring case, so it is not loaded twice.
@@ -258,7 +258,7 @@ namespace FENDANIA.WebForms
         private void RegisterScripts(TokenInfo tokenInfo)
         {
             Page page = tokenInfo.Page ?? Main.Instance.Page;
-            FunctionModule module = FunctionModule.SP_Design;
+            FunctionModule module = FunctionModule.QIWebForms;
             string prefix = PortalController.Configuration.GetConfigurationValue("", "WebFormsCssPrefix", "wf");
             // Ensures one trailing dash, e.g. "wf" becomes "wf-". An empty prefix stays empty and
             // leaves the keys unprefixed. Only the keys change, never the file names.

@@ -10,7 +10,6 @@ using TELVINIA.Web;
 using FENDANIA.Portal;
 using FENDANIA.Portal.Events;
 using FENDANIA.Shop;
-using FENDANIA.Shop.ShopController.GoodsGroups;
 
 namespace TELVINIA.QIPortal.Extensions.BasketSurvey
 {
@@ -360,16 +359,14 @@ namespace TELVINIA.QIPortal.Extensions.BasketSurvey
         internal List<MapItem> GetSurveyQuestions(IBasket basket)
         {
             List<MapItem> questions = new List<MapItem>();
-            // The basket is assumed to be a QIBasket; any other type gives null and the loop
-            // throws.
-            QIBasket qib = basket as QIBasket;
+            IBasket qib = basket;
 
             foreach (IQIBasketItem item in qib.Items)
             {
                 List<MapItem> goodsQuestions;
 
                 IQIGoods goods = item.Goods as IQIGoods;
-                IQIGoodsGroup[] groups = FENDANIA.Shop.ShopController.GoodsGroups.Controller.GetGroupsForGoods(goods);
+                IQIGoodsGroup[] groups = (PortalController.GetService<IGoodsGroupsController>() as IQIGoodsGroupsController).GetGroupsForGoods(goods);
                 if (!Utils.Collections.Tools.IsNullOrEmpty(groups))
                 {
                     for (int j = 0; j < groups.Length; j++)
@@ -415,7 +412,7 @@ namespace TELVINIA.QIPortal.Extensions.BasketSurvey
                 questions = new List<MapItem>();
                 List<MapItem> goodsQuestions;
 
-                IQIGoodsGroup[] groups = FENDANIA.Shop.ShopController.GoodsGroups.Controller.GetGroupsForGoods(qig);
+                IQIGoodsGroup[] groups = (PortalController.GetService<IGoodsGroupsController>() as IQIGoodsGroupsController).GetGroupsForGoods(qig);
                 if (!Utils.Collections.Tools.IsNullOrEmpty(groups))
                 {
                     for (int j = 0; j < groups.Length; j++)

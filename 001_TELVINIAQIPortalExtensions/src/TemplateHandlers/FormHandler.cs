@@ -15,7 +15,7 @@ using System.Xml;
 using TELVINIA.QIPortal.Extensions;
 using TELVINIA.Utils;
 using TELVINIA.Utils.Logging;
-using TELVINIA.Utils.TypeResolver;
+using static TELVINIA.Utils.TypeResolver;
 using TELVINIA.Utils.Xml;
 using TELVINIA.Utils.Web;
 using TELVINIA.Web;
@@ -137,7 +137,7 @@ namespace TELVINIA.QIPortal.Extensions.TemplateHandlers
           maxSizeStr = PortalController.Configuration.GetConfigurationValue(null, "MaxAttachmentSize");
         if (!string.IsNullOrEmpty(maxSizeStr))
         {
-          maxSize = maxSizeStr.ParseSize();
+          maxSize = Tools.ParseSize(maxSizeStr);
         }
         sb.AppendFormat(
           "QIPortal.upload.maxUploadSize = {0};\nQIPortal.upload.maxUploadSizeStr = '{1}';\nQIPortal.upload.attachmentTooBigMsg = '{2}';\n",
@@ -464,7 +464,7 @@ namespace TELVINIA.QIPortal.Extensions.TemplateHandlers
         {
           // Only attributes prefixed "Form." reach the form entity, with the prefix stripped, so
           // "Form.Email" becomes "Email".
-          formEntity[attrName.Substring(5)] = kvp.Value.GetControlValue(true);
+          formEntity[attrName.Substring(5)] = kvp.Value.GetControlValue();
         }
       }
 
@@ -1170,7 +1170,7 @@ namespace TELVINIA.QIPortal.Extensions.TemplateHandlers
         th.DefaultEntity = entity;
         th.AddEntity("Data", entity);
         th.AddEntity("Form", entity);
-        mailAddress = th.Process(mailAddress).GetControlValue(true);
+        mailAddress = TemplateHelper.GetControlTexts(th.Process(mailAddress));
       }
 
       if (string.IsNullOrEmpty(mailSender))

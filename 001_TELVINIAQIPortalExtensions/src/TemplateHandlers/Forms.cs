@@ -1,12 +1,9 @@
 using TELVINIA.Utils;
 using TELVINIA.Utils.Events;
 using TELVINIA.Utils.Web;
-using TELVINIA.Web.Security;
 using FENDANIA.Portal;
 using FENDANIA.Portal.Common;
 using FENDANIA.Portal.Events;
-using FENDANIA.Shop.Interfaces.DTO;
-using FENDANIA.Shop.Checkout;
 using System;
 using System.Collections.Generic;
 using System.Web;

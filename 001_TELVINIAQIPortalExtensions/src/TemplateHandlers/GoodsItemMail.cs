@@ -1,8 +1,6 @@
 using System.Web.UI;
 using System.Web.UI.WebControls;
 using FENDANIA.Portal;
-using FENDANIA.Portal.Core;
-using FENDANIA.Portal.Collections;
 using System.Web;
 using System.Net.Mail;
 using TELVINIA.Utils;

@@ -3,8 +3,6 @@ using System.Globalization;
 using System.Web.UI;
 using System.Web.UI.WebControls;
 using FENDANIA.Portal;
-using FENDANIA.Portal.Core;
-using FENDANIA.Portal.Collections;
 using System.Web;
 using System.Net.Mail;
 using TELVINIA.Utils;

@@ -10,6 +10,7 @@ using System.Web.UI.HtmlControls;
 using FENDANIA.Portal;
 using TELVINIA.Utils;
 using FENDANIA.Portal.Common;
+using FENDANIA.Portal.Common.QI.Portal;
 
 namespace TELVINIA.QIPortal.Extensions.TemplateHandlers
 {
@@ -55,7 +56,7 @@ namespace TELVINIA.QIPortal.Extensions.TemplateHandlers
             if (_definition != null)
             {
                 if (_definition.ConfigGuid != null)
-                    return PortalController.Configuration.GetConfigurationValue(_definition.ConfigGuid.Value, paramName);
+                    return PortalController.Configuration.GetConfigurationManager().GetValue(_definition.ConfigGuid.Value, paramName);
                 if (!string.IsNullOrEmpty(_definition.ConfigId))
                     return PortalController.Configuration.GetConfigurationValue(_definition.ConfigId, paramName);
             }
@@ -88,7 +89,7 @@ namespace TELVINIA.QIPortal.Extensions.TemplateHandlers
                 {
                     ctrl = CreateAscxControl(tn, tokenInfo);
                 }
-                SendAsHTML = Tools.ToBool(tokenInfo.GetPropertyValue("SendAsHtml", "True"));
+                SendAsHTML = Tools.StringToBool(tokenInfo.GetPropertyValue("SendAsHtml") ?? "True");
 
                 return ctrl;
             }
