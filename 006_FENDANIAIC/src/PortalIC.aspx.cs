@@ -110,7 +110,7 @@ function doLogin()
 	window.setTimeout('doLogin()', 2000);
 }}
 ";
-            script = "<script type=\"text/javascript\">"+string.Format(script, isLogin, isPassword, 
+            script = "<script type=\"text/javascript\">"+string.Format(script, HttpUtility.JavaScriptStringEncode(isLogin), HttpUtility.JavaScriptStringEncode(isPassword), 
                 iu, functionCode, functionParams)+"</script>";
 
             Header.Controls.Add(new LiteralControl(script));

@@ -392,6 +392,7 @@ namespace FENDANIA.WebForms
             if (disposing)
             {
                 PortalController.Events.RemoveHandler<IHttpBeginRequestEvent>(HttpBeginRequest);
+                PortalController.Events.RemoveHandler<IBeforeUserLogoutEvent>(UserLogout);
                 TemplateHelper.RemoveGlobalTokenHandler(TokenHandler);
             }
         }
@@ -434,7 +435,8 @@ namespace FENDANIA.WebForms
                 // user name; once it has one, requests go straight to ProcessRequestAsync.
                 if (string.IsNullOrEmpty(this._getData.SessionUserName))
                 {
-                    if (this._getData.RunningInPortal)
+                    // The route is the portal's, so GetData always runs in the portal (a logout of any
+                    // user resets the engine's portal settings, and a call may come before any form view).
                     {
                         string extAppID = PortalController.Settings.ExtAppID;
                         this._getData.SetRunningInPortal(extAppID, 

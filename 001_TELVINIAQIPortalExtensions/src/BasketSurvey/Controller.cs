@@ -119,9 +119,9 @@ namespace TELVINIA.QIPortal.Extensions.BasketSurvey
             if (cfgDoc == null || cfgDoc.DocumentElement == null)
                 return;
 
-            // The indexer on DocumentElement returns null when there is no Configuration child,
-            // and the next ["Surveys"] then throws before the null check.
-            System.Xml.XmlElement surveysElement = cfgDoc.DocumentElement["Configuration"]["Surveys"];
+            // Only the document of the administration has a Configuration child; the portal's own
+            // configuration (root Configuration) gives null here and is left alone.
+            System.Xml.XmlElement surveysElement = cfgDoc.DocumentElement["Configuration"]?["Surveys"];
             if (surveysElement == null)
                 return;
 
