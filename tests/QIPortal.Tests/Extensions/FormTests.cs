@@ -1,0 +1,158 @@
+using System;
+using System.Collections.Concurrent;
+using System.Collections.Generic;
+using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using System.Reflection;
+using System.Security;
+using System.Text;
+using System.Threading;
+using System.Web;
+using System.Web.Services;
+using System.Web.Services.Protocols;
+using System.Web.UI;
+using System.Web.UI.WebControls;
+using System.Xml.Linq;
+using FENDANIA.Portal;
+using Moq;
+using TELVINIA.QIPortal.Extensions.TemplateHandlers;
+using TELVINIA.Utils;
+using TELVINIA.Utils.Configuration;
+using TELVINIA.Utils.Web;
+using Xunit;
+
+namespace QIPortal.Tests.Extensions
+{
+	/// <summary>
+	/// The Form token: its inputs go into the WSTemplate XML sent to the configured web service, and into the
+	/// MailTemplate handed to the portal's mail controller. The web service is a SOAP listener of the test; the mail
+	/// controller keeps what it is given (the portal's MailController stops on Mono at SmtpClient.ServicePoint, which
+	/// Mono doesn't implement); the portal's configuration is the test's. The Input token (the portal's) is made here
+	/// as a text box holding what the user typed.
+	/// </summary>
+	[Collection("EntityServices")]
+	public class FormTests : IDisposable
+	{
+		readonly Dictionary<string, string> _config = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+		readonly SoapListener _ws = new SoapListener();
+		readonly List<(string From, string To, string Subject, string Body, bool Html)> _mails = new List<(string, string, string, string, bool)>();
+		readonly Forms _forms;
+
+		public FormTests()
+		{
+			PortalServices.Start();
+			var config = new Mock<IConfigManager>();
+			config.Setup(c => c.GetValue(It.IsAny<string>(), It.IsAny<string>()))
+				.Returns((string section, string key) => _config.TryGetValue((section ?? "") + "|" + key, out string v) ? v : null);
+			typeof(PortalController).GetField("_configManager", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, config.Object);
+			var sc = ServiceContainer.ApplicationServiceContainer;
+			sc.RemoveService(typeof(IMailController));
+			var mail = new Mock<IMailController>();
+			mail.Setup(m => m.SendMail(It.IsAny<string>(), It.IsAny<string>(), It.IsAny<string>(), It.IsAny<string>(), It.IsAny<bool>(), It.IsAny<bool>()))
+				.Callback((string from, string to, string subject, string body, bool html, bool priority) => _mails.Add((from, to, subject, body, html)));
+			sc.AddService(typeof(IMailController), mail.Object);
+			_config["Contact|WSName"] = "SubmitForm_ex";
+			_config["Contact|WSProxy"] = typeof(FormServiceProxy).AssemblyQualifiedName;
+			_config["Contact|WSUrl"] = _ws.Url;
+			_config["Contact|WSLogin"] = "forms";
+			_config["Contact|WSPassword"] = "forms-pwd";
+			_config["Contact|WSTemplate"] = "<Contact><Name>[$Form.Name]</Name><Email>[$Form.Email]</Email></Contact>";
+			_config["Contact|MailTemplate"] = "<p>[$Form.Name] ([$Form.Email]) asks: [$Form.Question]</p><p>State: [WSState] [WSException]</p>";
+			_config["Contact|Template"] = "[Input Attribute=Form.Name Typed=\"Eva & Co\"][Input Attribute=Form.Email Typed=eva@home.example]"
+				+ "[Input Attribute=Form.Question Typed=\"Delivery & packing?\"][Submit Text=Send NoValidation=1]";
+			_config["Contact|MailRecipient"] = "office@shop.example";
+			_config["Contact|MailSender"] = "portal@shop.example";
+			_config["Contact|MailSubject"] = "Contact form";
+
+			TemplateHelper.AddGlobalTokenHandler(input);
+			_forms = new Forms();
+		}
+
+		public void Dispose()
+		{
+			_forms.Dispose();
+			TemplateHelper.RemoveGlobalTokenHandler(input);
+			typeof(PortalController).GetField("_configManager", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
+			Thread.SetData(Thread.GetNamedDataSlot("Context"), null);
+			_ws.Dispose();
+		}
+
+		static Control input(TokenInfo ti)
+		{
+			if (ti.TokenName != "Input") return null;
+			ti.Handled = true;
+			ti.IgnoreProperties = true;
+			return new TextBox { ID = ti.GetPropertyValue("Attribute").Replace(".", "_"), Text = ti.GetPropertyValue("Typed") };
+		}
+
+		/// <summary>
+		/// Renders the page's Form token and presses its submit button, in a request (of the portal's call context:
+		/// System.Web's own current context would have its configuration read from a site that isn't there).
+		/// </summary>
+		static void submit()
+		{
+			var context = new HttpContext(new HttpRequest("", "http://127.0.0.1/contact.aspx", ""), new HttpResponse(new StringWriter()));
+			var ticket = new Mock<IInstanceTicket>();
+			ticket.Setup(t => t.Items).Returns(new System.Collections.Hashtable());
+			context.Items["System.Ticket"] = ticket.Object;
+			Thread.SetData(Thread.GetNamedDataSlot("Context"), context);
+			var page = new TemplateHelper(null, "~/", "<div>[Form Configuration=Contact]</div>", null);
+			Control form = page.Process();
+			var buttons = new List<Button>();
+			TELVINIA.Web.Utils.FindControlsByType(form, buttons, true);
+			typeof(Button).GetMethod("OnClick", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(Assert.Single(buttons), new object[] { EventArgs.Empty });
+		}
+
+		[Fact]
+		public void SubmittedValues_GoToTheWebServiceAsXml_AndAreMailed()
+		{
+			submit();
+
+			var call = Assert.Single(_ws.Calls);
+			Assert.Equal("forms", call["user"]);
+			Assert.Equal("forms-pwd", call["password"]);
+			var xml = XElement.Parse(call["xml"]);
+			Assert.Equal("Eva & Co", (string)xml.Element("Name"));
+			Assert.Equal("eva@home.example", (string)xml.Element("Email"));
+
+			var mail = Assert.Single(_mails);
+			Assert.Equal(("portal@shop.example", "office@shop.example", "Contact form", true), (mail.From, mail.To, mail.Subject, mail.Html));
+			Assert.Equal("<p>Eva &amp; Co (eva@home.example) asks: Delivery &amp; packing?</p><p>State: OK </p>", mail.Body);
+		}
+
+		[Fact]
+		public void WebServiceFault_IsMailedWithItsState_WhenSendMailIsWSError()
+		{
+			_ws.Fault = "Customer register is locked";
+			_config["Contact|SendMail"] = "WSError";
+
+			submit();
+
+			Assert.Single(_ws.Calls);
+			Assert.EndsWith("<p>State: Error Customer register is locked</p>", Assert.Single(_mails).Body);
+		}
+
+		[Fact]
+		public void WebServiceAnswering_IsNotMailed_WhenSendMailIsWSError()
+		{
+			_config["Contact|SendMail"] = "WSError";
+
+			submit();
+
+			Assert.Single(_ws.Calls);
+			Assert.Empty(_mails);
+		}
+	}
+
+	/// <summary>The client of the form service, as wsdl.exe makes one: SubmitForm_ex(user, password, xml).</summary>
+	[WebServiceBinding(Name = "FormService", Namespace = "urn:forms")]
+	public class FormServiceProxy : SoapHttpClientProtocol
+	{
+		[SoapDocumentMethod("urn:forms#SubmitForm_ex", RequestNamespace = "urn:forms", ResponseNamespace = "urn:forms")]
+		public string SubmitForm_ex(string user, string password, string xml)
+		{
+			return (string)Invoke("SubmitForm_ex", new object[] { user, password, xml })[0];
+		}
+	}
+}
