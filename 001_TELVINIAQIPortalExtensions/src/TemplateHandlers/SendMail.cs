@@ -83,6 +83,8 @@ namespace TELVINIA.QIPortal.Extensions.TemplateHandlers
                 if (tokenInfo.HasProperty("Template"))
                 {
                     SendMail sender = new SendMail(_definition);
+                    // The form's own instance keeps its state for the click; it is no global handler.
+                    TemplateHelper.RemoveGlobalTokenHandler(sender.tokenHandler);
                     ctrl = sender.CreateTemplateControl(tokenInfo);
                 }
                 else
@@ -264,7 +266,7 @@ namespace TELVINIA.QIPortal.Extensions.TemplateHandlers
                         resultMessage += $" ({(int)smtpException.StatusCode}, {smtpException.StatusCode.ToString()})";
                     }
                     PortalController.WebPage.RegisterDocReadyScript("MailToast", $"QIPortalAPI.Toast('{System.Web.HttpUtility.JavaScriptStringEncode(resultMessage)}', 'fail');\n");
-                    PortalController.Logging.LogException(ex, "SendMail"); ;
+                    PortalController.Logging.LogException(ex, "SendMail", null); ;
                 }
             }
         }
@@ -675,7 +677,7 @@ namespace TELVINIA.QIPortal.Extensions.TemplateHandlers
                     }
                     resultType = "Error";
                     errorMessage = ex.Message;
-                    PortalController.Logging.LogException(ex, "SendMail"); ;
+                    PortalController.Logging.LogException(ex, "SendMail", null); ;
                 }
                 if (control != null && control.sendStatus != null)
                 {
