@@ -14,7 +14,8 @@ namespace QIPortal.Tests.WebForms
 {
 	/// <summary>
 	/// 014 joins the web forms engine to the portal: the GetData route leads to its proxy (which signs the portal's
-	/// user in to 015's GetData), and the portal's begin-request leaves those requests to the route.
+	/// user in to 015's GetData), and the portal's begin-request leaves those requests to the route; a portal logout
+	/// of a session that showed web forms logs it out of the engine too.
 	/// </summary>
 	[Collection("EntityServices")]
 	public class PortalWebFormsTests : IDisposable
@@ -49,6 +50,41 @@ namespace QIPortal.Tests.WebForms
 			var ev = new HttpBeginRequestEvent(null, new HttpContext(new HttpRequest("", url, ""), new HttpResponse(TextWriter.Null)));
 			PortalController.Events.Invoke<IHttpBeginRequestEvent>(ev);
 			return ev.Handled;
+		}
+
+		static System.Collections.IDictionary logout(bool webFormsUsed)
+		{
+			var items = new System.Collections.Hashtable();
+			if (webFormsUsed) items["System.WebFormsUsed"] = true;
+			var ticket = new Mock<TELVINIA.Utils.Web.IInstanceTicket>();
+			ticket.Setup(t => t.Items).Returns(items);
+			var context = new HttpContext(new HttpRequest("", "http://127.0.0.1/Default.aspx", ""), new HttpResponse(TextWriter.Null));
+			context.Items["System.Ticket"] = ticket.Object;
+			System.Threading.Thread.SetData(System.Threading.Thread.GetNamedDataSlot("Context"), context);
+			try
+			{
+				PortalController.Events.Invoke(new Mock<IBeforeUserLogoutEvent>().Object);
+			}
+			finally
+			{
+				System.Threading.Thread.SetData(System.Threading.Thread.GetNamedDataSlot("Context"), null);
+			}
+			return items;
+		}
+
+		[Fact]
+		public void LogoutOfASessionThatShowedWebForms_EndsTheEnginesPortalMode_OtherLogoutsLeaveIt()
+		{
+			Fenrivo.WebForms.QI.Controller.RunningInPortal = true;
+			Fenrivo.WebForms.QI.Controller.ConfigFile = PortalWebForms.WebFormsConfig;
+
+			logout(false);
+			Assert.True(Fenrivo.WebForms.QI.Controller.RunningInPortal);
+
+			var items = logout(true);
+			Assert.False(Fenrivo.WebForms.QI.Controller.RunningInPortal);
+			Assert.Null(Fenrivo.WebForms.QI.Controller.ConfigFile);
+			Assert.False(items.Contains("System.WebFormsUsed"));
 		}
 
 		[Fact]
