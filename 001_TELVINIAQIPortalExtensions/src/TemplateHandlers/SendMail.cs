@@ -10,6 +10,7 @@ using System.Web.UI.HtmlControls;
 using FENDANIA.Portal;
 using TELVINIA.Utils;
 using FENDANIA.Portal.Common;
+using FENDANIA.Portal.Common.QI.Portal;
 
 namespace TELVINIA.QIPortal.Extensions.TemplateHandlers
 {
@@ -55,7 +56,7 @@ namespace TELVINIA.QIPortal.Extensions.TemplateHandlers
             if (_definition != null)
             {
                 if (_definition.ConfigGuid != null)
-                    return PortalController.Configuration.GetConfigurationValue(_definition.ConfigGuid.Value, paramName);
+                    return PortalController.Configuration.GetConfigurationManager().GetValue(_definition.ConfigGuid.Value, paramName);
                 if (!string.IsNullOrEmpty(_definition.ConfigId))
                     return PortalController.Configuration.GetConfigurationValue(_definition.ConfigId, paramName);
             }
@@ -82,13 +83,15 @@ namespace TELVINIA.QIPortal.Extensions.TemplateHandlers
                 if (tokenInfo.HasProperty("Template"))
                 {
                     SendMail sender = new SendMail(_definition);
+                    // The form's own instance keeps its state for the click; it is no global handler.
+                    TemplateHelper.RemoveGlobalTokenHandler(sender.tokenHandler);
                     ctrl = sender.CreateTemplateControl(tokenInfo);
                 }
                 else
                 {
                     ctrl = CreateAscxControl(tn, tokenInfo);
                 }
-                SendAsHTML = Tools.ToBool(tokenInfo.GetPropertyValue("SendAsHtml", "True"));
+                SendAsHTML = Tools.StringToBool(tokenInfo.GetPropertyValue("SendAsHtml") ?? "True");
 
                 return ctrl;
             }
@@ -263,7 +266,7 @@ namespace TELVINIA.QIPortal.Extensions.TemplateHandlers
                         resultMessage += $" ({(int)smtpException.StatusCode}, {smtpException.StatusCode.ToString()})";
                     }
                     PortalController.WebPage.RegisterDocReadyScript("MailToast", $"QIPortalAPI.Toast('{System.Web.HttpUtility.JavaScriptStringEncode(resultMessage)}', 'fail');\n");
-                    PortalController.Logging.LogException(ex, "SendMail"); ;
+                    PortalController.Logging.LogException(ex, "SendMail", null); ;
                 }
             }
         }
@@ -674,7 +677,7 @@ namespace TELVINIA.QIPortal.Extensions.TemplateHandlers
                     }
                     resultType = "Error";
                     errorMessage = ex.Message;
-                    PortalController.Logging.LogException(ex, "SendMail"); ;
+                    PortalController.Logging.LogException(ex, "SendMail", null); ;
                 }
                 if (control != null && control.sendStatus != null)
                 {
