@@ -4,9 +4,9 @@
 # installer (WebInstaller.aspx?Exec=InstallDB, Installation.config -> Install.InstallDB) and serves site/ on
 # http://127.0.0.1:8080/ (stubs/Xsp4 in place of xsp4, which does not start on Mono 6.8). stop.sh stops it all.
 # Settings (environment): QIPORTAL_WEB_PORT (8080), QIPORTAL_SITE (the site folder, site/), QIPORTAL_NO_BUILD=1
-# (use the assemblies already built), QIPORTAL_RUN (folder of the pid and log files, stubs/Xsp4/.run/), and those of
-# stubs/SqlServer/start.sh (QIPORTAL_SQL_PORT, QIPORTAL_MARIADB_PORT, QIPORTAL_SQL_USER, QIPORTAL_SQL_PASSWORD, QIPORTAL_SQL_DATABASE); the site's web.config and Installation.config
-# name the same server and database.
+# (use the assemblies already built), QIPORTAL_NO_APPSERVER=1 (no QI ERP stand-in), QIPORTAL_RUN (folder of the pid and log files, stubs/Xsp4/.run/), and those of
+# stubs/SqlServer/start.sh (QIPORTAL_SQL_PORT, QIPORTAL_MARIADB_PORT, QIPORTAL_SQL_USER, QIPORTAL_SQL_PASSWORD, QIPORTAL_SQL_DATABASE); the
+# connection strings of the site's web.config and Installation.config are pointed at the same port and database.
 set -euo pipefail
 here="$(cd "$(dirname "$0")" && pwd)"
 site="$(cd "${QIPORTAL_SITE:-$here/site}" && pwd)"
@@ -22,6 +22,9 @@ if [ "${QIPORTAL_NO_BUILD:-}" != 1 ]; then
 fi
 dotnet build "$here/stubs/Xsp4/Xsp4.csproj" -nologo -clp:ErrorsOnly -v:q >/dev/null
 mkdir -p "$site/bin"
+for f in web.config Installation.config; do
+	sed -i -E "s/Server=127\.0\.0\.1,[0-9]+;Database=[^;]+;/Server=127.0.0.1,$QIPORTAL_SQL_PORT;Database=$db;/" "$site/$f"
+done
 for d in "$here"/[0-9][0-9][0-9]_*/bin/Debug; do
 	cp -u "$d"/*.dll "$site/bin/" 2>/dev/null || true
 done
@@ -29,7 +32,7 @@ cp -u "$here/stubs/Xsp4/bin/Debug/QIPortal.Xsp4.exe" "$site/bin/"
 
 # Stand-ins: the SQL Server stand-in only when nothing answers on its port (a running one is left as it is).
 (exec 3<>"/dev/tcp/127.0.0.1/$QIPORTAL_SQL_PORT") 2>/dev/null || bash "$here/stubs/SqlServer/start.sh"
-bash "$here/stubs/QIAppServer/start.sh"
+[ "${QIPORTAL_NO_APPSERVER:-}" = 1 ] || bash "$here/stubs/QIAppServer/start.sh"
 
 sql() {
 	mariadb --no-defaults -h 127.0.0.1 -P "$QIPORTAL_MARIADB_PORT" -u "${QIPORTAL_SQL_USER:-qiportal}" \

@@ -633,6 +633,9 @@ namespace FENDANIA.Portal
     public static IUIText GetUIText(string textID, string redefinitionID)
     {
       if (string.IsNullOrEmpty(textID)) return null;
+      // no texts before the entities are registered (the controller's static fields read one at type load)
+      if (EntityHelper.GetEntityFactory(typeof(IUIText)) is IEntityFactory factory) EntityHelper.DisposeEntityFactory(factory);
+      else return null;
       string langID = CurrentLanguageICU;
       string orderBy = null;
       Condition cond = new SqlEntityCondition("PortalID", textID, ComparsionOperator.Equals);

@@ -101,6 +101,7 @@ namespace FENDANIA.Portal
                 }
 
                 InitializeConfigManager();
+                Security.CheckPortalIVK();
 
                 addService<ITypeResolver>(sc, () => new TypeResolver());
                 addService<ICacheStore>(sc, () => new HashtableCacheStore());

@@ -37,7 +37,7 @@ namespace FENDANIA.Portal.Installer
 			if (!String.IsNullOrEmpty(templatesSD))
 				templatesSD = VirtualPathUtility.RemoveTrailingSlash(templatesSD);
 			_scriptEngine.Variables["TemplatesSubDir"] = templatesSD;
-			_logFile = HostingEnvironment.MapPath("~\\WebInstaller.log");
+			_logFile = HostingEnvironment.MapPath("~/WebInstaller.log");
 		}
 
 		public bool WriteToLogFile
@@ -621,7 +621,7 @@ namespace FENDANIA.Portal.Installer
 							// The password is masked in the saved failing script because create
 							// and data templates may have it substituted in.
 							string errSQL = string.IsNullOrEmpty(portalUserPwd) ? tmpSQL : tmpSQL.Replace(portalUserPwd, "********");
-							File.WriteAllText(HostingEnvironment.MapPath("~\\SQLScript.err"), errSQL);
+							File.WriteAllText(HostingEnvironment.MapPath("~/SQLScript.err"), errSQL);
 						}
 						// The original exception is rethrown after logging, so callers still see
 						// the failure.

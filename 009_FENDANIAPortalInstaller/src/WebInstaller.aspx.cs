@@ -14,6 +14,7 @@ namespace FENDANIA.Portal.Installer
     {
         Thread _installThread = null;
         HttpContext _context = null;
+        Exception _installError = null;
 
         protected override void OnInit(EventArgs e)
         {
@@ -29,6 +30,9 @@ namespace FENDANIA.Portal.Installer
                 _installThread.Start();
 
                 _installThread.Join();
+                // the install thread's failure is thrown on the request's thread (thrown on its own, it ends the process)
+                if (_installError != null)
+                    System.Runtime.ExceptionServices.ExceptionDispatchInfo.Capture(_installError).Throw();
             }
             catch (ThreadAbortException)
             {
@@ -112,7 +116,7 @@ namespace FENDANIA.Portal.Installer
             }
             catch (CommandException ce)
             {
-                string errFile = HostingEnvironment.MapPath("~\\WebInstaller.err");
+                string errFile = HostingEnvironment.MapPath("~/WebInstaller.err");
                 try
                 {
                     File.AppendAllText(errFile,
@@ -132,14 +136,15 @@ namespace FENDANIA.Portal.Installer
                     catch { }
                 }
 
-                throw;
+                _installError = ce;
             }
             catch (Exception ex)
             {
+                _installError = ex;
                 while (ex is TargetInvocationException && ex.InnerException != null)
                     ex = ex.InnerException;
 
-                var errFile = HostingEnvironment.MapPath("~\\WebInstaller.err");
+                var errFile = HostingEnvironment.MapPath("~/WebInstaller.err");
                 for ( ; ex != null; ex = ex.InnerException)
                 {
                     try
@@ -150,8 +155,6 @@ namespace FENDANIA.Portal.Installer
                     }
                     catch { }
                 }
-
-                throw ;
             }
             finally
             {

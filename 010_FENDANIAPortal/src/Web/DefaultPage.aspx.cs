@@ -23,7 +23,7 @@ namespace FENDANIA.Portal.Web
         private static string _descSuffix;
 
         protected Literal documentType;
-        protected HtmlElement html;
+        protected HtmlGenericControl html;
         protected HtmlHead head;
         protected HtmlMeta metaDescription;
         protected HtmlMeta metaKeywords;

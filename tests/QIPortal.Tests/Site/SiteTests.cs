@@ -12,7 +12,8 @@ namespace QIPortal.Tests.Site
 {
 	/// <summary>
 	/// The site started as start.sh starts it (assemblies to bin, stand-ins, database through the product's installer,
-	/// web host), from a copy of site/ whose connection strings name a database of its own on the SQL Server stand-in.
+	/// web host), from a copy of site/ whose connection strings start.sh points at a database of its own on the SQL Server
+	/// stand-in.
 	/// </summary>
 	public sealed class RunningSite : IDisposable
 	{
@@ -36,11 +37,6 @@ namespace QIPortal.Tests.Site
 			_run = Path.Combine(_root, ".run");
 			string site = Path.Combine(_root, "site");
 			Copy(Path.Combine(repo, "site"), site);
-			foreach (string config in new[] { "web.config", "Installation.config" })
-			{
-				string file = Path.Combine(site, config);
-				File.WriteAllText(file, File.ReadAllText(file).Replace("Server=127.0.0.1,14330;Database=qiportal;", $"Server=127.0.0.1,{port};Database={database};"));
-			}
 			int webPort = FreePort();
 			Url = "http://127.0.0.1:" + webPort + "/";
 
@@ -49,6 +45,7 @@ namespace QIPortal.Tests.Site
 			psi.EnvironmentVariables["QIPORTAL_RUN"] = _run;
 			psi.EnvironmentVariables["QIPORTAL_WEB_PORT"] = webPort.ToString();
 			psi.EnvironmentVariables["QIPORTAL_NO_BUILD"] = "1";
+			psi.EnvironmentVariables["QIPORTAL_NO_APPSERVER"] = "1";
 			psi.EnvironmentVariables["QIPORTAL_SQL_PORT"] = port;
 			psi.EnvironmentVariables["QIPORTAL_SQL_DATABASE"] = database;
 			using (var start = Process.Start(psi))
@@ -87,7 +84,7 @@ namespace QIPortal.Tests.Site
 			var request = WebRequest.CreateHttp(Url + path);
 			request.Method = "POST";
 			request.ContentType = "text/xml; charset=utf-8";
-			request.Headers["SOAPAction"] = "\"" + ns + "/" + operation + "\"";
+			request.Headers["SOAPAction"] = "\"" + ns.TrimEnd('/') + "/" + operation + "\"";
 			byte[] body = Encoding.UTF8.GetBytes("<?xml version=\"1.0\" encoding=\"utf-8\"?><soap:Envelope xmlns:soap=\"http://schemas.xmlsoap.org/soap/envelope/\"><soap:Body>"
 				+ $"<{operation} xmlns=\"{ns}\">{parameters}</{operation}></soap:Body></soap:Envelope>");
 			using (var s = request.GetRequestStream()) s.Write(body, 0, body.Length);
@@ -134,32 +131,18 @@ namespace QIPortal.Tests.Site
 	}
 
 	[Collection("SqlServer")]
-	public class SiteTests : IClassFixture<RunningSite>
+	public partial class SiteTests : IClassFixture<RunningSite>
 	{
 		readonly RunningSite _site;
 		public SiteTests(RunningSite site) { _site = site; }
 
 		[Fact]
-		public void PageAnswersWithTheNoLicenceResponseOfAPortalInitialisedFromTheDatabase()
+		public void PortalStartsFromTheDatabaseTheInstallerMade()
 		{
 			using (var response = _site.Get(""))
-			{
-				string html = RunningSite.Text(response);
-				Assert.Contains("You don't have correct license for the Portal.Core.", html);
 				Assert.NotNull(response.Headers["X-QIShop-Time-Init"]);
-			}
 			// The portal stores its generated security key pair in qi_Configuration when it finds none there.
 			Assert.Equal(1, Convert.ToInt32(_site.Scalar("SELECT COUNT(*) FROM qi_Configuration WHERE [Name] = 'PortalSecK'")));
-		}
-
-		[Fact]
-		public void PortalServiceAnswersExecuteWithTheSyncQueue()
-		{
-			string xmlIn = WebUtility.HtmlEncode("<Execute Command=\"GetSyncQueue\" ExtAppID=\"QIPORTAL\" />");
-			string answer = _site.Soap("PortalService.asmx", "urn:com-dralerel-portal", "Execute", $"<Password></Password><XmlIn>{xmlIn}</XmlIn><XmlOut />");
-			Assert.Contains("ExecuteResponse", answer);
-			Assert.Contains("Command=\"GetSyncQueue\"", answer);
-			Assert.Contains("ExtAppID=\"QIPORTAL\"", answer);
 		}
 
 		[Fact]

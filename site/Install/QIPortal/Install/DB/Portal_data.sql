@@ -5,6 +5,7 @@
 INSERT INTO {DBOwner}[qi_Configuration] ([Name], [Value]) VALUES ('PortalVersion', '{PortalVersion}')
 INSERT INTO {DBOwner}[qi_Configuration] ([Name], [Value]) VALUES ('DatabaseOwner', 'dbo.')
 INSERT INTO {DBOwner}[qi_Configuration] ([Name], [Value]) VALUES ('SkinPath', 'Default/Skin.ascx')
+INSERT INTO {DBOwner}[qi_Configuration] ([Name], [Value]) VALUES ('SkinSrc', '~/Layout/Default/Skin.ascx')
 INSERT INTO {DBOwner}[qi_Configuration] ([Name], [Value]) VALUES ('GlobalContainerPath', 'Default/Container.ascx')
 INSERT INTO {DBOwner}[qi_Configuration] ([Name], [Value]) VALUES ('DefaultLanguageICU', '1')
 INSERT INTO {DBOwner}[qi_Configuration] ([Name], [Value]) VALUES ('FormattingCultureName', 'cs-CZ')
