@@ -113,6 +113,8 @@ namespace FENDANIA.Portal
 
                 registerEntities(sc);
 
+                addService<ILogProvider>(sc, () => new QILogProvider());
+
                 TemplateHelper.AddGlobalTokenHandler(CommonTemplateTokenHandlers.ProcessToken);
             }
 
