@@ -517,7 +517,8 @@ namespace FENDANIA.Portal
 
 					if (!System.IO.File.Exists(System.Web.Hosting.HostingEnvironment.MapPath(fileName)))
 					{
-						string noPortalLicenseText = $"<html><head><title>QIPortal</title></head><body>You don't have correct license for the {function}.</body></html>";
+						// the page directive: Mono's page compiler fails on a page that has none
+						string noPortalLicenseText = $"<%@ Page Language=\"C#\" %><html><head><title>QIPortal</title></head><body>You don't have correct license for the {function}.</body></html>";
 						System.IO.File.AppendAllText(System.Web.Hosting.HostingEnvironment.MapPath(fileName), noPortalLicenseText, Encoding.UTF8);
 					}
 
