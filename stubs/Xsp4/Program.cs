@@ -174,6 +174,11 @@ namespace QIPortal.Stubs.Xsp4
 
 		public override string GetHttpVerbName() => method;
 		public override string GetUriPath() => HttpUtility.UrlDecode(path);
+		// The whole path is the file path (SimpleWorkerRequest would take all after its first segment as path info).
+		public override string GetFilePath() => GetUriPath();
+		public override string GetPathInfo() => "";
+		public override string GetFilePathTranslated() =>
+			Path.Combine(HttpRuntime.AppDomainAppPath, GetUriPath().TrimStart('/').Replace('/', Path.DirectorySeparatorChar));
 		public override string GetQueryString() => query;
 		public override string GetRawUrl() => query.Length > 0 ? path + "?" + query : path;
 		public override string GetRemoteAddress() => remote;
