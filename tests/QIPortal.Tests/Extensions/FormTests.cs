@@ -87,16 +87,24 @@ namespace QIPortal.Tests.Extensions
 		}
 
 		/// <summary>
-		/// Renders the page's Form token and presses its submit button, in a request (of the portal's call context:
-		/// System.Web's own current context would have its configuration read from a site that isn't there).
+		/// A request of the session (in the portal's call context: System.Web's own current context would have its
+		/// configuration read from a site that isn't there); gives the session's ticket items.
 		/// </summary>
-		static void submit()
+		internal static System.Collections.IDictionary request(System.Collections.IDictionary items = null)
 		{
 			var context = new HttpContext(new HttpRequest("", "http://127.0.0.1/contact.aspx", ""), new HttpResponse(new StringWriter()));
 			var ticket = new Mock<IInstanceTicket>();
-			ticket.Setup(t => t.Items).Returns(new System.Collections.Hashtable());
+			items = items ?? new System.Collections.Hashtable();
+			ticket.Setup(t => t.Items).Returns(items);
 			context.Items["System.Ticket"] = ticket.Object;
 			Thread.SetData(Thread.GetNamedDataSlot("Context"), context);
+			return items;
+		}
+
+		/// <summary>Renders the page's Form token and presses its submit button.</summary>
+		static void submit()
+		{
+			request();
 			var page = new TemplateHelper(null, "~/", "<div>[Form Configuration=Contact]</div>", null);
 			Control form = page.Process();
 			var buttons = new List<Button>();
@@ -142,6 +150,46 @@ namespace QIPortal.Tests.Extensions
 
 			Assert.Single(_ws.Calls);
 			Assert.Empty(_mails);
+		}
+	}
+
+	/// <summary>
+	/// A result kept for the page after the submit's redirect (ResultContentID) is shown by the FormResult token while
+	/// the pages show forms; a request after one that showed no form drops the results.
+	/// </summary>
+	[Collection("EntityServices")]
+	public class FormResultTests : IDisposable
+	{
+		readonly Forms _forms;
+
+		public FormResultTests()
+		{
+			PortalServices.Start();
+			_forms = new Forms();
+		}
+
+		public void Dispose()
+		{
+			_forms.Dispose();
+			Thread.SetData(Thread.GetNamedDataSlot("Context"), null);
+		}
+
+		static string shown(System.Collections.IDictionary session)
+		{
+			FormTests.request(session);
+			PortalController.Events.Invoke<FENDANIA.Portal.Events.IBeginRequestEvent>(new FENDANIA.Portal.Events.BeginRequestEvent(null));
+			return new TemplateHelper(null, "~/", "[FormResult ResultContentID=contact]", null).ProcessAsHtml();
+		}
+
+		[Fact]
+		public void KeptResult_IsShownAfterARequestWithAForm_AndDroppedAfterOneWithout()
+		{
+			var session = new System.Collections.Hashtable();
+			session["System.FormResults"] = new Dictionary<string, Control> { { "contact", new LiteralControl("Thank you, Eva.") } };
+			session["System.HasFormResults"] = "1";
+
+			Assert.Equal("Thank you, Eva.", shown(session));
+			Assert.Equal("", shown(session));
 		}
 	}
 
