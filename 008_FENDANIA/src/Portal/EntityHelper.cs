@@ -445,6 +445,18 @@ namespace FENDANIA.Portal
             return true;
         }
 
+        /// <summary>
+        /// The property's value converted to T; false (and default(T)) when the property is unknown.
+        /// </summary>
+        public static bool TryGetEntityProperty<T>(object entity, string propertyName, out T value)
+        {
+            object raw;
+            bool known = TryGetEntityProperty(entity, propertyName, out raw);
+            object converted = known ? ConvertValue(raw, typeof(T)) : null;
+            value = converted == null ? default(T) : (T)converted;
+            return known;
+        }
+
         public static void SetEntityProperty(this IEntity entity, string propertyName, object value)
         {
             SetEntityProperty((object)entity, propertyName, value);

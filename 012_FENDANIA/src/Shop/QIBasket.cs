@@ -190,7 +190,7 @@ namespace FENDANIA.Shop
                 Condition cond = PortalUtils.AddICUCondition("LoginIC", "LoginU", user as IQIEntity);
                 // Anonymous users are told apart by the ticket's session ID as well as the login.
                 if (user.IsAnonymous && ticket != null)
-                    cond = cond.And("SessionID", ticket.Id);
+                    cond = cond.And("SessionID", ticket.Id, ComparsionOperator.Equals);
 
                 var orderBy = PortalController.Configuration.GetConfigurationValue("Basket", "OrderBy",
                     "CreationDate DESC");

@@ -183,7 +183,7 @@ namespace FENDANIA.Shop
 				PortalController.ClearException(PortalExceptionCategories.OrderException);
 
 				NameObjectCollection orderProps=new NameObjectCollection();
-				IQIExchangeRate rate=ShopController.ExchangeRates.Controller.GetRate(
+				IQIExchangeRate rate=(IQIExchangeRate)ShopController.ExchangeRates.Controller.GetRate(
 					Currency.GetISOCurrency(),
 					Currency.GetShopISOCurrencyRecord());
 				orderProps.Add("Currency",Currency.GetISOCurrency());
@@ -631,9 +631,9 @@ namespace FENDANIA.Shop
 						}
 					}
 				}
-				Condition cond=new SqlEntityCondition("ShipmentMethodIC",shipId).And("ShipmentMethodU",shipVersion).And("GoodsIC",shipmentSvcGoodsIC).And("GoodsU",shipmentSvcGoodsVersion);
+				Condition cond=new SqlEntityCondition("ShipmentMethodIC",shipId).And("ShipmentMethodU", shipVersion, ComparsionOperator.Equals).And("GoodsIC", shipmentSvcGoodsIC, ComparsionOperator.Equals).And("GoodsU", shipmentSvcGoodsVersion, ComparsionOperator.Equals);
 				IQIShipmentService shipSvc=EntityHelper.GetEntity<IQIShipmentService>(cond);
-				cond=new SqlEntityCondition("PaymentMethodIC",paymId).And("PaymentMethodU",paymVersion).And("GoodsIC",paymSvcGoodsIC).And("GoodsU",paymSvcGoodsVersion);
+				cond=new SqlEntityCondition("PaymentMethodIC",paymId).And("PaymentMethodU", paymVersion, ComparsionOperator.Equals).And("GoodsIC", paymSvcGoodsIC, ComparsionOperator.Equals).And("GoodsU", paymSvcGoodsVersion, ComparsionOperator.Equals);
 				IQIPaymentService paymSvc=EntityHelper.GetEntity<IQIPaymentService>(cond);
 
 				// The current session basket is reused only when it belongs to the order's login;

@@ -493,7 +493,7 @@ namespace FENDANIA.Shop
 								}
 								else
 								{
-									subc = subc.Or("SearchCode", at);
+									subc = subc.Or("SearchCode", at, ComparsionOperator.Equals);
 								}
 							}
 						}
@@ -612,7 +612,7 @@ namespace FENDANIA.Shop
 							}
 							else
 							{
-								subc = subc.Or("SearchCode", at);
+								subc = subc.Or("SearchCode", at, ComparsionOperator.Equals);
 							}
 						}
 					}

@@ -40,12 +40,12 @@ namespace FENDANIA.Shop.Controls
 
             // specifikace podminek - display v listech a IC a U v nadradeném záznamu
             Condition displayInList = (new SqlEntityCondition("GoodsType", 0)).
-                                            And("DisplayInLists", 1);
+                                            And("DisplayInLists", 1, ComparsionOperator.Equals);
 
             // představitel je již zobrazen v listech, je potřeba nalézt zboží bez display
             //      IC = IC a U = U v repr. záznamu a display v listech nastaven
             Condition cond = (new SqlEntityCondition("GoodsType", 0)).
-                                And("DisplayInLists", 0).
+                                And("DisplayInLists", 0, ComparsionOperator.Equals).
                                 And("RepresentativeIC", 0, ComparsionOperator.GreaterThan);
 
             cond = cond.And(

@@ -151,7 +151,7 @@ namespace FENDANIA.Shop.Controls
                 // goods can be paired with the entered quantities.
                 keys.Add(string.Format("{0},{1}", goodsIC, goodsUID), quantity);
                 Condition cond = new SqlEntityCondition("IC", goodsIC);
-                cond = cond.And("U", goodsUID);
+                cond = cond.And("U", goodsUID, ComparsionOperator.Equals);
                 if (condition == null)
                 {
                     condition = cond;
@@ -164,7 +164,7 @@ namespace FENDANIA.Shop.Controls
             if (condition == null) return false;
             // Only goods of type 0 that are displayed in lists are accepted. A pair outside that
             // set is reported as not found.
-            condition = condition.And("GoodsType", 0).And("DisplayInLists", 1);
+            condition = condition.And("GoodsType", 0, ComparsionOperator.Equals).And("DisplayInLists", 1, ComparsionOperator.Equals);
             IGoods[] goods = EntityHelper.GetEntities<IGoods>(condition);
             decimal[] quantites = null;
             List<string> sb = new List<string>();
@@ -293,11 +293,11 @@ namespace FENDANIA.Shop.Controls
                 // Input with no codes leaves no condition, so false is returned without building a
                 // result table.
                 if (condition == null) return false;
-                Condition invCond = new SqlEntityCondition("GoodsType", 0).And("DisplayInLists", 1);
+                Condition invCond = new SqlEntityCondition("GoodsType", 0).And("DisplayInLists", 1, ComparsionOperator.Equals);
                 // Goods hidden from lists are still accepted when they have a representative whose
                 // own row is displayed in lists. The EXISTS subquery looks that representative up
                 // by IC and U in the same goods table.
-                var invCondRepr = new SqlEntityCondition("GoodsType", 0).And("DisplayInLists", 0).And("RepresentativeIC", 0, ComparsionOperator.NotEqual);
+                var invCondRepr = new SqlEntityCondition("GoodsType", 0).And("DisplayInLists", 0, ComparsionOperator.Equals).And("RepresentativeIC", 0, ComparsionOperator.NotEqual);
                 invCondRepr = invCondRepr.And(new LiteralCondition(string.Format(" EXISTS (" +
                     "SELECT * FROM {0} reprTbl WHERE " +
                     "(reprTbl.IC = {1}RepresentativeIC) AND " +
