@@ -178,7 +178,7 @@ namespace FENDANIA.HelpDesk
 								numOfRetries++;
 
 								if (numOfRetries == 3) {
-									PortalController.Logging.LogException(ex, "TicketIndexing");
+									PortalController.Logging.LogException(ex, "TicketIndexing", null);
 									break;
 								}
 

@@ -65,7 +65,7 @@ namespace FENDANIA.HelpDesk
                     logEx = false;
                     System.Threading.Thread.Sleep(200);
                 }
-                if (logEx) PortalController.Logging.LogException(x, "QIHelpDeskTicketSender");
+                if (logEx) PortalController.Logging.LogException(x, "QIHelpDeskTicketSender", null);
             }
         }
 

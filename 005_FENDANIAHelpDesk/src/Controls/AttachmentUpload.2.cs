@@ -136,7 +136,7 @@ namespace FENDANIA.HelpDesk.Controls
 			}
 			catch (Exception ex)
 			{
-				PortalController.Logging.LogException(ex, "AttachmentUpload");
+				PortalController.Logging.LogException(ex, "AttachmentUpload", null);
 				context.Response.StatusCode = 500; // hack pro ie11, jinak dokresli div.error -> stack span
 				context.Response.Status = ex.Message;
 			}
