@@ -40,7 +40,7 @@ namespace FENDANIA.Publish
 
 		private void initialize()
 		{
-			initialize("PostAttachments", QIPublishPostAttachment.EntityProperties);
+			initialize("PostAttachments");
 			identityColumnName = "IC, U";
 		}
 
@@ -61,18 +61,18 @@ namespace FENDANIA.Publish
 			{
 				sb.Replace("[PostIC]", "#PIC#").Replace("PostIC", "#PIC#").Replace("[PostU]", "#PU#").Replace("PostU", "#PU#");
 				sb.Replace("#PIC#", "rel.[PostIC]").Replace("#PU#", "rel.[PostU]");
-				sb.Replace("/*JOIN*/", string.Format("INNER JOIN {0} rel ON rel.AttachmentIC = IC AND rel.AttachmentU = U /*JOIN*/",
+				sb.Replace("/*JOIN*/", string.Format("INNER JOIN {0} rel ON rel.AttachmentIC = /*TABLEORALIASWITHDOT*/IC AND rel.AttachmentU = /*TABLEORALIASWITHDOT*/U /*JOIN*/",
 					SqlHelper.MakeTableName(dbSchema, "qi_PostAttachmentRelations")));
 			}
 			else
 			{
-				sb.Replace("[PostIC],[PostU],", "");
+				sb.Replace("[PostIC], [PostU], ", "");
 			}
 
 			sb.Replace("[DataLength]", "DATALENGTH([Data]) as [DataLength]");
 
 			if (userParam("NoData"))
-				sb.Replace(",[Data]", ",NULL AS [Data]");
+				sb.Replace(", [Data]", ", NULL AS [Data]");
 
 			return sb.ToString();
 		}
@@ -177,7 +177,7 @@ namespace FENDANIA.Publish
 				invokeBeforeEntitySavedEvent(entity);
 				helper.ExecSqlNonQuery(cmd, useTransaction);
 				invokeEntitySavedEvent(entity);
-				PortalController.Events.Invoke<IEntitySavedEvent<IQIPublishPostAttachment>>(new EntitySavedEvent<IQIPublishPostAttachment>(this, entity, UseTemporaryTable));
+				PortalController.Events?.Invoke<IEntitySavedEvent<IQIPublishPostAttachment>>(new EntitySavedEvent<IQIPublishPostAttachment>(this, entity, UseTemporaryTable));
 			}
 		}
 

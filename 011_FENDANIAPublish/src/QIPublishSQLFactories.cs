@@ -34,7 +34,7 @@ namespace FENDANIA.Publish
 
 		private void initialize()
 		{
-			initialize("Posts", QIPublishPost.EntityProperties);
+			initialize("Posts");
 		}
 
 		protected override bool columnAllowsNull(string columnName)
@@ -114,7 +114,7 @@ namespace FENDANIA.Publish
 
 		private void initialize()
 		{
-			initialize("PostGroups", QIPublishPostGroup.EntityProperties);
+			initialize("PostGroups");
 		}
 
 		protected override bool columnAllowsNull(string columnName)
@@ -146,7 +146,7 @@ namespace FENDANIA.Publish
 
 		private void initialize()
 		{
-			initialize("Tags", QITag.EntityProperties);
+			initialize("Tags");
 		}
 
 		/// <summary>
@@ -180,7 +180,7 @@ namespace FENDANIA.Publish
 			Condition condition = new SqlEntityCondition("Hidden", 0, ComparsionOperator.Equals).Or("Hidden", null, ComparsionOperator.IsNull);
 			condition = condition.And(new LiteralCondition(string.Format("EXISTS (SELECT 1 FROM {0} WHERE [TagIC] = /*TABLEORALIAS*/[IC] AND [TagU] = /*TABLEORALIAS*/[U])",
 				SqlHelper.MakeTableName(dbSchema, "qi_PostTags"))));
-			return GetEntities<IQITag>(condition, sortBy, int.MaxValue);
+			return GetEntities(condition, sortBy, int.MaxValue);
 		}
 
 		private static readonly string[] _tagColumns = new string[] { "IC", "U", "LastUpdate", "TagName", "TagDescription", "Hidden" };
@@ -223,9 +223,9 @@ namespace FENDANIA.Publish
 
 		private void initialize()
 		{
-			initialize("PostTags", QIPublishPostTags.EntityProperties);
+			initialize("PostTags");
 			identityColumnName = "PostIC, PostU, TagIC, TagU";
-			checkForExistenceOnSave = true;
+			alwaysUseIdentityColumns = true;
 			pagingSupported = false;
 		}
 
@@ -287,9 +287,9 @@ namespace FENDANIA.Publish
 
 		private void initialize()
 		{
-			initialize("PostAttachmentRelations", QIPublishPostAttachmentRelations.EntityProperties);
-			insertOnly = true;
-			checkForExistenceOnSave = true;
+			initialize("PostAttachmentRelations");
+			// the key columns find an existing link, so a link saved again is not inserted twice
+			alwaysUseIdentityColumns = true;
 			identityColumnName = "PostIC, PostU, AttachmentIC, AttachmentU";
 			pagingSupported = false;
 		}
@@ -317,9 +317,9 @@ namespace FENDANIA.Publish
 
 		private void initialize()
 		{
-			initialize("PostOrganizations", QIPublishPostOrganization.EntityProperties);
-			insertOnly = true;
-			checkForExistenceOnSave = true;
+			initialize("PostOrganizations");
+			// the key columns find an existing link, so a link saved again is not inserted twice
+			alwaysUseIdentityColumns = true;
 			identityColumnName = "PostIC, PostU, OrganizationIC, OrganizationU";
 			pagingSupported = false;
 		}
@@ -347,9 +347,9 @@ namespace FENDANIA.Publish
 
 		private void initialize()
 		{
-			initialize("PostExternalLogins", QIPublishPostExternalLogins.EntityProperties);
-			insertOnly = true;
-			checkForExistenceOnSave = true;
+			initialize("PostExternalLogins");
+			// the key columns find an existing link, so a link saved again is not inserted twice
+			alwaysUseIdentityColumns = true;
 			identityColumnName = "PostIC, PostU, LoginIC, LoginU";
 			pagingSupported = false;
 		}
