@@ -158,6 +158,27 @@ namespace QIPortal.Tests.Publish
 		}
 
 		[Fact]
+		public void ASavedAttachmentKeepsItsContentsUntilTheyChange()
+		{
+			var factory = new QIPublishPostAttachmentSQLFactory();
+			var attachment = new QIPublishPostAttachment { IC = 303, U = 1, Name = "Map", FileName = "map.png", SearchCode = "Map", Type = QIAttachmentTypes.Image, Data = new byte[] { 7, 8, 9 } };
+			factory.SaveEntity(attachment);
+			new QIPublishPostAttachmentRelationsSQLFactory().SaveEntity(new QIPublishPostAttachmentRelations { PostIC = 103, PostU = 1, AttachmentIC = 303, AttachmentU = 1 });
+
+			QIPublishPostAttachment saved = factory.GetEntities(new SqlEntityCondition("SearchCode", "Map", ComparsionOperator.Equals), null, 2).Single();
+			Assert.Equal(new byte[] { 7, 8, 9 }, saved.Data);
+			Assert.Equal(3, saved.FileSize);
+			Assert.Equal(103, saved.PostIC);
+			Assert.False(string.IsNullOrEmpty(saved.MD5Hash));
+
+			saved.Name = "City map";
+			factory.SaveEntity(saved);
+			saved = factory.GetEntities(new SqlEntityCondition("SearchCode", "Map", ComparsionOperator.Equals), null, 2).Single();
+			Assert.Equal("City map", saved.Name);
+			Assert.Equal(new byte[] { 7, 8, 9 }, saved.Data);
+		}
+
+		[Fact]
 		public void TheGroupTreeHoldsTheGroupsWithPostsAndLinksThem()
 		{
 			IQIPublishPostGroup root = _groups.GetRoot();
