@@ -65,9 +65,7 @@ namespace DartSassHost
             if (!File.Exists(inputPath))
                 throw new FileNotFoundException("File not found: " + inputPath, inputPath);
 
-            string args = "--style expanded" + (options != null && options.SourceMap ? " --sourcemap=inline" : "")
-                + (string.Equals(Path.GetExtension(inputPath), ".sass", StringComparison.OrdinalIgnoreCase) ? " --sass" : "")
-                + " \"" + inputPath + "\"";
+            string args = "--style expanded" + (options != null && options.SourceMap ? " --sourcemap=inline" : "") + " \"" + inputPath + "\"";
             var startInfo = new ProcessStartInfo("sassc", args)
             {
                 UseShellExecute = false,
