@@ -1168,7 +1168,7 @@ INNER JOIN {1} a ON a.IC = ga.AttributeIC AND a.U = ga.AttributeU WHERE a.Portal
         if (isRootGroup)
         {
             // levels - 1 because the level at which the list starts counts as the first one.
-            allGoodsGroups = ShopController.GoodsGroups.Controller.GetChildGroups(null, true, levels - 1);
+            allGoodsGroups = ShopController.GoodsGroups.Controller.GetChildGroups((IQIGoodsGroup)null, true, levels - 1);
         }
         else
         {

@@ -106,6 +106,11 @@ namespace FENDANIA.Shop
             return this.GetChildGroups(goodsGroup as IQIGoodsGroup, includeSubGroups, level);
         }
 
+        IGoodsGroup[] IGoodsGroupsController.GetChildGroups(IGoodsGroup[] goodsGroups, bool includeSubGroups, int level)
+        {
+            return this.GetChildGroups(goodsGroups == null ? null : goodsGroups.Cast<IQIGoodsGroup>().ToArray(), includeSubGroups, level);
+        }
+
         IGoodsGroup IGoodsGroupsController.GetParentGroup(IGoodsGroup goodsGroup)
         {
             return GetParentGroup(goodsGroup as IQIGoodsGroup);

@@ -150,7 +150,7 @@ namespace FENDANIA.Shop
 
         private List<IQIGoodsGroup> GetAllGroups(IQIGoodsGroup group)
         {
-            return ShopController.GoodsGroups.Controller.GetChildGroups(group, false).ToList();
+            return ShopController.GoodsGroups.Controller.GetChildGroups(group, false, -1).ToList();
         }
 
         /// <summary>

@@ -26,7 +26,6 @@ namespace FENDANIA.Portal.Payments
         /// <summary>Zákazník je právě na platební bráně.</summary>
         Running = 7,
         /// <summary>Platba se nezdařila.</summary>
-        [Obsolete("Brány hlásí neúspěšnou platbu jako Cancelled nebo Incomplete.")]
         Failed = 8
     }
 

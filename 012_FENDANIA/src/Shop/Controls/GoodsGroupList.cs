@@ -67,7 +67,7 @@ namespace FENDANIA.Shop.Controls
       }
       if (!displaySubgroups) return;
 
-      IQIGoodsGroup[] items = ShopController.GoodsGroups.Controller.GetChildGroups(pg, false);
+      IQIGoodsGroup[] items = ShopController.GoodsGroups.Controller.GetChildGroups(pg, false, -1);
       if (items == null || items.Length == 0) return;
 
       hth.AddEntity("ParentGoodsGroup", pg);
