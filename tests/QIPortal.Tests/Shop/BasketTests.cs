@@ -102,6 +102,22 @@ namespace QIPortal.Tests.Shop
 		}
 
 		[Fact]
+		public void MoveBasketToUser_StoresTheItemsUnderTheSignedInUser()
+		{
+			UserBasket basket = createBasket(anonymous: true);
+			IBasketItem item = basket.AddItem(Guid.NewGuid(), 1m, 10m, 12.1m, 21m, null);
+			var customer = new Mock<IUser>();
+			Guid customerId = Guid.NewGuid();
+			customer.Setup(u => u.InternalID).Returns(customerId);
+
+			basket.MoveBasketToUser(customer.Object);
+
+			Assert.Equal(customerId, item.UserID);
+			Assert.Same(customer.Object, basket.User);
+			_items.Verify(f => f.SaveEntity(item), Times.Exactly(2));
+		}
+
+		[Fact]
 		public void AnonymousBasket_KeepsItsItemsBySession()
 		{
 			UserBasket basket = createBasket(anonymous: true);

@@ -61,6 +61,24 @@ namespace QIPortal.Tests.Shop
 			Assert.Empty(fullText.Autocomplete("icu", new[] { "GroupName" }, "lamp"));
 		}
 
+		[Fact]
+		public void Search_WithAndOperator_NeedsEveryWord_AndSearchValueRegexDropsOtherCharacters()
+		{
+			FullText fullText = createIndex();
+			var attributes = new[] { "GroupName", "GroupDescription" };
+
+			Assert.Equal(2, fullText.Search("icu", attributes, null, "zahradni naradi", false).Count);
+
+			fullText.UseAndOperator = true;
+			Assert.Equal(new[] { "2,1" }, fullText.Search("icu", attributes, null, "zahradni naradi", false).Select(h => h.KeyValue).ToArray());
+
+			// With every word required, a catalogue year the customer types finds nothing...
+			Assert.Empty(fullText.Search("icu", attributes, null, "naradi 2024", false));
+			// ...unless the search value is reduced to words of letters.
+			fullText.SearchValueRegex = new System.Text.RegularExpressions.Regex(@"\p{L}+");
+			Assert.Equal(new[] { "2,1" }, fullText.Search("icu", attributes, null, "naradi 2024", false).Select(h => h.KeyValue).ToArray());
+		}
+
 		public void Dispose()
 		{
 			if (Directory.Exists(_dir))
