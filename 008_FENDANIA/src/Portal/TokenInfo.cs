@@ -145,6 +145,14 @@ namespace FENDANIA.Portal
             return index > -1 ? GetPropertyValue(index, evaluate) : null;
         }
 
+        /// <summary>
+        /// The value of the property; defaultValue when the token has none.
+        /// </summary>
+        public string GetPropertyValue(string propertyName, string defaultValue)
+        {
+            return GetPropertyValue(propertyName, false) ?? defaultValue;
+        }
+
         public bool HasProperty(string propertyName)
         {
             return indexOf(propertyName) > -1;
