@@ -15,6 +15,7 @@ namespace FENDANIA.Portal
     /// current service container) and runs the operation on them.
     /// A factory registered as a type is created for each call and disposed by
     /// DisposeEntityFactory; a factory registered as an instance is shared and never disposed here.
+    /// Reads of a type with no factory registered find nothing (null, empty, 0); writes throw.
     /// Insert/Update mark the entity New or not New before the factory saves it.
     /// </summary>
     public static class EntityHelper
@@ -42,7 +43,7 @@ namespace FENDANIA.Portal
         /// </summary>
         public static IEntityFactory GetEntityFactory(IServiceProvider serviceProvider, Type entityType)
         {
-            IEntityFactoriesManager manager = serviceProvider.GetService(typeof(IEntityFactoriesManager)) as IEntityFactoriesManager;
+            IEntityFactoriesManager manager = serviceProvider?.GetService(typeof(IEntityFactoriesManager)) as IEntityFactoriesManager;
             object factory = findRegistration(manager, entityType);
             if (factory is Type)
                 factory = createFactory((Type)factory);
@@ -132,8 +133,8 @@ namespace FENDANIA.Portal
 
         public static T GetEntityById<T>(object id)
         {
-            IEntityFactory factory = requireFactory(typeof(T));
-            try { return factory.GetEntityById<T>(id); }
+            IEntityFactory factory = GetEntityFactory(typeof(T));
+            try { return factory == null ? default(T) : factory.GetEntityById<T>(id); }
             finally { DisposeEntityFactory(factory); }
         }
 
@@ -152,15 +153,15 @@ namespace FENDANIA.Portal
 
         public static T GetEntity<T>(string attributeName, object value)
         {
-            IEntityFactory factory = requireFactory(typeof(T));
-            try { return factory.GetEntities<T>(attributeName, value, null, 1).FirstOrDefault(); }
+            IEntityFactory factory = GetEntityFactory(typeof(T));
+            try { return factory == null ? default(T) : factory.GetEntities<T>(attributeName, value, null, 1).FirstOrDefault(); }
             finally { DisposeEntityFactory(factory); }
         }
 
         public static T[] GetEntities<T>()
         {
-            IEntityFactory factory = requireFactory(typeof(T));
-            try { return toArray(factory.GetAllEntities<T>()); }
+            IEntityFactory factory = GetEntityFactory(typeof(T));
+            try { return toArray(factory?.GetAllEntities<T>()); }
             finally { DisposeEntityFactory(factory); }
         }
 
@@ -171,22 +172,22 @@ namespace FENDANIA.Portal
 
         public static T[] GetEntities<T>(Condition condition, string orderBy, int maxCount)
         {
-            IEntityFactory factory = requireFactory(typeof(T));
-            try { return toArray(factory.GetEntities<T>(condition, orderBy, maxCount)); }
+            IEntityFactory factory = GetEntityFactory(typeof(T));
+            try { return toArray(factory?.GetEntities<T>(condition, orderBy, maxCount)); }
             finally { DisposeEntityFactory(factory); }
         }
 
         public static T[] GetEntities<T>(SelectQueryArgs queryArgs)
         {
-            IEntityFactory factory = requireFactory(typeof(T));
-            try { return toArray(factory.GetEntities<T>(queryArgs)); }
+            IEntityFactory factory = GetEntityFactory(typeof(T));
+            try { return toArray(factory?.GetEntities<T>(queryArgs)); }
             finally { DisposeEntityFactory(factory); }
         }
 
         public static T[] GetEntities<T>(string attributeName, object value)
         {
-            IEntityFactory factory = requireFactory(typeof(T));
-            try { return toArray(factory.GetEntities<T>(attributeName, value)); }
+            IEntityFactory factory = GetEntityFactory(typeof(T));
+            try { return toArray(factory?.GetEntities<T>(attributeName, value)); }
             finally { DisposeEntityFactory(factory); }
         }
 
@@ -197,8 +198,8 @@ namespace FENDANIA.Portal
 
         public static int GetEntitiesCount<T>(Condition condition)
         {
-            IEntityFactory factory = requireFactory(typeof(T));
-            try { return factory.GetEntitiesCount(condition); }
+            IEntityFactory factory = GetEntityFactory(typeof(T));
+            try { return factory?.GetEntitiesCount(condition) ?? 0; }
             finally { DisposeEntityFactory(factory); }
         }
 
@@ -207,10 +208,11 @@ namespace FENDANIA.Portal
         /// </summary>
         public static T[] GetEntitiesOnPage<T>(Condition condition, string orderBy, int pageNumber, int pageSize)
         {
-            IEntityFactory factory = requireFactory(typeof(T));
+            IEntityFactory factory = GetEntityFactory(typeof(T));
             try
             {
                 IPagingFactory pagingFactory = factory as IPagingFactory;
+                if (factory == null) return new T[0];
                 if (pagingFactory == null)
                     throw new NotSupportedException(string.Format("The entity factory of {0} does not support paging.", typeof(T).FullName));
                 return toArray(pagingFactory.GetEntitiesOnPage<T>(condition, orderBy, pageNumber, pageSize));

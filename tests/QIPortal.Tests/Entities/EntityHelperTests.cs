@@ -73,10 +73,12 @@ namespace QIPortal.Tests.Entities
 		}
 
 		[Fact]
-		public void NoRegisteredFactory_Throws()
+		public void NoRegisteredFactory_ReadsFindNothing_WritesThrow()
 		{
 			Assert.Null(EntityHelper.GetEntityFactory<IUser>());
-			Assert.Throws<InvalidOperationException>(() => EntityHelper.GetEntities<IUser>());
+			Assert.Empty(EntityHelper.GetEntities<IUser>());
+			Assert.Equal(0, EntityHelper.GetEntitiesCount<IUser>(null));
+			Assert.Throws<InvalidOperationException>(() => EntityHelper.SaveEntity(newUser("jan")));
 		}
 
 		[Fact]
