@@ -28,6 +28,27 @@ namespace FENDANIA.Portal
 		{
 		}
 
+		private string[] _commonProperties;
+
+		/// <summary>
+		/// The given properties and the common QI properties (IC, U, LastUpdate) the entity has, which factories
+		/// giving only their own properties leave out.
+		/// </summary>
+		protected override string[] entityMappings
+		{
+			get
+			{
+				string[] list = base.entityMappings;
+				if (_commonProperties == null)
+				{
+					T instance = createEntityInstance();
+					_commonProperties = QIEntityHelper.QICommonEntityProperties.Where(p => instance.HasProperty(p)).ToArray();
+				}
+				string[] missing = _commonProperties.Where(p => !list.Contains(p, StringComparer.OrdinalIgnoreCase)).ToArray();
+				return missing.Length == 0 ? list : missing.Concat(list).ToArray();
+			}
+		}
+
 		/// <summary>IC and U, or the columns of identityColumnName when alwaysUseIdentityColumns is set.</summary>
 		protected override string[] keyColumns
 		{

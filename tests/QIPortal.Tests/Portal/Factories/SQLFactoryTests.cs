@@ -1,0 +1,74 @@
+using System.Linq;
+using FENDANIA.Portal;
+using FENDANIA.Portal.Data;
+using QIPortal.Tests.SqlServer;
+using TELVINIA.Utils.Data;
+using Xunit;
+
+namespace QIPortal.Tests.Portal.Factories
+{
+	[Collection("SqlServer")]
+	public class SQLFactoryTests
+	{
+		private readonly StandIn _db;
+
+		public SQLFactoryTests(StandIn db)
+		{
+			_db = db;
+			// qi_Countries as QICountriesSQLFactory maps it: the common QI columns and the country's own.
+			using (var sql = new SqlHelper(_db.ConnectionString))
+			{
+				sql.ExecSqlNonQuery("IF OBJECT_ID(N'[dbo].[qi_Countries]') IS NOT NULL DROP TABLE [dbo].[qi_Countries]");
+				sql.ExecSqlNonQuery("CREATE TABLE [dbo].[qi_Countries] ([IC] bigint NOT NULL, [U] int NOT NULL, [LastUpdate] datetime NULL, "
+					+ "[CodeA2] nvarchar(2) NOT NULL, [CodeA3] nvarchar(3) NULL, [ISOName] nvarchar(100) NULL, [ShortName] nvarchar(100) NULL, "
+					+ "[FullName] nvarchar(200) NULL, [UserName] nvarchar(100) NULL, [Default] tinyint NULL, PRIMARY KEY ([IC], [U]))");
+			}
+		}
+
+		private QICountriesSQLFactory factory()
+		{
+			return new QICountriesSQLFactory(_db.ConnectionString);
+		}
+
+		private static QICountry country(QICountriesSQLFactory f, long ic, string codeA2, string name)
+		{
+			QICountry c = f.CreateNewEntity();
+			c.IC = ic;
+			c.U = 1;
+			c.CodeA2 = codeA2;
+			c.ShortName = name;
+			return c;
+		}
+
+		[Fact]
+		public void Country_SavedLoadedPagedCountedAndDeleted()
+		{
+			using (var f = factory())
+			{
+				foreach (var c in new[] { country(f, 1, "CZ", "Czechia"), country(f, 2, "SK", "Slovakia"), country(f, 3, "AT", "Austria") })
+					f.SaveEntity(c);
+
+				QICountry cz = f.GetEntityByICU(1, 1);
+				Assert.Equal("Czechia", cz.ShortName);
+				Assert.Equal(EntityState.Loaded, cz.State);
+				cz.FullName = "Czech Republic";
+				f.SaveEntity(cz);
+				Assert.Equal(3, f.GetEntitiesCount((Condition)null));
+				Assert.Equal("Czech Republic", f.GetEntities("CodeA2", "CZ").Single().FullName);
+				Assert.Equal("Czechia", f.GetEntityByICU(1, 1).ShortName);
+
+				Assert.Equal(new[] { "AT", "CZ" }, f.GetEntitiesOnPage((Condition)null, "CodeA2", 1, 2).Select(c => c.CodeA2));
+				Assert.Equal(new[] { "SK" }, f.GetEntitiesOnPage((Condition)null, "CodeA2", 2, 2).Select(c => c.CodeA2));
+				Assert.Equal(new[] { "AT" }, f.GetEntitiesOnPage((Condition)null, "ShortName DESC", 2, 2).Select(c => c.CodeA2));
+				Assert.Null(f.GetEntitiesOnPage((Condition)null, "CodeA2", 3, 2));
+				Assert.Equal(1, f.GetEntitiesCount(new SqlEntityCondition("ShortName", "S%", ComparsionOperator.Like)));
+				Assert.True(f.EntityExists("CodeA2", "AT"));
+
+				f.RemoveEntity(cz);
+				Assert.Null(f.GetEntityByICU(1, 1));
+				f.RemoveEntities(new SqlEntityCondition("CodeA2", "SK", ComparsionOperator.Equals));
+				Assert.Equal(new[] { "AT" }, f.GetAllEntities().Select(c => c.CodeA2));
+			}
+		}
+	}
+}
