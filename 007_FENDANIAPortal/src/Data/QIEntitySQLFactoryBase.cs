@@ -84,19 +84,19 @@ namespace FENDANIA.Portal
 		#region IC,U lists
 
 		/// <summary>
-		/// Puts the IC,U pairs into the temporary table #ICUList before sql and joins it at /*JOIN*/ (the table's
-		/// columns qualified by /*TABLEORALIASWITHDOT*/).
+		/// Puts the IC,U pairs into the temporary table #ICUList (ListIC, ListU: names the table's columns don't
+		/// share) before sql and joins it at /*JOIN*/ (the table's columns qualified by /*TABLEORALIASWITHDOT*/).
 		/// </summary>
 		protected virtual void buildICUListTempTableSqlQuery(StringBuilder sb, string sql, IList<QIObjectID> ICUList)
 		{
-			sb.Append("CREATE TABLE #ICUList (IC bigint NOT NULL, U int NOT NULL)\n");
+			sb.Append("CREATE TABLE #ICUList (ListIC bigint NOT NULL, ListU int NOT NULL)\n");
 			for (int i = 0; i < ICUList.Count; i += 1000)
 			{
-				sb.Append("INSERT INTO #ICUList (IC, U) VALUES ");
+				sb.Append("INSERT INTO #ICUList (ListIC, ListU) VALUES ");
 				sb.Append(string.Join(", ", ICUList.Skip(i).Take(1000).Select(id => string.Format("({0}, {1})", id.IC, id.U))));
 				sb.Append("\n");
 			}
-			sb.Append(sql.Replace("/*JOIN*/", "INNER JOIN #ICUList __icu ON /*TABLEORALIASWITHDOT*/IC = __icu.IC AND /*TABLEORALIASWITHDOT*/U = __icu.U /*JOIN*/"));
+			sb.Append(sql.Replace("/*JOIN*/", "INNER JOIN #ICUList __icu ON /*TABLEORALIASWITHDOT*/IC = __icu.ListIC AND /*TABLEORALIASWITHDOT*/U = __icu.ListU /*JOIN*/"));
 			sb.Append("\nDROP TABLE #ICUList");
 		}
 

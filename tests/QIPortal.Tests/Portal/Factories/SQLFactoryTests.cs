@@ -70,5 +70,47 @@ namespace QIPortal.Tests.Portal.Factories
 				Assert.Equal(new[] { "AT" }, f.GetAllEntities().Select(c => c.CodeA2));
 			}
 		}
-	}
+	
+		[Fact]
+		public void IcuListsAndNextPrevPaging_KeepToTheListAndTheOrder()
+		{
+			using (var f = factory())
+			{
+				foreach (var c in new[] { country(f, 1, "CZ", "Czechia"), country(f, 2, "SK", "Slovakia"), country(f, 3, "AT", "Austria"), country(f, 4, "DE", "Germany") })
+					f.SaveEntity(c);
+				var list = new[] { new QIObjectID(1, 1), new QIObjectID(3, 1), new QIObjectID(4, 1), new QIObjectID(9, 1) };
+
+				Assert.Equal(new[] { "DE", "AT" }, f.GetEntitiesByICUList(list, new SqlEntityCondition("IC", 1, ComparsionOperator.GreaterThan), "ShortName DESC", 10).Select(c => c.CodeA2));
+				Assert.Equal(3, f.GetEntitiesCount(list, null));
+				Assert.Equal(new[] { "DE" }, f.GetEntitiesOnPage(list, null, "CodeA2", 2, 2).Select(c => c.CodeA2));
+
+				QICountry cz = f.GetEntityByICU(1, 1);
+				Assert.Equal(new[] { "DE", "SK" }, f.GetNextEntities(cz, (Condition)null, "CodeA2", 10, false).Select(c => c.CodeA2));
+				Assert.Equal(new[] { "AT", "CZ" }, f.GetPrevEntities(cz, (Condition)null, "CodeA2", 10, true).Select(c => c.CodeA2));
+				Assert.Equal(1, f.GetPrevEntitiesCount(cz, list, null, "CodeA2", false));
+			}
+		}
+
+		[Fact]
+		public void Save_UpdatesTheStoredRowOrInsertsAndLeavesNullsOfRequiredColumnsOut()
+		{
+			using (var f = factory())
+			{
+				f.SaveEntity(country(f, 1, "CZ", "Czechia"));
+				// Not new: the stored row is updated; a null CodeA2 (NOT NULL column) keeps the stored code.
+				var changed = new QICountry { IC = 1, U = 1, ShortName = "Cesko" };
+				changed["CodeA2"] = null;
+				f.SaveEntity(changed);
+				// Not new and not stored: inserted.
+				var added = new QICountry { IC = 5, U = 1, CodeA2 = "PL" };
+				f.SaveEntity(added);
+
+				QICountry cz = f.GetEntityByICU(1, 1);
+				Assert.Equal("CZ", cz.CodeA2);
+				Assert.Equal("Cesko", cz.ShortName);
+				Assert.Equal("PL", f.GetEntityByICU(5, 1).CodeA2);
+				Assert.Throws<System.Data.SqlClient.SqlException>(() => f.SaveEntity(country(f, 5, "PL", "duplicate")));
+			}
+		}
+}
 }
