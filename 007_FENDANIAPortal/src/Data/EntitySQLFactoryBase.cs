@@ -42,6 +42,8 @@ namespace FENDANIA.Portal
 		protected bool insertOnly = false;
 		/// <summary>Saves only update.</summary>
 		protected bool updateOnly = false;
+		/// <summary>An insert is skipped when a row with the entity's key is stored.</summary>
+		protected bool checkForExistenceOnSave = false;
 		protected string extColumnsPrefix = "ext_";
 		protected string basicSelectSQLStatement;
 
@@ -216,6 +218,14 @@ namespace FENDANIA.Portal
 		protected IEntityPropertyMapper getPropertyMapper(T entity)
 		{
 			return TELVINIA.Utils.ServiceContainer.CurrentServiceContainer == null ? null : EntityHelper.GetEntityPropertyMapper(entity);
+		}
+
+		protected void setEntityProperty(IEntityPropertyMapper mapper, T entity, string propertyName, object value)
+		{
+			if (mapper != null && mapper.HasProperty(propertyName))
+				mapper.SetProperty(entity, propertyName, value);
+			else
+				entity[propertyName] = value;
 		}
 
 		protected object getPropertyValue(IEntityPropertyMapper mapper, T entity, string propertyName)
@@ -562,12 +572,13 @@ namespace FENDANIA.Portal
 			if (entity == null)
 				return;
 			invokeBeforeEntitySavedEvent(entity);
-			string condition = insertOnly ? null : createUpdateWhereCondition(entity, updateTestColumns);
+			string condition = insertOnly && !checkForExistenceOnSave ? null : createUpdateWhereCondition(entity, updateTestColumns);
 			saveEntityWithCondition(entity, condition, useTransaction);
 		}
 
 		/// <summary>
-		/// A new entity (or any with insertOnly) is inserted; otherwise the row matching updateTestCondition is updated
+		/// A new entity (or any with insertOnly) is inserted, with checkForExistenceOnSave only when no row matches
+		/// updateTestCondition; otherwise the row matching updateTestCondition is updated
 		/// with the modified properties, and inserted when none matched (not with updateOnly). A null value of a column
 		/// that allows no null is left to the stored row or the column default.
 		/// </summary>
@@ -599,7 +610,7 @@ namespace FENDANIA.Portal
 
 			string insert = string.Format("INSERT INTO {0} ({1}) VALUES ({2})", FullTableName, string.Join(", ", insertColumns), string.Join(", ", insertValues));
 			string sql;
-			if (insertOnly || string.IsNullOrEmpty(updateTestCondition) || ((entity.State & EntityState.New) == EntityState.New && !updateOnly))
+			if (string.IsNullOrEmpty(updateTestCondition))
 				sql = insert;
 			else
 			{
@@ -610,7 +621,9 @@ namespace FENDANIA.Portal
 					string property = mapFactoryToEntityProperty(m.Groups[1].Value);
 					parameters.Add(new SqlParameter(m.Value, getPropertyValue(mapper, entity, property) ?? DBNull.Value));
 				}
-				if (updates.Count == 0)
+				if (insertOnly || ((entity.State & EntityState.New) == EntityState.New && !updateOnly))
+					sql = checkForExistenceOnSave ? string.Format("IF NOT EXISTS (SELECT * FROM {0} WHERE {1}) {2}", FullTableName, updateTestCondition, insert) : insert;
+				else if (updates.Count == 0)
 					sql = updateOnly ? null : string.Format("IF NOT EXISTS (SELECT * FROM {0} WHERE {1}) {2}", FullTableName, updateTestCondition, insert);
 				else
 					sql = string.Format("UPDATE {0} SET {1} WHERE {2}", FullTableName, string.Join(", ", updates), updateTestCondition)
@@ -621,6 +634,13 @@ namespace FENDANIA.Portal
 
 			entity.State = (entity.State & ~(EntityState.New | EntityState.Modified)) | EntityState.Loaded;
 			invokeEntitySavedEvent(entity);
+		}
+
+		/// <summary>Throws when the factory is used after it was disposed.</summary>
+		protected void checkBaseInstanceCalls()
+		{
+			if (isDisposed)
+				throw new ObjectDisposedException(GetType().Name);
 		}
 
 		protected virtual void saveEntities(IEnumerable<T> entities, string[] updateTestColumns)
