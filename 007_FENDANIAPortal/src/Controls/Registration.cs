@@ -100,7 +100,7 @@ namespace FENDANIA.Portal.Controls
             _adressValidatorJavascriptParameters.IsRegistered = false;
             _adressValidatorJavascriptParametersRecipient.IsRegistered = false;
 
-            var countriesFactory = new FENDANIA.Portal.SQLFactory.QICountriesSQLFactory();
+            var countriesFactory = new QICountriesSQLFactory();
             var qicountriesfactory = countriesFactory.GetInstance() as QICountriesSQLFactory;
             _qiCountries = qicountriesfactory.GetAllEntities();
         }
