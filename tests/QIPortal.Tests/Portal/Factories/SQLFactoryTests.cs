@@ -63,6 +63,8 @@ namespace QIPortal.Tests.Portal.Factories
 				Assert.Null(f.GetEntitiesOnPage((Condition)null, "CodeA2", 3, 2));
 				Assert.Equal(1, f.GetEntitiesCount(new SqlEntityCondition("ShortName", "S%", ComparsionOperator.Like)));
 				Assert.True(f.EntityExists("CodeA2", "AT"));
+				var args = new SelectQueryArgs { Where = new SqlEntityCondition("CodeA2", "AT", ComparsionOperator.Unequal), Top = 1 };
+				Assert.Equal("SK", f.GetEntities(args.AddOrderBy("CodeA2 DESC")).Single().CodeA2);
 
 				f.RemoveEntity(cz);
 				Assert.Null(f.GetEntityByICU(1, 1));
@@ -110,6 +112,10 @@ namespace QIPortal.Tests.Portal.Factories
 				Assert.Equal("Cesko", cz.ShortName);
 				Assert.Equal("PL", f.GetEntityByICU(5, 1).CodeA2);
 				Assert.Throws<System.Data.SqlClient.SqlException>(() => f.SaveEntity(country(f, 5, "PL", "duplicate")));
+				// Loaded and unchanged but no longer stored: inserted again.
+				f.RemoveAllEntities();
+				f.SaveEntity(cz);
+				Assert.Equal("Cesko", f.GetEntityByICU(1, 1).ShortName);
 			}
 		}
 }
