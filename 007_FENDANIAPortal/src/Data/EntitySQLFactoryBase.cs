@@ -936,10 +936,10 @@ namespace FENDANIA.Portal
 			checkExtendedColumns();
 			using (IDbCommand cmd = getSqlHelper().CreateCommand())
 			{
-				cmd.CommandText = "SELECT COLUMN_NAME, DATA_TYPE, CHARACTER_MAXIMUM_LENGTH, NUMERIC_PRECISION, NUMERIC_SCALE, COLLATION_NAME FROM INFORMATION_SCHEMA.COLUMNS WHERE TABLE_NAME = @table AND COLUMN_NAME LIKE @prefix ORDER BY ORDINAL_POSITION";
+				cmd.CommandText = "SELECT COLUMN_NAME, DATA_TYPE, CHARACTER_MAXIMUM_LENGTH, NUMERIC_PRECISION, NUMERIC_SCALE, COLLATION_NAME FROM INFORMATION_SCHEMA.COLUMNS WHERE TABLE_NAME = @table ORDER BY ORDINAL_POSITION";
 				cmd.Parameters.Add(SqlHelper.MakeSqlParameter("@table", SqlDbType.NVarChar, TableName));
-				cmd.Parameters.Add(SqlHelper.MakeSqlParameter("@prefix", SqlDbType.NVarChar, extColumnsPrefix.Replace("_", "[_]") + "%"));
-				return getSqlHelper().ExecSqlReaderToArrayList(cmd).Cast<object[]>().Select(r => new ExtendedColumnInfo(
+				return getSqlHelper().ExecSqlReaderToArrayList(cmd).Cast<object[]>()
+					.Where(r => ((string)r[0]).StartsWith(extColumnsPrefix, StringComparison.OrdinalIgnoreCase)).Select(r => new ExtendedColumnInfo(
 					((string)r[0]).Substring(extColumnsPrefix.Length), (string)r[1],
 					r[2] is DBNull ? -1 : Convert.ToInt32(r[2]), r[3] is DBNull ? (byte)0 : Convert.ToByte(r[3]), r[4] is DBNull ? -1 : Convert.ToInt32(r[4]),
 					null, null, r[5] as string)).ToArray();
@@ -1026,9 +1026,9 @@ namespace FENDANIA.Portal
 		{
 			using (IDbCommand cmd = getSqlHelper().CreateCommand())
 			{
-				cmd.CommandText = "SELECT COUNT(*) FROM sys.indexes WHERE name = @name AND object_id = OBJECT_ID(@table)";
+				cmd.CommandText = "SELECT COUNT(*) FROM sys.indexes i INNER JOIN sys.tables t ON t.object_id = i.object_id WHERE i.name = @name AND t.name = @table";
 				cmd.Parameters.Add(SqlHelper.MakeSqlParameter("@name", SqlDbType.NVarChar, indexName(attributeNames)));
-				cmd.Parameters.Add(SqlHelper.MakeSqlParameter("@table", SqlDbType.NVarChar, FullTableName));
+				cmd.Parameters.Add(SqlHelper.MakeSqlParameter("@table", SqlDbType.NVarChar, TableName));
 				return Convert.ToInt32(getSqlHelper().ExecSqlScalar(cmd)) > 0;
 			}
 		}

@@ -118,5 +118,34 @@ namespace QIPortal.Tests.Portal.Factories
 				Assert.Equal("Cesko", f.GetEntityByICU(1, 1).ShortName);
 			}
 		}
+
+		[Fact]
+		public void ExtendedColumnsAndIndexes_AreAddedListedAndRemoved()
+		{
+			using (var sql = new SqlHelper(_db.ConnectionString))
+			{
+				sql.ExecSqlNonQuery("IF OBJECT_ID(N'[dbo].[qi_Persons]') IS NOT NULL DROP TABLE [dbo].[qi_Persons]");
+				sql.ExecSqlNonQuery("CREATE TABLE [dbo].[qi_Persons] ([IC] bigint NOT NULL, [U] int NOT NULL, [FirstName] nvarchar(100) NULL, PRIMARY KEY ([IC], [U]))");
+			}
+			using (var f = new QIPersonSQLFactory(_db.ConnectionString))
+			{
+				f.CreateExtendedColumn(new ExtendedColumnInfo("Color", "nvarchar", 50, 0, 0, null, null, null));
+				f.CreateExtendedColumn(new ExtendedColumnInfo("Color", "nvarchar", 50, 0, 0, null, null, null));
+
+				Assert.True(f.HasColumn("ext_Color"));
+				ExtendedColumnInfo column = f.GetExtendedColumnsInfo().Single();
+				Assert.Equal("Color", column.Name);
+				Assert.Equal(50, column.Length);
+
+				f.CreateIndex(new[] { "ext_Color" }, false, 90, false);
+				Assert.True(f.IndexExists(new[] { "ext_Color" }));
+				f.RemoveIndex(new[] { "ext_Color" });
+				Assert.False(f.IndexExists(new[] { "ext_Color" }));
+
+				f.RemoveExtendedColumn("Color");
+				Assert.False(f.HasColumn("ext_Color"));
+				Assert.Empty(f.GetExtendedColumnsInfo());
+			}
+		}
 }
 }
