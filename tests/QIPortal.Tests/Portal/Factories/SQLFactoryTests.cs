@@ -147,5 +147,30 @@ namespace QIPortal.Tests.Portal.Factories
 				Assert.Empty(f.GetExtendedColumnsInfo());
 			}
 		}
+
+		[Fact]
+		public void Functions_LoadWithTheirModuleAndForm()
+		{
+			using (var sql = new SqlHelper(_db.ConnectionString))
+			{
+				sql.ExecSqlNonQuery("IF OBJECT_ID(N'[dbo].[qi_Functions]') IS NOT NULL DROP TABLE [dbo].[qi_Functions]");
+				sql.ExecSqlNonQuery("CREATE TABLE [dbo].[qi_Functions] ([IC] bigint NOT NULL, [U] int NOT NULL, [FunctionModuleID] int NULL, [FunctionID] nvarchar(100) NOT NULL, "
+					+ "[Name] nvarchar(255) NULL, [ShortName] nvarchar(100) NULL, [Description] nvarchar(max) NULL, [ShortDescription] nvarchar(1000) NULL, "
+					+ "[ProgramType] int NOT NULL DEFAULT 0, [SystemFunction] bit NOT NULL DEFAULT 0, [FunctionType] int NOT NULL DEFAULT 0, [TextID] nvarchar(255) NULL, "
+					+ "[Keywords] nvarchar(1000) NULL, [ISLoginRequired] bit NOT NULL DEFAULT 0, [FormIC] bigint NULL, [FormU] int NULL, PRIMARY KEY ([IC], [U]))");
+				sql.ExecSqlNonQuery("INSERT INTO [dbo].[qi_Functions] ([IC], [U], [FunctionModuleID], [FunctionID], [ProgramType], [FunctionType], [FormIC], [FormU]) "
+					+ "VALUES (1, 1, NULL, 'About', 2, 3, NULL, NULL), (2, 1, 0, 'Order', 0, 0, 7, 1)");
+			}
+			using (var f = new QIFunctionSQLFactory(_db.ConnectionString))
+			{
+				// as SearchBase counts the text pages
+				QIFunction about = f.GetAllEntities().Single(fn => fn.FunctionType == FunctionType.Module && fn.ProgramType == ProgramType.Text);
+				Assert.Equal(FunctionModule.Unknown, about.FunctionModule);
+				Assert.False(about.IsICFunction);
+				QIFunction order = f.GetEntities("FunctionID", "Order").Single();
+				Assert.Equal(FunctionModule.QIShop, order.FunctionModule);
+				Assert.True(order.IsICFunction);
+			}
+		}
 }
 }
