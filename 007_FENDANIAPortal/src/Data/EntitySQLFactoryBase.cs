@@ -42,6 +42,8 @@ namespace FENDANIA.Portal
 		protected bool insertOnly = false;
 		/// <summary>Saves only update.</summary>
 		protected bool updateOnly = false;
+		/// <summary>An insert is skipped when a row with the entity's key is stored.</summary>
+		protected bool checkForExistenceOnSave = false;
 		protected string extColumnsPrefix = "ext_";
 		protected string basicSelectSQLStatement;
 
@@ -216,6 +218,14 @@ namespace FENDANIA.Portal
 		protected IEntityPropertyMapper getPropertyMapper(T entity)
 		{
 			return TELVINIA.Utils.ServiceContainer.CurrentServiceContainer == null ? null : EntityHelper.GetEntityPropertyMapper(entity);
+		}
+
+		protected void setEntityProperty(IEntityPropertyMapper mapper, T entity, string propertyName, object value)
+		{
+			if (mapper != null && mapper.HasProperty(propertyName))
+				mapper.SetProperty(entity, propertyName, value);
+			else
+				entity[propertyName] = value;
 		}
 
 		protected object getPropertyValue(IEntityPropertyMapper mapper, T entity, string propertyName)
@@ -562,12 +572,13 @@ namespace FENDANIA.Portal
 			if (entity == null)
 				return;
 			invokeBeforeEntitySavedEvent(entity);
-			string condition = insertOnly ? null : createUpdateWhereCondition(entity, updateTestColumns);
+			string condition = insertOnly && !checkForExistenceOnSave ? null : createUpdateWhereCondition(entity, updateTestColumns);
 			saveEntityWithCondition(entity, condition, useTransaction);
 		}
 
 		/// <summary>
-		/// A new entity (or any with insertOnly) is inserted; otherwise the row matching updateTestCondition is updated
+		/// A new entity (or any with insertOnly) is inserted, with checkForExistenceOnSave only when no row matches
+		/// updateTestCondition; otherwise the row matching updateTestCondition is updated
 		/// with the modified properties, and inserted when none matched (not with updateOnly). A null value of a column
 		/// that allows no null is left to the stored row or the column default.
 		/// </summary>
@@ -599,7 +610,7 @@ namespace FENDANIA.Portal
 
 			string insert = string.Format("INSERT INTO {0} ({1}) VALUES ({2})", FullTableName, string.Join(", ", insertColumns), string.Join(", ", insertValues));
 			string sql;
-			if (insertOnly || string.IsNullOrEmpty(updateTestCondition) || ((entity.State & EntityState.New) == EntityState.New && !updateOnly))
+			if (string.IsNullOrEmpty(updateTestCondition))
 				sql = insert;
 			else
 			{
@@ -610,7 +621,9 @@ namespace FENDANIA.Portal
 					string property = mapFactoryToEntityProperty(m.Groups[1].Value);
 					parameters.Add(new SqlParameter(m.Value, getPropertyValue(mapper, entity, property) ?? DBNull.Value));
 				}
-				if (updates.Count == 0)
+				if (insertOnly || ((entity.State & EntityState.New) == EntityState.New && !updateOnly))
+					sql = checkForExistenceOnSave ? string.Format("IF NOT EXISTS (SELECT * FROM {0} WHERE {1}) {2}", FullTableName, updateTestCondition, insert) : insert;
+				else if (updates.Count == 0)
 					sql = updateOnly ? null : string.Format("IF NOT EXISTS (SELECT * FROM {0} WHERE {1}) {2}", FullTableName, updateTestCondition, insert);
 				else
 					sql = string.Format("UPDATE {0} SET {1} WHERE {2}", FullTableName, string.Join(", ", updates), updateTestCondition)
@@ -621,6 +634,13 @@ namespace FENDANIA.Portal
 
 			entity.State = (entity.State & ~(EntityState.New | EntityState.Modified)) | EntityState.Loaded;
 			invokeEntitySavedEvent(entity);
+		}
+
+		/// <summary>Throws when the factory is used after it was disposed.</summary>
+		protected void checkBaseInstanceCalls()
+		{
+			if (isDisposed)
+				throw new ObjectDisposedException(GetType().Name);
 		}
 
 		protected virtual void saveEntities(IEnumerable<T> entities, string[] updateTestColumns)
@@ -916,10 +936,10 @@ namespace FENDANIA.Portal
 			checkExtendedColumns();
 			using (IDbCommand cmd = getSqlHelper().CreateCommand())
 			{
-				cmd.CommandText = "SELECT COLUMN_NAME, DATA_TYPE, CHARACTER_MAXIMUM_LENGTH, NUMERIC_PRECISION, NUMERIC_SCALE, COLLATION_NAME FROM INFORMATION_SCHEMA.COLUMNS WHERE TABLE_NAME = @table AND COLUMN_NAME LIKE @prefix ORDER BY ORDINAL_POSITION";
+				cmd.CommandText = "SELECT COLUMN_NAME, DATA_TYPE, CHARACTER_MAXIMUM_LENGTH, NUMERIC_PRECISION, NUMERIC_SCALE, COLLATION_NAME FROM INFORMATION_SCHEMA.COLUMNS WHERE TABLE_NAME = @table ORDER BY ORDINAL_POSITION";
 				cmd.Parameters.Add(SqlHelper.MakeSqlParameter("@table", SqlDbType.NVarChar, TableName));
-				cmd.Parameters.Add(SqlHelper.MakeSqlParameter("@prefix", SqlDbType.NVarChar, extColumnsPrefix.Replace("_", "[_]") + "%"));
-				return getSqlHelper().ExecSqlReaderToArrayList(cmd).Cast<object[]>().Select(r => new ExtendedColumnInfo(
+				return getSqlHelper().ExecSqlReaderToArrayList(cmd).Cast<object[]>()
+					.Where(r => ((string)r[0]).StartsWith(extColumnsPrefix, StringComparison.OrdinalIgnoreCase)).Select(r => new ExtendedColumnInfo(
 					((string)r[0]).Substring(extColumnsPrefix.Length), (string)r[1],
 					r[2] is DBNull ? -1 : Convert.ToInt32(r[2]), r[3] is DBNull ? (byte)0 : Convert.ToByte(r[3]), r[4] is DBNull ? -1 : Convert.ToInt32(r[4]),
 					null, null, r[5] as string)).ToArray();
@@ -1006,9 +1026,9 @@ namespace FENDANIA.Portal
 		{
 			using (IDbCommand cmd = getSqlHelper().CreateCommand())
 			{
-				cmd.CommandText = "SELECT COUNT(*) FROM sys.indexes WHERE name = @name AND object_id = OBJECT_ID(@table)";
+				cmd.CommandText = "SELECT COUNT(*) FROM sys.indexes i INNER JOIN sys.tables t ON t.object_id = i.object_id WHERE i.name = @name AND t.name = @table";
 				cmd.Parameters.Add(SqlHelper.MakeSqlParameter("@name", SqlDbType.NVarChar, indexName(attributeNames)));
-				cmd.Parameters.Add(SqlHelper.MakeSqlParameter("@table", SqlDbType.NVarChar, FullTableName));
+				cmd.Parameters.Add(SqlHelper.MakeSqlParameter("@table", SqlDbType.NVarChar, TableName));
 				return Convert.ToInt32(getSqlHelper().ExecSqlScalar(cmd)) > 0;
 			}
 		}
