@@ -275,8 +275,8 @@ namespace FENDANIA.Publish {
     }
 
     /// <summary>
-    /// Same selection logic as PostGroups, but it uses its own request parameter, ticket key and
-    /// configuration key, so the post list keeps a category separate from the category tree.
+    /// Same selection logic as PostGroups, but under its own request parameter, ticket key and
+    /// configuration key; the post list and the category tree both keep their selection in PostGroups.
     /// </summary>
     public class PostList {
       public static void ClearSelectedGroup() {
