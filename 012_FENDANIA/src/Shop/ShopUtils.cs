@@ -1,0 +1,183 @@
+using System;
+using System.Linq;
+using System.Collections.Generic;
+using FENDANIA.Portal;
+using TELVINIA.Utils;
+using TELVINIA.Utils.Data;
+using FENDANIA.Portal.Data;
+
+namespace FENDANIA.Shop
+{
+    /// <summary>
+    /// Shared helpers of the shop: links of goods and goods groups and the variants of goods.
+    /// ShopController, the basket and the shop controls call them.
+    /// </summary>
+    public static class ShopUtils
+    {
+        /// <summary>
+        /// Goods groups controller registered for IGoodsGroupsController.
+        /// </summary>
+        static IQIGoodsGroupsController groupsController
+        {
+            get { return PortalController.GetService<IGoodsGroupsController>() as IQIGoodsGroupsController; }
+        }
+
+        /// <summary>
+        /// Reads a number of the "eShop" configuration section; bit 1 affects goods links, bit 2
+        /// group links (the same scheme as the publish links). The default "3" turns both on.
+        /// </summary>
+        static int getUrlFlags(string key)
+        {
+            int value;
+            if (!int.TryParse(PortalController.Configuration.GetConfigurationValue("eShop", key, "3"), out value)) value = 3;
+            return value;
+        }
+
+        /// <summary>
+        /// Goods whose representative is the given goods (RepresentativeIC and RepresentativeU).
+        /// Empty when the goods has none.
+        /// </summary>
+        public static IList<IQIGoods> GetVariants(IQIGoods goods)
+        {
+            if (goods == null) return new List<IQIGoods>();
+            Condition condition = new SqlEntityCondition("RepresentativeIC", goods.IC, ComparsionOperator.Equals)
+                .And("RepresentativeU", goods.U, ComparsionOperator.Equals);
+            IGoods[] variants = EntityHelper.GetEntities<IGoods>(condition);
+            if (variants == null) return new List<IQIGoods>();
+            return variants.OfType<IQIGoods>().ToList();
+        }
+
+        /// <summary>
+        /// Link of the goods detail: the path of its primary group (of the representative's group
+        /// for a variant without groups of its own), its web name and its IC and U.
+        /// </summary>
+        public static string CreateDetailLink(IQIGoods goods, IQIGoods representative)
+        {
+            if (goods == null) return null;
+            int useFullPath = getUrlFlags("UseFullPathURL");
+            int useShortName = getUrlFlags("UseShortNameURL");
+            bool displayRoot = Tools.StringToBool(PortalController.Configuration.GetConfigurationValue(null, "CategoryTree.DisplayRoot", "false"));
+
+            string groupsPath = null;
+            if ((useFullPath & 1) == 1 && groupsController != null)
+            {
+                IQIGoodsGroup[] path = groupsController.GetPrimaryFullGroupsPath(goods);
+                if ((path == null || path.Length == 0) && representative != null)
+                    path = groupsController.GetPrimaryFullGroupsPath(representative);
+                groupsPath = createGroupsPath(path, displayRoot, (useShortName & 1) == 1);
+            }
+
+            string name = null;
+            string nameAttribute = PortalController.Configuration.GetConfigurationValue("GoodsLinkAttribute");
+            if (!string.IsNullOrEmpty(nameAttribute))
+            {
+                object o = goods[nameAttribute];
+                if (o != null) name = o.ToString();
+            }
+            else
+            {
+                name = ((IGoods)goods).Name;
+                if ((useShortName & 1) == 1 && !string.IsNullOrEmpty(goods.ShortName))
+                    name = goods.ShortName;
+            }
+            // Falls back to Name when the configured attribute is missing or empty.
+            if (string.IsNullOrEmpty(name)) name = ((IGoods)goods).Name;
+
+            return CreateDetailLink(groupsPath, name, goods.IC.ToString(), goods.U.ToString());
+        }
+
+        /// <summary>
+        /// "a/b/" from the groups of a root-to-leaf path; the root is left out unless displayRoot.
+        /// </summary>
+        static string createGroupsPath(IQIGoodsGroup[] groups, bool displayRoot, bool useShortName)
+        {
+            if (groups == null) return null;
+            string path = string.Empty;
+            for (int i = 0; i < groups.Length; i++)
+            {
+                IQIGoodsGroup group = groups[i];
+                if (!displayRoot && groupsController.IsRoot(group)) continue;
+                string name = group.GroupName;
+                if (useShortName && !string.IsNullOrEmpty(group.GroupShortName)) name = group.GroupShortName;
+                path += TELVINIA.Web.Utils.CreateWebName(name, "Default") + "/";
+            }
+            return path;
+        }
+
+        /// <summary>
+        /// Goods detail link: "{path}{name}-d{IC}" with short URLs, "{path}{name}-_d{IC}_{U}.aspx"
+        /// otherwise (GoodsDetail swaps the IC, or IC_U, of a variant into such a link).
+        /// </summary>
+        public static string CreateDetailLink(string goodsGroupsPath, string goodsName, string goodsIC, string goodsU)
+        {
+            string goodsname = TELVINIA.Web.Utils.CreateWebName(goodsName, "Default");
+            if (!string.IsNullOrEmpty(goodsGroupsPath))
+            {
+                if (goodsGroupsPath.StartsWith("/")) goodsGroupsPath = goodsGroupsPath.Substring(1);
+                if (!goodsGroupsPath.EndsWith("/")) goodsGroupsPath += "/";
+                // Drops the last groups one at a time while the link would be longer than 260.
+                while (goodsGroupsPath.Length > 2 && goodsGroupsPath.Length + goodsname.Length + 25 > 260)
+                {
+                    int index = goodsGroupsPath.LastIndexOf('/', goodsGroupsPath.Length - 2);
+                    if (index == -1) break;
+                    goodsGroupsPath = goodsGroupsPath.Substring(0, index + 1);
+                }
+            }
+            string url = PortalController.Settings.UseShortUrls
+                ? string.Format(PortalController.Settings.ApplicationPath + "{0}{1}-d{2}", goodsGroupsPath, goodsname, goodsIC)
+                : string.Format(PortalController.Settings.ApplicationPath + "{0}{1}-_d{2}_{3}.aspx", goodsGroupsPath, goodsname, goodsIC, goodsU);
+            return PortalUtils.PrepareUrl(url);
+        }
+
+        /// <summary>
+        /// Goods group link: "{path}-g{IC}" with short URLs, "{path}-_g{IC}_{U}.aspx" otherwise.
+        /// The path holds the group's parents when bit 2 of UseFullPathURL is set; a GroupShortPath
+        /// on the group or a parent replaces everything above it.
+        /// </summary>
+        public static string CreateGroupLink(IGoodsGroup group, bool displayRoot)
+        {
+            if (group == null) return null;
+            int useShortName = getUrlFlags("UseShortNameURL");
+            int fullPath = getUrlFlags("UseFullPathURL");
+            IQIGoodsGroupsController controller = groupsController;
+
+            string path = string.Empty;
+            int cnt = 0;
+            IQIGoodsGroup g = group as IQIGoodsGroup;
+            while (g != null)
+            {
+                IQIGoodsGroup prnt = controller != null ? controller.GetParentGroup(g) : null;
+                // Without displayRoot the top level group is left out, unless it is the linked group.
+                if (!displayRoot && prnt == null && cnt > 0) break;
+
+                string name = g.GroupName;
+                if ((useShortName & 2) == 2 && !string.IsNullOrEmpty(g.GroupShortName)) name = g.GroupShortName;
+
+                if (!string.IsNullOrEmpty(g.GroupShortPath))
+                {
+                    string shortPath = TELVINIA.Web.Utils.CreateWebName(g.GroupShortPath, "Default");
+                    path = string.IsNullOrEmpty(path) ? shortPath : string.Format("{0}/{1}", shortPath, path);
+                    break;
+                }
+
+                if (cnt == 0)
+                {
+                    path = TELVINIA.Web.Utils.CreateWebName(name, "Default");
+                    if ((fullPath & 2) != 2) break;
+                }
+                else
+                    path = string.Format("{0}/{1}", TELVINIA.Web.Utils.CreateWebName(name, "Default"), path);
+
+                cnt++;
+                g = prnt;
+            }
+            if (g == null && cnt == 0)
+                path = TELVINIA.Web.Utils.CreateWebName(group.GroupName, "Default");
+
+            string url = PortalController.Settings.UseShortUrls
+                ? string.Format(PortalController.Settings.ApplicationPath + "{0}-g{1}", path, group["IC"])
+                : string.Format(PortalController.Settings.ApplicationPath + "{0}-_g{1}_{2}.aspx", path, group["IC"], group["U"]);
+            return PortalUtils.PrepareUrl(url);
+        }
+    }
+}
