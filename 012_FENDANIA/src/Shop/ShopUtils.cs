@@ -1,6 +1,9 @@
 using System;
 using System.Linq;
 using System.Collections.Generic;
+using System.Globalization;
+using System.Web.UI;
+using System.Web.UI.WebControls;
 using FENDANIA.Portal;
 using TELVINIA.Utils;
 using TELVINIA.Utils.Data;
@@ -178,6 +181,90 @@ namespace FENDANIA.Shop
                 ? string.Format(PortalController.Settings.ApplicationPath + "{0}-g{1}", path, group["IC"])
                 : string.Format(PortalController.Settings.ApplicationPath + "{0}-_g{1}_{2}.aspx", path, group["IC"], group["U"]);
             return PortalUtils.PrepareUrl(url);
+        }
+            /// <summary>
+        /// IC and U of the goods of a repeater row, read from its hidden "GoodsIC"/"GoodsU"
+        /// controls, or "IC"/"U" when those are missing; 0 when the row has neither.
+        /// </summary>
+        public static void GetICUFromRepeaterItem(RepeaterItem item, out long goodsIC, out int goodsU)
+        {
+            goodsIC = 0;
+            goodsU = 0;
+            if (item == null) return;
+            Control c = item.FindControl("GoodsIC") ?? item.FindControl("IC");
+            Control cU = item.FindControl("GoodsU") ?? item.FindControl("U");
+            if (c == null || cU == null) return;
+            long.TryParse(TELVINIA.Web.Utils.GetControlValue(c), out goodsIC);
+            int.TryParse(TELVINIA.Web.Utils.GetControlValue(cU), out goodsU);
+        }
+
+        /// <summary>
+        /// IC and U of the goods of a repeater row: from the row's data item while it is bound,
+        /// otherwise (after a postback) from the row's identifier controls.
+        /// </summary>
+        public static void GetGoodsICU(RepeaterItem item, out long goodsIC, out int goodsU)
+        {
+            IQIObjectBase goods = item != null ? item.DataItem as IQIObjectBase : null;
+            if (goods != null)
+            {
+                goodsIC = goods.IC;
+                goodsU = goods.U;
+            }
+            else
+                GetICUFromRepeaterItem(item, out goodsIC, out goodsU);
+        }
+
+        /// <summary>
+        /// Quantity entered in the row's quantity box (ID "quantity" or "quantity_IC_U"); null when
+        /// the row has none or it holds no number. A comma is read as the decimal point.
+        /// </summary>
+        static decimal? getRepeaterItemQuantity(RepeaterItem item)
+        {
+            Control c = item.FindControl("quantity") ?? TELVINIA.Web.Utils.FindControlByIDStarting(item, "quantity", true, true);
+            if (c == null) return null;
+            decimal quantity;
+            string value = (TELVINIA.Web.Utils.GetControlValue(c) ?? string.Empty).Trim().Replace(",", ".");
+            if (!decimal.TryParse(value, NumberStyles.Number, NumberFormatInfo.InvariantInfo, out quantity)) return null;
+            return quantity;
+        }
+
+        /// <summary>
+        /// Condition over the goods of the repeater rows (IC and U pairs joined by OR) and their
+        /// quantities keyed "IC_U". When quantities are added to the basket (increment) a row with
+        /// no positive quantity adds nothing and is left out; otherwise a row with quantity 0 stays
+        /// and sets its quantity to 0. Null when no row has goods and a quantity.
+        /// </summary>
+        public static Condition CreateGoodsConditionFromRepeaterItems(RepeaterItemCollection items, bool increment, out Dictionary<string, decimal> goodsQuantities)
+        {
+            goodsQuantities = new Dictionary<string, decimal>();
+            Condition condition = null;
+            if (items == null) return null;
+            foreach (RepeaterItem item in items)
+            {
+                long goodsIC;
+                int goodsU;
+                GetICUFromRepeaterItem(item, out goodsIC, out goodsU);
+                if (goodsIC == 0) continue;
+                decimal? quantity = getRepeaterItemQuantity(item);
+                if (!quantity.HasValue || quantity.Value < 0 || (increment && quantity.Value == 0)) continue;
+                string key = string.Format("{0}_{1}", goodsIC, goodsU);
+                if (goodsQuantities.ContainsKey(key))
+                {
+                    goodsQuantities[key] += quantity.Value;
+                    continue;
+                }
+                goodsQuantities.Add(key, quantity.Value);
+                condition = PortalUtils.AddICUCondition(condition, "IC", "U", goodsIC, goodsU);
+            }
+            return condition;
+        }
+
+        /// <summary>
+        /// CreateGoodsConditionFromRepeaterItems for a single row.
+        /// </summary>
+        public static Condition CreateGoodsConditionFromRepeaterItem(RepeaterItem item, bool increment, out Dictionary<string, decimal> goodsQuantities)
+        {
+            return CreateGoodsConditionFromRepeaterItems(new RepeaterItemCollection(new System.Collections.ArrayList(new RepeaterItem[] { item })), increment, out goodsQuantities);
         }
     }
 }
