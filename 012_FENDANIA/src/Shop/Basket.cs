@@ -203,8 +203,8 @@ namespace FENDANIA.Shop
                     if (PortalController.GetServiceContainer() is QIUserServiceContainer)
                     {
                         QIUserServiceContainer container = PortalController.GetServiceContainer() as QIUserServiceContainer;
-                        container.RemoveServiceWithDispose<IBasket>();
-                        container.AddUserService<IBasket>(basket);
+                        container.RemoveServiceWithDispose(typeof(IBasket));
+                        container.AddUserService(typeof(IBasket), basket);
                     }
                     else
                     {
@@ -554,7 +554,7 @@ namespace FENDANIA.Shop
 
                     // Order-level services are left out of the order totals, so the sums cover
                     // products and item-level services.
-                    var availableProducts = basketItems.Where(x => (x.Goods as IQIGoods).GoodsType < GoodsType.OrderRelated_ServiceFree || (x.Goods as IQIGoods).GoodsType > GoodsType.OrderRelated_ServiceBilling).ToArray();
+                    var availableProducts = basketItems.Where(x => (x.Goods as IQIGoods).GoodsType < (int)GoodsType.OrderRelated_ServiceFree || (x.Goods as IQIGoods).GoodsType > (int)GoodsType.OrderRelated_ServiceBilling).ToArray();
                     for (int i = 0; i < availableProducts.Length; i++)
                     {
                         IQIBasketItem availableProduct = (availableProducts[i] as IQIBasketItem);
@@ -583,7 +583,7 @@ namespace FENDANIA.Shop
                     {
                         result = new List<Tuple<IGoods, decimal, decimal, List<string>>>();
 
-                        var availableServices = basketItems.Where(x => (x.Goods as IQIGoods).GoodsType >= GoodsType.ServiceRelated_ServiceFree && (x.Goods as IQIGoods).GoodsType <= GoodsType.ServiceRelated_ServiceBilling).ToArray();
+                        var availableServices = basketItems.Where(x => (x.Goods as IQIGoods).GoodsType >= (int)GoodsType.ServiceRelated_ServiceFree && (x.Goods as IQIGoods).GoodsType <= (int)GoodsType.ServiceRelated_ServiceBilling).ToArray();
                         
                         TELVINIA.Utils.Data.Condition searchCondition = null;
                         for (int i = 0; i < relatedGoods.Length; i++)
@@ -638,7 +638,7 @@ namespace FENDANIA.Shop
                 // This relies on the enum order: it returns every item from ServiceRelated through
                 // OrderRelated_ServiceBilling, which covers both item-level and order-level
                 // services.
-                basketItems = basketItems.Where(x => (x.Goods as IQIGoods).GoodsType >= GoodsType.ServiceRelated && (x.Goods as IQIGoods).GoodsType <= GoodsType.OrderRelated_ServiceBilling).ToArray();
+                basketItems = basketItems.Where(x => (x.Goods as IQIGoods).GoodsType >= (int)GoodsType.ServiceRelated && (x.Goods as IQIGoods).GoodsType <= (int)GoodsType.OrderRelated_ServiceBilling).ToArray();
                 return basketItems;
             }
 

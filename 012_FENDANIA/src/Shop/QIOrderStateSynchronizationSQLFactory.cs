@@ -122,14 +122,14 @@ namespace FENDANIA.Shop
 			//We try to find the internal order via IC-U
 			Condition condition = new SqlEntityCondition("IC", entity.IC);
 			// IC and U must both match for this branch of the condition to select an order.
-			condition = condition.And("U", entity.U);
+			condition = condition.And("U", entity.U, ComparsionOperator.Equals);
 
 			//And internal ID
 			if (TELVINIA.Utils.Tools.IsValidGuid(entity.OrderId))
 			{
 				// The internal id is only added to the condition when it parses as a GUID, and it
 				// is joined with OR.
-				condition = condition.Or("InternalID", entity.OrderId);
+				condition = condition.Or("InternalID", entity.OrderId, ComparsionOperator.Equals);
 			}
 
 			// At most one order is read, so if both the IC/U branch and the id branch match, only

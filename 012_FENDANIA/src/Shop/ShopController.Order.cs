@@ -108,14 +108,14 @@ namespace FENDANIA.Shop
                     if (!string.IsNullOrEmpty(pk))
                     {
                         sb.AppendFormat("zbozi('setOrder', {{'orderId': '{0}', 'eid': '{1}'}});\n",
-                            orderNumber, customerEmail.GetSHA256(System.Text.UTF8Encoding.UTF8));
+                            orderNumber, TELVINIA.Utils.Security.SecTools.GetSHA256(customerEmail, System.Text.UTF8Encoding.UTF8));
                     }
                     else
                     {
                         sb.AppendFormat("zbozi('setOrder', {{'orderId': '{0}', 'deliveryPrice': '{1}', 'otherCosts': '{2}', 'deliveryType': '{3}', 'paymentType': '{4}', 'eid': '{5}'}});\n",
                             orderNumber, orderShipmentPriceInclVAT.ToString(System.Globalization.NumberFormatInfo.InvariantInfo),
                              orderPaymentPriceInclVAT.ToString(System.Globalization.NumberFormatInfo.InvariantInfo), deliveryType, paymentMethodName,
-                             customerEmail.GetSHA256(System.Text.UTF8Encoding.UTF8));
+                             TELVINIA.Utils.Security.SecTools.GetSHA256(customerEmail, System.Text.UTF8Encoding.UTF8));
                     }
                 }
 

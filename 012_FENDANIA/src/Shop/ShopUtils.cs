@@ -266,5 +266,14 @@ namespace FENDANIA.Shop
         {
             return CreateGoodsConditionFromRepeaterItems(new RepeaterItemCollection(new System.Collections.ArrayList(new RepeaterItem[] { item })), increment, out goodsQuantities);
         }
+            /// <summary>
+        /// Display text of a value of the shop's templates (goods, basket, orders): prices by the
+        /// price mask, other numbers and dates by the token's Mask and culture or the UI text's data
+        /// type of the field (e.g. "Goods.AvailabilityDate"); see PortalController.Format.
+        /// </summary>
+        public static object FormatFieldValue(string fieldName, object value, TokenInfo tokenInfo = null)
+        {
+            return PortalController.Format(tokenInfo, value, fieldName);
+        }
     }
 }
