@@ -275,5 +275,58 @@ namespace FENDANIA.Shop
         {
             return PortalController.Format(tokenInfo, value, fieldName);
         }
+            /// <summary>
+        /// Picture of a goods group (the file handler serves it with fm=ggrp), or only its URL with
+        /// DisplayType "url"; null when the group has no picture. GroupIC and GroupU take precedence
+        /// over the token's "GoodsGroup" entity. Image properties: width, height, fitToSize,
+        /// bgColor, format, alt, class.
+        /// </summary>
+        public static Control CreateGoodsGroupAttachment(TokenInfo tokenInfo)
+        {
+            IQIGoodsGroup group;
+            string icValue = tokenInfo.GetPropertyValue("GroupIC", true);
+            string uValue = tokenInfo.GetPropertyValue("GroupU", true);
+            if (!string.IsNullOrEmpty(icValue))
+                group = groupsController.GetGroup(long.Parse(icValue), int.Parse(uValue));
+            else
+                group = tokenInfo.GetEntity("GoodsGroup") as IQIGoodsGroup;
+            if (group == null || group.GroupPicture == null || group.GroupPicture.Length == 0) return null;
+
+            string groupName = group.GroupShortName;
+            if (string.IsNullOrEmpty(groupName)) groupName = group.GroupName;
+
+            string extension = tokenInfo.GetPropertyValue("format");
+            if (string.IsNullOrEmpty(extension))
+                extension = "jpg";
+            else
+            {
+                extension = extension.ToLowerInvariant();
+                if (extension.StartsWith(".")) extension = extension.Substring(1);
+            }
+            string suffix = extension;
+            if (!(Array.IndexOf(PortalController.Settings.SupportedImageFormats, extension) != -1 &&
+                  Tools.StringToBool(PortalController.Configuration.GetConfigurationValue(null, "UseAttachmentFormatExtension", "true")) &&
+                  Tools.StringToBool(tokenInfo.GetPropertyValue("UseFormatExtension") ?? "true")))
+                suffix = "aspx";
+
+            string webName = TELVINIA.Web.Utils.CreateWebName(groupName, "Default");
+            string url = PortalController.Settings.UseShortUrls
+                ? string.Format("{0}{1}-a{2}.{3}?fm=ggrp", PortalController.Settings.ApplicationPath, webName, group.IC, suffix)
+                : string.Format("{0}{1}-_a{2}_{3}.{4}?fm=ggrp", PortalController.Settings.ApplicationPath, webName, group.IC, group.U, suffix);
+            if (tokenInfo.HasProperty("width")) url += "&width=" + tokenInfo.GetPropertyValue("width");
+            if (tokenInfo.HasProperty("height")) url += "&height=" + tokenInfo.GetPropertyValue("height");
+            if (tokenInfo.HasProperty("fitToSize")) url += "&fitToSize=" + tokenInfo.GetPropertyValue("fitToSize");
+            if (tokenInfo.HasProperty("bgColor")) url += "&bgColor=" + System.Web.HttpUtility.UrlEncode(tokenInfo.GetPropertyValue("bgColor"));
+            if (tokenInfo.HasProperty("format")) url += "&format=" + tokenInfo.GetPropertyValue("format");
+
+            if ("url".Equals(tokenInfo.GetPropertyValue("DisplayType"), StringComparison.InvariantCultureIgnoreCase))
+                return new LiteralControl(PortalUtils.PrepareUrl(url));
+
+            Image img = new Image();
+            if (tokenInfo.HasProperty("alt")) img.ToolTip = tokenInfo.GetPropertyValue("alt");
+            if (tokenInfo.HasProperty("class")) img.CssClass = tokenInfo.GetPropertyValue("class");
+            img.ImageUrl = PortalUtils.PrepareUrl(url);
+            return img;
+        }
     }
 }
