@@ -328,5 +328,98 @@ namespace FENDANIA.Shop
             img.ImageUrl = PortalUtils.PrepareUrl(url);
             return img;
         }
+            /// <summary>
+        /// Link to the detail of the token's goods (entity named by the Entity property, "Goods" by
+        /// default, or GoodsIC and GoodsU): a hyperlink with the Display or Text property, the
+        /// DisplayAttribute's value or the goods' (short) name, or only the URL with DisplayType
+        /// "url". QueryParams and Target (with ItemTemplate as itemTpl) are added to the link.
+        /// </summary>
+        public static Control ProcessDetailLinkControl(TokenInfo tokenInfo)
+        {
+            tokenInfo.Handled = true;
+            string entityName = tokenInfo.GetPropertyValue("Entity");
+            if (string.IsNullOrEmpty(entityName)) entityName = "Goods";
+            IQIGoods goods = tokenInfo.GetEntity(entityName) as IQIGoods;
+            if (tokenInfo.HasProperty("GoodsIC"))
+            {
+                long ic;
+                int u;
+                if (!long.TryParse(tokenInfo.GetPropertyValue("GoodsIC"), out ic) || !int.TryParse(tokenInfo.GetPropertyValue("GoodsU"), out u))
+                    return new LiteralControl(string.Format("Invalid Goods id value ({0}, {1})", tokenInfo.GetPropertyValue("GoodsIC"), tokenInfo.GetPropertyValue("GoodsU")));
+                if (goods == null || !goods.Equals(ic, u))
+                    goods = PortalController.Entity.GetEntityByICU<IGoods>(ic, u) as IQIGoods;
+            }
+            if (goods == null) return null;
+
+            string text = getLinkText(tokenInfo, goods, "Goods.");
+            if (string.IsNullOrEmpty(text)) text = !string.IsNullOrEmpty(goods.ShortName) ? goods.ShortName : ((IGoods)goods).Name;
+            return createLinkControl(tokenInfo, text, CreateDetailLink(goods, goods.Representative as IQIGoods));
+        }
+
+        /// <summary>
+        /// Link to the token's goods group (entity "GoodsGroup", or GroupIC and GroupU), as
+        /// ProcessDetailLinkControl; the text defaults to the group's (short) name.
+        /// </summary>
+        public static Control ProcessGroupLinkControl(TokenInfo tokenInfo)
+        {
+            tokenInfo.Handled = true;
+            IQIGoodsGroup group = tokenInfo.GetEntity("GoodsGroup") as IQIGoodsGroup;
+            if (tokenInfo.HasProperty("GroupIC"))
+            {
+                long ic;
+                int u;
+                if (long.TryParse(tokenInfo.GetPropertyValue("GroupIC"), out ic) && int.TryParse(tokenInfo.GetPropertyValue("GroupU"), out u))
+                    group = groupsController.GetGroup(ic, u);
+            }
+            if (group == null) return null;
+
+            string text = getLinkText(tokenInfo, group, "GoodsGroup.");
+            if (string.IsNullOrEmpty(text)) text = !string.IsNullOrEmpty(group.GroupShortName) ? group.GroupShortName : group.GroupName;
+            return createLinkControl(tokenInfo, text, CreateGroupLink(group, false));
+        }
+
+        static string getLinkText(TokenInfo tokenInfo, IEntity entity, string prefix)
+        {
+            string text = tokenInfo.HasProperty("Display") ? tokenInfo.GetPropertyValue("Display", true) : tokenInfo.GetPropertyValue("Text", true);
+            if (string.IsNullOrEmpty(text) && tokenInfo.HasProperty("DisplayAttribute"))
+            {
+                string colName = tokenInfo.GetPropertyValue("DisplayAttribute");
+                if (colName.StartsWith(prefix, StringComparison.InvariantCulture)) colName = colName.Substring(prefix.Length);
+                object value = entity[colName];
+                text = value != null ? value.ToString() : null;
+            }
+            return text;
+        }
+
+        static Control createLinkControl(TokenInfo tokenInfo, string text, string linkPath)
+        {
+            TemplateHelper th = TemplateHelper.GetInstanceFromToken(tokenInfo);
+            if ("url".Equals(tokenInfo.GetPropertyValue("DisplayType"), StringComparison.InvariantCultureIgnoreCase))
+            {
+                tokenInfo.IgnoreProperties = true;
+                Control c = tokenInfo.ParseTemplate(linkPath);
+                if (th != null && th.IsXmlTemplate)
+                {
+                    string value = System.Security.SecurityElement.Escape(TemplateHelper.GetControlTexts(c));
+                    tokenInfo.Value = value;
+                    return new LiteralControl(value);
+                }
+                return c;
+            }
+            if (tokenInfo.HasProperty("QueryParams"))
+                linkPath = linkPath + "?" + tokenInfo.GetPropertyValue("QueryParams");
+            HyperLink hyp = new HyperLink();
+            hyp.Text = text;
+            if (tokenInfo.HasProperty("Target"))
+            {
+                hyp.Target = tokenInfo.GetPropertyValue("Target");
+                if (tokenInfo.HasProperty("ItemTemplate"))
+                    linkPath += (linkPath.IndexOf('?') == -1 ? "?" : "&") + "itemTpl=" + tokenInfo.GetPropertyValue("ItemTemplate");
+            }
+            hyp.NavigateUrl = TemplateHelper.GetControlTexts(tokenInfo.ParseTemplate(linkPath), true);
+            tokenInfo.RemoveProperty("Text");
+            tokenInfo.RemoveProperty("Entity");
+            return hyp;
+        }
     }
 }
