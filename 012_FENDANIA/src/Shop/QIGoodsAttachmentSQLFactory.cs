@@ -515,7 +515,7 @@ namespace FENDANIA.Shop
 				PortalController.Events.Invoke<IEntitySavedEvent>(nonGenericEvent);
 				PortalController.Events.Invoke<IEntitySavedEvent<IQIGoodsAttachment>>(entityGenericEvent);
 			} else {
-				invokeEntitySavedEvent(entity);
+				invokeEntitySavedEvent((QIGoodsAttachment)entity);
 			}
 		}
 	}

@@ -20,7 +20,7 @@ namespace FENDANIA.Shop
         {
             // Only finished Goods or StockLevel syncs clear the cache, dropping every entry at
             // once.
-            if (eventArgs.ProcessStatus == SyncStatusType.Finish && ("Goods".Equals(((ISyncEvent)eventArgs).SyncName) || "StockLevel".Equals(((ISyncEvent)eventArgs).SyncName)))
+            if (eventArgs.ProcessStatus == ProcessStatus.Finished && ("Goods".Equals(((ISyncEvent)eventArgs).SyncName) || "StockLevel".Equals(((ISyncEvent)eventArgs).SyncName)))
             {
                 RemoveAllGoodsDistingAttrs();
             }

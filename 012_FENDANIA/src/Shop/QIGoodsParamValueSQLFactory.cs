@@ -64,7 +64,7 @@ SELECT DISTINCT  *
 FROM SubQuery
 ORDER BY ParentGroupOrder, GroupOrder
 ", goodsIC.ToString(), goodsU.ToString());
-      TELVINIA.Utils.Data.SqlHelper sqlHelper = getSqlHelper();
+      TELVINIA.Utils.Data.ISqlBasedProvider sqlHelper = getSqlHelper();
       System.Data.DataSet ds = sqlHelper.ExecSqlDataSet(sql);
       System.Data.DataTable table = ds.Tables[0];
 

@@ -63,7 +63,7 @@ namespace FENDANIA.Shop
 
         private void syncFinished(ISyncStatusChangedEvent eventArgs)
         {
-            if (eventArgs.ProcessStatus == FENDANIA.Portal.Sync.SyncProcessStatus.Finished
+            if (eventArgs.ProcessStatus == FENDANIA.Portal.ProcessStatus.Finished
                 && ((ISyncEvent)eventArgs).SyncMethodType != "3"
                 && ((ISyncEvent)eventArgs).SyncMethodType != "4"
                 && ("Goods".Equals(((ISyncEvent)eventArgs).SyncName)

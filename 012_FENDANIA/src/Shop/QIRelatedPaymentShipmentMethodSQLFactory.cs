@@ -46,12 +46,12 @@ namespace FENDANIA.Shop {
             // Each sync name cleans its own side: a committed shipment method sync removes links
             // to vanished shipment methods, and a committed payment method sync below removes
             // links to vanished payment methods.
-            if ("ShipmentMethods".Equals(eventArgs.SyncName) && eventArgs.ProcessStatus == SyncLogStatu.Commited) {
+            if ("ShipmentMethods".Equals(eventArgs.SyncName) && eventArgs.ProcessStatus == ProcessStatus.Finished) {
                 string sqlCmd = String.Format("DELETE FROM {0} WHERE NOT EXISTS (SELECT * FROM {1} m WHERE m.IC = {0}.ShipmentMethodIC AND m.U = {0}.ShipmentMethodU)",
                     SqlHelper.MakeTableName(dbSchema, "qi_RelatedPaymentShipmentMethods"), SqlHelper.MakeTableName(dbSchema, "qi_ShipmentMethods"));
                 getSqlHelper().ExecSqlNonQuery(sqlCmd);
             }
-            if ("PaymentMethods".Equals(eventArgs.SyncName) && eventArgs.ProcessStatus == SyncLogStatu.Commited) {
+            if ("PaymentMethods".Equals(eventArgs.SyncName) && eventArgs.ProcessStatus == ProcessStatus.Finished) {
                 string sqlCmd = String.Format("DELETE FROM {0} WHERE NOT EXISTS (SELECT * FROM {1} m WHERE m.IC = {0}.PaymentMethodIC AND m.U = {0}.PaymentMethodU)",
                     SqlHelper.MakeTableName(dbSchema, "qi_RelatedPaymentShipmentMethods"), SqlHelper.MakeTableName(dbSchema, "qi_PaymentMethods"));
                 getSqlHelper().ExecSqlNonQuery(sqlCmd);

@@ -47,7 +47,7 @@ namespace FENDANIA.Shop {
         private void synchronizationFinished(ISyncStatusChangedEvent eventArgs) {
             // After a committed "ShipmentMethods" sync, deletes services whose shipment method row
             // no longer exists.
-            if ("ShipmentMethods".Equals(eventArgs.SyncName) && eventArgs.ProcessStatus == SyncLogStatu.Commited) {
+            if ("ShipmentMethods".Equals(eventArgs.SyncName) && eventArgs.ProcessStatus == ProcessStatus.Finished) {
                 string sqlCmd = String.Format("DELETE FROM {0} WHERE NOT EXISTS (SELECT * FROM {1} m WHERE m.IC = {0}.ShipmentMethodIC AND m.U = {0}.ShipmentMethodU)",
                     SqlHelper.MakeTableName(dbSchema, "qi_ShipmentServices"), SqlHelper.MakeTableName(dbSchema, "qi_ShipmentMethods"));
                 getSqlHelper().ExecSqlNonQuery(sqlCmd);
