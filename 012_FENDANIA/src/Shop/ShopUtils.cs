@@ -421,5 +421,31 @@ namespace FENDANIA.Shop
             tokenInfo.RemoveProperty("Entity");
             return hyp;
         }
+            /// <summary>
+        /// "1" when the token's goods (entity named by Entity, "Goods" by default) lies in the goods
+        /// group given by GroupIC and GroupU (or Group as "IC_U"), in any of its group paths,
+        /// otherwise "0"; the value is also the token's value.
+        /// </summary>
+        public static Control ProcessGoodsIsInGroup(TokenInfo tokenInfo)
+        {
+            string entityName = tokenInfo.GetPropertyValue("Entity");
+            if (string.IsNullOrEmpty(entityName)) entityName = "Goods";
+            IQIGoods goods = tokenInfo.GetEntity(entityName) as IQIGoods;
+
+            long groupIC = 0;
+            int groupU = 0;
+            if (tokenInfo.HasProperty("GroupIC"))
+            {
+                long.TryParse(tokenInfo.GetPropertyValue("GroupIC", true), out groupIC);
+                int.TryParse(tokenInfo.GetPropertyValue("GroupU", true), out groupU);
+            }
+            else if (tokenInfo.HasProperty("Group"))
+                PortalUtils.SplitICU(tokenInfo.GetPropertyValue("Group", true).Replace(",", "_"), out groupIC, out groupU);
+
+            bool inGroup = goods != null && groupIC != 0 && groupsController != null && groupsController.GoodsIsInGroup(goods, groupIC, groupU);
+            string value = inGroup ? "1" : "0";
+            tokenInfo.Value = value;
+            return new LiteralControl(value);
+        }
     }
 }
