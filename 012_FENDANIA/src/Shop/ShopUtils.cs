@@ -447,5 +447,36 @@ namespace FENDANIA.Shop
             tokenInfo.Value = value;
             return new LiteralControl(value);
         }
+            /// <summary>
+        /// Stock level of the token's goods (entity named by Entity, "Goods" by default) after the
+        /// redefinitions of Goods.StockLevel (the token's Redefinition): a redefined image as it is,
+        /// a number formatted, a redefined text with "[...]" tokens evaluated over the goods when
+        /// EvaluateStockLevel is set. A web control, so pages can mark it for refreshing.
+        /// </summary>
+        public static Control ProcessStockLevelControl(TokenInfo tokenInfo)
+        {
+            tokenInfo.Handled = true;
+            string entityName = tokenInfo.GetPropertyValue("Entity");
+            if (string.IsNullOrEmpty(entityName)) entityName = "Goods";
+            IQIGoods goods = tokenInfo.GetEntity(entityName) as IQIGoods;
+            if (goods == null) return null;
+
+            object val = PortalController.Entity.GetRedefinedEntityProperty(goods, "Goods.StockLevel", tokenInfo.GetPropertyValue("Redefinition"));
+            if (val is WebControl) return (WebControl)val;
+            if (val is decimal)
+                val = FormatFieldValue("Goods.StockLevel", val, tokenInfo);
+            else if (val is string && Tools.StringToBool(tokenInfo.GetPropertyValue("EvaluateStockLevel")) && ((string)val).IndexOf("[") > -1)
+            {
+                TemplateHelper th = new TemplateHelper(tokenInfo);
+                th.AddEntity("Goods", goods);
+                val = TELVINIA.Web.Utils.GetControlValue(th.Process((string)val));
+            }
+            string text = val == null ? string.Empty : val.ToString();
+            tokenInfo.Value = text;
+            Label label = new Label();
+            label.Text = text;
+            if (tokenInfo.HasProperty("class")) label.CssClass = tokenInfo.GetPropertyValue("class");
+            return label;
+        }
     }
 }
