@@ -478,5 +478,22 @@ namespace FENDANIA.Shop
             if (tokenInfo.HasProperty("class")) label.CssClass = tokenInfo.GetPropertyValue("class");
             return label;
         }
+            /// <summary>
+        /// The root goods group's name (token RootGroupName), IC (RootGroupIC) or U (RootGroupU);
+        /// the value is also the token's value. Without a root group the name is empty and IC and U
+        /// are 0, as the shop writes the root "0_0".
+        /// </summary>
+        public static Control CreateRootGroupNameControl(TokenInfo tokenInfo)
+        {
+            tokenInfo.Handled = true;
+            IQIGoodsGroup root = groupsController != null ? groupsController.GetRoot() : null;
+            string name = tokenInfo.TokenName.ToLowerInvariant();
+            string value;
+            if (name.EndsWith("ic")) value = root != null ? root.IC.ToString() : "0";
+            else if (name.EndsWith("u")) value = root != null ? root.U.ToString() : "0";
+            else value = root != null ? root.GroupName : string.Empty;
+            tokenInfo.Value = value;
+            return new LiteralControl(value);
+        }
     }
 }
