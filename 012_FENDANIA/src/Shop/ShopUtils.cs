@@ -4,6 +4,7 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.Web.UI;
 using System.Web.UI.WebControls;
+using System.Web.UI.HtmlControls;
 using FENDANIA.Portal;
 using TELVINIA.Utils;
 using TELVINIA.Utils.Data;
@@ -215,8 +216,9 @@ namespace FENDANIA.Shop
         }
 
         /// <summary>
-        /// Quantity entered in the row's quantity box (ID "quantity" or "quantity_IC_U"); null when
-        /// the row has none or it holds no number. A comma is read as the decimal point.
+        /// Quantity entered in the row's quantity box (ID "quantity" or "quantity_IC_U"), times the
+        /// box's multiplier; null when the row has none or it holds no number. A comma is read as
+        /// the decimal point.
         /// </summary>
         static decimal? getRepeaterItemQuantity(RepeaterItem item)
         {
@@ -225,7 +227,7 @@ namespace FENDANIA.Shop
             decimal quantity;
             string value = (TELVINIA.Web.Utils.GetControlValue(c) ?? string.Empty).Trim().Replace(",", ".");
             if (!decimal.TryParse(value, NumberStyles.Number, NumberFormatInfo.InvariantInfo, out quantity)) return null;
-            return quantity;
+            return CheckBasketMultiplier(c, quantity);
         }
 
         /// <summary>
@@ -494,6 +496,46 @@ namespace FENDANIA.Shop
             else value = root != null ? root.GroupName : string.Empty;
             tokenInfo.Value = value;
             return new LiteralControl(value);
+        }
+            /// <summary>
+        /// Quantity box of a goods or basket row (ID "quantity"; the callers append "_IC_U"): its
+        /// value is the token's Value, else the row's basket item quantity, else 1, written with a
+        /// dot as the decimal point (the shop reads a comma or a dot). The token's class goes on the
+        /// box, and its Multiplier is kept on it for CheckBasketMultiplier.
+        /// </summary>
+        public static Control ProcessShoppingCartQuantityControl(TokenInfo tokenInfo)
+        {
+            tokenInfo.Handled = true;
+            HtmlInputText input = new HtmlInputText();
+            input.ID = "quantity";
+            string value = tokenInfo.GetPropertyValue("Value", true);
+            if (string.IsNullOrEmpty(value))
+            {
+                IBasketItem basketItem = tokenInfo.GetEntity("BasketItem") as IBasketItem;
+                decimal quantity = basketItem != null ? basketItem.Quantity : decimal.One;
+                value = quantity.ToString("0.####", NumberFormatInfo.InvariantInfo);
+            }
+            input.Value = value;
+            if (tokenInfo.HasProperty("class")) input.Attributes["class"] = tokenInfo.GetPropertyValue("class");
+            if (tokenInfo.HasProperty("Multiplier")) input.Attributes["multiplier"] = tokenInfo.GetPropertyValue("Multiplier", true);
+            return input;
+        }
+
+        /// <summary>
+        /// The entered quantity multiplied by the Multiplier its quantity box was created with (see
+        /// ProcessShoppingCartQuantityControl); a comma is read as the decimal point. Unchanged
+        /// without a multiplier, or when it is 0 or no number.
+        /// </summary>
+        public static decimal CheckBasketMultiplier(Control quantityField, decimal quantity)
+        {
+            string multiplierText = null;
+            if (quantityField is HtmlControl) multiplierText = ((HtmlControl)quantityField).Attributes["multiplier"];
+            else if (quantityField is WebControl) multiplierText = ((WebControl)quantityField).Attributes["multiplier"];
+            decimal multiplier;
+            if (string.IsNullOrEmpty(multiplierText) ||
+                !decimal.TryParse(multiplierText.Replace(",", "."), NumberStyles.Number, NumberFormatInfo.InvariantInfo, out multiplier) || multiplier == 0)
+                return quantity;
+            return quantity * multiplier;
         }
     }
 }

@@ -36,13 +36,17 @@ namespace QIPortal.Tests.Shop
 				row(1, "IC", "102", "U", "1", "1,5"),      // short ids, decimal comma
 				row(2, "GoodsIC", "101", "GoodsU", "1", "3"),
 				row(3, "GoodsIC", "103", "GoodsU", "1", null), // no quantity box
-				row(4, "GoodsIC", "104", "GoodsU", "1", "x"));  // no number
+				row(4, "GoodsIC", "104", "GoodsU", "1", "x"),   // no number
+				row(5, "GoodsIC", "105", "GoodsU", "1", "4"));
+			// the box of row 5 was made by a token with Multiplier=2,5 (packs of 2.5)
+			((TextBox)items[5].Controls[2]).Attributes["multiplier"] = "2,5";
 
 			Dictionary<string, decimal> quantities;
 			var condition = ShopUtils.CreateGoodsConditionFromRepeaterItems(items, false, out quantities);
 
 			Assert.NotNull(condition);
-			Assert.Equal(2, quantities.Count);
+			Assert.Equal(3, quantities.Count);
+			Assert.Equal(10m, quantities["105_1"]);
 			Assert.Equal(5m, quantities["101_1"]);
 			Assert.Equal(1.5m, quantities["102_1"]);
 
