@@ -4,7 +4,7 @@
 # installer (WebInstaller.aspx?Exec=InstallDB, Installation.config -> Install.InstallDB) and serves site/ on
 # http://127.0.0.1:8080/ (stubs/Xsp4 in place of xsp4, which does not start on Mono 6.8). stop.sh stops it all.
 # Settings (environment): QIPORTAL_WEB_PORT (8080), QIPORTAL_SITE (the site folder, site/), QIPORTAL_NO_BUILD=1
-# (use the assemblies already built), QIPORTAL_NO_APPSERVER=1 (no QI ERP stand-in), QIPORTAL_RUN (folder of the pid and log files, stubs/Xsp4/.run/), and those of
+# (use the assemblies already built, the web host included), QIPORTAL_NO_APPSERVER=1 (no QI ERP stand-in), QIPORTAL_RUN (folder of the pid and log files, stubs/Xsp4/.run/), and those of
 # stubs/SqlServer/start.sh (QIPORTAL_SQL_PORT, QIPORTAL_MARIADB_PORT, QIPORTAL_SQL_USER, QIPORTAL_SQL_PASSWORD, QIPORTAL_SQL_DATABASE); the
 # connection strings of the site's web.config and Installation.config are pointed at the same port and database.
 set -euo pipefail
@@ -19,8 +19,8 @@ mkdir -p "$run"
 
 if [ "${QIPORTAL_NO_BUILD:-}" != 1 ]; then
 	dotnet build "$here/QIPortal.slnx" -nologo -clp:ErrorsOnly -v:q
+	dotnet build "$here/stubs/Xsp4/Xsp4.csproj" -nologo -clp:ErrorsOnly -v:q >/dev/null
 fi
-dotnet build "$here/stubs/Xsp4/Xsp4.csproj" -nologo -clp:ErrorsOnly -v:q >/dev/null
 mkdir -p "$site/bin"
 for f in web.config Installation.config; do
 	sed -i -E "s/Server=127\.0\.0\.1,[0-9]+;Database=[^;]+;/Server=127.0.0.1,$QIPORTAL_SQL_PORT;Database=$db;/" "$site/$f"
