@@ -8,7 +8,6 @@ using System.Web.UI.WebControls;
 
 using FENDANIA.Portal;
 
-using TELVINIA.Utils.Log;
 
 namespace FENDANIA.IC
 {
@@ -104,14 +103,14 @@ function doLogin()
 	if ((window.parent != null) && (window.parent.ICApp))
 	{{
 		window.parent.ICApp.loginPortalUser('{0}', '{1}', '{2}', '{3}'{4});
-		window.location.replace('PortalIC.aspx?act=2');
+		window.location.replace('PortalIC.aspx?portalAct=2');
 		return;
 	}}
 
 	window.setTimeout('doLogin()', 2000);
 }}
 ";
-            script = "<script type=\"text/javascript\">"+string.Format(script, isLogin, isPassword, 
+            script = "<script type=\"text/javascript\">"+string.Format(script, HttpUtility.JavaScriptStringEncode(isLogin), HttpUtility.JavaScriptStringEncode(isPassword), 
                 iu, functionCode, functionParams)+"</script>";
 
             Header.Controls.Add(new LiteralControl(script));
