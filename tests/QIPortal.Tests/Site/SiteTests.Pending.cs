@@ -3,17 +3,9 @@ using Xunit;
 
 namespace QIPortal.Tests.Site
 {
-	// Kept out of the build (NotCompilingYet) until the page reaches the licence check (Main reads the functions through
-	// the IQIFunction entity factory) and PortalService.asmx.cs (012) is in the build.
+	// Kept out of the build (NotCompilingYet) until PortalService.asmx.cs (012) is in the build.
 	public partial class SiteTests
 	{
-		[Fact]
-		public void PageAnswersWithTheNoLicenceResponse()
-		{
-			using (var response = _site.Get(""))
-				Assert.Contains("You don't have correct license for the Portal.Core.", RunningSite.Text(response));
-		}
-
 		[Fact]
 		public void PortalServiceAnswersExecuteWithTheSyncQueue()
 		{

@@ -137,10 +137,13 @@ namespace QIPortal.Tests.Site
 		public SiteTests(RunningSite site) { _site = site; }
 
 		[Fact]
-		public void PortalStartsFromTheDatabaseTheInstallerMade()
+		public void PageAnswersWithTheNoLicenceResponseOfAPortalStartedFromTheInstalledDatabase()
 		{
 			using (var response = _site.Get(""))
+			{
 				Assert.NotNull(response.Headers["X-QIShop-Time-Init"]);
+				Assert.Contains("You don't have correct license for the Portal.Core.", RunningSite.Text(response));
+			}
 			// The portal stores its generated security key pair in qi_Configuration when it finds none there.
 			Assert.Equal(1, Convert.ToInt32(_site.Scalar("SELECT COUNT(*) FROM qi_Configuration WHERE [Name] = 'PortalSecK'")));
 		}
