@@ -117,7 +117,7 @@ namespace FENDANIA.HelpDesk
                             }
                             else
                             {
-                                users = ((IQIEntityFactory)userFactory).GetEntitiesByICUList<IUser>((IList<QIObjectID>)allLogins)?.ToArray();
+                                users = ((IQIEntityFactory)userFactory).GetEntitiesByICUList<IUser>((IList<QIObjectID>)allLogins, null, null, 0)?.ToArray();
                             }
                         }
 
@@ -130,7 +130,7 @@ namespace FENDANIA.HelpDesk
                             }
                             else
                             {
-                                organizations = ((IQIEntityFactory)orgFactory).GetEntitiesByICUList<IOrganization>((IList<QIObjectID>)allOrgs)?.ToArray();
+                                organizations = ((IQIEntityFactory)orgFactory).GetEntitiesByICUList<IOrganization>((IList<QIObjectID>)allOrgs, null, null, 0)?.ToArray();
                             }
                         }
 
@@ -332,11 +332,11 @@ namespace FENDANIA.HelpDesk
             if (topicIC > 0) cond = PortalUtils.AddICUCondition(cond, "TopicIC", "TopicU", topicIC, topicU);
             else cond = cond.And("TopicIC", null, ComparsionOperator.IsNull);
             cond = PortalUtils.AddICUCondition(cond, "LoginIC", "LoginU", loginIC, loginU);
-            if (!String.IsNullOrEmpty(subject)) cond = cond.And("Subject", subject);
+            if (!String.IsNullOrEmpty(subject)) cond = cond.And("Subject", subject, ComparsionOperator.Equals);
             else cond = cond.And("Subject", null, ComparsionOperator.IsNull);
-            if (!String.IsNullOrEmpty(customTicketNum)) cond = cond.And("CustomTicketNumber", customTicketNum);
+            if (!String.IsNullOrEmpty(customTicketNum)) cond = cond.And("CustomTicketNumber", customTicketNum, ComparsionOperator.Equals);
             else cond = cond.And("CustomTicketNumber", null, ComparsionOperator.IsNull);
-            if (requiredSolDate.HasValue) cond = cond.And("RequiredSolutionDate", requiredSolDate.Value);
+            if (requiredSolDate.HasValue) cond = cond.And("RequiredSolutionDate", requiredSolDate.Value, ComparsionOperator.Equals);
             else cond = cond.And("RequiredSolutionDate", null, ComparsionOperator.IsNull);
 
             // Try to get the entity from the database
