@@ -567,16 +567,16 @@ namespace FENDANIA.Portal.Controls
             }
             TextBox orgPasswordTextBox = _passwordPanel.FindControl(TemplateHelper.InputFieldPrefix + "User_OrgPassword") as TextBox;
             if (orgPasswordTextBox == null)
-                orgPasswordTextBox = Utils.FindControlByID(_passwordPanel ?? this, TemplateHelper.InputFieldPrefix + "User_OrgPassword", true) as TextBox;
+                orgPasswordTextBox = Utils.FindControlByID(_passwordPanel ?? (Control)this, TemplateHelper.InputFieldPrefix + "User_OrgPassword", true) as TextBox;
             TextBox passwordTextBox = _passwordPanel.FindControl(TemplateHelper.InputFieldPrefix + "User_Password") as TextBox;
             if (passwordTextBox == null)
                 passwordTextBox = Utils.FindControlByID(_passwordPanel, TemplateHelper.InputFieldPrefix + "User_Password", true) as TextBox;
             TextBox passwordConfirmTextBox = _passwordPanel.FindControl(TemplateHelper.InputFieldPrefix + "User_PasswordConfirm") as TextBox;
             if (passwordConfirmTextBox == null)
                 passwordConfirmTextBox = Utils.FindControlByID(_passwordPanel, TemplateHelper.InputFieldPrefix + "User_PasswordConfirm", true) as TextBox;
-            TextBox answerTextBox = (_controlAnswerPanel ?? this).FindControl(TemplateHelper.InputFieldPrefix + "User_ControlAnswer") as TextBox;
+            TextBox answerTextBox = (_controlAnswerPanel ?? (Control)this).FindControl(TemplateHelper.InputFieldPrefix + "User_ControlAnswer") as TextBox;
             if (answerTextBox == null)
-                answerTextBox = Utils.FindControlByID(_controlAnswerPanel ?? this, TemplateHelper.InputFieldPrefix + "User_ControlAnswer", true) as TextBox;
+                answerTextBox = Utils.FindControlByID(_controlAnswerPanel ?? (Control)this, TemplateHelper.InputFieldPrefix + "User_ControlAnswer", true) as TextBox;
 
             if (validationOK)
             {

@@ -205,6 +205,14 @@ namespace FENDANIA.Portal
         }
 
         /// <summary>
+        /// The property no longer counts as modified, so a save leaves its stored value alone.
+        /// </summary>
+        public void RemoveModifiedProperty(string propertyName)
+        {
+            _modifiedProperties.Remove(propertyName);
+        }
+
+        /// <summary>
         /// A copy of the values by name.
         /// </summary>
         public Dictionary<string, object> GetValues()
