@@ -22,14 +22,7 @@ namespace FENDANIA.Shop
     /// <summary>
     /// Poskytovatel souborů (obrázků) zboží a skupin zboží podle IC a U.
     /// </summary>
-    public interface IQIGoodsFileProvider : IQIFileProvider
-    {
-    }
-
-    /// <summary>
-    /// Služba, která poskytuje obrázky skupin zboží (stránka GetFile ji hledá pod tímto typem).
-    /// </summary>
-    public interface IGoodsGroupImageFileProvider : IFileProvider
+    public interface IQIGoodsFileProvider : IGoodsFileProvider, IQIFileProvider
     {
     }
 }
