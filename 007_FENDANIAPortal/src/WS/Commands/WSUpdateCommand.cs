@@ -7,6 +7,7 @@ using TELVINIA.Utils;
 using TELVINIA.XmlScriptEngine;
 using TELVINIA.Utils.Security;
 using TELVINIA.Utils.Configuration;
+using TELVINIA.Utils.Logging;
 using static TELVINIA.Utils.TypeResolver;
 using static TELVINIA.Utils.ServiceContainer;
 using TELVINIA.Utils.Web;
@@ -33,9 +34,9 @@ namespace FENDANIA.Portal.WS.Commands {
 
 			string updateType = updateElem.GetAttribute(@"Type");
 			string updateVersion = updateElem.GetAttribute(@"Version");
-			string portalVersion = cfgMgr.GetValue(null, "PortalVersion");
+			string portalVersion = cfgMgr.GetValue((string)null, "PortalVersion");
 
-			if (!"2".Equals(updateType) && Tools.StringToBool(cfgMgr.GetValue(null, "NoPortalUpdate"))) {
+			if (!"2".Equals(updateType) && Tools.StringToBool(cfgMgr.GetValue((string)null, "NoPortalUpdate"))) {
 				throw new Exception("QIPortal settings do not allow updates.");
 			}
 
@@ -48,7 +49,7 @@ namespace FENDANIA.Portal.WS.Commands {
 				if (portalVersion != updateVersion) throw new Exception(string.Format("Update version ({0}) doesn't match the Portal version ({1})", updateVersion, portalVersion));
 			}
 			else if (updateType.Equals("0")) {
-				if (portalVersion == updateVersion && !Tools.StringToBool(cfgMgr.GetValue(null, "AllowSameVersionReinstall"))) throw new Exception(string.Format("Cannot reinstall to the same version ({0})", portalVersion));
+				if (portalVersion == updateVersion && !Tools.StringToBool(cfgMgr.GetValue((string)null, "AllowSameVersionReinstall"))) throw new Exception(string.Format("Cannot reinstall to the same version ({0})", portalVersion));
 			}
 
 			HostingEnvironment.RegisterObject(this);
@@ -141,12 +142,12 @@ namespace FENDANIA.Portal.WS.Commands {
 
 				// download
 				IConfigManager cfgMgr = ApplicationServiceContainer.GetService<IConfigManager>();
-				string urlwsis = cfgMgr.GetValue(null, "UrlWSIS");
-				string proxyname = cfgMgr.GetValue(null, "FENDANIA.Proxy");
-				string loginIS = cfgMgr.GetValue(null, "LoginIS");
-				string passwordIS = cfgMgr.GetValue(null, "PasswordIS");
-				string extAppID = cfgMgr.GetValue(null, "ExtAppID");
-				string portalVersion = cfgMgr.GetValue(null, "PortalVersion");
+				string urlwsis = cfgMgr.GetValue((string)null, "UrlWSIS");
+				string proxyname = cfgMgr.GetValue((string)null, "FENDANIA.Proxy");
+				string loginIS = cfgMgr.GetValue((string)null, "LoginIS");
+				string passwordIS = cfgMgr.GetValue((string)null, "PasswordIS");
+				string extAppID = cfgMgr.GetValue((string)null, "ExtAppID");
+				string portalVersion = cfgMgr.GetValue((string)null, "PortalVersion");
 
 				// check update
 				if (type.Equals("2")) {
@@ -156,7 +157,7 @@ namespace FENDANIA.Portal.WS.Commands {
 					if (portalVersion != version) throw new Exception(string.Format("Update version ({0}) doesn't match the Portal version ({1})", version, portalVersion));
 				}
 				else if (type.Equals("0")) {
-					if (portalVersion == version && !Tools.StringToBool(cfgMgr.GetValue(null, "AllowSameVersionReinstall"))) throw new Exception(string.Format("Cannot reinstall to the same version ({0})", portalVersion));
+					if (portalVersion == version && !Tools.StringToBool(cfgMgr.GetValue((string)null, "AllowSameVersionReinstall"))) throw new Exception(string.Format("Cannot reinstall to the same version ({0})", portalVersion));
 				}
 
 				Type proxyType = null;
