@@ -7,4 +7,5 @@ if [ -f "$run/site.pid" ]; then
 	rm -f "$run/site.pid"
 fi
 bash "$here/stubs/QIAppServer/stop.sh"
+bash "$here/stubs/SmtpSink/stop.sh"
 bash "$here/stubs/SqlServer/stop.sh"

@@ -514,7 +514,7 @@ namespace FENDANIA.Portal
                         attachment.LastDataUpdate = DateTime.Now;
 
                         var args =
-                        new object[] { ticket, extAppId, portalVersion, xmlIn, xmlOut, outBinary };
+                        new object[] { ticket, extAppId, portalVersion, xmlIn, xmlOut };
 
                         QIWS.CallQIWS(_loginMi, _logoutMi, _mi, _proxyInstance, args);
                         // MethodInfo.Invoke writes ref and out results back into the argument
@@ -667,7 +667,7 @@ namespace FENDANIA.Portal
             try
             {
                 var args =
-                new object[] { ticket, extAppId, portalVersion, xmlIn, xmlOut, outBinary };
+                new object[] { ticket, extAppId, portalVersion, xmlIn, xmlOut };
                 // Failures of this call are logged and the attachment fields are left unchanged.
                 QIWS.CallQIWS(_loginMi, _logoutMi, _mi, _proxyInstance, args, 1, 0);
                 xmlOut = args[4].ToString();

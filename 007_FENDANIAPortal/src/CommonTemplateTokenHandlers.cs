@@ -497,6 +497,9 @@ namespace FENDANIA.Portal {
 			case "currentlanguage":
 				ctrl = TemplateHelper.CreateCurrentLanguage();
 				break;
+			case "input":
+				ctrl = TemplateHelper.CreateInputControl(tokenInfo);
+				break;
 			}
 
         if (ctrl != null)

@@ -118,6 +118,23 @@ namespace FENDANIA.Portal
                 TemplateHelper.AddGlobalTokenHandler(CommonTemplateTokenHandlers.ProcessToken);
             }
 
+            private static readonly List<object> _autoCreated = new List<object>();
+
+            /// <summary>
+            /// An entity marked AutoCreate is made at start and lives with the application: by its constructor taking the
+            /// definition (GoodsItemMail, AttachmentDownloader), else its public parameterless one; a class with neither (a
+            /// singleton) has its static constructor run, which makes its instance.
+            /// </summary>
+            private static object autoCreate(EntityDefinition def)
+            {
+                Type type = def.ClassType;
+                if (type.GetConstructor(new[] { typeof(EntityDefinition) }) != null || type.GetConstructor(new[] { typeof(IEntityDefinition) }) != null)
+                    return Activator.CreateInstance(type, def);
+                if (type.GetConstructor(Type.EmptyTypes) != null) return Activator.CreateInstance(type);
+                System.Runtime.CompilerServices.RuntimeHelpers.RunClassConstructor(type.TypeHandle);
+                return type;
+            }
+
             private static void addService<T>(ServiceContainer sc, Func<object> create)
             {
                 if (sc.GetService(typeof(T)) == null) sc.AddService(typeof(T), create());
@@ -170,6 +187,7 @@ namespace FENDANIA.Portal
                         if (def.ClassType != def.EntityType) mappers.AddMapper(def.ClassType, mapper);
                     }
                     if (def.RegisterAsService && !def.RegisterAsUserService) sc.AddService(def.EntityType, def.GetNewInstance());
+                    else if (def.AutoCreate) _autoCreated.Add(autoCreate(def));
                 }
                 sc.RemoveService(typeof(EntityDefinition[]));
                 sc.AddService(typeof(EntityDefinition[]), _entityConfigs);

@@ -380,8 +380,9 @@ namespace FENDANIA.Portal.Mail
             client.Timeout = timeout;
             //nastavim konkretni metodu doruceni (doruceni pres sit)
             client.DeliveryMethod = SmtpDeliveryMethod.Network;
-            // Pooled SMTP connections that stay idle for more than 1000 ms are closed.
-            client.ServicePoint.MaxIdleTime = 1000;
+            // Pooled SMTP connections that stay idle for more than 1000 ms are closed (Mono's SmtpClient has no ServicePoint and pools none).
+            if (Type.GetType("Mono.Runtime") == null)
+                client.ServicePoint.MaxIdleTime = 1000;
             if (!String.IsNullOrEmpty(Settings.ServerLogin))
             {
                 //decrypt the password if needed

@@ -3,6 +3,7 @@ using System.IO;
 using System.Web;
 using System.Web.Hosting;
 using System.Web.UI;
+using System.Web.UI.WebControls;
 using TELVINIA.Utils;
 
 namespace FENDANIA.Portal
@@ -153,6 +154,70 @@ namespace FENDANIA.Portal
             string id = "qiu" + Guid.NewGuid().ToString("N").Substring(0, 12);
             tokenInfo.Value = id;
             return new LiteralControl(id);
+        }
+
+        /// <summary>
+        /// The Input token: the edit control of the entity property named by Attribute ("Entity.Property"), with the ID
+        /// <see cref="InputFieldPrefix"/> + the attribute ("_" written "^u^", "$" "^d^", "." "_"), which the forms decode
+        /// back to read and save the value. Its kind follows the Type property, else the data type of its UI text (TextID,
+        /// else the attribute): Bit a check box, Text a multi-line text box (Rows), an enumeration or value set with values a
+        /// drop-down list of its texts, else a text box (TextMode="Password" a password box). It shows the entity's value.
+        /// A required one (Required property, else the UI text's) gets the validator "validator_" + ID in the validation
+        /// group of the token or the template (InputsValidationGroup); a required check box must be ticked ("^req^" ending).
+        /// </summary>
+        public static Control CreateInputControl(TokenInfo tokenInfo)
+        {
+            string attribute = tokenInfo.GetPropertyValue("Attribute");
+            if (string.IsNullOrEmpty(attribute)) return null;
+            tokenInfo.Handled = true;
+            string id = InputFieldPrefix + attribute.Replace("_", "^u^").Replace("$", "^d^").Replace(".", "_");
+            IQIUIText uiText = PortalController.Globalization.GetUIText(tokenInfo.GetPropertyValue("TextID") ?? attribute) as IQIUIText;
+            if (!Enum.TryParse(tokenInfo.GetPropertyValue("Type"), true, out QIDataType type)) type = uiText == null ? QIDataType.Undefined : uiText.DataType;
+            bool required = tokenInfo.HasProperty("Required") ? Tools.StringToBool(tokenInfo.GetPropertyValue("Required")) : uiText != null && uiText.Required == 1;
+            object value = GetInstanceFromToken(tokenInfo)?.GetTemplateFieldValue(attribute, tokenInfo, true);
+            string text = Convert.ToString(value, System.Globalization.CultureInfo.CurrentCulture);
+
+            WebControl input;
+            if (type == QIDataType.Bit)
+            {
+                input = new CheckBox { Checked = value is bool ? (bool)value : Tools.StringToBool(text) };
+                if (required) id += "^req^";
+                required = false;
+            }
+            else if ((type == QIDataType.ValueSet || type == QIDataType.Enumeration) && uiText != null && uiText.EnumValues.Length > 0)
+            {
+                DropDownList list = new DropDownList();
+                for (int i = 0; i < uiText.EnumValues.Length; i++)
+                {
+                    string itemValue = uiText.EnumValues[i].ToString(System.Globalization.CultureInfo.InvariantCulture);
+                    list.Items.Add(new ListItem(uiText.EnumTexts != null && i < uiText.EnumTexts.Length ? uiText.EnumTexts[i] : itemValue, itemValue) { Selected = itemValue == text });
+                }
+                input = list;
+            }
+            else
+            {
+                TextBox textBox = new TextBox { Text = text };
+                if (type == QIDataType.Text || type == QIDataType.MultilangText)
+                {
+                    textBox.TextMode = TextBoxMode.MultiLine;
+                    if (int.TryParse(tokenInfo.GetPropertyValue("Rows"), out int rows)) textBox.Rows = rows;
+                }
+                else if ("Password".Equals(tokenInfo.GetPropertyValue("TextMode"), StringComparison.OrdinalIgnoreCase)) textBox.TextMode = TextBoxMode.Password;
+                input = textBox;
+            }
+            input.ID = id;
+            tokenInfo.MainControl = input;
+            if (!required) return input;
+
+            tokenInfo.UserValues.TryGetValue("InputsValidationGroup", out object group);
+            Control result = new Control();
+            result.Controls.Add(input);
+            result.Controls.Add(new RequiredFieldValidator
+            {
+                ID = "validator_" + id, ControlToValidate = id, Display = ValidatorDisplay.Dynamic, ErrorMessage = " *", SetFocusOnError = true,
+                ValidationGroup = tokenInfo.GetPropertyValue("ValidationGroup") ?? group as string
+            });
+            return result;
         }
 
         public static Control CreateCurrentLanguage()

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Reflection;
@@ -25,18 +26,16 @@ using Xunit;
 namespace QIPortal.Tests.Extensions
 {
 	/// <summary>
-	/// The Form token: its inputs go into the WSTemplate XML sent to the configured web service, and into the
-	/// MailTemplate handed to the portal's mail controller. The web service is a SOAP listener of the test; the mail
-	/// controller keeps what it is given (the portal's MailController stops on Mono at SmtpClient.ServicePoint, which
-	/// Mono doesn't implement); the portal's configuration is the test's. The Input token (the portal's) is made here
-	/// as a text box holding what the user typed.
+	/// The Form token: its inputs (the portal's Input token, typed into by the test) go into the WSTemplate XML sent to
+	/// the configured web service, and into the MailTemplate sent by the portal's mail controller. The web service is a
+	/// SOAP listener of the test, the SMTP server the mail sink; the portal's configuration is the test's.
 	/// </summary>
 	[Collection("EntityServices")]
 	public class FormTests : IDisposable
 	{
 		readonly Dictionary<string, string> _config = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
 		readonly SoapListener _ws = new SoapListener();
-		readonly List<(string From, string To, string Subject, string Body, bool Html)> _mails = new List<(string, string, string, string, bool)>();
+		readonly QIPortal.Tests.Portal.SmtpSink _sink = new QIPortal.Tests.Portal.SmtpSink();
 		readonly Forms _forms;
 
 		public FormTests()
@@ -48,10 +47,8 @@ namespace QIPortal.Tests.Extensions
 			typeof(PortalController).GetField("_configManager", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, config.Object);
 			var sc = ServiceContainer.ApplicationServiceContainer;
 			sc.RemoveService(typeof(IMailController));
-			var mail = new Mock<IMailController>();
-			mail.Setup(m => m.SendMail(It.IsAny<string>(), It.IsAny<string>(), It.IsAny<string>(), It.IsAny<string>(), It.IsAny<bool>(), It.IsAny<bool>()))
-				.Callback((string from, string to, string subject, string body, bool html, bool priority) => _mails.Add((from, to, subject, body, html)));
-			sc.AddService(typeof(IMailController), mail.Object);
+			sc.AddService(typeof(IMailController), new FENDANIA.Portal.Mail.MailController());
+			_config["|CommSettings"] = _sink.CommSettings;
 			_config["Contact|WSName"] = "SubmitForm_ex";
 			_config["Contact|WSProxy"] = typeof(FormServiceProxy).AssemblyQualifiedName;
 			_config["Contact|WSUrl"] = _ws.Url;
@@ -59,31 +56,25 @@ namespace QIPortal.Tests.Extensions
 			_config["Contact|WSPassword"] = "forms-pwd";
 			_config["Contact|WSTemplate"] = "<Contact><Name>[$Form.Name]</Name><Email>[$Form.Email]</Email></Contact>";
 			_config["Contact|MailTemplate"] = "<p>[$Form.Name] ([$Form.Email]) asks: [$Form.Question]</p><p>State: [WSState] [WSException]</p>";
-			_config["Contact|Template"] = "[Input Attribute=Form.Name Typed=\"Eva & Co\"][Input Attribute=Form.Email Typed=eva@home.example]"
-				+ "[Input Attribute=Form.Question Typed=\"Delivery & packing?\"][Submit Text=Send NoValidation=1]";
+			_config["Contact|Template"] = "[Input Attribute=Form.Name Required=1][Input Attribute=Form.Email][Input Attribute=Form.Question Type=Text Rows=4]"
+				+ "[Submit Text=Send NoValidation=1]";
 			_config["Contact|MailRecipient"] = "office@shop.example";
 			_config["Contact|MailSender"] = "portal@shop.example";
 			_config["Contact|MailSubject"] = "Contact form";
 
-			TemplateHelper.AddGlobalTokenHandler(input);
+			TemplateHelper.AddGlobalTokenHandler(CommonTemplateTokenHandlers.ProcessToken);
 			_forms = new Forms();
 		}
 
 		public void Dispose()
 		{
 			_forms.Dispose();
-			TemplateHelper.RemoveGlobalTokenHandler(input);
+			TemplateHelper.RemoveGlobalTokenHandler(CommonTemplateTokenHandlers.ProcessToken);
+			ServiceContainer.ApplicationServiceContainer.RemoveService(typeof(IMailController));
 			typeof(PortalController).GetField("_configManager", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
 			Thread.SetData(Thread.GetNamedDataSlot("Context"), null);
 			_ws.Dispose();
-		}
-
-		static Control input(TokenInfo ti)
-		{
-			if (ti.TokenName != "Input") return null;
-			ti.Handled = true;
-			ti.IgnoreProperties = true;
-			return new TextBox { ID = ti.GetPropertyValue("Attribute").Replace(".", "_"), Text = ti.GetPropertyValue("Typed") };
+			_sink.Dispose();
 		}
 
 		/// <summary>
@@ -101,12 +92,14 @@ namespace QIPortal.Tests.Extensions
 			return items;
 		}
 
-		/// <summary>Renders the page's Form token and presses its submit button.</summary>
+		/// <summary>Renders the page's Form token, types into its inputs and presses its submit button.</summary>
 		static void submit()
 		{
 			request();
 			var page = new TemplateHelper(null, "~/", "<div>[Form Configuration=Contact]</div>", null);
 			Control form = page.Process();
+			var typed = new Dictionary<string, string> { { "qif_Form_Name", "Eva & Co" }, { "qif_Form_Email", "eva@home.example" }, { "qif_Form_Question", "Delivery & packing?" } };
+			foreach (var input in typed) ((TextBox)TELVINIA.Web.Utils.FindControlByID(form, input.Key, true)).Text = input.Value;
 			var buttons = new List<Button>();
 			TELVINIA.Web.Utils.FindControlsByType(form, buttons, true);
 			typeof(Button).GetMethod("OnClick", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(Assert.Single(buttons), new object[] { EventArgs.Empty });
@@ -124,9 +117,9 @@ namespace QIPortal.Tests.Extensions
 			Assert.Equal("Eva & Co", (string)xml.Element("Name"));
 			Assert.Equal("eva@home.example", (string)xml.Element("Email"));
 
-			var mail = Assert.Single(_mails);
-			Assert.Equal(("portal@shop.example", "office@shop.example", "Contact form", true), (mail.From, mail.To, mail.Subject, mail.Html));
-			Assert.Equal("<p>Eva &amp; Co (eva@home.example) asks: Delivery &amp; packing?</p><p>State: OK </p>", mail.Body);
+			var mail = Assert.Single(_sink.Mails());
+			Assert.Equal(("portal@shop.example", "office@shop.example", "Contact form"), (mail.From.Mailboxes.Single().Address, mail.To.Mailboxes.Single().Address, mail.Subject));
+			Assert.Equal("<p>Eva &amp; Co (eva@home.example) asks: Delivery &amp; packing?</p><p>State: OK </p>", mail.HtmlBody.Trim());
 		}
 
 		[Fact]
@@ -138,7 +131,7 @@ namespace QIPortal.Tests.Extensions
 			submit();
 
 			Assert.Single(_ws.Calls);
-			Assert.EndsWith("<p>State: Error Customer register is locked</p>", Assert.Single(_mails).Body);
+			Assert.EndsWith("<p>State: Error Customer register is locked</p>", Assert.Single(_sink.Mails()).HtmlBody.Trim());
 		}
 
 		[Fact]
@@ -149,7 +142,7 @@ namespace QIPortal.Tests.Extensions
 			submit();
 
 			Assert.Single(_ws.Calls);
-			Assert.Empty(_mails);
+			Assert.Empty(_sink.Mails(0));
 		}
 	}
 

@@ -11,7 +11,7 @@ namespace QIPortal.Tests.Portal
     {
         private class Goods : EntityBase
         {
-            public Goods() { propertiesList.AddRange(new[] { "Name", "Price" }); }
+            public Goods() { propertiesList.AddRange(new[] { "Name", "Price", "In_Stock" }); }
         }
 
         // Templates given as text: a template file would take the portal's configuration (TemplatesDir).
@@ -37,6 +37,27 @@ namespace QIPortal.Tests.Portal
 
             Assert.Equal("<b>Tea &amp; Co</b> Tea &amp; Co:12 arr[i] [Nobody x=1]", th.ProcessAsHtml());
             Assert.Equal("false", th.GetVariable("Mail.SendMail"));
+        }
+
+        [Fact]
+        public void InputTokensAreEditControlsOfTheEntityPropertiesTheFormsReadBack()
+        {
+            var th = helper("[Input Attribute=Goods.Name Required=1][Input Attribute=Goods.In_Stock Type=Bit]", CommonTemplateTokenHandlers.ProcessToken);
+            var goods = new Goods();
+            goods["Name"] = "Tea & Co";
+            goods["In_Stock"] = true;
+            th.AddEntity("Goods", goods);
+            th.UserValues["InputsValidationGroup"] = "Order";
+            Control page = th.Process();
+
+            var name = Assert.IsType<TextBox>(TELVINIA.Web.Utils.FindControlByID(page, "qif_Goods_Name", true));
+            Assert.Equal("Tea & Co", name.Text);
+            var required = Assert.IsType<RequiredFieldValidator>(TELVINIA.Web.Utils.FindControlByID(page, "validator_qif_Goods_Name", true));
+            Assert.Equal(("qif_Goods_Name", "Order"), (required.ControlToValidate, required.ValidationGroup));
+            var inStock = Assert.IsType<CheckBox>(TELVINIA.Web.Utils.FindControlByID(page, "qif_Goods_In^u^Stock", true));
+            Assert.True(inStock.Checked);
+            // the forms' decoding of the ID (QIUserControl, Registration) gives the attribute back
+            Assert.Equal("Goods.In_Stock", inStock.ID.Substring(TemplateHelper.InputFieldPrefix.Length).Replace("_", ".").Replace("^d^", "$").Replace("^u^", "_"));
         }
 
         [Fact]

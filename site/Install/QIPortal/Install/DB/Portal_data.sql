@@ -15,6 +15,8 @@ INSERT INTO {DBOwner}[qi_Configuration] ([Name], [Value]) VALUES ('LoginIS', 'po
 INSERT INTO {DBOwner}[qi_Configuration] ([Name], [Value]) VALUES ('ExtAppID', 'QIPORTAL')
 INSERT INTO {DBOwner}[qi_Configuration] ([Name], [Value]) VALUES ('LogDetailLevel', '1')
 INSERT INTO {DBOwner}[qi_Configuration] ([Name], [Value]) VALUES ('DebugLogsToDB', '0')
+-- Mail (MailController, CommSettings Type 0: SMTP): the mail sink of stubs/SmtpSink on this machine
+INSERT INTO {DBOwner}[qi_Configuration] ([Name], [Value]) VALUES ('CommSettings', '<CommSettings><Settings Type="0" ServerAddress="127.0.0.1" ServerPort="2525" AdminAddress="admin@localhost" SenderAddress="portal@localhost" SenderName="QIPortal" /></CommSettings>')
 
 -- Number series of the procedures
 INSERT INTO {DBOwner}[qi_NumberSeries] ([Name], [Value]) VALUES ('TempID', 0)
