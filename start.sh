@@ -33,7 +33,7 @@ cp -u "$here/stubs/Xsp4/bin/Debug/QIPortal.Xsp4.exe" "$site/bin/"
 # Stand-ins: the SQL Server stand-in only when nothing answers on its port (a running one is left as it is).
 (exec 3<>"/dev/tcp/127.0.0.1/$QIPORTAL_SQL_PORT") 2>/dev/null || bash "$here/stubs/SqlServer/start.sh"
 [ "${QIPORTAL_NO_APPSERVER:-}" = 1 ] || bash "$here/stubs/QIAppServer/start.sh"
-bash "$here/stubs/SmtpSink/start.sh"
+(exec 3<>"/dev/tcp/127.0.0.1/${QIPORTAL_SMTP_PORT:-2525}") 2>/dev/null || bash "$here/stubs/SmtpSink/start.sh"
 
 sql() {
 	mariadb --no-defaults -h 127.0.0.1 -P "$QIPORTAL_MARIADB_PORT" -u "${QIPORTAL_SQL_USER:-qiportal}" \

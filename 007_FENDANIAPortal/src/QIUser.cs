@@ -494,8 +494,8 @@ namespace FENDANIA.Portal
             else
             {
                 // Password is normally derived only from ClearPassword. Direct writes are allowed
-                // only during import or login synchronization.
-                if (propertyName.Equals("Password") &&
+                // only during import, login synchronization or loading the stored hash.
+                if (propertyName.Equals("Password") && ((this.State & EntityState.Loading) != EntityState.Loading) &&
                     ((this.State & EntityState.FastCreation) != EntityState.FastCreation) && !((this.State & EntityState.LoginSynchronizing) == EntityState.LoginSynchronizing))
                 {
                     return;
