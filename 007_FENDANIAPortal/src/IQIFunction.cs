@@ -7,7 +7,7 @@ namespace FENDANIA.Portal
 	/// <summary>
 	///	Represents an interface for accessing QIFunction entities.
 	/// </summary>
-	public interface IQIFunction : IQIObjectBase
+	public interface IQIFunction : IQIObjectBase, IEntity
 	{
 		#region Members
 

@@ -589,6 +589,30 @@ namespace FENDANIA.Portal
         /// <returns>True if processed, false if no formatted text structure exists or the property value is empty.</returns>
         public class DataImport
         {
+            /// <summary>
+            /// XmlIn of an import call to the QI application server (the configured method + "_ex"): {0} ExtAppID, then what
+            /// narrows the records sent ({1} LastUpdate: changed since, {2} IC, {3} U, {4} InternalID, {5} StartPosition,
+            /// {6} Count), {7} the import method type (System.ImportMethodType of the records), {8} language, {9} filter; empty: not narrowed.
+            /// </summary>
+            public const string Query = "<?xml version=\"1.0\" encoding=\"utf-8\"?><Import ExtAppID=\"{0}\" LastUpdate=\"{1}\" IC=\"{2}\" U=\"{3}\" InternalID=\"{4}\" StartPosition=\"{5}\" Count=\"{6}\" ImportMethodType=\"{7}\" Language=\"{8}\" Filter=\"{9}\" />";
+
+            /// <summary>
+            /// Adds a line to the data import's log of the day (~/logs/DataImport_yyyy-MM-dd.log) with the current import's name;
+            /// write errors are swallowed so that logging never interrupts the import.
+            /// </summary>
+            public static void WriteToLogFile(string text)
+            {
+                try
+                {
+                    string logDir = System.Web.Hosting.HostingEnvironment.MapPath("~/logs");
+                    Directory.CreateDirectory(logDir);
+                    File.AppendAllText(string.Format("{0}/DataImport_{1:yyyy-MM-dd}.log", logDir, DateTime.Now), string.Format("{0:yyyy-MM-dd HH:mm:ss} - {1}: {2}\n", DateTime.Now, CurrentImport, text));
+                }
+                catch (Exception)
+                {
+                }
+            }
+
             public static bool HandleFormattedTextImages( IEntity entity, string objectName, string propertyName, out string processedHtml )
             {
                 processedHtml = null;

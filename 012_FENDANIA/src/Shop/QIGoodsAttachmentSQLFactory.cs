@@ -419,7 +419,7 @@ namespace FENDANIA.Shop
 				{
 					g++;
 					System.IO.File.WriteAllBytes(path, data);
-					QIDataImport.WriteToLogFile(String.Format("Goods attachment, saved - {0}, length: {1}", Path.GetFileName(path), data.Length));
+					PortalController.DataImport.WriteToLogFile(String.Format("Goods attachment, saved - {0}, length: {1}", Path.GetFileName(path), data.Length));
 				}
 				catch (System.IO.IOException)
 				{

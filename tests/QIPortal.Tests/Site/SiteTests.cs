@@ -149,6 +149,16 @@ namespace QIPortal.Tests.Site
 		}
 
 		[Fact]
+		public void PortalServiceAnswersExecuteWithTheSyncQueue()
+		{
+			string xmlIn = WebUtility.HtmlEncode("<Execute Command=\"GetSyncQueue\" ExtAppID=\"QIPORTAL\" />");
+			string answer = _site.Soap("PortalService.asmx", "urn:com-dralerel-portal", "Execute", $"<Password></Password><XmlIn>{xmlIn}</XmlIn><XmlOut />");
+			Assert.Contains("ExecuteResponse", answer);
+			Assert.Contains("Command=\"GetSyncQueue\"", answer);
+			Assert.Contains("ExtAppID=\"QIPORTAL\"", answer);
+		}
+
+		[Fact]
 		public void FormTestAnswersFormDataWithTheDataSetFile()
 		{
 			string answer = _site.Soap("FormTest.asmx", "http://tempuri.org/", "FormData_ex", "<login>a</login><pwd>b</pwd><data>c</data>");

@@ -129,6 +129,20 @@ namespace TELVINIA.Web
             return null;
         }
 
+        /// <summary>
+        /// Adds to <paramref name="found"/> the controls whose ID ends with <paramref name="idEnd"/>.
+        /// </summary>
+        public static void FindControlsByIDEnding(Control parent, string idEnd, IList<Control> found, bool recursive, bool ignoreCase)
+        {
+            if (parent == null || idEnd == null) return;
+            StringComparison comparison = ignoreCase ? StringComparison.OrdinalIgnoreCase : StringComparison.Ordinal;
+            foreach (Control c in parent.Controls)
+            {
+                if (c.ID != null && c.ID.EndsWith(idEnd, comparison)) found.Add(c);
+                if (recursive && c.HasControls()) FindControlsByIDEnding(c, idEnd, found, true, ignoreCase);
+            }
+        }
+
         public static void FindControlsByIDStarting(Control parent, string idStart, IList<Control> found, bool recursive, bool ignoreCase)
         {
             FindControlsByIDStarting(parent, idStart, found, recursive, ignoreCase, 0);

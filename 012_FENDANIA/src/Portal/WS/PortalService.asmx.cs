@@ -30,6 +30,7 @@ using FENDANIA.Publish;
 using FENDANIA.Shop;
 using FENDANIA.Shop.WS;
 using Install = FENDANIA.Portal.Installer.Install;
+using Utils = TELVINIA.Web.Utils;
 
 namespace FENDANIA.Portal.WS
 {
@@ -92,7 +93,7 @@ namespace FENDANIA.Portal.WS
                 MethodInfo subMethod = proxyType.GetMethod(method + "_ex");
 
                 //aktualizace qi_Configuration v QIPortalu + dalsi inicializace
-                string query = string.Format(QIDataImport.Query, ExtAppID, "", "", "", "", "", "", "2", "", "");
+                string query = string.Format(PortalController.DataImport.Query, ExtAppID, "", "", "", "", "", "", "2", "", "");
                 string outStr = "";
                 var aes = new AesQI();
                 object[] sParams;
@@ -415,7 +416,7 @@ namespace FENDANIA.Portal.WS
                     ct++;
                     var dirInfo =
                         new DirectoryInfo(
-                            PortalController.Settings.GetAttachmentOnDiskPhysicalDirectory(FunctionModule.Shop));
+                            PortalController.Settings.GetAttachmentOnDiskPhysicalDirectory());
                     if (dirInfo.Exists)
                     {
                         foreach (var item in dirInfo.GetFiles())
