@@ -104,11 +104,12 @@ namespace FENDANIA.Portal
             }
 
             /// <summary>
-            /// Path of the skin control of the pages (setting SkinSrc, default ~/Skins/Default/Default.ascx).
+            /// Path of the skin control of the pages (setting SkinSrc, else the layout's SkinPath under ~/Layout/, where
+            /// PortalService.setLayout looks for it and which it stores).
             /// </summary>
             public static string GetSkinPath()
             {
-                return Configuration.GetConfigurationValue(null, "SkinSrc") ?? "~/Skins/Default/Default.ascx";
+                return Configuration.GetConfigurationValue(null, "SkinSrc") ?? "~/Layout/" + Configuration.GetConfigurationValue(null, "SkinPath");
             }
 
             /// <summary>

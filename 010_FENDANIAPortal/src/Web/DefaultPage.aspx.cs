@@ -75,7 +75,7 @@ namespace FENDANIA.Portal.Web
             }
             catch (Exception ex)
             {
-                if (ex is ViewStateException || ex is HttpRequestValidationException || ex is TELVINIA.Utils.Data.SqlInjectionException) throw;
+                if (ex is System.Threading.ThreadAbortException || ex is ViewStateException || ex is HttpRequestValidationException || ex is TELVINIA.Utils.Data.SqlInjectionException) throw;
                 processException(ex);
             }
         }

@@ -142,7 +142,8 @@ namespace QIPortal.Tests.Site
 			using (var response = _site.Get(""))
 			{
 				Assert.NotNull(response.Headers["X-QIShop-Time-Init"]);
-				Assert.Contains("You don't have correct license for the Portal.Core.", RunningSite.Text(response));
+				// The no-licence page only: the transfer to it ends the page that asked for it.
+				Assert.EndsWith("<body>You don't have correct license for the Portal.Core.</body></html>", RunningSite.Text(response).Trim());
 			}
 			// The portal stores its generated security key pair in qi_Configuration when it finds none there.
 			Assert.Equal(1, Convert.ToInt32(_site.Scalar("SELECT COUNT(*) FROM qi_Configuration WHERE [Name] = 'PortalSecK'")));
@@ -156,6 +157,15 @@ namespace QIPortal.Tests.Site
 			Assert.Contains("ExecuteResponse", answer);
 			Assert.Contains("Command=\"GetSyncQueue\"", answer);
 			Assert.Contains("ExtAppID=\"QIPORTAL\"", answer);
+		}
+
+		[Fact]
+		public void PortalServiceSyncRequestWithoutTheSyncLicenceQueuesNoRow()
+		{
+			string xmlIn = WebUtility.HtmlEncode("<SyncRequest ExtAppID=\"QIPORTAL\" WSName=\"Goods\"><Params Method=\"1\" Priority=\"5\" /></SyncRequest>");
+			string answer = _site.Soap("PortalService.asmx", "urn:com-dralerel-portal", "SyncRequest", $"<Password></Password><XmlIn>{xmlIn}</XmlIn><XmlOut />");
+			Assert.Contains("Incorrect license for QIPortal data synchronization.", answer);
+			Assert.Equal(0, Convert.ToInt32(_site.Scalar("SELECT COUNT(*) FROM qi_SyncQueue WHERE [WSName] = 'Goods'")));
 		}
 
 		[Fact]
