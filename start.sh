@@ -73,7 +73,8 @@ if [ "$(sql "SELECT COUNT(*) FROM information_schema.TABLES WHERE TABLE_SCHEMA =
 <add name="ThreadAbortSilencer" type="FENDANIA.Portal.Installer.ThreadAbortSilencerModule, FENDANIA.Portal.Installer" />
 </httpModules></system.web></configuration>
 XML
-	iport=$((port + 1))
+	# the installer's host on a free port of its own (the next one may be taken, e.g. by another running site)
+	iport="$(python3 -c 'import socket; s = socket.socket(); s.bind(("127.0.0.1", 0)); print(s.getsockname()[1])')"
 	serve "$inst" "$iport" "$run/install.pid" "$run/install.log"
 	python3 - "http://127.0.0.1:$iport/WebInstaller.aspx?Exec=InstallDB" "$run/install.out" <<'PY' || true
 import sys, urllib.request, urllib.error
