@@ -152,11 +152,14 @@ namespace QIPortal.Tests.Site
 		[Fact]
 		public void PortalServiceAnswersExecuteWithTheSyncQueue()
 		{
-			string xmlIn = WebUtility.HtmlEncode("<Execute Command=\"GetSyncQueue\" ExtAppID=\"QIPORTAL\" />");
+			// a request queued as SyncRequest queues it, and one of another service the filter leaves out
+			_site.Scalar("INSERT INTO qi_SyncQueue ([Date], [WSName], [Method], [Priority], [Request]) VALUES (GETDATE(), 'Orders', 3, 10, '<SyncRequest />'), (GETDATE(), 'Stock', 1, 10, '<SyncRequest />')");
+			string xmlIn = WebUtility.HtmlEncode("<Execute Command=\"GetSyncQueue\" ExtAppID=\"QIPORTAL\"><SyncQueueParams WSNames=\"Orders\" /></Execute>");
 			string answer = _site.Soap("PortalService.asmx", "urn:com-dralerel-portal", "Execute", $"<Password></Password><XmlIn>{xmlIn}</XmlIn><XmlOut />");
-			Assert.Contains("ExecuteResponse", answer);
 			Assert.Contains("Command=\"GetSyncQueue\"", answer);
 			Assert.Contains("ExtAppID=\"QIPORTAL\"", answer);
+			Assert.Contains("WSName=\"Orders\" Method=\"3\"", answer);
+			Assert.DoesNotContain("Stock", answer);
 		}
 
 		[Fact]
