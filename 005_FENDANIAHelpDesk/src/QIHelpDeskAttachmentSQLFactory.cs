@@ -144,13 +144,13 @@ namespace FENDANIA.HelpDesk
 					// Import-mode saves write into an "Import" subfolder of the upload directory,
 					// not into the upload directory itself.
 					if (importState)
-						uploadPath = uploadPath.EnsureEndingSeparator() + "Import";
+						uploadPath = Tools.EnsureEndingSeparator(uploadPath) + "Import";
 
 					// Ujistíme se, že složka existuje
 					if (!Directory.Exists(uploadPath))
 						Directory.CreateDirectory(uploadPath);
 
-					string filePath = String.Format("{0}{1}", uploadPath.EnsureEndingSeparator(), HelpDeskController.Attachments.GetAttachmentFileName(entity));
+					string filePath = String.Format("{0}{1}", Tools.EnsureEndingSeparator(uploadPath), HelpDeskController.Attachments.GetAttachmentFileName(entity));
 
 					saveData(filePath, entity.Data);
 				}

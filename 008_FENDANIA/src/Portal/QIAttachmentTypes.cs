@@ -10,6 +10,8 @@ namespace FENDANIA.Portal
 
         // Other names the callers use for the types above.
         Text = TextNote,
-        Link = WebLink, ExternalLink = WebLink
+        Link = WebLink, ExternalLink = WebLink,
+        // A file attachment: the shop's attachment token tests File where the publish one tests LinkToFile.
+        File = LinkToFile
     }
 }
