@@ -11,6 +11,7 @@ namespace FENDANIA.Portal
     public class FilterAttribute
     {
         private const int ValuesSelectionTypeRange = 2;
+        public const int FILTER_TYPE_RANGE = ValuesSelectionTypeRange;
 
         public long IC;
         public int U;

@@ -129,6 +129,13 @@ namespace FENDANIA.Portal
             public static bool AjaxEnabled { get { return boolValue("AjaxEnabled", true); } }
             public static bool ShopPricesInclVAT { get { return boolValue("ShopPricesInclVAT", true); } }
             public static bool ISPricesInclVAT { get { return boolValue("ISPricesInclVAT", ShopPricesInclVAT); } }
+            /// <summary>
+            /// Decimal places goods prices are rounded to (configuration "GoodsPriceDecimals"); int.MinValue when not set.
+            /// </summary>
+            public static int GoodsPriceDecimals
+            {
+                get { return int.TryParse(Configuration.GetConfigurationValue(null, "GoodsPriceDecimals"), NumberStyles.Integer, CultureInfo.InvariantCulture, out int value) ? value : int.MinValue; }
+            }
             public static bool UseSystemCssFiles { get { return boolValue("UseSystemCssFiles", true); } }
             public static bool UseSystemBootstrap { get { return boolValue("UseSystemBootstrap", true); } }
             public static bool AttachmentsStoredOnDisk { get { return boolValue("AttachmentsStoredOnDisk", false); } }

@@ -67,6 +67,42 @@ namespace FENDANIA.Portal
 
                 return mm.GetMapper(entityType, true);
             }
+            /// <summary>
+            /// Entities of the current request kept by their IC and U (e.g. the goods of a list page while
+            /// its items are bound), so lookups during the binding reuse the loaded instances.
+            /// </summary>
+            private static Dictionary<string, IEntity> getEntityCache(bool create)
+            {
+                var ctx = TELVINIA.Utils.Web.HttpCallContext.Current;
+                if (ctx == null) return null;
+                var cache = ctx.Items["System.EntityCache"] as Dictionary<string, IEntity>;
+                if (cache == null && create)
+                    ctx.Items["System.EntityCache"] = cache = new Dictionary<string, IEntity>();
+                return cache;
+            }
+
+            public static void CacheEntities(IEnumerable<IEntity> entities)
+            {
+                var cache = getEntityCache(true);
+                if (cache == null || entities == null) return;
+                foreach (var entity in entities)
+                    if (entity is IQIObjectBase qi) cache[qi.IC + "_" + qi.U] = entity;
+            }
+
+            public static void RemoveCachedEntities(IEnumerable<IEntity> entities)
+            {
+                var cache = getEntityCache(false);
+                if (cache == null || entities == null) return;
+                foreach (var entity in entities)
+                    if (entity is IQIObjectBase qi) cache.Remove(qi.IC + "_" + qi.U);
+            }
+
+            public static IEntity GetCachedEntity(long ic, int u)
+            {
+                var cache = getEntityCache(false);
+                return cache != null && cache.TryGetValue(ic + "_" + u, out IEntity entity) ? entity : null;
+            }
+
             public static IEntityPropertyMapper GetEntityPropertyMapper(IEntity entity)
             {
                 var mm = PortalController.GetService<IEntityPropertyMappingManager>();

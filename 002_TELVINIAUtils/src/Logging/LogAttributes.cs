@@ -24,6 +24,8 @@ namespace TELVINIA.Utils.Logging
     Info = Information, Notification = Information, Audit = Information, StringInfo = Information,
     Init = Information, Query = Information, ForceLog = Information,
     LogWarning = Warning, PortalWarning = Warning, Inaccurateness = Warning,
+    // A name kept for backward compatibility that no longer resolves (e.g. a filter attribute that maps to no column).
+    Backward = Warning,
     LogError = Error, Critical = Error, CriticalError = Error, UnknownError = Error, ProcessError = Error, Failure = Error,
     ServerError = Exception,
     LogDebug = Debug, FullDebug = Debug,

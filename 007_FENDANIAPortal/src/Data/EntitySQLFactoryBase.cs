@@ -293,6 +293,21 @@ namespace FENDANIA.Portal
 				sb.Replace("/*WHERE*/", "WHERE " + where);
 		}
 
+		protected string replaceCondition(string sql, Condition condition)
+		{
+			return replaceCondition(sql, condition, null);
+		}
+
+		/// <summary>
+		/// Condition of the outer query of a wrapped select ("SELECT ... FROM (...) tbl /*WHERE*/") on the wrapper's
+		/// alias: the condition text alone, without the hooks derived factories hang on the inner query.
+		/// </summary>
+		protected string replaceOuterCondition(string sql, Condition condition, string tableAlias)
+		{
+			string where = sql == null ? null : conditionToString(condition, tableAlias);
+			return where == null ? sql : sql.Replace("/*WHERE*/", "WHERE " + where);
+		}
+
 		/// <summary>
 		/// ORDER BY text of entity property names ("Name DESC, Code"); a value between '#' is taken as written.
 		/// </summary>

@@ -27,6 +27,9 @@ namespace FENDANIA.Shop
         // Other names the shop uses for the types above.
         Goods = Normal, Physical = Normal, Material = Normal,
         GoodsSet = Set,
+        // A set goods wraps its component lines in the basket (its line is the parent, priced from the
+        // lines beneath it: QIBasketItem, "bundle product (GoodsType 3)").
+        GoodsWrapper = Set,
         // Bounds of the service blocks, as the shop compares them (>=, <=): goods-level (item) services,
         // basket-level and order-level services; ServiceRelated..OrderRelated_ServiceBilling spans all of them.
         ServiceRelated = GoodsServiceUserCount,

@@ -563,7 +563,7 @@ namespace FENDANIA.Shop
             var qiGoods = itemToAdd.Goods as IQIGoods;
             // Set wrappers are never merged with an existing line. Each add of a wrapper creates a
             // new line, so separate sets of the same goods stay separate.
-            if (qiGoods == null || qiGoods.GoodsType != GoodsType.GoodsWrapper)
+            if (qiGoods == null || qiGoods.GoodsType != (int)GoodsType.GoodsWrapper)
             {
                 item = findItem(itemsList, itemToAdd);
             }
@@ -724,7 +724,7 @@ namespace FENDANIA.Shop
             {
                 var id = item.InternalID;
 
-                if (qiItem.Goods is IQIGoods qiGoods && qiGoods.GoodsType == GoodsType.GoodsWrapper)
+                if (qiItem.Goods is IQIGoods qiGoods && qiGoods.GoodsType == (int)GoodsType.GoodsWrapper)
                 {
                     // remove items with wrapper
                     var itemsToRemove = items.Where(x => id.Equals(x.ParentInternalID)).ToArray();
@@ -1076,7 +1076,7 @@ namespace FENDANIA.Shop
             // This relies on the GoodsType order: every value from NonstandardGoods up skips the
             // stock check. When Goods is not IQIGoods, both checks are false and only the base
             // check runs.
-            if (qiGoods?.GoodsType >= GoodsType.NonstandardGoods)
+            if (qiGoods?.GoodsType >= (int)GoodsType.NonstandardGoods)
                 return null;//nelimitovat nenormovatelné zboží (nemá cenu ho řešit, naopak by bylo problematické ho v budoucnu nemít možnost kupovat) 
             if (TELVINIA.Utils.Tools.StringToBool(PortalController.Configuration.GetConfigurationValue("LimitSellOutGoodsToStockLevel")) &&
                 qiGoods?.SalesStatus == SalesStatus.NotForSale)
@@ -2078,7 +2078,7 @@ namespace FENDANIA.Shop
                     for (int i = items.Count - 1; i >= 0; i--)
                     {
                         var item = items[i] as IQIBasketItem;
-                        if (item.Goods is IQIGoods && ((IQIGoods)item.Goods).GoodsType == GoodsType.GoodsWrapper)
+                        if (item.Goods is IQIGoods && ((IQIGoods)item.Goods).GoodsType == (int)GoodsType.GoodsWrapper)
                         {
                             var wrapperController = ShopController.Goods.GetGoodsSetController(item.Goods as IQIGoods);
                             if (wrapperController.IsFixedPriceSet)
@@ -2106,7 +2106,7 @@ namespace FENDANIA.Shop
                     var item = items[i] as IQIBasketItem;
 
                     // Set wrappers add no price of their own; only their items are summed.
-                    if (item.Goods != null && ((IQIGoods)item.Goods).GoodsType == GoodsType.GoodsWrapper)
+                    if (item.Goods != null && ((IQIGoods)item.Goods).GoodsType == (int)GoodsType.GoodsWrapper)
                     {
                         // do not add price of set wrapper
                         continue;

@@ -87,6 +87,14 @@ namespace FENDANIA.Shop
         }
 
         /// <summary>
+        /// konstruktor položky bez poznámky (poplatek za dopravu nebo platbu)
+        /// </summary>
+        public QIBasketItem(long goodsIC, int goodsU, decimal quantity, decimal price, decimal priceInclVAT, decimal VATPct)
+            : this(goodsIC, goodsU, quantity, price, priceInclVAT, VATPct, null)
+        {
+        }
+
+        /// <summary>
         /// konstruktor
         /// </summary>
         public QIBasketItem(long goodsIC, int goodsU, decimal quantity, decimal price, decimal priceInclVAT, decimal VATPct, string itemNote, object parentInternalID, int setItemOrder)

@@ -546,7 +546,7 @@ DROP TABLE #GoodsTable
 
                     // Components with variant groups keep their plain name here; getVariants may
                     // overwrite it from the template.
-                    if (setGoodsItem.Goods.GoodsType != GoodsType.GoodsSetWithVariantGroups)
+                    if (setGoodsItem.Goods.GoodsType != (int)GoodsType.GoodsSetWithVariantGroups)
                     {
                         // DisplayAttr wins over DisplayTemplate. A "Goods." prefix is stripped, so
                         // "Goods.Code" reads the Code property.
@@ -705,7 +705,7 @@ DROP TABLE #GoodsTable
                     // requires a token.
                     item.ShowOnlyOptionalItems = Tools.StringToBool(_tokenInfo.GetPropertyValue("ShowOnlyOptionalItems", true));
 
-                    if (setGoodsItem.Goods.GoodsType == GoodsType.GoodsSetWithVariantGroups)
+                    if (setGoodsItem.Goods.GoodsType == (int)GoodsType.GoodsSetWithVariantGroups)
                     {
                         // An empty variant list is turned into null so it is left out of the JSON.
                         item.Variants = getVariants(item, row, _allSetGoods, distingAttrsInGroupTbl, distingAttrsTbl, distingAttrValueRelations, setGoodsItem, selValues, basketItems, stockFromCache);

@@ -103,6 +103,16 @@ namespace TELVINIA.Web
             }
         }
 
+        /// <summary>
+        /// As <see cref="FindControlsByID(Control, string, IList{Control})"/>; with <paramref name="idIsPrefix"/> the controls whose
+        /// ID starts with <paramref name="id"/> (e.g. "quantity_" of every basket line), case-insensitive, in all depths.
+        /// </summary>
+        public static void FindControlsByID(Control parent, string id, IList<Control> found, bool idIsPrefix)
+        {
+            if (idIsPrefix) FindControlsByIDStarting(parent, id, found, true, true);
+            else FindControlsByID(parent, id, found);
+        }
+
         public static Control FindControlByIDStarting(Control parent, string idStart, bool recursive, bool ignoreCase)
         {
             List<Control> found = new List<Control>();
