@@ -1,0 +1,226 @@
+-- Shop (FENDANIA.Shop): the tables of the goods, goods group, price, exchange rate, goods set and goods attachment
+-- factories, run by Install.InstallDB after Portal_schema.sql (every Portal_schema*.sql runs). The columns are the
+-- factories' column lists (the persistable entity properties, OrgPrice*/DealerPrice* for the entities' Price*).
+-- Root goods groups have NULL ParentIC/ParentU.
+
+-- Goods (QIGoodsSQLFactory); RepresentativeIC/U of a variant name its representative (GoodsType 2)
+CREATE TABLE {DBOwner}[qi_Goods] (
+	[IC] bigint NOT NULL,
+	[U] int NOT NULL,
+	[LastUpdate] datetime NULL,
+	[Name] nvarchar(255) {DBCollate} NULL,
+	[EAN] nvarchar(50) {DBCollate} NULL,
+	[ShortNote] nvarchar(max) {DBCollate} NULL,
+	[Description] nvarchar(max) {DBCollate} NULL,
+	[PromotionPriceExclVAT] decimal(19,4) NULL,
+	[PromotionPriceInclVAT] decimal(19,4) NULL,
+	[BasicPriceExclVAT] decimal(19,4) NULL,
+	[BasicPriceInclVAT] decimal(19,4) NULL,
+	[VATPct] int NULL,
+	[GoodsType] int NULL,
+	[Code] nvarchar(50) {DBCollate} NULL,
+	[MeasurementUnitIC] bigint NULL,
+	[MeasurementUnitU] int NULL,
+	[SalesStatus] int NULL,
+	[Color] nvarchar(50) {DBCollate} NULL,
+	[BarCode] nvarchar(50) {DBCollate} NULL,
+	[ShortName] nvarchar(255) {DBCollate} NULL,
+	[Dimension1] decimal(19,4) NULL,
+	[Dimension2] decimal(19,4) NULL,
+	[Dimension3] decimal(19,4) NULL,
+	[Weight] decimal(19,4) NULL,
+	[Volume] decimal(19,4) NULL,
+	[Warranty] int NULL,
+	[ResponsiblePerson] nvarchar(255) {DBCollate} NULL,
+	[StockLevel] decimal(19,4) NULL,
+	[StockLevelValidity] datetime NULL,
+	[Availability] int NULL,
+	[AvailabilityDate] datetime NULL,
+	[SaleabilityOrder] int NULL,
+	[RecommendedPriceInclVAT] decimal(19,4) NULL,
+	[RecommendedPriceExclVAT] decimal(19,4) NULL,
+	[RepresentativeIC] bigint NULL,
+	[RepresentativeU] int NULL,
+	[DistingAttrGroupIC] bigint NULL,
+	[DistingAttrGroupU] int NULL,
+	[DistingAttrGroupValueIC] bigint NULL,
+	[DistingAttrGroupValueU] int NULL,
+	[Keywords] nvarchar(max) {DBCollate} NULL,
+	[ShortDescription] nvarchar(max) {DBCollate} NULL,
+	[ParamGroupIC] bigint NULL,
+	[ParamGroupU] int NULL,
+	[IntegerMU] int NULL,
+	[DisplayInLists] tinyint NULL,
+	[StockItem] tinyint NULL,
+	[QuantityReserved] decimal(19,4) NULL,
+	[QuantityOnWay] decimal(19,4) NULL,
+	[RecyclingFee] decimal(19,4) NULL,
+	[AverageRating] decimal(19,4) NULL,
+	[RatingsCount] int NULL,
+	CONSTRAINT [PK_qi_Goods] PRIMARY KEY ([IC], [U])
+)
+GO
+-- Goods groups (QIGoodsGroupSQLFactory, the group tree of QIGoodsGroupsController)
+CREATE TABLE {DBOwner}[qi_GoodsGroups] (
+	[IC] bigint NOT NULL,
+	[U] int NOT NULL,
+	[LastUpdate] datetime NULL,
+	[ParentIC] bigint NULL,
+	[ParentU] int NULL,
+	[GoodsGroupIC] bigint NULL,
+	[GoodsGroupU] int NULL,
+	[GroupKeywords] nvarchar(max) {DBCollate} NULL,
+	[GroupShortDescription] nvarchar(max) {DBCollate} NULL,
+	[GroupShortName] nvarchar(255) {DBCollate} NULL,
+	[GroupShortPath] nvarchar(255) {DBCollate} NULL,
+	[Primary] bit NULL,
+	[ParamGroupIC] bigint NULL,
+	[ParamGroupU] int NULL,
+	[IgnoreParentParamGroups] bit NULL,
+	[GroupPicture] varbinary(max) NULL,
+	[DisplaySubgroups] bit NULL,
+	[DisplayGoods] int NULL,
+	[GroupCode] nvarchar(50) {DBCollate} NULL,
+	[GroupName] nvarchar(255) {DBCollate} NULL,
+	[GroupDescription] nvarchar(max) {DBCollate} NULL,
+	[Order] int NULL,
+	CONSTRAINT [PK_qi_GoodsGroups] PRIMARY KEY ([IC], [U])
+)
+GO
+-- Goods in groups (QIGoodsSQLFactory's group joins and group relations of the loaded goods)
+CREATE TABLE {DBOwner}[qi_GoodsGroupRelations] (
+	[GoodsIC] bigint NOT NULL,
+	[GoodsU] int NOT NULL,
+	[GoodsGroupIC] bigint NOT NULL,
+	[GoodsGroupU] int NOT NULL,
+	[Primary] bit NULL,
+	CONSTRAINT [PK_qi_GoodsGroupRelations] PRIMARY KEY ([GoodsIC], [GoodsU], [GoodsGroupIC], [GoodsGroupU])
+)
+GO
+-- Exchange rates (QIExchangeRateSQLFactory, cached by QIExchangeRatesController)
+CREATE TABLE {DBOwner}[qi_ExchangeRates] (
+	[IC] bigint NOT NULL,
+	[U] int NOT NULL,
+	[RateType] smallint NULL,
+	[RoundingPrecisionExclVAT] smallint NULL,
+	[RoundingPrecisionInclVAT] smallint NULL,
+	[RoundingMethod] smallint NULL,
+	[CalculationMethod] smallint NULL,
+	[InitialCurrency] nvarchar(10) {DBCollate} NULL,
+	[TargetCurrency] nvarchar(10) {DBCollate} NULL,
+	[ExchangeRate] decimal(19,6) NULL,
+	[NumberTargetCurrUnits] int NULL,
+	CONSTRAINT [PK_qi_ExchangeRates] PRIMARY KEY ([IC], [U])
+)
+GO
+-- Organisation prices (QIGoodsOrganizationPriceSQLFactory; PriceType 1 and 2 are read by QIGoodsSQLFactory's price sort)
+CREATE TABLE {DBOwner}[qi_GoodsOrganizationPrices] (
+	[InternalID] uniqueidentifier NOT NULL PRIMARY KEY,
+	[QuantityFrom] decimal(19,4) NULL,
+	[QuantityTo] decimal(19,4) NULL,
+	[OrgPriceExclVAT] decimal(19,4) NULL,
+	[OrgPriceInclVAT] decimal(19,4) NULL,
+	[GoodsIC] bigint NULL,
+	[GoodsU] int NULL,
+	[PriceType] int NULL,
+	[OrganizationIC] bigint NULL,
+	[OrganizationU] int NULL
+)
+GO
+-- Dealer category prices (QIGoodsDealerPriceSQLFactory)
+CREATE TABLE {DBOwner}[qi_GoodsDealerPrices] (
+	[QuantityFrom] decimal(19,4) NULL,
+	[QuantityTo] decimal(19,4) NULL,
+	[DealerPriceExclVAT] decimal(19,4) NULL,
+	[DealerPriceInclVAT] decimal(19,4) NULL,
+	[GoodsIC] bigint NOT NULL,
+	[GoodsU] int NOT NULL,
+	[PriceType] int NULL,
+	[DealerCategoryIC] bigint NOT NULL,
+	[DealerCategoryU] int NOT NULL
+)
+GO
+-- Goods set components (QIGoodsSetRelationsSQLFactory, QIGoodsSetController) and their item groups
+CREATE TABLE {DBOwner}[qi_GoodsSetRelations] (
+	[GoodsSetIC] bigint NOT NULL,
+	[GoodsSetU] int NOT NULL,
+	[GoodsItemIC] bigint NOT NULL,
+	[GoodsItemU] int NOT NULL,
+	[SetItemOrder] int NULL,
+	[Quantity] decimal(19,4) NULL,
+	[Required] bit NULL,
+	[DefaultSelected] bit NULL,
+	[DefaultGoodsVariantIC] bigint NULL,
+	[DefaultGoodsVariantU] int NULL,
+	[IndQuantity] bit NULL,
+	[MinQuantity] decimal(19,4) NULL,
+	[MaxQuantity] decimal(19,4) NULL,
+	[SetItemGroupIC] bigint NULL,
+	[SetItemGroupU] int NULL,
+	[PriceAsPct] decimal(19,4) NULL,
+	[ItemDisplayType] int NULL,
+	[AffectsSetPicture] bit NULL
+)
+GO
+CREATE TABLE {DBOwner}[qi_GoodsSetItemGroups] (
+	[IC] bigint NOT NULL,
+	[U] int NOT NULL,
+	[LastUpdate] datetime NULL,
+	[GroupName] nvarchar(255) {DBCollate} NULL,
+	CONSTRAINT [PK_qi_GoodsSetItemGroups] PRIMARY KEY ([IC], [U])
+)
+GO
+-- Parameter values of goods (QIGoodsParamValueSQLFactory; counted per goods by QIGoodsSQLFactory)
+CREATE TABLE {DBOwner}[qi_GoodsParamValues] (
+	[GoodsIC] bigint NOT NULL,
+	[GoodsU] int NOT NULL,
+	[ParamIC] bigint NOT NULL,
+	[ParamU] int NOT NULL,
+	[ParamValueIC] bigint NULL,
+	[ParamValueU] int NULL,
+	[Value] decimal(19,4) NULL,
+	[Existence] bit NULL,
+	[Note] nvarchar(max) {DBCollate} NULL,
+	[TextValue] nvarchar(max) {DBCollate} NULL
+)
+GO
+-- Goods attachments (QIGoodsAttachmentSQLFactory, loaded with the goods) and the goods sharing them
+CREATE TABLE {DBOwner}[qi_GoodsAttachments] (
+	[IC] bigint NOT NULL,
+	[U] int NOT NULL,
+	[LastUpdate] datetime NULL,
+	[InternalID] uniqueidentifier NULL,
+	[GoodsIC] bigint NULL,
+	[GoodsU] int NULL,
+	[Name] nvarchar(255) {DBCollate} NULL,
+	[FileName] nvarchar(255) {DBCollate} NULL,
+	[SearchCode] nvarchar(50) {DBCollate} NULL,
+	[Type] int NULL,
+	[Data] varbinary(max) NULL,
+	[DataEncoding] nvarchar(50) {DBCollate} NULL,
+	[MD5Hash] nvarchar(50) {DBCollate} NULL,
+	[DataLength] int NULL,
+	[FileSize] int NULL,
+	[IsImported] bit NULL,
+	[DataHTML] nvarchar(max) {DBCollate} NULL,
+	CONSTRAINT [PK_qi_GoodsAttachments] PRIMARY KEY ([IC], [U])
+)
+GO
+CREATE TABLE {DBOwner}[qi_GoodsAttachmentRelations] (
+	[AttachmentIC] bigint NOT NULL,
+	[AttachmentU] int NOT NULL,
+	[GoodsIC] bigint NOT NULL,
+	[GoodsU] int NOT NULL,
+	CONSTRAINT [PK_qi_GoodsAttachmentRelations] PRIMARY KEY ([AttachmentIC], [AttachmentU], [GoodsIC], [GoodsU])
+)
+GO
+-- Price of a representative (GoodsType 2) in QIGoodsSQLFactory's price sort and filter: the lowest price of its
+-- variants by the goods' own rule (the promotion price, else the basic price, a basic price of 0 being none)
+CREATE FUNCTION {DBOwner}[qi_RepresentativePriceFn] (@IC bigint, @U int)
+RETURNS decimal(19,4)
+AS
+BEGIN
+	RETURN (SELECT MIN(COALESCE(v.[PromotionPriceExclVAT], NULLIF(v.[BasicPriceExclVAT], 0)))
+		FROM {DBOwner}[qi_Goods] v WHERE v.[RepresentativeIC] = @IC AND v.[RepresentativeU] = @U)
+END
+GO

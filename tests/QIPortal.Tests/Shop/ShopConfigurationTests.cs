@@ -1,0 +1,92 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Text.RegularExpressions;
+using System.Xml;
+using FENDANIA.Portal;
+using FENDANIA.Shop;
+using QIPortal.Tests.SqlServer;
+using TELVINIA.Utils.Data;
+using Xunit;
+
+namespace QIPortal.Tests.Shop
+{
+	/// <summary>
+	/// The shop as the site's configuration joins it: the shop entity rows of QIPortal.config resolve as the portal's
+	/// start reads them, and their factories write and read the tables Portal_schema_shop.sql creates on the SQL Server
+	/// stand-in, with the representative price the goods factory's price sort reads.
+	/// </summary>
+	[Collection("SqlServer")]
+	public class ShopConfigurationTests
+	{
+		private readonly StandIn _db;
+
+		public ShopConfigurationTests(StandIn db)
+		{
+			_db = db;
+		}
+
+		[Fact]
+		public void TheShopEntitiesOfTheSiteConfigurationWorkOnTheShopSchema()
+		{
+			string repo = AppDomain.CurrentDomain.BaseDirectory;
+			while (!File.Exists(Path.Combine(repo, "QIPortal.slnx"))) repo = Path.GetDirectoryName(repo);
+			var config = new XmlDocument();
+			config.Load(Path.Combine(repo, "site", "Modules", "QIPortal", "QIPortal.config"));
+			string script = File.ReadAllText(Path.Combine(repo, "site", "Install", "QIPortal", "Install", "DB", "Portal_schema_shop.sql"))
+				.Replace("{DBOwner}", "[dbo].").Replace("{DBCollate}", "");
+			var tables = Regex.Matches(script, @"CREATE TABLE \[dbo\]\.\[(\w+)\]").Cast<Match>().Select(m => m.Groups[1].Value).ToList();
+
+			var definitions = config.SelectNodes("/Configuration/Entities/Entity").Cast<XmlElement>()
+				.Select(e => new EntityDefinition(e, name => Type.GetType(name, false)))
+				.Where(d => d.ClassType != null && d.ClassType.Assembly == typeof(QIGoodsGroup).Assembly && d.FactoryType != null).ToList();
+			Assert.Equal(7, definitions.Count);
+			foreach (EntityDefinition def in definitions)
+			{
+				var factory = (IEntityFactory)Activator.CreateInstance(def.FactoryType);
+				Assert.Equal(def.ClassType, factory.EntityType);
+				Assert.True(def.EntityType.IsAssignableFrom(def.ClassType), def.ToString());
+				Assert.Contains(factory.TableName, tables);
+			}
+
+			using (var sql = new SqlHelper(_db.ConnectionString))
+			{
+				sql.ExecSqlNonQuery("DROP FUNCTION IF EXISTS [dbo].[qi_RepresentativePriceFn]");
+				foreach (string table in tables)
+					sql.ExecSqlNonQuery($"IF OBJECT_ID(N'[dbo].[{table}]') IS NOT NULL DROP TABLE [dbo].[{table}]");
+				// One batch with its GO lines, as Install.InstallDB sends each schema file.
+				sql.ExecSqlNonQuery(script);
+
+				// A representative (GoodsType 2) is priced by its cheapest variant: promotion price first, a basic price of 0 is none.
+				sql.ExecSqlNonQuery("INSERT INTO [dbo].[qi_Goods] ([IC], [U], [GoodsType], [BasicPriceExclVAT], [PromotionPriceExclVAT], [RepresentativeIC], [RepresentativeU]) VALUES "
+					+ "(1, 1, 2, 0, NULL, NULL, NULL), (2, 1, 0, 120, 90, 1, 1), (3, 1, 0, 100, NULL, 1, 1), (4, 1, 0, 0, NULL, 1, 1), (5, 1, 0, 10, NULL, 9, 1)");
+				Assert.Equal(90m, Convert.ToDecimal(sql.ExecSqlScalar("SELECT [dbo].[qi_RepresentativePriceFn](1, 1)")));
+			}
+
+			using (var groups = new QIGoodsGroupSQLFactory(_db.ConnectionString))
+			{
+				QIGoodsGroup group = groups.CreateNewEntity();
+				group.IC = 10;
+				group.U = 1;
+				group.GroupName = "Chairs";
+				group.Order = 2;
+				groups.SaveEntity(group);
+				Assert.Equal("Chairs", groups.GetEntityByICU(10, 1).GroupName);
+			}
+			using (var prices = new QIGoodsOrganizationPriceSQLFactory(_db.ConnectionString))
+			{
+				QIGoodsOrganizationPrice price = prices.CreateNewEntity();
+				price.CreateNewId();
+				price["GoodsIC"] = 2L;
+				price["GoodsU"] = 1;
+				price["OrganizationIC"] = 7L;
+				price["OrganizationU"] = 1;
+				price["PriceType"] = 1;
+				price["PriceExclVAT"] = 80m;
+				prices.SaveEntity(price);
+				IGoodsOrganizationPrice read = prices.GetEntities("OrganizationIC", 7L).Single();
+				Assert.Equal(80m, read.PriceExclVAT);
+			}
+		}
+	}
+}
