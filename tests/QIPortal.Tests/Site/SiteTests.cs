@@ -142,10 +142,33 @@ namespace QIPortal.Tests.Site
 			using (var response = _site.Get(""))
 			{
 				Assert.NotNull(response.Headers["X-QIShop-Time-Init"]);
-				Assert.Contains("You don't have correct license for the Portal.Core.", RunningSite.Text(response));
+				// The no-licence page only: the transfer to it ends the page that asked for it.
+				Assert.EndsWith("<body>You don't have correct license for the Portal.Core.</body></html>", RunningSite.Text(response).Trim());
 			}
 			// The portal stores its generated security key pair in qi_Configuration when it finds none there.
 			Assert.Equal(1, Convert.ToInt32(_site.Scalar("SELECT COUNT(*) FROM qi_Configuration WHERE [Name] = 'PortalSecK'")));
+		}
+
+		[Fact]
+		public void PortalServiceAnswersExecuteWithTheSyncQueue()
+		{
+			// a request queued as SyncRequest queues it, and one of another service the filter leaves out
+			_site.Scalar("INSERT INTO qi_SyncQueue ([Date], [WSName], [Method], [Priority], [Request]) VALUES (GETDATE(), 'Orders', 3, 10, '<SyncRequest />'), (GETDATE(), 'Stock', 1, 10, '<SyncRequest />')");
+			string xmlIn = WebUtility.HtmlEncode("<Execute Command=\"GetSyncQueue\" ExtAppID=\"QIPORTAL\"><SyncQueueParams WSNames=\"Orders\" /></Execute>");
+			string answer = _site.Soap("PortalService.asmx", "urn:com-dralerel-portal", "Execute", $"<Password></Password><XmlIn>{xmlIn}</XmlIn><XmlOut />");
+			Assert.Contains("Command=\"GetSyncQueue\"", answer);
+			Assert.Contains("ExtAppID=\"QIPORTAL\"", answer);
+			Assert.Contains("WSName=\"Orders\" Method=\"3\"", answer);
+			Assert.DoesNotContain("Stock", answer);
+		}
+
+		[Fact]
+		public void PortalServiceSyncRequestWithoutTheSyncLicenceQueuesNoRow()
+		{
+			string xmlIn = WebUtility.HtmlEncode("<SyncRequest ExtAppID=\"QIPORTAL\" WSName=\"Goods\"><Params Method=\"1\" Priority=\"5\" /></SyncRequest>");
+			string answer = _site.Soap("PortalService.asmx", "urn:com-dralerel-portal", "SyncRequest", $"<Password></Password><XmlIn>{xmlIn}</XmlIn><XmlOut />");
+			Assert.Contains("Incorrect license for QIPortal data synchronization.", answer);
+			Assert.Equal(0, Convert.ToInt32(_site.Scalar("SELECT COUNT(*) FROM qi_SyncQueue WHERE [WSName] = 'Goods'")));
 		}
 
 		[Fact]
