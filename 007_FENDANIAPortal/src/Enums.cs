@@ -50,7 +50,7 @@ namespace FENDANIA.Portal
 		// (QIWebForms takes no other name: SetFunctionModuleStyles names its CSS file by ToString()).
 		Undefined = Unknown,
 		NoModule = None, CMS = None,
-		Core = QIPortal, Portal = QIPortal, Account = QIPortal, Global = QIPortal, Any = QIPortal, ANY = QIPortal, JavaScript = QIPortal,
+		Core = QIPortal, Portal = QIPortal, Account = QIPortal, Global = QIPortal, Default = QIPortal, Page = QIPortal, Any = QIPortal, ANY = QIPortal, JavaScript = QIPortal,
 		Shop = QIShop,
 		HelpDesk = QIHelpDesk, Ticket = QIHelpDesk, TicketEventLog = QIHelpDesk,
 		Publish = QIPublish, QPublish = QIPublish, QIPublic = QIPublish,

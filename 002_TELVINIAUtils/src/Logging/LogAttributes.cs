@@ -22,8 +22,8 @@ namespace TELVINIA.Utils.Logging
     // Other names the callers use for the types above.
     LogUndefined = Undefined,
     Info = Information, Notification = Information, Audit = Information, StringInfo = Information,
-    Init = Information, Query = Information, ForceLog = Information,
-    LogWarning = Warning, PortalWarning = Warning, Inaccurateness = Warning,
+    Init = Information, Query = Information, ForceLog = Information, Application = Information,
+    LogWarning = Warning, PortalWarning = Warning, Inaccurateness = Warning, Security = Warning, SecurityAuditFailure = Warning,
     LogError = Error, Critical = Error, CriticalError = Error, UnknownError = Error, ProcessError = Error, Failure = Error,
     ServerError = Exception,
     LogDebug = Debug, FullDebug = Debug,

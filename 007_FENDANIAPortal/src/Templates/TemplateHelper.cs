@@ -101,6 +101,16 @@ namespace FENDANIA.Portal
         }
 
         /// <summary>
+        /// Template already read (e.g. an XML feed's Header.xml), processed with the given handlers.
+        /// </summary>
+        public TemplateHelper(Control webControl, TemplateInfo template, ProcessTokenDelegate unknownTokenDelegate,
+            FormatFieldValueDelegate formatFieldValue, UnknownTemplateFieldValueDelegate unknownTemplateFieldValue)
+            : this(webControl, null, null, unknownTokenDelegate, formatFieldValue, unknownTemplateFieldValue)
+        {
+            _templateInfo = template;
+        }
+
+        /// <summary>
         /// Template of the same folder and entities as the template of the token.
         /// </summary>
         public TemplateHelper(TokenInfo tokenInfo) : this(tokenInfo, null)

@@ -16,7 +16,7 @@ namespace FENDANIA.Shop
     /// Shared helpers of the shop: links of goods and goods groups and the variants of goods.
     /// ShopController, the basket and the shop controls call them.
     /// </summary>
-    public static class ShopUtils
+    public static partial class ShopUtils
     {
         /// <summary>
         /// Goods groups controller registered for IGoodsGroupsController.
@@ -536,6 +536,227 @@ namespace FENDANIA.Shop
                 !decimal.TryParse(multiplierText.Replace(",", "."), NumberStyles.Number, NumberFormatInfo.InvariantInfo, out multiplier) || multiplier == 0)
                 return quantity;
             return quantity * multiplier;
+        }
+
+        /// <summary>
+        /// Fields a goods, basket or order row's template asks for that no entity of the template
+        /// holds: the row's ItemIndex and RowNumber (from 1), else the property of the row's entity,
+        /// else of the row's goods (a basket or order row's Goods).
+        /// </summary>
+        public static void UnknownTemplateFieldValue(RepeaterItemEventArgs e, UnknownPropertyEventArgs args)
+        {
+            if (e == null || e.Item == null || args == null || args.Handled) return;
+            string name = args.PropertyName;
+            if ("ItemIndex".Equals(name, StringComparison.OrdinalIgnoreCase) || "RowNumber".Equals(name, StringComparison.OrdinalIgnoreCase))
+            {
+                args.Result = "ItemIndex".Equals(name, StringComparison.OrdinalIgnoreCase) ? e.Item.ItemIndex : e.Item.ItemIndex + 1;
+                args.Handled = true;
+                return;
+            }
+            object row = e.Item.DataItem;
+            IEntity goods = row as IGoods ?? (row is IBasketItem ? ((IBasketItem)row).Goods : (row is IOrderItem ? ((IOrderItem)row).Goods : null));
+            foreach (IEntity entity in new[] { row as IEntity, goods })
+            {
+                if (entity == null || !entity.HasProperty(name)) continue;
+                args.Entity = entity;
+                args.Result = entity[name];
+                args.Handled = true;
+                return;
+            }
+        }
+
+        /// <summary>
+        /// Basket button of a repeater row, named by the row's index (see the string form).
+        /// </summary>
+        public static Control ProcessShoppingCartControl(TokenInfo tokenInfo, RepeaterItemEventArgs e, EventHandler click)
+        {
+            return ProcessShoppingCartControl(tokenInfo, e != null && e.Item != null ? e.Item.ItemIndex.ToString(CultureInfo.InvariantCulture) : "0", click);
+        }
+
+        /// <summary>
+        /// Basket button: an image button with the token's Image, else a link button with its Text
+        /// (UI text Text.PutToBasket by default), ID "cart_" + <paramref name="itemToken"/> (a row
+        /// index or the goods' IC_U: the callers find the row by the part after "_"), in a span
+        /// "shoppingCart". The button is the token's main control (it takes the token's properties);
+        /// without <paramref name="click"/> it only posts back (AJAX pages add their onclick).
+        /// </summary>
+        public static Control ProcessShoppingCartControl(TokenInfo tokenInfo, string itemToken, EventHandler click)
+        {
+            tokenInfo.Handled = true;
+            string text = tokenInfo.GetPropertyValue("Text", true);
+            if (string.IsNullOrEmpty(text)) text = PortalController.Globalization.GetText("Text.PutToBasket", "Do košíku");
+            string image = tokenInfo.GetPropertyValue("Image", true);
+            WebControl button;
+            if (!string.IsNullOrEmpty(image))
+            {
+                ImageButton imageButton = new ImageButton();
+                imageButton.ImageUrl = PortalUtils.PrepareUrl(image);
+                imageButton.AlternateText = text;
+                if (click != null) imageButton.Click += (sender, args) => click(sender, args);
+                button = imageButton;
+            }
+            else
+            {
+                LinkButton linkButton = new LinkButton();
+                linkButton.Text = text;
+                if (click != null) linkButton.Click += click;
+                button = linkButton;
+            }
+            button.ID = "cart_" + itemToken;
+            button.ToolTip = text;
+            tokenInfo.RemoveProperty("Text");
+            tokenInfo.RemoveProperty("Image");
+            tokenInfo.MainControl = button;
+
+            HtmlGenericControl holder = new HtmlGenericControl("span");
+            holder.ID = "shoppingCart";
+            holder.Controls.Add(button);
+            return holder;
+        }
+
+        /// <summary>
+        /// A basket button's own token properties (Image, Text, ToolTip, class), put on the button
+        /// of <paramref name="control"/> (the control itself or its first child).
+        /// </summary>
+        public static void SetShoppingCartProperties(Control control, string propertyName, string value)
+        {
+            if (control == null || string.IsNullOrEmpty(propertyName)) return;
+            WebControl button = control as WebControl ?? (control.Controls.Count > 0 ? control.Controls[0] as WebControl : null);
+            if (button == null) return;
+            switch (propertyName.ToLowerInvariant())
+            {
+                case "image":
+                    if (button is ImageButton) ((ImageButton)button).ImageUrl = PortalUtils.PrepareUrl(value);
+                    break;
+                case "text":
+                    if (button is LinkButton) ((LinkButton)button).Text = value;
+                    else if (button is ImageButton) ((ImageButton)button).AlternateText = value;
+                    else if (button is Button) ((Button)button).Text = value;
+                    break;
+                case "tooltip":
+                    button.ToolTip = value;
+                    break;
+                case "class":
+                case "cssclass":
+                    button.CssClass = value;
+                    break;
+            }
+        }
+
+        /// <summary>
+        /// What follows putting goods into the basket: the token's AfterAddAction, else the shop's
+        /// setting eShop/GoodsAddedToBasketAction. "Modal" keeps the GoodsAddedToBasket function's
+        /// content, in a dialog "basketModal", in the ticket (System.BasketModal) for the next page
+        /// to show once; "Basket" opens the basket; another name opens that function; empty or
+        /// "None" stays on the page.
+        /// </summary>
+        public static void HandleActionWhenGoodsAddedToBasket(TokenInfo tokenInfo)
+        {
+            string action = tokenInfo != null ? tokenInfo.GetPropertyValue("AfterAddAction") : null;
+            if (string.IsNullOrEmpty(action))
+                action = PortalController.Configuration.GetConfigurationValue("eShop", "GoodsAddedToBasketAction", null);
+            if (string.IsNullOrEmpty(action) || "None".Equals(action, StringComparison.OrdinalIgnoreCase)) return;
+
+            if ("Modal".Equals(action, StringComparison.OrdinalIgnoreCase))
+            {
+                Page page = tokenInfo != null && tokenInfo.Page != null ? tokenInfo.Page : System.Web.HttpContext.Current?.Handler as Page;
+                Control content = page != null ? PortalController.Functions.GetFunctionContent(page, "GoodsAddedToBasket") : null;
+                var ticket = PortalController.GetTicket();
+                if (content == null || ticket == null) return;
+                HtmlGenericControl dialog = new HtmlGenericControl("div");
+                dialog.ID = "basketModal";
+                dialog.ClientIDMode = ClientIDMode.Static;
+                dialog.Attributes["class"] = "modal";
+                dialog.Controls.Add(content);
+                ticket.Items["System.BasketModal"] = dialog;
+                return;
+            }
+            if ("Basket".Equals(action, StringComparison.OrdinalIgnoreCase)) action = "BasketList";
+            string url = PortalController.Functions.GetFunctionUrl(action);
+            if (!string.IsNullOrEmpty(url)) PortalController.Navigation.Redirect(url);
+        }
+
+        /// <summary>
+        /// Link to pay the order (<paramref name="order"/>, else the token's Order entity) online
+        /// through its payment method's provider; null when the order is paid or its payment method
+        /// is not an online one.
+        /// </summary>
+        public static Control CreatePaymentLink(IQIOrder order, TokenInfo tokenInfo)
+        {
+            tokenInfo.Handled = true;
+            if (order == null) order = tokenInfo.GetEntity("Order") as IQIOrder;
+            if (order == null || order.PaymentStatus == (int)FENDANIA.Portal.Payments.PaymentStatus.Completed) return null;
+            var controller = PortalController.GetService<FENDANIA.Portal.Payments.IOnlinePaymentController>();
+            var provider = controller != null ? controller.GetProvider(order) : null;
+            return provider != null ? provider.CreatePaymentLinkControl(order, tokenInfo) : null;
+        }
+
+        /// <summary>
+        /// The goods' distinguishing attributes with their current values ("name: value", in spans
+        /// GoodsParamName and GoodsParamValue, joined by the token's Separator, ", " by default), or
+        /// for a representative goods links to its variants; null when there is nothing to show.
+        /// </summary>
+        public static Control ProcessDistingAttrsAndVariantsDisplayControls(TokenInfo tokenInfo, IQIGoods goods)
+        {
+            tokenInfo.Handled = true;
+            if (goods == null) return null;
+            IGoodsDistingAttrsController controller = PortalController.GetService<IGoodsDistingAttrsController>();
+            QIGoodsDistingAttrs attrs = controller != null ? controller.GetGoodsDistingAttrs(goods) : new QIGoodsDistingAttrs(goods);
+            if (attrs == null) return null;
+            string separator = tokenInfo.HasProperty("Separator") ? tokenInfo.GetPropertyValue("Separator") : ", ";
+
+            HtmlGenericControl holder = new HtmlGenericControl("span");
+            holder.Attributes["class"] = "GoodsParams";
+            if (attrs.Attributes != null)
+            {
+                foreach (QIGoodsDADefinition attribute in attrs.Attributes)
+                {
+                    if (attribute.Hidden || string.IsNullOrEmpty(attribute.CurrentValue)) continue;
+                    if (holder.Controls.Count > 0) holder.Controls.Add(new LiteralControl(separator));
+                    holder.Controls.Add(new LiteralControl(string.Format("<span class=\"GoodsParamName\">{0}</span>: <span class=\"GoodsParamValue\">{1}</span>",
+                        System.Web.HttpUtility.HtmlEncode(attribute.Name), System.Web.HttpUtility.HtmlEncode(attribute.CurrentValue))));
+                }
+            }
+            else if (attrs.Variants != null)
+            {
+                foreach (IQIGoods variant in attrs.Variants)
+                {
+                    if (holder.Controls.Count > 0) holder.Controls.Add(new LiteralControl(separator));
+                    HyperLink link = new HyperLink();
+                    link.Text = System.Web.HttpUtility.HtmlEncode(((IGoods)variant).Name);
+                    link.NavigateUrl = CreateDetailLink(variant, goods);
+                    holder.Controls.Add(link);
+                }
+            }
+            return holder.Controls.Count > 0 ? holder : null;
+        }
+
+        /// <summary>
+        /// One parameter's value of the goods (the token's ParamCode, else ParamName); the goods'
+        /// parameter values are read when the caller has none. Display "Name" gives the parameter's
+        /// name, "Note" its note, otherwise the value; the value is also the token's value. Null when
+        /// the goods has no such parameter.
+        /// </summary>
+        public static Control CreateGoodsParamItem(TokenInfo tokenInfo, IQIGoodsParamValue[] paramValues, IQIGoods goods)
+        {
+            tokenInfo.Handled = true;
+            if (paramValues == null && goods != null)
+            {
+                using (QIGoodsParamValueSQLFactory factory = EntityHelper.GetEntityFactory<IQIGoodsParamValue>() as QIGoodsParamValueSQLFactory)
+                    paramValues = factory != null ? factory.GetGoodsParamValues(goods.IC, goods.U) : null;
+            }
+            if (paramValues == null) return null;
+            string code = tokenInfo.GetPropertyValue("ParamCode", true);
+            string name = tokenInfo.GetPropertyValue("ParamName", true);
+            IQIGoodsParamValue value = paramValues.FirstOrDefault(v => v != null && v.Param != null &&
+                (!string.IsNullOrEmpty(code) ? string.Equals(v.Param.ParamCode, code, StringComparison.OrdinalIgnoreCase)
+                                             : string.Equals(v.ParamName, name, StringComparison.OrdinalIgnoreCase)));
+            if (value == null) return null;
+            string display = tokenInfo.GetPropertyValue("Display");
+            string text = "Name".Equals(display, StringComparison.OrdinalIgnoreCase) ? value.ParamName
+                : ("Note".Equals(display, StringComparison.OrdinalIgnoreCase) ? value.Note : value.CurrentValue);
+            tokenInfo.Value = text;
+            return new LiteralControl(System.Web.HttpUtility.HtmlEncode(text ?? string.Empty));
         }
     }
 }

@@ -482,7 +482,7 @@ namespace FENDANIA.Portal.Controls
 							// OrderID takes precedence over the OrderIC/OrderU pair; malformed
 							// numbers throw.
 							if (_tokenInfo.HasProperty("OrderID"))
-								order1 = PortalController.Entity.GetEntityById<FENDANIA.Shop.IOrder>(_tokenInfo.GetPropertyValue("OrderID")) as FENDANIA.Shop.IQIOrder;
+								order1 = EntityHelper.GetEntityById<FENDANIA.Shop.IOrder>(_tokenInfo.GetPropertyValue("OrderID")) as FENDANIA.Shop.IQIOrder;
 							else if (_tokenInfo.HasProperty("OrderIC"))
 								order1 = PortalController.Entity.GetEntityByICU<FENDANIA.Shop.IOrder>(
 									long.Parse(_tokenInfo.GetPropertyValue("OrderIC")), 

@@ -18,6 +18,15 @@ namespace FENDANIA.Portal.Controls
 	public class Search : FENDANIA.Portal.Controls.SearchBase
 	{
 		/// <summary>
+		/// Values of SearchBase.searchMode: 0 searches the current module's entity (full text); 1, the
+		/// user's "combined list" setting, searches all modules.
+		/// </summary>
+		public static class SearchMode
+		{
+			public const int fullText = 0;
+		}
+
+		/// <summary>
 		/// An "Entity" token property always wins. Without one, only full-text mode infers an
 		/// entity. Otherwise the empty string means all entities.
 		/// </summary>

@@ -117,7 +117,7 @@ namespace FENDANIA.Shop.Controls
 				"Úspěšná platba, status: " + PaymentStatus.Completed.ToString());
 
 			// Trigger order.
-			IPortalTicket ticket = PortalController.GetTicket();
+			IInstanceTicket ticket = PortalController.GetTicket();
 			PortalController.Events.Invoke<IOrderCompletedEvent>(new OrderCompletedEvent(null, ticket, _order));
 
 			IQIFunction providerFunction = PortalController.Functions.GetFunction(_provider.ProviderName + "PaymentCompleted");
@@ -170,7 +170,7 @@ namespace FENDANIA.Shop.Controls
 		private void HandlePaymentNotCompleted()
 		{
 			// Trigger order.
-			IPortalTicket ticket = PortalController.GetTicket();
+			IInstanceTicket ticket = PortalController.GetTicket();
 			PortalController.Events.Invoke<IOrderPaymentCancelledEvent>(new OrderPaymentCancelledEvent(null, ticket, _order));
 			// zobrazim hlasku, ze platba nebyla uspesna a ze se polozky ponovu vracely k objednavce
 			// a nabidnu k dispozici link na zkonuseni platby online

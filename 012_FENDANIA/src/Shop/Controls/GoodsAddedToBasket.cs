@@ -52,7 +52,7 @@ namespace FENDANIA.Shop.Controls
 
       // The last added item is kept in the ticket as an ICU string, which is split here into IC
       // and U.
-      string lastBasketItemICU = QIPortalController.GetTicket().Items["System.LastBasketItem"] as string;
+      string lastBasketItemICU = PortalController.GetTicket().Items["System.LastBasketItem"] as string;
 
       if (string.IsNullOrEmpty(lastBasketItemICU)) return null;
 
@@ -61,7 +61,7 @@ namespace FENDANIA.Shop.Controls
 
       PortalUtils.SplitICU(lastBasketItemICU, out ic, out u);
 
-      IGoods g = QIPortalController.Entity.GetEntityByICU<IGoods>(ic, u);
+      IGoods g = PortalController.Entity.GetEntityByICU<IGoods>(ic, u);
       if (g == null) return null;
 
       TemplateHelper th = new TemplateHelper(this, path, templateName, unknownToken);

@@ -11,6 +11,8 @@ using FENDANIA.Shop.Controls;
 using FENDANIA.Portal;
 using FENDANIA.Portal.Payments;
 using FENDANIA.Portal.Data;
+using FENDANIA.Portal.Controls;
+using Label = System.Web.UI.WebControls.Label;
 using System.Runtime.Remoting.Contexts;
 
 namespace FENDANIA.Shop.Controls
@@ -129,7 +131,7 @@ namespace FENDANIA.Shop.Controls
 						// The "as IQIOrder" cast leaves _order null when the entity is missing or
 						// of another type, and that leads to the "not registered" message further
 						// down.
-						_order = PortalController.Entity.GetEntityById<IOrder>( sOrderID ) as IQIOrder;
+						_order = EntityHelper.GetEntityById<IOrder>( sOrderID ) as IQIOrder;
 
 						if( _order != null )
 						{

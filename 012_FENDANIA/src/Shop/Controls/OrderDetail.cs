@@ -184,7 +184,7 @@ namespace FENDANIA.Shop.Controls
 
 			if ((_order == null) && (!string.IsNullOrEmpty(orderId)))
 			{
-				_order = PortalController.Entity.GetEntityById<IOrder>(orderId) as IQIOrder;
+				_order = EntityHelper.GetEntityById<IOrder>(orderId) as IQIOrder;
 			}
 
 			if (_order != null)
