@@ -18,6 +18,7 @@ using TELVINIA.Web;
 using FENDANIA.Portal.Controls;
 using TELVINIA.Utils.Collections;
 using FENDANIA.Portal.src;
+using Label = System.Web.UI.WebControls.Label;
 
 namespace FENDANIA.Shop.Controls
 {

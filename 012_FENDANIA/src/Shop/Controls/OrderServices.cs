@@ -82,7 +82,7 @@ namespace FENDANIA.Shop.Controls
     {
       base.OnLoad(e);
 
-      QIPortalController.WebPage.RegisterScriptInclude(FunctionModule.Shop, "QIShop.services", "QIShop.services.js");
+      PortalController.WebPage.RegisterScriptInclude(FunctionModule.Shop, "QIShop.services", "QIShop.services.js");
 
       _basket = ShopController.Basket.GetBasket() as IQIBasket;
 
@@ -123,7 +123,7 @@ namespace FENDANIA.Shop.Controls
       // action.
       if (_relatedServicesForOrder == null || _relatedServicesForOrder.Count == 0)
       {
-        QIPortalController.Navigation.RedirectToNextAction();
+        PortalController.Navigation.RedirectToNextAction();
       }
       else
       {
@@ -136,7 +136,7 @@ namespace FENDANIA.Shop.Controls
 
         if (h.GetTemplateInfo() != null) Controls.Add(h.Process());
         _script.Append("QIShop.services = QIShop.services || {}; \n");
-        _script.AppendFormat("QIShop.services.yesText = '{0}'; \n", QIPortalController.Globalization.GetText("Text.Yes", "Ano"));
+        _script.AppendFormat("QIShop.services.yesText = '{0}'; \n", PortalController.Globalization.GetText("Text.Yes", "Ano"));
         _script.Append("QIShop.services.incompatibleGoods = []; \n");
 
         for (int i = 0; i < _relatedServicesForOrder.Count; i++)
@@ -186,11 +186,11 @@ namespace FENDANIA.Shop.Controls
 
       if ("Prev".Equals(navigationAction))
       {
-        QIPortalController.Navigation.RedirectToPreviousAction();
+        PortalController.Navigation.RedirectToPreviousAction();
       }
       else if ("Next".Equals(navigationAction))
       {
-        QIPortalController.Navigation.RedirectToNextAction();
+        PortalController.Navigation.RedirectToNextAction();
       }
       else
       {
@@ -323,8 +323,8 @@ namespace FENDANIA.Shop.Controls
         // View state is off because the control is rebuilt on each load with its selection taken
         // from the basket.
         list.EnableViewState = false;
-        list.Items.Add(QIPortalController.Globalization.GetText("Text.No", "Ne"));
-        list.Items.Add(QIPortalController.Globalization.GetText("Text.Yes", "Ano"));
+        list.Items.Add(PortalController.Globalization.GetText("Text.No", "Ne"));
+        list.Items.Add(PortalController.Globalization.GetText("Text.Yes", "Ano"));
         // Index 0 is "No" and index 1 is "Yes"; the service starts as "Yes" only when it is
         // already in the basket.
         list.SelectedIndex = bi == null ? 0 : 1;

@@ -104,12 +104,12 @@ namespace FENDANIA.Shop.Controls
                 {
                     _showNegativeItems = Tools.StringToBool(PortalController.Configuration.GetConfigurationValue("eShop", "ShowNegativePaymentShipmentItems", "false"));
 
-                    IBasket _basket = Basket.GetBasket();
-                    Basket.GetBasketInfo(true, out _basketCount, out _basketTotalQuantity, out _basketTotalPriceExclVAT, out _basketTotalPriceInclVAT, out _basketVolumeDiscount, out _basketOrderDiscount);
+                    IBasket _basket = ShopController.Basket.GetBasket();
+                    ShopController.Basket.GetBasketInfo(true, out _basketCount, out _basketTotalQuantity, out _basketTotalPriceExclVAT, out _basketTotalPriceInclVAT, out _basketVolumeDiscount, out _basketOrderDiscount);
                     if (PortalController.Settings.ShopPricesInclVAT)
-                        _basketTotalPriceWithDiscount = Basket.GetTotalPriceWithDiscount(_basketTotalPriceInclVAT, _basketVolumeDiscount, _basketOrderDiscount);
+                        _basketTotalPriceWithDiscount = ShopController.Basket.GetTotalPriceWithDiscount(_basketTotalPriceInclVAT, _basketVolumeDiscount, _basketOrderDiscount);
                     else
-                        _basketTotalPriceWithDiscount = Basket.GetTotalPriceWithDiscount(_basketTotalPriceExclVAT, _basketVolumeDiscount, _basketOrderDiscount);
+                        _basketTotalPriceWithDiscount = ShopController.Basket.GetTotalPriceWithDiscount(_basketTotalPriceExclVAT, _basketVolumeDiscount, _basketOrderDiscount);
 
                     string tplPath = getModulePath();
                     TemplateHelper header = new TemplateHelper(Page, tplPath, "PaymentShipmentListHeader.htm", unknownToken, null, unknownTemplateFieldValue);
@@ -121,7 +121,7 @@ namespace FENDANIA.Shop.Controls
 
                     base.OnInit(e);
 
-                    IGoods[] goodsList = Goods.GetGoodsListFromBasket();
+                    IGoods[] goodsList = ShopController.Goods.GetGoodsListFromBasket();
                     if(TELVINIA.Utils.Collections.Tools.IsNullOrEmpty(goodsList))
                     {
                         authorizedPart.Visible = false;
@@ -238,9 +238,9 @@ namespace FENDANIA.Shop.Controls
             {
                 org["DealerCategoryIC"] = 85635;
                 org["DealerCategoryU"] = 999;
-                foreach (IQIBasketItem item in FENDANIA.Shop.ShopController.Basket.GetBasket().Items)
+                foreach (IQIBasketItem item in FENDANIA.Shop.ShopController.ShopController.Basket.GetBasket().Items)
                 {
-                    var priceInfo = Goods.GetGoodsOrganizationPriceInfo(item.Goods, item.Quantity);
+                    var priceInfo = ShopController.Goods.GetGoodsOrganizationPriceInfo(item.Goods, item.Quantity);
                     item.PriceInclVAT = priceInfo.PriceInclVAT;
                     item.PriceExclVAT = priceInfo.PriceExclVAT;
                 }
@@ -309,11 +309,11 @@ namespace FENDANIA.Shop.Controls
                         decimal prc;
                         if (string.IsNullOrEmpty(priceInBaseCurrency))
                         {
-                            prc = Goods.GetGoodsOrganizationPrice((IGoods)def.Service.ShipmentGoodsItem, 1);
+                            prc = ShopController.Goods.GetGoodsOrganizationPrice((IGoods)def.Service.ShipmentGoodsItem, 1);
                         }
                         else
                         {
-                            var pi = Goods.GetGoodsOrganizationPriceInfo((IGoods)def.Service.ShipmentGoodsItem, 1);
+                            var pi = ShopController.Goods.GetGoodsOrganizationPriceInfo((IGoods)def.Service.ShipmentGoodsItem, 1);
                             if (Tools.StringToBool(priceInBaseCurrency))
                                 prc = pi.PriceInclVAT;
                             else
@@ -419,11 +419,11 @@ namespace FENDANIA.Shop.Controls
                             decimal prc;
                             if (string.IsNullOrEmpty(priceInBaseCurrency))
                             {
-                                prc = Goods.GetGoodsOrganizationPrice((IGoods)def.Service.PaymentGoodsItem, 1);
+                                prc = ShopController.Goods.GetGoodsOrganizationPrice((IGoods)def.Service.PaymentGoodsItem, 1);
                             }
                             else
                             {
-                                var pi = Goods.GetGoodsOrganizationPriceInfo((IGoods)def.Service.PaymentGoodsItem, 1);
+                                var pi = ShopController.Goods.GetGoodsOrganizationPriceInfo((IGoods)def.Service.PaymentGoodsItem, 1);
                                 if (Tools.StringToBool(priceInBaseCurrency))
                                     prc = pi.PriceInclVAT;
                                 else
@@ -551,7 +551,7 @@ namespace FENDANIA.Shop.Controls
             _itemTemplateHelper.DefaultEntity = _goods;
 
             // Settings values of discriminating attributes
-            QIGoodsDistingAttrs distingAttrs = Goods.GetGoodsDistingAttrs(_goods);
+            QIGoodsDistingAttrs distingAttrs = ShopController.Goods.GetGoodsDistingAttrs(_goods);
             if (distingAttrs != null)
                 distingAttrs.SetAttributesCurrentValues(item.DistingAttrValues);
 
@@ -648,7 +648,7 @@ namespace FENDANIA.Shop.Controls
                 if (_shipmentDefs.Any(def => !string.IsNullOrEmpty(def.tpId)))
                 {
                     var className = tokenInfo.HasProperty("Class") ? " class=\"" + tokenInfo.GetPropertyValue("Class") + "\"" : string.Empty;
-                    var currentBasket = ShopController.Basket.GetBasket() as IQIBasket;
+                    var currentBasket = ShopController.ShopController.Basket.GetBasket() as IQIBasket;
                     var currentLocation = currentBasket.TransportLocation;
 
                     StringBuilderCache.Use(sb =>
@@ -859,9 +859,9 @@ namespace FENDANIA.Shop.Controls
 		private string getTotalPriceWithDiscount(bool withVAT)
 		{
 			if (withVAT)
-				return PortalController.FormatPrice(Basket.GetTotalPriceWithDiscount(_basketTotalPriceInclVAT, _basketVolumeDiscount, _basketOrderDiscount));
+				return PortalController.FormatPrice(ShopController.Basket.GetTotalPriceWithDiscount(_basketTotalPriceInclVAT, _basketVolumeDiscount, _basketOrderDiscount));
 			else
-				return PortalController.FormatPrice(Basket.GetTotalPriceWithDiscount(_basketTotalPriceExclVAT, _basketVolumeDiscount, _basketOrderDiscount));
+				return PortalController.FormatPrice(ShopController.Basket.GetTotalPriceWithDiscount(_basketTotalPriceExclVAT, _basketVolumeDiscount, _basketOrderDiscount));
 		}
 #endregion
 

@@ -1,0 +1,56 @@
+using System;
+using System.Text;
+using System.Web;
+using FENDANIA.Portal.Payments.GPWebPay;
+using Xunit;
+
+namespace QIPortal.Tests.Shop
+{
+	/// <summary>
+	/// Online payments: GP webpay's order request signed with the merchant's key and the gateway's
+	/// signed reply checked with the gateway's certificate.
+	/// </summary>
+	public class ShopPaymentTests
+	{
+		// A self-signed RSA key and certificate (openssl req -x509 -newkey rsa:1024; pkcs12 -export, password "test"),
+		// standing for both the merchant's and the gateway's key.
+		private const string KeyPfx = "MIIGCQIBAzCCBc8GCSqGSIb3DQEHAaCCBcAEggW8MIIFuDCCArcGCSqGSIb3DQEHBqCCAqgwggKkAgEAMIICnQYJKoZIhvcNAQcBMBwGCiqGSIb3DQEMAQMwDgQIRBZaK/QW0ZMCAggAgIICcAYzphD9URXhm8Ghj8eWs8X55Htj8CuQvY4sgODxk/DtnuqLSNVPssA868yuq8R6qnoqRijOWvczf0FM4iZ0AacdOE8f8oNf01N7kx8zHxZYzk+Oq0tEdlrFj4zAxVFpkR90FexT0IvfLG8tID7rHhGskbEEwGh1vaTbX5uZOENBfBYED8CV/V/eVFVDvSaBeTGZ3WSji1zHcCRC1pv4iYVwEShReJxX8hqUs/lmftGnBSpt29O9ZsU3HSKAnZIQ6hp2aTl66lWOi9Xg9r+uyf8O2fmRrO+/E4s5jxQW4OOphTX9XPvWD0wUyQJ4EsmYPp2GxtnqUmni5EmRipOUgecnky/QM8s7/WVCaoUEn/VdvlxfbGfR+RO8Pj9SR8VzdcAGTY4Jpox6EyE0ejCi7ALQOz02L4umfwLP5vTIzH1kP54UhIEicKzuZVnT/bB9IItY9K84Htbo+ua8TpdFXPr/Xgaf+CYSYu7/qJXg7j03HbK6DtwALd5V2Vnx6YGmR9w1IofkUsGUt6t5jc08uUYmAwRH5NbwWMj78G9Etf9RE+z6MYLGe8oM+WvscfzG3zPFq60SRBp2yQimxWKJHeKZB1pUKctKguGTx4QSB9X4fAN06Z4yUmZBnQ9mm365fZ/N2nCc8LvlZZz/Vt3TtcFU8xQ6iIOU0OFy472qpfVbCkuHxn1F2K5z0ypsJZ4VxTM83xtZ4lFjJfubXu45pmOIBmdbojZZIrch/k4IjJ9EnP7CX3IS/EAUl4T8K2VVaF3aiw1bZ1WJxRWjvSKbvqB4GwOi+v91P+uwGRWgW4Ix7ag/VzgJ48oA3i3VsJ0DxDCCAvkGCSqGSIb3DQEHAaCCAuoEggLmMIIC4jCCAt4GCyqGSIb3DQEMCgECoIICpjCCAqIwHAYKKoZIhvcNAQwBAzAOBAju9pPeZI1YswICCAAEggKAoiZco9SAvN6UiTLapTPTxzR3O469yym23RF1t5kk0FBAIlmY1E0W3bo236IsI6HpGv1yCRE1FQdyDL9KSZMx0QccC6ZGx+LiAcUMErjsi7k3E3Pf5M/T9sTs1nze3WJBjxkmr1wpAyL4GcpiqgLTpITdTycE5fmg6QLbyrh+6tdvE5FV5xz2cx7z2vU9Kh0iaxZ9DdrXoBa1xltByNuqjEDydyNTWPvxWKvbj2fmmD/AFGzHFdTrcxbDYqYRNBhDuGlMkJevncpZiHq4Vr8sGAkjrqIVhQnSwUsOWuk3DUuUbdLlnsUEDJo8G2qDoyHpR9n0n0j/ozPrI1RGR/+oiH9V090g3QsmWSDnvUEtzjTxJ86kZajIGFnQhEsdzqcYWN+nGamghpNOY33fO1H3X7qa5HcIgljeMX7QKTMMFDly/2MKFyJitxvaDlBQ9wJWoGWaMbgBNPWxuI81EjIKN9NkX6eSAltTNWjwEvfzDyLkzXuvH0lHYn2otF7RvXAPCVYjGT9BgQbPF3dsgYHYNOKHTsdZuPECoxsAdPCxuAO+GBSyK3Pe5Kdx0hvq3ESZW+yB9VS+gOS9fz1nCEfwC8joh6/zefSBmX+fb5vUyhOyBQl5yV1JFyUzm9/F2zw/1TSMsXo3pZ5si0UQaCzsRTpt1wtnPm/Q/Iw+uhBx79p4NRGXq6R1GYHRB3SKGiS9LSh1Tzrs8XXSGTOmjbpRhbGUaHDd44qbVOmd+llQVYtRsEj4wdaW9WkEqzbhALLzWf26vrmEM7dySkkVQy2mQ/xbpMEVxYhIXrx+jFpCJTFQXhaBXtODcXLsR1KYFU82mPAP3fn04G087iKzA/UR9TElMCMGCSqGSIb3DQEJFTEWBBRy6hIi+Ea+NrtGhAvj+uK/P4hRyjAxMCEwCQYFKw4DAhoFAAQUnTa87uKVsAWFSn4fM2tNheuve+IECLVKVnP2V1QeAgIIAA==";
+		private const string CertificateDer = "MIICDDCCAXWgAwIBAgIUC6z767MsVTfQ/EZCjXSQeUQT174wDQYJKoZIhvcNAQELBQAwGDEWMBQGA1UEAwwNZ3B3ZWJwYXktdGVzdDAeFw0yNjEyMTQwMjAwNDdaFw0zNjEyMTEwMjAwNDdaMBgxFjAUBgNVBAMMDWdwd2VicGF5LXRlc3QwgZ8wDQYJKoZIhvcNAQEBBQADgY0AMIGJAoGBANGzGp/bSC//OCWUGaBcLuYSDvShWOTM9/uNG6mmCUkGtDzSfoMt0Hj5CWxQNwhYYZo+BOy1zJ1weOQOKQeBZqK+VqhIWPamd02rMKDQAIzZjSdBsgoyYx+bhTe5TK1YvgRpdOF9h/V9JcZXJr5irCuyNxlWG3XCLDmWeqpaFak5AgMBAAGjUzBRMB0GA1UdDgQWBBQ1idpaWpPS641EpB+YERyGxHGEuDAfBgNVHSMEGDAWgBQ1idpaWpPS641EpB+YERyGxHGEuDAPBgNVHRMBAf8EBTADAQH/MA0GCSqGSIb3DQEBCwUAA4GBAFQJs650BHrLVs9yVBSWc20EJ3YTz8Rd1FP6tMhJcCJcXtiRBo4MpZVLOdkPQWELK+Ort2UAVkEiBwGhJgKJtps8Y60YRcEVFdMQ9M9aN7kEgap8wD/lSGJw02g/3DmoOTLSvf6mlNb6xuV4GoI0rryF8CcbrqrY3oGxiRiE8qSq";
+
+		private static byte[] key { get { return Convert.FromBase64String(KeyPfx); } }
+		private static byte[] certificate { get { return Convert.FromBase64String(CertificateDer); } }
+
+		[Fact]
+		public void GPWebPay_OrderRequestCarriesTheSignatureOfItsFields_AndTheSignedReplyIsAccepted()
+		{
+			string url = Muzo.CreateOrderExt("http://localhost/gpwebpay/order.do", "http://localhost/shop/reply", key, "test",
+				"1234567", "42", "12990", "203", "1", "2024001", " Zboží ", "md-1", "Jan", "jan@example.org");
+
+			var query = HttpUtility.ParseQueryString(new Uri(url).Query);
+			Assert.Equal("CREATE_ORDER", query["OPERATION"]);
+			Assert.Equal("Zboží", query["DESCRIPTION"]);
+			string signed = string.Join("|", "1234567", "CREATE_ORDER", "42", "12990", "203", "1", "2024001",
+				"http://localhost/shop/reply", "Zboží", "md-1", query["ADDINFO"]);
+			Assert.True(Signing.Verify(signed, query["DIGEST"], certificate));
+
+			string reply = "CREATE_ORDER|42|2024001|md-1|0|0|OK";
+			string digest = Signing.Sign(reply, key, "test"), digest1 = Signing.Sign(reply + "|1234567", key, "test");
+			Assert.True(Muzo.ReceiveReplyExt(certificate, "42", "2024001", "md-1", "0", "0", "OK", digest, "1234567", digest1));
+		}
+
+		[Fact]
+		public void GPWebPay_ReplyWithAChangedField_AnotherMerchantsDigestOrNoSignature_IsRefused()
+		{
+			string reply = "CREATE_ORDER|42|2024001|md-1|0|0|OK";
+			string digest = Signing.Sign(reply, key, "test"), digest1 = Signing.Sign(reply + "|1234567", key, "test");
+
+			// the gateway said PRCODE 0; a reply claiming 14 (or leaving out MD) no longer matches the digest
+			Assert.False(Muzo.ReceiveReplyExt(certificate, "42", "2024001", "md-1", "14", "0", "OK", digest, "1234567", digest1));
+			Assert.False(Muzo.ReceiveReplyExt(certificate, "42", "2024001", null, "0", "0", "OK", digest, "1234567", digest1));
+			// DIGEST1 binds the reply to the merchant number
+			Assert.False(Muzo.ReceiveReplyExt(certificate, "42", "2024001", "md-1", "0", "0", "OK", digest, "7654321", digest1));
+			// no DIGEST: the gateway has not answered
+			Assert.False(Muzo.ReceiveReplyExt(certificate, "42", "2024001", "md-1", "0", "0", "OK", "", "1234567", digest1));
+		}
+	}
+}
