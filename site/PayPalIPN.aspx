@@ -1,0 +1,1 @@
+<%@ Page Language="C#" AutoEventWireup="false" EnableViewState="false" Inherits="FENDANIA.Portal.Payments.PayPal.PayPalIPN, FENDANIA.Shop" %>
