@@ -915,7 +915,7 @@ namespace FENDANIA.Portal.Controls
 						}
 
 						//fill cache
-						PortalController.Entity.CacheEntities(_entities);
+						PortalController.Entity.CacheEntities(_entities.OfType<IEntity>());
 
 						// Each page is bound into its own nested repeater, so earlier pages stay
 						// rendered. The entity cache is filled only for the duration of the
@@ -926,7 +926,7 @@ namespace FENDANIA.Portal.Controls
 						dl.DataSource = _entities;
 						dl.DataBind();
 
-						PortalController.Entity.RemoveCachedEntities(_entities);
+						PortalController.Entity.RemoveCachedEntities(_entities.OfType<IEntity>());
 
 						if (_doPaging)
 						{

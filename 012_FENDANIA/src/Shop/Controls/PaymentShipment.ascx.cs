@@ -238,7 +238,7 @@ namespace FENDANIA.Shop.Controls
             {
                 org["DealerCategoryIC"] = 85635;
                 org["DealerCategoryU"] = 999;
-                foreach (IQIBasketItem item in FENDANIA.Shop.ShopController.ShopController.Basket.GetBasket().Items)
+                foreach (IQIBasketItem item in FENDANIA.Shop.ShopController.Basket.GetBasket().Items)
                 {
                     var priceInfo = ShopController.Goods.GetGoodsOrganizationPriceInfo(item.Goods, item.Quantity);
                     item.PriceInclVAT = priceInfo.PriceInclVAT;
@@ -648,7 +648,7 @@ namespace FENDANIA.Shop.Controls
                 if (_shipmentDefs.Any(def => !string.IsNullOrEmpty(def.tpId)))
                 {
                     var className = tokenInfo.HasProperty("Class") ? " class=\"" + tokenInfo.GetPropertyValue("Class") + "\"" : string.Empty;
-                    var currentBasket = ShopController.ShopController.Basket.GetBasket() as IQIBasket;
+                    var currentBasket = ShopController.Basket.GetBasket() as IQIBasket;
                     var currentLocation = currentBasket.TransportLocation;
 
                     StringBuilderCache.Use(sb =>
