@@ -80,7 +80,7 @@ namespace FENDANIA.Portal.Payments.GPWebPay
 
 			if (!urlBranka.Equals("csob", StringComparison.InvariantCultureIgnoreCase) | useGPWebPaySystem)
 			{
-				_WSUrl = _sandbox ? "https://test.3dsecure.gpwebpay.com/pay-ws/v1/PaymentService" : "https://3dsecure.gpwebpay.com/pay-ws/PaymentService";
+				_WSUrl = PortalController.Configuration.GetConfigurationValue("GPWebPay", "WSUrl") ?? (_sandbox ? "https://test.3dsecure.gpwebpay.com/pay-ws/v1/PaymentService" : "https://3dsecure.gpwebpay.com/pay-ws/PaymentService");
 			}
 
 		}

@@ -54,7 +54,6 @@ namespace FENDANIA.Portal.Payments.PayPal
                 var d = serializer.Deserialize(stringReader) as ConfigData;
                 this.PayPalUsername = d.PayPalUsername;
                 this.PDTToken = d.PDTToken;
-                this.PayPalSubmitUrl = d.PayPalSubmitUrl;
                 this.ReturnUrl = d.ReturnUrl;
                 this.IPNUrl = d.IPNUrl;
             }

@@ -473,6 +473,9 @@ namespace FENDANIA.Portal.Payments.PayPal
 						ConfigData configData = new ConfigData(isSandbox);
 						
 						configData.LoadFromSerializedXmlString(_paymentMethod.PaymentConfiguration);
+						// The gateway's address may be set (as GoPay's and GP webpay's are), e.g. to a stand-in.
+						string submitUrl = PortalController.Configuration.GetConfigurationValue("PayPal", "Url") ?? PortalController.Configuration.GetConfigurationValue("PayPalUrl");
+						if (!string.IsNullOrEmpty(submitUrl)) configData.PayPalSubmitUrl = submitUrl;
 
 						string appRoot = PortalController.Configuration.GetConfigurationValue(null, "ApplicationRoot");
 						if (string.IsNullOrEmpty(appRoot))
