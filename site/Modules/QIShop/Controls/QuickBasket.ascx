@@ -1,0 +1,1 @@
+<%@ Control Language="C#" AutoEventWireup="false" Inherits="FENDANIA.Shop.Controls.QuickBasket, FENDANIA.Shop" %>
