@@ -22,8 +22,8 @@ namespace TELVINIA.Utils.Logging
     // Other names the callers use for the types above.
     LogUndefined = Undefined,
     Info = Information, Notification = Information, Audit = Information, StringInfo = Information,
-    Init = Information, Query = Information, ForceLog = Information,
-    LogWarning = Warning, PortalWarning = Warning, Inaccurateness = Warning,
+    Init = Information, Query = Information, ForceLog = Information, Application = Information,
+    LogWarning = Warning, PortalWarning = Warning, Inaccurateness = Warning, Security = Warning, SecurityAuditFailure = Warning,
     // A name kept for backward compatibility that no longer resolves (e.g. a filter attribute that maps to no column).
     Backward = Warning,
     LogError = Error, Critical = Error, CriticalError = Error, UnknownError = Error, ProcessError = Error, Failure = Error,
