@@ -95,6 +95,11 @@ namespace FENDANIA.Portal
 		/// </summary>
 		BigInt = 16,
 
+		/// <summary>
+		///	Decimal number that may be empty (the goods detail names it; no code gives its number).
+		/// </summary>
+		DecimalOrNull = 17,
+
 		// Other names the callers use for the types above.
 		TEXT = Text,
 		Int = Integer, INT = Integer, Int32 = Integer, Int16 = SmallInt,

@@ -7,6 +7,15 @@ namespace FENDANIA.Portal
         LinkToFile = 2,
         TextNote = 3,
         WebLink = 4,
+        // Types the shop and the attachment download name whose numbers no code gives: numbers of their own.
+        Data = 5,
+        Mixed = 6,
+        HTML = 7,
+        HTML_LocalLink = 8,
+        DataHTML = 9,
+        Document = 10,
+        Css = 11,
+        JavaScript = 12,
 
         // Other names the callers use for the types above.
         Text = TextNote,

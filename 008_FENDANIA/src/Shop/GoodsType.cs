@@ -24,6 +24,22 @@ namespace FENDANIA.Shop
         OrderServiceByItemsCount = 122,
         OrderServiceByItemsPrice = 123,
 
+        // Kinds the shop names whose numbers no code gives: numbers of their own, kept in the order the
+        // callers compare them in (every type from NonstandardGoods up skips the stock check; the basket
+        // services lie between BasketService and BasketDependentServiceWithQuantity).
+        GoodsSetWithVariantGroups = 4,
+        NonstandardGoods = 5,
+        ExactlyOnceService = 6,
+        PeriodicService = 7,
+        MultiComponent = 8,
+        VirtualGroups = 9,
+        BasketIndependentService = 114,
+        BasketIndependentServiceWithQuantity = 115,
+        BasketIndependentServiceVariant = 116,
+        BasketIndependentServiceVariantWithQuantity = 117,
+        BasketDependentServiceVariantWithQuantity = 118,
+        BasketDependentServiceWithQuantity = 119,
+
         // Other names the shop uses for the types above.
         Goods = Normal, Physical = Normal, Material = Normal,
         GoodsSet = Set,

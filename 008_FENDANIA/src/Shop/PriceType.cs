@@ -16,6 +16,8 @@ namespace FENDANIA.Shop
         Percentage = 98,
         External = -1,
         Recommended = -2,
+        // A release price (shown as "no price" like the standard one); no code gives its number.
+        Release = 7,
         // Names the shop uses: the goods' own basic and promotion price, the organization's fixed
         // and promotion price, and any (best) price.
         Basic = Goods,

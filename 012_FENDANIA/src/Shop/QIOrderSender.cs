@@ -43,7 +43,7 @@ namespace FENDANIA.Shop
     {
       if (Tools.StringToBool(PortalController.Configuration.GetConfigurationValue("DisableSynchronizations"))) return;
 
-      if (QIPortalController.Instance.Status == PortalStatus.WaitingForSystemUpgrade || QIPortalController.Instance.Status == PortalStatus.DBUpgradeInProgress)
+      if (QIPortalController.Instance.Status == PortalStatus.ProposedToUpdate || QIPortalController.Instance.Status == PortalStatus.Updating)
         return;
 
       // The order selection is an OR of four groups: ProcessStatus up to 2 (new, sent or
@@ -74,7 +74,7 @@ namespace FENDANIA.Shop
           {
             // The stop flag is checked before each order, so shutdown or an upgrade ends the loop
             // between orders and never in the middle of one.
-            _terminateThread = (PortalController.ThreadAbortRequested(true) || QIPortalController.Instance.Status == PortalStatus.WaitingForSystemUpgrade || QIPortalController.Instance.Status == PortalStatus.DBUpgradeInProgress) || QIPortalController.Instance.IsShuttingDown; // ukonceni vlakna v pripade ukonceni aplikace nebo provadeni upgrade
+            _terminateThread = (PortalController.ThreadAbortRequested(true) || QIPortalController.Instance.Status == PortalStatus.ProposedToUpdate || QIPortalController.Instance.Status == PortalStatus.Updating) || QIPortalController.Instance.IsShuttingDown; // ukonceni vlakna v pripade ukonceni aplikace nebo provadeni upgrade
             if (_terminateThread) { break; }
 
             IQIOrder orderLoaded = orderList[i] as IQIOrder;
