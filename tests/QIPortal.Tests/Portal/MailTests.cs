@@ -58,6 +58,24 @@ namespace QIPortal.Tests.Portal
 		}
 
 		[Fact]
+		public void SettingsAreReadAgain_WhenTheConfigurationIsInitialised()
+		{
+			var mail = new MailController();
+			mail.SendMail("portal@shop.example", "office@shop.example", "First", "to the first server");
+			using (var second = new SmtpSink())
+			{
+				_config["|CommSettings"] = second.CommSettings;
+				mail.SendMail("portal@shop.example", "office@shop.example", "Second", "still to the first server");
+				PortalController.Events.Invoke<FENDANIA.Portal.Events.IConfigManagerInitializedEvent>(
+					new FENDANIA.Portal.Events.ConfigManagerInitializedEvent(null, PortalController.Configuration.GetConfigurationManager()));
+				mail.SendMail("portal@shop.example", "office@shop.example", "Third", "to the second server");
+
+				Assert.Equal(new[] { "First", "Second" }, _sink.Mails(2).Select(m => m.Subject));
+				Assert.Equal("Third", Assert.Single(second.Mails()).Subject);
+			}
+		}
+
+		[Fact]
 		public void NoServerInTheSettings_IsAnError()
 		{
 			_config["|CommSettings"] = "<CommSettings><Settings Type=\"1\" ServerAddress=\"127.0.0.1\" /><Settings Type=\"0\" ServerAddress=\"\" /></CommSettings>";
