@@ -33,14 +33,13 @@ namespace QIPortal.Tests.Shop
 			while (!File.Exists(Path.Combine(repo, "QIPortal.slnx"))) repo = Path.GetDirectoryName(repo);
 			var config = new XmlDocument();
 			config.Load(Path.Combine(repo, "site", "Modules", "QIPortal", "QIPortal.config"));
-			string script = File.ReadAllText(Path.Combine(repo, "site", "Install", "QIPortal", "Install", "DB", "Portal_schema_shop.sql"))
-				.Replace("{DBOwner}", "[dbo].").Replace("{DBCollate}", "");
+			string script = ShopSchema(repo);
 			var tables = Regex.Matches(script, @"CREATE TABLE \[dbo\]\.\[(\w+)\]").Cast<Match>().Select(m => m.Groups[1].Value).ToList();
 
 			var definitions = config.SelectNodes("/Configuration/Entities/Entity").Cast<XmlElement>()
 				.Select(e => new EntityDefinition(e, name => Type.GetType(name, false)))
 				.Where(d => d.ClassType != null && d.ClassType.Assembly == typeof(QIGoodsGroup).Assembly && d.FactoryType != null).ToList();
-			Assert.Equal(7, definitions.Count);
+			Assert.Equal(9, definitions.Count);
 			foreach (EntityDefinition def in definitions)
 			{
 				var factory = (IEntityFactory)Activator.CreateInstance(def.FactoryType);
@@ -48,15 +47,12 @@ namespace QIPortal.Tests.Shop
 				Assert.True(def.EntityType.IsAssignableFrom(def.ClassType), def.ToString());
 				Assert.Contains(factory.TableName, tables);
 			}
+			// FinishOrder asks the service for IOrder to make the order from the basket.
+			Assert.Equal(new[] { typeof(IOrder) }, definitions.Where(d => d.RegisterAsService).Select(d => d.EntityType));
 
+			InstallShopSchema(_db.ConnectionString);
 			using (var sql = new SqlHelper(_db.ConnectionString))
 			{
-				sql.ExecSqlNonQuery("DROP FUNCTION IF EXISTS [dbo].[qi_RepresentativePriceFn]");
-				foreach (string table in tables)
-					sql.ExecSqlNonQuery($"IF OBJECT_ID(N'[dbo].[{table}]') IS NOT NULL DROP TABLE [dbo].[{table}]");
-				// One batch with its GO lines, as Install.InstallDB sends each schema file.
-				sql.ExecSqlNonQuery(script);
-
 				// A representative (GoodsType 2) is priced by its cheapest variant: promotion price first, a basic price of 0 is none.
 				sql.ExecSqlNonQuery("INSERT INTO [dbo].[qi_Goods] ([IC], [U], [GoodsType], [BasicPriceExclVAT], [PromotionPriceExclVAT], [RepresentativeIC], [RepresentativeU]) VALUES "
 					+ "(1, 1, 2, 0, NULL, NULL, NULL), (2, 1, 0, 120, 90, 1, 1), (3, 1, 0, 100, NULL, 1, 1), (4, 1, 0, 0, NULL, 1, 1), (5, 1, 0, 10, NULL, 9, 1)");
@@ -86,6 +82,30 @@ namespace QIPortal.Tests.Shop
 				prices.SaveEntity(price);
 				IGoodsOrganizationPrice read = prices.GetEntities("OrganizationIC", 7L).Single();
 				Assert.Equal(80m, read.PriceExclVAT);
+			}
+		}
+
+		static string ShopSchema(string repo)
+		{
+			return File.ReadAllText(Path.Combine(repo, "site", "Install", "QIPortal", "Install", "DB", "Portal_schema_shop.sql"))
+				.Replace("{DBOwner}", "[dbo].").Replace("{DBCollate}", "");
+		}
+
+		/// <summary>
+		/// Portal_schema_shop.sql on the stand-in, its tables dropped first: one batch with its GO lines, as
+		/// Install.InstallDB sends each schema file.
+		/// </summary>
+		internal static void InstallShopSchema(string connectionString)
+		{
+			string repo = AppDomain.CurrentDomain.BaseDirectory;
+			while (!File.Exists(Path.Combine(repo, "QIPortal.slnx"))) repo = Path.GetDirectoryName(repo);
+			string script = ShopSchema(repo);
+			using (var sql = new SqlHelper(connectionString))
+			{
+				sql.ExecSqlNonQuery("DROP FUNCTION IF EXISTS [dbo].[qi_RepresentativePriceFn]");
+				foreach (Match table in Regex.Matches(script, @"CREATE TABLE \[dbo\]\.\[(\w+)\]"))
+					sql.ExecSqlNonQuery($"IF OBJECT_ID(N'[dbo].[{table.Groups[1].Value}]') IS NOT NULL DROP TABLE [dbo].[{table.Groups[1].Value}]");
+				sql.ExecSqlNonQuery(script);
 			}
 		}
 	}

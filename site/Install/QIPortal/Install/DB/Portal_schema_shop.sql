@@ -1,5 +1,5 @@
--- Shop (FENDANIA.Shop): the tables of the goods, goods group, price, exchange rate, goods set and goods attachment
--- factories, run by Install.InstallDB after Portal_schema.sql (every Portal_schema*.sql runs). The columns are the
+-- Shop (FENDANIA.Shop): the tables of the goods, goods group, price, exchange rate, goods set, goods attachment and
+-- order factories, run by Install.InstallDB after Portal_schema.sql (every Portal_schema*.sql runs). The columns are the
 -- factories' column lists (the persistable entity properties, OrgPrice*/DealerPrice* for the entities' Price*).
 -- Root goods groups have NULL ParentIC/ParentU.
 
@@ -212,6 +212,100 @@ CREATE TABLE {DBOwner}[qi_GoodsAttachmentRelations] (
 	[GoodsIC] bigint NOT NULL,
 	[GoodsU] int NOT NULL,
 	CONSTRAINT [PK_qi_GoodsAttachmentRelations] PRIMARY KEY ([AttachmentIC], [AttachmentU], [GoodsIC], [GoodsU])
+)
+GO
+-- Orders (QIOrderSQLFactory: orders made from the basket by QIOrder.BasketToOrder) and their items (QIOrderItemSQLFactory)
+CREATE TABLE {DBOwner}[qi_Orders] (
+	[InternalID] uniqueidentifier NOT NULL PRIMARY KEY,
+	[IC] bigint NULL,
+	[U] int NULL,
+	[LastUpdate] datetime NULL,
+	[LoginIC] bigint NULL,
+	[LoginU] int NULL,
+	[RegistrationDate] datetime NULL,
+	[DeliveryDate] datetime NULL,
+	[Note] nvarchar(max) {DBCollate} NULL,
+	[ExtendedNote] nvarchar(max) {DBCollate} NULL,
+	[OrderNumber] nvarchar(255) {DBCollate} NULL,
+	[ShopOrderNumber] nvarchar(255) {DBCollate} NULL,
+	[CustomerOrderNumber] nvarchar(255) {DBCollate} NULL,
+	[Currency] nvarchar(255) {DBCollate} NULL,
+	[AccountingRate] decimal(19,6) NULL,
+	[AccountingRateCoef] int NULL,
+	[PricesStated] int NULL,
+	[TotalPriceExclVAT] decimal(19,4) NULL,
+	[TotalPriceInclVAT] decimal(19,4) NULL,
+	[VolumeDiscountPct] decimal(19,4) NULL,
+	[OrderDiscountPct] decimal(19,4) NULL,
+	[FinalPriceExclVAT] decimal(19,4) NULL,
+	[FinalPriceInclVAT] decimal(19,4) NULL,
+	[FinalVAT] decimal(19,4) NULL,
+	[CustomerName] nvarchar(255) {DBCollate} NULL,
+	[CustomerFirstName] nvarchar(255) {DBCollate} NULL,
+	[CustomerLastName] nvarchar(255) {DBCollate} NULL,
+	[CustomerOrganizationName] nvarchar(255) {DBCollate} NULL,
+	[CustomerVATNumber] nvarchar(255) {DBCollate} NULL,
+	[CustomerRegNumber] nvarchar(255) {DBCollate} NULL,
+	[CustomerStreet] nvarchar(255) {DBCollate} NULL,
+	[CustomerHouseNumber] nvarchar(255) {DBCollate} NULL,
+	[CustomerCity] nvarchar(255) {DBCollate} NULL,
+	[CustomerZIPCode] nvarchar(255) {DBCollate} NULL,
+	[CustomerCountry] nvarchar(255) {DBCollate} NULL,
+	[CustomerCountryIC] bigint NULL,
+	[CustomerCountryU] int NULL,
+	[CustomerEmail] nvarchar(255) {DBCollate} NULL,
+	[CustomerPhone] nvarchar(255) {DBCollate} NULL,
+	[RecipientName] nvarchar(255) {DBCollate} NULL,
+	[RecipientStreet] nvarchar(255) {DBCollate} NULL,
+	[RecipientCity] nvarchar(255) {DBCollate} NULL,
+	[RecipientZIPCode] nvarchar(255) {DBCollate} NULL,
+	[RecipientCountry] nvarchar(255) {DBCollate} NULL,
+	[RecipientCountryIC] bigint NULL,
+	[RecipientCountryU] int NULL,
+	[ShipmentMethodIC] bigint NULL,
+	[ShipmentMethodU] int NULL,
+	[ShipmentMethodName] nvarchar(255) {DBCollate} NULL,
+	[PaymentMethodIC] bigint NULL,
+	[PaymentMethodU] int NULL,
+	[PaymentMethodName] nvarchar(255) {DBCollate} NULL,
+	[TransportLocationIC] bigint NULL,
+	[TransportLocationU] int NULL,
+	[LocationName] nvarchar(255) {DBCollate} NULL,
+	[LocationCode] nvarchar(255) {DBCollate} NULL,
+	[ProcessStatus] int NULL,
+	[OrderStatus] int NULL,
+	[CoverStatus] int NULL,
+	[ErrorMessage] nvarchar(max) {DBCollate} NULL,
+	[SyncLastCallDate] datetime NULL,
+	[PaymentNumber] nvarchar(255) {DBCollate} NULL,
+	[PaymentStatus] int NULL,
+	[PaymentExternalStatus] nvarchar(255) {DBCollate} NULL,
+	[PaymentTransactionID] nvarchar(255) {DBCollate} NULL,
+	[PaymentLog] nvarchar(max) {DBCollate} NULL,
+	[PaymentStatusChangeDate] datetime NULL,
+	[PaymentInstrument] int NULL,
+	[EETInfo] nvarchar(max) {DBCollate} NULL,
+	[ExternalConfirmationID] nvarchar(255) {DBCollate} NULL,
+	[ConfirmationDate] datetime NULL,
+	[CustomData] nvarchar(max) {DBCollate} NULL
+)
+GO
+CREATE TABLE {DBOwner}[qi_OrderItems] (
+	[InternalID] uniqueidentifier NOT NULL PRIMARY KEY,
+	[OrderInternalID] uniqueidentifier NULL,
+	[ParentInternalID] uniqueidentifier NULL,
+	[SetItemOrder] int NULL,
+	[GoodsIC] bigint NULL,
+	[GoodsU] int NULL,
+	[GoodsType] int NULL,
+	[Quantity] decimal(19,4) NULL,
+	[MeasurementUnitIC] bigint NULL,
+	[MeasurementUnitU] int NULL,
+	[PriceType] int NULL,
+	[PriceExclVAT] decimal(19,4) NULL,
+	[PriceInclVAT] decimal(19,4) NULL,
+	[VATPct] decimal(19,4) NULL,
+	[ItemNote] nvarchar(max) {DBCollate} NULL
 )
 GO
 -- Price of a representative (GoodsType 2) in QIGoodsSQLFactory's price sort and filter: the lowest price of its
