@@ -96,5 +96,38 @@ namespace QIPortal.Tests.Shop
 				application.RemoveService(typeof(IBasket));
 			}
 		}
+
+		[Fact]
+		public void SetLines_FollowTheirSetIntoACopy_AndStayOutOfTheBasketWhenTheOrderIsRepeated()
+		{
+			var basket = new UserBasket(new Mock<IUser>().Object, 0m);
+			IBasketItem set = basket.AddItem(new QIObjectID(5, 1), 1m, 300m, 363m, 21m, null);
+			var order = new QIOrder();
+			order.CreateNewId();
+			var setLine = new QIOrderItem();
+			setLine.SetEntityProperty("InternalID", set.InternalID);
+			setLine.SetEntityProperty("GoodsIC", 5L);
+			setLine.SetEntityProperty("GoodsU", 1);
+			setLine.SetEntityProperty("Quantity", 1m);
+			var part = new QIOrderItem();
+			part.SetEntityProperty("InternalID", Guid.NewGuid());
+			part.SetEntityProperty("ParentInternalID", set.InternalID);
+			part.SetEntityProperty("GoodsIC", 6L);
+			part.SetEntityProperty("GoodsU", 1);
+			order.AddItem(setLine);
+			order.AddItem(part);
+
+			IQIOrder copy = order.CopyOrder();
+			Assert.NotEqual(order.InternalID, copy.InternalID);
+			IOrderItem copiedSet = copy.Items.Single(i => i.ParentInternalID == null), copiedPart = copy.Items.Single(i => i.ParentInternalID != null);
+			Assert.NotEqual(set.InternalID, copiedSet.InternalID);
+			Assert.Equal(copiedSet.InternalID, copiedPart.ParentInternalID);
+			Assert.All(copy.Items, i => Assert.Equal(copy.InternalID, i.OrderInternalID));
+
+			// Repeating the order puts the set line back into the basket, not its parts.
+			basket.RemoveAllItems();
+			order.OrderToBasket(basket);
+			Assert.Equal(new[] { "5,1" }, basket.Items.Select(i => i.GoodsID.ToString()));
+		}
 	}
 }
