@@ -482,7 +482,7 @@ namespace FENDANIA.Portal.Controls
 							// OrderID takes precedence over the OrderIC/OrderU pair; malformed
 							// numbers throw.
 							if (_tokenInfo.HasProperty("OrderID"))
-								order1 = PortalController.Entity.GetEntityById<FENDANIA.Shop.IOrder>(_tokenInfo.GetPropertyValue("OrderID")) as FENDANIA.Shop.IQIOrder;
+								order1 = EntityHelper.GetEntityById<FENDANIA.Shop.IOrder>(_tokenInfo.GetPropertyValue("OrderID")) as FENDANIA.Shop.IQIOrder;
 							else if (_tokenInfo.HasProperty("OrderIC"))
 								order1 = PortalController.Entity.GetEntityByICU<FENDANIA.Shop.IOrder>(
 									long.Parse(_tokenInfo.GetPropertyValue("OrderIC")), 
@@ -915,7 +915,7 @@ namespace FENDANIA.Portal.Controls
 						}
 
 						//fill cache
-						PortalController.Entity.CacheEntities(_entities);
+						PortalController.Entity.CacheEntities(_entities.OfType<IEntity>());
 
 						// Each page is bound into its own nested repeater, so earlier pages stay
 						// rendered. The entity cache is filled only for the duration of the
@@ -926,7 +926,7 @@ namespace FENDANIA.Portal.Controls
 						dl.DataSource = _entities;
 						dl.DataBind();
 
-						PortalController.Entity.RemoveCachedEntities(_entities);
+						PortalController.Entity.RemoveCachedEntities(_entities.OfType<IEntity>());
 
 						if (_doPaging)
 						{
