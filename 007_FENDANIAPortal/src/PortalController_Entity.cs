@@ -47,14 +47,6 @@ namespace FENDANIA.Portal
                     return default(T);
             }
 
-            /// <summary>
-            /// The entity of the factory registered for T by its id (e.g. an order by its InternalID); default(T) without one.
-            /// </summary>
-            public static T GetEntityById<T>(object id)
-            {
-                return EntityHelper.GetEntityById<T>(id);
-            }
-
             public static IEntityPropertyMapper GetEntityPropertyMapper<T>()
             {
                 return GetEntityPropertyMapper(typeof(T));

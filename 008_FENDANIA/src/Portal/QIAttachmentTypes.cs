@@ -12,6 +12,9 @@ namespace FENDANIA.Portal
         Text = TextNote,
         Link = WebLink, ExternalLink = WebLink,
         // A file attachment: the shop's attachment token tests File where the publish one tests LinkToFile.
-        File = LinkToFile
+        File = LinkToFile,
+        // A text attachment: the shop's attachment token tests DataHTML where the publish one tests TextNote (its data as
+        // formatted text).
+        DataHTML = TextNote
     }
 }
