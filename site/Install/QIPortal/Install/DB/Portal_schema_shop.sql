@@ -214,7 +214,8 @@ CREATE TABLE {DBOwner}[qi_GoodsAttachmentRelations] (
 	CONSTRAINT [PK_qi_GoodsAttachmentRelations] PRIMARY KEY ([AttachmentIC], [AttachmentU], [GoodsIC], [GoodsU])
 )
 GO
--- Orders (QIOrderSQLFactory: orders made from the basket by QIOrder.BasketToOrder) and their items (QIOrderItemSQLFactory)
+-- Orders (QIOrderSQLFactory: orders made from the basket by QIOrder.BasketToOrder; the ResendData/ResendOrders commands
+-- reset ProcessStatus, SyncLastCallDate and SyncRetryCount) and their items (QIOrderItemSQLFactory)
 CREATE TABLE {DBOwner}[qi_Orders] (
 	[InternalID] uniqueidentifier NOT NULL PRIMARY KEY,
 	[IC] bigint NULL,
@@ -277,6 +278,7 @@ CREATE TABLE {DBOwner}[qi_Orders] (
 	[CoverStatus] int NULL,
 	[ErrorMessage] nvarchar(max) {DBCollate} NULL,
 	[SyncLastCallDate] datetime NULL,
+	[SyncRetryCount] int NULL,
 	[PaymentNumber] nvarchar(255) {DBCollate} NULL,
 	[PaymentStatus] int NULL,
 	[PaymentExternalStatus] nvarchar(255) {DBCollate} NULL,
