@@ -55,7 +55,7 @@ namespace QIPortal.Tests.Shop
 			try
 			{
 				var props = new NameObjectCollection();
-				props.Add("ShopOrderNumber", "1042");
+				props.Add("ShopOrderNumber", 1042); // as ShopController.Order.CreateShopOrderNumber gives it
 				props.Add("Currency", "EUR");
 				props.Add("AccountingRate", 25m);
 				props.Add("AccountingRateCoef", 1);
@@ -80,6 +80,7 @@ namespace QIPortal.Tests.Shop
 					orders.SaveEntity((QIOrder)order);
 					IQIOrder stored = orders.GetEntities("InternalID", order.InternalID).Single();
 					Assert.Equal("Jan Novák", stored.CustomerName);
+					Assert.Equal("1042", stored.ShopOrderNumber);
 					Assert.Equal(267.3m, stored.FinalPriceInclVAT);
 					IOrderItem wrap = stored.Items.Single(i => i.ItemNote == "gift wrap");
 					Assert.Equal(55m, wrap.PriceInclVAT);
