@@ -12,7 +12,6 @@ namespace FENDANIA.Portal
         Mixed = 6,
         HTML = 7,
         HTML_LocalLink = 8,
-        DataHTML = 9,
         Document = 10,
         Css = 11,
         JavaScript = 12,
