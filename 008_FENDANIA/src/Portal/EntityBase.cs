@@ -285,7 +285,9 @@ namespace FENDANIA.Portal
         /// </summary>
         protected virtual Type GetPropertyType(string propertyName, bool checkValueTypeFirst)
         {
-            object value = GetPropertyWithNoCheck(propertyName);
+            // Declared type first: the stored value, not the overridable getter (entities that serve values from their own
+            // stores ask for the type inside that getter).
+            object value = checkValueTypeFirst ? GetPropertyWithNoCheck(propertyName) : (_values.TryGetValue(propertyName, out object stored) ? stored : null);
             bool hasValue = value != null && !(value is DBNull);
             if (checkValueTypeFirst && hasValue)
                 return value.GetType();

@@ -19,7 +19,7 @@ namespace QIPortal.Tests.HelpDesk
 	[Collection("EntityServices")]
 	public class NewTicketDuplicateTests : HelpDeskTestBase
 	{
-		private sealed class NewTicketForm : NewTicket
+		internal sealed class NewTicketForm : NewTicket
 		{
 			public void Save(IQIHelpDeskTicket newTicket, IQIHelpDeskTicketDesc firstDescription)
 			{
