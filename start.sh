@@ -33,6 +33,7 @@ cp -u "$here/stubs/Xsp4/bin/Debug/QIPortal.Xsp4.exe" "$site/bin/"
 # Stand-ins: the SQL Server stand-in only when nothing answers on its port (a running one is left as it is).
 (exec 3<>"/dev/tcp/127.0.0.1/$QIPORTAL_SQL_PORT") 2>/dev/null || bash "$here/stubs/SqlServer/start.sh"
 [ "${QIPORTAL_NO_APPSERVER:-}" = 1 ] || bash "$here/stubs/QIAppServer/start.sh"
+(exec 3<>"/dev/tcp/127.0.0.1/${QIPORTAL_SMTP_PORT:-2525}") 2>/dev/null || bash "$here/stubs/SmtpSink/start.sh"
 
 sql() {
 	mariadb --no-defaults -h 127.0.0.1 -P "$QIPORTAL_MARIADB_PORT" -u "${QIPORTAL_SQL_USER:-qiportal}" \
@@ -73,7 +74,8 @@ if [ "$(sql "SELECT COUNT(*) FROM information_schema.TABLES WHERE TABLE_SCHEMA =
 <add name="ThreadAbortSilencer" type="FENDANIA.Portal.Installer.ThreadAbortSilencerModule, FENDANIA.Portal.Installer" />
 </httpModules></system.web></configuration>
 XML
-	iport=$((port + 1))
+	# the installer's host on a free port of its own (the next one may be taken, e.g. by another running site)
+	iport="$(python3 -c 'import socket; s = socket.socket(); s.bind(("127.0.0.1", 0)); print(s.getsockname()[1])')"
 	serve "$inst" "$iport" "$run/install.pid" "$run/install.log"
 	python3 - "http://127.0.0.1:$iport/WebInstaller.aspx?Exec=InstallDB" "$run/install.out" <<'PY' || true
 import sys, urllib.request, urllib.error

@@ -103,6 +103,16 @@ namespace TELVINIA.Web
             }
         }
 
+        /// <summary>
+        /// As <see cref="FindControlsByID(Control, string, IList{Control})"/>; with <paramref name="idIsPrefix"/> the controls whose
+        /// ID starts with <paramref name="id"/> (e.g. "quantity_" of every basket line), case-insensitive, in all depths.
+        /// </summary>
+        public static void FindControlsByID(Control parent, string id, IList<Control> found, bool idIsPrefix)
+        {
+            if (idIsPrefix) FindControlsByIDStarting(parent, id, found, true, true);
+            else FindControlsByID(parent, id, found);
+        }
+
         public static Control FindControlByIDStarting(Control parent, string idStart, bool recursive, bool ignoreCase)
         {
             List<Control> found = new List<Control>();
@@ -127,6 +137,20 @@ namespace TELVINIA.Web
                 }
             }
             return null;
+        }
+
+        /// <summary>
+        /// Adds to <paramref name="found"/> the controls whose ID ends with <paramref name="idEnd"/>.
+        /// </summary>
+        public static void FindControlsByIDEnding(Control parent, string idEnd, IList<Control> found, bool recursive, bool ignoreCase)
+        {
+            if (parent == null || idEnd == null) return;
+            StringComparison comparison = ignoreCase ? StringComparison.OrdinalIgnoreCase : StringComparison.Ordinal;
+            foreach (Control c in parent.Controls)
+            {
+                if (c.ID != null && c.ID.EndsWith(idEnd, comparison)) found.Add(c);
+                if (recursive && c.HasControls()) FindControlsByIDEnding(c, idEnd, found, true, ignoreCase);
+            }
         }
 
         public static void FindControlsByIDStarting(Control parent, string idStart, IList<Control> found, bool recursive, bool ignoreCase)
