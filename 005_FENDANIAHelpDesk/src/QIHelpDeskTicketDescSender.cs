@@ -69,8 +69,8 @@ namespace FENDANIA.HelpDesk
 
 			#region Check portal status
 
-			if (QIPortalController.Instance.Status == PortalStatus.Backuping ||
-				QIPortalController.Instance.Status == PortalStatus.Restoring)
+			if (QIPortalController.Instance.Status == PortalStatus.ProposedToUpdate ||
+				QIPortalController.Instance.Status == PortalStatus.Updating)
 				return;
 
 			#endregion Check portal status

@@ -28,8 +28,8 @@ namespace FENDANIA.HelpDesk
 
             if (TELVINIA.Utils.Tools.StringToBool(PortalController.Configuration.GetConfigurationValue("DisableSynchronizations"))) return;
 
-            if (QIPortalController.Instance.Status == PortalStatus.ExchangeApp ||
-                QIPortalController.Instance.Status == PortalStatus.StoreApp) return;
+            if (QIPortalController.Instance.Status == PortalStatus.ProposedToUpdate ||
+                QIPortalController.Instance.Status == PortalStatus.Updating) return;
 
             IQIHelpDeskTicket[] tickets = null;
 
