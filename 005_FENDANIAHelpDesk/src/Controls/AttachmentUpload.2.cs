@@ -138,7 +138,7 @@ namespace FENDANIA.HelpDesk.Controls
 			{
 				PortalController.Logging.LogException(ex, "AttachmentUpload", null);
 				context.Response.StatusCode = 500; // hack pro ie11, jinak dokresli div.error -> stack span
-				context.Response.Status = ex.Message;
+				context.Response.StatusDescription = ex.Message;
 			}
 		}
 

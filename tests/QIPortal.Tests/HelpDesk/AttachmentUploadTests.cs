@@ -75,5 +75,26 @@ namespace QIPortal.Tests.HelpDesk
 			Assert.Empty(_saved);
 			Assert.True(File.Exists(outside));
 		}
+
+		private static string upload(string query)
+		{
+			var output = new StringWriter();
+			var context = new System.Web.HttpContext(new System.Web.HttpRequest("", "http://127.0.0.1/Modules/QIHelpDesk/FileUpload.ashx", query), new System.Web.HttpResponse(output));
+			new FENDANIA.HelpDesk.Controls.Handler().ProcessRequest(context);
+			return context.Response.StatusCode + " " + output;
+		}
+
+		[Fact]
+		public void UploadHandler_GivesTheSizeOfAnUploadAndRemovesIt_ButNoFileOutsideTheTempDirectory()
+		{
+			string id = Guid.NewGuid().ToString(), file = Path.Combine(_tempDir, id + "_scan.pdf");
+			File.WriteAllText(file, "12345");
+
+			Assert.Equal("200 {\"MyTestJSonObject\":{\"qiTempName\":\"" + id + "_scan.pdf\",\"fileSize\":5}}", upload("act=getSize&qiTempName=" + id + "_scan.pdf"));
+			Assert.StartsWith("500", upload("act=rm&qiTempName=../" + id + "&name=scan.pdf"));
+			Assert.True(File.Exists(file));
+			upload("act=rm&qiTempName=" + id + "&name=scan.pdf");
+			Assert.False(File.Exists(file));
+		}
 	}
 }
