@@ -12,6 +12,11 @@ namespace FENDANIA.Portal
     {
         private const int ValuesSelectionTypeRange = 2;
         public const int FILTER_TYPE_RANGE = ValuesSelectionTypeRange;
+        // Values shown as boxes: 1, the display type for which a goods parameter keeps its static values.
+        public const int DISPLAY_TYPE_BOX = 1;
+        // Combo and labels: no code numbers them, so numbers of their own.
+        public const int DISPLAY_TYPE_COMBO = 2;
+        public enum DisplayType { AsLabels = 3 }
 
         public long IC;
         public int U;

@@ -1144,7 +1144,7 @@ namespace FENDANIA.Shop
 								filterItems.Add(new JSONFilterItem(
 														 originalItem.Value.EscapeHtmlChars(),
 														 originalItem.Text.EscapeHtmlChars(),
-														 itemSelected, goodsCount, QIDataType.Int));
+														 itemSelected, goodsCount, (int)QIDataType.Int));
 							}
 							// A parameter with no items is still kept when it has static values to
 							// offer.

@@ -66,7 +66,7 @@ public class GoodsFilterController : FENDANIA.Portal.FilterController, IGoodsFil
     /// </summary>
     protected override void syncFinished(FENDANIA.Portal.Events.ISyncStatusChangedEvent evnt)
     {
-        if (("ParamValueRedefinitions".Equals(evnt.SyncName) || "GoodsGroups".Equals(evnt.SyncName)) && evnt.ProcessStatus == TELVINIA.Utils.Events.EventProcessingStatus.Finished)
+        if (("ParamValueRedefinitions".Equals(evnt.SyncName) || "GoodsGroups".Equals(evnt.SyncName)) && evnt.ProcessStatus == FENDANIA.Portal.ProcessStatus.Finished)
         {
             this.Reset();
         }
@@ -323,7 +323,7 @@ INNER JOIN {1} a ON a.IC = ga.AttributeIC AND a.U = ga.AttributeU WHERE a.Portal
                         // The stock level filter is dropped for users without access or without
                         // the allowed function, so its values and counts are never shown to them.
                         if ("Goods.StockLevel".Equals(portalID, StringComparison.InvariantCultureIgnoreCase)
-                            && (FENDANIA.Portal.PortalController.Security.GetAccessRights("Shop.StockLevel") == FENDANIA.Portal.ScreenRight.NoAccess
+                            && (FENDANIA.Portal.PortalController.Security.GetAccessRights("Shop.StockLevel") == (int)FENDANIA.Portal.AccessTypes.None
                             || !FENDANIA.Portal.PortalController.Security.CheckAllowedFunction("Shop.StockLevel")))
                         {
                             continue;
@@ -346,7 +346,7 @@ INNER JOIN {1} a ON a.IC = ga.AttributeIC AND a.U = ga.AttributeU WHERE a.Portal
                             continue;
 
                         if ("Goods.StockLevel".Equals(portalID, StringComparison.InvariantCultureIgnoreCase)
-                            && (FENDANIA.Portal.PortalController.Security.GetAccessRights("Shop.StockLevel") == FENDANIA.Portal.ScreenRight.NoAccess
+                            && (FENDANIA.Portal.PortalController.Security.GetAccessRights("Shop.StockLevel") == (int)FENDANIA.Portal.AccessTypes.None
                             || !FENDANIA.Portal.PortalController.Security.CheckAllowedFunction("Shop.StockLevel")))
                         {
                             continue;
@@ -964,7 +964,7 @@ INNER JOIN {1} a ON a.IC = ga.AttributeIC AND a.U = ga.AttributeU WHERE a.Portal
                     // on as a condition to the filters that follow.
                     if (sequence && attrDef.Values != null && attrDef.Values.Length > 0)
                     {
-                        if (attrDef.ValuesSelectionType == (int)FENDANIA.Portal.FilterAttribute.SelectionType.MinMax)
+                        if (attrDef.ValuesSelectionType == (int)Shared.FilterGoods.ValuesSelectionType.Range)
                         {
                             // Min/max filters keep the chosen range, so the items are set here and
                             // not again after the loop.
@@ -1515,7 +1515,7 @@ INNER JOIN {1} a ON a.IC = ga.AttributeIC AND a.U = ga.AttributeU WHERE a.Portal
 
                     if (sequence && attrDef.Values != null && attrDef.Values.Length > 0)
                     {
-                        if (attrDef.ValuesSelectionType == (int)FENDANIA.Portal.FilterAttribute.SelectionType.MinMax)
+                        if (attrDef.ValuesSelectionType == (int)Shared.FilterGoods.ValuesSelectionType.Range)
                         {
                             attrDef.SetControlItems(control, itemsForControl);
                             handledWithMinMax = true;
@@ -2094,7 +2094,7 @@ INNER JOIN {1} a ON a.IC = ga.AttributeIC AND a.U = ga.AttributeU WHERE a.Portal
 
             // Only parameters shown as buttons get fixed values, one per row that carries a static
             // value.
-            if (valuesDisplayType == (int)FilterGoodsParam.DisplayType.AsButtons && param != null && staticValueIC != null && staticValueU != null)
+            if (valuesDisplayType == FENDANIA.Portal.FilterAttribute.DISPLAY_TYPE_BOX && param != null && staticValueIC != null && staticValueU != null)
             {
                 param.AddStaticValue((long)staticValueIC, (int)staticValueU, staticValue);
             }
@@ -2172,9 +2172,9 @@ INNER JOIN {1} a ON a.IC = ga.AttributeIC AND a.U = ga.AttributeU WHERE a.Portal
                         }
                     }
 
-                    if (paramType == (int)FENDANIA.Portal.ParamType.Int)
+                    if (paramType == (int)Shared.FilterGoods.ParameterType.Number)
                     {
-                        if (valuesSelectionType == (int)FENDANIA.Portal.FilterAttribute.SelectionType.Exists)
+                        if (valuesSelectionType == (int)Shared.FilterGoods.ValuesSelectionType.Exists)
                         {
                             // With redefinitions, "exists" means a value inside the whole
                             // redefined span, i.e. above the first limit and up to the last.
@@ -2197,7 +2197,7 @@ INNER JOIN {1} a ON a.IC = ga.AttributeIC AND a.U = ga.AttributeU WHERE a.Portal
                                 TELVINIA.Utils.Data.SqlHelper.MakeTableName(schema, "qi_GoodsParamValues"), schemaAlias, paramIC, paramU);
                             }
                         }
-                        else if (valuesSelectionType == (int)FENDANIA.Portal.FilterAttribute.SelectionType.MinMax)
+                        else if (valuesSelectionType == (int)Shared.FilterGoods.ValuesSelectionType.Range)
                         {
                             // Min/max values arrive as "min|max"; commas are accepted as decimal
                             // separators. Any other form adds no condition.
@@ -2244,9 +2244,9 @@ INNER JOIN {1} a ON a.IC = ga.AttributeIC AND a.U = ga.AttributeU WHERE a.Portal
                             condText);
                         }
                     }
-                    else if (paramType == (int)FENDANIA.Portal.ParamType.Boolean)
+                    else if (paramType == (int)Shared.FilterGoods.ParameterType.Existence)
                     {
-                        if (valuesSelectionType == (int)FENDANIA.Portal.FilterAttribute.SelectionType.Exists)
+                        if (valuesSelectionType == (int)Shared.FilterGoods.ValuesSelectionType.Exists)
                         {
                             sql = string.Format(
                             @" EXISTS (SELECT * FROM {0} gpv " +
@@ -2262,9 +2262,9 @@ INNER JOIN {1} a ON a.IC = ga.AttributeIC AND a.U = ga.AttributeU WHERE a.Portal
                             TELVINIA.Utils.Data.SqlHelper.MakeTableName(schema, "qi_GoodsParamValues"), schemaAlias, paramIC, paramU);
                         }
                     }
-                    else if (paramType == (int)FENDANIA.Portal.ParamType.Param)
+                    else if (paramType == (int)Shared.FilterGoods.ParameterType.Reference)
                     {
-                        if (valuesSelectionType == (int)FENDANIA.Portal.FilterAttribute.SelectionType.Exists)
+                        if (valuesSelectionType == (int)Shared.FilterGoods.ValuesSelectionType.Exists)
                         {
                             sql = string.Format(
                             @" EXISTS (SELECT * FROM {0} gpv " +
@@ -2286,9 +2286,9 @@ INNER JOIN {1} a ON a.IC = ga.AttributeIC AND a.U = ga.AttributeU WHERE a.Portal
                             schemaAlias, paramIC, paramU, dictICValue, dictUValue);
                         }
                     }
-                    else if (paramType == (int)FENDANIA.Portal.ParamType.Text)
+                    else if (paramType == (int)Shared.FilterGoods.ParameterType.Text)
                     {
-                        if (valuesSelectionType == (int)FENDANIA.Portal.FilterAttribute.SelectionType.Exists)
+                        if (valuesSelectionType == (int)Shared.FilterGoods.ValuesSelectionType.Exists)
                         {
                             sql = string.Format(
                             @" EXISTS (SELECT * FROM {0} gpv " +
@@ -2644,7 +2644,7 @@ ORDER BY q.ParamIC, q.ParamU
         TELVINIA.Utils.Data.Condition condition = new FENDANIA.Portal.Data.SqlEntityCondition();
         string pSchema = FENDANIA.Portal.PortalController.Settings.GetDBSchema();
 
-        if (param.ParamType == (int)FENDANIA.Portal.ParamType.Int && param.ValuesSelectionType == (int)FENDANIA.Portal.FilterAttribute.SelectionType.MinMax)
+        if (param.ParamType == (int)Shared.FilterGoods.ParameterType.Number && param.ValuesSelectionType == (int)Shared.FilterGoods.ValuesSelectionType.Range)
         {
             // A min/max choice uses the parameter's own MinValue and MaxValue, not the strings
             // themselves.
@@ -2663,14 +2663,14 @@ ORDER BY q.ParamIC, q.ParamU
         {
             var val = vals[i];
 
-            if (param.ParamType == (int)FENDANIA.Portal.ParamType.Int)
+            if (param.ParamType == (int)Shared.FilterGoods.ParameterType.Number)
             {
                 sql = string.Format(
                 @"EXISTS (SELECT * FROM {0} xpv WHERE xpv.ParamIC = {1} AND xpv.ParamU = {2} AND xpv.Value = {3} AND xpv.GoodsIC = gpv.GoodsIC AND xpv.GoodsU = gpv.GoodsU)",
                 TELVINIA.Utils.Data.SqlHelper.MakeTableName(pSchema, "qi_GoodsParamValues"), param.ParamIC, param.ParamU,
                 TELVINIA.Utils.Data.SqlHelper.MakeSQLValue(decimal.Parse(val.Replace(",", "."), NumberFormatInfo.InvariantInfo)));
             }
-            else if (param.ParamType == (int)FENDANIA.Portal.ParamType.Boolean)
+            else if (param.ParamType == (int)Shared.FilterGoods.ParameterType.Existence)
             {
                 bool b = TELVINIA.Utils.Tools.StringToBool(val);
                 // An unticked boolean adds no condition.
@@ -2681,7 +2681,7 @@ ORDER BY q.ParamIC, q.ParamU
                 @"EXISTS (SELECT * FROM {0} xpv WHERE xpv.ParamIC = {1} AND xpv.ParamU = {2} AND xpv.Existence = 1 AND xpv.GoodsIC = gpv.GoodsIC AND xpv.GoodsU = gpv.GoodsU)",
                 TELVINIA.Utils.Data.SqlHelper.MakeTableName(pSchema, "qi_GoodsParamValues"), param.ParamIC, param.ParamU);
             }
-            else if (param.ParamType == (int)FENDANIA.Portal.ParamType.Param)
+            else if (param.ParamType == (int)Shared.FilterGoods.ParameterType.Reference)
             {
                 long icv;
                 int uv;
@@ -2690,7 +2690,7 @@ ORDER BY q.ParamIC, q.ParamU
                 @"EXISTS (SELECT * FROM {0} xpv WHERE xpv.ParamIC = {1} AND xpv.ParamU = {2} AND xpv.ParamValueIC = {3} AND xpv.ParamValueU = {4} AND xpv.GoodsIC = gpv.GoodsIC AND xpv.GoodsU = gpv.GoodsU)",
                 TELVINIA.Utils.Data.SqlHelper.MakeTableName(pSchema, "qi_GoodsParamValues"), param.ParamIC, param.ParamU, icv, uv);
             }
-            else if (param.ParamType == (int)FENDANIA.Portal.ParamType.Text)
+            else if (param.ParamType == (int)Shared.FilterGoods.ParameterType.Text)
             {
                 sql = string.Format(
                 @"EXISTS (SELECT * FROM {0} xpv WHERE xpv.ParamIC = {1} AND xpv.ParamU = {2} AND xpv.TextValue = {3} AND xpv.GoodsIC = gpv.GoodsIC AND xpv.GoodsU = gpv.GoodsU)",
@@ -2796,7 +2796,7 @@ ORDER BY q.ParamIC, q.ParamU
         }
         else
         {
-            if (priceAttribute.ValuesSelectionType == (int)FENDANIA.Portal.FilterAttribute.SelectionType.MinUp)
+            if (priceAttribute.ValuesSelectionType == (int)Shared.FilterGoods.ValuesSelectionType.MinUp)
             {
                 decimal d = priceAttribute.ValueMinValue;
                 if (d != decimal.MaxValue && d != decimal.MinValue)
@@ -2820,7 +2820,7 @@ ORDER BY q.ParamIC, q.ParamU
                 }
             }
 
-            if (priceAttribute.ValuesSelectionType == (int)FENDANIA.Portal.FilterAttribute.SelectionType.MinMax)
+            if (priceAttribute.ValuesSelectionType == (int)Shared.FilterGoods.ValuesSelectionType.Range)
             {
                 decimal minValueDecimal = priceAttribute.ValueMinValue;
                 decimal maxValueDecimal = priceAttribute.ValueMaxValue;

@@ -26,7 +26,7 @@ namespace FENDANIA.Shop
             "RecipientName", "RecipientStreet", "RecipientCity", "RecipientZIPCode", "RecipientCountry", "RecipientCountryIC", "RecipientCountryU",
             "ShipmentMethodIC", "ShipmentMethodU", "ShipmentMethodName", "PaymentMethodIC", "PaymentMethodU", "PaymentMethodName",
             "TransportLocationIC", "TransportLocationU", "LocationName", "LocationCode",
-            "ProcessStatus", "OrderStatus", "CoverStatus", "ErrorMessage", "SyncLastCallDate",
+            "ProcessStatus", "OrderStatus", "CoverStatus", "ErrorMessage", "SyncLastCallDate", "SyncStartDate", "SyncEndDate", "SyncRetryCount",
             "PaymentNumber", "PaymentStatus", "PaymentExternalStatus", "PaymentTransactionID", "PaymentLog", "PaymentStatusChangeDate",
             "PaymentInstrument", "EETInfo", "ExternalConfirmationID", "ConfirmationDate", "CustomData" };
 

@@ -49,7 +49,7 @@ namespace FENDANIA.Shop
       // The order selection is an OR of four groups: ProcessStatus up to 2 (new, sent or
       // processed), processed orders never yet called, orders that have a payment number with a
       // payment status of none, 0, 2 or 3, and errored orders still under the retry limit.
-      Condition condError = GetErrorProcessStatusCondition().And(GetSyncRetryCountCondition());
+      Condition condError = GetStatusCondition(false, true).And(GetSyncRetryCountCondition());
       Condition condPaymentStatus = new SqlEntityCondition("PaymentStatus", null, ComparsionOperator.IsNull); // nema jeste nastaven platebni stav
       condPaymentStatus = condPaymentStatus.Or("PaymentStatus", 3, ComparsionOperator.Equal); // uhrazena
       condPaymentStatus = condPaymentStatus.Or("PaymentStatus", 2, ComparsionOperator.Equal); // zrusena
@@ -180,6 +180,17 @@ namespace FENDANIA.Shop
 
     private static bool _terminateThread = false;
 
+    // Attempts of a failed order before it waits for a resend command, as many as the consecutive failures after which it is marked failed.
+    private const int MaxSyncRetryCount = 5;
+
+    /// <summary>
+    /// Orders not yet tried MaxSyncRetryCount times (no count yet included).
+    /// </summary>
+    private static Condition GetSyncRetryCountCondition()
+    {
+      return new SqlEntityCondition("SyncRetryCount", null, ComparsionOperator.IsNull).Or("SyncRetryCount", MaxSyncRetryCount, ComparsionOperator.LessThan);
+    }
+
     private void sendOrder(IQIOrder order)
     {
       PortalController.Logging.LogItem(LogItemTypes.Debug, "QIOrderSender.sendOrder", order.InternalID?.ToString(), "Preparing order to send. Memory: " + PortalController.Diagnostics.GetMemoryInfoString(), null);
@@ -237,6 +248,8 @@ namespace FENDANIA.Shop
       order["SyncEndDate"] = null;
       if (order.IsPropertyEmpty("SyncStartDate"))
         order["SyncStartDate"] = DateTime.Now;
+      // Every attempt is counted; failed orders are sent again only below MaxSyncRetryCount (a resend command resets it).
+      order["SyncRetryCount"] = (order.IsPropertyEmpty("SyncRetryCount") ? 0 : Convert.ToInt32(order["SyncRetryCount"])) + 1;
       EntityHelper.UpdateEntity(order);
 
       Log(null, "Preparing XML");

@@ -199,12 +199,16 @@ namespace FENDANIA.Shop.Shared.FilterGoods
     }
 
     /// <summary>
-    /// Výběr hodnot parametru ve filtru: jedna, více, rozsah.
+    /// Výběr hodnot parametru ve filtru: jedna, více, rozsah, existence.
     /// </summary>
     public enum ValuesSelectionType
     {
         OnlyOne = 0,
         Multiple = 1,
-        Range = 2
+        Range = 2,
+        // 3: a single "yes" checkbox (the value exists), as the portal's filter controller reads it
+        Exists = 3,
+        // the lowest price only; no code numbers it, so a number of its own
+        MinUp = 4
     }
 }

@@ -278,6 +278,8 @@ CREATE TABLE {DBOwner}[qi_Orders] (
 	[CoverStatus] int NULL,
 	[ErrorMessage] nvarchar(max) {DBCollate} NULL,
 	[SyncLastCallDate] datetime NULL,
+	[SyncStartDate] datetime NULL,
+	[SyncEndDate] datetime NULL,
 	[SyncRetryCount] int NULL,
 	[PaymentNumber] nvarchar(255) {DBCollate} NULL,
 	[PaymentStatus] int NULL,
