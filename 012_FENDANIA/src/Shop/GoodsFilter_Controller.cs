@@ -191,6 +191,8 @@ public class GoodsFilterController : FENDANIA.Portal.FilterController, IGoodsFil
     public virtual FilterGoodsParam GetParam(string id)
     {
         readFilterAttributes();
+        if (_params == null)
+            return null;
         foreach (var kvp in _params)
         {            
             for (int i = 0; i < kvp.Value.Count; i++)

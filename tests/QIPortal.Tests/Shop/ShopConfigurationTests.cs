@@ -39,7 +39,7 @@ namespace QIPortal.Tests.Shop
 			var definitions = config.SelectNodes("/Configuration/Entities/Entity").Cast<XmlElement>()
 				.Select(e => new EntityDefinition(e, name => Type.GetType(name, false)))
 				.Where(d => d.ClassType != null && d.ClassType.Assembly == typeof(QIGoodsGroup).Assembly && d.FactoryType != null).ToList();
-			Assert.Equal(9, definitions.Count);
+			Assert.Equal(12, definitions.Count);
 			foreach (EntityDefinition def in definitions)
 			{
 				var factory = (IEntityFactory)Activator.CreateInstance(def.FactoryType);
@@ -49,6 +49,12 @@ namespace QIPortal.Tests.Shop
 			}
 			// FinishOrder asks the service for IOrder to make the order from the basket.
 			Assert.Equal(new[] { typeof(IOrder) }, definitions.Where(d => d.RegisterAsService).Select(d => d.EntityType));
+			// The services the shop asks the portal for, each made by a class of the shop that gives it.
+			var services = config.SelectNodes("/Configuration/Entities/Entity[@RegisterAsService='1']").Cast<XmlElement>()
+				.Select(e => new EntityDefinition(e, name => Type.GetType(name, false))).Where(d => d.ClassType?.Assembly == typeof(QIGoodsGroup).Assembly).ToList();
+			Assert.Equal(new[] { typeof(IGoodsGroupsController), typeof(IGoodsPriceProvider), typeof(IExchangeRatesController), typeof(IQIGoodsSetController),
+				typeof(IGoodsDistingAttrsController), typeof(IGoodsFilterController), typeof(IOrder) }, services.Select(d => d.EntityType));
+			Assert.All(services, d => Assert.True(d.EntityType.IsAssignableFrom(d.ClassType), d.ToString()));
 
 			InstallShopSchema(_db.ConnectionString);
 			using (var sql = new SqlHelper(_db.ConnectionString))

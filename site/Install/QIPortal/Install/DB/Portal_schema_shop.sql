@@ -184,6 +184,14 @@ CREATE TABLE {DBOwner}[qi_GoodsParamValues] (
 	[TextValue] nvarchar(max) {DBCollate} NULL
 )
 GO
+-- Values of the list (reference) parameters: the goods filter and the goods parameter factory join them by IC, U
+CREATE TABLE {DBOwner}[qi_ParamValues] (
+	[IC] bigint NOT NULL,
+	[U] int NOT NULL,
+	[ParamValue] nvarchar(255) {DBCollate} NULL,
+	PRIMARY KEY ([IC], [U])
+)
+GO
 -- Goods attachments (QIGoodsAttachmentSQLFactory, loaded with the goods) and the goods sharing them
 CREATE TABLE {DBOwner}[qi_GoodsAttachments] (
 	[IC] bigint NOT NULL,
