@@ -1005,7 +1005,7 @@ namespace FENDANIA.Shop
                 }
             }
 
-            Condition cond = new SqlEntityCondition("Amount", price, ComparsionOperator.Ge);
+            Condition cond = new SqlEntityCondition("Amount", price, ComparsionOperator.LessThanOrEqual);
             var disocunts = EntityHelper.GetEntities<IVolumeDiscount>(cond, "Amount DESC", 1);
 
             decimal discountPct = 0;

@@ -140,6 +140,13 @@ CREATE TABLE {DBOwner}[qi_GoodsDealerPrices] (
 	[DealerCategoryU] int NOT NULL
 )
 GO
+-- Volume discounts (QIVolumeDiscountSQLFactory): a basket worth at least Amount gets DiscountPct
+CREATE TABLE {DBOwner}[qi_VolumeDiscounts] (
+	[InternalID] uniqueidentifier NOT NULL PRIMARY KEY,
+	[Amount] decimal(19,4) NULL,
+	[DiscountPct] decimal(19,4) NULL
+)
+GO
 -- Goods set components (QIGoodsSetRelationsSQLFactory, QIGoodsSetController) and their item groups
 CREATE TABLE {DBOwner}[qi_GoodsSetRelations] (
 	[GoodsSetIC] bigint NOT NULL,
