@@ -213,7 +213,8 @@ namespace FENDANIA.Shop.Controls
 			_pageSize = view.Records;
 			if (_tokenInfo != null && _tokenInfo.HasProperty("PageSize"))
 				int.TryParse(_tokenInfo.GetPropertyValue("PageSize"), out _pageSize);
-			if (_pageSize <= 0) _pageSize = int.MaxValue;
+			// a standalone list (the variants of a goods) shows all its goods
+			if (_pageSize <= 0 || _standalone) _pageSize = int.MaxValue;
 			_layout = view.TextID;
 			return _layout;
 		}
