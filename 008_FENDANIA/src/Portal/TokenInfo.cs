@@ -153,6 +153,11 @@ namespace FENDANIA.Portal
             return GetPropertyValue(propertyName, false) ?? defaultValue;
         }
 
+        public string GetPropertyValue(string propertyName, bool evaluate, string defaultValue)
+        {
+            return GetPropertyValue(propertyName, evaluate) ?? defaultValue;
+        }
+
         public bool HasProperty(string propertyName)
         {
             return indexOf(propertyName) > -1;
