@@ -39,6 +39,14 @@ namespace QIPortal.Tests.Shop
 		}
 
 		[Fact]
+		public void GPWebPay_OrderDescription_IsSentInAsciiAndCutTo125Characters()
+		{
+			Assert.Equal("Zidle c. 5 - dub", GPWebPaySupp.FixDescription(" Židle č. 5 – dub "));
+			string longName = new string('ř', 200);
+			Assert.Equal(new string('r', 125), GPWebPaySupp.FixDescription(longName));
+		}
+
+		[Fact]
 		public void GPWebPay_ReplyWithAChangedField_AnotherMerchantsDigestOrNoSignature_IsRefused()
 		{
 			string reply = "CREATE_ORDER|42|2024001|md-1|0|0|OK";
