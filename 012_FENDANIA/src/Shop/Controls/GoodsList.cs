@@ -72,7 +72,7 @@ namespace FENDANIA.Shop.Controls
 
 		/// <summary>Rows only: no header and footer (AJAX paging appends rows to a list already shown).</summary>
 		public bool IgnoreHeaderFooter { get; set; }
-		/// <summary>Old-style group addresses (?GoodsGroup=IC_U) are redirected to the group's link.</summary>
+		/// <summary>Old-style group addresses (?GoodsGroup=IC_U or ?GroupIC=..&amp;GroupU=..) are redirected to the group's link.</summary>
 		public bool CheckUrlFormat { get; set; }
 		/// <summary>Header and footer also when no goods were found.</summary>
 		public bool ProcessHeaderFooterWhenNoData { get; set; }
@@ -128,7 +128,10 @@ namespace FENDANIA.Shop.Controls
 			if (!string.IsNullOrEmpty(icu))
 			{
 				ShopController.GoodsGroups.SetSelectedGoodsGroup(icu.Replace(",", "_"));
-				if (CheckUrlFormat && PortalController.Settings.UseShortUrls && !Page.IsPostBack)
+				// only an address the client wrote with the group in its query (not one the rewriter made)
+				int query = Request.RawUrl.IndexOf('?');
+				var rawQuery = System.Web.HttpUtility.ParseQueryString(query > -1 ? Request.RawUrl.Substring(query + 1) : string.Empty);
+				if (CheckUrlFormat && PortalController.Settings.UseShortUrls && !Page.IsPostBack && (rawQuery["GoodsGroup"] != null || rawQuery["GroupIC"] != null))
 				{
 					IQIGoodsGroup group = ShopController.GoodsGroups.GetGroup(icu.Replace(",", "_"));
 					if (group != null && !ShopController.GoodsGroups.IsRoot(group))
@@ -265,7 +268,7 @@ namespace FENDANIA.Shop.Controls
 				if (_filterController != null)
 					condition = and(condition, _filterController.FilterCondition);
 				string fixedText;
-				string filterName = _tokenInfo != null ? _tokenInfo.GetPropertyValue("FilterName") : Request["Filter"];
+				string filterName = _tokenInfo != null ? _tokenInfo.GetPropertyValue("FilterName") : Request["FilterName"];
 				condition = and(condition, ShopController.GoodsList.GetFixedCondition(filterName ?? string.Empty, out fixedText));
 				string text = string.IsNullOrEmpty(fixedText) ? _fullText : (string.IsNullOrEmpty(_fullText) ? fixedText : fixedText + " and " + _fullText);
 				if (!string.IsNullOrEmpty(text))
