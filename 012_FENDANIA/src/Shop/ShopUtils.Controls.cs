@@ -179,7 +179,7 @@ namespace FENDANIA.Shop
             list.PreRender += (sender, args) =>
             {
                 var ticket = PortalController.GetTicket();
-                if (ticket != null) ticket.Items["System.CurrencySelectorID"] = ((Control)sender).UniqueID.Replace("$", "_");
+                if (ticket != null) ticket.Items["System.CurrencySelectorID"] = ((Control)sender).ClientID;
             };
             return list;
         }
