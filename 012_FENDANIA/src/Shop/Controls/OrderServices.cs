@@ -291,7 +291,7 @@ namespace FENDANIA.Shop.Controls
         if (svc.GoodsType == 121)
           q = 1;
 
-        _basket.AddItem(svc, q, pi.PriceExclVAT, pi.PriceInclVAT, pi.VATPct);
+        _basket.AddItem(svc, q, pi.PriceExclVAT, pi.PriceInclVAT, pi.VATPct, null);
       }
     }
 
