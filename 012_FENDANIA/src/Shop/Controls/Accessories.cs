@@ -379,10 +379,10 @@ namespace FENDANIA.Shop.Controls
                 goods = PortalController.Entity.GetEntityByICU<IGoods>(goodsIC, goodsU) as IQIGoods;
             }
 
-            // Virtual groups and goods with dependents cannot go straight into the basket, so the
+            // Representatives (virtual groups of variants) and goods with dependents cannot go straight into the basket, so the
             // visitor is sent to the detail page, with the typed quantity carried in the query
             // string.
-            if (goods != null && (goods.GoodsType == GoodsType.VirtualGroups || goods.DependentsCount > 0))
+            if (goods != null && (goods.GoodsType == (int)GoodsType.Representative || goods.DependentsCount > 0))
             {
                 string queryString = string.Empty;
                 decimal quantity = -1M;
