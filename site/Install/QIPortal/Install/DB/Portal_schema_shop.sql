@@ -170,6 +170,16 @@ CREATE TABLE {DBOwner}[qi_GoodsSetItemGroups] (
 	CONSTRAINT [PK_qi_GoodsSetItemGroups] PRIMARY KEY ([IC], [U])
 )
 GO
+-- Goods related to goods by kind (QIRelatedGoodsSQLFactory: RelationType 0 accessory, 1 recommended, 2 bought with)
+CREATE TABLE {DBOwner}[qi_RelatedGoods] (
+	[GoodsIC] bigint NOT NULL,
+	[GoodsU] int NOT NULL,
+	[RelatedGoodsIC] bigint NOT NULL,
+	[RelatedGoodsU] int NOT NULL,
+	[RelationType] int NOT NULL,
+	CONSTRAINT [PK_qi_RelatedGoods] PRIMARY KEY ([GoodsIC], [GoodsU], [RelatedGoodsIC], [RelatedGoodsU], [RelationType])
+)
+GO
 -- Parameter values of goods (QIGoodsParamValueSQLFactory; counted per goods by QIGoodsSQLFactory)
 CREATE TABLE {DBOwner}[qi_GoodsParamValues] (
 	[GoodsIC] bigint NOT NULL,
