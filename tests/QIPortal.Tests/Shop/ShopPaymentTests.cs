@@ -1,15 +1,25 @@
 using System;
+using System.IO;
+using System.Linq;
 using System.Text;
 using System.Web;
+using System.Xml;
+using FENDANIA.Portal;
+using FENDANIA.Portal.Payments;
 using FENDANIA.Portal.Payments.GPWebPay;
+using FENDANIA.Portal.Payments.PayPal;
+using TELVINIA.Utils;
+using TELVINIA.Utils.Events;
+using FENDANIA.Portal.Events;
 using Xunit;
 
 namespace QIPortal.Tests.Shop
 {
 	/// <summary>
-	/// Online payments: GP webpay's order request signed with the merchant's key and the gateway's
-	/// signed reply checked with the gateway's certificate.
+	/// Online payments: the payment controller of the site's configuration with its providers, GP webpay's order
+	/// request signed with the merchant's key and the gateway's signed reply checked with the gateway's certificate.
 	/// </summary>
+	[Collection("EntityServices")]
 	public class ShopPaymentTests
 	{
 		// A self-signed RSA key and certificate (openssl req -x509 -newkey rsa:1024; pkcs12 -export, password "test"),
@@ -19,6 +29,29 @@ namespace QIPortal.Tests.Shop
 
 		private static byte[] key { get { return Convert.FromBase64String(KeyPfx); } }
 		private static byte[] certificate { get { return Convert.FromBase64String(CertificateDer); } }
+
+		[Fact]
+		public void PaymentController_OfTheSiteConfiguration_GivesEachProviderByItsType()
+		{
+			string repo = AppDomain.CurrentDomain.BaseDirectory;
+			while (!File.Exists(Path.Combine(repo, "QIPortal.slnx"))) repo = Path.GetDirectoryName(repo);
+			var config = new XmlDocument();
+			config.Load(Path.Combine(repo, "site", "Modules", "QIPortal", "QIPortal.config"));
+			var element = (XmlElement)config.SelectSingleNode("/Configuration/Entities/Entity[@Prefix='OnlinePaymentController']");
+			var definition = new EntityDefinition(element, name => Type.GetType(name, false));
+			Assert.True(definition.RegisterAsService);
+			Assert.Equal(typeof(IOnlinePaymentController), definition.EntityType);
+
+			// the providers listen to the application's events (payment methods synchronised, order completing)
+			if (ServiceContainer.ApplicationServiceContainer.GetService<IAppEventsController>() == null)
+				ServiceContainer.ApplicationServiceContainer.AddService(typeof(IAppEventsController), new AppEventsController());
+			var controller = new OnlinePaymentController(new ServiceContainer(false), definition);
+
+			// PayPalIPN.aspx asks for the PayPal provider by its exact type
+			Assert.IsType<PayPalProvider>(controller.GetProvider(typeof(PayPalProvider)));
+			Assert.IsType<GPWebPayProvider>(controller.GetProvider(typeof(GPWebPayProvider)));
+			Assert.Null(controller.GetProvider(typeof(string)));
+		}
 
 		[Fact]
 		public void GPWebPay_OrderRequestCarriesTheSignatureOfItsFields_AndTheSignedReplyIsAccepted()

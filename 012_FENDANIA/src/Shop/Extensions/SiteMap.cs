@@ -344,6 +344,7 @@ namespace FENDANIA.Shop.Extensions
             System.Threading.Thread.CurrentThread.CurrentUICulture = CultureInfo.InvariantCulture;
             Thread.CurrentThread.Name = "QIPortal.SystemThread.SiteMap";
             PortalController.Security.IsSuperAdminThread = true;
+            createXmlData();
         }
 
 
