@@ -118,6 +118,9 @@ namespace FENDANIA.Portal
 
         private void enqueueFact(IEntityFactory fact)
         {
+            // A module without its attachment entity has no factory and nothing to download.
+            if (fact == null)
+                return;
             lock (_factories)
             {
                 // A count of at most 2 before enqueueing lets up to three factories of one type
@@ -143,8 +146,8 @@ namespace FENDANIA.Portal
             
             // Files referenced by Mixed or Data attachments that are not imported (0 or null) are
             // kept. Every other file in the upload directory is deleted.
-            var eitherCond = new SqlEntityCondition("Type",(int)QIAttachmentTypes.Mixed).Or("Type",(int)QIAttachmentTypes.Data);
-            where.Where = eitherCond.And( eitherCond.CreateCondition("IsImported",0).Or("IsImported", null, ComparsionOperator.IsNull));
+            var eitherCond = new SqlEntityCondition("Type",(int)QIAttachmentTypes.Mixed).Or("Type",(int)QIAttachmentTypes.Data, ComparsionOperator.Equals);
+            where.Where = eitherCond.And( eitherCond.CreateCondition("IsImported",0, ComparsionOperator.Equals).Or("IsImported", null, ComparsionOperator.IsNull));
             fact.UserParams.Add("NoData",true);
             fact.UserParams.Add("NoGoodsRelation",true);
             var attachments = fact.GetEntities(where)?.Cast<IEntity>();
@@ -488,10 +491,10 @@ namespace FENDANIA.Portal
                 if (_mi == null)
                     initQIConnection();
                 IConfigManager config = PortalController.GetService<IConfigManager>();
-                string loginIS = config.GetValue(null, "LoginIS");
-                string passIS = config.GetValue(null, "PasswordIS");
-                string extAppId = config.GetValue(null, "ExtAppID");
-                string portalVersion = config.GetValue(null, "PortalVersion");
+                string loginIS = config.GetValue((string)null, "LoginIS");
+                string passIS = config.GetValue((string)null, "PasswordIS");
+                string extAppId = config.GetValue((string)null, "ExtAppID");
+                string portalVersion = config.GetValue((string)null, "PortalVersion");
                 var aes = new AesQI();
 
                 string ticket = QIWS.CallQIWS(_loginMi, _logoutMi, _loginMi, _proxyInstance, new object[] { loginIS, aes.Decrypt(passIS) }) as string;
@@ -661,8 +664,8 @@ namespace FENDANIA.Portal
             byte[] outBinary = null;
 
             IConfigManager config = PortalController.GetService<IConfigManager>();
-            string extAppId = config.GetValue(null, "ExtAppID");
-            string portalVersion = config.GetValue(null, "PortalVersion");
+            string extAppId = config.GetValue((string)null, "ExtAppID");
+            string portalVersion = config.GetValue((string)null, "PortalVersion");
 
             try
             {
@@ -705,8 +708,8 @@ namespace FENDANIA.Portal
         private void initQIConnection()
         {
             IConfigManager config = PortalController.GetService<IConfigManager>();
-            string urlWsi = config.GetValue(null, "UrlWSIS");
-            var proxyStr = config.GetValue(null, "FENDANIA.Proxy");
+            string urlWsi = config.GetValue((string)null, "UrlWSIS");
+            var proxyStr = config.GetValue((string)null, "FENDANIA.Proxy");
             Type t = null;
             _proxyInstance = null;
             t = CommonTypeResolver.GetType(proxyStr);
@@ -728,7 +731,7 @@ namespace FENDANIA.Portal
         private void sleep(int ms)
         {
             // Rounds down to whole 100 ms cycles, so 250 ms gives 2 cycles, which is 200 ms.
-            int cycles = (int)Math.Truncate(ms / (decimal)100);
+            int cycles = (int)System.Math.Truncate(ms / (decimal)100);
             sleepCycles(cycles);
         }
 
