@@ -454,7 +454,7 @@ namespace FENDANIA.Portal
                 }
                 // Plain concatenation requires uploadDirectory to end with a separator.
                 string dataFilePath = $"{uploadDirectory}{fileName}";
-                string tempPath = $"{Tools.EnsureEndingSeparator(HostingEnvironment.MapPath(PortalController.Settings.GetOldUploadDirectory(_currentFM)))}" + "Import\\";
+                string tempPath = $"{Tools.EnsureEndingSeparator(PortalController.Settings.GetPhysicalOldUploadDirectory(_currentFM))}" + "Import" + Path.DirectorySeparatorChar;
                 string tempDataFilePath = $"{tempPath}{fileName}";
                 if (!Directory.Exists(tempPath))
                     Directory.CreateDirectory(tempPath);

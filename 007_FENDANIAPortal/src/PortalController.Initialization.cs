@@ -187,8 +187,10 @@ namespace FENDANIA.Portal
                         if (def.ClassType != def.EntityType) mappers.AddMapper(def.ClassType, mapper);
                     }
                     if (def.RegisterAsService && !def.RegisterAsUserService) sc.AddService(def.EntityType, def.GetNewInstance());
-                    else if (def.AutoCreate) _autoCreated.Add(autoCreate(def));
                 }
+                // Made once every factory is registered: AttachmentDownloader asks for the attachment factories at once.
+                foreach (EntityDefinition def in _entityConfigs)
+                    if (def.AutoCreate && !(def.RegisterAsService && !def.RegisterAsUserService)) _autoCreated.Add(autoCreate(def));
                 sc.RemoveService(typeof(EntityDefinition[]));
                 sc.AddService(typeof(EntityDefinition[]), _entityConfigs);
             }

@@ -285,6 +285,7 @@ namespace FENDANIA.Portal
             public static string GetOldUploadDirectory(FunctionModule functionModule) { return GetModuleDirectory(functionModule) + "Upload/"; }
 
             public static string GetPhysicalUploadDirectory(FunctionModule functionModule) { return mapDirectory(GetUploadDirectory(functionModule)); }
+            public static string GetPhysicalOldUploadDirectory(FunctionModule functionModule) { return mapDirectory(GetOldUploadDirectory(functionModule)); }
             public static string GetPhysicalUploadDirectory() { return GetPhysicalUploadDirectory(FunctionModule.QIPortal); }
             public static string GetPhysicalTempUploadDirectory(FunctionModule functionModule) { return mapDirectory(GetTempUploadDirectory(functionModule)); }
 
@@ -326,8 +327,11 @@ namespace FENDANIA.Portal
 
             private static string mapDirectory(string virtualDirectory)
             {
-                if (HostingEnvironment.IsHosted) return HostingEnvironment.MapPath(virtualDirectory);
-                return Path.Combine(AppDomain.CurrentDomain.BaseDirectory, virtualDirectory.TrimStart('~', '/').Replace('/', Path.DirectorySeparatorChar));
+                // Mono maps a path only within a request: a background thread (the attachment download) maps it from the
+                // application's root.
+                string relative = virtualDirectory.TrimStart('~', '/').Replace('/', Path.DirectorySeparatorChar);
+                if (HostingEnvironment.IsHosted) return HostingEnvironment.MapPath(virtualDirectory) ?? Path.Combine(HttpRuntime.AppDomainAppPath, relative);
+                return Path.Combine(AppDomain.CurrentDomain.BaseDirectory, relative);
             }
 
             #endregion

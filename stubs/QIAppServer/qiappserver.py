@@ -192,7 +192,8 @@ def find_attachment(ic, u):
 
 
 def download_attachments(op, p):
-	"""Serves part StartPosition..+Length of the attachment IC,U (uploaded, or in data/Attachments)."""
+	"""Serves part StartPosition..+Length of the attachment IC,U (uploaded, or in data/Attachments), with the state of
+	its data (IntegrityISDataState, as the portal's QIAttachmentIntegrityState numbers it: 0 validated, 2 no longer usable)."""
 	att = parse_in(p["XmlIn"]).find("Attachment")
 	res = ET.Element("DownloadResponse")
 	out = ET.SubElement(res, "Attachment", {"IC": att.get("IC", ""), "U": att.get("U", "")})
@@ -205,7 +206,7 @@ def download_attachments(op, p):
 	part = full[start:start + length]
 	out.attrib.update({"FileName": os.path.basename(path).split("_", 2)[2], "SizePart": str(len(part)),
 		"MD5HashPart": md5(part), "IsLastPart": "1" if start + length >= len(full) else "0",
-		"IntegrityFileSize": str(len(full)), "IntegrityMD5Hash": md5(full), "IntegrityISDataState": "1"})
+		"IntegrityFileSize": str(len(full)), "IntegrityMD5Hash": md5(full), "IntegrityISDataState": "0"})
 	ET.SubElement(out, "Data").text = base64.b64encode(part).decode()
 	return {"XmlOut": xml_out(res)}
 

@@ -31,17 +31,33 @@ namespace TELVINIA.Utils.Reflection
       ParameterExpression args = Expression.Parameter(typeof(object[]), "paramters");
       ParameterInfo[] pis = methodInfo.GetParameters();
       Expression[] callArgs = new Expression[pis.Length];
+      // ref/out arguments go through locals whose values are written back into the array, as MethodInfo.Invoke does
+      List<ParameterExpression> locals = new List<ParameterExpression>();
+      List<Expression> before = new List<Expression>(), after = new List<Expression>();
       for (int i = 0; i < pis.Length; i++)
       {
         Type pt = pis[i].ParameterType;
         if (pt.IsByRef) pt = pt.GetElementType();
         callArgs[i] = Expression.Convert(Expression.ArrayIndex(args, Expression.Constant(i)), pt);
+        if (pis[i].ParameterType.IsByRef)
+        {
+          ParameterExpression local = Expression.Variable(pt);
+          locals.Add(local);
+          before.Add(Expression.Assign(local, callArgs[i]));
+          after.Add(Expression.Assign(Expression.ArrayAccess(args, Expression.Constant(i)), Expression.Convert(local, typeof(object))));
+          callArgs[i] = local;
+        }
       }
       Expression instance = methodInfo.IsStatic ? null : Expression.Convert(target, methodInfo.DeclaringType);
       Expression call = Expression.Call(instance, methodInfo, callArgs);
-      Expression body = methodInfo.ReturnType == typeof(void)
-        ? (Expression)Expression.Block(call, Expression.Constant(null))
-        : Expression.Convert(call, typeof(object));
+      ParameterExpression result = Expression.Variable(typeof(object));
+      locals.Add(result);
+      before.Add(methodInfo.ReturnType == typeof(void)
+        ? (Expression)Expression.Block(call, Expression.Assign(result, Expression.Constant(null)))
+        : Expression.Assign(result, Expression.Convert(call, typeof(object))));
+      before.AddRange(after);
+      before.Add(result);
+      Expression body = Expression.Block(typeof(object), locals, before);
       handler = Expression.Lambda<FastInvokeHandler>(body, target, args).Compile();
       lock (_cache)
       {

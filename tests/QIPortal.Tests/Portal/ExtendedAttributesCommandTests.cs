@@ -41,11 +41,8 @@ namespace QIPortal.Tests.Portal
 				sql.ExecSqlNonQuery("CREATE TABLE [dbo].[qi_Persons] ([IC] bigint NOT NULL, [U] int NOT NULL, [FirstName] nvarchar(100) NULL, PRIMARY KEY ([IC], [U]))");
 			}
 			string root = Path.Combine(Path.GetTempPath(), "qiextattr-" + Guid.NewGuid().ToString("N"));
-			Directory.CreateDirectory(Path.Combine(root, "bin"));
 			Directory.CreateDirectory(Path.Combine(root, "Modules", "QIPortal"));
-			foreach (string dll in Directory.GetFiles(AppDomain.CurrentDomain.BaseDirectory, "*.dll"))
-				File.Copy(dll, Path.Combine(root, "bin", Path.GetFileName(dll)));
-			var host = (CommandHost)ApplicationHost.CreateApplicationHost(typeof(CommandHost), "/", root);
+			var host = InstallerTests.Application<CommandHost>(root);
 			try
 			{
 				try

@@ -203,6 +203,8 @@ CREATE TABLE {DBOwner}[qi_GoodsAttachments] (
 	[FileSize] int NULL,
 	[IsImported] bit NULL,
 	[DataHTML] nvarchar(max) {DBCollate} NULL,
+	[ISDataState] int NULL,
+	[LastDataUpdate] datetime NULL,
 	CONSTRAINT [PK_qi_GoodsAttachments] PRIMARY KEY ([IC], [U])
 )
 GO
