@@ -6,7 +6,6 @@ using System.Linq;
 using System.Text;
 using System.Threading;
 using System.Web;
-using System.Web.Hosting;
 using FENDANIA.Portal;
 using FENDANIA.Portal.Events;
 using FENDANIA.Portal.Security;
@@ -107,8 +106,6 @@ namespace QIPortal.Tests.Portal
 
 			public void Start(string connectionString, string qiUrl)
 			{
-				// the portal starts in a request (Global.asax), in which AesQI reads the site's data key (~/qidata.bin)
-				HttpContext.Current = new HttpContext(new SimpleWorkerRequest("Default.aspx", "", new StringWriter()));
 				var sc = ServiceContainer.ApplicationServiceContainer;
 				sc.AddService(typeof(IAppEventsController), new AppEventsController());
 				var factories = new EntityFactoriesManager();

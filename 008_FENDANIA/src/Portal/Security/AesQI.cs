@@ -52,7 +52,9 @@ namespace FENDANIA.Portal.Security
                         // readig data
                         String keyName;
                         if (HostingEnvironment.IsHosted)
-                            keyName = HostingEnvironment.MapPath("~/qidata.bin");
+                            // Mono maps only within a request: on a background thread (the attachment download) the
+                            // key is found from the application's root.
+                            keyName = HostingEnvironment.MapPath("~/qidata.bin") ?? Path.Combine(System.Web.HttpRuntime.AppDomainAppPath, "qidata.bin");
                         else
                             keyName = Path.Combine(Path.GetDirectoryName(Assembly.GetExecutingAssembly().CodeBase), "qidata.bin");
                         if (File.Exists(keyName))
