@@ -81,6 +81,27 @@ namespace FENDANIA.Portal
 			PortalController.Entity.CreateTempICU(out ic, out u);
 		}
 
+		/// <summary>
+		/// An entity made on the portal (LastUpdate 1800-01-01 until the ERP sends it back) gets an InternalID when it
+		/// has none and temporary IC/U when both are 0, before it is saved.
+		/// </summary>
+		protected override void saveEntity(T entity, string[] updateTestColumns, bool useTransaction)
+		{
+			IQIObjectBase qiObject = entity as IQIObjectBase;
+			if (entity != null && entity.HasProperty("LastUpdate") && new DateTime(1800, 1, 1).Equals(entity["LastUpdate"]))
+			{
+				if (entity.InternalID == null || Guid.Empty.Equals(entity.InternalID))
+					entity.CreateNewId();
+				if (qiObject != null && qiObject.IC == 0 && qiObject.U == 0)
+				{
+					CreateTempICU(out long ic, out int u);
+					qiObject.IC = ic;
+					qiObject.U = u;
+				}
+			}
+			base.saveEntity(entity, updateTestColumns, useTransaction);
+		}
+
 		#region IC,U lists
 
 		/// <summary>

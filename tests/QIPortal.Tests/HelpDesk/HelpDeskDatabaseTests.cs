@@ -4,6 +4,7 @@ using System.Collections.Specialized;
 using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
+using System.Web;
 using System.Xml;
 using FENDANIA.HelpDesk;
 using FENDANIA.HelpDesk.Data;
@@ -22,11 +23,13 @@ namespace QIPortal.Tests.HelpDesk
 	[Collection("EntityServices")]
 	public class HelpDeskDatabaseTests : HelpDeskTestBase
 	{
-		/// <summary>NewTicket's save of its ticket; true when the ticket is stored.</summary>
+		/// <summary>NewTicket's save of its ticket; true when the ticket is stored (its description then belongs to it).</summary>
 		private static bool save(IQIHelpDeskTicket newTicket, IQIHelpDeskTicketDesc firstDescription)
 		{
 			new NewTicketDuplicateTests.NewTicketForm().Save(newTicket, firstDescription);
-			return EntityHelper.GetEntitiesCount<IQIHelpDeskTicket>(PortalUtils.AddICUCondition("IC", "U", newTicket)) == 1;
+			firstDescription.TicketIC = newTicket.IC;
+			firstDescription.TicketU = newTicket.U;
+			return newTicket.IC != 0 && EntityHelper.GetEntitiesCount<IQIHelpDeskTicket>(PortalUtils.AddICUCondition("IC", "U", newTicket)) == 1;
 		}
 
 		private readonly List<EntityDefinition> _definitions;
@@ -77,23 +80,18 @@ namespace QIPortal.Tests.HelpDesk
 				.Where(s => s.Contains("CREATE "));
 		}
 
+		/// <summary>A ticket and a description as NewTicket makes them: LastUpdate 1800-01-01, temporary keys for the description only.</summary>
 		private static QIHelpDeskTicket ticket()
 		{
-			var t = new QIHelpDeskTicket { LoginIC = 10, LoginU = 1, Subject = "Printer jams", RegistrationDate = DateTime.Now, TicketStatus = 1 };
-			PortalController.Entity.CreateTempICU(out long ic, out int u);
-			t.IC = ic;
-			t.U = u;
-			t.CreateNewId();
-			return t;
+			return new QIHelpDeskTicket { LoginIC = 10, LoginU = 1, Subject = "Printer jams", RegistrationDate = DateTime.Now, TicketStatus = 1, LastUpdate = new DateTime(1800, 1, 1) };
 		}
 
-		private static QIHelpDeskTicketDesc description(IQIHelpDeskTicket ticket, string text)
+		private static QIHelpDeskTicketDesc description(string text)
 		{
-			var desc = new QIHelpDeskTicketDesc { TicketIC = ticket.IC, TicketU = ticket.U, Description = text, IsFirst = true, Date = DateTime.Now };
+			var desc = new QIHelpDeskTicketDesc { Description = text, IsFirst = true, Date = DateTime.Now, LastUpdate = new DateTime(1800, 1, 1) };
 			PortalController.Entity.CreateTempICU(out long ic, out int u);
 			desc.IC = ic;
 			desc.U = u;
-			desc.CreateNewId();
 			return desc;
 		}
 
@@ -110,7 +108,7 @@ namespace QIPortal.Tests.HelpDesk
 		public void NewTicket_IsStoredWithItsFirstDescriptionAndItsUploadedAttachment()
 		{
 			QIHelpDeskTicket newTicket = ticket();
-			QIHelpDeskTicketDesc first = description(newTicket, "It jams on every page.");
+			QIHelpDeskTicketDesc first = description("It jams on every page.");
 			string upload = Guid.NewGuid() + "_jam.txt";
 			File.WriteAllText(Path.Combine(_tempDir, upload), "page 3");
 
@@ -129,17 +127,45 @@ namespace QIPortal.Tests.HelpDesk
 		}
 
 		[Fact]
+		public void TwoNewTickets_GetTheirOwnKeys_AndAreFoundAgainByTheSavesThatFollow()
+		{
+			var request = new HttpContext(new System.Web.Hosting.SimpleWorkerRequest("/", Path.GetTempPath(), "Default.aspx", "", new StringWriter()));
+			try
+			{
+				QIHelpDeskTicket first = ticket(), second = ticket();
+				new NewTicketDuplicateTests.NewTicketForm().SaveNew(first, description("It jams on every page."), request);
+				HttpContext.Current = null;
+				second.Subject = "Toner low";
+				new NewTicketDuplicateTests.NewTicketForm().SaveNew(second, description("The toner is low."), request);
+
+				Assert.NotEqual(0, first.IC);
+				Assert.NotEqual(first.IC, second.IC);
+				Assert.NotEqual(first.InternalID, second.InternalID);
+				foreach (QIHelpDeskTicket saved in new[] { first, second })
+				{
+					// SaveData's last update (ProcessStatus 0, ready to send) found the row it inserted
+					IQIHelpDeskTicket stored = EntityHelper.GetEntity<IQIHelpDeskTicket>("InternalID", saved.InternalID);
+					Assert.Equal(saved.IC, stored.IC);
+					Assert.Equal(0, stored.ProcessStatus);
+					IQIHelpDeskTicketDesc desc = Assert.Single(EntityHelper.GetEntities<IQIHelpDeskTicketDesc>(PortalUtils.AddICUCondition("TicketIC", "TicketU", stored)));
+					Assert.NotNull(desc.InternalID);
+				}
+			}
+			finally { HttpContext.Current = null; }
+		}
+
+		[Fact]
 		public void TheSameTicketSentAgain_IsNotStoredTwice()
 		{
 			QIHelpDeskTicket newTicket = ticket();
-			QIHelpDeskTicketDesc first = description(newTicket, "It jams on every page.");
+			QIHelpDeskTicketDesc first = description("It jams on every page.");
 			Assert.True(save(newTicket, first));
 			EntityHelper.InsertEntity(first);
 
 			QIHelpDeskTicket again = ticket();
-			Assert.False(save(again, description(again, "It jams on every page.")));
+			Assert.False(save(again, description("It jams on every page.")));
 			QIHelpDeskTicket other = ticket();
-			Assert.True(save(other, description(other, "It jams on the first page only.")));
+			Assert.True(save(other, description("It jams on the first page only.")));
 		}
 
 		[Fact]

@@ -26,6 +26,19 @@ namespace QIPortal.Tests.HelpDesk
 				ticketDesc = firstDescription;
 				saveTicket(newTicket);
 			}
+
+			/// <summary>NewTicket's whole save (no form fields, no uploads) in a page of the current request, sent at once.</summary>
+			public void SaveNew(IQIHelpDeskTicket newTicket, IQIHelpDeskTicketDesc firstDescription, System.Web.HttpContext request)
+			{
+				Page = new System.Web.UI.Page();
+				System.Web.HttpContext.Current = request;
+				// the request a page is given when it runs (Mono's System.Web keeps it in Page._request)
+				typeof(System.Web.UI.Page).GetField("_request", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)
+					.SetValue(Page, System.Web.HttpContext.Current.Request);
+				ticket = newTicket;
+				ticketDesc = firstDescription;
+				Assert.True(SaveData(true));
+			}
 		}
 
 		private readonly List<object> _inserted = new List<object>();
