@@ -100,6 +100,28 @@ namespace FENDANIA.Portal
 		/// </summary>
 		DecimalOrNull = 17,
 
+		// The types of UI texts whose ticket values come as child elements (QIHelpDeskTicketDescSender names them; no
+		// code gives their numbers, so they have numbers of their own in its order).
+		/// <summary>
+		///	QI object.
+		/// </summary>
+		Object = 18,
+
+		/// <summary>
+		///	Data of a QI object.
+		/// </summary>
+		ObjectData = 19,
+
+		/// <summary>
+		///	XML element.
+		/// </summary>
+		Element = 20,
+
+		/// <summary>
+		///	Several items selected from a list.
+		/// </summary>
+		MultiSelect = 21,
+
 		// Other names the callers use for the types above.
 		TEXT = Text,
 		Int = Integer, INT = Integer, Int32 = Integer, Int16 = SmallInt,
