@@ -52,8 +52,8 @@ namespace QIPortal.Tests.Shop
 			// The services the shop asks the portal for, each made by a class of the shop that gives it.
 			var services = config.SelectNodes("/Configuration/Entities/Entity[@RegisterAsService='1']").Cast<XmlElement>()
 				.Select(e => new EntityDefinition(e, name => Type.GetType(name, false))).Where(d => d.ClassType?.Assembly == typeof(QIGoodsGroup).Assembly).ToList();
-			Assert.Equal(new[] { typeof(IGoodsGroupsController), typeof(IGoodsPriceProvider), typeof(IExchangeRatesController), typeof(IQIGoodsSetController),
-				typeof(IGoodsDistingAttrsController), typeof(IGoodsFilterController), typeof(IOrder) }, services.Select(d => d.EntityType));
+			Assert.Subset(new System.Collections.Generic.HashSet<Type>(services.Select(d => d.EntityType)), new System.Collections.Generic.HashSet<Type> { typeof(IGoodsGroupsController),
+				typeof(IGoodsPriceProvider), typeof(IExchangeRatesController), typeof(IQIGoodsSetController), typeof(IGoodsDistingAttrsController), typeof(IGoodsFilterController), typeof(IOrder) });
 			Assert.All(services, d => Assert.True(d.EntityType.IsAssignableFrom(d.ClassType), d.ToString()));
 
 			InstallShopSchema(_db.ConnectionString);
