@@ -99,6 +99,41 @@ namespace QIPortal.Tests.Shop
 		}
 
 		[Fact]
+		public void FinishOrder_WithoutTheOrderCompletionFunctionLicensed_MakesNoOrder_AndKeepsTheBasket()
+		{
+			string cs = QIPortal.Tests.Extensions.PortalServices.Start().ConnectionString;
+			TELVINIA.Utils.ServiceContainer.SetCurrentContainerGetter(() => Services);
+			ShopConfigurationTests.InstallShopSchema(cs);
+			Factories.AddFactory(typeof(IOrder), new QIOrderSQLFactory(cs));
+			var basket = new UserBasket(new Mock<IQIUser>().Object, 0m);
+			basket.AddItem(new QIObjectID(2, 1), 1m, 100m, 121m, 21m, null);
+			var application = TELVINIA.Utils.ServiceContainer.ApplicationServiceContainer;
+			application.AddService(typeof(IBasket), basket);
+			application.AddService(typeof(IOrder), new QIOrder());
+			// the order completion's request, whose ticket would hold a failure of it
+			var ticket = new Mock<IInstanceTicket>();
+			ticket.Setup(t => t.Items).Returns(new System.Collections.Hashtable());
+			HttpCallContext.Current = new System.Web.HttpContext(new System.Web.HttpRequest("", "http://localhost/OrderCompleted", ""), new System.Web.HttpResponse(new System.IO.StringWriter()));
+			HttpCallContext.Current.Items["System.Ticket"] = ticket.Object;
+			try
+			{
+				var props = new NameObjectCollection();
+				props.Add("ShopOrderNumber", 1043);
+				Assert.Null(ShopController.Order.FinishOrder(props, true));
+				Assert.Null(PortalController.GetException(PortalExceptionCategories.OrderException));
+				Assert.Equal(1, basket.Count);
+				using (var sql = new TELVINIA.Utils.Data.SqlHelper(cs))
+					Assert.Equal(0, Convert.ToInt32(sql.ExecSqlScalar("SELECT COUNT(*) FROM [dbo].[qi_Orders]")));
+			}
+			finally
+			{
+				application.RemoveService(typeof(IBasket));
+				application.RemoveService(typeof(IOrder));
+				HttpCallContext.Current = null;
+			}
+		}
+
+		[Fact]
 		public void SetLines_FollowTheirSetIntoACopy_AndStayOutOfTheBasketWhenTheOrderIsRepeated()
 		{
 			var basket = new UserBasket(new Mock<IUser>().Object, 0m);
