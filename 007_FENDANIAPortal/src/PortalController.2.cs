@@ -474,14 +474,14 @@ namespace FENDANIA.Portal
 
         public static void StopAsyncOperations(bool waitFor)
         {
-            Events.Invoke(new AsyncOpStatusChangeRequest(null, AsyncOpStatus.Pause, waitFor));
+            Events.Invoke<IAsyncOpStatusChangeRequest>(new AsyncOpStatusChangeRequest(null, AsyncOpStatus.Pause, waitFor));
         }
 
         public static void StartAsyncOperations( bool startSynchronizations )
         {
             AsyncOpStatusChangeRequest request = new AsyncOpStatusChangeRequest( null, AsyncOpStatus.Start, true );
             request[ "StartSynchronizations" ] = startSynchronizations;
-            Events.Invoke( request );
+            Events.Invoke<IAsyncOpStatusChangeRequest>( request );
         }
 
         #endregion

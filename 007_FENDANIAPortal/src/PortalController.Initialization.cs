@@ -122,12 +122,15 @@ namespace FENDANIA.Portal
 
             /// <summary>
             /// An entity marked AutoCreate is made at start and lives with the application: by its constructor taking the
-            /// definition (GoodsItemMail, AttachmentDownloader), else its public parameterless one; a class with neither (a
-            /// singleton) has its static constructor run, which makes its instance.
+            /// service container and the definition (ThreadedQueue, which reads its items from the definition's ConfigId),
+            /// by the one taking the definition (GoodsItemMail, AttachmentDownloader), else its public parameterless one; a
+            /// class with none (a singleton) has its static constructor run, which makes its instance.
             /// </summary>
-            private static object autoCreate(EntityDefinition def)
+            private static object autoCreate(ServiceContainer sc, EntityDefinition def)
             {
                 Type type = def.ClassType;
+                if (type.GetConstructor(new[] { typeof(System.ComponentModel.Design.IServiceContainer), typeof(IEntityDefinition) }) != null)
+                    return Activator.CreateInstance(type, sc, def);
                 if (type.GetConstructor(new[] { typeof(EntityDefinition) }) != null || type.GetConstructor(new[] { typeof(IEntityDefinition) }) != null)
                     return Activator.CreateInstance(type, def);
                 if (type.GetConstructor(Type.EmptyTypes) != null) return Activator.CreateInstance(type);
@@ -187,7 +190,7 @@ namespace FENDANIA.Portal
                         if (def.ClassType != def.EntityType) mappers.AddMapper(def.ClassType, mapper);
                     }
                     if (def.RegisterAsService && !def.RegisterAsUserService) sc.AddService(def.EntityType, def.GetNewInstance());
-                    else if (def.AutoCreate) _autoCreated.Add(autoCreate(def));
+                    else if (def.AutoCreate) _autoCreated.Add(autoCreate(sc, def));
                 }
                 sc.RemoveService(typeof(EntityDefinition[]));
                 sc.AddService(typeof(EntityDefinition[]), _entityConfigs);
