@@ -53,7 +53,7 @@ namespace QIPortal.Tests.Shop
 			var services = config.SelectNodes("/Configuration/Entities/Entity[@RegisterAsService='1']").Cast<XmlElement>()
 				.Select(e => new EntityDefinition(e, name => Type.GetType(name, false))).Where(d => d.ClassType?.Assembly == typeof(QIGoodsGroup).Assembly).ToList();
 			Assert.Equal(new[] { typeof(IGoodsGroupsController), typeof(IGoodsPriceProvider), typeof(IExchangeRatesController), typeof(IQIGoodsSetController),
-				typeof(IGoodsDistingAttrsController), typeof(IGoodsFilterController), typeof(IOrder) }, services.Select(d => d.EntityType));
+				typeof(IGoodsDistingAttrsController), typeof(IGoodsFilterController), typeof(IOrder), typeof(FENDANIA.Portal.Payments.IOnlinePaymentController) }, services.Select(d => d.EntityType));
 			Assert.All(services, d => Assert.True(d.EntityType.IsAssignableFrom(d.ClassType), d.ToString()));
 
 			InstallShopSchema(_db.ConnectionString);
