@@ -122,9 +122,9 @@ namespace FENDANIA.Portal
 
             /// <summary>
             /// An entity marked AutoCreate is made at start and lives with the application: by its constructor taking the
-            /// service container and the definition (ThreadedQueue, which reads its items from the definition's ConfigId),
-            /// by the one taking the definition (GoodsItemMail, AttachmentDownloader), else its public parameterless one; a
-            /// class with none (a singleton) has its static constructor run, which makes its instance.
+            /// services and the definition (ThreadedQueue, reading its queue items from the definition's ConfigId) or the
+            /// definition (GoodsItemMail, AttachmentDownloader), else its public parameterless one; a class with neither (a
+            /// singleton) has its static constructor run, which makes its instance.
             /// </summary>
             private static object autoCreate(ServiceContainer sc, EntityDefinition def)
             {
@@ -190,8 +190,10 @@ namespace FENDANIA.Portal
                         if (def.ClassType != def.EntityType) mappers.AddMapper(def.ClassType, mapper);
                     }
                     if (def.RegisterAsService && !def.RegisterAsUserService) sc.AddService(def.EntityType, def.GetNewInstance());
-                    else if (def.AutoCreate) _autoCreated.Add(autoCreate(sc, def));
                 }
+                // Made once every factory is registered: AttachmentDownloader asks for the attachment factories at once.
+                foreach (EntityDefinition def in _entityConfigs)
+                    if (def.AutoCreate && !(def.RegisterAsService && !def.RegisterAsUserService)) _autoCreated.Add(autoCreate(sc, def));
                 sc.RemoveService(typeof(EntityDefinition[]));
                 sc.AddService(typeof(EntityDefinition[]), _entityConfigs);
             }

@@ -13,7 +13,7 @@ using Xunit;
 namespace QIPortal.Tests.HelpDesk
 {
 	/// <summary>
-	/// The ERP senders as the site starts them: the "Synchronization" entity of QIPortal.config (a ThreadedQueue made at
+	/// The ERP senders as the site starts them: the "SyncQueue" entity of QIPortal.config (a ThreadedQueue made at
 	/// start from its definition, its items in the configuration it names) starts with the portal's asynchronous operations
 	/// and calls the senders on its thread. The ticket factory stands in for the database and records what it is asked.
 	/// </summary>
@@ -28,7 +28,7 @@ namespace QIPortal.Tests.HelpDesk
 			var config = new XmlDocument();
 			config.Load(Path.Combine(repo, "site", "Modules", "QIPortal", "QIPortal.config"));
 			Services.AddService(typeof(IConfigManager), new FENDANIA.Portal.ConfigurationManager(config));
-			var definition = new EntityDefinition((XmlElement)config.SelectSingleNode("/Configuration/Entities/Entity[@Prefix='Synchronization']"), name => Type.GetType(name, false));
+			var definition = new EntityDefinition((XmlElement)config.SelectSingleNode("/Configuration/Entities/Entity[@Prefix='SyncQueue']"), name => Type.GetType(name, false));
 
 			Condition asked = null;
 			var sent = new ManualResetEventSlim();

@@ -170,6 +170,16 @@ CREATE TABLE {DBOwner}[qi_GoodsSetItemGroups] (
 	CONSTRAINT [PK_qi_GoodsSetItemGroups] PRIMARY KEY ([IC], [U])
 )
 GO
+-- Goods related to goods by kind (QIRelatedGoodsSQLFactory: RelationType 0 accessory, 1 recommended, 2 bought with)
+CREATE TABLE {DBOwner}[qi_RelatedGoods] (
+	[GoodsIC] bigint NOT NULL,
+	[GoodsU] int NOT NULL,
+	[RelatedGoodsIC] bigint NOT NULL,
+	[RelatedGoodsU] int NOT NULL,
+	[RelationType] int NOT NULL,
+	CONSTRAINT [PK_qi_RelatedGoods] PRIMARY KEY ([GoodsIC], [GoodsU], [RelatedGoodsIC], [RelatedGoodsU], [RelationType])
+)
+GO
 -- Parameter values of goods (QIGoodsParamValueSQLFactory; counted per goods by QIGoodsSQLFactory)
 CREATE TABLE {DBOwner}[qi_GoodsParamValues] (
 	[GoodsIC] bigint NOT NULL,
@@ -182,6 +192,14 @@ CREATE TABLE {DBOwner}[qi_GoodsParamValues] (
 	[Existence] bit NULL,
 	[Note] nvarchar(max) {DBCollate} NULL,
 	[TextValue] nvarchar(max) {DBCollate} NULL
+)
+GO
+-- Values of the list (reference) parameters: the goods filter and the goods parameter factory join them by IC, U
+CREATE TABLE {DBOwner}[qi_ParamValues] (
+	[IC] bigint NOT NULL,
+	[U] int NOT NULL,
+	[ParamValue] nvarchar(255) {DBCollate} NULL,
+	PRIMARY KEY ([IC], [U])
 )
 GO
 -- Goods attachments (QIGoodsAttachmentSQLFactory, loaded with the goods) and the goods sharing them
@@ -203,6 +221,8 @@ CREATE TABLE {DBOwner}[qi_GoodsAttachments] (
 	[FileSize] int NULL,
 	[IsImported] bit NULL,
 	[DataHTML] nvarchar(max) {DBCollate} NULL,
+	[ISDataState] int NULL,
+	[LastDataUpdate] datetime NULL,
 	CONSTRAINT [PK_qi_GoodsAttachments] PRIMARY KEY ([IC], [U])
 )
 GO
@@ -278,6 +298,8 @@ CREATE TABLE {DBOwner}[qi_Orders] (
 	[CoverStatus] int NULL,
 	[ErrorMessage] nvarchar(max) {DBCollate} NULL,
 	[SyncLastCallDate] datetime NULL,
+	[SyncStartDate] datetime NULL,
+	[SyncEndDate] datetime NULL,
 	[SyncRetryCount] int NULL,
 	[PaymentNumber] nvarchar(255) {DBCollate} NULL,
 	[PaymentStatus] int NULL,
