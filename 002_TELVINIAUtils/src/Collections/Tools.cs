@@ -12,9 +12,18 @@ namespace TELVINIA.Utils.Collections
 		/// <summary>
 		/// True for a null array or one without elements.
 		/// </summary>
-		public static bool IsNullOrEmpty(Array array)
+		public static bool IsNullOrEmpty(this Array array)
 		{
 			return array == null || array.Length == 0;
+		}
+
+		/// <summary>
+		/// Compares the lengths of two arrays (a null one counts as empty): above 0 when the first is longer, 0 when
+		/// they are as long, below 0 when it is shorter.
+		/// </summary>
+		public static int CompareSize(this Array first, Array second)
+		{
+			return (first == null ? 0 : first.Length).CompareTo(second == null ? 0 : second.Length);
 		}
 
 		/// <summary>

@@ -43,10 +43,18 @@ namespace FENDANIA.Shop
         /// </summary>
         public static IList<IQIGoods> GetVariants(IQIGoods goods)
         {
+            return GetVariants(goods, null);
+        }
+
+        /// <summary>
+        /// The variants (as above) ordered by <paramref name="orderBy"/> (e.g. "Code"); null keeps the factory's order.
+        /// </summary>
+        public static IList<IQIGoods> GetVariants(IQIGoods goods, string orderBy)
+        {
             if (goods == null) return new List<IQIGoods>();
             Condition condition = new SqlEntityCondition("RepresentativeIC", goods.IC, ComparsionOperator.Equals)
                 .And("RepresentativeU", goods.U, ComparsionOperator.Equals);
-            IGoods[] variants = EntityHelper.GetEntities<IGoods>(condition);
+            IGoods[] variants = EntityHelper.GetEntities<IGoods>(condition, orderBy, int.MaxValue);
             if (variants == null) return new List<IQIGoods>();
             return variants.OfType<IQIGoods>().ToList();
         }
