@@ -32,7 +32,6 @@ namespace FENDANIA.Shop
         ExactlyOnceService = 6,
         PeriodicService = 7,
         MultiComponent = 8,
-        VirtualGroups = 9,
         BasketIndependentService = 114,
         BasketIndependentServiceWithQuantity = 115,
         BasketIndependentServiceVariant = 116,
