@@ -244,6 +244,9 @@ namespace QIPortal.Stubs.SqlServer
 			{ "sys.columns", "(SELECT CRC32(LOWER(TABLE_NAME)) AS object_id, CRC32(LOWER(TABLE_NAME)) AS id, COLUMN_NAME AS name, ORDINAL_POSITION AS column_id, ORDINAL_POSITION AS colid FROM information_schema.COLUMNS WHERE TABLE_SCHEMA = DATABASE())" },
 			{ "sys.indexes", "(SELECT DISTINCT CRC32(LOWER(TABLE_NAME)) AS object_id, CRC32(LOWER(TABLE_NAME)) AS id, INDEX_NAME AS name FROM information_schema.STATISTICS WHERE TABLE_SCHEMA = DATABASE())" },
 			{ "sys.extended_properties", "(SELECT CRC32(LOWER(TABLE_NAME)) AS major_id, ORDINAL_POSITION AS minor_id, 'MS_Description' AS name, COLUMN_COMMENT AS value FROM information_schema.COLUMNS WHERE TABLE_SCHEMA = DATABASE())" },
+			// SQL Server's information schema views show the current database only; MariaDB's show every database.
+			{ "INFORMATION_SCHEMA.COLUMNS", "(SELECT * FROM information_schema.COLUMNS WHERE TABLE_SCHEMA = DATABASE())" },
+			{ "INFORMATION_SCHEMA.TABLES", "(SELECT * FROM information_schema.TABLES WHERE TABLE_SCHEMA = DATABASE())" },
 			{ "sysproperties", "(SELECT CRC32(LOWER(TABLE_NAME)) AS id, ORDINAL_POSITION AS smallid, 'MS_Description' AS name, COLUMN_COMMENT AS value FROM information_schema.COLUMNS WHERE TABLE_SCHEMA = DATABASE())" },
 		};
 
@@ -271,7 +274,14 @@ namespace QIPortal.Stubs.SqlServer
 				if (t[i].IsName && i + 2 < t.Count && t[i + 1].Is(".") && t[i + 2].IsName)
 				{
 					string two = t[i].Name + "." + t[i + 2].Name;
-					if (SystemViews.TryGetValue(two, out string view)) { Replace(t, i, i + 2, view + Alias(t, i + 3, t[i + 2].Name)); continue; }
+					if (SystemViews.TryGetValue(two, out string view))
+					{
+						// past the view's own text, which names information_schema itself
+						int count = t.Count;
+						Replace(t, i, i + 2, view + Alias(t, i + 3, t[i + 2].Name));
+						i += t.Count - count + 2;
+						continue;
+					}
 					if (t[i].Name.Equals("dbo", StringComparison.OrdinalIgnoreCase)) { t[i + 2].Space = t[i].Space; t.RemoveRange(i, 2); i--; continue; }
 				}
 				if (t[i].T == TT.Word && SystemViews.TryGetValue(t[i].S, out string v1) && (i == 0 || !t[i - 1].Is("."))) Replace(t, i, i, v1 + Alias(t, i + 1, t[i].S));
