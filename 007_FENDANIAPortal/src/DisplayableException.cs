@@ -22,6 +22,14 @@ namespace FENDANIA.Portal
             Code = code;
         }
 
+        /// <param name="log">the error is also written to the log (e.g. data a page should have posted)</param>
+        public DisplayableException(string message, bool log) : base(message)
+        {
+            Log = log;
+        }
+
         public string Code { get; }
+
+        public bool Log { get; }
     }
 }

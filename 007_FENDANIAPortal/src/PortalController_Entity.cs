@@ -89,6 +89,11 @@ namespace FENDANIA.Portal
                     if (entity is IQIObjectBase qi) cache[qi.IC + "_" + qi.U] = entity;
             }
 
+            public static void CacheEntity(IEntity entity)
+            {
+                CacheEntities(new[] { entity });
+            }
+
             public static void RemoveCachedEntities(IEnumerable<IEntity> entities)
             {
                 var cache = getEntityCache(false);

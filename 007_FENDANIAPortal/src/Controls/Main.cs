@@ -290,7 +290,7 @@ namespace FENDANIA.Portal.Controls {
                         Logging.LogException(new Exception(string.Format("User \"{0}\" has no access to function \"{1}\".", userLogin, accEx.Function), ex));
                     }
                 } else {
-                    if (!(ex is DisplayableException)) Logging.LogException(ex);
+                    if (!(ex is DisplayableException de) || de.Log) Logging.LogException(ex);
                 }
 
                 if (ex is DisplayableException) {

@@ -38,6 +38,17 @@ namespace FENDANIA.Portal
 
         partial void applyProperties(Control control, TokenInfo tokenInfo)
         {
+            if (ProcessPropertyTokenHandler != null && tokenInfo.Properties != null)
+            {
+                foreach (string property in tokenInfo.Properties)
+                {
+                    string name = property.Split('=')[0].Trim();
+                    if (!tokenInfo.HasProperty(name)) continue;
+                    object value = ProcessPropertyTokenHandler(tokenInfo, control, name, tokenInfo.GetPropertyValue(name, true), out bool cancel);
+                    if (cancel) tokenInfo.RemoveProperty(name);
+                    else tokenInfo.SetProperty(name, value?.ToString());
+                }
+            }
             if (control is ITokenAware tokenAware) tokenAware.SetToken(tokenInfo);
             else CommonTemplateTokenHandlers.SetControlAttributes(control, tokenInfo);
         }

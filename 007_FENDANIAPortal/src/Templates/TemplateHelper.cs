@@ -39,6 +39,11 @@ namespace FENDANIA.Portal
         public TokenProcessedDelegate TokenProcessedHandler { get; set; }
         public FormatFieldValueDelegate FormatFieldValueHandler { get; set; }
         public UnknownTemplateFieldValueDelegate UnknownTemplateFieldValue { get; set; }
+        /// <summary>
+        /// Called for each property of a token before the properties go on the control: the value returned replaces
+        /// the property's value; cancel drops the property.
+        /// </summary>
+        public ProcessPropertyTokenDelegate ProcessPropertyTokenHandler { get; set; }
 
         /// <summary>
         /// Control (usually the page) the template is processed for.

@@ -113,7 +113,7 @@ namespace TELVINIA.Web
             else FindControlsByID(parent, id, found);
         }
 
-        public static Control FindControlByIDStarting(Control parent, string idStart, bool recursive, bool ignoreCase)
+        public static Control FindControlByIDStarting(this Control parent, string idStart, bool recursive, bool ignoreCase)
         {
             List<Control> found = new List<Control>();
             FindControlsByIDStarting(parent, idStart, found, recursive, ignoreCase, 1);

@@ -46,6 +46,8 @@ namespace FENDANIA.Portal.Payments
         Applepay = 8,
         AlzaPay = 9,
         Bitcoin = 10,
-        Psc = 11
+        Psc = 11,
+        /// <summary>Dobírka placená online (GoPayPaymentReplay); číslo žádný kód neudává, dostalo další volné.</summary>
+        OnlineCashOnDelivery = 12
     }
 }

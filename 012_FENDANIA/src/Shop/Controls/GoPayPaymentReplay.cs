@@ -279,7 +279,7 @@ namespace FENDANIA.Shop.Controls
 #pragma warning restore CS0618 // Type or member is obsolete
 
 			bool cashOnDelivery = !this._order.IsPropertyEmpty("PaymentInstrument")
-				&& this._order.PaymentInstrument == PaymentInstrument.OnlineCashOnDelivery;
+				&& this._order.PaymentInstrument == (int)PaymentInstruments.OnlineCashOnDelivery;
 
 			string eventDone = PortalController.User.GetPersistentData("OrderCompletedEvent",
 				this._order.PaymentNumber.ToString());

@@ -20,6 +20,7 @@ using FENDANIA.Portal.Data;
 using FENDANIA.Portal.Handlers;
 using FENDANIA.Portal.src;
 using FENDANIA.Shop.Events;
+using Label = System.Web.UI.WebControls.Label;
 
 namespace FENDANIA.Shop.Controls
 {
@@ -82,7 +83,7 @@ namespace FENDANIA.Shop.Controls
 				templateName = requestedTemplate;
 			// The template helper must exist before base.OnLoad and data binding, because the
 			// token callbacks passed here run during ItemDataBound.
-			_templateHelper = new TemplateHelper(this, getModulePath(), templateName, unknownToken, unknownProperty, unknownTemplateFieldValue);
+			_templateHelper = new TemplateHelper(this, getModulePath(), templateName, unknownToken, null, unknownTemplateFieldValue) { ProcessPropertyTokenHandler = unknownProperty };
 			_templateHelper.FormatFieldValueHandler = formatFieldValue;
 			_templateHelper.TokenProcessedHandler = tokenProcessed;
 
@@ -245,7 +246,7 @@ namespace FENDANIA.Shop.Controls
 						}
 					}
 
-					PortalController.Events.Invoke(new GoodsDetailDisplayedEvent(this, _goods));
+					PortalController.Events.Invoke<IGoodsDetailDisplayedEvent>(new GoodsDetailDisplayedEvent(this, _goods));
 				}
 			}
 
