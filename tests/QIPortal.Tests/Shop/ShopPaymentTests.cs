@@ -6,11 +6,16 @@ using System.Web;
 using System.Xml;
 using FENDANIA.Portal;
 using FENDANIA.Portal.Payments;
+using FENDANIA.Portal.Payments.GoPay;
 using FENDANIA.Portal.Payments.GPWebPay;
 using FENDANIA.Portal.Payments.PayPal;
 using TELVINIA.Utils;
 using TELVINIA.Utils.Events;
 using FENDANIA.Portal.Events;
+using FENDANIA.Shop;
+using Moq;
+using QIPortal.Tests.Entities;
+using TELVINIA.Utils.Configuration;
 using Xunit;
 
 namespace QIPortal.Tests.Shop
@@ -20,7 +25,7 @@ namespace QIPortal.Tests.Shop
 	/// request signed with the merchant's key and the gateway's signed reply checked with the gateway's certificate.
 	/// </summary>
 	[Collection("EntityServices")]
-	public class ShopPaymentTests
+	public class ShopPaymentTests : EntityServicesTestBase
 	{
 		// A self-signed RSA key and certificate (openssl req -x509 -newkey rsa:1024; pkcs12 -export, password "test"),
 		// standing for both the merchant's and the gateway's key.
@@ -33,11 +38,7 @@ namespace QIPortal.Tests.Shop
 		[Fact]
 		public void PaymentController_OfTheSiteConfiguration_GivesEachProviderByItsType()
 		{
-			string repo = AppDomain.CurrentDomain.BaseDirectory;
-			while (!File.Exists(Path.Combine(repo, "QIPortal.slnx"))) repo = Path.GetDirectoryName(repo);
-			var config = new XmlDocument();
-			config.Load(Path.Combine(repo, "site", "Modules", "QIPortal", "QIPortal.config"));
-			var element = (XmlElement)config.SelectSingleNode("/Configuration/Entities/Entity[@Prefix='OnlinePaymentController']");
+			var element = siteEntity("OnlinePaymentController");
 			var definition = new EntityDefinition(element, name => Type.GetType(name, false));
 			Assert.True(definition.RegisterAsService);
 			Assert.Equal(typeof(IOnlinePaymentController), definition.EntityType);
@@ -50,7 +51,72 @@ namespace QIPortal.Tests.Shop
 			// PayPalIPN.aspx asks for the PayPal provider by its exact type
 			Assert.IsType<PayPalProvider>(controller.GetProvider(typeof(PayPalProvider)));
 			Assert.IsType<GPWebPayProvider>(controller.GetProvider(typeof(GPWebPayProvider)));
+			Assert.IsType<GoPayProvider>(controller.GetProvider(typeof(GoPayProvider)));
 			Assert.Null(controller.GetProvider(typeof(string)));
+		}
+
+		[Fact]
+		public void GoPay_PaymentOfAnOrder_IsCreatedAtTheGateway_AndAnswersUnpaid()
+		{
+			string cs = QIPortal.Tests.Extensions.PortalServices.Start().ConnectionString;
+			ServiceContainer.SetCurrentContainerGetter(() => Services);
+			ShopConfigurationTests.InstallShopSchema(cs);
+			Factories.AddFactory(typeof(IOrder), new QIOrderSQLFactory(cs));
+			Factories.AddFactory(typeof(IOrderItem), new QIOrderItemSQLFactory(cs));
+			// the installation's data key, which keeps the merchant's secret (qidata.bin beside the site; here there is no site)
+			var dataKey = typeof(FENDANIA.Portal.Security.AesQI).GetField("encKey", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static);
+			if (dataKey.GetValue(null) == null) dataKey.SetValue(null, QIPortal.Tests.Portal.InstallerTests.NewDataKey());
+			// the shop's GoPay payment method (payment type 2) with the merchant's credentials
+			var method = new QIPaymentMethod();
+			method["IC"] = 31L; method["U"] = 1; method["PaymentType"] = 2;
+			method["PaymentConfiguration"] = "<PaymentConfiguration><ClientId>shop</ClientId><ClientSecret>"
+				+ new FENDANIA.Portal.Security.AesQI().Encrypt("secret") + "</ClientSecret><GoId>8123456789</GoId></PaymentConfiguration>";
+			var methods = new Mock<IEntityFactory>();
+			methods.Setup(f => f.GetEntities<IPaymentMethod>("PaymentType", 2, null, 1)).Returns(new IPaymentMethod[] { method });
+			Factories.AddFactory(typeof(IPaymentMethod), methods.Object);
+			// the gateway's address as the settings name it
+			var config = new Mock<IConfigManager>();
+			config.Setup(c => c.GetValue("GoPay", "Url")).Returns("http://127.0.0.1/gopay/api");
+			config.Setup(c => c.GetValue((string)null, "ApplicationRoot")).Returns("http://127.0.0.1/shop/");
+			var configField = typeof(PortalController).GetField("_configManager", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static);
+			configField.SetValue(null, config.Object);
+			var definition = new EntityDefinition(siteEntity("OnlinePaymentController"), name => Type.GetType(name, false));
+			try
+			{
+				var order = new QIOrder();
+				order["InternalID"] = Guid.NewGuid(); order["PaymentMethodIC"] = 31L; order["PaymentMethodU"] = 1;
+				order["Currency"] = "CZK"; order["PaymentNumber"] = "2026000042"; order["FinalPriceInclVAT"] = 1210m;
+				using (var orders = new QIOrderSQLFactory(cs)) orders.SaveEntity(order);
+
+				// the payment controller hands out GoPay for the order's payment method
+				IOnlinePaymentProvider provider = new OnlinePaymentController(new ServiceContainer(false), definition).GetProvider(order);
+				Assert.IsType<GoPayProvider>(provider);
+				Assert.StartsWith("http://127.0.0.1/gopay/api/gw/", provider.GetSendOrderUrl(order));
+				Assert.False(string.IsNullOrEmpty(order.PaymentTransactionID));
+
+				// the gateway has the payment created, not paid: the order waits for its payment
+				provider.CheckPaymentStatus(order);
+				using (var orders = new QIOrderSQLFactory(cs))
+				{
+					IQIOrder stored = orders.GetEntities("InternalID", order.InternalID).Single();
+					Assert.Equal(order.PaymentTransactionID, stored.PaymentTransactionID);
+					Assert.Equal((int)PaymentStatus.Pending, stored.PaymentStatus);
+					Assert.Equal("CREATED", stored.PaymentExternalStatus);
+				}
+			}
+			finally
+			{
+				configField.SetValue(null, null);
+			}
+		}
+
+		private static XmlElement siteEntity(string prefix)
+		{
+			string repo = AppDomain.CurrentDomain.BaseDirectory;
+			while (!File.Exists(Path.Combine(repo, "QIPortal.slnx"))) repo = Path.GetDirectoryName(repo);
+			var config = new XmlDocument();
+			config.Load(Path.Combine(repo, "site", "Modules", "QIPortal", "QIPortal.config"));
+			return (XmlElement)config.SelectSingleNode("/Configuration/Entities/Entity[@Prefix='" + prefix + "']");
 		}
 
 		[Fact]
