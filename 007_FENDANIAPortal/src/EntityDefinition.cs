@@ -93,7 +93,19 @@ namespace FENDANIA.Portal
             {
                 if (_mapper == null)
                 {
-                    if (MapperType != null) _mapper = Activator.CreateInstance(MapperType) as IEntityPropertyMapper;
+                    if (MapperType != null)
+                    {
+                        _mapper = Activator.CreateInstance(MapperType) as IEntityPropertyMapper;
+                        // a generic mapper (QISQLBasedPropertyMapper: the ext_ columns of its entity's table) adds to the
+                        // entity's own properties, joined with them by the composite mapper of the entity's class
+                        if (_mapper is IGenericEntityPropertyMapper)
+                        {
+                            EntityCompositePropertyMapper composite = new EntityCompositePropertyMapper();
+                            composite.AddMapper(_mapper);
+                            composite.SetMappedEntityType(ClassType ?? EntityType);
+                            _mapper = composite;
+                        }
+                    }
                     else if (EntityType != null) _mapper = EntityHelper.GetEntityPropertyMapper(EntityType);
                 }
                 return _mapper;

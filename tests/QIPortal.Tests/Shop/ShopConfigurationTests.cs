@@ -39,7 +39,7 @@ namespace QIPortal.Tests.Shop
 			var definitions = config.SelectNodes("/Configuration/Entities/Entity").Cast<XmlElement>()
 				.Select(e => new EntityDefinition(e, name => Type.GetType(name, false)))
 				.Where(d => d.ClassType != null && d.ClassType.Assembly == typeof(QIGoodsGroup).Assembly && d.FactoryType != null).ToList();
-			Assert.Equal(13, definitions.Count);
+			Assert.Equal(14, definitions.Count);
 			foreach (EntityDefinition def in definitions)
 			{
 				var factory = (IEntityFactory)Activator.CreateInstance(def.FactoryType);

@@ -241,6 +241,39 @@ CREATE TABLE {DBOwner}[qi_GoodsAttachmentRelations] (
 	CONSTRAINT [PK_qi_GoodsAttachmentRelations] PRIMARY KEY ([AttachmentIC], [AttachmentU], [GoodsIC], [GoodsU])
 )
 GO
+-- Distinguishing attribute groups of the variants (QIGoodsDistingAttrGroupsSQLFactory; QIGoodsSQLFactory counts a goods'
+-- DependentsCount from it)
+CREATE TABLE {DBOwner}[qi_GoodsDistingAttrGroups] (
+	[IC] bigint NOT NULL,
+	[U] int NOT NULL,
+	[LastUpdate] datetime NULL,
+	[DistingAttrGroupIC] bigint NULL,
+	[DistingAttrGroupU] int NULL,
+	[AttributeIC] bigint NULL,
+	[AttributeU] int NULL,
+	[Name] nvarchar(255) {DBCollate} NULL,
+	[InputValueType] int NULL,
+	[ParentIC] bigint NULL,
+	[ParentU] int NULL,
+	[DefaultValueIC] bigint NULL,
+	[DefaultValueU] int NULL,
+	[Hidden] bit NULL,
+	[AffectsSetPicture] bit NULL,
+	CONSTRAINT [PK_qi_GoodsDistingAttrGroups] PRIMARY KEY ([IC], [U])
+)
+GO
+-- Goods ratings (QIGoodsRatingSQLFactory): one row per login and goods, written by Rating.aspx (RatingHandler), which
+-- keeps the goods' AverageRating and RatingsCount
+CREATE TABLE {DBOwner}[qi_GoodsRatings] (
+	[LoginIC] bigint NOT NULL,
+	[LoginU] int NOT NULL,
+	[GoodsIC] bigint NOT NULL,
+	[GoodsU] int NOT NULL,
+	[RatingValue] int NULL,
+	[RatingDate] datetime NULL,
+	CONSTRAINT [PK_qi_GoodsRatings] PRIMARY KEY ([LoginIC], [LoginU], [GoodsIC], [GoodsU])
+)
+GO
 -- Orders (QIOrderSQLFactory: orders made from the basket by QIOrder.BasketToOrder; the ResendData/ResendOrders commands
 -- reset ProcessStatus, SyncLastCallDate and SyncRetryCount) and their items (QIOrderItemSQLFactory)
 CREATE TABLE {DBOwner}[qi_Orders] (
