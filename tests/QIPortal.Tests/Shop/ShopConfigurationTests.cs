@@ -39,7 +39,10 @@ namespace QIPortal.Tests.Shop
 			var definitions = config.SelectNodes("/Configuration/Entities/Entity").Cast<XmlElement>()
 				.Select(e => new EntityDefinition(e, name => Type.GetType(name, false)))
 				.Where(d => d.ClassType != null && d.ClassType.Assembly == typeof(QIGoodsGroup).Assembly && d.FactoryType != null).ToList();
-			Assert.Equal(14, definitions.Count);
+			Assert.Equal(19, definitions.Count);
+			// the shipment and related payment factories listen to the application's events (a finished sync)
+			if (TELVINIA.Utils.ServiceContainer.ApplicationServiceContainer.GetService<TELVINIA.Utils.Events.IAppEventsController>() == null)
+				TELVINIA.Utils.ServiceContainer.ApplicationServiceContainer.AddService(typeof(TELVINIA.Utils.Events.IAppEventsController), new FENDANIA.Portal.Events.AppEventsController());
 			foreach (EntityDefinition def in definitions)
 			{
 				var factory = (IEntityFactory)Activator.CreateInstance(def.FactoryType);

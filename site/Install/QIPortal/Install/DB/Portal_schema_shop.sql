@@ -372,6 +372,71 @@ CREATE TABLE {DBOwner}[qi_OrderItems] (
 	[ItemNote] nvarchar(max) {DBCollate} NULL
 )
 GO
+-- Shipment methods (QIShipmentMethodSQLFactory, listed by ShopController.PaymentShipment) and their charged services per
+-- goods item (QIShipmentServiceSQLFactory, saved by method and goods)
+CREATE TABLE {DBOwner}[qi_ShipmentMethods] (
+	[IC] bigint NOT NULL,
+	[U] int NOT NULL,
+	[Order] int NULL,
+	[AllowedLoginType] int NULL,
+	[MaxWeight] decimal(19,4) NULL,
+	[MaxDimension1] decimal(19,4) NULL,
+	[MaxDimension2] decimal(19,4) NULL,
+	[MaxDimension3] decimal(19,4) NULL,
+	[MaxDimensionSum] decimal(19,4) NULL,
+	[MaxCircumLength] decimal(19,4) NULL,
+	[TransportProcessIC] bigint NULL,
+	[TransportProcessU] int NULL,
+	[ShipmentOrderDiscountPct] decimal(19,4) NULL,
+	[ShipmentMethodName] nvarchar(255) {DBCollate} NULL,
+	CONSTRAINT [PK_qi_ShipmentMethods] PRIMARY KEY ([IC], [U])
+)
+GO
+CREATE TABLE {DBOwner}[qi_ShipmentServices] (
+	[InternalID] uniqueidentifier NULL,
+	[ShipmentMethodIC] bigint NOT NULL,
+	[ShipmentMethodU] int NOT NULL,
+	[GoodsIC] bigint NOT NULL,
+	[GoodsU] int NOT NULL,
+	[LimitPrice] decimal(19,4) NULL,
+	[LimitDimension] decimal(19,4) NULL,
+	[LimitWeight] decimal(19,4) NULL,
+	CONSTRAINT [PK_qi_ShipmentServices] PRIMARY KEY ([ShipmentMethodIC], [ShipmentMethodU], [GoodsIC], [GoodsU])
+)
+GO
+-- Payment methods (QIPaymentMethodSQLFactory; PaymentType and PaymentConfiguration are read by the online payment
+-- providers) and their charged services per goods item (QIPaymentServiceSQLFactory)
+CREATE TABLE {DBOwner}[qi_PaymentMethods] (
+	[IC] bigint NOT NULL,
+	[U] int NOT NULL,
+	[AllowedLoginType] int NULL,
+	[PaymentOrderDiscountPct] decimal(19,4) NULL,
+	[PaymentMethodName] nvarchar(255) {DBCollate} NULL,
+	[Order] int NULL,
+	[PaymentType] int NULL,
+	[PaymentConfiguration] nvarchar(max) {DBCollate} NULL,
+	CONSTRAINT [PK_qi_PaymentMethods] PRIMARY KEY ([IC], [U])
+)
+GO
+CREATE TABLE {DBOwner}[qi_PaymentServices] (
+	[InternalID] uniqueidentifier NULL,
+	[PaymentMethodIC] bigint NOT NULL,
+	[PaymentMethodU] int NOT NULL,
+	[GoodsIC] bigint NOT NULL,
+	[GoodsU] int NOT NULL,
+	[LimitPrice] decimal(19,4) NULL,
+	CONSTRAINT [PK_qi_PaymentServices] PRIMARY KEY ([PaymentMethodIC], [PaymentMethodU], [GoodsIC], [GoodsU])
+)
+GO
+-- Payment methods allowed with a shipment method (QIRelatedPaymentShipmentMethodSQLFactory, insert only)
+CREATE TABLE {DBOwner}[qi_RelatedPaymentShipmentMethods] (
+	[ShipmentMethodIC] bigint NOT NULL,
+	[ShipmentMethodU] int NOT NULL,
+	[PaymentMethodIC] bigint NOT NULL,
+	[PaymentMethodU] int NOT NULL,
+	CONSTRAINT [PK_qi_RelatedPaymentShipmentMethods] PRIMARY KEY ([ShipmentMethodIC], [ShipmentMethodU], [PaymentMethodIC], [PaymentMethodU])
+)
+GO
 -- Price of a representative (GoodsType 2) in QIGoodsSQLFactory's price sort and filter: the lowest price of its
 -- variants by the goods' own rule (the promotion price, else the basic price, a basic price of 0 being none)
 CREATE FUNCTION {DBOwner}[qi_RepresentativePriceFn] (@IC bigint, @U int)
