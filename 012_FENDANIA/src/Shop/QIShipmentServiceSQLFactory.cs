@@ -169,9 +169,9 @@ namespace FENDANIA.Shop {
 			if (entity.InternalID == null || (entity.InternalID is Guid && (Guid)entity.InternalID == Guid.Empty)) 
 				entity.CreateNewId();
 
-			// Placeholders {2}-{5} are filled by the format call below with method and goods IC/U.
+			// Placeholders {1}-{4} are filled by the format call below with method and goods IC/U.
 			// An upsert is matched on these unless the caller asks to match by InternalID alone.
-			string whereColumns = "[ShipmentMethodIC] = {2} AND [ShipmentMethodU] = {3} AND [GoodsIC] = {4} AND [GoodsU] = {5}";
+			string whereColumns = "[ShipmentMethodIC] = {1} AND [ShipmentMethodU] = {2} AND [GoodsIC] = {3} AND [GoodsU] = {4}";
 			if (updateTestColumns != null && updateTestColumns.Length == 1 && "InternalID".Equals(updateTestColumns[0], StringComparison.InvariantCultureIgnoreCase)) {
 				whereColumns = "[InternalID] = " + SqlHelper.MakeSQLValue(entity.InternalID);
 			}

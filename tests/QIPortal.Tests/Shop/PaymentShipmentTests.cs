@@ -55,5 +55,25 @@ namespace QIPortal.Tests.Shop
 			// a relation to a payment method that is gone is not offered
 			Assert.Equal(new[] { "12,1" }, ShopController.PaymentShipment.GetRelatedShipmentPayments(pickup));
 		}
+		[Fact]
+		public void ShipmentService_SavedAgain_KeepsOneRowWithTheNewLimit()
+		{
+			string cs = QIPortal.Tests.Extensions.PortalServices.Start().ConnectionString;
+			ShopConfigurationTests.InstallShopSchema(cs);
+			var goods = new QIGoods();
+			goods["IC"] = 5L; goods["U"] = 1;
+			using (var services = new QIShipmentServiceSQLFactory(cs))
+			{
+				foreach (decimal limit in new[] { 1000m, 2500m })
+				{
+					QIShipmentService service = services.CreateNewEntity();
+					service["ShipmentMethodIC"] = 1L; service["ShipmentMethodU"] = 1; service["ShipmentGoodsItem"] = goods;
+					service["LimitPrice"] = limit;
+					services.SaveEntity(service);
+				}
+			}
+			using (var sql = new SqlHelper(cs))
+				Assert.Equal(2500m, Convert.ToDecimal(sql.ExecSqlScalar("SELECT SUM([LimitPrice]) FROM [dbo].[qi_ShipmentServices]")));
+		}
 	}
 }
