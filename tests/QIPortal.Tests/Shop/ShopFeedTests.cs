@@ -3,6 +3,8 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Threading;
+using HttpRuntime = System.Web.HttpRuntime;
 using System.Xml;
 using System.Xml.Linq;
 using FENDANIA.Portal;
@@ -14,6 +16,7 @@ using QIPortal.Tests.Entities;
 using TELVINIA.Utils;
 using TELVINIA.Utils.Data;
 using TELVINIA.Utils.Events;
+using TELVINIA.Utils.Logging;
 using Xunit;
 
 namespace QIPortal.Tests.Shop
@@ -93,6 +96,82 @@ namespace QIPortal.Tests.Shop
 			Factories.AddFactory(typeof(IGoods), factory.Object);
 
 			Assert.Empty(writeGoods(new SiteMap()).Elements("url"));
+		}
+
+		/// <summary>
+		/// The XML feed as the site's start makes it (AutoCreate in QIPortal.config) in an ASP.NET application of the test,
+		/// with a "default" feed template and, in user_QIPortal.config, the feed allowed by AllowedXmlFeed and a synchronization it
+		/// follows: without the Shop.XMLFeed licence the finished synchronization starts no generation, writes no feed file and
+		/// logs nothing as created.
+		/// </summary>
+		[Fact]
+		public void XmlFeed_WithoutItsLicence_WritesNoFeedAfterASynchronization()
+		{
+			string repo = AppDomain.CurrentDomain.BaseDirectory;
+			while (!File.Exists(Path.Combine(repo, "QIPortal.slnx"))) repo = Path.GetDirectoryName(repo);
+			string root = Path.Combine(Path.GetTempPath(), "qifeed-" + Guid.NewGuid().ToString("N"));
+			string templates = Path.Combine(root, "Modules", "QIPortal", "XmlFeedsTemplates", "default");
+			Directory.CreateDirectory(templates);
+			Directory.CreateDirectory(Path.Combine(root, "XmlFeeds"));
+			File.WriteAllText(Path.Combine(templates, "Header.xml"), "<SHOP>");
+			File.WriteAllText(Path.Combine(templates, "Item.xml"), "<ITEM>[Name]</ITEM>");
+			File.WriteAllText(Path.Combine(templates, "Footer.xml"), "</SHOP>");
+			File.Copy(Path.Combine(repo, "site", "Modules", "QIPortal", "QIPortal.config"), Path.Combine(root, "Modules", "QIPortal", "QIPortal.config"));
+			new XElement("Configuration", new XElement("AppConfig", new XElement("Application",
+				new XElement("Common", new XElement("Item", new XAttribute("Key", "eShop_AllowedXmlFeed"), new XAttribute("Value", "1")),
+					new XElement("Item", new XAttribute("Key", "XmlFeed_WriteDebugInfo"), new XAttribute("Value", "1"))),
+				new XElement("Object", new XAttribute("Id", "FENDANIA.Shop.Extensions.XmlFeed"), new XAttribute("ConfigType", "Xml"),
+					new XElement("XmlFeed", new XAttribute("StartDelay", "1"), new XElement("Synchronizations", new XElement("Synchronization", new XAttribute("Name", "eShop_GLM"))))))))
+				.Save(Path.Combine(root, "Modules", "QIPortal", "user_QIPortal.config"));
+			var host = QIPortal.Tests.Portal.InstallerTests.Application<FeedHost>(root);
+			try
+			{
+				string[] logged = host.Run();
+
+				Assert.False(File.Exists(Path.Combine(root, "XmlFeeds", "default.xml")));
+				Assert.False(File.Exists(Path.Combine(root, "XmlFeeds", "default.xml_tmp")));
+				// no generation started (the feed logs each step with WriteDebugInfo), none logged as created
+				Assert.DoesNotContain(logged, m => m != null && (m.StartsWith("Starting generation") || m.Contains("successfully created")));
+			}
+			finally
+			{
+				host.Stop();
+				Directory.Delete(root, true);
+			}
+		}
+
+		/// <summary>Runs in the test's ASP.NET application: the portal's configuration, the feed of its entity row, a synchronization.</summary>
+		public class FeedHost : MarshalByRefObject
+		{
+			public override object InitializeLifetimeService() => null;
+
+			public string[] Run()
+			{
+				// the site's paths are mapped by its request (as when the first request starts the portal)
+				System.Web.HttpContext.Current = new System.Web.HttpContext(new System.Web.Hosting.SimpleWorkerRequest("", "", new StringWriter()));
+				var sc = ServiceContainer.ApplicationServiceContainer;
+				sc.AddService(typeof(IAppEventsController), new AppEventsController());
+				var logged = new List<string>();
+				var log = new Mock<ILogProvider>();
+				log.Setup(l => l.LogItem(It.IsAny<LogItemTypes>(), It.IsAny<string>(), It.IsAny<string>(), It.IsAny<string>(), It.IsAny<string>(), It.IsAny<string>(), It.IsAny<string>()))
+					.Callback<LogItemTypes, string, string, string, string, string, string>((t, l, s, f, c, m, st) => { lock (logged) logged.Add(m); });
+				sc.AddService(typeof(ILogProvider), log.Object);
+				PortalController.Initialization.InitializeConfigManager();
+
+				var entities = new XmlDocument();
+				entities.Load(HttpRuntime.AppDomainAppPath + "Modules/QIPortal/QIPortal.config");
+				var def = new EntityDefinition((XmlElement)entities.SelectSingleNode("/Configuration/Entities/Entity[@Prefix='XmlFeed']"), name => Type.GetType(name, false));
+				Assert.True(def.AutoCreate);
+				using ((IDisposable)Activator.CreateInstance(def.ClassType))
+				{
+					PortalController.Events.Invoke<ISyncRequestEvent>(new SyncRequestEvent(this, "eShop_GLM", 0, 0, null, 5));
+					PortalController.Events.Invoke<ISyncStatusChangedEvent>(new SyncStatusChangedEvent(this, "eShop_GLM", 5, null, 2));
+					Thread.Sleep(2500);
+				}
+				lock (logged) return logged.ToArray();
+			}
+
+			public void Stop() => HttpRuntime.UnloadAppDomain();
 		}
 	}
 }
