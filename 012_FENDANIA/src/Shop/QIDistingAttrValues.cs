@@ -7,7 +7,7 @@ namespace FENDANIA.Shop
     /// <summary>
     /// Hodnota rozlišovacího atributu.
     /// </summary>
-    public class QIDistingAttrValues : EntityBase, IQIDistingAttrValues
+    public class QIDistingAttrValues : QIEntityBase<QIDistingAttrValues>, IQIDistingAttrValues
     {
         /// <summary>
         /// Persistable properties (the columns of the table); the common QI properties are added
@@ -46,41 +46,6 @@ namespace FENDANIA.Shop
         {
             get { return GetPropertyWithNoCheck<string>("DisplayValue"); }
             set { SetPropertyWithNoCheck("DisplayValue", value); }
-        }
-        public DateTime LastUpdate
-        {
-            get { return GetPropertyWithNoCheck<DateTime>("LastUpdate"); }
-            set { SetPropertyWithNoCheck("LastUpdate", value); }
-        }
-        public long IC
-        {
-            get { return GetPropertyWithNoCheck<long>("IC"); }
-            set { SetPropertyWithNoCheck("IC", value); }
-        }
-        public int U
-        {
-            get { return GetPropertyWithNoCheck<int>("U"); }
-            set { SetPropertyWithNoCheck("U", value); }
-        }
-
-        /// <summary>
-        /// Compares by the IC and U pair alone.
-        /// </summary>
-        public bool Equals(long ic, int u)
-        {
-            return IC == ic && U == u;
-        }
-
-        /// <summary>
-        /// Equal when the key (IC, U) is.
-        /// </summary>
-        public override bool Equals(IEntity entity)
-        {
-            QIDistingAttrValues other = entity as QIDistingAttrValues;
-            if (other == null)
-                return false;
-            return IC.Equals(other.IC) &&
-                U.Equals(other.U);
         }
 
         public override object Clone()

@@ -7,7 +7,7 @@ namespace FENDANIA.Shop
     /// <summary>
     /// Kurz měny: převod z výchozí do cílové měny s pravidly zaokrouhlení.
     /// </summary>
-    public class QIExchangeRate : EntityBase, IQIExchangeRate
+    public class QIExchangeRate : QIEntityBase<QIExchangeRate>, IQIExchangeRate
     {
         /// <summary>
         /// Persistable properties (the columns of the table); the common QI properties are added
@@ -71,36 +71,6 @@ namespace FENDANIA.Shop
         {
             get { return GetPropertyWithNoCheck<int>("NumberTargetCurrUnits"); }
             set { SetPropertyWithNoCheck("NumberTargetCurrUnits", value); }
-        }
-        public long IC
-        {
-            get { return GetPropertyWithNoCheck<long>("IC"); }
-            set { SetPropertyWithNoCheck("IC", value); }
-        }
-        public int U
-        {
-            get { return GetPropertyWithNoCheck<int>("U"); }
-            set { SetPropertyWithNoCheck("U", value); }
-        }
-
-        /// <summary>
-        /// Compares by the IC and U pair alone.
-        /// </summary>
-        public bool Equals(long ic, int u)
-        {
-            return IC == ic && U == u;
-        }
-
-        /// <summary>
-        /// Equal when the key (IC, U) is.
-        /// </summary>
-        public override bool Equals(IEntity entity)
-        {
-            QIExchangeRate other = entity as QIExchangeRate;
-            if (other == null)
-                return false;
-            return IC.Equals(other.IC) &&
-                U.Equals(other.U);
         }
 
         public override object Clone()

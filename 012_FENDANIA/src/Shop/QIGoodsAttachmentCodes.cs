@@ -7,7 +7,7 @@ namespace FENDANIA.Shop
     /// <summary>
     /// Kód kombinace rozlišovacích atributů přiřazený příloze zboží.
     /// </summary>
-    public class QIGoodsAttachmentCodes : EntityBase, IQIGoodsAttachmentCodes
+    public class QIGoodsAttachmentCodes : QIEntityBase<QIGoodsAttachmentCodes>, IQIGoodsAttachmentCodes
     {
         /// <summary>
         /// Persistable properties (the columns of the table); the common QI properties are added
@@ -41,41 +41,6 @@ namespace FENDANIA.Shop
         {
             get { return GetPropertyWithNoCheck<string>("CombinationCode"); }
             set { SetPropertyWithNoCheck("CombinationCode", value); }
-        }
-        public DateTime LastUpdate
-        {
-            get { return GetPropertyWithNoCheck<DateTime>("LastUpdate"); }
-            set { SetPropertyWithNoCheck("LastUpdate", value); }
-        }
-        public long IC
-        {
-            get { return GetPropertyWithNoCheck<long>("IC"); }
-            set { SetPropertyWithNoCheck("IC", value); }
-        }
-        public int U
-        {
-            get { return GetPropertyWithNoCheck<int>("U"); }
-            set { SetPropertyWithNoCheck("U", value); }
-        }
-
-        /// <summary>
-        /// Compares by the IC and U pair alone.
-        /// </summary>
-        public bool Equals(long ic, int u)
-        {
-            return IC == ic && U == u;
-        }
-
-        /// <summary>
-        /// Equal when the key (IC, U) is.
-        /// </summary>
-        public override bool Equals(IEntity entity)
-        {
-            QIGoodsAttachmentCodes other = entity as QIGoodsAttachmentCodes;
-            if (other == null)
-                return false;
-            return IC.Equals(other.IC) &&
-                U.Equals(other.U);
         }
 
         public override object Clone()

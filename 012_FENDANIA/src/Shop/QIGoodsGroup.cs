@@ -7,7 +7,7 @@ namespace FENDANIA.Shop
     /// <summary>
     /// Skupina zboží (kategorie katalogu) s vazbou na nadřazenou skupinu.
     /// </summary>
-    public class QIGoodsGroup : EntityBase, IQIGoodsGroup
+    public class QIGoodsGroup : QIEntityBase<QIGoodsGroup>, IQIGoodsGroup
     {
         /// <summary>
         /// Persistable properties (the columns of the table); the common QI properties are added
@@ -142,21 +142,6 @@ namespace FENDANIA.Shop
             get { return GetPropertyWithNoCheck<int>("Level"); }
             set { SetPropertyWithNoCheck("Level", value); }
         }
-        public DateTime LastUpdate
-        {
-            get { return GetPropertyWithNoCheck<DateTime>("LastUpdate"); }
-            set { SetPropertyWithNoCheck("LastUpdate", value); }
-        }
-        public long IC
-        {
-            get { return GetPropertyWithNoCheck<long>("IC"); }
-            set { SetPropertyWithNoCheck("IC", value); }
-        }
-        public int U
-        {
-            get { return GetPropertyWithNoCheck<int>("U"); }
-            set { SetPropertyWithNoCheck("U", value); }
-        }
         /// <summary>
         /// Klíčová slova skupiny oddělená čárkou nebo středníkem; null, když skupina žádná nemá.
         /// </summary>
@@ -190,26 +175,6 @@ namespace FENDANIA.Shop
         public bool Equals(IQIGoodsGroup goodsGroup)
         {
             return goodsGroup != null && Equals(goodsGroup.IC, goodsGroup.U);
-        }
-
-        /// <summary>
-        /// Compares by the IC and U pair alone.
-        /// </summary>
-        public bool Equals(long ic, int u)
-        {
-            return IC == ic && U == u;
-        }
-
-        /// <summary>
-        /// Equal when the key (IC, U) is.
-        /// </summary>
-        public override bool Equals(IEntity entity)
-        {
-            QIGoodsGroup other = entity as QIGoodsGroup;
-            if (other == null)
-                return false;
-            return IC.Equals(other.IC) &&
-                U.Equals(other.U);
         }
 
         public override object Clone()

@@ -7,7 +7,7 @@ namespace FENDANIA.Shop
     /// <summary>
     /// Skupina položek sady zboží.
     /// </summary>
-    public class QIGoodsSetItemGroups : EntityBase, IQIGoodsSetItemGroups
+    public class QIGoodsSetItemGroups : QIEntityBase<QIGoodsSetItemGroups>, IQIGoodsSetItemGroups
     {
         /// <summary>
         /// Persistable properties (the columns of the table); the common QI properties are added
@@ -31,41 +31,6 @@ namespace FENDANIA.Shop
         {
             get { return GetPropertyWithNoCheck<string>("GroupName"); }
             set { SetPropertyWithNoCheck("GroupName", value); }
-        }
-        public DateTime LastUpdate
-        {
-            get { return GetPropertyWithNoCheck<DateTime>("LastUpdate"); }
-            set { SetPropertyWithNoCheck("LastUpdate", value); }
-        }
-        public long IC
-        {
-            get { return GetPropertyWithNoCheck<long>("IC"); }
-            set { SetPropertyWithNoCheck("IC", value); }
-        }
-        public int U
-        {
-            get { return GetPropertyWithNoCheck<int>("U"); }
-            set { SetPropertyWithNoCheck("U", value); }
-        }
-
-        /// <summary>
-        /// Compares by the IC and U pair alone.
-        /// </summary>
-        public bool Equals(long ic, int u)
-        {
-            return IC == ic && U == u;
-        }
-
-        /// <summary>
-        /// Equal when the key (IC, U) is.
-        /// </summary>
-        public override bool Equals(IEntity entity)
-        {
-            QIGoodsSetItemGroups other = entity as QIGoodsSetItemGroups;
-            if (other == null)
-                return false;
-            return IC.Equals(other.IC) &&
-                U.Equals(other.U);
         }
 
         public override object Clone()

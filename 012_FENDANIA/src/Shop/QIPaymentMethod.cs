@@ -7,7 +7,7 @@ namespace FENDANIA.Shop
     /// <summary>
     /// Způsob platby (typ platby a konfigurace platební brány, povolený typ přihlášení, sleva na objednávku).
     /// </summary>
-    public class QIPaymentMethod : EntityBase, IQIPaymentMethod
+    public class QIPaymentMethod : QIEntityBase<QIPaymentMethod>, IQIPaymentMethod
     {
         /// <summary>
         /// Persistable properties (the columns of the table); the common QI properties are added
@@ -56,36 +56,6 @@ namespace FENDANIA.Shop
         {
             get { return GetPropertyWithNoCheck<string>("PaymentConfiguration"); }
             set { SetPropertyWithNoCheck("PaymentConfiguration", value); }
-        }
-        public long IC
-        {
-            get { return GetPropertyWithNoCheck<long>("IC"); }
-            set { SetPropertyWithNoCheck("IC", value); }
-        }
-        public int U
-        {
-            get { return GetPropertyWithNoCheck<int>("U"); }
-            set { SetPropertyWithNoCheck("U", value); }
-        }
-
-        /// <summary>
-        /// Compares by the IC and U pair alone.
-        /// </summary>
-        public bool Equals(long ic, int u)
-        {
-            return IC == ic && U == u;
-        }
-
-        /// <summary>
-        /// Equal when the key (IC, U) is.
-        /// </summary>
-        public override bool Equals(IEntity entity)
-        {
-            QIPaymentMethod other = entity as QIPaymentMethod;
-            if (other == null)
-                return false;
-            return IC.Equals(other.IC) &&
-                U.Equals(other.U);
         }
 
         public override object Clone()

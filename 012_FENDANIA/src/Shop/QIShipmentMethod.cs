@@ -7,7 +7,7 @@ namespace FENDANIA.Shop
     /// <summary>
     /// Způsob dopravy s omezením hmotnosti a rozměrů zásilky.
     /// </summary>
-    public class QIShipmentMethod : EntityBase, IQIShipmentMethod
+    public class QIShipmentMethod : QIEntityBase<QIShipmentMethod>, IQIShipmentMethod
     {
         /// <summary>
         /// Persistable properties (the columns of the table); the common QI properties are added
@@ -87,16 +87,6 @@ namespace FENDANIA.Shop
             get { return GetPropertyWithNoCheck<string>("ShipmentMethodName"); }
             set { SetPropertyWithNoCheck("ShipmentMethodName", value); }
         }
-        public long IC
-        {
-            get { return GetPropertyWithNoCheck<long>("IC"); }
-            set { SetPropertyWithNoCheck("IC", value); }
-        }
-        public int U
-        {
-            get { return GetPropertyWithNoCheck<int>("U"); }
-            set { SetPropertyWithNoCheck("U", value); }
-        }
         /// <summary>
         /// False when the parcel (its three largest dimensions, in any order, and its weight) exceeds
         /// a limit of the method; a limit of 0 is no limit. The circumference length is the longest
@@ -129,26 +119,6 @@ namespace FENDANIA.Shop
             if (MaxCircumLength > 0m && dims[0] + 2m * (dims[1] + dims[2]) > MaxCircumLength)
                 return false;
             return true;
-        }
-
-        /// <summary>
-        /// Compares by the IC and U pair alone.
-        /// </summary>
-        public bool Equals(long ic, int u)
-        {
-            return IC == ic && U == u;
-        }
-
-        /// <summary>
-        /// Equal when the key (IC, U) is.
-        /// </summary>
-        public override bool Equals(IEntity entity)
-        {
-            QIShipmentMethod other = entity as QIShipmentMethod;
-            if (other == null)
-                return false;
-            return IC.Equals(other.IC) &&
-                U.Equals(other.U);
         }
 
         public override object Clone()

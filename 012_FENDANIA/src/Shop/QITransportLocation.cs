@@ -7,7 +7,7 @@ namespace FENDANIA.Shop
     /// <summary>
     /// Výdejní místo dopravce.
     /// </summary>
-    public class QITransportLocation : EntityBase, IQITransportLocation
+    public class QITransportLocation : QIEntityBase<QITransportLocation>, IQITransportLocation
     {
         /// <summary>
         /// Persistable properties (the columns of the table); the common QI properties are added
@@ -106,41 +106,6 @@ namespace FENDANIA.Shop
         {
             get { return GetPropertyWithNoCheck<int>("CountryU"); }
             set { SetPropertyWithNoCheck("CountryU", value); }
-        }
-        public DateTime LastUpdate
-        {
-            get { return GetPropertyWithNoCheck<DateTime>("LastUpdate"); }
-            set { SetPropertyWithNoCheck("LastUpdate", value); }
-        }
-        public long IC
-        {
-            get { return GetPropertyWithNoCheck<long>("IC"); }
-            set { SetPropertyWithNoCheck("IC", value); }
-        }
-        public int U
-        {
-            get { return GetPropertyWithNoCheck<int>("U"); }
-            set { SetPropertyWithNoCheck("U", value); }
-        }
-
-        /// <summary>
-        /// Compares by the IC and U pair alone.
-        /// </summary>
-        public bool Equals(long ic, int u)
-        {
-            return IC == ic && U == u;
-        }
-
-        /// <summary>
-        /// Equal when the key (IC, U) is.
-        /// </summary>
-        public override bool Equals(IEntity entity)
-        {
-            QITransportLocation other = entity as QITransportLocation;
-            if (other == null)
-                return false;
-            return IC.Equals(other.IC) &&
-                U.Equals(other.U);
         }
 
         public override object Clone()
