@@ -8,7 +8,7 @@ namespace FENDANIA.Publish
 	/// GroupIC/GroupU. Availability says who may read it: 0 everyone, 1 signed-in users, 2 only the
 	/// organizations (PostOrganizations) and logins (PostExternalLogins) linked to the post.
 	/// </summary>
-	public class QIPublishPost : EntityBase, IQIPublishPost
+	public class QIPublishPost : QIEntityBase<QIPublishPost>, IQIPublishPost
 	{
 		public static string[] EntityProperties => new string[] {
 					"Code",
@@ -29,29 +29,10 @@ namespace FENDANIA.Publish
 
 		public QIPublishPost()
 		{
-			propertiesList.AddRange(QIEntityHelper.QICommonEntityProperties);
 			propertiesList.AddRange(EntityProperties);
 		}
 
 		#region Properties
-
-		public long IC
-		{
-			get { return GetPropertyWithNoCheck<long>("IC"); }
-			set { SetPropertyWithNoCheck("IC", value); }
-		}
-
-		public int U
-		{
-			get { return GetPropertyWithNoCheck<int>("U"); }
-			set { SetPropertyWithNoCheck("U", value); }
-		}
-
-		public DateTime LastUpdate
-		{
-			get { return GetPropertyWithNoCheck<DateTime>("LastUpdate"); }
-			set { SetPropertyWithNoCheck("LastUpdate", value); }
-		}
 
 		/// <summary>
 		/// The key as "IC,U".
@@ -167,11 +148,6 @@ namespace FENDANIA.Publish
 		public bool Equals(IQIPublishPost post)
 		{
 			return post != null && Equals(post.IC, post.U);
-		}
-
-		public bool Equals(long ic, int u)
-		{
-			return IC == ic && U == u;
 		}
 
 		public override object Clone()

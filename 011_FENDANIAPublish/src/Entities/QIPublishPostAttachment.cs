@@ -8,7 +8,7 @@ namespace FENDANIA.Publish
 	/// the link in PostAttachmentRelations, so an attachment linked to several posts is read once
 	/// per post.
 	/// </summary>
-	public class QIPublishPostAttachment : EntityBase, IQIPublishPostAttachment
+	public class QIPublishPostAttachment : QIEntityBase<QIPublishPostAttachment>, IQIPublishPostAttachment
 	{
 		public static string[] EntityProperties => new string[] {
 					"InternalID",
@@ -29,29 +29,10 @@ namespace FENDANIA.Publish
 
 		public QIPublishPostAttachment()
 		{
-			propertiesList.AddRange(QIEntityHelper.QICommonEntityProperties);
 			propertiesList.AddRange(EntityProperties);
 		}
 
 		#region Properties
-
-		public long IC
-		{
-			get { return GetPropertyWithNoCheck<long>("IC"); }
-			set { SetPropertyWithNoCheck("IC", value); }
-		}
-
-		public int U
-		{
-			get { return GetPropertyWithNoCheck<int>("U"); }
-			set { SetPropertyWithNoCheck("U", value); }
-		}
-
-		public DateTime LastUpdate
-		{
-			get { return GetPropertyWithNoCheck<DateTime>("LastUpdate"); }
-			set { SetPropertyWithNoCheck("LastUpdate", value); }
-		}
 
 		public long PostIC
 		{
@@ -149,11 +130,6 @@ namespace FENDANIA.Publish
 		{
 			IQIObjectBase other = entity as IQIObjectBase;
 			return other != null && Equals(other.IC, other.U);
-		}
-
-		public bool Equals(long ic, int u)
-		{
-			return IC == ic && U == u;
 		}
 
 		public override object Clone()

@@ -10,7 +10,7 @@ namespace FENDANIA.Publish
 	/// are not stored: they come from the group tree of the groups controller and the selected
 	/// group.
 	/// </summary>
-	public class QIPublishPostGroup : EntityBase, IQIPublishPostGroup
+	public class QIPublishPostGroup : QIEntityBase<QIPublishPostGroup>, IQIPublishPostGroup
 	{
 		public static string[] EntityProperties => new string[] {
 					"GroupName",
@@ -26,29 +26,10 @@ namespace FENDANIA.Publish
 
 		public QIPublishPostGroup()
 		{
-			propertiesList.AddRange(QIEntityHelper.QICommonEntityProperties);
 			propertiesList.AddRange(EntityProperties);
 		}
 
 		#region Properties
-
-		public long IC
-		{
-			get { return GetPropertyWithNoCheck<long>("IC"); }
-			set { SetPropertyWithNoCheck("IC", value); }
-		}
-
-		public int U
-		{
-			get { return GetPropertyWithNoCheck<int>("U"); }
-			set { SetPropertyWithNoCheck("U", value); }
-		}
-
-		public DateTime LastUpdate
-		{
-			get { return GetPropertyWithNoCheck<DateTime>("LastUpdate"); }
-			set { SetPropertyWithNoCheck("LastUpdate", value); }
-		}
 
 		/// <summary>
 		/// The key as "IC,U", the form the category tree uses for its node ids.
@@ -168,11 +149,6 @@ namespace FENDANIA.Publish
 		public bool Equals(IQIPublishPostGroup postGroup)
 		{
 			return postGroup != null && Equals(postGroup.IC, postGroup.U);
-		}
-
-		public bool Equals(long ic, int u)
-		{
-			return IC == ic && U == u;
 		}
 
 		public override object Clone()

@@ -6,7 +6,7 @@ namespace FENDANIA.Publish
 	/// <summary>
 	/// Tag (table Tags); posts get their tags through PostTags.
 	/// </summary>
-	public class QITag : EntityBase, IQITag
+	public class QITag : QIEntityBase<QITag>, IQITag
 	{
 		public static string[] EntityProperties => new string[] {
 					"TagName",
@@ -15,26 +15,7 @@ namespace FENDANIA.Publish
 
 		public QITag()
 		{
-			propertiesList.AddRange(QIEntityHelper.QICommonEntityProperties);
 			propertiesList.AddRange(EntityProperties);
-		}
-
-		public long IC
-		{
-			get { return GetPropertyWithNoCheck<long>("IC"); }
-			set { SetPropertyWithNoCheck("IC", value); }
-		}
-
-		public int U
-		{
-			get { return GetPropertyWithNoCheck<int>("U"); }
-			set { SetPropertyWithNoCheck("U", value); }
-		}
-
-		public DateTime LastUpdate
-		{
-			get { return GetPropertyWithNoCheck<DateTime>("LastUpdate"); }
-			set { SetPropertyWithNoCheck("LastUpdate", value); }
 		}
 
 		/// <summary>
@@ -67,11 +48,6 @@ namespace FENDANIA.Publish
 		{
 			IQIObjectBase other = entity as IQIObjectBase;
 			return other != null && Equals(other.IC, other.U);
-		}
-
-		public bool Equals(long ic, int u)
-		{
-			return IC == ic && U == u;
 		}
 
 		public override object Clone()
